@@ -26,7 +26,7 @@ namespace BrabeVik
             new List<(string, List<Guid>, bool)>();
     }
 
-    public class zAnalyzeTerrain : Command
+    public class zAnalyzeTerrain : Rhino.Commands.Command
     {
         public override string EnglishName => "zAnalyzeTerrain";
 

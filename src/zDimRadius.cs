@@ -14,7 +14,7 @@ namespace BrabeVik
     /// z_dimradius — pick curves / surface edges, then annotate the arc radii found
     /// in the selection through a non-modal dialog.
     /// </summary>
-    public class zDimRadius : Command
+    public class zDimRadius : Rhino.Commands.Command
     {
         // Singleton guard — one dialog at a time so two radius dialogs never race.
         private static FilletDialog? _activeDialog;

@@ -6,7 +6,6 @@ using Eto.Forms;
 using Rhino;
 using Rhino.Geometry;
 using Rhino.UI;
-using AnalysisResult = BrabeVik.ShadingBoardDialog.AnalysisResult;
 
 namespace BrabeVik;
 

@@ -9,7 +9,7 @@ using Rhino.Input.Custom;
 
 namespace BrabeVik.Commands;
 
-public class zSpiralStair : Command
+public class zSpiralStair : Rhino.Commands.Command
 {
     public override string EnglishName => "zSpiralStair";
 

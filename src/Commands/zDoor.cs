@@ -94,8 +94,8 @@ namespace BrabeVik.Commands
                 }
             }
 
-            bool origOsnap = ApplicationSettings.ModelAidSettings.Osnap;
-            ApplicationSettings.ModelAidSettings.Osnap = false;
+            bool origOsnap = Rhino.ApplicationSettings.ModelAidSettings.Osnap;
+            Rhino.ApplicationSettings.ModelAidSettings.Osnap = false;
 
             Point3d basePoint;
             try
@@ -122,7 +122,7 @@ namespace BrabeVik.Commands
             }
             finally
             {
-                ApplicationSettings.ModelAidSettings.Osnap = origOsnap;
+                Rhino.ApplicationSettings.ModelAidSettings.Osnap = origOsnap;
             }
 
             var zoomPts = new[]

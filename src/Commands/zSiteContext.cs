@@ -10,7 +10,7 @@ using Eto.Forms;
 
 namespace BrabeVik
 {
-    public class zSiteContext : Command
+    public class zSiteContext : Rhino.Commands.Command
     {
         public override string EnglishName => "zSiteContext";
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Eto.Drawing;
 using Eto.Forms;
 
-namespace BrabeVik
+namespace BrabeVik.UI
 {
     /// <summary>
     /// Remembers where each tool window was last placed during the session, opens

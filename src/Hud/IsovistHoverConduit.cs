@@ -1,3 +1,6 @@
+using System.Drawing;
+using Rhino.Display;
+using Rhino.Geometry;
 namespace BrabeVik;
 
 /// <summary>Draws the sight rays, isovist fill and outline, and eye point for the hovered sample

@@ -1,3 +1,6 @@
+using System.Drawing;
+using Rhino.Display;
+using Rhino.Geometry;
 namespace BrabeVik;
 
 /// <summary>Draws overlays while the ViewAnalysisDialog is open:

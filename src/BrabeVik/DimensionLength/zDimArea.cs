@@ -13,7 +13,7 @@ using Rhino.Input;
 using Rhino.Input.Custom;
 using Rhino.UI;
 
-public class zDimArea : Command
+public class zDimArea : Rhino.Commands.Command
 {
     private static AreaDialog? _activeDialog;
 

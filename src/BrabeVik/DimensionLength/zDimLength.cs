@@ -10,7 +10,7 @@ using Rhino.Input.Custom;
 using Eto.Forms;
 using Rhino.UI;
 
-public class zDimLength : Command
+public class zDimLength : Rhino.Commands.Command
 {
     private static DimDialog? _activeDialog;
 

@@ -1,3 +1,4 @@
+using Rhino;
 using Rhino.Geometry;
 
 namespace BrabeVik

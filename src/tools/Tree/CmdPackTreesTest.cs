@@ -9,7 +9,7 @@ using Rhino.UI;
 
 namespace BrabeVik;
 
-public class zPackObjects : Command
+public class zPackObjects : Rhino.Commands.Command
 {
   static PackDialog _active;   // single-instance guard
 

@@ -10,7 +10,7 @@ using Rhino.UI;
 
 namespace BrabeVik
 {
-    public class zScatterToCrv : Command
+    public class zScatterToCrv : Rhino.Commands.Command
     {
         public override string EnglishName => "zScatterToCrv";
 

@@ -37,8 +37,6 @@ namespace BrabeVik
 
         // ---- Targets / multi-select state ----
         private readonly Rhino.RhinoDoc _doc;
-        private readonly List<AnalysisTarget> _targets;
-        private readonly List<DaylightStudyDialog.PendingExplodeMember> _pendingExplodeMembers;
         private Eto.Forms.StackLayout _targetList;
         private Eto.Forms.Scrollable _targetsScrollable;
 
