@@ -7,9 +7,6 @@ namespace Eto.Forms
 {
     public class Widget : IDisposable
     {
-        public string ID { get; set; }
-        public string Style { get; set; }
-        public object Tag { get; set; }
         // Never a native (WPF) object here, so the project's WPF-only paths are skipped.
         public virtual object ControlObject => null;
         public bool IsDisposed { get; private set; }
@@ -58,8 +55,6 @@ namespace Eto.Forms
         internal bool HeightSet => _height >= 0;
         public Point Location { get; internal set; }
         public Rectangle Bounds => new Rectangle(Location, Size);
-        public bool HasFocus => ParentWindow?.FocusedControl == this;
-        public virtual bool CanFocus { get; set; } = true;
 
         // Preferred size: set dimensions win; else the control's own estimate.
         public SizeF GetPreferredSize() => GetPreferredSize(new SizeF(float.PositiveInfinity, float.PositiveInfinity));
@@ -71,8 +66,6 @@ namespace Eto.Forms
         public bool CaptureMouse() => IsMouseCaptured = true;
         public void ReleaseMouseCapture() => IsMouseCaptured = false;
         public void Invalidate() { }
-        public void Invalidate(Rectangle rect) { }
-        public void Invalidate(bool invalidateChildren) { }
         public void Focus()
         {
             var w = ParentWindow;
@@ -96,24 +89,17 @@ namespace Eto.Forms
             var o = w != null ? (PointF)w.Location : PointF.Empty;
             return new PointF(o.X + point.X + Location.X, o.Y + point.Y + Location.Y);
         }
-        public PointF PointFromScreen(PointF point)
-        {
-            var s = PointToScreen(PointF.Empty);
-            return new PointF(point.X - s.X, point.Y - s.Y);
-        }
 
-        public event EventHandler<MouseEventArgs> MouseDown, MouseUp, MouseMove, MouseEnter, MouseLeave, MouseDoubleClick, MouseWheel;
-        public event EventHandler<KeyEventArgs> KeyDown, KeyUp;
-        public event EventHandler<EventArgs> GotFocus, LostFocus, SizeChanged, EnabledChanged, Shown, Load, LoadComplete, UnLoad;
+        public event EventHandler<MouseEventArgs> MouseDown, MouseUp, MouseMove, MouseEnter, MouseLeave, MouseDoubleClick;
+        public event EventHandler<KeyEventArgs> KeyDown;
+        public event EventHandler<EventArgs> GotFocus, LostFocus, SizeChanged, EnabledChanged, Shown, Load, LoadComplete;
         protected internal virtual void OnMouseDown(MouseEventArgs e) => MouseDown?.Invoke(this, e);
         protected internal virtual void OnMouseUp(MouseEventArgs e) => MouseUp?.Invoke(this, e);
         protected internal virtual void OnMouseMove(MouseEventArgs e) => MouseMove?.Invoke(this, e);
         protected internal virtual void OnMouseEnter(MouseEventArgs e) => MouseEnter?.Invoke(this, e);
         protected internal virtual void OnMouseLeave(MouseEventArgs e) => MouseLeave?.Invoke(this, e);
         protected internal virtual void OnMouseDoubleClick(MouseEventArgs e) => MouseDoubleClick?.Invoke(this, e);
-        protected internal virtual void OnMouseWheel(MouseEventArgs e) => MouseWheel?.Invoke(this, e);
         protected internal virtual void OnKeyDown(KeyEventArgs e) => KeyDown?.Invoke(this, e);
-        protected internal virtual void OnKeyUp(KeyEventArgs e) => KeyUp?.Invoke(this, e);
         protected internal virtual void OnGotFocus(EventArgs e) => GotFocus?.Invoke(this, e);
         protected internal virtual void OnLostFocus(EventArgs e) => LostFocus?.Invoke(this, e);
         protected internal virtual void OnSizeChanged(EventArgs e) => SizeChanged?.Invoke(this, e);
@@ -121,7 +107,6 @@ namespace Eto.Forms
         protected internal virtual void OnShown(EventArgs e) => Shown?.Invoke(this, e);
         protected internal virtual void OnLoad(EventArgs e) => Load?.Invoke(this, e);
         protected internal virtual void OnLoadComplete(EventArgs e) => LoadComplete?.Invoke(this, e);
-        protected internal virtual void OnUnLoad(EventArgs e) => UnLoad?.Invoke(this, e);
 
         // Load/LoadComplete/Shown for this control and everything under it, as Eto does when a window shows
         // or when a control is added to a shown window.
@@ -134,7 +119,7 @@ namespace Eto.Forms
         internal void RaiseUnload()
         {
             var all = this is Container c ? new[] { this }.Concat(c.Children).ToList() : new List<Control> { this };
-            foreach (var x in all) { if (!x.Loaded) continue; x.Loaded = false; x.OnUnLoad(EventArgs.Empty); }
+            foreach (var x in all) x.Loaded = false;
         }
     }
 
@@ -152,7 +137,7 @@ namespace Eto.Forms
         protected internal void Release(Control child)
         {
             if (child == null || child.Parent != this) return;
-            if (child.HasFocus) child.Unfocus();
+            child.Unfocus();
             child.RaiseUnload();
             child.Parent = null;
         }
@@ -196,10 +181,8 @@ namespace Eto.Forms
         Point _scroll;
         public BorderType Border { get; set; } = BorderType.Bezel;
         public bool ExpandContentWidth { get; set; } = true;
-        public bool ExpandContentHeight { get; set; } = true;
-        public Size ScrollSize => Size.Round(Content?.Preferred() ?? SizeF.Empty);
+        Size ScrollSize => (Size)(Content?.Preferred() ?? SizeF.Empty);
         public Size ClientSize { get => new Size(Math.Max(0, Width - (Border == BorderType.None ? 0 : 2)), Math.Max(0, Height - (Border == BorderType.None ? 0 : 2))); set => Size = new Size(value.Width + (Border == BorderType.None ? 0 : 2), value.Height + (Border == BorderType.None ? 0 : 2)); }
-        public Rectangle VisibleRect => new Rectangle(_scroll, ClientSize);
         // Clamped to the scrollable range; a change raises Scroll as Eto does.
         public Point ScrollPosition
         {
@@ -215,7 +198,6 @@ namespace Eto.Forms
         }
         public event EventHandler<ScrollEventArgs> Scroll;
         protected virtual void OnScroll(ScrollEventArgs e) => Scroll?.Invoke(this, e);
-        public void UpdateScrollSizes() { }
         protected internal override SizeF EstimateSize() => new SizeF(200, 200);
     }
 
@@ -237,9 +219,9 @@ namespace Eto.Forms
     public class Drawable : Panel
     {
         public Drawable() { }
-        public Drawable(bool largeCanvas) { }
-        public bool SupportsCreateGraphics => false;
         public event EventHandler<PaintEventArgs> Paint;
+        // With nothing inside, a drawable asks for 100 x 20 (so custom-drawn controls have room to hit).
+        protected internal override SizeF EstimateSize() => Content == null ? new SizeF(100, 20) : base.EstimateSize();
         protected internal virtual void OnPaint(PaintEventArgs e) => Paint?.Invoke(this, e);
     }
 
@@ -282,7 +264,6 @@ namespace Eto.Forms
         public int Spacing { get; set; }
         public HorizontalAlignment HorizontalContentAlignment { get; set; } = HorizontalAlignment.Left;
         public VerticalAlignment VerticalContentAlignment { get; set; } = VerticalAlignment.Top;
-        public bool AlignLabels { get; set; } = true;
         public HookedCollection<StackLayoutItem> Items { get; }
         public StackLayout()
         {
@@ -359,20 +340,6 @@ namespace Eto.Forms
         }
         public TableLayout(params TableRow[] rows) : this() { foreach (var r in rows ?? Array.Empty<TableRow>()) Rows.Add(r); }
         public TableLayout(IEnumerable<TableRow> rows) : this(rows?.ToArray()) { }
-        public static TableLayout AutoSized(Control control, Padding? padding = null, bool centered = false)
-        {
-            var t = new TableLayout { Padding = padding ?? Padding.Empty };
-            if (centered) { t.Rows.Add(new TableRow(null, null, null)); t.Rows.Add(new TableRow(null, control, null)); t.Rows.Add(new TableRow(null, null, null)); }
-            else { t.Rows.Add(new TableRow(control, null)); t.Rows.Add(new TableRow()); }
-            return t;
-        }
-        public static TableLayout Horizontal(params TableCell[] cells) => new TableLayout(new TableRow(cells));
-        public static TableLayout Horizontal(int spacing, params TableCell[] cells) => new TableLayout(new TableRow(cells)) { Spacing = new Size(spacing, spacing) };
-        public static TableLayout HorizontalScaled(params TableCell[] cells) { foreach (var c in cells) if (c != null) c.ScaleWidth = true; return Horizontal(cells); }
-        public static TableLayout HorizontalScaled(int spacing, params TableCell[] cells) { foreach (var c in cells) if (c != null) c.ScaleWidth = true; return Horizontal(spacing, cells); }
-        public static TableLayout Vertical(params TableRow[] rows) => new TableLayout(rows);
-        public static TableLayout Vertical(int spacing, params TableRow[] rows) => new TableLayout(rows) { Spacing = new Size(spacing, spacing) };
-        public static TableLayout VerticalScaled(params TableRow[] rows) { foreach (var r in rows) if (r != null) r.ScaleHeight = true; return new TableLayout(rows); }
         public override IEnumerable<Control> Controls => Rows.Where(r => r != null).SelectMany(r => r.Cells).Where(c => c?.Control != null).Select(c => c.Control);
         public override void Remove(Control child) { foreach (var r in Rows) foreach (var c in r.Cells) if (c?.Control == child) c.Control = null; }
         protected internal override SizeF EstimateSize()
@@ -395,110 +362,27 @@ namespace Eto.Forms
         }
     }
 
-    // ---- DynamicLayout: vertical sections of rows; a row holds controls or nested sections ----
-    public abstract class DynamicItem { }
-    public class DynamicControl : DynamicItem
-    {
-        public Control Control { get; set; }
-        public bool? XScale { get; set; }
-        public bool? YScale { get; set; }
-    }
-    public class DynamicRow : DynamicItem
-    {
-        public List<DynamicItem> Items { get; } = new();
-        public DynamicTable Table { get; internal set; }
-    }
-    public class DynamicTable : DynamicItem
-    {
-        public List<DynamicRow> Rows { get; } = new();
-        public DynamicRow Parent { get; internal set; }
-        public Padding? Padding { get; set; }
-        public Size? Spacing { get; set; }
-    }
-
+    // ---- DynamicLayout: rows of controls (the code uses only Add, which starts a row, and AddRow) ----
     public class DynamicLayout : Layout
     {
-        readonly DynamicTable _top = new();
-        DynamicTable _table;
-        DynamicRow _row;     // non-null inside BeginHorizontal
+        readonly List<List<Control>> _rows = new();
         public new Padding? Padding { get; set; }
         public Size? Spacing { get; set; }
-        public Size? DefaultSpacing { get; set; }
-        public Padding? DefaultPadding { get; set; }
-        public DynamicLayout() { _table = _top; }
-        public DynamicLayout(params Control[] controls) : this() { foreach (var c in controls) Add(c); }
-        public List<DynamicRow> Rows => _top.Rows;
-        DynamicRow NewRow(DynamicTable t) { var r = new DynamicRow { Table = t }; t.Rows.Add(r); return r; }
-        DynamicControl Put(DynamicRow row, Control c, bool? xscale, bool? yscale)
+        public IReadOnlyList<IReadOnlyList<Control>> Rows => _rows;
+        public void Add(Control control, bool? xscale = null, bool? yscale = null) => AddRow(control);
+        public void AddRow(params Control[] controls)
         {
-            var dc = new DynamicControl { Control = c, XScale = xscale, YScale = yscale };
-            row.Items.Add(dc);
-            Adopt(c);
-            return dc;
+            _rows.Add((controls ?? new Control[] { null }).ToList());
+            foreach (var c in controls ?? Array.Empty<Control>()) Adopt(c);
         }
-        public DynamicControl Add(Control control, bool? xscale = null, bool? yscale = null) => Put(_row ?? NewRow(_table), control, xscale, yscale);
-        public DynamicRow AddRow(params Control[] controls)
-        {
-            var row = NewRow(_table);
-            foreach (var c in controls ?? new Control[] { null }) Put(row, c, null, null);
-            return row;
-        }
-        public DynamicTable AddSeparateRow(params Control[] controls)
-        {
-            var t = BeginVertical();
-            AddRow(controls);
-            EndVertical();
-            return t;
-        }
-        public void AddCentered(Control control) => Add(control);
-        public void AddSpace() => Add(null);
-        public DynamicTable BeginVertical(Padding? padding = null, Size? spacing = null, bool? xscale = null, bool? yscale = null)
-        {
-            var t = new DynamicTable { Padding = padding, Spacing = spacing };
-            var host = _row ?? NewRow(_table);
-            t.Parent = host;
-            host.Items.Add(t);
-            _table = t; _row = null;
-            return t;
-        }
-        public void EndVertical()
-        {
-            if (_table.Parent == null) return;
-            var host = _table.Parent;
-            _table = host.Table;
-            _row = _row == null && host.Items.Count > 0 && IsHorizontal(host) ? host : null;
-        }
-        readonly HashSet<DynamicRow> _horizontal = new();
-        bool IsHorizontal(DynamicRow r) => _horizontal.Contains(r);
-        public DynamicRow BeginHorizontal(bool? yscale = null)
-        {
-            if (_row != null) { BeginVertical(); }
-            _row = NewRow(_table);
-            _horizontal.Add(_row);
-            return _row;
-        }
-        public void EndHorizontal() => _row = null;
-        public void Clear() { foreach (var c in Controls.ToList()) Release(c); _top.Rows.Clear(); _table = _top; _row = null; }
-        static IEnumerable<Control> Flatten(DynamicItem i) => i switch
-        {
-            DynamicControl dc => dc.Control == null ? Array.Empty<Control>() : new[] { dc.Control },
-            DynamicRow r => r.Items.SelectMany(Flatten),
-            DynamicTable t => t.Rows.SelectMany(Flatten),
-            _ => Array.Empty<Control>(),
-        };
-        public override IEnumerable<Control> Controls => Flatten(_top);
-        SizeF MeasureItem(DynamicItem i) => i switch
-        {
-            DynamicControl dc => dc.Control?.Preferred() ?? SizeF.Empty,
-            DynamicRow r => r.Items.Select(MeasureItem).Aggregate(SizeF.Empty, (a, s) => new SizeF(a.Width + s.Width + (a.Width > 0 ? Sp.Width : 0), Math.Max(a.Height, s.Height))),
-            DynamicTable t => t.Rows.Select(MeasureItem).Aggregate(SizeF.Empty, (a, s) => new SizeF(Math.Max(a.Width, s.Width), a.Height + s.Height + (a.Height > 0 ? Sp.Height : 0))),
-            _ => SizeF.Empty,
-        };
-        Size Sp => Spacing ?? DefaultSpacing ?? new Size(5, 5);
+        public override IEnumerable<Control> Controls => _rows.SelectMany(r => r).Where(c => c != null);
         protected internal override SizeF EstimateSize()
         {
-            var s = MeasureItem(_top); var p = Padding ?? DefaultPadding ?? Eto.Drawing.Padding.Empty;
-            return new SizeF(s.Width + p.Horizontal, s.Height + p.Vertical);
+            var sp = Spacing ?? new Size(5, 5); var p = Padding ?? Eto.Drawing.Padding.Empty;
+            var rows = _rows.Select(r => r.Where(c => c != null && c.Visible).Select(c => c.Preferred()).ToList()).Where(r => r.Count > 0).ToList();
+            float w = rows.Select(r => r.Sum(x => x.Width) + (r.Count - 1) * sp.Width).DefaultIfEmpty(0).Max();
+            float h = rows.Sum(r => r.Max(x => x.Height)) + Math.Max(0, rows.Count - 1) * sp.Height;
+            return new SizeF(w + p.Horizontal, h + p.Vertical);
         }
     }
 
@@ -523,7 +407,6 @@ namespace Eto.Forms
     public enum HorizontalAlignment { Left, Center, Right, Stretch }
     public enum VerticalAlignment { Top, Center, Bottom, Stretch }
     public enum Orientation { Horizontal, Vertical }
-    public enum ImagePosition { Left, Above, Right, Below, Overlay }
 
     public class Label : TextControl
     {
@@ -535,12 +418,10 @@ namespace Eto.Forms
 
     public class Button : TextControl
     {
-        public Image Image { get; set; }
-        public ImagePosition ImagePosition { get; set; }
         public Size MinimumSize { get; set; } = new Size(80, 26);
         public event EventHandler<EventArgs> Click;
         protected virtual void OnClick(EventArgs e) => Click?.Invoke(this, e);
-        public void PerformClick() { if (Enabled) OnClick(EventArgs.Empty); }
+        internal void PerformClick() { if (Enabled) OnClick(EventArgs.Empty); }
         protected internal override SizeF EstimateSize() { var s = TextSize(); return new SizeF(Math.Max(MinimumSize.Width, s.Width + 16), Math.Max(MinimumSize.Height, s.Height + 8)); }
     }
 
@@ -548,30 +429,18 @@ namespace Eto.Forms
     {
         public string PlaceholderText { get; set; }
         public bool ReadOnly { get; set; }
-        public int MaxLength { get; set; }
-        public bool ShowBorder { get; set; } = true;
         public TextAlignment TextAlignment { get; set; }
-        public int CaretIndex { get; set; }
-        public Range<int> Selection { get; set; }
-        public void SelectAll() => Selection = new Range<int>(0, Math.Max(0, Text.Length - 1));
+        public void SelectAll() { }
         protected internal override SizeF EstimateSize() => new SizeF(100, 22);
-    }
-
-    public struct Range<T> where T : struct
-    {
-        public T Start { get; }
-        public T End { get; }
-        public Range(T start, T end) { Start = start; End = end; }
     }
 
     public class CheckBox : TextControl
     {
         bool? _checked = false;
-        public bool ThreeState { get; set; }
         public bool? Checked
         {
             get => _checked;
-            set { if (!ThreeState && value == null) value = false; if (_checked == value) return; _checked = value; OnCheckedChanged(EventArgs.Empty); }
+            set { value ??= false; if (_checked == value) return; _checked = value; OnCheckedChanged(EventArgs.Empty); }
         }
         public event EventHandler<EventArgs> CheckedChanged;
         protected virtual void OnCheckedChanged(EventArgs e) => CheckedChanged?.Invoke(this, e);
@@ -589,7 +458,6 @@ namespace Eto.Forms
         string _key;
         public string Text { get; set; }
         public string Key { get => _key ?? Text; set => _key = value; }
-        public object Tag { get; set; }
         public static implicit operator ListItem(string text) => new ListItem { Text = text };
         public override string ToString() => Text;
     }
@@ -632,7 +500,6 @@ namespace Eto.Forms
             _index = value;
             OnSelectedIndexChanged(EventArgs.Empty);
             OnSelectedValueChanged(EventArgs.Empty);
-            OnSelectedKeyChanged(EventArgs.Empty);
         }
         public object SelectedValue
         {
@@ -644,10 +511,9 @@ namespace Eto.Forms
             get => KeyOf(SelectedValue);
             set => SetIndex(Objects.FindIndex(o => KeyOf(o) == value));
         }
-        public event EventHandler<EventArgs> SelectedIndexChanged, SelectedValueChanged, SelectedKeyChanged;
+        public event EventHandler<EventArgs> SelectedIndexChanged, SelectedValueChanged;
         protected virtual void OnSelectedIndexChanged(EventArgs e) => SelectedIndexChanged?.Invoke(this, e);
         protected virtual void OnSelectedValueChanged(EventArgs e) => SelectedValueChanged?.Invoke(this, e);
-        protected virtual void OnSelectedKeyChanged(EventArgs e) => SelectedKeyChanged?.Invoke(this, e);
     }
 
     public class DropDown : ListControl
@@ -666,9 +532,6 @@ namespace Eto.Forms
         int _value;
         public int MinValue { get; set; }
         public int MaxValue { get; set; } = 100;
-        public int TickFrequency { get; set; }
-        public bool SnapToTick { get; set; }
-        public Orientation Orientation { get; set; }
         public int Value { get => _value; set { var v = Math.Clamp(value, MinValue, Math.Max(MinValue, MaxValue)); if (v == _value) return; _value = v; OnValueChanged(EventArgs.Empty); } }
         public event EventHandler<EventArgs> ValueChanged;
         protected virtual void OnValueChanged(EventArgs e) => ValueChanged?.Invoke(this, e);
@@ -681,13 +544,11 @@ namespace Eto.Forms
         public double MinValue { get; set; } = double.MinValue;
         public double MaxValue { get; set; } = double.MaxValue;
         public int DecimalPlaces { get; set; }
-        public int MaximumDecimalPlaces { get; set; }
         public double Increment { get; set; } = 1;
-        public bool ReadOnly { get; set; }
         public double Value
         {
             get => _value;
-            set { var v = Math.Round(Math.Clamp(value, MinValue, MaxValue), Math.Max(DecimalPlaces, MaximumDecimalPlaces)); if (v == _value) return; _value = v; OnValueChanged(EventArgs.Empty); }
+            set { var v = Math.Round(Math.Clamp(value, MinValue, MaxValue), DecimalPlaces); if (v == _value) return; _value = v; OnValueChanged(EventArgs.Empty); }
         }
         public event EventHandler<EventArgs> ValueChanged;
         protected virtual void OnValueChanged(EventArgs e) => ValueChanged?.Invoke(this, e);
@@ -704,9 +565,7 @@ namespace Eto.Forms
     public interface ITreeItem
     {
         string Text { get; set; }
-        string Key { get; set; }
         bool Expanded { get; set; }
-        bool Expandable { get; }
         ITreeItem Parent { get; set; }
     }
     public interface ITreeStore { int Count { get; } }
@@ -716,16 +575,10 @@ namespace Eto.Forms
     public class TreeItem : ITreeItem, ITreeStore
     {
         public string Text { get; set; }
-        public string Key { get; set; }
         public bool Expanded { get; set; }
-        public bool Expandable => Children.Count > 0;
         public ITreeItem Parent { get; set; }
-        public object Tag { get; set; }
-        public Image Image { get; set; }
         public TreeItemCollection Children { get; } = new();
         public int Count => Children.Count;
-        public TreeItem() { }
-        public TreeItem(params ITreeItem[] children) { Children.AddRange(children); }
         public override string ToString() => Text;
     }
 
@@ -736,19 +589,10 @@ namespace Eto.Forms
         public ITreeItem SelectedItem
         {
             get => _selected;
-            set { if (_selected == value) return; _selected = value; OnSelectionChanged(EventArgs.Empty); OnSelectedItemChanged(EventArgs.Empty); }
+            set { if (_selected == value) return; _selected = value; OnSelectionChanged(EventArgs.Empty); }
         }
-        public event EventHandler<EventArgs> SelectionChanged, SelectedItemChanged;
+        public event EventHandler<EventArgs> SelectionChanged;
         protected virtual void OnSelectionChanged(EventArgs e) => SelectionChanged?.Invoke(this, e);
-        protected virtual void OnSelectedItemChanged(EventArgs e) => SelectedItemChanged?.Invoke(this, e);
-        public void RefreshData() { }
-        public void RefreshItem(ITreeItem item) { }
         protected internal override SizeF EstimateSize() => new SizeF(150, 200);
-    }
-
-    public class TreeViewItemEventArgs : EventArgs
-    {
-        public ITreeItem Item { get; }
-        public TreeViewItemEventArgs(ITreeItem item) { Item = item; }
     }
 }

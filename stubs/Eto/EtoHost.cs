@@ -104,15 +104,10 @@ namespace Eto.Forms
                     Walk(g.Content, rows, inner); break;
                 case StackLayout s when s.Orientation == Orientation.Horizontal: Line(s.Controls, rows, groups); break;
                 case TableLayout t: foreach (var r in t.Rows) Line(r.Cells.Select(x => x?.Control), rows, groups); break;
-                case DynamicLayout d: foreach (var r in d.Rows) DynRow(r, rows, groups); break;
+                case DynamicLayout d: foreach (var r in d.Rows) Line(r, rows, groups); break;
                 case Panel p: Walk(p.Content, rows, groups); break;
                 case Container k: foreach (var x in k.Controls) Walk(x, rows, groups); break;
             }
-        }
-        static void DynRow(DynamicRow r, List<Row> rows, List<string> groups)
-        {
-            if (r.Items.Count == 1 && r.Items[0] is DynamicTable t) { foreach (var x in t.Rows) DynRow(x, rows, groups); return; }
-            Line(r.Items.SelectMany(i => i is DynamicControl dc ? new[] { dc.Control } : ((DynamicTable)i).Rows.SelectMany(x => x.Items.OfType<DynamicControl>().Select(y => y.Control))), rows, groups);
         }
         // A horizontal run is one row, unless only one of its children shows anything (then that child keeps its own rows).
         static void Line(IEnumerable<Control> children, List<Row> rows, List<string> groups)

@@ -75,11 +75,8 @@ namespace System.Windows
     }
     public struct CornerRadius
     {
-        public double TopLeft { get; set; }
-        public double TopRight { get; set; }
-        public double BottomRight { get; set; }
-        public double BottomLeft { get; set; }
-        public CornerRadius(double uniformRadius) { TopLeft = TopRight = BottomRight = BottomLeft = uniformRadius; }
+        public double Radius { get; }
+        public CornerRadius(double uniformRadius) { Radius = uniformRadius; }
     }
     public struct Size
     {
@@ -153,9 +150,8 @@ namespace System.Windows.Controls
     }
     public class ControlTemplate
     {
-        public Type TargetType { get; }
         public FrameworkElementFactory VisualTree { get; set; }
-        public ControlTemplate(Type targetType) { TargetType = targetType; }
+        public ControlTemplate(Type targetType) { }
     }
     public enum ScrollBarVisibility { Disabled, Auto, Hidden, Visible }
 }
@@ -216,14 +212,10 @@ namespace System.Windows.Media
             return h.Length == 6 ? Color.FromRgb((byte)(v >> 16), (byte)(v >> 8), (byte)v) : Color.FromArgb((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v);
         }
     }
-    public struct PixelFormat
-    {
-        public int BitsPerPixel { get; }
-        internal PixelFormat(int bpp) { BitsPerPixel = bpp; }
-    }
+    public struct PixelFormat { }
     public static class PixelFormats
     {
-        public static PixelFormat Pbgra32 => new PixelFormat(32);
+        public static PixelFormat Pbgra32 => new PixelFormat();
     }
 }
 namespace System.Windows.Media.Imaging
@@ -232,9 +224,7 @@ namespace System.Windows.Media.Imaging
     public abstract class ImageSource : DependencyObject { }
     public class RenderTargetBitmap : BitmapSource
     {
-        public int PixelWidth { get; }
-        public int PixelHeight { get; }
-        public RenderTargetBitmap(int pixelWidth, int pixelHeight, double dpiX, double dpiY, PixelFormat pixelFormat) { PixelWidth = pixelWidth; PixelHeight = pixelHeight; }
+        public RenderTargetBitmap(int pixelWidth, int pixelHeight, double dpiX, double dpiY, PixelFormat pixelFormat) { }
         public void Render(Visual visual) { }
     }
     public abstract class BitmapFrame : BitmapSource
