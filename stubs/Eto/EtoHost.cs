@@ -17,7 +17,7 @@ namespace Eto.Forms
         {
             var q = Application.Instance.Queue;
             int n = q.Count;
-            for (int i = 0; i < n && q.Count > 0; i++) q.Dequeue()();
+            for (int i = 0; i < n && q.TryDequeue(out var a); i++) a();
             return n > 0;
         }
         public static double Now { get; private set; }

@@ -109,7 +109,7 @@ namespace Eto.Forms
     public class Application
     {
         static Application _instance;
-        internal readonly Queue<Action> Queue = new();
+        internal readonly System.Collections.Concurrent.ConcurrentQueue<Action> Queue = new();   // background tasks queue too
         public static Application Instance => _instance ??= new Application();
         public Application() { _instance ??= this; }
         public void Invoke(Action action) => action();
