@@ -1,6 +1,5 @@
 // Stand-in for Eto.Forms controls and layouts: plain objects that keep properties, children and handlers; nothing is drawn.
 using System.Collections.ObjectModel;
-using System.ComponentModel;
 using Eto.Drawing;
 
 namespace Eto.Forms
@@ -22,7 +21,6 @@ namespace Eto.Forms
         protected override void SetItem(int index, T item) { Removed?.Invoke(this[index]); base.SetItem(index, item); Added?.Invoke(item); }
         protected override void RemoveItem(int index) { var old = this[index]; base.RemoveItem(index); Removed?.Invoke(old); }
         protected override void ClearItems() { var old = this.ToList(); base.ClearItems(); foreach (var o in old) Removed?.Invoke(o); }
-        public void AddRange(IEnumerable<T> items) { foreach (var i in items.ToList()) Add(i); }
     }
 
     public class Control : Widget
@@ -108,7 +106,7 @@ namespace Eto.Forms
         protected internal virtual void OnLoad(EventArgs e) => Load?.Invoke(this, e);
         protected internal virtual void OnLoadComplete(EventArgs e) => LoadComplete?.Invoke(this, e);
 
-        // Load/LoadComplete/Shown for this control and everything under it, as Eto does when a window shows
+        // Load then LoadComplete for this control and everything under it, as Eto does when a window shows
         // or when a control is added to a shown window.
         internal void RaiseLoad()
         {
@@ -141,7 +139,6 @@ namespace Eto.Forms
             child.RaiseUnload();
             child.Parent = null;
         }
-        public virtual void Remove(Control child) { }
     }
 
     public class Panel : Container
@@ -155,7 +152,6 @@ namespace Eto.Forms
             set { if (_content == value) return; Release(_content); _content = value; Adopt(value); }
         }
         public override IEnumerable<Control> Controls => _content == null ? Array.Empty<Control>() : new[] { _content };
-        public override void Remove(Control child) { if (child == _content) Content = null; }
         protected internal override SizeF EstimateSize()
         {
             var s = _content?.Preferred() ?? SizeF.Empty;
@@ -212,8 +208,7 @@ namespace Eto.Forms
     public class PaintEventArgs : EventArgs
     {
         public Graphics Graphics { get; }
-        public RectangleF ClipRectangle { get; }
-        public PaintEventArgs(Graphics graphics, RectangleF clipRectangle) { Graphics = graphics; ClipRectangle = clipRectangle; }
+        public PaintEventArgs(Graphics graphics, RectangleF clipRectangle) { Graphics = graphics; }
     }
 
     public class Drawable : Panel
@@ -271,7 +266,6 @@ namespace Eto.Forms
         }
         public StackLayout(params StackLayoutItem[] items) : this() { foreach (var i in items) Items.Add(i); }
         public override IEnumerable<Control> Controls => Items.Where(i => i?.Control != null).Select(i => i.Control);
-        public override void Remove(Control child) { foreach (var i in Items.Where(i => i?.Control == child).ToList()) Items.Remove(i); }
         protected internal override SizeF EstimateSize()
         {
             var sizes = Controls.Where(c => c.Visible).Select(c => c.Preferred()).ToList();
@@ -296,9 +290,6 @@ namespace Eto.Forms
         public TableCell() { }
         public TableCell(Control control, bool scaleWidth = false) { _control = control; ScaleWidth = scaleWidth; }
         public static implicit operator TableCell(Control control) => new TableCell(control);
-        public static implicit operator TableCell(string text) => new TableCell(new Label { Text = text });
-        public static implicit operator TableCell(TableRow row) => new TableCell(new TableLayout(row));
-        public static implicit operator TableCell(TableRow[] rows) => new TableCell(new TableLayout(rows));
     }
 
     public class TableRow
@@ -323,7 +314,6 @@ namespace Eto.Forms
         public TableRow(IEnumerable<TableCell> cells) : this(cells?.ToArray()) { }
         public static implicit operator TableRow(Control control) => new TableRow(new TableCell(control));
         public static implicit operator TableRow(TableCell cell) => new TableRow(cell);
-        public static implicit operator TableRow(string text) => new TableRow(new TableCell(new Label { Text = text }));
     }
 
     public class TableLayout : Layout
@@ -341,7 +331,6 @@ namespace Eto.Forms
         public TableLayout(params TableRow[] rows) : this() { foreach (var r in rows ?? Array.Empty<TableRow>()) Rows.Add(r); }
         public TableLayout(IEnumerable<TableRow> rows) : this(rows?.ToArray()) { }
         public override IEnumerable<Control> Controls => Rows.Where(r => r != null).SelectMany(r => r.Cells).Where(c => c?.Control != null).Select(c => c.Control);
-        public override void Remove(Control child) { foreach (var r in Rows) foreach (var c in r.Cells) if (c?.Control == child) c.Control = null; }
         protected internal override SizeF EstimateSize()
         {
             var rows = Rows.Where(r => r != null).ToList();
