@@ -52,7 +52,6 @@ namespace Eto.Forms
         internal bool WidthSet => _width >= 0;
         internal bool HeightSet => _height >= 0;
         public Point Location { get; internal set; }
-        public Rectangle Bounds => new Rectangle(Location, Size);
 
         // Preferred size: set dimensions win; else the control's own estimate.
         public SizeF GetPreferredSize() => GetPreferredSize(new SizeF(float.PositiveInfinity, float.PositiveInfinity));
