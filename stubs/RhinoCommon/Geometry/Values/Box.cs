@@ -1,0 +1,196 @@
+// Stand-in for RhinoCommon: Rhino.Geometry.Box, Cylinder and Rectangle3d (plane-based values).
+using System.Globalization;
+
+namespace Rhino.Geometry
+{
+    public partial struct Box : IEquatable<Box>
+    {
+        Plane m_plane;
+        Interval m_dx, m_dy, m_dz;
+
+        public Box(Plane basePlane, Interval xSize, Interval ySize, Interval zSize)
+        {
+            m_plane = basePlane; m_dx = xSize; m_dy = ySize; m_dz = zSize;
+        }
+
+        /// <summary>The world-aligned box of a bounding box.</summary>
+        public Box(BoundingBox bbox)
+        {
+            m_plane = Plane.WorldXY;
+            m_dx = new Interval(bbox.Min.X, bbox.Max.X);
+            m_dy = new Interval(bbox.Min.Y, bbox.Max.Y);
+            m_dz = new Interval(bbox.Min.Z, bbox.Max.Z);
+        }
+
+        /// <summary>The box aligned with basePlane that bounds the points.</summary>
+        public Box(Plane basePlane, IEnumerable<Point3d> points)
+        {
+            m_plane = basePlane;
+            m_dx = m_dy = m_dz = Interval.Unset;
+            bool any = false;
+            foreach (var p in points ?? Enumerable.Empty<Point3d>())
+            {
+                basePlane.RemapToPlaneSpace(p, out Point3d q);
+                if (!any) { m_dx = new Interval(q.X, q.X); m_dy = new Interval(q.Y, q.Y); m_dz = new Interval(q.Z, q.Z); any = true; }
+                else { m_dx.Grow(q.X); m_dy.Grow(q.Y); m_dz.Grow(q.Z); }
+            }
+        }
+
+        public static Box Empty => new Box(Plane.WorldXY, Interval.Unset, Interval.Unset, Interval.Unset);
+        public static Box Unset => new Box(Plane.Unset, Interval.Unset, Interval.Unset, Interval.Unset);
+
+        public Plane Plane { get => m_plane; set => m_plane = value; }
+        public Interval X { get => m_dx; set => m_dx = value; }
+        public Interval Y { get => m_dy; set => m_dy = value; }
+        public Interval Z { get => m_dz; set => m_dz = value; }
+
+        public bool IsValid => m_plane.IsValid && m_dx.IsIncreasing && m_dy.IsIncreasing && m_dz.IsIncreasing;
+        public Point3d Center => m_plane.PointAt(m_dx.Mid, m_dy.Mid, m_dz.Mid);
+        public double Volume => Math.Abs(m_dx.Length * m_dy.Length * m_dz.Length);
+        public double Area => 2.0 * Math.Abs(m_dx.Length * m_dy.Length + m_dy.Length * m_dz.Length + m_dz.Length * m_dx.Length);
+
+        /// <summary>Point at normalized parameters (0..1) along the box's X, Y and Z intervals.</summary>
+        public Point3d PointAt(double x, double y, double z) => m_plane.PointAt(m_dx.ParameterAt(x), m_dy.ParameterAt(y), m_dz.ParameterAt(z));
+
+        /// <summary>Corners: the bottom face (Z.T0) counter-clockwise from (X.T0, Y.T0), then the top face likewise.</summary>
+        public Point3d[] GetCorners() => new[]
+        {
+            m_plane.PointAt(m_dx.T0, m_dy.T0, m_dz.T0), m_plane.PointAt(m_dx.T1, m_dy.T0, m_dz.T0),
+            m_plane.PointAt(m_dx.T1, m_dy.T1, m_dz.T0), m_plane.PointAt(m_dx.T0, m_dy.T1, m_dz.T0),
+            m_plane.PointAt(m_dx.T0, m_dy.T0, m_dz.T1), m_plane.PointAt(m_dx.T1, m_dy.T0, m_dz.T1),
+            m_plane.PointAt(m_dx.T1, m_dy.T1, m_dz.T1), m_plane.PointAt(m_dx.T0, m_dy.T1, m_dz.T1),
+        };
+
+        public BoundingBox BoundingBox => new BoundingBox(GetCorners());
+
+        public bool Contains(Point3d point) => Contains(point, false);
+        public bool Contains(Point3d point, bool strict)
+        {
+            m_plane.RemapToPlaneSpace(point, out Point3d q);
+            return m_dx.IncludesParameter(q.X, strict) && m_dy.IncludesParameter(q.Y, strict) && m_dz.IncludesParameter(q.Z, strict);
+        }
+
+        public Point3d ClosestPoint(Point3d point)
+        {
+            m_plane.RemapToPlaneSpace(point, out Point3d q);
+            return m_plane.PointAt(
+                Math.Max(m_dx.Min, Math.Min(m_dx.Max, q.X)), Math.Max(m_dy.Min, Math.Min(m_dy.Max, q.Y)), Math.Max(m_dz.Min, Math.Min(m_dz.Max, q.Z)));
+        }
+
+        /// <summary>Exact for rigid motions and scalings that keep the box a box: the frame moves and each interval scales by the
+        /// length of its axis' image.</summary>
+        public bool Transform(Transform xform)
+        {
+            Vector3d x = xform * m_plane.XAxis, y = xform * m_plane.YAxis, z = xform * m_plane.ZAxis;
+            Plane p = m_plane;
+            if (!p.Transform(xform)) return false;
+            double sx = x.Length, sy = y.Length, sz = z.Length * (z * p.ZAxis < 0.0 ? -1.0 : 1.0);
+            m_plane = p;
+            m_dx = m_dx * sx; m_dy = m_dy * sy; m_dz = m_dz * sz;
+            m_dz.MakeIncreasing();
+            return true;
+        }
+
+        public Brep ToBrep() => throw new NotImplementedException("needs Brep.CreateFromBox(Box)");
+
+        public static bool operator ==(Box a, Box b) => a.m_plane == b.m_plane && a.m_dx == b.m_dx && a.m_dy == b.m_dy && a.m_dz == b.m_dz;
+        public static bool operator !=(Box a, Box b) => !(a == b);
+        public bool Equals(Box other) => this == other;
+        public override bool Equals(object obj) => obj is Box b && this == b;
+        public override int GetHashCode() => m_plane.GetHashCode() ^ m_dx.GetHashCode() ^ m_dy.GetHashCode() ^ m_dz.GetHashCode();
+        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "Plane={0} X={1} Y={2} Z={3}", m_plane, m_dx, m_dy, m_dz);
+    }
+
+    public partial struct Cylinder : IEquatable<Cylinder>
+    {
+        Circle m_basecircle;
+        double m_height1, m_height2;
+
+        /// <summary>Cylinder on the circle, from its plane up (along the normal) by height; a negative height goes down.</summary>
+        public Cylinder(Circle baseCircle, double height) { m_basecircle = baseCircle; m_height1 = 0.0; m_height2 = height; }
+        public Cylinder(Circle baseCircle) { m_basecircle = baseCircle; m_height1 = 0.0; m_height2 = 0.0; }
+
+        public Plane BasePlane { get => m_basecircle.Plane; set => m_basecircle.Plane = value; }
+        public double Radius { get => m_basecircle.Radius; set => m_basecircle.Radius = value; }
+        public double Height1 { get => m_height1; set => m_height1 = value; }
+        public double Height2 { get => m_height2; set => m_height2 = value; }
+        public double TotalHeight => m_height2 - m_height1;
+        public Point3d Center => m_basecircle.Center;
+        public Vector3d Axis => m_basecircle.Normal;
+        public bool IsFinite => m_height1 != m_height2;
+        public bool IsValid => m_basecircle.IsValid && RhinoMath.IsValidDouble(m_height1) && RhinoMath.IsValidDouble(m_height2);
+
+        /// <summary>The circle at the given height along the axis.</summary>
+        public Circle CircleAt(double linearParameter)
+        {
+            var c = m_basecircle;
+            c.Center = m_basecircle.Center + linearParameter * m_basecircle.Normal;
+            return c;
+        }
+
+        public Brep ToBrep(bool capBottom, bool capTop) => throw new NotImplementedException("needs Brep.CreateFromCylinder(Cylinder, bool, bool)");
+
+        public static bool operator ==(Cylinder a, Cylinder b) => a.m_basecircle == b.m_basecircle && a.m_height1 == b.m_height1 && a.m_height2 == b.m_height2;
+        public static bool operator !=(Cylinder a, Cylinder b) => !(a == b);
+        public bool Equals(Cylinder other) => this == other;
+        public override bool Equals(object obj) => obj is Cylinder c && this == c;
+        public override int GetHashCode() => m_basecircle.GetHashCode() ^ m_height1.GetHashCode() ^ m_height2.GetHashCode();
+    }
+
+    public partial struct Rectangle3d : IEquatable<Rectangle3d>
+    {
+        Plane m_plane;
+        Interval m_x, m_y;
+
+        public Rectangle3d(Plane plane, Interval width, Interval height) { m_plane = plane; m_x = width; m_y = height; }
+        public Rectangle3d(Plane plane, double width, double height) : this(plane, new Interval(0, width), new Interval(0, height)) { }
+
+        /// <summary>The rectangle in the plane with the projections of the two points as opposite corners.</summary>
+        public Rectangle3d(Plane plane, Point3d cornerA, Point3d cornerB)
+        {
+            m_plane = plane;
+            plane.ClosestParameter(cornerA, out double s0, out double t0);
+            plane.ClosestParameter(cornerB, out double s1, out double t1);
+            m_x = new Interval(s0, s1);
+            m_y = new Interval(t0, t1);
+            MakeIncreasing();
+        }
+
+        public static Rectangle3d Unset => new Rectangle3d(Plane.Unset, Interval.Unset, Interval.Unset);
+
+        public Plane Plane { get => m_plane; set => m_plane = value; }
+        public Interval X { get => m_x; set => m_x = value; }
+        public Interval Y { get => m_y; set => m_y = value; }
+        public double Width => Math.Abs(m_x.Length);
+        public double Height => Math.Abs(m_y.Length);
+        public double Area => Math.Abs(m_x.Length * m_y.Length);
+        public double Circumference => 2.0 * (Width + Height);
+        public Point3d Center => m_plane.PointAt(m_x.Mid, m_y.Mid);
+        public bool IsValid => m_plane.IsValid && m_x.IsValid && m_y.IsValid;
+
+        public void MakeIncreasing() { m_x.MakeIncreasing(); m_y.MakeIncreasing(); }
+
+        /// <summary>Corners 0..3: (X.T0,Y.T0), (X.T1,Y.T0), (X.T1,Y.T1), (X.T0,Y.T1).</summary>
+        public Point3d Corner(int index) => index switch
+        {
+            0 => m_plane.PointAt(m_x.T0, m_y.T0),
+            1 => m_plane.PointAt(m_x.T1, m_y.T0),
+            2 => m_plane.PointAt(m_x.T1, m_y.T1),
+            3 => m_plane.PointAt(m_x.T0, m_y.T1),
+            _ => Point3d.Unset,
+        };
+
+        /// <summary>The closed polyline of the four corners (five points).</summary>
+        public Polyline ToPolyline() => new Polyline(new[] { Corner(0), Corner(1), Corner(2), Corner(3), Corner(0) });
+
+        public NurbsCurve ToNurbsCurve() => throw new NotImplementedException("needs NurbsCurve from a polyline");
+
+        public BoundingBox BoundingBox => new BoundingBox(new[] { Corner(0), Corner(1), Corner(2), Corner(3) });
+
+        public static bool operator ==(Rectangle3d a, Rectangle3d b) => a.m_plane == b.m_plane && a.m_x == b.m_x && a.m_y == b.m_y;
+        public static bool operator !=(Rectangle3d a, Rectangle3d b) => !(a == b);
+        public bool Equals(Rectangle3d other) => this == other;
+        public override bool Equals(object obj) => obj is Rectangle3d r && this == r;
+        public override int GetHashCode() => m_plane.GetHashCode() ^ m_x.GetHashCode() ^ m_y.GetHashCode();
+    }
+}

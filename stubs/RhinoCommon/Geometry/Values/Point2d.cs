@@ -1,0 +1,94 @@
+// Stand-in for RhinoCommon: Rhino.Geometry.Point2d, Point2f and Vector2d.
+using System.Globalization;
+
+namespace Rhino.Geometry
+{
+    public partial struct Point2d : IEquatable<Point2d>
+    {
+        double m_x, m_y;
+
+        public Point2d(double x, double y) { m_x = x; m_y = y; }
+        public Point2d(Point3d point) { m_x = point.X; m_y = point.Y; }
+
+        public static Point2d Origin => new Point2d(0, 0);
+        public static Point2d Unset => new Point2d(RhinoMath.UnsetValue, RhinoMath.UnsetValue);
+
+        public double X { get => m_x; set => m_x = value; }
+        public double Y { get => m_y; set => m_y = value; }
+        public bool IsValid => RhinoMath.IsValidDouble(m_x) && RhinoMath.IsValidDouble(m_y);
+
+        public double DistanceTo(Point2d other) => IsValid && other.IsValid ? Vector3d.LengthOf(other.m_x - m_x, other.m_y - m_y, 0.0) : 0.0;
+
+        public static Point2d operator +(Point2d point, Vector2d vector) => new Point2d(point.m_x + vector.X, point.m_y + vector.Y);
+        public static Point2d operator -(Point2d point, Vector2d vector) => new Point2d(point.m_x - vector.X, point.m_y - vector.Y);
+        public static Vector2d operator -(Point2d a, Point2d b) => new Vector2d(a.m_x - b.m_x, a.m_y - b.m_y);
+        public static Point2d operator *(Point2d point, double t) => new Point2d(point.m_x * t, point.m_y * t);
+        public static bool operator ==(Point2d a, Point2d b) => a.m_x == b.m_x && a.m_y == b.m_y;
+        public static bool operator !=(Point2d a, Point2d b) => !(a == b);
+
+        public bool Equals(Point2d other) => this == other;
+        public override bool Equals(object obj) => obj is Point2d p && this == p;
+        public override int GetHashCode() => m_x.GetHashCode() ^ m_y.GetHashCode();
+        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1}", m_x, m_y);
+    }
+
+    public partial struct Point2f : IEquatable<Point2f>
+    {
+        float m_x, m_y;
+
+        public Point2f(float x, float y) { m_x = x; m_y = y; }
+        public Point2f(double x, double y) { m_x = (float)x; m_y = (float)y; }
+
+        public float X { get => m_x; set => m_x = value; }
+        public float Y { get => m_y; set => m_y = value; }
+        public bool IsValid => RhinoMath.IsValidSingle(m_x) && RhinoMath.IsValidSingle(m_y);
+
+        public static bool operator ==(Point2f a, Point2f b) => a.m_x == b.m_x && a.m_y == b.m_y;
+        public static bool operator !=(Point2f a, Point2f b) => !(a == b);
+
+        public bool Equals(Point2f other) => this == other;
+        public override bool Equals(object obj) => obj is Point2f p && this == p;
+        public override int GetHashCode() => m_x.GetHashCode() ^ m_y.GetHashCode();
+        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1}", m_x, m_y);
+    }
+
+    public partial struct Vector2d : IEquatable<Vector2d>
+    {
+        double m_x, m_y;
+
+        public Vector2d(double x, double y) { m_x = x; m_y = y; }
+
+        public static Vector2d Zero => new Vector2d(0, 0);
+
+        public double X { get => m_x; set => m_x = value; }
+        public double Y { get => m_y; set => m_y = value; }
+        public double Length => Vector3d.LengthOf(m_x, m_y, 0.0);
+        public bool IsValid => RhinoMath.IsValidDouble(m_x) && RhinoMath.IsValidDouble(m_y);
+
+        /// <summary>Scales to length 1; false (and unchanged) when zero or invalid.</summary>
+        public bool Unitize()
+        {
+            if (!IsValid) return false;
+            double d = Length;
+            if (!(d > 0.0)) return false;
+            d = 1.0 / d;
+            m_x *= d; m_y *= d;
+            return true;
+        }
+
+        public static Vector2d operator +(Vector2d a, Vector2d b) => new Vector2d(a.m_x + b.m_x, a.m_y + b.m_y);
+        public static Vector2d operator -(Vector2d a, Vector2d b) => new Vector2d(a.m_x - b.m_x, a.m_y - b.m_y);
+        public static Vector2d operator -(Vector2d v) => new Vector2d(-v.m_x, -v.m_y);
+        public static double operator *(Vector2d a, Vector2d b) => a.m_x * b.m_x + a.m_y * b.m_y;
+        public static Vector2d operator *(Vector2d v, double t) => new Vector2d(v.m_x * t, v.m_y * t);
+        public static Vector2d operator *(double t, Vector2d v) => new Vector2d(v.m_x * t, v.m_y * t);
+        public static Vector2d operator /(Vector2d v, double t) => new Vector2d(v.m_x / t, v.m_y / t);
+        public static bool operator ==(Vector2d a, Vector2d b) => a.m_x == b.m_x && a.m_y == b.m_y;
+        public static bool operator !=(Vector2d a, Vector2d b) => !(a == b);
+
+        public bool Equals(Vector2d other) => this == other;
+        public override bool Equals(object obj) => obj is Vector2d v && this == v;
+        public override int GetHashCode() => m_x.GetHashCode() ^ m_y.GetHashCode();
+        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1}", m_x, m_y);
+    }
+}

@@ -1,0 +1,88 @@
+// Stand-in for RhinoCommon: Rhino.RhinoMath (constants, angle and unit conversions).
+namespace Rhino
+{
+    public static partial class RhinoMath
+    {
+        public const double UnsetValue = -1.23432101234321e+308;
+        public const float UnsetSingle = -1.234321e+38f;
+        public const double ZeroTolerance = 2.3283064365386962890625e-10;
+        public const double SqrtEpsilon = 1.490116119385000000e-8;
+        public const double Epsilon = 2.2204460492503131e-16;
+        public const double DefaultDistanceToleranceMillimeters = 0.01;
+        public const double DefaultAngleTolerance = Math.PI / 180.0;
+
+        public static double ToRadians(double degrees) => degrees * (Math.PI / 180.0);
+        public static double ToDegrees(double radians) => radians * (180.0 / Math.PI);
+
+        public static bool IsValidDouble(double x) => x != UnsetValue && !double.IsInfinity(x) && !double.IsNaN(x);
+        public static bool IsValidSingle(float x) => x != UnsetSingle && !float.IsInfinity(x) && !float.IsNaN(x);
+
+        public static bool EpsilonEquals(double x, double y, double epsilon)
+        {
+            if (double.IsNaN(x) || double.IsNaN(y)) return false;
+            if (double.IsPositiveInfinity(x)) return double.IsPositiveInfinity(y);
+            if (double.IsNegativeInfinity(x)) return double.IsNegativeInfinity(y);
+            if (Math.Abs(x) < epsilon && Math.Abs(y) < epsilon) return Math.Abs(x - y) < epsilon;
+            return x >= y - epsilon && x <= y + epsilon;
+        }
+
+        public static int Clamp(int value, int bound1, int bound2)
+        {
+            int min = Math.Min(bound1, bound2), max = Math.Max(bound1, bound2);
+            return value > max ? max : value < min ? min : value;
+        }
+
+        public static double Clamp(double value, double bound1, double bound2)
+        {
+            double min = Math.Min(bound1, bound2), max = Math.Max(bound1, bound2);
+            return value > max ? max : value < min ? min : value;
+        }
+
+        // Power of ten of a metric unit's length in metres; null for other units.
+        static int? MetricExponent(UnitSystem u) => u switch
+        {
+            UnitSystem.Angstroms => -10, UnitSystem.Nanometers => -9, UnitSystem.Microns => -6,
+            UnitSystem.Millimeters => -3, UnitSystem.Centimeters => -2, UnitSystem.Decimeters => -1,
+            UnitSystem.Meters => 0, UnitSystem.Dekameters => 1, UnitSystem.Hectometers => 2,
+            UnitSystem.Kilometers => 3, UnitSystem.Megameters => 6, UnitSystem.Gigameters => 9,
+            _ => null,
+        };
+
+        // Length of a US customary unit in inches; 0 for other units.
+        static double Inches(UnitSystem u) => u switch
+        {
+            UnitSystem.Microinches => 1.0e-6, UnitSystem.Mils => 1.0e-3, UnitSystem.Inches => 1.0,
+            UnitSystem.Feet => 12.0, UnitSystem.Yards => 36.0, UnitSystem.Miles => 63360.0,
+            UnitSystem.PrinterPoints => 1.0 / 72.0, UnitSystem.PrinterPicas => 1.0 / 6.0,
+            _ => 0.0,
+        };
+
+        // Length of a unit in metres; 0 for None, Unset and custom units.
+        static double Meters(UnitSystem u)
+        {
+            if (MetricExponent(u) is int e) return Math.Pow(10.0, e);
+            double inches = Inches(u);
+            if (inches > 0.0) return inches * 0.0254;
+            return u switch
+            {
+                UnitSystem.NauticalMiles => 1852.0,
+                UnitSystem.AstronomicalUnits => 1.495978707e11,
+                UnitSystem.LightYears => 9.4607304725808e15,
+                UnitSystem.Parsecs => 3.08567758149137e16,
+                _ => 0.0,
+            };
+        }
+
+        /// <summary>Factor that converts a length in <paramref name="from"/> units to <paramref name="to"/> units.</summary>
+        public static double UnitScale(UnitSystem from, UnitSystem to)
+        {
+            if (from == to) return 1.0;
+            if (MetricExponent(from) is int ef && MetricExponent(to) is int et) return Math.Pow(10.0, ef - et);
+            double inFrom = Inches(from), inTo = Inches(to);
+            if (inFrom > 0.0 && inTo > 0.0) return inFrom / inTo;
+            double mFrom = Meters(from), mTo = Meters(to);
+            if (mFrom <= 0.0 || mTo <= 0.0) return 1.0; // None, Unset or custom: no scaling
+            return mFrom / mTo;
+        }
+    }
+}
