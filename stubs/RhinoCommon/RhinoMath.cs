@@ -8,7 +8,6 @@ namespace Rhino
         public const double ZeroTolerance = 2.3283064365386962890625e-10;
         public const double SqrtEpsilon = 1.490116119385000000e-8;
         public const double Epsilon = 2.2204460492503131e-16;
-        public const double DefaultDistanceToleranceMillimeters = 0.01;
         public const double DefaultAngleTolerance = Math.PI / 180.0;
 
         public static double ToRadians(double degrees) => degrees * (Math.PI / 180.0);
@@ -61,10 +60,11 @@ namespace Rhino
         static double Meters(UnitSystem u)
         {
             if (MetricExponent(u) is int e) return Math.Pow(10.0, e);
-            double inches = Inches(u);
-            if (inches > 0.0) return inches * 0.0254;
             return u switch
             {
+                UnitSystem.Microinches => 2.54e-8, UnitSystem.Mils => 2.54e-5, UnitSystem.Inches => 0.0254,
+                UnitSystem.Feet => 0.3048, UnitSystem.Yards => 0.9144, UnitSystem.Miles => 1609.344,
+                UnitSystem.PrinterPoints => 0.0254 / 72.0, UnitSystem.PrinterPicas => 0.0254 / 6.0,
                 UnitSystem.NauticalMiles => 1852.0,
                 UnitSystem.AstronomicalUnits => 1.495978707e11,
                 UnitSystem.LightYears => 9.4607304725808e15,

@@ -15,7 +15,6 @@ namespace Rhino.Geometry
             m_plane = circle.Plane; m_radius = circle.Radius; m_angle = angleIntervalRadians;
         }
         public Arc(Plane plane, double radius, double angleRadians) : this(new Circle(plane, radius), angleRadians) { }
-        public Arc(Point3d center, double radius, double angleRadians) : this(new Circle(center, radius), angleRadians) { }
 
         /// <summary>Arc from startPoint through pointOnInterior to endPoint.</summary>
         public Arc(Point3d startPoint, Point3d pointOnInterior, Point3d endPoint)
@@ -53,21 +52,13 @@ namespace Rhino.Geometry
 
         public Plane Plane { get => m_plane; set => m_plane = value; }
         public double Radius { get => m_radius; set => m_radius = value; }
-        public double Diameter { get => 2.0 * m_radius; set => m_radius = 0.5 * value; }
         public Point3d Center { get => m_plane.Origin; set => m_plane.Origin = value; }
-        public double Circumference => Math.Abs(2.0 * Math.PI * m_radius);
         public Interval AngleDomain { get => m_angle; set => m_angle = value; }
-        public double StartAngle { get => m_angle.T0; set => m_angle.T0 = value; }
-        public double EndAngle { get => m_angle.T1; set => m_angle.T1 = value; }
         public double Angle { get => m_angle.Length; set => m_angle.T1 = m_angle.T0 + value; }
-        public double StartAngleDegrees => RhinoMath.ToDegrees(m_angle.T0);
-        public double EndAngleDegrees => RhinoMath.ToDegrees(m_angle.T1);
-        public double AngleDegrees => RhinoMath.ToDegrees(Angle);
         public double Length => Math.Abs(Angle * m_radius);
         public Point3d StartPoint => PointAt(m_angle.T0);
         public Point3d MidPoint => PointAt(m_angle.Mid);
         public Point3d EndPoint => PointAt(m_angle.T1);
-        public bool IsCircle => Math.Abs(Math.Abs(Angle) - 2.0 * Math.PI) <= RhinoMath.ZeroTolerance;
 
         public bool IsValid =>
             RhinoMath.IsValidDouble(m_radius) && m_radius > 0.0 && m_plane.IsValid && m_angle.IsValid &&
@@ -91,31 +82,6 @@ namespace Rhino.Geometry
         }
 
         public Point3d ClosestPoint(Point3d testPoint) => PointAt(ClosestParameter(testPoint));
-
-        public BoundingBox BoundingBox()
-        {
-            var box = new BoundingBox(new[] { StartPoint, EndPoint });
-            Vector3d x = m_plane.XAxis, y = m_plane.YAxis;
-            for (int axis = 0; axis < 3; axis++)
-            {
-                // Extremes along a world axis where d/dt (r cos t x_i + r sin t y_i) = 0.
-                double t = Math.Atan2(y[axis], x[axis]);
-                for (int k = -2; k <= 3; k++)
-                {
-                    double a = t + k * Math.PI;
-                    if (a >= m_angle.T0 && a <= m_angle.T1) box.Union(PointAt(a));
-                }
-            }
-            return box;
-        }
-
-        /// <summary>Reverses the direction: the same points, run from the end to the start.</summary>
-        public void Reverse()
-        {
-            m_angle = new Interval(-m_angle.T1, -m_angle.T0);
-            m_plane.YAxis = -m_plane.YAxis;
-            m_plane.ZAxis = -m_plane.ZAxis;
-        }
 
         public bool Transform(Transform xform)
         {

@@ -30,7 +30,6 @@ namespace Rhino.Geometry
 
         /// <summary>The invalid box (min (1,0,0), max (-1,0,0)).</summary>
         public static BoundingBox Empty => new BoundingBox(new Point3d(1, 0, 0), new Point3d(-1, 0, 0));
-        public static BoundingBox Unset => new BoundingBox(Point3d.Unset, Point3d.Unset);
 
         public Point3d Min { get => m_min; set => m_min = value; }
         public Point3d Max { get => m_max; set => m_max = value; }
@@ -38,8 +37,6 @@ namespace Rhino.Geometry
         public bool IsValid => m_min.IsValid && m_max.IsValid && m_min.X <= m_max.X && m_min.Y <= m_max.Y && m_min.Z <= m_max.Z;
         public Point3d Center => 0.5 * (m_min + m_max);
         public Vector3d Diagonal => m_max - m_min;
-        public double Volume { get { var d = Diagonal; return d.X * d.Y * d.Z; } }
-        public double Area { get { var d = Diagonal; return 2.0 * (d.X * d.Y + d.Y * d.Z + d.Z * d.X); } }
 
         /// <summary>Corners: the bottom face (min Z) counter-clockwise from Min, then the top face likewise. Null when invalid.</summary>
         public Point3d[] GetCorners()
@@ -52,10 +49,6 @@ namespace Rhino.Geometry
                 new Point3d(x0, y0, z1), new Point3d(x1, y0, z1), new Point3d(x1, y1, z1), new Point3d(x0, y1, z1),
             };
         }
-
-        /// <summary>The point at normalized parameters (0..1) along X, Y and Z.</summary>
-        public Point3d PointAt(double tx, double ty, double tz) => new Point3d(
-            (1 - tx) * m_min.X + tx * m_max.X, (1 - ty) * m_min.Y + ty * m_max.Y, (1 - tz) * m_min.Z + tz * m_max.Z);
 
         public Point3d ClosestPoint(Point3d point) => new Point3d(
             Math.Max(m_min.X, Math.Min(m_max.X, point.X)), Math.Max(m_min.Y, Math.Min(m_max.Y, point.Y)), Math.Max(m_min.Z, Math.Min(m_max.Z, point.Z)));
@@ -70,9 +63,6 @@ namespace Rhino.Geometry
                 return m_min.X < point.X && point.X < m_max.X && m_min.Y < point.Y && point.Y < m_max.Y && m_min.Z < point.Z && point.Z < m_max.Z;
             return m_min.X <= point.X && point.X <= m_max.X && m_min.Y <= point.Y && point.Y <= m_max.Y && m_min.Z <= point.Z && point.Z <= m_max.Z;
         }
-
-        public bool Contains(BoundingBox box) => Contains(box, false);
-        public bool Contains(BoundingBox box, bool strict) => box.IsValid && Contains(box.m_min, strict) && Contains(box.m_max, strict);
 
         public void Inflate(double amount) => Inflate(amount, amount, amount);
 
@@ -101,16 +91,6 @@ namespace Rhino.Geometry
         {
             if (!point.IsValid) return box;
             return Union(box, new BoundingBox(point, point));
-        }
-
-        /// <summary>Overlap of two boxes; Empty when they do not meet.</summary>
-        public static BoundingBox Intersection(BoundingBox a, BoundingBox b)
-        {
-            if (!a.IsValid || !b.IsValid) return Empty;
-            var r = new BoundingBox(
-                Math.Max(a.m_min.X, b.m_min.X), Math.Max(a.m_min.Y, b.m_min.Y), Math.Max(a.m_min.Z, b.m_min.Z),
-                Math.Min(a.m_max.X, b.m_max.X), Math.Min(a.m_max.Y, b.m_max.Y), Math.Min(a.m_max.Z, b.m_max.Z));
-            return r.IsValid ? r : Empty;
         }
 
         /// <summary>Replaces the box by the bounds of its eight transformed corners.</summary>

@@ -22,35 +22,12 @@ namespace Rhino.Geometry
             m_dz = new Interval(bbox.Min.Z, bbox.Max.Z);
         }
 
-        /// <summary>The box aligned with basePlane that bounds the points.</summary>
-        public Box(Plane basePlane, IEnumerable<Point3d> points)
-        {
-            m_plane = basePlane;
-            m_dx = m_dy = m_dz = Interval.Unset;
-            bool any = false;
-            foreach (var p in points ?? Enumerable.Empty<Point3d>())
-            {
-                basePlane.RemapToPlaneSpace(p, out Point3d q);
-                if (!any) { m_dx = new Interval(q.X, q.X); m_dy = new Interval(q.Y, q.Y); m_dz = new Interval(q.Z, q.Z); any = true; }
-                else { m_dx.Grow(q.X); m_dy.Grow(q.Y); m_dz.Grow(q.Z); }
-            }
-        }
-
-        public static Box Empty => new Box(Plane.WorldXY, Interval.Unset, Interval.Unset, Interval.Unset);
-        public static Box Unset => new Box(Plane.Unset, Interval.Unset, Interval.Unset, Interval.Unset);
-
         public Plane Plane { get => m_plane; set => m_plane = value; }
         public Interval X { get => m_dx; set => m_dx = value; }
         public Interval Y { get => m_dy; set => m_dy = value; }
         public Interval Z { get => m_dz; set => m_dz = value; }
 
         public bool IsValid => m_plane.IsValid && m_dx.IsIncreasing && m_dy.IsIncreasing && m_dz.IsIncreasing;
-        public Point3d Center => m_plane.PointAt(m_dx.Mid, m_dy.Mid, m_dz.Mid);
-        public double Volume => Math.Abs(m_dx.Length * m_dy.Length * m_dz.Length);
-        public double Area => 2.0 * Math.Abs(m_dx.Length * m_dy.Length + m_dy.Length * m_dz.Length + m_dz.Length * m_dx.Length);
-
-        /// <summary>Point at normalized parameters (0..1) along the box's X, Y and Z intervals.</summary>
-        public Point3d PointAt(double x, double y, double z) => m_plane.PointAt(m_dx.ParameterAt(x), m_dy.ParameterAt(y), m_dz.ParameterAt(z));
 
         /// <summary>Corners: the bottom face (Z.T0) counter-clockwise from (X.T0, Y.T0), then the top face likewise.</summary>
         public Point3d[] GetCorners() => new[]
@@ -62,34 +39,6 @@ namespace Rhino.Geometry
         };
 
         public BoundingBox BoundingBox => new BoundingBox(GetCorners());
-
-        public bool Contains(Point3d point) => Contains(point, false);
-        public bool Contains(Point3d point, bool strict)
-        {
-            m_plane.RemapToPlaneSpace(point, out Point3d q);
-            return m_dx.IncludesParameter(q.X, strict) && m_dy.IncludesParameter(q.Y, strict) && m_dz.IncludesParameter(q.Z, strict);
-        }
-
-        public Point3d ClosestPoint(Point3d point)
-        {
-            m_plane.RemapToPlaneSpace(point, out Point3d q);
-            return m_plane.PointAt(
-                Math.Max(m_dx.Min, Math.Min(m_dx.Max, q.X)), Math.Max(m_dy.Min, Math.Min(m_dy.Max, q.Y)), Math.Max(m_dz.Min, Math.Min(m_dz.Max, q.Z)));
-        }
-
-        /// <summary>Exact for rigid motions and scalings that keep the box a box: the frame moves and each interval scales by the
-        /// length of its axis' image.</summary>
-        public bool Transform(Transform xform)
-        {
-            Vector3d x = xform * m_plane.XAxis, y = xform * m_plane.YAxis, z = xform * m_plane.ZAxis;
-            Plane p = m_plane;
-            if (!p.Transform(xform)) return false;
-            double sx = x.Length, sy = y.Length, sz = z.Length * (z * p.ZAxis < 0.0 ? -1.0 : 1.0);
-            m_plane = p;
-            m_dx = m_dx * sx; m_dy = m_dy * sy; m_dz = m_dz * sz;
-            m_dz.MakeIncreasing();
-            return true;
-        }
 
         public Brep ToBrep() => throw new NotImplementedException("needs Brep.CreateFromBox(Box)");
 
@@ -108,25 +57,12 @@ namespace Rhino.Geometry
 
         /// <summary>Cylinder on the circle, from its plane up (along the normal) by height; a negative height goes down.</summary>
         public Cylinder(Circle baseCircle, double height) { m_basecircle = baseCircle; m_height1 = 0.0; m_height2 = height; }
-        public Cylinder(Circle baseCircle) { m_basecircle = baseCircle; m_height1 = 0.0; m_height2 = 0.0; }
 
         public Plane BasePlane { get => m_basecircle.Plane; set => m_basecircle.Plane = value; }
         public double Radius { get => m_basecircle.Radius; set => m_basecircle.Radius = value; }
         public double Height1 { get => m_height1; set => m_height1 = value; }
         public double Height2 { get => m_height2; set => m_height2 = value; }
-        public double TotalHeight => m_height2 - m_height1;
-        public Point3d Center => m_basecircle.Center;
-        public Vector3d Axis => m_basecircle.Normal;
-        public bool IsFinite => m_height1 != m_height2;
         public bool IsValid => m_basecircle.IsValid && RhinoMath.IsValidDouble(m_height1) && RhinoMath.IsValidDouble(m_height2);
-
-        /// <summary>The circle at the given height along the axis.</summary>
-        public Circle CircleAt(double linearParameter)
-        {
-            var c = m_basecircle;
-            c.Center = m_basecircle.Center + linearParameter * m_basecircle.Normal;
-            return c;
-        }
 
         public Brep ToBrep(bool capBottom, bool capTop) => throw new NotImplementedException("needs Brep.CreateFromCylinder(Cylinder, bool, bool)");
 
@@ -143,7 +79,6 @@ namespace Rhino.Geometry
         Interval m_x, m_y;
 
         public Rectangle3d(Plane plane, Interval width, Interval height) { m_plane = plane; m_x = width; m_y = height; }
-        public Rectangle3d(Plane plane, double width, double height) : this(plane, new Interval(0, width), new Interval(0, height)) { }
 
         /// <summary>The rectangle in the plane with the projections of the two points as opposite corners.</summary>
         public Rectangle3d(Plane plane, Point3d cornerA, Point3d cornerB)
@@ -156,16 +91,9 @@ namespace Rhino.Geometry
             MakeIncreasing();
         }
 
-        public static Rectangle3d Unset => new Rectangle3d(Plane.Unset, Interval.Unset, Interval.Unset);
-
         public Plane Plane { get => m_plane; set => m_plane = value; }
         public Interval X { get => m_x; set => m_x = value; }
         public Interval Y { get => m_y; set => m_y = value; }
-        public double Width => Math.Abs(m_x.Length);
-        public double Height => Math.Abs(m_y.Length);
-        public double Area => Math.Abs(m_x.Length * m_y.Length);
-        public double Circumference => 2.0 * (Width + Height);
-        public Point3d Center => m_plane.PointAt(m_x.Mid, m_y.Mid);
         public bool IsValid => m_plane.IsValid && m_x.IsValid && m_y.IsValid;
 
         public void MakeIncreasing() { m_x.MakeIncreasing(); m_y.MakeIncreasing(); }
@@ -184,8 +112,6 @@ namespace Rhino.Geometry
         public Polyline ToPolyline() => new Polyline(new[] { Corner(0), Corner(1), Corner(2), Corner(3), Corner(0) });
 
         public NurbsCurve ToNurbsCurve() => throw new NotImplementedException("needs NurbsCurve from a polyline");
-
-        public BoundingBox BoundingBox => new BoundingBox(new[] { Corner(0), Corner(1), Corner(2), Corner(3) });
 
         public static bool operator ==(Rectangle3d a, Rectangle3d b) => a.m_plane == b.m_plane && a.m_x == b.m_x && a.m_y == b.m_y;
         public static bool operator !=(Rectangle3d a, Rectangle3d b) => !(a == b);

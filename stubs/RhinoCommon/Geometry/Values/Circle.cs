@@ -8,10 +8,7 @@ namespace Rhino.Geometry
         Plane m_plane;
         double m_radius;
 
-        public Circle(double radius) { m_plane = Plane.WorldXY; m_radius = radius; }
         public Circle(Plane plane, double radius) { m_plane = plane; m_radius = radius; }
-        public Circle(Point3d center, double radius) { m_plane = Plane.WorldXY; m_plane.Origin = center; m_radius = radius; }
-        public Circle(Plane plane, Point3d center, double radius) { m_plane = plane; m_plane.Origin = center; m_radius = radius; }
 
         /// <summary>Circle through three points; its X axis points from the center to the first point and its
         /// normal follows the right hand from the first to the second to the third. Invalid for collinear points.</summary>
@@ -44,25 +41,9 @@ namespace Rhino.Geometry
 
         public Plane Plane { get => m_plane; set => m_plane = value; }
         public double Radius { get => m_radius; set => m_radius = value; }
-        public double Diameter { get => 2.0 * m_radius; set => m_radius = 0.5 * value; }
         public Point3d Center { get => m_plane.Origin; set => m_plane.Origin = value; }
         public Vector3d Normal => m_plane.ZAxis;
-        public double Circumference => Math.Abs(2.0 * Math.PI * m_radius);
         public bool IsValid => RhinoMath.IsValidDouble(m_radius) && m_radius > 0.0 && m_plane.IsValid;
-
-        public BoundingBox BoundingBox
-        {
-            get
-            {
-                // Extent along each world axis: r * |projection of the normal's complement| = r * sqrt(1 - n_i^2)
-                Vector3d n = m_plane.ZAxis;
-                double ex = m_radius * Math.Sqrt(Math.Max(0.0, 1.0 - n.X * n.X));
-                double ey = m_radius * Math.Sqrt(Math.Max(0.0, 1.0 - n.Y * n.Y));
-                double ez = m_radius * Math.Sqrt(Math.Max(0.0, 1.0 - n.Z * n.Z));
-                Point3d c = Center;
-                return new BoundingBox(c.X - ex, c.Y - ey, c.Z - ez, c.X + ex, c.Y + ey, c.Z + ez);
-            }
-        }
 
         public Point3d PointAt(double t) => m_plane.PointAt(m_radius * Math.Cos(t), m_radius * Math.Sin(t));
 
@@ -72,18 +53,6 @@ namespace Rhino.Geometry
             Vector3d v = -Math.Sin(t) * m_plane.XAxis + Math.Cos(t) * m_plane.YAxis;
             v.Unitize();
             return v;
-        }
-
-        public Vector3d DerivativeAt(int derivative, double t)
-        {
-            double r = m_radius, c = Math.Cos(t), s = Math.Sin(t);
-            switch (((derivative % 4) + 4) % 4)
-            {
-                case 0: return r * c * m_plane.XAxis + r * s * m_plane.YAxis;
-                case 1: return -r * s * m_plane.XAxis + r * c * m_plane.YAxis;
-                case 2: return -r * c * m_plane.XAxis - r * s * m_plane.YAxis;
-                default: return r * s * m_plane.XAxis - r * c * m_plane.YAxis;
-            }
         }
 
         /// <summary>Angle in [0, 2pi) of the point's projection; 0 for the center.</summary>
@@ -111,12 +80,6 @@ namespace Rhino.Geometry
             m_plane = p;
             m_radius = rx.Length;
             return true;
-        }
-
-        public void Reverse()
-        {
-            m_plane.YAxis = -m_plane.YAxis;
-            m_plane.ZAxis = -m_plane.ZAxis;
         }
 
         public NurbsCurve ToNurbsCurve() => throw new NotImplementedException("needs NurbsCurve of a circle");

@@ -27,44 +27,15 @@ namespace Rhino.Geometry
         public double Length => m_t1 - m_t0;
         public bool IsValid => RhinoMath.IsValidDouble(m_t0) && RhinoMath.IsValidDouble(m_t1);
         public bool IsIncreasing => m_t0 < m_t1 && IsValid;
-        public bool IsDecreasing => m_t0 > m_t1 && IsValid;
-        public bool IsSingleton => m_t0 == m_t1 && IsValid;
 
         /// <summary>(1-t)*T0 + t*T1.</summary>
         public double ParameterAt(double normalizedParameter) =>
             RhinoMath.IsValidDouble(normalizedParameter) ? (1.0 - normalizedParameter) * m_t0 + normalizedParameter * m_t1 : RhinoMath.UnsetValue;
 
-        public double NormalizedParameterAt(double intervalParameter)
-        {
-            if (!RhinoMath.IsValidDouble(intervalParameter)) return RhinoMath.UnsetValue;
-            if (m_t0 == m_t1) return m_t0;
-            return intervalParameter == m_t1 ? 1.0 : (intervalParameter - m_t0) / (m_t1 - m_t0);
-        }
+        public void MakeIncreasing() { if (m_t0 > m_t1) (m_t0, m_t1) = (m_t1, m_t0); }
 
-        public bool IncludesParameter(double t) => IncludesParameter(t, false);
-        public bool IncludesParameter(double t, bool strict) =>
-            strict ? Min < t && t < Max : Min <= t && t <= Max;
-
-        public void Swap() => (m_t0, m_t1) = (m_t1, m_t0);
-        public void Reverse() { double t = m_t0; m_t0 = -m_t1; m_t1 = -t; }
-        public void MakeIncreasing() { if (m_t0 > m_t1) Swap(); }
-
-        public void Grow(double value)
-        {
-            if (!RhinoMath.IsValidDouble(value)) return;
-            if (!IsValid) { m_t0 = m_t1 = value; return; }
-            if (IsDecreasing) { if (value > m_t0) m_t0 = value; if (value < m_t1) m_t1 = value; }
-            else { if (value < m_t0) m_t0 = value; if (value > m_t1) m_t1 = value; }
-        }
-
-        public static Interval operator +(Interval interval, double number) => new Interval(interval.m_t0 + number, interval.m_t1 + number);
-        public static Interval operator -(Interval interval, double number) => new Interval(interval.m_t0 - number, interval.m_t1 - number);
-        public static Interval operator *(Interval interval, double number) => new Interval(interval.m_t0 * number, interval.m_t1 * number);
         public static bool operator ==(Interval a, Interval b) => a.m_t0 == b.m_t0 && a.m_t1 == b.m_t1;
         public static bool operator !=(Interval a, Interval b) => !(a == b);
-
-        public bool EpsilonEquals(Interval other, double epsilon) =>
-            RhinoMath.EpsilonEquals(m_t0, other.m_t0, epsilon) && RhinoMath.EpsilonEquals(m_t1, other.m_t1, epsilon);
 
         public bool Equals(Interval other) => this == other;
         public override bool Equals(object obj) => obj is Interval i && this == i;

@@ -9,27 +9,11 @@ namespace Rhino.Geometry
 
         public Line(Point3d from, Point3d to) { m_from = from; m_to = to; }
         public Line(Point3d start, Vector3d span) { m_from = start; m_to = start + span; }
-        public Line(Point3d start, Vector3d direction, double length)
-        {
-            Vector3d d = direction;
-            if (!d.Unitize()) d = Vector3d.ZAxis;
-            m_from = start; m_to = start + d * length;
-        }
-        public Line(double x0, double y0, double z0, double x1, double y1, double z1)
-        {
-            m_from = new Point3d(x0, y0, z0); m_to = new Point3d(x1, y1, z1);
-        }
 
         public static Line Unset => new Line(Point3d.Unset, Point3d.Unset);
 
         public Point3d From { get => m_from; set => m_from = value; }
         public Point3d To { get => m_to; set => m_to = value; }
-        public double FromX { get => m_from.X; set => m_from.X = value; }
-        public double FromY { get => m_from.Y; set => m_from.Y = value; }
-        public double FromZ { get => m_from.Z; set => m_from.Z = value; }
-        public double ToX { get => m_to.X; set => m_to.X = value; }
-        public double ToY { get => m_to.Y; set => m_to.Y = value; }
-        public double ToZ { get => m_to.Z; set => m_to.Z = value; }
 
         public bool IsValid => m_from != m_to && m_from.IsValid && m_to.IsValid;
         public double Length => m_from.DistanceTo(m_to);
@@ -46,12 +30,6 @@ namespace Rhino.Geometry
                 m_from.X == m_to.X ? m_from.X : s * m_from.X + t * m_to.X,
                 m_from.Y == m_to.Y ? m_from.Y : s * m_from.Y + t * m_to.Y,
                 m_from.Z == m_to.Z ? m_from.Z : s * m_from.Z + t * m_to.Z);
-        }
-
-        public Point3d PointAtLength(double distance)
-        {
-            Vector3d d = UnitTangent;
-            return m_from + d * distance;
         }
 
         /// <summary>Parameter of the closest point on the infinite line (0 at From, 1 at To).</summary>
@@ -73,7 +51,6 @@ namespace Rhino.Geometry
         }
 
         public double DistanceTo(Point3d testPoint, bool limitToFiniteSegment) => testPoint.DistanceTo(ClosestPoint(testPoint, limitToFiniteSegment));
-        public double MinimumDistanceTo(Point3d testPoint) => DistanceTo(testPoint, true);
 
         /// <summary>Lengthens the line by the distances at each end, along its direction; false for a zero-length line.</summary>
         public bool Extend(double startLength, double endLength)
@@ -87,16 +64,12 @@ namespace Rhino.Geometry
             return true;
         }
 
-        public void Flip() => (m_from, m_to) = (m_to, m_from);
-
         public bool Transform(Transform xform)
         {
             m_from = xform * m_from;
             m_to = xform * m_to;
             return true;
         }
-
-        public bool EpsilonEquals(Line other, double epsilon) => m_from.EpsilonEquals(other.m_from, epsilon) && m_to.EpsilonEquals(other.m_to, epsilon);
 
         public static bool operator ==(Line a, Line b) => a.m_from == b.m_from && a.m_to == b.m_to;
         public static bool operator !=(Line a, Line b) => !(a == b);

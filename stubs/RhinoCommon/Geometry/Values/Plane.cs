@@ -10,8 +10,6 @@ namespace Rhino.Geometry
         Point3d m_origin;
         Vector3d m_xaxis, m_yaxis, m_zaxis;
 
-        public Plane(Plane other) { this = other; }
-
         /// <summary>Plane through origin with the given normal; its X axis follows openNURBS' perpendicular rule
         /// (normal +Z gives X = (1,0,0), -Z gives X = (-1,0,0)).</summary>
         public Plane(Point3d origin, Vector3d normal)
@@ -50,23 +48,10 @@ namespace Rhino.Geometry
             m_yaxis.Unitize();
         }
 
-        /// <summary>Plane a*x + b*y + c*z + d = 0.</summary>
-        public Plane(double a, double b, double c, double d)
-        {
-            var n = new Vector3d(a, b, c);
-            double len2 = n.SquareLength;
-            this = new Plane(len2 > 0.0 ? new Point3d(-d * a / len2, -d * b / len2, -d * c / len2) : Point3d.Origin, n);
-        }
-
         public static Plane WorldXY => new Plane { m_origin = Point3d.Origin, m_xaxis = Vector3d.XAxis, m_yaxis = Vector3d.YAxis, m_zaxis = Vector3d.ZAxis };
-        public static Plane WorldYZ => new Plane { m_origin = Point3d.Origin, m_xaxis = Vector3d.YAxis, m_yaxis = Vector3d.ZAxis, m_zaxis = Vector3d.XAxis };
-        public static Plane WorldZX => new Plane { m_origin = Point3d.Origin, m_xaxis = Vector3d.ZAxis, m_yaxis = Vector3d.XAxis, m_zaxis = Vector3d.YAxis };
         public static Plane Unset => new Plane { m_origin = Point3d.Unset, m_xaxis = Vector3d.Unset, m_yaxis = Vector3d.Unset, m_zaxis = Vector3d.Unset };
 
         public Point3d Origin { get => m_origin; set => m_origin = value; }
-        public double OriginX { get => m_origin.X; set => m_origin.X = value; }
-        public double OriginY { get => m_origin.Y; set => m_origin.Y = value; }
-        public double OriginZ { get => m_origin.Z; set => m_origin.Z = value; }
         public Vector3d XAxis { get => m_xaxis; set => m_xaxis = value; }
         public Vector3d YAxis { get => m_yaxis; set => m_yaxis = value; }
         public Vector3d ZAxis { get => m_zaxis; set => m_zaxis = value; }
@@ -85,9 +70,6 @@ namespace Rhino.Geometry
                 return Vector3d.CrossProduct(m_xaxis, m_yaxis) * m_zaxis > 0.0;
             }
         }
-
-        /// <summary>Coefficients a, b, c, d of a*x + b*y + c*z + d = 0 (unit normal).</summary>
-        public double[] GetPlaneEquation() => new[] { m_zaxis.X, m_zaxis.Y, m_zaxis.Z, -(m_zaxis.X * m_origin.X + m_zaxis.Y * m_origin.Y + m_zaxis.Z * m_origin.Z) };
 
         public Point3d PointAt(double u, double v) => m_origin + u * m_xaxis + v * m_yaxis;
         public Point3d PointAt(double u, double v, double w) => m_origin + u * m_xaxis + v * m_yaxis + w * m_zaxis;
@@ -115,13 +97,6 @@ namespace Rhino.Geometry
             Vector3d v = ptSample - m_origin;
             ptPlane = new Point3d(v * m_xaxis, v * m_yaxis, v * m_zaxis);
             return true;
-        }
-
-        /// <summary>Swaps the X and Y axes and reverses Z.</summary>
-        public void Flip()
-        {
-            (m_xaxis, m_yaxis) = (m_yaxis, m_xaxis);
-            m_zaxis = -m_zaxis;
         }
 
         public bool Rotate(double angle, Vector3d axis) => Rotate(Math.Sin(angle), Math.Cos(angle), axis, m_origin);
@@ -232,10 +207,6 @@ namespace Rhino.Geometry
             values = order.Select(i => diag[i]).ToArray();
             vectors = order.Select(i => { var e = new Vector3d(v[0, i], v[1, i], v[2, i]); e.Unitize(); return e; }).ToArray();
         }
-
-        public bool EpsilonEquals(Plane other, double epsilon) =>
-            m_origin.EpsilonEquals(other.m_origin, epsilon) && m_xaxis.EpsilonEquals(other.m_xaxis, epsilon) &&
-            m_yaxis.EpsilonEquals(other.m_yaxis, epsilon) && m_zaxis.EpsilonEquals(other.m_zaxis, epsilon);
 
         public static bool operator ==(Plane a, Plane b) => a.m_origin == b.m_origin && a.m_xaxis == b.m_xaxis && a.m_yaxis == b.m_yaxis && a.m_zaxis == b.m_zaxis;
         public static bool operator !=(Plane a, Plane b) => !(a == b);

@@ -8,10 +8,6 @@ namespace Rhino.Geometry
         double m_x, m_y;
 
         public Point2d(double x, double y) { m_x = x; m_y = y; }
-        public Point2d(Point3d point) { m_x = point.X; m_y = point.Y; }
-
-        public static Point2d Origin => new Point2d(0, 0);
-        public static Point2d Unset => new Point2d(RhinoMath.UnsetValue, RhinoMath.UnsetValue);
 
         public double X { get => m_x; set => m_x = value; }
         public double Y { get => m_y; set => m_y = value; }
@@ -37,11 +33,9 @@ namespace Rhino.Geometry
         float m_x, m_y;
 
         public Point2f(float x, float y) { m_x = x; m_y = y; }
-        public Point2f(double x, double y) { m_x = (float)x; m_y = (float)y; }
 
         public float X { get => m_x; set => m_x = value; }
         public float Y { get => m_y; set => m_y = value; }
-        public bool IsValid => RhinoMath.IsValidSingle(m_x) && RhinoMath.IsValidSingle(m_y);
 
         public static bool operator ==(Point2f a, Point2f b) => a.m_x == b.m_x && a.m_y == b.m_y;
         public static bool operator !=(Point2f a, Point2f b) => !(a == b);
@@ -57,8 +51,6 @@ namespace Rhino.Geometry
         double m_x, m_y;
 
         public Vector2d(double x, double y) { m_x = x; m_y = y; }
-
-        public static Vector2d Zero => new Vector2d(0, 0);
 
         public double X { get => m_x; set => m_x = value; }
         public double Y { get => m_y; set => m_y = value; }

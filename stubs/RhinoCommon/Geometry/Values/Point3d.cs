@@ -27,8 +27,6 @@ namespace Rhino.Geometry
         }
 
         public bool IsValid => RhinoMath.IsValidDouble(m_x) && RhinoMath.IsValidDouble(m_y) && RhinoMath.IsValidDouble(m_z);
-        public double MinimumCoordinate => Math.Min(m_x, Math.Min(m_y, m_z));
-        public double MaximumCoordinate => Math.Max(m_x, Math.Max(m_y, m_z));
 
         public double DistanceTo(Point3d other) =>
             IsValid && other.IsValid ? Vector3d.LengthOf(other.m_x - m_x, other.m_y - m_y, other.m_z - m_z) : 0.0;
@@ -42,23 +40,6 @@ namespace Rhino.Geometry
 
         /// <summary>Applies the transform with the homogeneous divide.</summary>
         public void Transform(Transform xform) => this = xform * this;
-
-        public void Interpolate(Point3d pA, Point3d pB, double t)
-        {
-            m_x = pA.m_x + t * (pB.m_x - pA.m_x);
-            m_y = pA.m_y + t * (pB.m_y - pA.m_y);
-            m_z = pA.m_z + t * (pB.m_z - pA.m_z);
-        }
-
-        public bool EpsilonEquals(Point3d other, double epsilon) =>
-            RhinoMath.EpsilonEquals(m_x, other.m_x, epsilon) && RhinoMath.EpsilonEquals(m_y, other.m_y, epsilon) && RhinoMath.EpsilonEquals(m_z, other.m_z, epsilon);
-
-        public static Point3d Add(Point3d point, Vector3d vector) => point + vector;
-        public static Point3d Add(Point3d point1, Point3d point2) => point1 + point2;
-        public static Vector3d Subtract(Point3d point1, Point3d point2) => point1 - point2;
-        public static Point3d Subtract(Point3d point, Vector3d vector) => point - vector;
-        public static Point3d Multiply(Point3d point, double t) => point * t;
-        public static Point3d Divide(Point3d point, double t) => point / t;
 
         public static Point3d operator +(Point3d point, Vector3d vector) => new Point3d(point.m_x + vector.X, point.m_y + vector.Y, point.m_z + vector.Z);
         public static Point3d operator +(Vector3d vector, Point3d point) => new Point3d(point.m_x + vector.X, point.m_y + vector.Y, point.m_z + vector.Z);

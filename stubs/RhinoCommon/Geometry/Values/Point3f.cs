@@ -9,9 +9,6 @@ namespace Rhino.Geometry
 
         public Point3f(float x, float y, float z) { m_x = x; m_y = y; m_z = z; }
 
-        public static Point3f Origin => new Point3f(0f, 0f, 0f);
-        public static Point3f Unset => new Point3f(RhinoMath.UnsetSingle, RhinoMath.UnsetSingle, RhinoMath.UnsetSingle);
-
         public float X { get => m_x; set => m_x = value; }
         public float Y { get => m_y; set => m_y = value; }
         public float Z { get => m_z; set => m_z = value; }
@@ -44,17 +41,11 @@ namespace Rhino.Geometry
 
         public Vector3f(float x, float y, float z) { m_x = x; m_y = y; m_z = z; }
 
-        public static Vector3f Zero => new Vector3f(0f, 0f, 0f);
-        public static Vector3f XAxis => new Vector3f(1f, 0f, 0f);
-        public static Vector3f YAxis => new Vector3f(0f, 1f, 0f);
-        public static Vector3f ZAxis => new Vector3f(0f, 0f, 1f);
-
         public float X { get => m_x; set => m_x = value; }
         public float Y { get => m_y; set => m_y = value; }
         public float Z { get => m_z; set => m_z = value; }
 
         public float Length => (float)Vector3d.LengthOf(m_x, m_y, m_z);
-        public float SquareLength => m_x * m_x + m_y * m_y + m_z * m_z;
         public bool IsValid => RhinoMath.IsValidSingle(m_x) && RhinoMath.IsValidSingle(m_y) && RhinoMath.IsValidSingle(m_z);
         public bool IsZero => m_x == 0f && m_y == 0f && m_z == 0f;
 
@@ -68,12 +59,6 @@ namespace Rhino.Geometry
             return true;
         }
 
-        public bool Reverse()
-        {
-            m_x = -m_x; m_y = -m_y; m_z = -m_z;
-            return IsValid;
-        }
-
         public void Transform(Transform transformation)
         {
             Vector3d v = this;
@@ -81,16 +66,12 @@ namespace Rhino.Geometry
             m_x = (float)v.X; m_y = (float)v.Y; m_z = (float)v.Z;
         }
 
-        public static Vector3f CrossProduct(Vector3f a, Vector3f b) =>
-            new Vector3f(a.m_y * b.m_z - b.m_y * a.m_z, a.m_z * b.m_x - b.m_z * a.m_x, a.m_x * b.m_y - b.m_x * a.m_y);
-
         public static Vector3f operator +(Vector3f a, Vector3f b) => new Vector3f(a.m_x + b.m_x, a.m_y + b.m_y, a.m_z + b.m_z);
         public static Vector3f operator -(Vector3f a, Vector3f b) => new Vector3f(a.m_x - b.m_x, a.m_y - b.m_y, a.m_z - b.m_z);
         public static Vector3f operator -(Vector3f v) => new Vector3f(-v.m_x, -v.m_y, -v.m_z);
         public static float operator *(Vector3f a, Vector3f b) => a.m_x * b.m_x + a.m_y * b.m_y + a.m_z * b.m_z;
         public static Vector3f operator *(Vector3f v, float t) => new Vector3f(v.m_x * t, v.m_y * t, v.m_z * t);
         public static Vector3f operator *(float t, Vector3f v) => new Vector3f(v.m_x * t, v.m_y * t, v.m_z * t);
-        public static Vector3f operator /(Vector3f v, float t) => new Vector3f(v.m_x / t, v.m_y / t, v.m_z / t);
         public static explicit operator Vector3f(Vector3d vector) => new Vector3f((float)vector.X, (float)vector.Y, (float)vector.Z);
         public static bool operator ==(Vector3f a, Vector3f b) => a.m_x == b.m_x && a.m_y == b.m_y && a.m_z == b.m_z;
         public static bool operator !=(Vector3f a, Vector3f b) => !(a == b);

@@ -4,7 +4,6 @@ namespace Rhino.Geometry
     public partial class Polyline
     {
         public Polyline() { }
-        public Polyline(int initialCapacity) : base(initialCapacity) { }
         public Polyline(IEnumerable<Point3d> collection) : base(collection ?? Enumerable.Empty<Point3d>()) { }
 
         /// <summary>At least two valid points and no two consecutive points equal (a 2- or 3-point polyline must not close on itself).</summary>
@@ -20,17 +19,16 @@ namespace Rhino.Geometry
         }
 
         /// <summary>Four or more points, the last on the first, and some other point off both.</summary>
-        public bool IsClosed => IsClosedWithinTolerance(0.0);
-
-        public bool IsClosedWithinTolerance(double tolerance)
+        public bool IsClosed
         {
-            int last = Count - 1;
-            if (last < 3) return false;
-            bool Same(Point3d a, Point3d b) => tolerance > 0.0 ? a.DistanceTo(b) <= tolerance : Coincident(a, b);
-            if (!Same(this[0], this[last])) return false;
-            for (int i = 1; i < last; i++)
-                if (!Same(this[i], this[0]) && !Same(this[i], this[last])) return true;
-            return false;
+            get
+            {
+                int last = Count - 1;
+                if (last < 3 || !Coincident(this[0], this[last])) return false;
+                for (int i = 1; i < last; i++)
+                    if (!Coincident(this[i], this[0]) && !Coincident(this[i], this[last])) return true;
+                return false;
+            }
         }
 
         static bool Coincident(Point3d a, Point3d b) =>
@@ -48,21 +46,10 @@ namespace Rhino.Geometry
             }
         }
 
-        public Point3d First => Count > 0 ? this[0] : Point3d.Unset;
-        public Point3d Last => Count > 0 ? this[Count - 1] : Point3d.Unset;
-
         public BoundingBox BoundingBox => new BoundingBox(this);
 
         public Line SegmentAt(int index) =>
             index < 0 || index >= Count - 1 ? Line.Unset : new Line(this[index], this[index + 1]);
-
-        public Line[] GetSegments()
-        {
-            if (Count < 2) return null;
-            var lines = new Line[Count - 1];
-            for (int i = 0; i < lines.Length; i++) lines[i] = new Line(this[i], this[i + 1]);
-            return lines;
-        }
 
         /// <summary>Point at parameter t: segment floor(t) (clamped to the segments), at t minus that index along it.</summary>
         public Point3d PointAt(double t)
@@ -73,17 +60,6 @@ namespace Rhino.Geometry
             if (i < 0) i = 0; else if (i > Count - 2) i = Count - 2;
             t -= i;
             return (1.0 - t) * this[i] + t * this[i + 1];
-        }
-
-        /// <summary>Unit tangent of the segment that holds parameter t.</summary>
-        public Vector3d TangentAt(double t)
-        {
-            if (Count < 2) return Vector3d.Zero;
-            int i = (int)Math.Floor(t);
-            if (i < 0) i = 0; else if (i > Count - 2) i = Count - 2;
-            Vector3d v = this[i + 1] - this[i];
-            v.Unitize();
-            return v;
         }
 
         /// <summary>Parameter of the closest point over all segments (the first one on a tie).</summary>
@@ -103,22 +79,6 @@ namespace Rhino.Geometry
         }
 
         public Point3d ClosestPoint(Point3d testPoint) => PointAt(ClosestParameter(testPoint));
-
-        /// <summary>Average of the segment midpoints weighted by segment length.</summary>
-        public Point3d CenterPoint()
-        {
-            if (Count == 0) return Point3d.Unset;
-            if (Count == 1) return this[0];
-            Point3d center = Point3d.Origin;
-            double weight = 0.0;
-            for (int i = 0; i < Count - 1; i++)
-            {
-                double d = this[i].DistanceTo(this[i + 1]);
-                center += d * 0.5 * (this[i] + this[i + 1]);
-                weight += d;
-            }
-            return weight > 0.0 ? center / weight : this[0];
-        }
 
         public void Transform(Transform xform)
         {

@@ -17,15 +17,6 @@ namespace Rhino.Geometry
 
         public static Transform Identity => new Transform(1.0);
         public static Transform ZeroTransformation => new Transform(0.0);
-        public static Transform Unset
-        {
-            get
-            {
-                var t = new Transform();
-                for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) t[r, c] = RhinoMath.UnsetValue;
-                return t;
-            }
-        }
 
         public double M00 { get => m_00; set => m_00 = value; }
         public double M01 { get => m_01; set => m_01 = value; }
@@ -112,10 +103,6 @@ namespace Rhino.Geometry
         /// <summary>Rotation by <paramref name="angleRadians"/> (right hand) about the axis through <paramref name="rotationCenter"/>.</summary>
         public static Transform Rotation(double angleRadians, Vector3d rotationAxis, Point3d rotationCenter) =>
             Rotation(Math.Sin(angleRadians), Math.Cos(angleRadians), rotationAxis, rotationCenter);
-
-        /// <summary>Rotation about the Z axis through <paramref name="rotationCenter"/>.</summary>
-        public static Transform Rotation(double angleRadians, Point3d rotationCenter) =>
-            Rotation(angleRadians, Vector3d.ZAxis, rotationCenter);
 
         public static Transform Rotation(double sinAngle, double cosAngle, Vector3d rotationAxis, Point3d rotationCenter)
         {
@@ -212,8 +199,6 @@ namespace Rhino.Geometry
 
         // ---- algebra ----
 
-        public static Transform Multiply(Transform a, Transform b) => a * b;
-
         public static Transform operator *(Transform a, Transform b)
         {
             var r = new Transform();
@@ -240,29 +225,6 @@ namespace Rhino.Geometry
             m.m_00 * v.X + m.m_01 * v.Y + m.m_02 * v.Z,
             m.m_10 * v.X + m.m_11 * v.Y + m.m_12 * v.Z,
             m.m_20 * v.X + m.m_21 * v.Y + m.m_22 * v.Z);
-
-        public double Determinant
-        {
-            get
-            {
-                double[,] a = ToArray();
-                double det = 1.0;
-                for (int c = 0; c < 4; c++)
-                {
-                    int p = c;
-                    for (int r = c + 1; r < 4; r++) if (Math.Abs(a[r, c]) > Math.Abs(a[p, c])) p = r;
-                    if (a[p, c] == 0.0) return 0.0;
-                    if (p != c) { det = -det; for (int k = 0; k < 4; k++) (a[p, k], a[c, k]) = (a[c, k], a[p, k]); }
-                    det *= a[c, c];
-                    for (int r = c + 1; r < 4; r++)
-                    {
-                        double f = a[r, c] / a[c, c];
-                        for (int k = c; k < 4; k++) a[r, k] -= f * a[c, k];
-                    }
-                }
-                return det;
-            }
-        }
 
         double[,] ToArray()
         {
@@ -304,13 +266,6 @@ namespace Rhino.Geometry
             for (int k = 0; k < 4; k++) for (int j = 0; j < 4; j++) result[colOf[k], j] = inv[k, j];
             inverseTransform = result;
             return true;
-        }
-
-        public Transform Transpose()
-        {
-            var t = new Transform();
-            for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) t[c, r] = this[r, c];
-            return t;
         }
 
         public static bool operator ==(Transform a, Transform b)

@@ -47,12 +47,6 @@ namespace Rhino.Geometry
         public double SquareLength => m_x * m_x + m_y * m_y + m_z * m_z;
         public bool IsValid => RhinoMath.IsValidDouble(m_x) && RhinoMath.IsValidDouble(m_y) && RhinoMath.IsValidDouble(m_z);
         public bool IsZero => m_x == 0.0 && m_y == 0.0 && m_z == 0.0;
-        public bool IsUnitVector => IsValid && Math.Abs(Length - 1.0) <= RhinoMath.SqrtEpsilon;
-        public double MinimumCoordinate => Math.Min(m_x, Math.Min(m_y, m_z));
-        public double MaximumCoordinate => Math.Max(m_x, Math.Max(m_y, m_z));
-
-        public bool IsTiny() => IsTiny(RhinoMath.ZeroTolerance);
-        public bool IsTiny(double tolerance) => Math.Abs(m_x) <= tolerance && Math.Abs(m_y) <= tolerance && Math.Abs(m_z) <= tolerance;
 
         /// <summary>Scales to length 1; false (and unchanged) when the vector is zero or invalid.</summary>
         public bool Unitize()
@@ -117,16 +111,6 @@ namespace Rhino.Geometry
             return cos >= cosTol ? 1 : cos <= -cosTol ? -1 : 0;
         }
 
-        public bool IsPerpendicularTo(Vector3d other) => IsPerpendicularTo(other, RhinoMath.DefaultAngleTolerance);
-        public bool IsPerpendicularTo(Vector3d other, double angleTolerance)
-        {
-            double ll = Length * other.Length;
-            return ll > 0.0 && Math.Abs((m_x * other.m_x + m_y * other.m_y + m_z * other.m_z) / ll) <= Math.Sin(angleTolerance);
-        }
-
-        public bool EpsilonEquals(Vector3d other, double epsilon) =>
-            RhinoMath.EpsilonEquals(m_x, other.m_x, epsilon) && RhinoMath.EpsilonEquals(m_y, other.m_y, epsilon) && RhinoMath.EpsilonEquals(m_z, other.m_z, epsilon);
-
         public static Vector3d CrossProduct(Vector3d a, Vector3d b) =>
             new Vector3d(a.m_y * b.m_z - b.m_y * a.m_z, a.m_z * b.m_x - b.m_z * a.m_x, a.m_x * b.m_y - b.m_x * a.m_y);
 
@@ -138,24 +122,7 @@ namespace Rhino.Geometry
             return Math.Acos(dot);
         }
 
-        /// <summary>Angle from a to b measured counter-clockwise about the plane's normal, in [0, 2pi).</summary>
-        public static double VectorAngle(Vector3d a, Vector3d b, Plane plane)
-        {
-            Vector3d n = plane.ZAxis;
-            a -= (a * n) * n; b -= (b * n) * n;
-            if (!a.Unitize() || !b.Unitize()) return RhinoMath.UnsetValue;
-            double angle = Math.Acos(Math.Max(-1.0, Math.Min(1.0, a * b)));
-            if (angle == 0.0 || angle == Math.PI) return angle;
-            return n.IsParallelTo(CrossProduct(a, b)) == 1 ? angle : 2.0 * Math.PI - angle;
-        }
-
         public static double Multiply(Vector3d a, Vector3d b) => a * b;
-        public static Vector3d Multiply(Vector3d v, double t) => v * t;
-        public static Vector3d Multiply(double t, Vector3d v) => v * t;
-        public static Vector3d Add(Vector3d a, Vector3d b) => a + b;
-        public static Vector3d Subtract(Vector3d a, Vector3d b) => a - b;
-        public static Vector3d Divide(Vector3d v, double t) => v / t;
-        public static Vector3d Negate(Vector3d v) => -v;
 
         public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.m_x + b.m_x, a.m_y + b.m_y, a.m_z + b.m_z);
         public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.m_x - b.m_x, a.m_y - b.m_y, a.m_z - b.m_z);
