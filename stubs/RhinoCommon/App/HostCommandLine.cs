@@ -27,7 +27,8 @@ namespace Rhino.Runtime
 
         // the typed line at the bottom, RunScript macros above it; prompts take from the top-most source that has tokens
         static readonly List<Source> _sources = new List<Source>();
-        static bool _eof, _exit, _pumping, _hooked;
+        static bool _eof, _exit, _hooked;
+        static int _pumpDepth;
 
         static HostCommandLine()
         {
@@ -116,7 +117,7 @@ namespace Rhino.Runtime
             var oldContext = SynchronizationContext.Current;
             SynchronizationContext.SetSynchronizationContext(UiContext.Instance);
             bool outer = _sources.Count == 0;
-            if (outer) CaptureBackgroundBaseline();
+            if (outer) { _eof = false; CaptureBackgroundBaseline(); }
             _sources.Add(src);
             try
             {
@@ -169,11 +170,26 @@ namespace Rhino.Runtime
             var tokens = Tokenize(line);
             if (tokens.Count == 0) { if (!console) Echo(prompt, "Enter"); return "Enter"; }
             // the rest of the new line goes on after the prompt: onto the typed line's source
-            if (_sources.Count == 0) _sources.Add(new Source());
-            var bottom = _sources[0];
-            bottom.Tokens.AddRange(tokens.Skip(1));
+            if (_sources.Count > 0) _sources[0].Tokens.AddRange(tokens.Skip(1));
             if (!console) Echo(prompt, tokens[0]);
             return tokens[0];
+        }
+
+        /// <summary>The next token for a loop that runs commands (a modal dialog's): when every source has run out,
+        /// the host pumps and reads a new line. Null at the end of the input.</summary>
+        static (string token, Source src) TakeToken()
+        {
+            while (true)
+            {
+                for (int i = _sources.Count - 1; i >= 0; i--)
+                    if (_sources[i].More) return (_sources[i].Tokens[_sources[i].Pos++], _sources[i]);
+                Pump();
+                if (_eof || _exit) return (null, null);
+                string line = ReadLine?.Invoke();
+                if (line == null) { _eof = true; return (null, null); }
+                if (_sources.Count == 0) return (null, null);
+                _sources[0].Tokens.AddRange(Tokenize(line));
+            }
         }
 
         static void Echo(string prompt, string token)
@@ -274,11 +290,12 @@ namespace Rhino.Runtime
         /// 5 virtual seconds.</summary>
         public static void Pump()
         {
-            if (_pumping) return;
-            _pumping = true;
+            // outside a line (the host's first pump, a test's wait), pump as an empty line does, so that
+            // what a dialog opened meanwhile reads runs as typed lines
+            if (_sources.Count == 0) { RunLine(""); return; }
+            _pumpDepth++;
             var oldContext = SynchronizationContext.Current;
             SynchronizationContext.SetSynchronizationContext(UiContext.Instance);
-            if (_sources.Count == 0) CaptureBackgroundBaseline();
             try
             {
                 double horizon = EtoNow() + TimerHorizon;
@@ -289,7 +306,8 @@ namespace Rhino.Runtime
                 {
                     bool any = Drain();
                     any |= Redraw();
-                    if (idleRaises < MaxIdleRaises && RhinoApp.IdleHandlers.Length > 0)
+                    // Idle is raised by the outermost pump only (not inside a modal dialog's loop)
+                    if (_pumpDepth == 1 && idleRaises < MaxIdleRaises && RhinoApp.IdleHandlers.Length > 0)
                     {
                         var before = RhinoApp.IdleHandlers;
                         RhinoApp.RaiseIdle();
@@ -305,7 +323,7 @@ namespace Rhino.Runtime
             finally
             {
                 SynchronizationContext.SetSynchronizationContext(oldContext);
-                _pumping = false;
+                _pumpDepth--;
             }
         }
 
