@@ -32,20 +32,11 @@ namespace Rhino.Input.Custom
         internal string Next() => HostCommandLine.NextToken(_prompt);
     }
 
-    public partial class GetPointDrawEventArgs : Rhino.Display.DrawEventArgs
-    {
-        public Point3d CurrentPoint { get; internal set; }
-        public GetPoint Source { get; internal set; }
-    }
-
     public partial class GetPoint
     {
         Point3d _point;
         Plane? _plane;
         (Point3d from, Point3d to)? _line;
-
-        /// <summary>Raised while the point moves; the host types points, so it is not raised.</summary>
-        public event EventHandler<GetPointDrawEventArgs> DynamicDraw;
 
         public void SetBasePoint(Point3d basePoint, bool showDistanceInStatusBar) { }
         public void DrawLineFromPoint(Point3d startPoint, bool showDistanceInStatusBar) { }
