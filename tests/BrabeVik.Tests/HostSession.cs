@@ -51,9 +51,12 @@ public sealed class HostSession
 
     static string Take()
     {
-        string s = Printed.ToString();
-        Printed.Clear();
-        return s;
+        lock (HostCommandLine.Out)   // the command line's writer serializes on itself
+        {
+            string s = Printed.ToString();
+            Printed.Clear();
+            return s;
+        }
     }
 
     public static string[] Lines(string printed) =>

@@ -12,7 +12,15 @@ namespace Rhino.Runtime
     /// take the next tokens, reading new lines when the line has run out. After each line the host pumps.</summary>
     public static partial class HostCommandLine
     {
-        public static TextWriter Out { get; set; } = Console.Out;
+        static TextWriter _out = Console.Out;
+        static bool _outIsConsole = true;
+
+        /// <summary>Where the command line prints (Console.Out by default); writes from other threads are serialized.</summary>
+        public static TextWriter Out
+        {
+            get => _out;
+            set { _outIsConsole = value == Console.Out; _out = value == null ? TextWriter.Null : TextWriter.Synchronized(value); }
+        }
         public static Func<string> ReadLine { get; set; } = Console.ReadLine;
 
         static readonly Dictionary<string, Command> _commands = new Dictionary<string, Command>(StringComparer.OrdinalIgnoreCase);
@@ -163,7 +171,7 @@ namespace Rhino.Runtime
                 return t;
             }
             if (_eof) return null;
-            bool console = Out == Console.Out && !Console.IsInputRedirected && prompt != null;
+            bool console = _outIsConsole && !Console.IsInputRedirected && prompt != null;
             if (console) Out.Write(prompt + ": ");
             string line = ReadLine?.Invoke();
             if (line == null) { _eof = true; if (console) Out.WriteLine(); return null; }
