@@ -99,6 +99,7 @@ public partial class ZSectionManagerForm : Form
     }
 
     private void OnRhinoClosing(object? sender, EventArgs e) => Close();
+    private void OnDocClosed(object? sender, DocumentEventArgs e) => Close();
 
     private void OnRhinoDelete(object? sender, RhinoObjectEventArgs e)
     {
