@@ -23,6 +23,7 @@ namespace Rhino.Geometry
             m_x = (float)p.X; m_y = (float)p.Y; m_z = (float)p.Z;
         }
 
+        public static Point3f operator +(Point3f a, Point3f b) => new Point3f(a.m_x + b.m_x, a.m_y + b.m_y, a.m_z + b.m_z);
         public static Point3f operator +(Point3f point, Vector3f vector) => new Point3f(point.m_x + vector.X, point.m_y + vector.Y, point.m_z + vector.Z);
         public static Point3f operator -(Point3f point, Vector3f vector) => new Point3f(point.m_x - vector.X, point.m_y - vector.Y, point.m_z - vector.Z);
         public static Vector3f operator -(Point3f a, Point3f b) => new Vector3f(a.m_x - b.m_x, a.m_y - b.m_y, a.m_z - b.m_z);
