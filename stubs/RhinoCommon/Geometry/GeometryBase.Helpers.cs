@@ -1,0 +1,25 @@
+// Stand-in for RhinoCommon: Rhino.Geometry.GeometryBase helpers (translate, rotate, scale, boxes in plane coordinates).
+namespace Rhino.Geometry
+{
+    public abstract partial class GeometryBase
+    {
+        public bool Translate(Vector3d translationVector) => Transform(Rhino.Geometry.Transform.Translation(translationVector));
+        public bool Rotate(double angleRadians, Vector3d rotationAxis, Point3d rotationCenter) => Transform(Rhino.Geometry.Transform.Rotation(angleRadians, rotationAxis, rotationCenter));
+        public bool Scale(double scaleFactor) => Transform(Rhino.Geometry.Transform.Scale(Point3d.Origin, scaleFactor));
+
+        /// <summary>Tight box of the geometry in the plane's coordinates.</summary>
+        public BoundingBox GetBoundingBox(Plane plane)
+        {
+            if (!plane.IsValid) return BoundingBox.Empty;
+            return GetBoundingBox(Rhino.Geometry.Transform.PlaneToPlane(plane, Plane.WorldXY));
+        }
+
+        /// <summary>Box in plane coordinates; worldBox is the same box placed on the plane.</summary>
+        public BoundingBox GetBoundingBox(Plane plane, out Box worldBox)
+        {
+            var bb = GetBoundingBox(plane);
+            worldBox = bb.IsValid ? new Box(plane, new Interval(bb.Min.X, bb.Max.X), new Interval(bb.Min.Y, bb.Max.Y), new Interval(bb.Min.Z, bb.Max.Z)) : Box.Unset;
+            return bb;
+        }
+    }
+}
