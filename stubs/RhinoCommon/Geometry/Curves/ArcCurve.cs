@@ -21,7 +21,7 @@ namespace Rhino.Geometry
 
         public override bool IsValid => m_arc.IsValid && m_t.IsIncreasing;
 
-        internal override Interval DomainCore { get => m_t; set => m_t = value; }
+        public override Interval Domain { get => m_t; set { if (value.IsIncreasing) { m_t = value; Changed(); } } }
 
         double AngleAt(double t) => m_arc.AngleDomain.T0 + (t - m_t.T0) / m_t.Length * m_arc.Angle;
 

@@ -337,83 +337,123 @@ namespace Rhino.Geometry
             {
                 var pts = piece.ConvertAll(c => plane.Origin + c.u * plane.XAxis + c.v * plane.YAxis + c.w * plane.ZAxis);
                 for (int i = pts.Count - 1; i > 0; i--) if (CurveUtil.Coincident(pts[i], pts[i - 1])) pts.RemoveAt(i);
+                // vertices where the polyline runs straight on
+                for (int i = pts.Count - 2; i >= 1; i--)
+                {
+                    var d0 = pts[i] - pts[i - 1]; var d1 = pts[i + 1] - pts[i];
+                    if (d0 * d1 > 0 && Vector3d.CrossProduct(d0, d1).Length <= 1e-12 * d0.Length * d1.Length) pts.RemoveAt(i);
+                }
                 if (pts.Count >= 2) rc.Add(new PolylineCurve(pts));
             }
             return rc.Count > 0 ? rc.ToArray() : null;
         }
 
-        /// <summary>Splits the raw offset at its self-intersections and keeps the pieces that stay at least the offset distance
-        /// from the source polyline, chained back together.</summary>
+        /// <summary>Cuts the raw offset where it crosses or runs over itself, keeps the pieces whose middle stays at least the
+        /// offset distance from the source polyline (one copy of a stretch run twice the same way, none of one run both ways),
+        /// and chains them back together.</summary>
         static List<List<(double u, double v, double w)>> OffsetCleanup(List<(double u, double v, double w)> raw, bool closed,
             List<(double u, double v, double w)> src, double dist, double tol)
         {
             int n = raw.Count, segs = closed ? n : n - 1;
             var cuts = new List<(double s, (double u, double v, double w) p)>[segs];
             for (int i = 0; i < segs; i++) cuts[i] = new List<(double, (double, double, double))>();
+            double scale = 1;
+            foreach (var r in raw) scale = Math.Max(scale, Math.Abs(r.u) + Math.Abs(r.v));
+            double tiny = 1e-10 * scale;
             for (int i = 0; i < segs; i++)
             {
                 var a0 = raw[i]; var a1 = raw[(i + 1) % n];
-                double minU = Math.Min(a0.u, a1.u), maxU = Math.Max(a0.u, a1.u), minV = Math.Min(a0.v, a1.v), maxV = Math.Max(a0.v, a1.v);
-                for (int j = i + 2; j < segs; j++)
+                double minU = Math.Min(a0.u, a1.u) - tiny, maxU = Math.Max(a0.u, a1.u) + tiny, minV = Math.Min(a0.v, a1.v) - tiny, maxV = Math.Max(a0.v, a1.v) + tiny;
+                for (int j = i + 1; j < segs; j++)
                 {
-                    if (closed && i == 0 && j == segs - 1) continue;
+                    bool adjacent = j == i + 1 || (closed && i == 0 && j == segs - 1);
                     var b0 = raw[j]; var b1 = raw[(j + 1) % n];
                     if (Math.Max(b0.u, b1.u) < minU || Math.Min(b0.u, b1.u) > maxU || Math.Max(b0.v, b1.v) < minV || Math.Min(b0.v, b1.v) > maxV) continue;
                     double rx = a1.u - a0.u, ry = a1.v - a0.v, sx = b1.u - b0.u, sy = b1.v - b0.v;
+                    double la = Math.Sqrt(rx * rx + ry * ry), lb = Math.Sqrt(sx * sx + sy * sy);
+                    if (la <= tiny || lb <= tiny) continue;
                     double den = rx * sy - ry * sx;
-                    if (Math.Abs(den) < 1e-300) continue;
+                    double offLine = Math.Abs((b0.u - a0.u) * ry - (b0.v - a0.v) * rx) / la;
+                    if (Math.Abs(den) <= 1e-12 * la * lb)
+                    {
+                        // parallel: on one line, cut each at the other's ends
+                        if (offLine > tiny) continue;
+                        AddEndCut(i, a0, a1, b0); AddEndCut(i, a0, a1, b1);
+                        AddEndCut(j, b0, b1, a0); AddEndCut(j, b0, b1, a1);
+                        continue;
+                    }
+                    if (adjacent) continue;
                     double qx = b0.u - a0.u, qy = b0.v - a0.v;
                     double s = (qx * sy - qy * sx) / den, t = (qx * ry - qy * rx) / den;
-                    if (s <= 1e-12 || s >= 1 - 1e-12 || t <= 1e-12 || t >= 1 - 1e-12) continue;
+                    if (s < -1e-12 || s > 1 + 1e-12 || t < -1e-12 || t > 1 + 1e-12) continue;
                     var p = (a0.u + s * rx, a0.v + s * ry, a0.w + s * (a1.w - a0.w));
-                    cuts[i].Add((s, p)); cuts[j].Add((t, p));
+                    if (s > 1e-12 && s < 1 - 1e-12) cuts[i].Add((s, p));
+                    if (t > 1e-12 && t < 1 - 1e-12) cuts[j].Add((t, s <= 1e-12 ? a0 : s >= 1 - 1e-12 ? a1 : p));
                 }
             }
-            // walk the raw polyline, cutting at the intersections
-            var pieces = new List<List<(double u, double v, double w)>>();
-            var cur = new List<(double u, double v, double w)> { raw[0] };
+            // fragments in the order of the raw offset
+            var frags = new List<((double u, double v, double w) a, (double u, double v, double w) b)>();
             for (int i = 0; i < segs; i++)
             {
-                cuts[i].Sort((x, y) => x.s.CompareTo(y.s));
-                foreach (var (_, p) in cuts[i]) { cur.Add(p); pieces.Add(cur); cur = new List<(double u, double v, double w)> { p }; }
-                cur.Add(raw[(i + 1) % n]);
-            }
-            if (closed && pieces.Count > 0) { cur.AddRange(pieces[0].Skip(1)); pieces[0] = cur; }
-            else pieces.Add(cur);
-            // keep the pieces whose middle lies at the offset distance (not nearer) from the source
-            double keep = dist - Math.Max(tol, 1e-7 * dist);
-            var kept = pieces.Where(pc => DistanceToSource(MidPoint(pc)) >= keep).ToList();
-            // chain pieces whose ends meet
-            var chains = new List<List<(double u, double v, double w)>>();
-            while (kept.Count > 0)
-            {
-                var chain = new List<(double u, double v, double w)>(kept[0]); kept.RemoveAt(0);
-                bool grown = true;
-                while (grown)
+                var prev = raw[i];
+                foreach (var (_, p) in cuts[i].OrderBy(c => c.s))
                 {
-                    grown = false;
-                    if (Near(chain[0], chain[^1]) && chain.Count > 2) break;
-                    for (int i = 0; i < kept.Count; i++)
-                        if (Near(kept[i][0], chain[^1])) { chain.AddRange(kept[i].Skip(1)); kept.RemoveAt(i); grown = true; break; }
+                    if (Near(prev, p)) continue;
+                    frags.Add((prev, p)); prev = p;
                 }
-                chains.Add(chain);
+                var end = raw[(i + 1) % n];
+                if (!Near(prev, end)) frags.Add((prev, end));
             }
+            double keep = dist - Math.Max(tol, 1e-7 * dist);
+            var kept = new List<((double u, double v, double w) a, (double u, double v, double w) b)>();
+            var drop = new bool[frags.Count];
+            for (int i = 0; i < frags.Count; i++)
+            {
+                if (drop[i]) continue;
+                for (int j = i + 1; j < frags.Count; j++)
+                {
+                    if (drop[j]) continue;
+                    if (Near(frags[i].a, frags[j].a) && Near(frags[i].b, frags[j].b)) drop[j] = true;
+                    else if (Near(frags[i].a, frags[j].b) && Near(frags[i].b, frags[j].a)) { drop[i] = drop[j] = true; break; }
+                }
+                if (drop[i]) continue;
+                var f = frags[i];
+                if (DistanceToSource((0.5 * (f.a.u + f.b.u), 0.5 * (f.a.v + f.b.v))) >= keep) kept.Add(f);
+            }
+            // chain: open pieces from their free starts, then loops
+            var used = new bool[kept.Count];
+            var chains = new List<List<(double u, double v, double w)>>();
+            for (int pass = 0; pass < 2; pass++)
+                for (int i = 0; i < kept.Count; i++)
+                {
+                    if (used[i]) continue;
+                    if (pass == 0 && Enumerable.Range(0, kept.Count).Any(k => !used[k] && k != i && Near(kept[k].b, kept[i].a))) continue;
+                    used[i] = true;
+                    var chain = new List<(double u, double v, double w)> { kept[i].a, kept[i].b };
+                    int cur = i;
+                    while (!(chain.Count > 2 && Near(chain[0], chain[^1])))
+                    {
+                        int next = -1;
+                        for (int k = 1; k <= kept.Count && next < 0; k++)
+                        {
+                            int c = (cur + k) % kept.Count;
+                            if (!used[c] && Near(kept[c].a, chain[^1])) next = c;
+                        }
+                        if (next < 0) break;
+                        used[next] = true; chain.Add(kept[next].b); cur = next;
+                    }
+                    chains.Add(chain);
+                }
             return chains;
 
-            bool Near((double u, double v, double w) a, (double u, double v, double w) b) => Math.Abs(a.u - b.u) + Math.Abs(a.v - b.v) <= 1e-9 * (1 + Math.Abs(a.u) + Math.Abs(a.v));
+            bool Near((double u, double v, double w) a, (double u, double v, double w) b) => Math.Abs(a.u - b.u) + Math.Abs(a.v - b.v) <= tiny;
 
-            (double u, double v) MidPoint(List<(double u, double v, double w)> pl)
+            void AddEndCut(int seg, (double u, double v, double w) a, (double u, double v, double w) b, (double u, double v, double w) p)
             {
-                double total = 0;
-                for (int i = 1; i < pl.Count; i++) total += Math.Sqrt(Sq(pl[i].u - pl[i - 1].u) + Sq(pl[i].v - pl[i - 1].v));
-                double half = total / 2, acc = 0;
-                for (int i = 1; i < pl.Count; i++)
-                {
-                    double l = Math.Sqrt(Sq(pl[i].u - pl[i - 1].u) + Sq(pl[i].v - pl[i - 1].v));
-                    if (acc + l >= half && l > 0) { double s = (half - acc) / l; return (pl[i - 1].u + s * (pl[i].u - pl[i - 1].u), pl[i - 1].v + s * (pl[i].v - pl[i - 1].v)); }
-                    acc += l;
-                }
-                return (pl[0].u, pl[0].v);
+                double dx = b.u - a.u, dy = b.v - a.v, l2 = dx * dx + dy * dy;
+                double s = ((p.u - a.u) * dx + (p.v - a.v) * dy) / l2;
+                if (s <= 1e-12 || s >= 1 - 1e-12) return;
+                cuts[seg].Add((s, p));
             }
 
             double DistanceToSource((double u, double v) p)
@@ -425,11 +465,11 @@ namespace Rhino.Geometry
                     var a = src[i]; var b = src[(i + 1) % m];
                     double dx = b.u - a.u, dy = b.v - a.v, l2 = dx * dx + dy * dy;
                     double s = l2 > 0 ? Math.Clamp(((p.u - a.u) * dx + (p.v - a.v) * dy) / l2, 0, 1) : 0;
-                    best = Math.Min(best, Math.Sqrt(Sq(p.u - a.u - s * dx) + Sq(p.v - a.v - s * dy)));
+                    double ex = p.u - a.u - s * dx, ey = p.v - a.v - s * dy;
+                    best = Math.Min(best, Math.Sqrt(ex * ex + ey * ey));
                 }
                 return best;
             }
-            static double Sq(double x) => x * x;
         }
 
         // ---- corner fillets

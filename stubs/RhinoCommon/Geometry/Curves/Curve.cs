@@ -5,30 +5,70 @@ namespace Rhino.Geometry
 {
     public abstract partial class Curve
     {
-        // ---- Hooks. LineCurve, PolylineCurve, ArcCurve, NurbsCurve and PolyCurve override them. A curve that stands for
-        // another one (BrepEdge) overrides only ProxyCurve; every hook and member then works on that curve.
+        // ---- Hooks. LineCurve, PolylineCurve, ArcCurve, NurbsCurve and PolyCurve override them. A curve class of another
+        // part (BrepEdge) either overrides ProxyCurve (every hook and member then works on that curve) or overrides Domain and
+        // PointAt (the hooks then work from those: numeric derivatives, one span, polyline through samples).
         internal virtual Curve ProxyCurve => null;
-        Curve Proxy => ProxyCurve ?? throw new InvalidOperationException(GetType().Name + " has no curve geometry");
 
-        internal virtual Interval DomainCore { get => Proxy.DomainCore; set => Proxy.DomainCore = value; }
+        public virtual Interval Domain
+        {
+            get => ProxyCurve?.Domain ?? throw new InvalidOperationException(GetType().Name + " has no curve geometry");
+            set { var p = ProxyCurve; if (p != null) p.Domain = value; Changed(); }
+        }
+
+        public virtual Point3d PointAt(double t) => EvalCore(t, t >= Domain.T1 ? -1 : 1, out _);
+
         /// <summary>Point and first derivative at t; side -1 evaluates from below (at a kink: the incoming span), +1 from above.</summary>
-        internal virtual Point3d EvalCore(double t, int side, out Vector3d d1) => Proxy.EvalCore(t, side, out d1);
+        internal virtual Point3d EvalCore(double t, int side, out Vector3d d1)
+        {
+            if (ProxyCurve != null) return ProxyCurve.EvalCore(t, side, out d1);
+            var dom = Domain;
+            double h = 1e-6 * dom.Length, a = side < 0 ? t - h : t, b = side < 0 ? t : t + h;
+            var p = PointAt(t);
+            d1 = (PointAt(b) - PointAt(a)) / (b - a);
+            return p;
+        }
         /// <summary>Increasing parameters where the curve may be non-smooth (knots, vertices, segment joints), domain ends included.</summary>
-        internal virtual double[] BreaksCore() => Proxy.BreaksCore();
+        internal virtual double[] BreaksCore() => ProxyCurve?.BreaksCore() ?? new[] { Domain.T0, Domain.T1 };
         /// <summary>Length of [a, b] that lies inside one span.</summary>
         internal virtual double SpanLengthCore(double a, double b) => ProxyCurve != null ? ProxyCurve.SpanLengthCore(a, b) : CurveUtil.Integrate(t => Speed(t), a, b);
         /// <summary>Parameter in span [a, b] at length s from a.</summary>
         internal virtual double SpanParameterCore(double a, double b, double s) => ProxyCurve != null ? ProxyCurve.SpanParameterCore(a, b, s) : SolveSpanParameter(a, b, s);
-        internal virtual bool ReverseCore() => Proxy.ReverseCore();
+        internal virtual bool ReverseCore() => ProxyCurve?.ReverseCore() ?? false;
         /// <summary>The piece [t0, t1] (t0 &lt; t1, both inside the domain), same kind of curve, domain [t0, t1].</summary>
-        internal virtual Curve TrimCore(double t0, double t1) => Proxy.TrimCore(t0, t1);
-        internal virtual NurbsCurve ToNurbsCore() => Proxy.ToNurbsCore();
-        internal virtual bool TryGetPolylineCore(out Polyline polyline) => Proxy.TryGetPolylineCore(out polyline);
+        internal virtual Curve TrimCore(double t0, double t1) => ProxyCurve != null ? ProxyCurve.TrimCore(t0, t1) : ToNurbsCore()?.TrimCore(t0, t1);
+        /// <summary>Without a curve of its own: a degree-1 NURBS through a fine polyline of the curve.</summary>
+        internal virtual NurbsCurve ToNurbsCore()
+        {
+            if (ProxyCurve != null) return ProxyCurve.ToNurbsCore();
+            var pts = Tessellate(0, 0, out var ts);
+            var w = new double[pts.Count]; Array.Fill(w, 1.0);
+            var nc = new NurbsCurve(3, false, 2, pts.Count);
+            nc.SetRaw(pts.ToArray(), w, ts.ToArray());
+            return nc;
+        }
+        internal virtual bool TryGetPolylineCore(out Polyline polyline)
+        {
+            if (ProxyCurve != null) return ProxyCurve.TryGetPolylineCore(out polyline);
+            polyline = null;
+            var b = Breaks;
+            var pts = new List<Point3d> { PointAtStart };
+            for (int i = 0; i + 1 < b.Length; i++)
+            {
+                var p0 = EvalCore(b[i], 1, out _); var p1 = EvalCore(b[i + 1], -1, out _);
+                double tiny = CurveUtil.Tiny(new[] { p0, p1 });
+                for (int k = 1; k < 8; k++)
+                    if (CurveUtil.DistanceToSegment(EvalCore(b[i] + (b[i + 1] - b[i]) * k / 8, 1, out _), p0, p1, out _) > tiny) return false;
+                pts.Add(p1);
+            }
+            polyline = new Polyline(pts);
+            return true;
+        }
         internal virtual bool TryGetArcCore(out Arc arc, double tolerance) => ProxyCurve != null ? ProxyCurve.TryGetArcCore(out arc, tolerance) : FitArc(out arc, tolerance);
         internal virtual bool IsClosedCore => ProxyCurve?.IsClosedCore ?? GenericIsClosed();
         internal virtual bool ClosestPointCore(Point3d p, out double t) => ProxyCurve != null ? ProxyCurve.ClosestPointCore(p, out t) : GenericClosestPoint(p, out t);
-        internal virtual bool SetStartPointCore(Point3d p) => Proxy.SetStartPointCore(p);
-        internal virtual bool SetEndPointCore(Point3d p) => Proxy.SetEndPointCore(p);
+        internal virtual bool SetStartPointCore(Point3d p) => ProxyCurve?.SetStartPointCore(p) ?? false;
+        internal virtual bool SetEndPointCore(Point3d p) => ProxyCurve?.SetEndPointCore(p) ?? false;
         /// <summary>Pieces for DuplicateSegments: polylines give lines, polycurves their segments.</summary>
         internal virtual Curve[] SegmentsCore() => ProxyCurve != null ? ProxyCurve.SegmentsCore() : new[] { DuplicateCurve() };
         /// <summary>Appends points (and their parameters) of a polyline within chordTol and angleTol of the curve, start and end included.</summary>
@@ -40,8 +80,8 @@ namespace Rhino.Geometry
         /// <summary>Points whose span the curve lies in (vertices, control points, arc points) for planarity tests.</summary>
         internal virtual IList<Point3d> HullPointsCore() => ProxyCurve != null ? ProxyCurve.HullPointsCore() : Tessellate(0, 0);
 
-        protected override GeometryBase DuplicateShallowCore() => Proxy.DuplicateCurve();
-        protected override bool TransformCore(Transform xform) => Proxy.Transform(xform);
+        protected override GeometryBase DuplicateShallowCore() => ProxyCurve?.DuplicateCurve() ?? ToNurbsCore();
+        protected override bool TransformCore(Transform xform) => ProxyCurve?.Transform(xform) ?? false;
         protected override BoundingBox BoundingBoxCore() => GenericBoundingBox();
 
         // ---- cached data, cleared by every change of the geometry
@@ -51,18 +91,11 @@ namespace Rhino.Geometry
 
         public override ObjectType ObjectType => ObjectType.Curve;
 
-        public Interval Domain
-        {
-            get => DomainCore;
-            set { if (value.IsIncreasing) { DomainCore = value; Changed(); } }
-        }
-
         public int SpanCount => Breaks.Length - 1;
         public virtual int Dimension => 3;
 
         public Curve DuplicateCurve() => (Curve)Duplicate();
 
-        public Point3d PointAt(double t) => EvalCore(t, t >= Domain.T1 ? -1 : 1, out _);
         public Point3d PointAtStart => EvalCore(Domain.T0, 1, out _);
         public Point3d PointAtEnd => EvalCore(Domain.T1, -1, out _);
 

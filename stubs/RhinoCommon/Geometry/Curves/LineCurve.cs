@@ -20,7 +20,7 @@ namespace Rhino.Geometry
 
         public override bool IsValid => m_line.From.IsValid && m_line.To.IsValid && m_line.Length > RhinoMath.ZeroTolerance && m_t.IsIncreasing;
 
-        internal override Interval DomainCore { get => m_t; set => m_t = value; }
+        public override Interval Domain { get => m_t; set { if (value.IsIncreasing) { m_t = value; Changed(); } } }
 
         internal override Point3d EvalCore(double t, int side, out Vector3d d1)
         {

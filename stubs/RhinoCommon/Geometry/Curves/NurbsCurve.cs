@@ -187,19 +187,21 @@ namespace Rhino.Geometry
             return pt;
         }
 
-        internal override Interval DomainCore
+        public override Interval Domain
         {
             get => m_knot.Length > 0 ? new Interval(m_knot[Degree - 1], m_knot[m_cv.Length - 1]) : new Interval(0, 0);
             set
             {
-                var old = DomainCore;
+                var old = Domain;
+                if (!value.IsIncreasing || !old.IsIncreasing) return;
                 for (int i = 0; i < m_knot.Length; i++) m_knot[i] = value.T0 + (m_knot[i] - old.T0) * value.Length / old.Length;
+                Changed();
             }
         }
 
         internal override double[] BreaksCore()
         {
-            var d = DomainCore;
+            var d = Domain;
             var rc = new List<double> { d.T0 };
             foreach (var k in m_knot) if (k > rc[rc.Count - 1] && k < d.T1) rc.Add(k);
             rc.Add(d.T1);
@@ -220,7 +222,7 @@ namespace Rhino.Geometry
         /// <summary>Snaps t to an existing knot when it is within rounding of it.</summary>
         double Snap(double t)
         {
-            double eps = 1e-12 * (1 + Math.Abs(DomainCore.T0) + Math.Abs(DomainCore.T1));
+            double eps = 1e-12 * (1 + Math.Abs(Domain.T0) + Math.Abs(Domain.T1));
             foreach (var k in m_knot) if (Math.Abs(k - t) <= eps) return k;
             return t;
         }
@@ -279,7 +281,7 @@ namespace Rhino.Geometry
         /// <summary>Copy with full-multiplicity end knots (the end control points are then the end points).</summary>
         internal NurbsCurve Clamped()
         {
-            var d = DomainCore;
+            var d = Domain;
             return (NurbsCurve)TrimCore(d.T0, d.T1);
         }
 
@@ -343,19 +345,7 @@ namespace Rhino.Geometry
             polyline = null;
             if (m_cv.Length < 2) return false;
             if (Degree == 1) { polyline = new Polyline(m_cv); return true; }
-            // every span straight: vertices at the span ends
-            var b = Breaks;
-            var pts = new List<Point3d> { PointAtStart };
-            double tiny = CurveUtil.Tiny(m_cv);
-            for (int i = 0; i + 1 < b.Length; i++)
-            {
-                var p0 = EvalCore(b[i], 1, out _); var p1 = EvalCore(b[i + 1], -1, out _);
-                for (int k = 1; k < 8; k++)
-                    if (CurveUtil.DistanceToSegment(EvalCore(b[i] + (b[i + 1] - b[i]) * k / 8, 1, out _), p0, p1, out _) > tiny) return false;
-                pts.Add(p1);
-            }
-            polyline = new Polyline(pts);
-            return true;
+            return base.TryGetPolylineCore(out polyline);    // every span straight: vertices at the span ends
         }
 
         internal override bool TryGetArcCore(out Arc arc, double tolerance)

@@ -112,14 +112,16 @@ namespace Rhino.Geometry
             return m_t[i] + (s - d.T0) * (m_t[i + 1] - m_t[i]) / d.Length;
         }
 
-        internal override Interval DomainCore
+        public override Interval Domain
         {
             get => m_t.Count >= 2 ? new Interval(m_t[0], m_t[m_t.Count - 1]) : new Interval(0, 0);
             set
             {
-                var old = DomainCore;
+                var old = Domain;
+                if (!value.IsIncreasing || !old.IsIncreasing) return;
                 for (int i = 0; i < m_t.Count; i++) m_t[i] = value.T0 + (m_t[i] - old.T0) * value.Length / old.Length;
                 m_t[0] = value.T0; m_t[m_t.Count - 1] = value.T1;
+                Changed();
             }
         }
 
@@ -136,12 +138,14 @@ namespace Rhino.Geometry
         {
             var rc = new List<double>();
             for (int i = 0; i < m_segs.Count; i++)
-                foreach (var b in m_segs[i].Breaks)
+            {
+                var b = m_segs[i].Breaks;
+                for (int k = 0; k < b.Length; k++)
                 {
-                    double t = FromSegment(i, b);
+                    double t = k == 0 ? m_t[i] : k == b.Length - 1 ? m_t[i + 1] : FromSegment(i, b[k]);
                     if (rc.Count == 0 || t > rc[rc.Count - 1]) rc.Add(t);
                 }
-            if (rc.Count > 0) { rc[0] = m_t[0]; rc[rc.Count - 1] = m_t[m_t.Count - 1]; }
+            }
             return rc.ToArray();
         }
 

@@ -37,14 +37,16 @@ namespace Rhino.Geometry
             }
         }
 
-        internal override Interval DomainCore
+        public override Interval Domain
         {
             get => m_t.Count >= 2 ? new Interval(m_t[0], m_t[m_t.Count - 1]) : new Interval(0, 0);
             set
             {
-                var old = DomainCore;
+                var old = Domain;
+                if (!value.IsIncreasing || !old.IsIncreasing) return;
                 for (int i = 0; i < m_t.Count; i++) m_t[i] = value.ParameterAt(old.NormalizedParameterAt(m_t[i]));
                 if (m_t.Count >= 2) { m_t[0] = value.T0; m_t[m_t.Count - 1] = value.T1; }
+                Changed();
             }
         }
 
