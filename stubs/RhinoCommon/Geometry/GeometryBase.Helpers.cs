@@ -18,7 +18,7 @@ namespace Rhino.Geometry
         public BoundingBox GetBoundingBox(Plane plane, out Box worldBox)
         {
             var bb = GetBoundingBox(plane);
-            worldBox = bb.IsValid ? new Box(plane, new Interval(bb.Min.X, bb.Max.X), new Interval(bb.Min.Y, bb.Max.Y), new Interval(bb.Min.Z, bb.Max.Z)) : Box.Unset;
+            worldBox = bb.IsValid ? new Box(plane, new Interval(bb.Min.X, bb.Max.X), new Interval(bb.Min.Y, bb.Max.Y), new Interval(bb.Min.Z, bb.Max.Z)) : new Box(Plane.Unset, Interval.Unset, Interval.Unset, Interval.Unset);
             return bb;
         }
     }

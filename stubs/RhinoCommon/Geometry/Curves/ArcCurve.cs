@@ -162,6 +162,23 @@ namespace Rhino.Geometry
             return true;
         }
 
-        protected override BoundingBox BoundingBoxCore() => m_arc.BoundingBox();
+        /// <summary>Exact: the ends plus, per axis, the two angles where the circle's coordinate turns, when they lie on the arc.</summary>
+        protected override BoundingBox BoundingBoxCore()
+        {
+            var bb = new BoundingBox(new[] { PointAtStart, PointAtEnd });
+            var pl = m_arc.Plane; var ad = m_arc.AngleDomain;
+            double[] xs = { pl.XAxis.X, pl.XAxis.Y, pl.XAxis.Z }, ys = { pl.YAxis.X, pl.YAxis.Y, pl.YAxis.Z };
+            for (int axis = 0; axis < 3; axis++)
+            {
+                double a = Math.Atan2(ys[axis], xs[axis]);
+                for (int k = 0; k < 2; k++, a += Math.PI)
+                {
+                    double rel = a - ad.T0;
+                    rel -= 2 * Math.PI * Math.Floor(rel / (2 * Math.PI));
+                    if (rel <= ad.Length) bb.Union(m_arc.PointAt(ad.T0 + rel));
+                }
+            }
+            return bb;
+        }
     }
 }

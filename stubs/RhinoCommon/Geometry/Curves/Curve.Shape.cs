@@ -57,7 +57,7 @@ namespace Rhino.Geometry
         public bool TryGetCircle(out Circle circle, double tolerance)
         {
             circle = Circle.Unset;
-            if (!IsClosed || !TryGetArc(out var arc, tolerance) || !arc.IsCircle) return false;
+            if (!IsClosed || !TryGetArc(out var arc, tolerance) || Math.Abs(arc.Angle) < 2 * Math.PI - 1e-9) return false;
             circle = new Circle(arc.Plane, arc.Radius);
             return true;
         }

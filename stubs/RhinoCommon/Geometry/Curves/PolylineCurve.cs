@@ -44,7 +44,7 @@ namespace Rhino.Geometry
             {
                 var old = Domain;
                 if (!value.IsIncreasing || !old.IsIncreasing) return;
-                for (int i = 0; i < m_t.Count; i++) m_t[i] = value.ParameterAt(old.NormalizedParameterAt(m_t[i]));
+                for (int i = 0; i < m_t.Count; i++) m_t[i] = value.T0 + (m_t[i] - old.T0) * value.Length / old.Length;
                 if (m_t.Count >= 2) { m_t[0] = value.T0; m_t[m_t.Count - 1] = value.T1; }
                 Changed();
             }
