@@ -6,18 +6,15 @@ namespace Rhino.Geometry
         Arc m_arc;
         Interval m_t;
 
-        public ArcCurve() : this(new Arc(new Circle(Plane.WorldXY, 1.0), 2 * Math.PI)) { }
         public ArcCurve(Arc arc) : this(arc, 0.0, arc.Length > 0 ? arc.Length : 1.0) { }
-        public ArcCurve(Arc arc, double t0, double t1) { m_arc = arc; m_t = new Interval(t0, t1); }
+        internal ArcCurve(Arc arc, double t0, double t1) { m_arc = arc; m_t = new Interval(t0, t1); }
         public ArcCurve(Circle circle) : this(new Arc(circle, 2 * Math.PI)) { }
-        public ArcCurve(Circle circle, double t0, double t1) : this(new Arc(circle, 2 * Math.PI), t0, t1) { }
-        public ArcCurve(ArcCurve other) { m_arc = other.m_arc; m_t = other.m_t; }
+        internal ArcCurve(ArcCurve other) { m_arc = other.m_arc; m_t = other.m_t; }
 
         public Arc Arc => m_arc;
-        public double Radius => m_arc.Radius;
-        public double AngleRadians => m_arc.Angle;
-        public double AngleDegrees => RhinoMath.ToDegrees(m_arc.Angle);
-        public bool IsCompleteCircle => Math.Abs(Math.Abs(m_arc.Angle) - 2 * Math.PI) <= RhinoMath.ZeroTolerance;
+        internal double Radius => m_arc.Radius;
+        internal double AngleRadians => m_arc.Angle;
+        internal bool IsCompleteCircle => Math.Abs(Math.Abs(m_arc.Angle) - 2 * Math.PI) <= RhinoMath.ZeroTolerance;
 
         public override bool IsValid => m_arc.IsValid && m_t.IsIncreasing;
 

@@ -50,10 +50,8 @@ namespace Rhino.Geometry
 
         public bool TryGetPolyline(out Polyline polyline) => TryGetPolylineCore(out polyline);
 
-        public bool TryGetArc(out Arc arc) => TryGetArc(out arc, RhinoMath.ZeroTolerance);
         public bool TryGetArc(out Arc arc, double tolerance) => TryGetArcCore(out arc, ZeroTol(tolerance));
 
-        public bool TryGetCircle(out Circle circle) => TryGetCircle(out circle, RhinoMath.ZeroTolerance);
         public bool TryGetCircle(out Circle circle, double tolerance)
         {
             circle = Circle.Unset;

@@ -92,7 +92,6 @@ namespace Rhino.Geometry
         public override ObjectType ObjectType => ObjectType.Curve;
 
         public int SpanCount => Breaks.Length - 1;
-        public virtual int Dimension => 3;
 
         public Curve DuplicateCurve() => (Curve)Duplicate();
 
@@ -137,8 +136,8 @@ namespace Rhino.Geometry
             return rc;
         }
 
-        public bool SetStartPoint(Point3d point) { bool rc = SetStartPointCore(point); Changed(); return rc; }
-        public bool SetEndPoint(Point3d point) { bool rc = SetEndPointCore(point); Changed(); return rc; }
+        internal bool SetStartPoint(Point3d point) { bool rc = SetStartPointCore(point); Changed(); return rc; }
+        internal bool SetEndPoint(Point3d point) { bool rc = SetEndPointCore(point); Changed(); return rc; }
 
         public NurbsCurve ToNurbsCurve() => ToNurbsCore();
 
@@ -208,20 +207,13 @@ namespace Rhino.Geometry
             return true;
         }
 
-        public bool NormalizedLengthParameter(double s, out double t) => LengthParameter(s * GetLength(), out t);
+        internal bool NormalizedLengthParameter(double s, out double t) => LengthParameter(s * GetLength(), out t);
 
-        public Point3d PointAtLength(double length) => LengthParameter(length, out var t) ? PointAt(t) : Point3d.Unset;
         public Point3d PointAtNormalizedLength(double length) => NormalizedLengthParameter(length, out var t) ? PointAt(t) : Point3d.Unset;
 
         // ---- closest point
 
         public bool ClosestPoint(Point3d testPoint, out double t) => ClosestPointCore(testPoint, out t);
-        public bool ClosestPoint(Point3d testPoint, out double t, double maximumDistance)
-        {
-            if (!ClosestPointCore(testPoint, out t)) return false;
-            return maximumDistance <= 0 || PointAt(t).DistanceTo(testPoint) <= maximumDistance;
-        }
-
         /// <summary>Sampling per span, then golden-section refinement around the best sample of each span.</summary>
         bool GenericClosestPoint(Point3d p, out double t)
         {

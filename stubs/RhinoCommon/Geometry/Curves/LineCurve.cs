@@ -6,11 +6,10 @@ namespace Rhino.Geometry
         Line m_line;
         Interval m_t;
 
-        public LineCurve() : this(new Line(Point3d.Origin, new Point3d(1, 0, 0))) { }
         public LineCurve(Line line) : this(line, 0.0, line.Length > RhinoMath.ZeroTolerance ? line.Length : 1.0) { }
         public LineCurve(Point3d from, Point3d to) : this(new Line(from, to)) { }
-        public LineCurve(Line line, double t0, double t1) { m_line = line; m_t = new Interval(t0, t1); }
-        public LineCurve(LineCurve other) { m_line = other.m_line; m_t = other.m_t; }
+        internal LineCurve(Line line, double t0, double t1) { m_line = line; m_t = new Interval(t0, t1); }
+        internal LineCurve(LineCurve other) { m_line = other.m_line; m_t = other.m_t; }
 
         public Line Line
         {

@@ -9,15 +9,10 @@ namespace Rhino.Geometry
     {
         Point3d m_pt;
         double m_w;
-        public ControlPoint(Point3d pt) { m_pt = pt; m_w = 1.0; }
         public ControlPoint(Point3d pt, double weight) { m_pt = pt; m_w = weight; }
-        public ControlPoint(double x, double y, double z) : this(new Point3d(x, y, z)) { }
         public ControlPoint(double x, double y, double z, double weight) : this(new Point3d(x, y, z), weight) { }
         public Point3d Location { get => m_pt; set => m_pt = value; }
         public double Weight { get => m_w; set => m_w = value; }
-        public double X { get => m_pt.X; set => m_pt.X = value; }
-        public double Y { get => m_pt.Y; set => m_pt.Y = value; }
-        public double Z { get => m_pt.Z; set => m_pt.Z = value; }
         public override string ToString() => m_pt + "," + m_w.ToString(System.Globalization.CultureInfo.InvariantCulture);
     }
 
@@ -31,7 +26,6 @@ namespace Rhino.Geometry
         NurbsCurvePointList m_points;
         NurbsCurveKnotList m_knots;
 
-        public NurbsCurve(int degree, int pointCount) : this(3, false, degree + 1, pointCount) { }
 
         /// <summary>Knots start at zero, as Rhino leaves them unset: set Knots before use.</summary>
         public NurbsCurve(int dimension, bool rational, int order, int pointCount)
@@ -42,7 +36,7 @@ namespace Rhino.Geometry
             m_knot = new double[Math.Max(0, m_cv.Length + m_order - 2)];
         }
 
-        public NurbsCurve(NurbsCurve other)
+        internal NurbsCurve(NurbsCurve other)
         {
             m_dim = other.m_dim; m_order = other.m_order; m_rational = other.m_rational;
             m_cv = (Point3d[])other.m_cv.Clone(); m_w = (double[])other.m_w.Clone(); m_knot = (double[])other.m_knot.Clone();
@@ -59,10 +53,8 @@ namespace Rhino.Geometry
         internal double[] RawWeights => m_w;
         internal double[] RawKnots => m_knot;
 
-        public int Order => m_order;
+        internal int Order => m_order;
         public int Degree => m_order - 1;
-        public bool IsRational => m_rational;
-        public override int Dimension => m_dim;
         public NurbsCurvePointList Points => m_points ??= new NurbsCurvePointList(this);
         public NurbsCurveKnotList Knots => m_knots ??= new NurbsCurveKnotList(this);
 
@@ -407,21 +399,11 @@ namespace Rhino.Geometry.Collections
 
         public int Count => m_owner.RawPoints.Length;
 
-        public ControlPoint this[int index]
-        {
-            get => new ControlPoint(m_owner.RawPoints[index], m_owner.RawWeights[index]);
-            set => m_owner.SetControlPoint(index, value.Location, value.Weight);
-        }
+        public ControlPoint this[int index] => new ControlPoint(m_owner.RawPoints[index], m_owner.RawWeights[index]);
 
         public bool SetPoint(int index, Point3d point) { m_owner.SetControlPoint(index, point, m_owner.RawWeights[index]); return true; }
         /// <summary>Euclidean point and weight (the homogeneous point is (x*w, y*w, z*w, w)).</summary>
         public bool SetPoint(int index, Point3d point, double weight) { m_owner.SetControlPoint(index, point, weight); return true; }
-        public bool SetPoint(int index, double x, double y, double z) => SetPoint(index, new Point3d(x, y, z));
-        public bool SetPoint(int index, double x, double y, double z, double weight) => SetPoint(index, new Point3d(x, y, z), weight);
-        public bool GetPoint(int index, out Point3d point) { point = m_owner.RawPoints[index]; return true; }
-        public double GetWeight(int index) => m_owner.RawWeights[index];
-        public bool SetWeight(int index, double weight) { m_owner.SetControlPoint(index, m_owner.RawPoints[index], weight); return true; }
-        public Polyline ControlPolygon() => new Polyline(m_owner.RawPoints);
 
         public IEnumerator<ControlPoint> GetEnumerator() { for (int i = 0; i < Count; i++) yield return this[i]; }
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
@@ -438,13 +420,6 @@ namespace Rhino.Geometry.Collections
         {
             get => m_owner.RawKnots[index];
             set => m_owner.SetKnot(index, value);
-        }
-
-        public int KnotMultiplicity(int index)
-        {
-            var k = m_owner.RawKnots; int m = 0;
-            foreach (var v in k) if (v == k[index]) m++;
-            return m;
         }
 
         public IEnumerator<double> GetEnumerator() { for (int i = 0; i < Count; i++) yield return this[i]; }

@@ -8,7 +8,7 @@ namespace Rhino.Geometry
         readonly List<double> m_t = new List<double>();
 
         public PolyCurve() { }
-        public PolyCurve(PolyCurve other)
+        internal PolyCurve(PolyCurve other)
         {
             foreach (var s in other.m_segs) m_segs.Add(s.DuplicateCurve());
             m_t.AddRange(other.m_t);
@@ -16,16 +16,7 @@ namespace Rhino.Geometry
 
         public int SegmentCount => m_segs.Count;
         public Curve SegmentCurve(int index) => index >= 0 && index < m_segs.Count ? m_segs[index] : null;
-        public bool IsNested => m_segs.Exists(s => s is PolyCurve);
-        public bool HasGap
-        {
-            get
-            {
-                for (int i = 0; i + 1 < m_segs.Count; i++) if (!CurveUtil.Coincident(m_segs[i].PointAtEnd, m_segs[i + 1].PointAtStart)) return true;
-                return false;
-            }
-        }
-
+        internal bool IsNested => m_segs.Exists(s => s is PolyCurve);
         public PolyCurve DuplicatePolyCurve() => (PolyCurve)Duplicate();
 
         /// <summary>Appends a copy of the curve, moving its start onto the polycurve's end (or, failing that, the polycurve's
@@ -46,8 +37,6 @@ namespace Rhino.Geometry
             AppendSegment(curve.DuplicateCurve());
             return true;
         }
-        public bool Append(Line line) => Append(new LineCurve(line));
-        public bool Append(Arc arc) => Append(new ArcCurve(arc));
 
         /// <summary>Appends the curve itself as the next segment (no matching).</summary>
         internal void AppendSegment(Curve seg)

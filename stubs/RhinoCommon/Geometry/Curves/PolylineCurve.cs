@@ -6,13 +6,13 @@ namespace Rhino.Geometry
         List<Point3d> m_pts = new List<Point3d>();
         List<double> m_t = new List<double>();
 
-        public PolylineCurve() { }
+        internal PolylineCurve() { }
         public PolylineCurve(IEnumerable<Point3d> points)
         {
             if (points != null) m_pts.AddRange(points);
             for (int i = 0; i < m_pts.Count; i++) m_t.Add(i);
         }
-        public PolylineCurve(PolylineCurve other) { m_pts = new List<Point3d>(other.m_pts); m_t = new List<double>(other.m_t); }
+        internal PolylineCurve(PolylineCurve other) { m_pts = new List<Point3d>(other.m_pts); m_t = new List<double>(other.m_t); }
 
         internal static PolylineCurve FromPointsAndParameters(IList<Point3d> points, IList<double> parameters)
         {
@@ -23,7 +23,6 @@ namespace Rhino.Geometry
 
         public int PointCount => m_pts.Count;
         public Point3d Point(int index) => m_pts[index];
-        public void SetPoint(int index, Point3d point) { m_pts[index] = point; Changed(); }
         public Polyline ToPolyline() => new Polyline(m_pts);
 
         public override bool IsValid
