@@ -200,7 +200,7 @@ namespace Rhino.Geometry
             return s >= 0 && s <= 1 && t >= 0 && t <= 1;
         }
 
-        sealed class Frag { public Pt A, B; public bool Used; }
+        sealed class Frag { public Pt A, B; public bool Used, Optional; }
 
         public static List<List<Pt>> Boolean(List<List<Pt>> ra, List<List<Pt>> rb, Op op, double eps)
         {
@@ -242,14 +242,15 @@ namespace Rhino.Geometry
                         if (f0.DistanceTo(f1) <= 1e-15) continue;
                         var m = new Pt(0.5 * (f0.X + f1.X), 0.5 * (f0.Y + f1.Y));
                         int where = Classify(m, f0, f1, other, eps);   // 0 outside, 1 inside, 2 shared same way, 3 shared opposite
-                        bool keep, flip = false;
+                        // a stretch shared by both boundaries is taken from A; B's copy only fills gaps that tolerance leaves
+                        bool keep, flip = false, optional = false;
                         switch (op)
                         {
-                            case Op.Union: keep = where == 0 || (isA && where == 2); break;
-                            case Op.Intersection: keep = where == 1 || (isA && where == 2); break;
-                            default: keep = isA ? where == 0 || where == 3 : where == 1; flip = !isA; break;
+                            case Op.Union: keep = where == 0 || where == 2; optional = !isA && where == 2; break;
+                            case Op.Intersection: keep = where == 1 || where == 2; optional = !isA && where == 2; break;
+                            default: keep = isA ? where == 0 || where == 3 : where == 1 || where == 3; optional = !isA && where == 3; flip = !isA; break;
                         }
-                        if (keep) frags.Add(flip ? new Frag { A = f1, B = f0 } : new Frag { A = f0, B = f1 });
+                        if (keep) frags.Add(flip ? new Frag { A = f1, B = f0, Optional = optional } : new Frag { A = f0, B = f1, Optional = optional });
                     }
                 }
             }
@@ -269,20 +270,20 @@ namespace Rhino.Geometry
             }
         }
 
+        /// <summary>2 or 3 when the fragment runs along the other boundary (both ends and middle within eps of it; 2 when in
+        /// the direction of the nearest edge there), else 1 inside, 0 outside.</summary>
         static int Classify(Pt m, Pt f0, Pt f1, List<List<Pt>> other, double eps)
         {
-            double fx = f1.X - f0.X, fy = f1.Y - f0.Y;
+            double best = double.MaxValue, ex = 0, ey = 0;
             foreach (var ring in other)
                 for (int i = 0; i < ring.Count; i++)
                 {
                     var a = ring[i]; var b = ring[(i + 1) % ring.Count];
-                    if (SegDistance(m, a, b) > eps) continue;
-                    double ex = b.X - a.X, ey = b.Y - a.Y;
-                    double lf = Math.Sqrt(fx * fx + fy * fy), le = Math.Sqrt(ex * ex + ey * ey);
-                    double cross = (fx * ey - fy * ex) / (lf * le);
-                    if (Math.Abs(cross) > 0.01) continue;                   // crossing, not running along
-                    return fx * ex + fy * ey > 0 ? 2 : 3;
+                    double d = SegDistance(m, a, b);
+                    if (d < best) { best = d; ex = b.X - a.X; ey = b.Y - a.Y; }
                 }
+            if (best <= eps && DistanceToBoundary(other, f0) <= eps && DistanceToBoundary(other, f1) <= eps)
+                return (f1.X - f0.X) * ex + (f1.Y - f0.Y) * ey > 0 ? 2 : 3;
             return Winding(other, m) != 0 ? 1 : 0;
         }
 
@@ -292,7 +293,7 @@ namespace Rhino.Geometry
             var rings = new List<List<Pt>>();
             foreach (var first in frags)
             {
-                if (first.Used) continue;
+                if (first.Used || first.Optional) continue;
                 first.Used = true;
                 var ring = new List<Pt> { first.A };
                 var cur = first;
@@ -302,17 +303,23 @@ namespace Rhino.Geometry
                     if (cur.B.DistanceTo(first.A) <= eps && ring.Count > 1) { closed = true; break; }
                     Frag next = null; double bestTurn = double.MaxValue;
                     double dx = cur.B.X - cur.A.X, dy = cur.B.Y - cur.A.Y;
-                    foreach (var f in frags)
-                    {
-                        if (f.Used || f.A.DistanceTo(cur.B) > eps) continue;
-                        double ex = f.B.X - f.A.X, ey = f.B.Y - f.A.Y;
-                        double turn = Math.Atan2(dx * ey - dy * ex, dx * ex + dy * ey);
-                        if (turn < bestTurn) { bestTurn = turn; next = f; }
-                    }
+                    for (int pass = 0; pass < 2 && next == null; pass++)
+                        foreach (var f in frags)
+                        {
+                            if (f.Used || f.Optional != (pass == 1) || f.A.DistanceTo(cur.B) > eps) continue;
+                            double ex = f.B.X - f.A.X, ey = f.B.Y - f.A.Y;
+                            double turn = Math.Atan2(dx * ey - dy * ex, dx * ex + dy * ey);
+                            if (turn < bestTurn) { bestTurn = turn; next = f; }
+                        }
                     if (next == null)
                     {
-                        if (cur.B.DistanceTo(first.A) <= eps) closed = true;
-                        break;
+                        // tolerance slivers can leave a small gap: bridge to the nearest free start close by
+                        double bd = 10 * eps;
+                        foreach (var f in frags)
+                            if (!f.Used && f.A.DistanceTo(cur.B) < bd) { bd = f.A.DistanceTo(cur.B); next = f; }
+                        if (cur.B.DistanceTo(first.A) < bd && ring.Count > 1) { closed = true; break; }
+                        if (next == null) break;
+                        ring.Add(cur.B);
                     }
                     next.Used = true;
                     ring.Add(next.A);
