@@ -31,7 +31,7 @@ namespace Rhino.Geometry
 
         /// <summary>Plane and boundary loops (outer first) of each planar face.</summary>
         static IEnumerable<(Plane plane, List<List<Point3d>> loops)> PlanarFaces(Brep brep, double tol)
-            => throw new NotImplementedException("needs Brep.Faces, BrepFace.TryGetPlane(out Plane, double), BrepFace.OuterLoop, inner loops, BrepLoop.To3dCurve()");
+            => throw new NotImplementedException("needs surfaces in main: Brep.Faces, BrepFace.TryGetPlane(out Plane, double), BrepFace.OuterLoop, BrepFace.FaceIndex, Brep.Loops, BrepLoop.LoopType/Face/To3dCurve(), BrepLoopType");
 
         /// <summary>Pieces of the polyline (lying in the plane) inside the region of the rings.</summary>
         static List<List<Point3d>> ClipToRegion(List<Point3d> pts, Plane plane, List<List<Region2d.Pt>> rings, double tol)

@@ -22,10 +22,10 @@ namespace Rhino.Geometry
         internal virtual Point3d EvalCore(double t, int side, out Vector3d d1)
         {
             if (ProxyCurve != null) return ProxyCurve.EvalCore(t, side, out d1);
-            var dom = Domain;
-            double h = 1e-6 * dom.Length, a = side < 0 ? t - h : t, b = side < 0 ? t : t + h;
+            // one-sided second-order difference on the side asked for
+            double h = (side < 0 ? -1e-5 : 1e-5) * Domain.Length;
             var p = PointAt(t);
-            d1 = (PointAt(b) - PointAt(a)) / (b - a);
+            d1 = (-3 * (Vector3d)p + 4 * (Vector3d)PointAt(t + h) - (Vector3d)PointAt(t + 2 * h)) / (2 * h);
             return p;
         }
         /// <summary>Increasing parameters where the curve may be non-smooth (knots, vertices, segment joints), domain ends included.</summary>

@@ -51,10 +51,10 @@ namespace Rhino.Geometry.Intersect
             return true;
         }
 
-        sealed class Poly
+        sealed class CurvePoly
         {
             public List<Point3d> P; public List<double> T; public Curve C; public bool Exact;
-            public Poly(Curve c, double tol)
+            public CurvePoly(Curve c, double tol)
             {
                 C = c;
                 Exact = c.TryGetPolyline(out _);
@@ -67,7 +67,7 @@ namespace Rhino.Geometry.Intersect
         {
             if (curveA == null || curveB == null) return null;
             double tol = Math.Max(tolerance, RhinoMath.ZeroTolerance);
-            var a = new Poly(curveA, tol); var b = new Poly(curveB, tol);
+            var a = new CurvePoly(curveA, tol); var b = new CurvePoly(curveB, tol);
             var points = new List<(double ta, double tb)>();
             var overlaps = new List<(double a0, double a1, double b0, double b1)>();
             for (int i = 0; i + 1 < a.P.Count; i++)
@@ -77,10 +77,10 @@ namespace Rhino.Geometry.Intersect
                 for (int j = 0; j + 1 < b.P.Count; j++)
                 {
                     Point3d q0 = b.P[j], q1 = b.P[j + 1];
-                    if (!Overlaps(boxA, q0, q1)) continue;
+                    if (!CrvBoxHit(boxA, q0, q1)) continue;
                     double d = CurveUtil.SegmentSegment(p0, p1, q0, q1, out double s, out double t);
                     if (d > tol) continue;
-                    if (Collinear(p0, p1, q0, q1, tol))
+                    if (CrvCollinear(p0, p1, q0, q1, tol))
                     {
                         // the shared stretch, in parameters of both segments
                         var dir = p1 - p0; double l2 = dir * dir;
@@ -97,7 +97,7 @@ namespace Rhino.Geometry.Intersect
                     points.Add((a.Param(i, s), b.Param(j, t)));
                 }
             }
-            return Collect(a, b, points, overlaps, tol);
+            return CrvCollect(a, b, points, overlaps, tol);
         }
 
         public static CurveIntersections CurveLine(Curve curve, Line line, double tolerance, double overlapTolerance)
@@ -119,7 +119,7 @@ namespace Rhino.Geometry.Intersect
         {
             if (curve == null) return null;
             double tol = Math.Max(tolerance, RhinoMath.ZeroTolerance);
-            var a = new Poly(curve, tol);
+            var a = new CurvePoly(curve, tol);
             bool closed = curve.IsClosed;
             int n = a.P.Count - 1;
             var along = new double[a.P.Count];
@@ -132,7 +132,7 @@ namespace Rhino.Geometry.Intersect
                 for (int j = i + 2; j < n; j++)
                 {
                     if (closed && i == 0 && j == n - 1) continue;
-                    if (!Overlaps(boxA, a.P[j], a.P[j + 1])) continue;
+                    if (!CrvBoxHit(boxA, a.P[j], a.P[j + 1])) continue;
                     double d = CurveUtil.SegmentSegment(a.P[i], a.P[i + 1], a.P[j], a.P[j + 1], out double s, out double t);
                     if (d > tol) continue;
                     double si = along[i] + s * (along[i + 1] - along[i]), sj = along[j] + t * (along[j + 1] - along[j]);
@@ -142,7 +142,7 @@ namespace Rhino.Geometry.Intersect
                     points.Add((a.Param(i, s), a.Param(j, t)));
                 }
             }
-            return Collect(a, a, points, new List<(double, double, double, double)>(), tol);
+            return CrvCollect(a, a, points, new List<(double, double, double, double)>(), tol);
         }
 
         /// <summary>Crossings of the plane (refined on the curve), touching points, and stretches lying in the plane.</summary>
@@ -150,7 +150,7 @@ namespace Rhino.Geometry.Intersect
         {
             if (curve == null || !plane.IsValid) return null;
             double tol = Math.Max(tolerance, RhinoMath.ZeroTolerance);
-            var a = new Poly(curve, tol);
+            var a = new CurvePoly(curve, tol);
             var nrm = plane.ZAxis; nrm.Unitize();
             double H(Point3d p) => (p - plane.Origin) * nrm;
             var h = a.P.ConvertAll(H);
@@ -201,18 +201,18 @@ namespace Rhino.Geometry.Intersect
             }
         }
 
-        static bool Overlaps(BoundingBox box, Point3d q0, Point3d q1)
+        static bool CrvBoxHit(BoundingBox box, Point3d q0, Point3d q1)
             => !(Math.Max(q0.X, q1.X) < box.Min.X || Math.Min(q0.X, q1.X) > box.Max.X || Math.Max(q0.Y, q1.Y) < box.Min.Y || Math.Min(q0.Y, q1.Y) > box.Max.Y
                  || Math.Max(q0.Z, q1.Z) < box.Min.Z || Math.Min(q0.Z, q1.Z) > box.Max.Z);
 
-        static bool Collinear(Point3d p0, Point3d p1, Point3d q0, Point3d q1, double tol)
+        static bool CrvCollinear(Point3d p0, Point3d p1, Point3d q0, Point3d q1, double tol)
         {
             double DistToLine(Point3d x, Point3d a, Point3d b) { var d = b - a; var r = x - a; return Vector3d.CrossProduct(d, r).Length / d.Length; }
             return p0.DistanceTo(p1) > 0 && q0.DistanceTo(q1) > 0 && DistToLine(q0, p0, p1) <= tol && DistToLine(q1, p0, p1) <= tol;
         }
 
         /// <summary>Merges touching overlap pieces, drops points inside overlaps and repeated points, refines points on curved curves.</summary>
-        static CurveIntersections Collect(Poly a, Poly b, List<(double ta, double tb)> points, List<(double a0, double a1, double b0, double b1)> overlaps, double tol)
+        static CurveIntersections CrvCollect(CurvePoly a, CurvePoly b, List<(double ta, double tb)> points, List<(double a0, double a1, double b0, double b1)> overlaps, double tol)
         {
             overlaps.Sort((x, y) => x.a0.CompareTo(y.a0));
             var merged = new List<(double a0, double a1, double b0, double b1)>();
@@ -235,7 +235,7 @@ namespace Rhino.Geometry.Intersect
             foreach (var (ta0, tb0) in points)
             {
                 double ta = ta0, tb = tb0;
-                if (!a.Exact || !b.Exact) Refine(a.C, b.C, ref ta, ref tb, tol);
+                if (!a.Exact || !b.Exact) CrvRefine(a.C, b.C, ref ta, ref tb, tol);
                 var pa = a.C.PointAt(ta);
                 bool dup = false;
                 foreach (var e in events)
@@ -253,7 +253,7 @@ namespace Rhino.Geometry.Intersect
         }
 
         /// <summary>Gauss-Newton on A(ta) - B(tb) from the polyline estimate; kept only when it converges closer.</summary>
-        static void Refine(Curve ca, Curve cb, ref double ta, ref double tb, double tol)
+        static void CrvRefine(Curve ca, Curve cb, ref double ta, ref double tb, double tol)
         {
             double x = ta, y = tb;
             var da = ca.Domain; var db = cb.Domain;

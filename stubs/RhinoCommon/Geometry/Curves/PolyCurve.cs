@@ -287,10 +287,16 @@ namespace Rhino.Geometry
 
         protected override GeometryBase DuplicateShallowCore() => new PolyCurve(this);
 
+        /// <summary>Segments that cannot take the transform as they are (arcs under non-uniform scales) become NURBS.</summary>
         protected override bool TransformCore(Transform xform)
         {
             bool ok = true;
-            foreach (var s in m_segs) ok &= s.Transform(xform);
+            for (int i = 0; i < m_segs.Count; i++)
+            {
+                if (m_segs[i].Transform(xform)) continue;
+                var n = m_segs[i].ToNurbsCurve();
+                if (n != null && n.Transform(xform)) m_segs[i] = n; else ok = false;
+            }
             Changed();
             return ok;
         }
