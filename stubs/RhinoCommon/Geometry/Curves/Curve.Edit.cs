@@ -159,8 +159,10 @@ namespace Rhino.Geometry
             var tan = atStart ? -c.TangentAtStart : c.TangentAtEnd;
             var line = atStart ? new LineCurve(p + tan * len, p) : new LineCurve(p, p + tan * len);
             var poly = new PolyCurve();
-            if (atStart) { poly.AppendSegment(line); poly.AppendSegment(c); }
-            else { poly.AppendSegment(c); poly.AppendSegment(line); }
+            var body = c is PolyCurve pcs ? pcs.Explode() : new[] { c };
+            if (atStart) poly.AppendSegment(line);
+            foreach (var s in body) poly.AppendSegment(s);
+            if (!atStart) poly.AppendSegment(line);
             return poly;
         }
 

@@ -129,7 +129,7 @@ namespace Rhino.Geometry
             return !CurveUtil.Coincident(a, b) && !CurveUtil.Coincident(a, c) && !CurveUtil.Coincident(p, b) && !CurveUtil.Coincident(p, c);
         }
 
-        public virtual bool Reverse()
+        public bool Reverse()
         {
             bool rc = ReverseCore();
             Changed();

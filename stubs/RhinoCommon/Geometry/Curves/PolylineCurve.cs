@@ -29,10 +29,11 @@ namespace Rhino.Geometry
         {
             get
             {
+                // as openNURBS: at least two points, no point repeated by the next, increasing parameters
                 if (m_pts.Count < 2 || m_t.Count != m_pts.Count) return false;
-                for (int i = 1; i < m_t.Count; i++) if (!(m_t[i] > m_t[i - 1])) return false;
-                for (int i = 1; i < m_pts.Count; i++) if (!CurveUtil.Coincident(m_pts[i], m_pts[0])) return m_pts.TrueForAll(p => p.IsValid);
-                return false;
+                for (int i = 1; i < m_t.Count; i++) if (!(m_t[i] > m_t[i - 1]) || m_pts[i] == m_pts[i - 1]) return false;
+                if (m_pts.Count < 4 && m_pts[0] == m_pts[m_pts.Count - 1]) return false;
+                return m_pts.TrueForAll(p => p.IsValid);
             }
         }
 
