@@ -347,6 +347,7 @@ namespace Rhino.Geometry
                 }
                 if (pts.Count >= 2) rc.Add(new PolylineCurve(pts));
             }
+            if (rc.Count > 1) rc.RemoveAll(c => c.GetLength() <= tol);      // crumbs left where the raw offset folds
             return rc.Count > 0 ? rc.ToArray() : null;
         }
 

@@ -86,7 +86,8 @@ namespace Rhino.Geometry
 
         // ---- cached data, cleared by every change of the geometry
         double[] m_breaks, m_cumLength;
-        internal void Changed() { m_breaks = null; m_cumLength = null; }
+        internal void Changed() { m_breaks = null; m_cumLength = null; OnChanged(); }
+        internal virtual void OnChanged() { }
         internal double[] Breaks => ProxyCurve != null ? ProxyCurve.Breaks : (m_breaks ??= BreaksCore());
 
         public override ObjectType ObjectType => ObjectType.Curve;
@@ -214,28 +215,32 @@ namespace Rhino.Geometry
         // ---- closest point
 
         public bool ClosestPoint(Point3d testPoint, out double t) => ClosestPointCore(testPoint, out t);
-        /// <summary>Sampling per span, then golden-section refinement around the best sample of each span.</summary>
+        /// <summary>Samples per span; the best few samples are refined (golden section, then Newton).</summary>
         bool GenericClosestPoint(Point3d p, out double t)
         {
             var b = Breaks;
-            t = b[0]; double best = double.MaxValue;
             const int n = 16;
+            var samples = new List<(double d, double u, double lo, double hi, int side)>();
             for (int i = 0; i + 1 < b.Length; i++)
             {
-                double a = b[i], h = (b[i + 1] - a) / n, bt = a, bd = double.MaxValue;
+                double a = b[i], h = (b[i + 1] - a) / n;
                 for (int k = 0; k <= n; k++)
                 {
                     double u = k == n ? b[i + 1] : a + k * h;
-                    double d = EvalCore(u, k == n ? -1 : 1, out _).DistanceToSquared(p);
-                    if (d < bd) { bd = d; bt = u; }
+                    int side = k == n ? -1 : 1;
+                    samples.Add((EvalCore(u, side, out _).DistanceToSquared(p), u, Math.Max(a, u - h), Math.Min(b[i + 1], u + h), side));
                 }
-                int side = bt >= b[i + 1] ? -1 : 1;
-                double lo = Math.Max(a, bt - h), hi = Math.Min(b[i + 1], bt + h);
-                double u2 = CurveUtil.Minimize(u => EvalCore(u, side, out _).DistanceToSquared(p), lo, hi);
-                u2 = NewtonFoot(p, u2, lo, hi, side);
-                double d2 = EvalCore(u2, side, out _).DistanceToSquared(p);
-                if (d2 > bd) { d2 = bd; u2 = bt; }
-                if (d2 < best) { best = d2; t = u2; }
+            }
+            samples.Sort((x, y) => x.d.CompareTo(y.d));
+            t = samples[0].u;
+            double best = samples[0].d;
+            for (int k = 0; k < Math.Min(4, samples.Count); k++)
+            {
+                var (_, u0, lo, hi, side) = samples[k];
+                double u = CurveUtil.Minimize(x => EvalCore(x, side, out _).DistanceToSquared(p), lo, hi, 40);
+                u = NewtonFoot(p, u, lo, hi, side);
+                double d = EvalCore(u, side, out _).DistanceToSquared(p);
+                if (d < best) { best = d; t = u; }
             }
             return true;
         }

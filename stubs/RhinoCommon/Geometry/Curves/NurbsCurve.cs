@@ -108,6 +108,8 @@ namespace Rhino.Geometry
             u[0] = m_knot[0]; Array.Copy(m_knot, 0, u, 1, m_knot.Length); u[^1] = m_knot[^1];
             return u;
         }
+        double[] m_full;
+        internal override void OnChanged() => m_full = null;
 
         /// <summary>Span index s (degree &lt;= s &lt;= count-1) of the full knot vector holding t, from the given side.</summary>
         static int FindSpan(double[] u, int p, int n, double t, int side)
@@ -129,31 +131,32 @@ namespace Rhino.Geometry
         }
 
         /// <summary>Basis functions and their first derivatives on span s (The NURBS Book, A2.3).</summary>
-        static void Basis(double[] u, int p, int s, double t, double[] N, double[] dN)
+        static void Basis(double[] u, int p, int s, double t, Span<double> N, Span<double> dN)
         {
-            var ndu = new double[p + 1, p + 1];
-            var left = new double[p + 1]; var right = new double[p + 1];
-            ndu[0, 0] = 1;
+            int w = p + 1;
+            Span<double> ndu = stackalloc double[w * w];
+            Span<double> left = stackalloc double[w]; Span<double> right = stackalloc double[w];
+            ndu[0] = 1;
             for (int j = 1; j <= p; j++)
             {
                 left[j] = t - u[s + 1 - j]; right[j] = u[s + j] - t;
                 double saved = 0;
                 for (int r = 0; r < j; r++)
                 {
-                    ndu[j, r] = right[r + 1] + left[j - r];
-                    double tmp = ndu[r, j - 1] / ndu[j, r];
-                    ndu[r, j] = saved + right[r + 1] * tmp;
+                    ndu[j * w + r] = right[r + 1] + left[j - r];
+                    double tmp = ndu[r * w + j - 1] / ndu[j * w + r];
+                    ndu[r * w + j] = saved + right[r + 1] * tmp;
                     saved = left[j - r] * tmp;
                 }
-                ndu[j, j] = saved;
+                ndu[j * w + j] = saved;
             }
-            for (int j = 0; j <= p; j++) N[j] = ndu[j, p];
+            for (int j = 0; j <= p; j++) N[j] = ndu[j * w + p];
             if (p == 0) { dN[0] = 0; return; }
             for (int r = 0; r <= p; r++)
             {
                 double d = 0;
-                if (r >= 1) d += ndu[r - 1, p - 1] / ndu[p, r - 1];
-                if (r <= p - 1) d -= ndu[r, p - 1] / ndu[p, r];
+                if (r >= 1) d += ndu[(r - 1) * w + p - 1] / ndu[p * w + r - 1];
+                if (r <= p - 1) d -= ndu[r * w + p - 1] / ndu[p * w + r];
                 dN[r] = p * d;
             }
         }
@@ -161,9 +164,9 @@ namespace Rhino.Geometry
         internal override Point3d EvalCore(double t, int side, out Vector3d d1)
         {
             int p = Degree, n = m_cv.Length;
-            var u = FullKnots();
+            var u = m_full ??= FullKnots();
             int s = FindSpan(u, p, n, t, side);
-            var N = new double[p + 1]; var dN = new double[p + 1];
+            Span<double> N = stackalloc double[p + 1]; Span<double> dN = stackalloc double[p + 1];
             Basis(u, p, s, t, N, dN);
             double ax = 0, ay = 0, az = 0, w = 0, dx = 0, dy = 0, dz = 0, dw = 0;
             for (int j = 0; j <= p; j++)
