@@ -30,8 +30,28 @@ namespace Rhino.Geometry
         }
 
         /// <summary>Plane and boundary loops (outer first) of each planar face.</summary>
+        // The brep members come with the surfaces part: once it is in main, drop this #if and keep the first body.
+#if SURFACES_IN_MAIN
+        static IEnumerable<(Plane plane, List<List<Point3d>> loops)> PlanarFaces(Brep brep, double tol)
+        {
+            foreach (var face in brep.Faces)
+            {
+                if (face == null || !face.TryGetPlane(out var plane, tol)) continue;
+                var outer = face.OuterLoop?.To3dCurve();
+                if (outer == null) continue;
+                var loops = new List<List<Point3d>> { outer.Tessellate(tol * 0.5, RhinoMath.ToRadians(2.0)) };
+                foreach (var loop in brep.Loops)
+                    if (loop.LoopType == BrepLoopType.Inner && loop.Face.FaceIndex == face.FaceIndex)
+                        loops.Add(loop.To3dCurve().Tessellate(tol * 0.5, RhinoMath.ToRadians(2.0)));
+                foreach (var l in loops)
+                    if (l.Count > 1 && CurveUtil.Coincident(l[0], l[l.Count - 1])) l.RemoveAt(l.Count - 1);
+                yield return (plane, loops);
+            }
+        }
+#else
         static IEnumerable<(Plane plane, List<List<Point3d>> loops)> PlanarFaces(Brep brep, double tol)
             => throw new NotImplementedException("needs surfaces in main: Brep.Faces, BrepFace.TryGetPlane(out Plane, double), BrepFace.OuterLoop, BrepFace.FaceIndex, Brep.Loops, BrepLoop.LoopType/Face/To3dCurve(), BrepLoopType");
+#endif
 
         /// <summary>Pieces of the polyline (lying in the plane) inside the region of the rings.</summary>
         static List<List<Point3d>> ClipToRegion(List<Point3d> pts, Plane plane, List<List<Region2d.Pt>> rings, double tol)
