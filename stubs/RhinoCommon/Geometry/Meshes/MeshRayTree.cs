@@ -1,0 +1,137 @@
+// Stand-in for RhinoCommon's mesh ray queries: a bounding-volume tree over the mesh triangles (not part of RhinoCommon).
+namespace Rhino.Geometry
+{
+    internal sealed class MeshRayTree
+    {
+        readonly Point3d[] _a, _b, _c; readonly int[] _face;
+        readonly List<(BoundingBox box, int left, int right, int start, int count)> _nodes = new List<(BoundingBox, int, int, int, int)>();
+        readonly int[] _order;
+        public readonly int VertexCount, FaceCount;
+
+        public MeshRayTree(Mesh m)
+        {
+            VertexCount = m.V.Count; FaceCount = m.F.Count;
+            var a = new List<Point3d>(); var b = new List<Point3d>(); var c = new List<Point3d>(); var f = new List<int>();
+            for (int i = 0; i < m.F.Count; i++)
+            {
+                var mf = m.F[i];
+                a.Add(m.V[mf.A]); b.Add(m.V[mf.B]); c.Add(m.V[mf.C]); f.Add(i);
+                if (mf.IsQuad) { a.Add(m.V[mf.A]); b.Add(m.V[mf.C]); c.Add(m.V[mf.D]); f.Add(i); }
+            }
+            _a = a.ToArray(); _b = b.ToArray(); _c = c.ToArray(); _face = f.ToArray();
+            _order = Enumerable.Range(0, _a.Length).ToArray();
+            if (_a.Length > 0) Build(0, _a.Length);
+        }
+
+        BoundingBox TriBox(int t) => new BoundingBox(new[] { _a[t], _b[t], _c[t] });
+
+        int Build(int start, int count)
+        {
+            var box = BoundingBox.Empty; var cb = BoundingBox.Empty;
+            for (int i = start; i < start + count; i++)
+            {
+                int t = _order[i];
+                box = BoundingBox.Union(box, TriBox(t));
+                cb = BoundingBox.Union(cb, Centre(t));
+            }
+            int id = _nodes.Count;
+            _nodes.Add((box, -1, -1, start, count));
+            if (count <= 4) return id;
+            var d = cb.Diagonal;
+            Func<Point3d, double> key = d.X >= d.Y && d.X >= d.Z ? p => p.X : d.Y >= d.Z ? p => p.Y : p => p.Z;
+            Array.Sort(_order, start, count, Comparer<int>.Create((x, y) => key(Centre(x)).CompareTo(key(Centre(y)))));
+            int half = count / 2;
+            int l = Build(start, half), r = Build(start + half, count - half);
+            _nodes[id] = (box, l, r, start, count);
+            return id;
+        }
+
+        Point3d Centre(int t) => new Point3d((_a[t].X + _b[t].X + _c[t].X) / 3, (_a[t].Y + _b[t].Y + _c[t].Y) / 3, (_a[t].Z + _b[t].Z + _c[t].Z) / 3);
+
+        static bool Slab(BoundingBox b, Point3d o, Vector3d d, double tmax)
+        {
+            double t0 = 0, t1 = tmax;
+            for (int k = 0; k < 3; k++)
+            {
+                double oo = k == 0 ? o.X : k == 1 ? o.Y : o.Z, dd = k == 0 ? d.X : k == 1 ? d.Y : d.Z;
+                double lo = k == 0 ? b.Min.X : k == 1 ? b.Min.Y : b.Min.Z, hi = k == 0 ? b.Max.X : k == 1 ? b.Max.Y : b.Max.Z;
+                double pad = 1e-9 * (Math.Abs(lo) + Math.Abs(hi) + 1);
+                lo -= pad; hi += pad;
+                if (Math.Abs(dd) < 1e-300) { if (oo < lo || oo > hi) return false; continue; }
+                double a = (lo - oo) / dd, c = (hi - oo) / dd;
+                if (a > c) (a, c) = (c, a);
+                t0 = Math.Max(t0, a); t1 = Math.Min(t1, c);
+                if (t0 > t1) return false;
+            }
+            return true;
+        }
+
+        /// <summary>Every hit with t ≥ 0 (parameter along the ray direction, two-sided).</summary>
+        public void AllHits(Point3d o, Vector3d d, List<(double t, int face)> hits)
+        {
+            if (_nodes.Count == 0) return;
+            var stack = new Stack<int>(); stack.Push(0);
+            while (stack.Count > 0)
+            {
+                var n = _nodes[stack.Pop()];
+                if (!Slab(n.box, o, d, double.MaxValue)) continue;
+                if (n.left < 0)
+                {
+                    for (int i = n.start; i < n.start + n.count; i++)
+                    {
+                        int t = _order[i];
+                        double h = Poly.RayTriangle(o, d, _a[t], _b[t], _c[t]);
+                        if (h >= 0) hits.Add((h, _face[t]));
+                    }
+                    continue;
+                }
+                stack.Push(n.left); stack.Push(n.right);
+            }
+        }
+
+        /// <summary>Nearest hit with t ≥ 0, or -1.</summary>
+        public double First(Point3d o, Vector3d d, out int face)
+        {
+            face = -1;
+            double best = double.MaxValue;
+            if (_nodes.Count == 0) return -1;
+            var stack = new Stack<int>(); stack.Push(0);
+            while (stack.Count > 0)
+            {
+                var n = _nodes[stack.Pop()];
+                if (!Slab(n.box, o, d, best)) continue;
+                if (n.left < 0)
+                {
+                    for (int i = n.start; i < n.start + n.count; i++)
+                    {
+                        int t = _order[i];
+                        double h = Poly.RayTriangle(o, d, _a[t], _b[t], _c[t]);
+                        if (h >= 0 && h < best) { best = h; face = _face[t]; }
+                    }
+                    continue;
+                }
+                stack.Push(n.left); stack.Push(n.right);
+            }
+            return face < 0 ? -1 : best;
+        }
+    }
+
+    public partial class Mesh
+    {
+        MeshRayTree _rayTree;
+        int _rayVersion = -1;
+        internal int Version;
+        internal void Touch() => Version++;
+
+        /// <summary>The triangle tree for ray queries, rebuilt when the mesh changed.</summary>
+        internal MeshRayTree RayTree
+        {
+            get
+            {
+                if (_rayTree == null || _rayVersion != Version || _rayTree.VertexCount != V.Count || _rayTree.FaceCount != F.Count)
+                { _rayTree = new MeshRayTree(this); _rayVersion = Version; }
+                return _rayTree;
+            }
+        }
+    }
+}
