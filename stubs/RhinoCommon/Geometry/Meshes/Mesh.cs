@@ -239,28 +239,22 @@ namespace Rhino.Geometry
         // ---------- closest point and evaluation ----------
         public MeshPoint ClosestMeshPoint(Point3d testPoint, double maximumDistance)
         {
-            int best = -1; double bestD = double.MaxValue; Point3d bestP = Point3d.Unset; double[] bestT = null;
-            for (int i = 0; i < F.Count; i++)
+            int fi = RayTree.Closest(testPoint, out var q, out double d, out int tri);
+            if (fi < 0) return null;
+            if (maximumDistance > 0 && d > maximumDistance) return null;
+            var f = F[fi];
+            var t = new double[4];
+            if (f.IsQuad && RayTree.IsSecondHalf(tri))
             {
-                var f = F[i];
-                var tris = f.IsQuad ? new[] { (f.A, f.B, f.C, 0), (f.A, f.C, f.D, 1) } : new[] { (f.A, f.B, f.C, 0) };
-                foreach (var (a, b, c, which) in tris)
-                {
-                    var q = Poly.ClosestPointOnTriangle(testPoint, V[a], V[b], V[c], out double wa, out double wb, out double wc);
-                    double d = q.DistanceTo(testPoint);
-                    if (d < bestD)
-                    {
-                        bestD = d; best = i; bestP = q;
-                        bestT = new double[4];
-                        if (which == 0) { bestT[0] = wa; bestT[1] = wb; bestT[2] = wc; }
-                        else { bestT[0] = wa; bestT[2] = wb; bestT[3] = wc; }
-                        if (!f.IsQuad) bestT[3] = 0;
-                    }
-                }
+                Poly.ClosestPointOnTriangle(testPoint, V[f.A], V[f.C], V[f.D], out double wa, out double wc, out double wd);
+                t[0] = wa; t[2] = wc; t[3] = wd;
             }
-            if (best < 0) return null;
-            if (maximumDistance > 0 && bestD > maximumDistance) return null;
-            return new MeshPoint(this, best, bestP, bestT);
+            else
+            {
+                Poly.ClosestPointOnTriangle(testPoint, V[f.A], V[f.B], V[f.C], out double wa, out double wb, out double wc);
+                t[0] = wa; t[1] = wb; t[2] = wc;
+            }
+            return new MeshPoint(this, fi, q, t);
         }
 
         public Point3d ClosestPoint(Point3d testPoint)

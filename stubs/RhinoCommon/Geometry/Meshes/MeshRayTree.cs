@@ -89,6 +89,45 @@ namespace Rhino.Geometry
             }
         }
 
+        static double BoxDistance(BoundingBox b, Point3d p)
+        {
+            double dx = Math.Max(0, Math.Max(b.Min.X - p.X, p.X - b.Max.X));
+            double dy = Math.Max(0, Math.Max(b.Min.Y - p.Y, p.Y - b.Max.Y));
+            double dz = Math.Max(0, Math.Max(b.Min.Z - p.Z, p.Z - b.Max.Z));
+            return Math.Sqrt(dx * dx + dy * dy + dz * dz);
+        }
+
+        /// <summary>Nearest point on the triangles: face index, the point and its barycentric weights in that triangle (corner order a, b, c of the face's first or second triangle).</summary>
+        public int Closest(Point3d p, out Point3d best, out double bestD, out int tri)
+        {
+            best = Point3d.Unset; bestD = double.MaxValue; tri = -1;
+            if (_nodes.Count == 0) return -1;
+            var stack = new Stack<int>(); stack.Push(0);
+            while (stack.Count > 0)
+            {
+                var n = _nodes[stack.Pop()];
+                if (BoxDistance(n.box, p) >= bestD) continue;
+                if (n.left < 0)
+                {
+                    for (int i = n.start; i < n.start + n.count; i++)
+                    {
+                        int t = _order[i];
+                        var q = Poly.ClosestPointOnTriangle(p, _a[t], _b[t], _c[t], out _, out _, out _);
+                        double d = q.DistanceTo(p);
+                        if (d < bestD) { bestD = d; best = q; tri = t; }
+                    }
+                    continue;
+                }
+                var l = _nodes[n.left]; var r = _nodes[n.right];
+                if (BoxDistance(l.box, p) < BoxDistance(r.box, p)) { stack.Push(n.right); stack.Push(n.left); }
+                else { stack.Push(n.left); stack.Push(n.right); }
+            }
+            return tri < 0 ? -1 : _face[tri];
+        }
+
+        /// <summary>Whether triangle t is the second half (A, C, D) of a quad.</summary>
+        public bool IsSecondHalf(int t) => t > 0 && _face[t - 1] == _face[t];
+
         /// <summary>Nearest hit with t ≥ 0, or -1.</summary>
         public double First(Point3d o, Vector3d d, out int face)
         {

@@ -75,13 +75,13 @@ namespace Rhino.Geometry
         {
             var w = new PointWelder(tol);
             foreach (var f in FaceList)
-                for (int li = 0; li < f.Loops.Count; li++)
+                for (int li = 0; li < f.Rings.Count; li++)
                 {
-                    var l = f.Loops[li];
+                    var l = f.Rings[li];
                     for (int i = 0; i < l.Count; i++) l[i] = w.Points[w.Add(l[i])];
-                    f.Loops[li] = Poly.OpenLoop(l, 0);
+                    f.Rings[li] = Poly.OpenLoop(l, 0);
                 }
-            FaceList.RemoveAll(f => f.Loops.Count == 0 || f.Loops[0].Count < 3);
+            FaceList.RemoveAll(f => f.Rings.Count == 0 || f.Rings[0].Count < 3);
         }
 
         /// <summary>Turns faces (OrientationIsReversed) so that neighbours walk each shared edge in opposite directions.</summary>
@@ -184,8 +184,8 @@ namespace Rhino.Geometry
             {
                 var na = a.EffectiveNormal; var nb = b.EffectiveNormal;
                 if (na * nb < cosTol) return false;
-                var pl = new Plane(a.Loops[0][0], na);
-                return b.Loops[0].All(p => Math.Abs(pl.DistanceTo(p)) <= tol);
+                var pl = new Plane(a.Rings[0][0], na);
+                return b.Rings[0].All(p => Math.Abs(pl.DistanceTo(p)) <= tol);
             }
             foreach (var uses in t.EdgeUses)
                 if (uses.Count == 2 && uses[0].face != uses[1].face && Coplanar(FaceList[uses[0].face], FaceList[uses[1].face]))
@@ -221,9 +221,9 @@ namespace Rhino.Geometry
             if (cutter == null) return new Brep[0];
             double eps = Poly.BoolEps(intersectionTolerance);
             var cutters = Poly.CutFacesOf(cutter);
-            var frags = Poly.CutFrags(Poly.BrepFrags(this), cutters, eps);
+            var frags = Poly.CutFrags(Poly.BrepFrags(this), cutters, eps, out _);
             var comps = Poly.FragComponents(frags, cutters, eps);
-            if (comps.Count < 2) return new Brep[0];
+            if (comps.Count <= Poly.FragComponents(frags, new List<Poly.CutFace>(), eps).Count) return new Brep[0];   // nothing was cut apart
             return comps.Select(c => Poly.BrepFromFrags(this, frags, c, eps * 10)).Where(b => b != null).ToArray();
         }
 

@@ -19,7 +19,7 @@ namespace Rhino.Geometry
             _topo = null;
             for (int i = 0; i < FaceList.Count; i++) { FaceList[i].Owner = this; FaceList[i].Index = i; }
         }
-        internal void AddFace(BrepFace f) { FaceList.Add(f); Changed(); }
+        internal void AddFace(BrepFace f) { f.Owner = this; f.Index = FaceList.Count; FaceList.Add(f); _topo = null; }
 
         public BrepFaceList Faces => new BrepFaceList(this);
         public BrepEdgeList Edges => new BrepEdgeList(this);
@@ -27,7 +27,7 @@ namespace Rhino.Geometry
         public BrepLoopList Loops => new BrepLoopList(this);
 
         public override ObjectType ObjectType => ObjectType.Brep;
-        public override bool IsValid => FaceList.Count > 0 && FaceList.All(f => f.Loops.Count > 0 && f.Loops[0].Count >= 3);
+        public override bool IsValid => FaceList.Count > 0 && FaceList.All(f => f.Rings.Count > 0 && f.Rings[0].Count >= 3);
 
         protected override GeometryBase DuplicateShallowCore() => DuplicateBrep();
         public Brep DuplicateBrep()
@@ -47,7 +47,7 @@ namespace Rhino.Geometry
 
         protected override BoundingBox BoundingBoxCore()
         {
-            var pts = FaceList.SelectMany(f => f.Loops.SelectMany(l => l)).ToList();
+            var pts = FaceList.SelectMany(f => f.Rings.SelectMany(l => l)).ToList();
             return pts.Count == 0 ? BoundingBox.Empty : new BoundingBox(pts);
         }
 
@@ -185,7 +185,7 @@ namespace Rhino.Geometry
             foreach (var f in b.FaceList)
             {
                 var fl = new List<List<int>>();
-                foreach (var loop in f.Loops)
+                foreach (var loop in f.Rings)
                 {
                     var l = new List<int>();
                     foreach (var p in loop) { int k = w.Add(p); if (l.Count == 0 || l[l.Count - 1] != k) l.Add(k); }
@@ -264,7 +264,7 @@ namespace Rhino.Geometry
             for (int e = 0; e < t.EdgeVerts.Count; e++) t.Edges.Add(new BrepEdge(b, e, t.Verts[t.EdgeVerts[e].a], t.Verts[t.EdgeVerts[e].b]));
             for (int v = 0; v < t.Verts.Count; v++) t.Vertices.Add(new BrepVertex(b, v, t.Verts[v]));
             for (int fi = 0; fi < b.FaceList.Count; fi++)
-                for (int li = 0; li < b.FaceList[fi].Loops.Count; li++) t.Loops.Add(new BrepLoop(b, fi, li, t.Loops.Count));
+                for (int li = 0; li < b.FaceList[fi].Rings.Count; li++) t.Loops.Add(new BrepLoop(b, fi, li, t.Loops.Count));
             return t;
         }
     }

@@ -25,40 +25,41 @@ namespace Rhino.Geometry
         internal int Index = -1;
         internal Plane Frame;      // the underlying plane surface; u,v are its coordinates
         internal bool Rev;         // OrientationIsReversed
-        internal List<List<Point3d>> Loops;   // [0] outer, counter-clockwise about EffectiveNormal; others holes, clockwise
+        internal List<List<Point3d>> Rings;   // [0] outer, counter-clockwise about EffectiveNormal; others holes, clockwise
 
         /// <summary>A face with the given loops whose outward normal is <paramref name="normal"/> (loops are re-oriented to suit).</summary>
         internal BrepFace(List<List<Point3d>> loops, Vector3d normal) : this(loops, normal, Plane.Unset) { }
         internal BrepFace(List<List<Point3d>> loops, Vector3d normal, Plane frame)
         {
             normal.Unitize();
-            Loops = new List<List<Point3d>>();
+            Rings = new List<List<Point3d>>();
             for (int i = 0; i < loops.Count; i++)
             {
                 var l = new List<Point3d>(loops[i]);
                 double a = Poly.SignedArea(l, normal);
                 if ((i == 0 && a < 0) || (i > 0 && a > 0)) l.Reverse();
-                Loops.Add(l);
+                Rings.Add(l);
             }
-            Frame = frame.IsValid && frame.ZAxis * normal > 0 ? frame : new Plane(Loops[0][0], normal);
+            Frame = frame.IsValid && frame.ZAxis * normal > 0 ? frame : new Plane(Rings[0][0], normal);
         }
         BrepFace() { }
 
         internal Vector3d EffectiveNormal => Rev ? -Frame.ZAxis : Frame.ZAxis;
-        internal BrepFace Copy() => new BrepFace { Frame = Frame, Rev = Rev, Loops = Loops.Select(l => new List<Point3d>(l)).ToList(), _renderMesh = _renderMesh?.DuplicateMesh() };
+        internal BrepFace Copy() => new BrepFace { Frame = Frame, Rev = Rev, Rings = Rings.Select(l => new List<Point3d>(l)).ToList(), _renderMesh = _renderMesh?.DuplicateMesh() };
         internal BrepFace WithLoops(List<List<Point3d>> loops) { var f = new BrepFace(loops, EffectiveNormal); f.Frame = Frame; f.Rev = Rev; return f; }
-        internal void ToggleReversed() { Rev = !Rev; foreach (var l in Loops) l.Reverse(); }
+        internal void ToggleReversed() { Rev = !Rev; foreach (var l in Rings) l.Reverse(); }
         internal void ReverseHard() { ToggleReversed(); Rev = !Rev; Frame = Poly.FlipPlane(Frame); }
 
         internal void ApplyTransform(Transform xform)
         {
-            foreach (var l in Loops) for (int i = 0; i < l.Count; i++) l[i] = xform * l[i];
+            foreach (var l in Rings) for (int i = 0; i < l.Count; i++) l[i] = xform * l[i];
+            _renderMesh?.Transform(xform);
             double det = xform.M00 * (xform.M11 * xform.M22 - xform.M12 * xform.M21) - xform.M01 * (xform.M10 * xform.M22 - xform.M12 * xform.M20) + xform.M02 * (xform.M10 * xform.M21 - xform.M11 * xform.M20);
-            if (det < 0) foreach (var l in Loops) l.Reverse();   // a mirror keeps the face facing out
+            if (det < 0) foreach (var l in Rings) l.Reverse();   // a mirror keeps the face facing out
             var o = xform * Frame.Origin;
             var fx = xform * (Frame.Origin + Frame.XAxis) - o; var fy = xform * (Frame.Origin + Frame.YAxis) - o;
             var pl = new Plane(o, fx, fy);
-            var n = Poly.UnitNormal(Loops[0]);                // outer loop is counter-clockwise about the effective normal
+            var n = Poly.UnitNormal(Rings[0]);                // outer loop is counter-clockwise about the effective normal
             if ((Rev ? -pl.ZAxis : pl.ZAxis) * n < 0) pl = Poly.FlipPlane(pl);
             Frame = pl;
         }
@@ -69,12 +70,12 @@ namespace Rhino.Geometry
             {
                 double a = 0;
                 var n = EffectiveNormal;
-                foreach (var l in Loops) a += Poly.SignedArea(l, n);
+                foreach (var l in Rings) a += Poly.SignedArea(l, n);
                 return Math.Abs(a);
             }
         }
 
-        internal List<(double x, double y)[]> Loops2 => Loops.Select(l => l.Select(p => Poly.To2(Frame, p)).ToArray()).ToList();
+        internal List<(double x, double y)[]> Loops2 => Rings.Select(l => l.Select(p => Poly.To2(Frame, p)).ToArray()).ToList();
 
         /// <summary>Nearest point of the trimmed face (inside it, or on its boundary).</summary>
         internal Point3d ClosestPointOnFace(Point3d p)
@@ -83,7 +84,7 @@ namespace Rhino.Geometry
             var (x, y) = Poly.To2(Frame, q);
             if (Poly.PointInLoops(Loops2, x, y, 0) >= 0) return q;
             Point3d best = Point3d.Unset; double bd = double.MaxValue;
-            foreach (var l in Loops)
+            foreach (var l in Rings)
                 for (int i = 0; i < l.Count; i++)
                 {
                     var c = Poly.ClosestPointOnSegment(p, l[i], l[(i + 1) % l.Count]);
@@ -106,7 +107,7 @@ namespace Rhino.Geometry
         public override Interval Domain(int direction)
         {
             double lo = double.MaxValue, hi = double.MinValue;
-            foreach (var p in Loops[0]) { var c = Poly.To2(Frame, p); double t = direction == 0 ? c.x : c.y; lo = Math.Min(lo, t); hi = Math.Max(hi, t); }
+            foreach (var p in Rings[0]) { var c = Poly.To2(Frame, p); double t = direction == 0 ? c.x : c.y; lo = Math.Min(lo, t); hi = Math.Max(hi, t); }
             return new Interval(lo, hi);
         }
         public override Point3d PointAt(double u, double v) => Frame.PointAt(u, v);
@@ -151,6 +152,8 @@ namespace Rhino.Geometry
                                   : new LineCurve(PointAt(constantParameter, D.T0), PointAt(constantParameter, D.T1));
         }
 
+        /// <summary>The face's loops, outer first.</summary>
+        public BrepLoopList Loops => Owner == null ? null : new BrepLoopList(Owner, Index);
         public BrepLoop OuterLoop => Owner == null ? null : Owner.T.Loops.FirstOrDefault(l => l.FaceIndexInternal == Index && l.LoopIndexInFace == 0);
 
         public int[] AdjacentEdges()
@@ -172,7 +175,7 @@ namespace Rhino.Geometry
 
         protected override GeometryBase DuplicateShallowCore() => Copy();
         protected override bool TransformCore(Transform xform) { ApplyTransform(xform); Owner = null; Index = -1; return true; }
-        protected override BoundingBox BoundingBoxCore() => new BoundingBox(Loops.SelectMany(l => l));
+        protected override BoundingBox BoundingBoxCore() => new BoundingBox(Rings.SelectMany(l => l));
     }
 
     /// <summary>A straight edge between two brep vertices, shared by the faces around it.</summary>
@@ -190,11 +193,9 @@ namespace Rhino.Geometry
         public BrepVertex StartVertex => _brep.T.Vertices[_brep.T.EdgeVerts[EdgeIndex].a];
         public BrepVertex EndVertex => _brep.T.Vertices[_brep.T.EdgeVerts[EdgeIndex].b];
 
-        public override Point3d PointAt(double t) => Start + (End - Start) * ((t - Domain.T0) / Math.Max(1e-300, Domain.Length));
-        public override Interval Domain { get => new Interval(0, Start.DistanceTo(End)); set { } }
-        protected override GeometryBase DuplicateShallowCore() => new LineCurve(Start, End);
-        protected override bool TransformCore(Transform xform) => false;
-        protected override BoundingBox BoundingBoxCore() => new BoundingBox(new[] { Start, End });
+        LineCurve _line;
+        /// <summary>The edge evaluates as its straight line.</summary>
+        internal override Curve ProxyCurve => _line ??= new LineCurve(Start, End);
     }
 
     public enum EdgeAdjacency { None = 0, Naked = 1, Interior = 2, NonManifold = 3 }
@@ -227,7 +228,7 @@ namespace Rhino.Geometry
         public BrepFace Face => _brep.FaceList[FaceIndexInternal];
         public Brep Brep => _brep;
         public BrepLoopType LoopType => LoopIndexInFace == 0 ? BrepLoopType.Outer : BrepLoopType.Inner;
-        List<Point3d> Pts => _brep.FaceList[FaceIndexInternal].Loops[LoopIndexInFace];
+        List<Point3d> Pts => _brep.FaceList[FaceIndexInternal].Rings[LoopIndexInFace];
         /// <summary>The loop as a closed polyline.</summary>
         public Curve To3dCurve() { var p = new List<Point3d>(Pts) { Pts[0] }; return new PolylineCurve(p); }
         protected override GeometryBase DuplicateShallowCore() => To3dCurve();
@@ -281,11 +282,11 @@ namespace Rhino.Geometry.Collections
 
     public class BrepLoopList : IEnumerable<BrepLoop>
     {
-        readonly Brep _b;
-        internal BrepLoopList(Brep b) { _b = b; }
-        public int Count => _b.T.Loops.Count;
-        public BrepLoop this[int index] => _b.T.Loops[index];
-        public IEnumerator<BrepLoop> GetEnumerator() => _b.T.Loops.ToList().GetEnumerator();
+        readonly List<BrepLoop> _l;
+        internal BrepLoopList(Brep b, int face = -1) { _l = face < 0 ? b.T.Loops : b.T.Loops.Where(l => l.FaceIndexInternal == face).ToList(); }
+        public int Count => _l.Count;
+        public BrepLoop this[int index] => _l[index];
+        public IEnumerator<BrepLoop> GetEnumerator() => _l.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }

@@ -1,4 +1,6 @@
 // Stand-in for RhinoCommon: the brep, surface and mesh part of Rhino.Geometry.Intersect.Intersection (rays, projections, plane sections, mesh/mesh).
+using PK = Rhino.Geometry.Poly;
+
 namespace Rhino.Geometry.Intersect
 {
     public static partial class Intersection
@@ -85,22 +87,20 @@ namespace Rhino.Geometry.Intersect
             var res = new List<Point3d>(); var idx = new List<int>();
             var d = direction;
             if (points == null || !d.Unitize()) { indices = new int[0]; return res.ToArray(); }
+            var eps = meshes.Select(m => 1e-9 * Math.Max(1, m.GetBoundingBox(false).Diagonal.Length)).ToList();
             int i = 0;
             foreach (var p in points)
             {
-                foreach (var m in meshes)
+                for (int k = 0; k < meshes.Count; k++)
                 {
-                    var ts = new List<double>();
-                    var fw = new List<(double, int)>(); m.RayTree.AllHits(p, d, fw);
-                    var bw = new List<(double, int)>(); m.RayTree.AllHits(p, -d, bw);
-                    foreach (var (t, _) in fw) ts.Add(t);
-                    foreach (var (t, _) in bw) ts.Add(-t);
+                    var fw = new List<(double t, int f)>(); meshes[k].RayTree.AllHits(p, d, fw);
+                    var bw = new List<(double t, int f)>(); meshes[k].RayTree.AllHits(p, -d, bw);
+                    var ts = fw.Select(h => h.t).Concat(bw.Select(h => -h.t)).ToList();
                     ts.Sort();
-                    double eps = 1e-9 * Math.Max(1, m.GetBoundingBox(false).Diagonal.Length);
                     double last = double.NaN;
                     foreach (double t in ts)
                     {
-                        if (!double.IsNaN(last) && Math.Abs(t - last) <= eps) continue;   // an edge shared by two faces is one hit
+                        if (!double.IsNaN(last) && Math.Abs(t - last) <= eps[k]) continue;   // an edge shared by two faces is one hit
                         res.Add(p + d * t); idx.Add(i); last = t;
                     }
                 }
@@ -175,7 +175,7 @@ namespace Rhino.Geometry.Intersect
         public static Polyline[] MeshPlane(Mesh mesh, Plane plane)
         {
             if (mesh == null) return null;
-            var r = Poly.MeshPlaneSections(mesh, plane, 1e-6);
+            var r = PK.MeshPlaneSections(mesh, plane, 1e-6);
             return r.Count == 0 ? null : r.ToArray();
         }
 
@@ -192,7 +192,7 @@ namespace Rhino.Geometry.Intersect
                 var dir = Vector3d.CrossProduct(f.EffectiveNormal, n);
                 if (!dir.Unitize()) continue;   // face parallel to the plane
                 var hits = new List<double>(); Point3d o = Point3d.Unset;
-                foreach (var l in f.Loops)
+                foreach (var l in f.Rings)
                     for (int i = 0; i < l.Count; i++)
                     {
                         var a = l[i]; var b = l[(i + 1) % l.Count];
@@ -207,7 +207,7 @@ namespace Rhino.Geometry.Intersect
                 for (int k = 0; k + 1 < hits.Count; k += 2)
                     if (hits[k + 1] - hits[k] > eps) segs.Add((o + dir * hits[k], o + dir * hits[k + 1]));
             }
-            var polys = Poly.ChainUndirected(segs, Math.Max(tolerance * 0.01, eps * 10));
+            var polys = PK.ChainUndirected(segs, Math.Max(tolerance * 0.01, eps * 10));
             intersectionCurves = polys.Select(p => (Curve)new PolylineCurve(p)).ToArray();
             return true;
         }

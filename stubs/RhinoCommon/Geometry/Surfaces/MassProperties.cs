@@ -28,7 +28,7 @@ namespace Rhino.Geometry
             double area = 0; Vector3d m = Vector3d.Zero;
             foreach (var f in brep.FaceList)
             {
-                Accumulate(f.Loops, f.EffectiveNormal, out double a, out var c);
+                Accumulate(f.Rings, f.EffectiveNormal, out double a, out var c);
                 area += a; m += a * (Vector3d)c;
             }
             return area <= 0 ? null : new AreaMassProperties(area, (Point3d)(m / area));
@@ -36,7 +36,7 @@ namespace Rhino.Geometry
 
         public static AreaMassProperties Compute(Surface surface)
         {
-            if (surface is BrepFace bf) { Accumulate(bf.Loops, bf.EffectiveNormal, out double a, out var c); return a <= 0 ? null : new AreaMassProperties(a, c); }
+            if (surface is BrepFace bf) { Accumulate(bf.Rings, bf.EffectiveNormal, out double a, out var c); return a <= 0 ? null : new AreaMassProperties(a, c); }
             return Compute(surface?.ToBrep());
         }
 
@@ -121,7 +121,7 @@ namespace Rhino.Geometry
         static IEnumerable<(Point3d, Point3d, Point3d)> Triangles(Brep b)
         {
             foreach (var f in b.FaceList)
-                foreach (var l in f.Loops)
+                foreach (var l in f.Rings)
                     for (int i = 1; i + 1 < l.Count; i++) yield return (l[0], l[i], l[i + 1]);
         }
 

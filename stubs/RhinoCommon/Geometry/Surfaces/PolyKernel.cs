@@ -249,23 +249,7 @@ namespace Rhino.Geometry
                 var hole = holes[hi];
                 int mi = 0;
                 for (int i = 1; i < hole.Count; i++) if (xy[hole[i]].x > xy[hole[mi]].x) mi = i;
-                var m = xy[hole[mi]];
-                int best = -1; double bestD = double.MaxValue;
-                for (int k = 0; k < poly.Count; k++)
-                {
-                    var v = xy[poly[k]];
-                    double d = (v.x - m.x) * (v.x - m.x) + (v.y - m.y) * (v.y - m.y);
-                    if (d >= bestD) continue;
-                    bool ok = true;
-                    for (int e = 0; e < poly.Count && ok; e++) if (SegsCross(m, v, xy[poly[e]], xy[poly[(e + 1) % poly.Count]])) ok = false;
-                    for (int h2 = hi; h2 < holes.Count && ok; h2++)
-                    {
-                        var hr = holes[h2];
-                        for (int e = 0; e < hr.Count && ok; e++) if (SegsCross(m, v, xy[hr[e]], xy[hr[(e + 1) % hr.Count]])) ok = false;
-                    }
-                    if (ok) { bestD = d; best = k; }
-                }
-                if (best < 0) best = 0;
+                int best = BridgeVertex(poly, xy, xy[hole[mi]]);
                 var ins = new List<int>();
                 for (int i = 0; i <= hole.Count; i++) ins.Add(hole[(mi + i) % hole.Count]);
                 ins.Add(poly[best]);
@@ -332,10 +316,57 @@ namespace Rhino.Geometry
             return tris;
         }
 
+        /// <summary>Position in the counter-clockwise ring of a vertex that the point (a hole's rightmost vertex) sees: the ray towards +x hits an edge; take its right end, or the reflex vertex inside that triangle closest in angle to the ray.</summary>
+        static int BridgeVertex(List<int> poly, List<(double x, double y)> xy, (double x, double y) m)
+        {
+            int n = poly.Count;
+            double bestX = double.MaxValue; int edge = -1;
+            for (int i = 0; i < n; i++)
+            {
+                var a = xy[poly[i]]; var b = xy[poly[(i + 1) % n]];
+                if (a.y == b.y || (a.y - m.y) * (b.y - m.y) > 0) continue;
+                double t = (m.y - a.y) / (b.y - a.y);
+                if (t < 0 || t > 1) continue;
+                double x = a.x + t * (b.x - a.x);
+                if (x < m.x || x >= bestX) continue;
+                bestX = x; edge = i;
+            }
+            if (edge < 0)
+            {
+                int near = 0; double nd = double.MaxValue;
+                for (int i = 0; i < n; i++) { var v = xy[poly[i]]; double d = (v.x - m.x) * (v.x - m.x) + (v.y - m.y) * (v.y - m.y); if (d < nd) { nd = d; near = i; } }
+                return near;
+            }
+            var ea = xy[poly[edge]]; var eb = xy[poly[(edge + 1) % n]];
+            int pi = ea.x > eb.x ? edge : (edge + 1) % n;
+            var pp = xy[poly[pi]];
+            var ip = (x: bestX, y: m.y);
+            if (pp.x == ip.x && pp.y == ip.y) return pi;
+            int best = pi; double bestAng = double.MaxValue, bestD = double.MaxValue;
+            for (int i = 0; i < n; i++)
+            {
+                var v = xy[poly[i]];
+                if (v.x < m.x) continue;
+                var pv = xy[poly[(i + n - 1) % n]]; var nv = xy[poly[(i + 1) % n]];
+                bool reflex = Cross2(v.x - pv.x, v.y - pv.y, nv.x - v.x, nv.y - v.y) <= 0;
+                if (!reflex && i != pi) continue;
+                // inside (or on) the triangle m, ip, pp?
+                double d1 = Cross2(ip.x - m.x, ip.y - m.y, v.x - m.x, v.y - m.y);
+                double d2 = Cross2(pp.x - ip.x, pp.y - ip.y, v.x - ip.x, v.y - ip.y);
+                double d3 = Cross2(m.x - pp.x, m.y - pp.y, v.x - pp.x, v.y - pp.y);
+                bool inside = (d1 >= 0 && d2 >= 0 && d3 >= 0) || (d1 <= 0 && d2 <= 0 && d3 <= 0);
+                if (!inside) continue;
+                double ang = Math.Abs(Math.Atan2(v.y - m.y, v.x - m.x));
+                double d = (v.x - m.x) * (v.x - m.x) + (v.y - m.y) * (v.y - m.y);
+                if (ang < bestAng - 1e-12 || (Math.Abs(ang - bestAng) <= 1e-12 && d < bestD)) { bestAng = ang; bestD = d; best = i; }
+            }
+            return best;
+        }
+
         /// <summary>Adds the face's triangles (oriented by the face normal) to the mesh.</summary>
         public static void AppendFaceTriangles(Mesh m, BrepFace face)
         {
-            var tris = Triangulate(face.Loops, face.EffectiveNormal, out var pts);
+            var tris = Triangulate(face.Rings, face.EffectiveNormal, out var pts);
             int off = m.V.Count;
             m.V.AddRange(pts);
             foreach (var t in tris) m.F.Add(new MeshFace(off + t[0], off + t[1], off + t[2]));

@@ -162,7 +162,7 @@ namespace Rhino.Geometry
             foreach (var face in b.FaceList)
             {
                 var n = face.EffectiveNormal;
-                var tris = Triangulate(face.Loops, n, out var pts);
+                var tris = Triangulate(face.Rings, n, out var pts);
                 foreach (var t in tris)
                 {
                     var v = new[] { pts[t[0]], pts[t[1]], pts[t[2]] };
@@ -408,9 +408,10 @@ namespace Rhino.Geometry
         }
 
         /// <summary>Cuts every fragment by each cutter face whose plane crosses it where the face actually is.</summary>
-        public static List<Frag> CutFrags(List<Frag> frags, List<CutFace> cutters, double eps)
+        public static List<Frag> CutFrags(List<Frag> frags, List<CutFace> cutters, double eps, out int splits)
         {
             var cur = frags;
+            splits = 0;
             for (int ci = 0; ci < cutters.Count; ci++)
             {
                 var c = cutters[ci];
@@ -436,7 +437,7 @@ namespace Rhino.Geometry
                         if (!c.SegmentHits(s0, s1, eps)) { next.Add(f); continue; }
                     }
                     int r = SplitConvex(f, c.N, c.W, eps, new ETag(1, f.Face, ci, 0), out var fr, out var bk);
-                    if (r == 2) { next.Add(fr); next.Add(bk); } else next.Add(f);
+                    if (r == 2) { next.Add(fr); next.Add(bk); splits++; } else next.Add(f);
                 }
                 cur = next;
             }
@@ -548,7 +549,7 @@ namespace Rhino.Geometry
             return true;
         }
 
-        public static List<CutFace> CutFacesOf(Brep b) => b.FaceList.Select(f => new CutFace(f.Loops, f.EffectiveNormal)).ToList();
+        public static List<CutFace> CutFacesOf(Brep b) => b.FaceList.Select(f => new CutFace(f.Rings, f.EffectiveNormal)).ToList();
 
         public static List<CutFace> CutFacesOf(Mesh m)
         {
@@ -564,9 +565,9 @@ namespace Rhino.Geometry
         /// <summary>Connected pieces of the mesh after cutting it along the cutter faces; null when nothing is cut apart.</summary>
         public static Mesh[] SplitMesh(Mesh m, List<CutFace> cutters, double eps)
         {
-            var frags = CutFrags(MeshFrags(m), cutters, eps);
+            var frags = CutFrags(MeshFrags(m), cutters, eps, out _);
             var comps = FragComponents(frags, cutters, eps);
-            if (comps.Count < 2) return null;
+            if (comps.Count <= FragComponents(frags, new List<CutFace>(), eps).Count) return null;   // nothing was cut apart
             var res = new List<Mesh>();
             foreach (var comp in comps)
             {
