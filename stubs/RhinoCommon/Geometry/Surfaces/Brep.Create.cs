@@ -54,7 +54,7 @@ namespace Rhino.Geometry
         {
             if (!cylinder.IsValid || cylinder.Radius <= 0 || (cylinder.Height2 - cylinder.Height1) == 0) return null;
             var pl = cylinder.BasePlane;
-            var bottom = CirclePoints(new Plane(pl.PointAt(0, 0, cylinder.Height1), pl.XAxis, pl.YAxis), cylinder.Radius, 24);
+            var bottom = CirclePoints(new Plane(pl.PointAt(0, 0, cylinder.Height1), pl.XAxis, pl.YAxis), cylinder.Radius, PipeSides);
             var h = pl.ZAxis * (cylinder.Height2 - cylinder.Height1);
             var b = new Brep();
             bool up = (cylinder.Height2 - cylinder.Height1) > 0;
@@ -181,42 +181,49 @@ namespace Rhino.Geometry
         }
 
         // ---------- sweeps, pipes, lofts ----------
-        /// <summary>Rail polyline and whether it closes on itself.</summary>
-        static List<Point3d> RailPoints(Curve rail, out bool closed)
+        /// <summary>Rail polyline (with the curve's own end tangents) and whether it closes on itself.</summary>
+        sealed class Rail
         {
-            var r = Poly.Sample(rail);
-            double eps = Math.Max(1e-12, Poly.Size(r) * 1e-12);
-            var l = new List<Point3d>();
-            foreach (var p in r) if (l.Count == 0 || l[l.Count - 1].DistanceTo(p) > eps) l.Add(p);
-            closed = rail.IsClosed && l.Count > 2 && l[0].DistanceTo(l[l.Count - 1]) <= Math.Max(eps, 1e-9);
-            if (closed) l.RemoveAt(l.Count - 1);
-            return l;
+            public List<Point3d> P; public bool Closed; public Vector3d T0, T1;
+            public Rail(Curve rail)
+            {
+                var r = Poly.Sample(rail);
+                double eps = Math.Max(1e-12, Poly.Size(r) * 1e-12);
+                P = new List<Point3d>();
+                foreach (var p in r) if (P.Count == 0 || P[P.Count - 1].DistanceTo(p) > eps) P.Add(p);
+                Closed = rail.IsClosed && P.Count > 2 && P[0].DistanceTo(P[P.Count - 1]) <= Math.Max(eps, 1e-9);
+                if (Closed) P.RemoveAt(P.Count - 1);
+                if (P.Count < 2) return;
+                T0 = rail.TangentAtStart; T1 = rail.TangentAtEnd;
+                if (!T0.Unitize() || T0 * (P[1] - P[0]) <= 0) { T0 = P[1] - P[0]; T0.Unitize(); }
+                if (!T1.Unitize() || T1 * (P[P.Count - 1] - P[P.Count - 2]) <= 0) { T1 = P[P.Count - 1] - P[P.Count - 2]; T1.Unitize(); }
+            }
+            public Rail Reversed() { var r = (Rail)MemberwiseClone(); r.P = Enumerable.Reverse(P).ToList(); r.T0 = -T1; r.T1 = -T0; return r; }
         }
 
-        /// <summary>Sections of a profile carried along a polyline rail: moved along each segment to the mitre plane at its end, so the pieces meet exactly.</summary>
-        static List<List<Point3d>> Carry(List<Point3d> rail, bool closed, List<Point3d> profile, bool backwards = false)
+        /// <summary>Sections of a profile carried along the rail: moved along each segment to the mitre plane at its end (the plane square to the
+        /// curve at its two ends), so the pieces meet exactly and a circle stays a circle around smooth bends.</summary>
+        static List<List<Point3d>> Carry(Rail rail, List<Point3d> profile)
         {
-            int n = rail.Count;
-            var r = backwards ? Enumerable.Reverse(rail).ToList() : rail;
+            var r = rail.P; int n = r.Count; bool closed = rail.Closed;
             Vector3d Dir(int i) { var d = r[(i + 1) % n] - r[i % n]; d.Unitize(); return d; }
-            int segs = closed ? n : n - 1;
-            var secs = new List<List<Point3d>>();
             Vector3d MitreN(int i)
             {
-                // plane normal at rail point i
-                if (!closed && i == 0) return Dir(0);
-                if (!closed && i == n - 1) return Dir(n - 2);
+                if (!closed && i == 0) return rail.T0;
+                if (!closed && i == n - 1) return rail.T1;
                 var m = Dir((i - 1 + n) % n) + Dir(i % n);
                 return m.Unitize() ? m : Dir(i % n);
             }
-            List<Point3d> Onto(List<Point3d> pts, Vector3d along, Point3d o, Vector3d nrm)
+            static List<Point3d> Onto(List<Point3d> pts, Vector3d along, Point3d o, Vector3d nrm)
             {
                 double den = along * nrm;
                 if (Math.Abs(den) < 1e-12) return new List<Point3d>(pts);
                 return pts.Select(p => p + along * (((o - p) * nrm) / den)).ToList();
             }
+            var secs = new List<List<Point3d>>();
             var cur = Onto(profile, Dir(0), r[0], MitreN(0));
             secs.Add(cur);
+            int segs = closed ? n : n - 1;
             for (int i = 0; i < segs; i++)
             {
                 int j = i + 1;
@@ -224,7 +231,6 @@ namespace Rhino.Geometry
                 cur = Onto(cur, Dir(i), r[j], MitreN(j));
                 secs.Add(cur);
             }
-            if (backwards) secs.Reverse();
             return secs;
         }
 
@@ -264,17 +270,17 @@ namespace Rhino.Geometry
         {
             var list = shapes?.Where(s => s != null).ToList();
             if (rail == null || list == null || list.Count == 0) return null;
-            var r = RailPoints(rail, out bool railClosed);
+            var rl = new Rail(rail);
+            var r = rl.P;
             if (r.Count < 2) return null;
-            railClosed &= closed || rail.IsClosed;
             var p0 = ProfilePoints(list[0], out bool pc);
             if (p0.Count < 2) return null;
-            var secs = Carry(r, railClosed, p0);
-            if (list.Count > 1 && !railClosed)
+            var secs = Carry(rl, p0);
+            if (list.Count > 1 && !rl.Closed)
             {
                 var p1 = ProfilePoints(list[list.Count - 1], out _);
-                if (p1.Count != p0.Count) { p0 = Resample(p0, pc, Math.Max(p0.Count, p1.Count)); p1 = Resample(p1, pc, p0.Count); secs = Carry(r, false, p0); }
-                var back = Carry(r, false, p1, true);
+                if (p1.Count != p0.Count) { p0 = Resample(p0, pc, Math.Max(p0.Count, p1.Count)); p1 = Resample(p1, pc, p0.Count); secs = Carry(rl, p0); }
+                var back = Carry(rl.Reversed(), p1); back.Reverse();
                 var len = new double[r.Count]; for (int i = 1; i < r.Count; i++) len[i] = len[i - 1] + r[i].DistanceTo(r[i - 1]);
                 double total = Math.Max(1e-300, len[r.Count - 1]);
                 for (int i = 0; i < secs.Count; i++)
@@ -307,23 +313,44 @@ namespace Rhino.Geometry
             return res;
         }
 
+        const int PipeSides = 24;
+
         /// <summary>A 24-sided tube carried along the rail; ends open, flat or domed (latitude rings).</summary>
         public static Brep[] CreatePipe(Curve rail, double radius, bool localBlending, PipeCapMode cap, bool fitRail, double absoluteTolerance, double angleToleranceRadians)
         {
             if (rail == null || radius <= 0) return null;
-            var r = RailPoints(rail, out bool closed);
+            var rl = new Rail(rail);
+            var r = rl.P; bool closed = rl.Closed;
             if (r.Count < 2) return null;
-            var d0 = r[1] - r[0]; d0.Unitize();
-            var start = new Plane(r[0], d0);
-            var circle = CirclePoints(start, radius, 24);
-            var secs = Carry(r, closed, circle);
+            var d0 = rl.T0;
+            var circle = CirclePoints(new Plane(r[0], d0), radius, PipeSides);
+            var secs = Carry(rl, circle);
+            if (!closed)
+            {
+                // both end rings in the phase a circle square to the curve gets by default (so pipes and cylinders meeting there share vertices);
+                // the difference (less than one side) is spread along the rail
+                var end = secs[secs.Count - 1]; var c1 = r[r.Count - 1];
+                var xc = new Plane(c1, rl.T1).XAxis;
+                var xt = end[0] - c1; xt -= (xt * rl.T1) * rl.T1;
+                double phi = Math.Atan2(Vector3d.CrossProduct(xt, xc) * rl.T1, xt * xc);
+                double step = 2 * Math.PI / PipeSides;
+                double delta = phi - step * Math.Round(phi / step);
+                if (Math.Abs(delta) > 1e-12)
+                {
+                    var len = new double[r.Count]; for (int i = 1; i < r.Count; i++) len[i] = len[i - 1] + r[i].DistanceTo(r[i - 1]);
+                    for (int k = 1; k < secs.Count; k++)
+                    {
+                        var rot = Rhino.Geometry.Transform.Rotation(delta * len[k] / len[r.Count - 1], d0, r[0]);
+                        secs[k] = Carry(rl, circle.Select(p => rot * p).ToList())[k];
+                    }
+                }
+            }
             var b = Skin(secs, true);
             if (b == null) return null;
             if (!closed && cap != PipeCapMode.None)
             {
-                var dn = r[r.Count - 1] - r[r.Count - 2]; dn.Unitize();
                 AddPipeCap(b, secs[0], r[0], -d0, radius, cap);
-                AddPipeCap(b, secs[secs.Count - 1], r[r.Count - 1], dn, radius, cap);
+                AddPipeCap(b, secs[secs.Count - 1], r[r.Count - 1], rl.T1, radius, cap);
             }
             b.MakeOutward();
             return new[] { b };
