@@ -182,9 +182,7 @@ namespace Rhino.Geometry
             Compact();
         }
 
-        public bool UnifyNormals() { Poly.OrientMeshFaces(this); return true; }
 
-        public double Area() { double a = 0; for (int i = 0; i < F.Count; i++) a += FaceArea(i); return a; }
 
         internal double FaceArea(int fi)
         {
@@ -208,14 +206,6 @@ namespace Rhino.Geometry
             }
         }
 
-        public bool IsManifold(bool topologicalTest, out bool isOriented, out bool hasBoundary)
-        {
-            var topo = MeshTopologyEdgeList.Build(this);
-            bool manifold = true; hasBoundary = false;
-            foreach (var faces in topo.EdgeFaces) { if (faces.Count > 2) manifold = false; if (faces.Count == 1) hasBoundary = true; }
-            isOriented = true;
-            return manifold;
-        }
 
         /// <summary>Boundary edges (used by one face) chained into polylines; null when there are none.</summary>
         public Polyline[] GetNakedEdges()
@@ -304,11 +294,6 @@ namespace Rhino.Geometry
 
         double SplitEps() => Math.Max(1e-9, Poly.Size(V) * 1e-9);
 
-        public Mesh[] SplitDisjointPieces()
-        {
-            var comps = Poly.MeshComponents(this);
-            return comps.ToArray();
-        }
 
         // ---------- factories ----------
         /// <summary>One mesh per face (as Rhino): each planar face triangulated by ear clipping, holes bridged in.</summary>

@@ -9,48 +9,22 @@ namespace Rhino.Geometry.Collections
         readonly Mesh _m;
         internal MeshVertexList(Mesh m) { _m = m; }
 
-        public int Count
-        {
-            get => _m.V.Count;
-            set
-            {
-                _m.Touch();
-                if (value < _m.V.Count) _m.V.RemoveRange(value, _m.V.Count - value);
-                while (_m.V.Count < value) _m.V.Add(Point3d.Origin);
-            }
-        }
+        public int Count => _m.V.Count;
         public Point3f this[int index]
         {
             get => Mesh.ToF(_m.V[index]);
             set { _m.V[index] = value; _m.Touch(); }
         }
-        public bool UseDoublePrecisionVertices { get; set; }
 
-        public int Add(float x, float y, float z) => Add(new Point3d(x, y, z));
-        public int Add(double x, double y, double z) => Add(new Point3d(x, y, z));
         public int Add(Point3f vertex) => Add((Point3d)vertex);
         public int Add(Point3d vertex) { _m.V.Add(vertex); _m.Touch(); return _m.V.Count - 1; }
         public void AddVertices(IEnumerable<Point3d> vertices) { if (vertices != null) _m.V.AddRange(vertices); _m.Touch(); }
         public void AddVertices(IEnumerable<Point3f> vertices) { if (vertices != null) foreach (var v in vertices) _m.V.Add(v); _m.Touch(); }
-        public bool SetVertex(int index, Point3d vertex) { if (index < 0 || index >= _m.V.Count) return false; _m.V[index] = vertex; _m.Touch(); return true; }
-        public bool SetVertex(int index, Point3f vertex) => SetVertex(index, (Point3d)vertex);
-        public bool SetVertex(int index, double x, double y, double z) => SetVertex(index, new Point3d(x, y, z));
-        public bool SetVertex(int index, float x, float y, float z) => SetVertex(index, new Point3d(x, y, z));
-        public Point3d Point3dAt(int index) => _m.V[index];
         public Point3d[] ToPoint3dArray() => _m.V.ToArray();
         public Point3f[] ToPoint3fArray() => _m.V.Select(Mesh.ToF).ToArray();
-        public float[] ToFloatArray() { var a = new float[_m.V.Count * 3]; for (int i = 0; i < _m.V.Count; i++) { a[3 * i] = (float)_m.V[i].X; a[3 * i + 1] = (float)_m.V[i].Y; a[3 * i + 2] = (float)_m.V[i].Z; } return a; }
         public void Clear() { _m.V.Clear(); _m.N.Clear(); _m.C.Clear(); _m.Touch(); }
-        public void Destroy() => Clear();
         /// <summary>Removes vertices that no face uses; returns how many went.</summary>
         public int CullUnused() => _m.CullUnusedVertices();
-        public bool CombineIdentical(bool ignoreNormals, bool ignoreAdditional) { _m.WeldVertices(1e-12); return true; }
-        public int[] GetVertexFaces(int vertexIndex)
-        {
-            var r = new List<int>();
-            for (int i = 0; i < _m.F.Count; i++) { var f = _m.F[i]; if (f.A == vertexIndex || f.B == vertexIndex || f.C == vertexIndex || f.D == vertexIndex) r.Add(i); }
-            return r.ToArray();
-        }
         public IEnumerator<Point3f> GetEnumerator() { for (int i = 0; i < _m.V.Count; i++) yield return Mesh.ToF(_m.V[i]); }
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -60,27 +34,17 @@ namespace Rhino.Geometry.Collections
         readonly Mesh _m;
         internal MeshFaceList(Mesh m) { _m = m; }
 
-        public int Count
-        {
-            get => _m.F.Count;
-            set { if (value < _m.F.Count) _m.F.RemoveRange(value, _m.F.Count - value); _m.FN.Clear(); _m.Touch(); }
-        }
+        public int Count => _m.F.Count;
         public MeshFace this[int index]
         {
             get => _m.F[index];
             set { _m.F[index] = value; _m.FN.Clear(); _m.Touch(); }
         }
-        public int QuadCount => _m.F.Count(f => f.IsQuad);
-        public int TriangleCount => _m.F.Count(f => f.IsTriangle);
 
         public int AddFace(int vertex1, int vertex2, int vertex3) => _m.AddFaceChecked(new MeshFace(vertex1, vertex2, vertex3));
         public int AddFace(int vertex1, int vertex2, int vertex3, int vertex4) => _m.AddFaceChecked(new MeshFace(vertex1, vertex2, vertex3, vertex4));
         public int AddFace(MeshFace face) => _m.AddFaceChecked(face);
         public int[] AddFaces(IEnumerable<MeshFace> faces) { var r = new List<int>(); if (faces != null) foreach (var f in faces) r.Add(AddFace(f)); return r.ToArray(); }
-        public bool SetFace(int index, MeshFace face) { if (index < 0 || index >= _m.F.Count) return false; this[index] = face; return true; }
-        public bool SetFace(int index, int vertex1, int vertex2, int vertex3) => SetFace(index, new MeshFace(vertex1, vertex2, vertex3));
-        public bool SetFace(int index, int vertex1, int vertex2, int vertex3, int vertex4) => SetFace(index, new MeshFace(vertex1, vertex2, vertex3, vertex4));
-        public MeshFace GetFace(int index) => _m.F[index];
 
         public int DeleteFaces(IEnumerable<int> faceIndexes) => DeleteFaces(faceIndexes, true);
         /// <summary>Removes the faces; with compact, also the vertices no face uses any more.</summary>
@@ -94,9 +58,7 @@ namespace Rhino.Geometry.Collections
             if (compact) _m.CullUnusedVertices();
             return del.Count;
         }
-        public void RemoveAt(int index) => DeleteFaces(new[] { index }, false);
         public void Clear() { _m.F.Clear(); _m.FN.Clear(); _m.Touch(); }
-        public void Destroy() => Clear();
 
         /// <summary>Vertex indices of every face, four per face (triangles repeat C), or as triangles (quads split along A-C).</summary>
         public int[] ToIntArray(bool asTriangles)
@@ -109,12 +71,6 @@ namespace Rhino.Geometry.Collections
             }
             return r.ToArray();
         }
-        public int[] ToIntArray(bool asTriangles, out List<int> replacedIndices)
-        {
-            replacedIndices = new List<int>();
-            for (int i = 0; i < _m.F.Count; i++) if (asTriangles && _m.F[i].IsQuad) replacedIndices.Add(i);
-            return ToIntArray(asTriangles);
-        }
 
         public Point3d GetFaceCenter(int faceIndex)
         {
@@ -122,28 +78,6 @@ namespace Rhino.Geometry.Collections
             double x = 0, y = 0, z = 0;
             foreach (int k in idx) { x += _m.V[k].X; y += _m.V[k].Y; z += _m.V[k].Z; }
             return new Point3d(x / idx.Length, y / idx.Length, z / idx.Length);
-        }
-        public bool GetFaceVertices(int faceIndex, out Point3f a, out Point3f b, out Point3f c, out Point3f d)
-        {
-            var f = _m.F[faceIndex];
-            a = Mesh.ToF(_m.V[f.A]); b = Mesh.ToF(_m.V[f.B]); c = Mesh.ToF(_m.V[f.C]); d = Mesh.ToF(_m.V[f.D]);
-            return true;
-        }
-        public BoundingBox GetFaceBoundingBox(int faceIndex) => new BoundingBox(_m.FaceIdx(faceIndex).Select(k => _m.V[k]));
-        public bool ConvertQuadsToTriangles()
-        {
-            var r = new List<MeshFace>();
-            foreach (var f in _m.F) { if (f.IsQuad) { r.Add(new MeshFace(f.A, f.B, f.C)); r.Add(new MeshFace(f.A, f.C, f.D)); } else r.Add(f); }
-            bool changed = r.Count != _m.F.Count;
-            _m.F.Clear(); _m.F.AddRange(r); _m.FN.Clear(); _m.Touch();
-            return changed;
-        }
-        public int[] GetConnectedFaces(int faceIndex)
-        {
-            var mine = new HashSet<int>(_m.FaceIdx(faceIndex));
-            var r = new List<int>();
-            for (int i = 0; i < _m.F.Count; i++) if (i != faceIndex && _m.FaceIdx(i).Any(mine.Contains)) r.Add(i);
-            return r.ToArray();
         }
         public IEnumerator<MeshFace> GetEnumerator() => _m.F.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -153,23 +87,10 @@ namespace Rhino.Geometry.Collections
     {
         readonly Mesh _m;
         internal MeshVertexNormalList(Mesh m) { _m = m; }
-        public int Count { get => _m.N.Count; set { if (value < _m.N.Count) _m.N.RemoveRange(value, _m.N.Count - value); while (_m.N.Count < value) _m.N.Add(new Vector3f(0, 0, 0)); } }
+        public int Count => _m.N.Count;
         public Vector3f this[int index] { get => _m.N[index]; set => _m.N[index] = value; }
         /// <summary>Area-weighted average of the normals of the faces around each vertex.</summary>
         public bool ComputeNormals() { _m.ComputeVertexNormals(); return true; }
-        public int Add(Vector3f normal) { _m.N.Add(normal); return _m.N.Count - 1; }
-        public int Add(Vector3d normal) => Add(Mesh.ToF(normal));
-        public int Add(float x, float y, float z) => Add(new Vector3f(x, y, z));
-        public int Add(double x, double y, double z) => Add(new Vector3d(x, y, z));
-        public bool AddRange(Vector3f[] normals) { if (normals == null) return false; _m.N.AddRange(normals); return true; }
-        public bool SetNormal(int index, Vector3f normal) { if (index < 0 || index >= _m.N.Count) return false; _m.N[index] = normal; return true; }
-        public bool SetNormal(int index, Vector3d normal) => SetNormal(index, Mesh.ToF(normal));
-        public bool SetNormals(Vector3f[] normals) { _m.N.Clear(); if (normals != null) _m.N.AddRange(normals); return true; }
-        public bool UnitizeNormals() { for (int i = 0; i < _m.N.Count; i++) { var n = _m.N[i]; n.Unitize(); _m.N[i] = n; } return true; }
-        public void Flip() { for (int i = 0; i < _m.N.Count; i++) _m.N[i] = -_m.N[i]; }
-        public void Clear() => _m.N.Clear();
-        public void Destroy() => Clear();
-        public Vector3f[] ToFloatArray() => _m.N.ToArray();
         public IEnumerator<Vector3f> GetEnumerator() => _m.N.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -178,17 +99,9 @@ namespace Rhino.Geometry.Collections
     {
         readonly Mesh _m;
         internal MeshFaceNormalList(Mesh m) { _m = m; }
-        public int Count { get => _m.FN.Count; set { if (value < _m.FN.Count) _m.FN.RemoveRange(value, _m.FN.Count - value); while (_m.FN.Count < value) _m.FN.Add(new Vector3f(0, 0, 0)); } }
+        public int Count => _m.FN.Count;
         public Vector3f this[int index] { get => _m.FN[index]; set => _m.FN[index] = value; }
         public bool ComputeFaceNormals() { _m.ComputeFaceNormals(); return true; }
-        public int AddFaceNormal(Vector3f normal) { _m.FN.Add(normal); return _m.FN.Count - 1; }
-        public int AddFaceNormal(Vector3d normal) => AddFaceNormal(Mesh.ToF(normal));
-        public int AddFaceNormal(double x, double y, double z) => AddFaceNormal(new Vector3d(x, y, z));
-        public bool SetFaceNormal(int index, Vector3d normal) { if (index < 0 || index >= _m.FN.Count) return false; _m.FN[index] = Mesh.ToF(normal); return true; }
-        public bool SetFaceNormal(int index, Vector3f normal) { if (index < 0 || index >= _m.FN.Count) return false; _m.FN[index] = normal; return true; }
-        public bool UnitizeFaceNormals() { for (int i = 0; i < _m.FN.Count; i++) { var n = _m.FN[i]; n.Unitize(); _m.FN[i] = n; } return true; }
-        public void Clear() => _m.FN.Clear();
-        public void Destroy() => Clear();
         public IEnumerator<Vector3f> GetEnumerator() => _m.FN.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -197,18 +110,11 @@ namespace Rhino.Geometry.Collections
     {
         readonly Mesh _m;
         internal MeshVertexColorList(Mesh m) { _m = m; }
-        public int Count { get => _m.C.Count; set { if (value < _m.C.Count) _m.C.RemoveRange(value, _m.C.Count - value); while (_m.C.Count < value) _m.C.Add(Color.Black); } }
+        public int Count => _m.C.Count;
         public Color this[int index] { get => _m.C[index]; set => _m.C[index] = value; }
         public int Add(Color color) { _m.C.Add(color); return _m.C.Count - 1; }
-        public int Add(int red, int green, int blue) => Add(Color.FromArgb(red, green, blue));
-        public bool AppendColors(Color[] colors) { if (colors == null) return false; _m.C.AddRange(colors); return true; }
-        public bool SetColor(int index, Color color) { if (index < 0 || index >= _m.C.Count) return false; _m.C[index] = color; return true; }
-        public bool SetColor(int index, int red, int green, int blue) => SetColor(index, Color.FromArgb(red, green, blue));
         public bool SetColors(Color[] colors) { _m.C.Clear(); if (colors != null) _m.C.AddRange(colors); return true; }
-        public bool CreateMonotoneMesh(Color baseColor) { _m.C.Clear(); for (int i = 0; i < _m.V.Count; i++) _m.C.Add(baseColor); return true; }
-        public Color[] ToARGBArray() => _m.C.ToArray();
         public void Clear() => _m.C.Clear();
-        public void Destroy() => Clear();
         public IEnumerator<Color> GetEnumerator() => _m.C.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -229,6 +135,7 @@ namespace Rhino.Geometry.Collections
             public List<(int a, int b)> Edges = new List<(int, int)>();
             public List<List<int>> EdgeFaces = new List<List<int>>();
             public Dictionary<(int, int), int> Lookup = new Dictionary<(int, int), int>();
+            public List<int>[] Adj;
 
             /// <summary>The edge in the direction its (single) face walks it.</summary>
             public (int a, int b) DirectedEdge(Mesh m, int e)
@@ -276,18 +183,6 @@ namespace Rhino.Geometry.Collections
         public int Count => B.Edges.Count;
         public Line EdgeLine(int topologyEdgeIndex) { var (a, c) = B.Edges[topologyEdgeIndex]; return new Line(B.TopoPoints[a], B.TopoPoints[c]); }
         public int[] GetConnectedFaces(int topologyEdgeIndex) => B.EdgeFaces[topologyEdgeIndex].ToArray();
-        public int GetEdgeIndex(int topologyVertex1, int topologyVertex2)
-        {
-            var key = topologyVertex1 < topologyVertex2 ? (topologyVertex1, topologyVertex2) : (topologyVertex2, topologyVertex1);
-            return B.Lookup.TryGetValue(key, out int e) ? e : -1;
-        }
-        public int[] GetEdgesForFace(int faceIndex)
-        {
-            var idx = _m.FaceIdx(faceIndex); var r = new List<int>();
-            for (int k = 0; k < idx.Length; k++) { int e = GetEdgeIndex(B.VertToTopo[idx[k]], B.VertToTopo[idx[(k + 1) % idx.Length]]); if (e >= 0) r.Add(e); }
-            return r.ToArray();
-        }
-        public bool IsNgonInterior(int topologyEdgeIndex) => false;
     }
 
     public class MeshTopologyVertexList : IEnumerable<Point3f>
@@ -300,26 +195,15 @@ namespace Rhino.Geometry.Collections
         public int Count => B.TopoPoints.Count;
         public Point3f this[int topologyVertexIndex] => Mesh.ToF(B.TopoPoints[topologyVertexIndex]);
         public int TopologyVertexIndex(int vertexIndex) => B.VertToTopo[vertexIndex];
-        public int[] MeshVertexIndices(int topologyVertexIndex) => B.TopoToVerts[topologyVertexIndex].ToArray();
         public int[] ConnectedTopologyVertices(int topologyVertexIndex)
         {
-            var r = new List<int>();
-            foreach (var (a, b) in B.Edges) { if (a == topologyVertexIndex) r.Add(b); else if (b == topologyVertexIndex) r.Add(a); }
-            return r.ToArray();
-        }
-        public int[] ConnectedTopologyVertices(int topologyVertexIndex, bool sorted) => ConnectedTopologyVertices(topologyVertexIndex);
-        public int[] ConnectedEdges(int topologyVertexIndex)
-        {
-            var r = new List<int>();
-            for (int e = 0; e < B.Edges.Count; e++) if (B.Edges[e].a == topologyVertexIndex || B.Edges[e].b == topologyVertexIndex) r.Add(e);
-            return r.ToArray();
-        }
-        public int[] ConnectedFaces(int topologyVertexIndex)
-        {
-            var verts = new HashSet<int>(B.TopoToVerts[topologyVertexIndex]);
-            var r = new List<int>();
-            for (int i = 0; i < _m.F.Count; i++) if (_m.FaceIdx(i).Any(verts.Contains)) r.Add(i);
-            return r.ToArray();
+            if (B.Adj == null)
+            {
+                B.Adj = new List<int>[B.TopoPoints.Count];
+                for (int i = 0; i < B.Adj.Length; i++) B.Adj[i] = new List<int>();
+                foreach (var (a, b) in B.Edges) { B.Adj[a].Add(b); B.Adj[b].Add(a); }
+            }
+            return B.Adj[topologyVertexIndex].ToArray();
         }
         public IEnumerator<Point3f> GetEnumerator() { for (int i = 0; i < Count; i++) yield return this[i]; }
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -70,8 +70,6 @@ namespace Rhino.Geometry
 
         /// <summary>Closed: every edge has exactly two faces.</summary>
         public bool IsSolid => FaceList.Count > 0 && T.EdgeUses.All(u => u.Count == 2);
-        public bool IsManifold => T.EdgeUses.All(u => u.Count <= 2);
-        public bool IsSurface => FaceList.Count == 1;
 
         public BrepSolidOrientation SolidOrientation
         {
@@ -83,7 +81,6 @@ namespace Rhino.Geometry
             }
         }
 
-        public double GetArea() => FaceList.Sum(f => f.Area);
         public double GetVolume() => Math.Abs(VolumeMassProperties.SignedVolume(this));
 
         /// <summary>Faces connected through shared edges, each as its own brep.</summary>
@@ -153,16 +150,6 @@ namespace Rhino.Geometry
             return true;
         }
 
-        /// <summary>Ray-parity test against the faces (the brep must be closed).</summary>
-        public bool IsPointInside(Point3d point, double tolerance, bool strictlyIn)
-        {
-            if (!IsSolid) return false;
-            foreach (var f in FaceList) if (f.ClosestPointOnFace(point).DistanceTo(point) <= Math.Max(tolerance, 1e-12)) return !strictlyIn;
-            var m = Mesh.FromBrepJoined(this);
-            if (m == null) return false;
-            var dir = new Vector3d(0.5773, 0.5774, 0.5775);
-            return Intersect.Intersection.RayHits(m, new Ray3d(point, dir)).Count % 2 == 1;
-        }
     }
 
     /// <summary>Vertices, edges and loops of a polyhedral brep, derived from the face loops.</summary>
@@ -264,7 +251,7 @@ namespace Rhino.Geometry
             for (int e = 0; e < t.EdgeVerts.Count; e++) t.Edges.Add(new BrepEdge(b, e, t.Verts[t.EdgeVerts[e].a], t.Verts[t.EdgeVerts[e].b]));
             for (int v = 0; v < t.Verts.Count; v++) t.Vertices.Add(new BrepVertex(b, v, t.Verts[v]));
             for (int fi = 0; fi < b.FaceList.Count; fi++)
-                for (int li = 0; li < b.FaceList[fi].Rings.Count; li++) t.Loops.Add(new BrepLoop(b, fi, li, t.Loops.Count));
+                for (int li = 0; li < b.FaceList[fi].Rings.Count; li++) t.Loops.Add(new BrepLoop(b, fi, li));
             return t;
         }
     }

@@ -15,7 +15,6 @@ namespace Rhino.Geometry
         public ComponentIndexType ComponentIndexType { get; }
         public int Index { get; }
         public static ComponentIndex Unset => new ComponentIndex(ComponentIndexType.InvalidType, -1);
-        public bool IsUnset() => ComponentIndexType == ComponentIndexType.InvalidType && Index == -1;
     }
 
     /// <summary>A planar polygon face: its plane (the surface under it) and its loops as 3D polylines, outer first.</summary>
@@ -141,7 +140,6 @@ namespace Rhino.Geometry
 
         /// <summary>The untrimmed plane surface under the face (its domain rectangle).</summary>
         public Surface DuplicateSurface() => new PlaneSurface(Frame, Domain(0), Domain(1));
-        public Surface UnderlyingSurface() => DuplicateSurface();
         public override Brep ToBrep() => DuplicateFace(false);
         public override NurbsSurface ToNurbsSurface() => Rebuild(1, 1, 2, 2);
 
@@ -156,17 +154,6 @@ namespace Rhino.Geometry
         public BrepLoopList Loops => Owner == null ? null : new BrepLoopList(Owner, Index);
         public BrepLoop OuterLoop => Owner == null ? null : Owner.T.Loops.FirstOrDefault(l => l.FaceIndexInternal == Index && l.LoopIndexInFace == 0);
 
-        public int[] AdjacentEdges()
-        {
-            if (Owner == null) return new int[0];
-            return Owner.T.LoopEdges[Index].SelectMany(l => l).Distinct().ToArray();
-        }
-        public int[] AdjacentFaces()
-        {
-            if (Owner == null) return new int[0];
-            var t = Owner.T;
-            return AdjacentEdges().SelectMany(e => t.EdgeUses[e].Select(u => u.face)).Where(f => f != Index).Distinct().ToArray();
-        }
 
         Mesh _renderMesh;
         /// <summary>The mesh last set on the face (null until one is set, as a face without a render mesh).</summary>
@@ -188,33 +175,20 @@ namespace Rhino.Geometry
         public int EdgeIndex { get; }
         public Brep Brep => _brep;
         public Curve EdgeCurve => new LineCurve(Start, End);
-        public EdgeAdjacency Valence { get { int n = _brep.T.EdgeUses[EdgeIndex].Count; return n == 1 ? EdgeAdjacency.Naked : n == 2 ? EdgeAdjacency.Interior : EdgeAdjacency.NonManifold; } }
-        public int[] AdjacentFaces() => _brep.T.EdgeUses[EdgeIndex].Select(u => u.face).ToArray();
-        public BrepVertex StartVertex => _brep.T.Vertices[_brep.T.EdgeVerts[EdgeIndex].a];
-        public BrepVertex EndVertex => _brep.T.Vertices[_brep.T.EdgeVerts[EdgeIndex].b];
 
         LineCurve _line;
         /// <summary>The edge evaluates as its straight line.</summary>
         internal override Curve ProxyCurve => _line ??= new LineCurve(Start, End);
     }
 
-    public enum EdgeAdjacency { None = 0, Naked = 1, Interior = 2, NonManifold = 3 }
-
     public partial class BrepVertex : GeometryBase
     {
         readonly Brep _brep;
-        internal BrepVertex(Brep brep, int index, Point3d location) { _brep = brep; VertexIndex = index; Location = location; }
-        public int VertexIndex { get; }
+        internal BrepVertex(Brep brep, int index, Point3d location) { _brep = brep; Location = location; }
         public Point3d Location { get; }
         public Brep Brep => _brep;
-        public int[] EdgeIndices()
-        {
-            var t = _brep.T; var r = new List<int>();
-            for (int e = 0; e < t.EdgeVerts.Count; e++) if (t.EdgeVerts[e].a == VertexIndex || t.EdgeVerts[e].b == VertexIndex) r.Add(e);
-            return r.ToArray();
-        }
         public override ObjectType ObjectType => ObjectType.Point;
-        protected override GeometryBase DuplicateShallowCore() => new BrepVertex(null, VertexIndex, Location);
+        protected override GeometryBase DuplicateShallowCore() => new BrepVertex(null, -1, Location);
         protected override bool TransformCore(Transform xform) => false;
         protected override BoundingBox BoundingBoxCore() => new BoundingBox(new[] { Location });
     }
@@ -223,8 +197,7 @@ namespace Rhino.Geometry
     {
         readonly Brep _brep;
         internal readonly int FaceIndexInternal, LoopIndexInFace;
-        internal BrepLoop(Brep brep, int face, int loopInFace, int index) { _brep = brep; FaceIndexInternal = face; LoopIndexInFace = loopInFace; LoopIndex = index; }
-        public int LoopIndex { get; }
+        internal BrepLoop(Brep brep, int face, int loopInFace) { _brep = brep; FaceIndexInternal = face; LoopIndexInFace = loopInFace; }
         public BrepFace Face => _brep.FaceList[FaceIndexInternal];
         public Brep Brep => _brep;
         public BrepLoopType LoopType => LoopIndexInFace == 0 ? BrepLoopType.Outer : BrepLoopType.Inner;

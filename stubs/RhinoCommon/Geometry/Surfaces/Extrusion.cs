@@ -28,13 +28,6 @@ namespace Rhino.Geometry
 
         public override ObjectType ObjectType => ObjectType.Extrusion;
         public bool IsSolid => _capped && _profile.IsClosed;
-        public bool IsCappedAtBottom => _capped;
-        public bool IsCappedAtTop => _capped;
-        public int CapCount => _capped ? 2 : 0;
-        public Line PathLineCurve() => new Line(_profile.PointAtStart, _profile.PointAtStart + _dir);
-        public Point3d PathStart => _profile.PointAtStart;
-        public Point3d PathEnd => _profile.PointAtStart + _dir;
-        public Vector3d PathTangent { get { var d = _dir; d.Unitize(); return d; } }
 
         public override Interval Domain(int direction) => direction == 0 ? _profile.Domain : new Interval(0, _dir.Length);
         public override Point3d PointAt(double u, double v)

@@ -22,13 +22,6 @@ namespace Rhino.Geometry.Intersect
             return t;
         }
 
-        /// <summary>All ray parameters t ≥ 0 where the ray meets the mesh.</summary>
-        internal static List<double> RayHits(Mesh mesh, Ray3d ray)
-        {
-            var hits = new List<(double t, int face)>();
-            mesh.RayTree.AllHits(ray.Position, ray.Direction, hits);
-            return hits.Select(h => h.t).OrderBy(t => t).ToList();
-        }
 
         static Mesh AsMesh(GeometryBase g) => g switch
         {

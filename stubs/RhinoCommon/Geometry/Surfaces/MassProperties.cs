@@ -6,8 +6,6 @@ namespace Rhino.Geometry
         AreaMassProperties(double area, Point3d centroid) { Area = area; Centroid = centroid; }
         public double Area { get; }
         public Point3d Centroid { get; }
-        public double AreaError => 0;
-        public Vector3d CentroidError => Vector3d.Zero;
 
         /// <summary>Area and centroid of the region a closed planar curve bounds; null when the curve is open or not planar.</summary>
         public static AreaMassProperties Compute(Curve closedPlanarCurve) => Compute(closedPlanarCurve, 1e-6);
@@ -95,8 +93,6 @@ namespace Rhino.Geometry
         VolumeMassProperties(double volume, Point3d centroid) { Volume = volume; Centroid = centroid; }
         public double Volume { get; }
         public Point3d Centroid { get; }
-        public double VolumeError => 0;
-        public Vector3d CentroidError => Vector3d.Zero;
 
         /// <summary>Volume and centroid of a closed polyhedron (divergence theorem over its faces); null when open.</summary>
         public static VolumeMassProperties Compute(Brep brep)

@@ -40,7 +40,6 @@ namespace Rhino.Geometry
         public static NurbsSurface CreateFromCorners(Point3d corner1, Point3d corner2, Point3d corner3) => CreateFromCorners(corner1, corner2, corner3, corner3, 0);
 
         public int Degree(int direction) => (direction == 0 ? OrderU : OrderV) - 1;
-        public bool IsRational => Rational;
         public NurbsSurfacePointList Points => new NurbsSurfacePointList(this);
 
         /// <summary>Clamped uniform knots over the given domains.</summary>
@@ -72,13 +71,6 @@ namespace Rhino.Geometry
             return new Interval(k[deg - 1], k[k.Length - deg]);
         }
 
-        internal override bool SetDomainCore(int direction, Interval domain)
-        {
-            var old = Domain(direction); var k = direction == 0 ? KU : KV;
-            if (!domain.IsIncreasing || old.Length == 0) return false;
-            for (int i = 0; i < k.Length; i++) k[i] = domain.ParameterAt((k[i] - old.T0) / old.Length);
-            return true;
-        }
 
         internal override int GridCount(int direction)
         {
@@ -205,8 +197,7 @@ namespace Rhino.Geometry.Collections
         public bool SetPoint(int u, int v, Point3d point) => SetControlPoint(u, v, new ControlPoint(point.X, point.Y, point.Z, GetWeight(u, v)));
         public bool SetPoint(int u, int v, Point3d point, double weight) => SetControlPoint(u, v, new ControlPoint(point.X, point.Y, point.Z, weight));
         public bool GetPoint(int u, int v, out Point3d point) { point = GetControlPoint(u, v).Location; return true; }
-        public double GetWeight(int u, int v) => _s.CV[u, v, 3];
-        public bool SetWeight(int u, int v, double weight) { var cp = GetControlPoint(u, v); return SetControlPoint(u, v, new ControlPoint(cp.Location.X, cp.Location.Y, cp.Location.Z, weight)); }
+        internal double GetWeight(int u, int v) => _s.CV[u, v, 3];
 
         public IEnumerator<ControlPoint> GetEnumerator()
         {

@@ -136,9 +136,6 @@ namespace Rhino.Geometry
         public bool IsPlanar() => IsPlanar(RhinoMath.ZeroTolerance);
         public bool IsPlanar(double tolerance) => TryGetPlane(out _, tolerance);
 
-        public bool SetDomain(int direction, Interval domain) => SetDomainCore(direction, domain);
-        internal virtual bool SetDomainCore(int direction, Interval domain) => false;
-
         /// <summary>The profile moved along the vector (a ruled surface; not capped).</summary>
         public static Surface CreateExtrusion(Curve profile, Vector3d direction)
         {
