@@ -260,7 +260,7 @@ namespace Rhino.Geometry
         {
             closed = shape.IsClosed;
             var p = Poly.Sample(shape);
-            return closed ? Poly.OpenLoop(p, 1e-12) : p;
+            return closed ? Poly.OpenLoop(p) : p;
         }
 
         public static Brep[] CreateFromSweep(Curve rail, Curve shape, bool closed, double tolerance) => CreateFromSweep(rail, new[] { shape }, closed, tolerance);

@@ -17,7 +17,12 @@ namespace Rhino.Geometry
             var n = Poly.UnitNormal(l);
             if (!n.IsValid || n.IsZero) return null;
             Accumulate(new List<List<Point3d>> { l }, n, out double a, out var c);
-            return a <= 0 ? null : new AreaMassProperties(a, c);
+            // curved spans: the polygon's error falls as 1/n², so one halving of the steps extrapolates it away (straight spans are exact either way)
+            var l2 = Poly.SampleClosed(closedPlanarCurve, true, 2);
+            Accumulate(new List<List<Point3d>> { l2 }, n, out double a2, out var c2);
+            double area = (4 * a2 - a) / 3;
+            var mom = (4 * a2 * (Vector3d)c2 - a * (Vector3d)c) / 3;
+            return area <= 0 ? null : new AreaMassProperties(area, (Point3d)(mom / area));
         }
 
         public static AreaMassProperties Compute(Brep brep)

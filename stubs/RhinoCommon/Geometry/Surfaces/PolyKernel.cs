@@ -79,9 +79,10 @@ namespace Rhino.Geometry
             return true;
         }
 
-        /// <summary>Drops repeated consecutive points and the closing point of a closed list.</summary>
-        public static List<Point3d> OpenLoop(IEnumerable<Point3d> pts, double tol = 0)
+        /// <summary>Drops repeated consecutive points and the closing point of a closed list (a negative tol: a tiny one relative to the size).</summary>
+        public static List<Point3d> OpenLoop(IEnumerable<Point3d> pts, double tol = -1)
         {
+            if (tol < 0) { var l = pts as IList<Point3d> ?? pts.ToList(); pts = l; tol = Size(l) * 1e-10; }
             var r = new List<Point3d>();
             foreach (var p in pts) if (r.Count == 0 || r[r.Count - 1].DistanceTo(p) > tol) r.Add(p);
             while (r.Count > 1 && r[0].DistanceTo(r[r.Count - 1]) <= tol) r.RemoveAt(r.Count - 1);
@@ -129,7 +130,7 @@ namespace Rhino.Geometry
 
         // ---------------- curve sampling ----------------
         /// <summary>The curve as a polyline: exact for lines and polylines; otherwise parameter steps of at most 15 degrees of turning (1 degree when fine).</summary>
-        public static List<Point3d> Sample(Curve c, bool fine = false)
+        public static List<Point3d> Sample(Curve c, bool fine = false, int refine = 1)
         {
             var r = new List<Point3d>();
             if (c == null) return r;
@@ -140,7 +141,7 @@ namespace Rhino.Geometry
             {
                 for (int i = 0; i < pc.SegmentCount; i++)
                 {
-                    var s = Sample(pc.SegmentCurve(i), fine);
+                    var s = Sample(pc.SegmentCurve(i), fine, refine);
                     foreach (var p in s) if (r.Count == 0 || r[r.Count - 1].DistanceTo(p) > 1e-12) r.Add(p);
                 }
                 return r;
@@ -161,16 +162,16 @@ namespace Rhino.Geometry
                 if (a.Length > 0 && b.Length > 0) turn += Vector3d.VectorAngle(a, b);
             }
             double step = (fine ? 1.0 : 15.0) * Math.PI / 180.0;
-            int n = Math.Max(1, Math.Min(fine ? 2048 : 512, (int)Math.Ceiling(turn / step - 1e-9)));
+            int n = Math.Max(1, Math.Min(fine ? 2048 : 512, (int)Math.Ceiling(turn / step - 1e-9))) * refine;
             for (int i = 0; i <= n; i++) r.Add(c.PointAt(d.ParameterAt((double)i / n)));
             return r;
         }
 
         /// <summary>Sampled closed curve as an open loop (no repeated end), or null when the curve is not closed.</summary>
-        public static List<Point3d> SampleClosed(Curve c, bool fine = false)
+        public static List<Point3d> SampleClosed(Curve c, bool fine = false, int refine = 1)
         {
             if (c == null || !c.IsClosed) return null;
-            var l = OpenLoop(Sample(c, fine));
+            var l = OpenLoop(Sample(c, fine, refine));
             return l.Count >= 3 ? l : null;
         }
 
