@@ -1,4 +1,4 @@
-// Stand-in for RhinoCommon: Rhino.Geometry.BrepFace, BrepEdge, BrepVertex, BrepLoop, their lists, ComponentIndex and the related enums.
+// Stand-in for RhinoCommon: Rhino.Geometry.BrepFace, BrepEdge, BrepVertex, BrepLoop, their lists and the related enums.
 using System.Collections;
 using Rhino.DocObjects;
 using Rhino.Geometry.Collections;
@@ -7,15 +7,6 @@ namespace Rhino.Geometry
 {
     public enum PointFaceRelation { Exterior = 0, Interior = 1, Boundary = 2 }
     public enum BrepLoopType { Unknown = 0, Outer = 1, Inner = 2, Slit = 3, CurveOnSurface = 4, PointOnSurface = 5 }
-    public enum ComponentIndexType { InvalidType = 0, BrepVertex = 1, BrepEdge = 2, BrepFace = 3, BrepTrim = 4, BrepLoop = 5, MeshVertex = 11, MeshTopologyVertex = 12, MeshTopologyEdge = 13, MeshFace = 14, InstanceDefinitionPart = 21, PolycurveSegment = 31, PointCloudPoint = 41, GroupMember = 51, ExtrusionBottomProfile = 61, ExtrusionTopProfile = 62, DimLinearPoint = 100, NoType = 0x0FFFFFFF }
-
-    public struct ComponentIndex
-    {
-        public ComponentIndex(ComponentIndexType type, int index) { ComponentIndexType = type; Index = index; }
-        public ComponentIndexType ComponentIndexType { get; }
-        public int Index { get; }
-        public static ComponentIndex Unset => new ComponentIndex(ComponentIndexType.InvalidType, -1);
-    }
 
     /// <summary>A planar polygon face: its plane (the surface under it) and its loops as 3D polylines, outer first.</summary>
     public partial class BrepFace : Surface
