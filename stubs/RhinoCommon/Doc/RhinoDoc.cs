@@ -1,0 +1,285 @@
+// Stand-in for RhinoCommon: Rhino.RhinoDoc (a document: its tables, units, undo records and the document events).
+using Rhino.DocObjects;
+using Rhino.DocObjects.Tables;
+
+namespace Rhino
+{
+    public partial class DocumentEventArgs
+    {
+        internal DocumentEventArgs(RhinoDoc doc) { Document = doc; DocumentSerialNumber = doc?.RuntimeSerialNumber ?? 0; }
+        public RhinoDoc Document { get; }
+        public uint DocumentSerialNumber { get; }
+        public Guid DocumentId => Document?.DocumentId ?? Guid.Empty;
+    }
+
+    public partial class DocumentOpenEventArgs
+    {
+        internal DocumentOpenEventArgs(RhinoDoc doc, string fileName, bool merge, bool reference) : base(doc)
+        { FileName = fileName; Merge = merge; Reference = reference; }
+        public string FileName { get; }
+        public bool Merge { get; }
+        public bool Reference { get; }
+    }
+
+    public partial class DocumentSaveEventArgs
+    {
+        internal DocumentSaveEventArgs(RhinoDoc doc, string fileName, bool exportSelected) : base(doc)
+        { FileName = fileName; ExportSelected = exportSelected; }
+        public string FileName { get; }
+        public bool ExportSelected { get; }
+    }
+
+    public partial class RhinoDoc : IDisposable
+    {
+        static uint s_nextSerial = 1;
+        static readonly List<RhinoDoc> s_open = new List<RhinoDoc>();
+
+        /// <summary>The document commands act on (set by Create).</summary>
+        public static RhinoDoc ActiveDoc { get; set; }
+        public static RhinoDoc[] OpenDocuments() => s_open.ToArray();
+        public static RhinoDoc FromRuntimeSerialNumber(uint serialNumber) => s_open.FirstOrDefault(d => d.RuntimeSerialNumber == serialNumber);
+        public static RhinoDoc FromId(Guid docId) => s_open.FirstOrDefault(d => d.DocumentId == docId);
+
+        /// <summary>A new empty document in millimetres (tolerance 0.01, angle tolerance 1 degree) with the layer "Default"; it becomes ActiveDoc and NewDocument is raised.</summary>
+        public static RhinoDoc Create(string modelTemplateFileName)
+        {
+            var doc = new RhinoDoc();
+            s_open.Add(doc);
+            ActiveDoc = doc;
+            RaiseNewDocument(new DocumentEventArgs(doc));
+            return doc;
+        }
+
+        /// <summary>Stand-in for CreateHeadless: a document that is not made active and raises no NewDocument.</summary>
+        public static RhinoDoc CreateHeadless(string modelTemplateFileName)
+        {
+            var doc = new RhinoDoc();
+            s_open.Add(doc);
+            return doc;
+        }
+
+        RhinoDoc()
+        {
+            RuntimeSerialNumber = s_nextSerial++;
+            DocumentId = Guid.NewGuid();
+            Layers = new LayerTable(this);
+            Objects = new ObjectTable(this);
+            Groups = new GroupTable(this);
+            InstanceDefinitions = new InstanceDefinitionTable(this);
+            Materials = new MaterialTable(this);
+            DimStyles = new DimStyleTable(this);
+            HatchPatterns = new HatchPatternTable(this);
+            Linetypes = new LinetypeTable(this);
+            Strings = new StringTable(this);
+            Lights = new LightTable(this);
+            Views = new ViewTable(this);
+            NamedViews = new NamedViewTable(this);
+        }
+
+        public uint RuntimeSerialNumber { get; }
+        public Guid DocumentId { get; }
+        bool _disposed;
+        public bool IsAvailable => !_disposed;
+
+        /// <summary>Raises CloseDocument; the document stops being ActiveDoc.</summary>
+        public void Dispose()
+        {
+            if (_disposed) return;
+            RaiseCloseDocument(new DocumentEventArgs(this));
+            _disposed = true;
+            s_open.Remove(this);
+            if (ActiveDoc == this) ActiveDoc = null;
+        }
+
+        // ---- tables
+        public ObjectTable Objects { get; }
+        public LayerTable Layers { get; }
+        public GroupTable Groups { get; }
+        public InstanceDefinitionTable InstanceDefinitions { get; }
+        public MaterialTable Materials { get; }
+        public DimStyleTable DimStyles { get; }
+        public HatchPatternTable HatchPatterns { get; }
+        public LinetypeTable Linetypes { get; }
+        public StringTable Strings { get; }
+        public LightTable Lights { get; }
+        public ViewTable Views { get; }
+        public NamedViewTable NamedViews { get; }
+
+        // ---- file and settings
+        public string Name { get; internal set; }
+        public string Path { get; internal set; }
+        public bool Modified { get; set; }
+        public string Notes { get; set; } = "";
+        EarthAnchorPoint _earthAnchor = new EarthAnchorPoint();
+        /// <summary>A copy of the document's earth anchor point; assign one to change it.</summary>
+        public EarthAnchorPoint EarthAnchorPoint
+        {
+            get => _earthAnchor.Copy();
+            set { _earthAnchor = value?.Copy() ?? new EarthAnchorPoint(); Modified = true; }
+        }
+
+        UnitSystem _units = UnitSystem.Millimeters;
+        public UnitSystem ModelUnitSystem
+        {
+            get => _units;
+            set => _units = value;
+        }
+        public void AdjustModelUnitSystem(UnitSystem newUnitSystem, bool scale)
+        {
+            if (scale && newUnitSystem != _units)
+            {
+                var s = RhinoMath.UnitScale(_units, newUnitSystem);
+                var xf = Rhino.Geometry.Transform.Scale(Rhino.Geometry.Point3d.Origin, s);
+                foreach (var o in Objects.ToList()) Objects.Transform(o, xf, true);
+            }
+            _units = newUnitSystem;
+        }
+        public UnitSystem PageUnitSystem { get; set; } = UnitSystem.Millimeters;
+        public double ModelAbsoluteTolerance { get; set; } = 0.01;
+        public double ModelRelativeTolerance { get; set; } = 0.01;
+        public double ModelAngleToleranceRadians { get; set; } = Math.PI / 180.0;
+        public double ModelAngleToleranceDegrees
+        {
+            get => ModelAngleToleranceRadians * 180.0 / Math.PI;
+            set => ModelAngleToleranceRadians = value * Math.PI / 180.0;
+        }
+        public int ModelDistanceDisplayPrecision { get; set; } = 3;
+
+        /// <summary>Default attributes of a new object: the current layer.</summary>
+        public ObjectAttributes CreateDefaultAttributes() => new ObjectAttributes { LayerIndex = Layers.CurrentLayerIndex };
+
+        // ---- undo
+        sealed class UndoRecord
+        {
+            public uint Serial;
+            public string Description;
+            public readonly List<Action> Undo = new List<Action>();
+        }
+        readonly List<UndoRecord> _undoStack = new List<UndoRecord>();
+        readonly List<UndoRecord> _redoStack = new List<UndoRecord>();
+        UndoRecord _open;
+        uint _nextUndoSerial = 1;
+
+        /// <summary>When false, changes are not recorded.</summary>
+        public bool UndoRecordingEnabled { get; set; } = true;
+        public bool UndoRecordingIsActive => _open != null;
+        public uint CurrentUndoRecordSerialNumber => _open?.Serial ?? 0;
+
+        /// <summary>Opens an undo record; 0 when recording is off or a record is already open (its changes join that one).</summary>
+        public uint BeginUndoRecord(string description)
+        {
+            if (!UndoRecordingEnabled || _open != null) return 0;
+            _open = new UndoRecord { Serial = _nextUndoSerial++, Description = description ?? "" };
+            return _open.Serial;
+        }
+
+        public bool EndUndoRecord(uint undoRecordSerialNumber)
+        {
+            if (_open == null || _open.Serial != undoRecordSerialNumber) return false;
+            if (_open.Undo.Count > 0) { _undoStack.Add(_open); _redoStack.Clear(); }
+            _open = null;
+            return true;
+        }
+
+        /// <summary>Called by the tables for every change: the action that reverts it joins the open record.</summary>
+        internal void RecordUndo(Action undo)
+        {
+            if (_open == null || !UndoRecordingEnabled) return;
+            _open.Undo.Add(undo);
+        }
+
+        /// <summary>Reverts the latest undo record (the open one, which is closed first, or the last ended one), newest change first.</summary>
+        public bool Undo()
+        {
+            if (_open != null) EndUndoRecord(_open.Serial);
+            if (_undoStack.Count == 0) return false;
+            var rec = _undoStack[^1];
+            _undoStack.RemoveAt(_undoStack.Count - 1);
+            var redo = new UndoRecord { Serial = rec.Serial, Description = rec.Description };
+            RunReverting(rec, redo);
+            _redoStack.Add(redo);
+            return true;
+        }
+
+        public bool Redo()
+        {
+            if (_open != null || _redoStack.Count == 0) return false;
+            var rec = _redoStack[^1];
+            _redoStack.RemoveAt(_redoStack.Count - 1);
+            var undo = new UndoRecord { Serial = rec.Serial, Description = rec.Description };
+            RunReverting(rec, undo);
+            _undoStack.Add(undo);
+            return true;
+        }
+
+        /// <summary>Runs a record's actions newest first; the changes they make are collected into 'into' (so undo feeds redo and back).</summary>
+        void RunReverting(UndoRecord rec, UndoRecord into)
+        {
+            var saved = _open;
+            _open = into;
+            try
+            {
+                for (int i = rec.Undo.Count - 1; i >= 0; i--) rec.Undo[i]();
+            }
+            finally { _open = saved; }
+        }
+
+        public bool ClearUndoRecords(bool purgeDeletedObjects) { _undoStack.Clear(); _redoStack.Clear(); return true; }
+
+        // ---- events (static, as in Rhino)
+        public static event EventHandler<DocumentEventArgs> NewDocument;
+        public static event EventHandler<DocumentEventArgs> CloseDocument;
+        public static event EventHandler<DocumentOpenEventArgs> BeginOpenDocument;
+        public static event EventHandler<DocumentOpenEventArgs> EndOpenDocument;
+        public static event EventHandler<DocumentSaveEventArgs> BeginSaveDocument;
+        public static event EventHandler<DocumentSaveEventArgs> EndSaveDocument;
+        public static event EventHandler<RhinoObjectEventArgs> AddRhinoObject;
+        public static event EventHandler<RhinoObjectEventArgs> DeleteRhinoObject;
+        public static event EventHandler<RhinoObjectEventArgs> UndeleteRhinoObject;
+        public static event EventHandler<RhinoReplaceObjectEventArgs> ReplaceRhinoObject;
+        public static event EventHandler<RhinoModifyObjectAttributesEventArgs> ModifyObjectAttributes;
+        public static event EventHandler<RhinoObjectSelectionEventArgs> SelectObjects;
+        public static event EventHandler<RhinoObjectSelectionEventArgs> DeselectObjects;
+        public static event EventHandler<RhinoDeselectAllObjectsEventArgs> DeselectAllObjects;
+        public static event EventHandler<RhinoTransformObjectsEventArgs> BeforeTransformObjects;
+        public static event EventHandler<LayerTableEventArgs> LayerTableEvent;
+
+        internal static void RaiseNewDocument(DocumentEventArgs e) => NewDocument?.Invoke(e.Document, e);
+        internal static void RaiseCloseDocument(DocumentEventArgs e) => CloseDocument?.Invoke(e.Document, e);
+        internal static void RaiseBeginOpenDocument(DocumentOpenEventArgs e) => BeginOpenDocument?.Invoke(e.Document, e);
+        internal static void RaiseEndOpenDocument(DocumentOpenEventArgs e) => EndOpenDocument?.Invoke(e.Document, e);
+        internal static void RaiseBeginSaveDocument(DocumentSaveEventArgs e) => BeginSaveDocument?.Invoke(e.Document, e);
+        internal static void RaiseEndSaveDocument(DocumentSaveEventArgs e) => EndSaveDocument?.Invoke(e.Document, e);
+        internal static void RaiseAddRhinoObject(RhinoObjectEventArgs e) { Touch(e.TheObject.Document); AddRhinoObject?.Invoke(e.TheObject.Document, e); }
+        internal static void RaiseDeleteRhinoObject(RhinoObjectEventArgs e) { Touch(e.TheObject.Document); DeleteRhinoObject?.Invoke(e.TheObject.Document, e); }
+        internal static void RaiseUndeleteRhinoObject(RhinoObjectEventArgs e) { Touch(e.TheObject.Document); UndeleteRhinoObject?.Invoke(e.TheObject.Document, e); }
+        internal static void RaiseReplaceRhinoObject(RhinoReplaceObjectEventArgs e) { Touch(e.Document); ReplaceRhinoObject?.Invoke(e.Document, e); }
+        internal static void RaiseModifyObjectAttributes(RhinoModifyObjectAttributesEventArgs e) { Touch(e.Document); ModifyObjectAttributes?.Invoke(e.Document, e); }
+        internal static void RaiseSelectObjects(RhinoObjectSelectionEventArgs e) => SelectObjects?.Invoke(e.Document, e);
+        internal static void RaiseDeselectObjects(RhinoObjectSelectionEventArgs e) => DeselectObjects?.Invoke(e.Document, e);
+        internal static void RaiseDeselectAllObjects(RhinoDeselectAllObjectsEventArgs e) => DeselectAllObjects?.Invoke(e.Document, e);
+        internal static void RaiseBeforeTransformObjects(RhinoTransformObjectsEventArgs e) => BeforeTransformObjects?.Invoke(e.Document, e);
+        internal static void RaiseLayerTableEvent(LayerTableEventArgs e) { Touch(e.Document); LayerTableEvent?.Invoke(e.Document, e); }
+
+        static void Touch(RhinoDoc doc) { if (doc != null) doc.Modified = true; }
+
+        /// <summary>Stand-in hook for the host: marks the document as opened from a file and raises BeginOpenDocument and EndOpenDocument.</summary>
+        internal void SimulateOpen(string path)
+        {
+            Path = path; Name = System.IO.Path.GetFileName(path);
+            RaiseBeginOpenDocument(new DocumentOpenEventArgs(this, path, false, false));
+            Modified = false;
+            RaiseEndOpenDocument(new DocumentOpenEventArgs(this, path, false, false));
+        }
+
+        /// <summary>Stand-in hook for the host: raises BeginSaveDocument and EndSaveDocument for a save to path (nothing is written).</summary>
+        internal void SimulateSave(string path)
+        {
+            RaiseBeginSaveDocument(new DocumentSaveEventArgs(this, path, false));
+            Path = path; Name = System.IO.Path.GetFileName(path); Modified = false;
+            RaiseEndSaveDocument(new DocumentSaveEventArgs(this, path, false));
+        }
+
+        public override string ToString() => Name ?? "Untitled";
+    }
+}

@@ -1,0 +1,59 @@
+// Stand-in for RhinoCommon: Rhino.DocObjects.DimensionStyle and Rhino.DocObjects.Font.
+namespace Rhino.DocObjects
+{
+    public partial class Font
+    {
+        public enum FontWeight { Unset = 0, Thin = 1, Ultralight = 2, Light = 3, Normal = 4, Medium = 5, Semibold = 6, Bold = 7, Ultrabold = 8, Heavy = 9 }
+        public enum FontStyle { Unset = 0, Upright = 1, Italic = 2, Oblique = 3 }
+
+        public Font(string familyName, FontWeight weight, FontStyle style, bool underlined, bool strikethrough)
+        {
+            FamilyName = string.IsNullOrEmpty(familyName) ? "Arial" : familyName;
+            Weight = weight; Style = style; Underlined = underlined; Strikeout = strikethrough;
+        }
+        public Font(string familyName) : this(familyName, FontWeight.Normal, FontStyle.Upright, false, false) { }
+
+        public string FamilyName { get; }
+        public FontWeight Weight { get; }
+        public FontStyle Style { get; }
+        public bool Underlined { get; }
+        public bool Strikeout { get; }
+        public bool Bold => Weight >= FontWeight.Semibold;
+        public bool Italic => Style == FontStyle.Italic || Style == FontStyle.Oblique;
+        public string FaceName => FamilyName + (Bold ? " Bold" : "") + (Italic ? " Italic" : "");
+        public string QuartetName => FamilyName;
+        public override string ToString() => FaceName;
+    }
+
+    /// <summary>An annotation style. Styles read from the document's table are copies: changes take effect through DimStyleTable.Modify.</summary>
+    public partial class DimensionStyle
+    {
+        public enum LengthDisplay { ModelUnits = 0, InchesFractional = 1, FeetAndInches = 2, Millmeters = 3, Centimeters = 4, Meters = 5, Kilometers = 6, InchesDecimal = 7, FeetDecimal = 8, Miles = 9 }
+
+        public DimensionStyle() { }
+        internal DimensionStyle Copy() => (DimensionStyle)MemberwiseClone();
+
+        public string Name { get; set; } = "";
+        public Guid Id { get; internal set; } = Guid.NewGuid();
+        public int Index { get; internal set; } = -1;
+        public bool IsDeleted { get; internal set; }
+        public Font Font { get; set; } = new Font("Arial");
+        public double TextHeight { get; set; } = 1.0;
+        public double TextGap { get; set; } = 0.25;
+        public double ArrowLength { get; set; } = 1.0;
+        public ArrowType ArrowType1 { get; set; } = ArrowType.SolidTriangle;
+        public ArrowType ArrowType2 { get; set; } = ArrowType.SolidTriangle;
+        public ArrowType LeaderArrowType { get; set; } = ArrowType.SolidTriangle;
+        public double LeaderArrowLength { get; set; } = 1.0;
+        public int AngleResolution { get; set; } = 2;
+        public AngleDisplayFormat AngleFormat { get; set; } = AngleDisplayFormat.DecimalDegrees;
+        public int LengthResolution { get; set; } = 2;
+        public LengthDisplay DimensionLengthDisplay { get; set; } = LengthDisplay.ModelUnits;
+        public double DimensionScale { get; set; } = 1.0;
+        public double ExtensionLineExtension { get; set; } = 1.0;
+        public double ExtensionLineOffset { get; set; } = 0.5;
+        public double CenterMarkSize { get; set; } = 1.0;
+
+        public override string ToString() => Name;
+    }
+}

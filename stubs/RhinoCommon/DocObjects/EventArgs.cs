@@ -1,0 +1,63 @@
+// Stand-in for RhinoCommon: the Rhino.DocObjects event-args classes raised by the document tables.
+using Rhino.Geometry;
+
+namespace Rhino.DocObjects
+{
+    public partial class RhinoObjectEventArgs
+    {
+        internal RhinoObjectEventArgs(RhinoObject obj) { TheObject = obj; }
+        public RhinoObject TheObject { get; }
+        public Guid ObjectId => TheObject?.Id ?? Guid.Empty;
+    }
+
+    public partial class RhinoReplaceObjectEventArgs
+    {
+        internal RhinoReplaceObjectEventArgs(RhinoDoc doc, Guid id, RhinoObject oldObject, RhinoObject newObject)
+        { Document = doc; ObjectId = id; OldRhinoObject = oldObject; NewRhinoObject = newObject; }
+        public RhinoDoc Document { get; }
+        public Guid ObjectId { get; }
+        public RhinoObject OldRhinoObject { get; }
+        public RhinoObject NewRhinoObject { get; }
+    }
+
+    public partial class RhinoObjectSelectionEventArgs
+    {
+        internal RhinoObjectSelectionEventArgs(RhinoDoc doc, bool selected, RhinoObject[] objects)
+        { Document = doc; Selected = selected; RhinoObjects = objects; }
+        public RhinoDoc Document { get; }
+        public bool Selected { get; }
+        public RhinoObject[] RhinoObjects { get; }
+    }
+
+    public partial class RhinoDeselectAllObjectsEventArgs
+    {
+        internal RhinoDeselectAllObjectsEventArgs(RhinoDoc doc, int count) { Document = doc; ObjectCount = count; }
+        public RhinoDoc Document { get; }
+        public int ObjectCount { get; }
+    }
+
+    public partial class RhinoTransformObjectsEventArgs
+    {
+        internal RhinoTransformObjectsEventArgs(RhinoDoc doc, Transform xform, RhinoObject[] objects, bool willBeCopied)
+        { Document = doc; Transform = xform; Objects = objects; ObjectsWillBeCopied = willBeCopied; }
+        public RhinoDoc Document { get; }
+        public Transform Transform { get; }
+        public RhinoObject[] Objects { get; }
+        public int ObjectCount => Objects.Length;
+        public bool ObjectsWillBeCopied { get; }
+        /// <summary>Grips are never edited here: no grip owners.</summary>
+        public RhinoObject[] GripOwners => Array.Empty<RhinoObject>();
+        public int GripOwnerCount => 0;
+        public int GripCount => 0;
+    }
+
+    public partial class RhinoModifyObjectAttributesEventArgs
+    {
+        internal RhinoModifyObjectAttributesEventArgs(RhinoDoc doc, RhinoObject obj, ObjectAttributes oldAttributes, ObjectAttributes newAttributes)
+        { Document = doc; RhinoObject = obj; OldAttributes = oldAttributes; NewAttributes = newAttributes; }
+        public RhinoDoc Document { get; }
+        public RhinoObject RhinoObject { get; }
+        public ObjectAttributes OldAttributes { get; }
+        public ObjectAttributes NewAttributes { get; }
+    }
+}

@@ -1,0 +1,363 @@
+// Stand-in for RhinoCommon: Rhino.DocObjects.RhinoObject and its subclasses (document objects).
+using Rhino.Geometry;
+using Rhino.Render;
+
+namespace Rhino.DocObjects
+{
+    public enum ObjectMode { Normal = 0, Hidden = 1, Locked = 2, InstanceDefinitionObject = 3 }
+
+    public partial class RhinoObject
+    {
+        static uint s_nextSerial = 1;
+        internal GeometryBase _geometry;
+        internal ObjectAttributes _attributes;
+        ObjectAttributes _edited;
+        internal RhinoDoc _doc;
+        internal bool _deleted;
+        internal int _selected;          // 0 none, 1 selected, 2 persistent
+        internal bool _highlighted;
+        internal long _order;             // position in the object table (kept by Replace)
+        internal InstanceDefinition _idefOwner;  // set for block-definition members
+        internal Mesh[] _meshes;
+        internal readonly Dictionary<int, (TextureMapping mapping, Transform xform)> _mappings = new Dictionary<int, (TextureMapping, Transform)>();
+
+        internal RhinoObject(GeometryBase geometry, ObjectAttributes attributes)
+        {
+            _geometry = geometry;
+            _attributes = attributes ?? new ObjectAttributes();
+            RuntimeSerialNumber = s_nextSerial++;
+        }
+
+        /// <summary>Makes the RhinoObject subclass Rhino uses for this kind of geometry.</summary>
+        internal static RhinoObject Create(GeometryBase g, ObjectAttributes a) => g switch
+        {
+            Curve => new CurveObject(g, a),
+            Extrusion => new ExtrusionObject(g, a),
+            Brep => new BrepObject(g, a),
+            Surface => new SurfaceObject(g, a),
+            Mesh => new MeshObject(g, a),
+            Point => new PointObject(g, a),
+            TextDot => new TextDotObject(g, a),
+            TextEntity => new TextObject(g, a),
+            Hatch => new HatchObject(g, a),
+            Dimension => new DimensionObject(g, a),
+            AnnotationBase => new AnnotationObjectBase(g, a),
+            InstanceReferenceGeometry => new InstanceObject(g, a),
+            _ => new RhinoObject(g, a),
+        };
+
+        /// <summary>A new object of the same kind with the same id, order and document.</summary>
+        internal RhinoObject CloneWith(GeometryBase g, ObjectAttributes a)
+        {
+            var o = Create(g, a);
+            o._doc = _doc; o._order = _order; o._idefOwner = _idefOwner;
+            foreach (var kv in _mappings) o._mappings[kv.Key] = kv.Value;
+            return o;
+        }
+
+        public Guid Id => _attributes.ObjectId;
+        public uint RuntimeSerialNumber { get; }
+        public RhinoDoc Document => _doc;
+        public GeometryBase Geometry => _geometry;
+        public virtual ObjectType ObjectType => _geometry?.ObjectType ?? ObjectType.None;
+        public string Name => _attributes.Name;
+
+        /// <summary>The object's attributes. Edits to the returned copy take effect through CommitChanges or ObjectTable.ModifyAttributes.</summary>
+        public ObjectAttributes Attributes
+        {
+            get => _edited ??= _attributes.Duplicate();
+            set => _edited = value?.Duplicate();
+        }
+        internal void SetCommittedAttributes(ObjectAttributes a) { _attributes = a; _edited = null; }
+
+        public bool IsDeleted => _deleted;
+        public bool IsInstanceDefinitionGeometry => _idefOwner != null;
+        public bool IsReference => false;
+        public bool IsValid => _geometry != null && _geometry.IsValid;
+
+        Layer LayerOf() => _doc?.Layers.LayerAt(_attributes.LayerIndex);
+
+        /// <summary>True when the object's mode is hidden, or it or one of its layers is off.</summary>
+        public bool IsHidden => _attributes.Mode == ObjectMode.Hidden || !_attributes.Visible || (_idefOwner == null && !(_doc?.Layers.IsLayerVisibleAt(_attributes.LayerIndex) ?? true));
+        /// <summary>True when the object's mode is locked or its layer is locked.</summary>
+        public bool IsLocked => _attributes.Mode == ObjectMode.Locked || (_idefOwner == null && (_doc?.Layers.IsLayerLockedAt(_attributes.LayerIndex) ?? false));
+        public bool IsNormal => !IsHidden && !IsLocked && _attributes.Mode == ObjectMode.Normal;
+        public bool Visible => !_deleted && !IsHidden;
+
+        public bool IsSelectable() => IsSelectable(false, false, false, false);
+        public bool IsSelectable(bool ignoreSelectionState, bool ignoreGripsState, bool ignoreLayerLocking, bool ignoreLayerVisibility)
+        {
+            if (_deleted || _doc == null || _idefOwner != null) return false;
+            if (_attributes.Mode != ObjectMode.Normal || !_attributes.Visible) return false;
+            if (!ignoreLayerVisibility && !_doc.Layers.IsLayerVisibleAt(_attributes.LayerIndex)) return false;
+            if (!ignoreLayerLocking && _doc.Layers.IsLayerLockedAt(_attributes.LayerIndex)) return false;
+            return true;
+        }
+
+        public int IsSelected(bool checkSubObjects) => _selected;
+
+        public int Select(bool on) => Select(on, true, true, false, false, false);
+        public int Select(bool on, bool syncHighlight) => Select(on, syncHighlight, true, false, false, false);
+        public int Select(bool on, bool syncHighlight, bool persistentSelect, bool ignoreGripsState, bool ignoreLayerLocking, bool ignoreLayerVisibility)
+        {
+            if (_doc == null || _deleted) return 0;
+            if (on)
+            {
+                if (_selected != 0) return _selected;
+                if (!IsSelectable(false, ignoreGripsState, ignoreLayerLocking, ignoreLayerVisibility)) return 0;
+                _selected = persistentSelect ? 2 : 1;
+                if (syncHighlight) _highlighted = true;
+                _doc.Objects.RaiseSelection(true, new[] { this });
+                return _selected;
+            }
+            if (_selected == 0) return 0;
+            _selected = 0;
+            if (syncHighlight) _highlighted = false;
+            _doc.Objects.RaiseSelection(false, new[] { this });
+            return 0;
+        }
+
+        public bool IsHighlighted(bool checkSubObjects) => _highlighted;
+        public bool Highlight(bool enable) { _highlighted = enable; return true; }
+
+        public bool GripsOn { get; set; }
+        public bool GripsSelected => false;
+
+        public string ShortDescription(bool plural) => ShortDescriptionCore(plural);
+        protected virtual string ShortDescriptionCore(bool plural)
+        {
+            string s = _geometry switch
+            {
+                null => "object",
+                Curve => "curve",
+                Extrusion => "extrusion",
+                Brep b => (b.Faces.Count == 1 ? "surface" : (b.IsSolid ? "closed polysurface" : "open polysurface")),
+                Mesh => "mesh",
+                Point => "point",
+                TextDot => "text dot",
+                TextEntity => "text",
+                Hatch => "hatch",
+                InstanceReferenceGeometry => "block instance",
+                _ => _geometry.ObjectType.ToString().ToLowerInvariant(),
+            };
+            return plural ? s + "s" : s;
+        }
+
+        public GeometryBase DuplicateGeometry() => _geometry?.Duplicate();
+
+        /// <summary>Render meshes: made on first request from the object's geometry (plain polygonal meshing).</summary>
+        public Mesh[] GetMeshes(MeshType meshType)
+        {
+            if (_geometry is Mesh m) return new[] { m };
+            if (_meshes == null) CreateMeshes(meshType, MeshingParameters.Default, false);
+            return _meshes ?? Array.Empty<Mesh>();
+        }
+
+        public int CreateMeshes(MeshType meshType, MeshingParameters parameters, bool ignoreCustomParameters)
+        {
+            Brep brep = _geometry switch
+            {
+                Brep b => b,
+                Extrusion e => e.ToBrep(),
+                Surface s => Brep.CreateFromSurface(s),
+                _ => null,
+            };
+            if (_geometry is Mesh m) { _meshes = new[] { m }; return 1; }
+            if (brep == null) { _meshes = Array.Empty<Mesh>(); return 0; }
+            var meshes = Mesh.CreateFromBrep(brep, parameters ?? MeshingParameters.Default);
+            _meshes = meshes ?? Array.Empty<Mesh>();
+            return _meshes.Length;
+        }
+        public int MeshCount(MeshType meshType, MeshingParameters parameters) => GetMeshes(meshType).Length;
+
+        /// <summary>The material that renders the object: from its layer or itself per MaterialSource; the default material when none is set.</summary>
+        public Material GetMaterial(bool frontMaterial)
+        {
+            int index = -1;
+            switch (_attributes.MaterialSource)
+            {
+                case ObjectMaterialSource.MaterialFromObject: index = _attributes.MaterialIndex; break;
+                case ObjectMaterialSource.MaterialFromLayer:
+                case ObjectMaterialSource.MaterialFromParent:
+                    index = LayerOf()?.RenderMaterialIndex ?? -1; break;
+            }
+            var m = _doc != null && index >= 0 && index < _doc.Materials.Count ? _doc.Materials[index] : null;
+            return m ?? Material.DefaultMaterial;
+        }
+
+        public TextureMapping GetTextureMapping(int channel) => _mappings.TryGetValue(channel, out var m) ? m.mapping : null;
+        public TextureMapping GetTextureMapping(int channel, out Transform objectTransform)
+        {
+            if (_mappings.TryGetValue(channel, out var m)) { objectTransform = m.xform; return m.mapping; }
+            objectTransform = Transform.Identity; return null;
+        }
+        public int[] GetTextureChannels() => _mappings.Keys.OrderBy(k => k).ToArray();
+
+        /// <summary>Sets the mapping of a channel; like Rhino this is an object change that CommitChanges records (and Undo reverts).</summary>
+        public bool SetTextureMapping(int channel, TextureMapping tm) => SetTextureMapping(channel, tm, Transform.Identity);
+        public bool SetTextureMapping(int channel, TextureMapping tm, Transform objectTransform)
+        {
+            if (tm == null) return false;
+            _pendingMappings ??= new Dictionary<int, (TextureMapping, Transform)>(_mappings);
+            _pendingMappings[channel] = (tm, objectTransform);
+            if (_doc == null) { _mappings[channel] = (tm, objectTransform); }
+            return true;
+        }
+        internal Dictionary<int, (TextureMapping mapping, Transform xform)> _pendingMappings;
+
+        /// <summary>Commits edits made through Attributes or SetTextureMapping to the document.</summary>
+        public bool CommitChanges()
+        {
+            if (_doc == null || _deleted) return false;
+            bool ok = true;
+            if (_pendingMappings != null)
+            {
+                var pending = _pendingMappings; _pendingMappings = null;
+                ok &= _doc.Objects.ChangeMappings(this, pending);
+            }
+            if (_edited != null)
+            {
+                var edited = _edited;
+                ok &= _doc.Objects.ModifyAttributes(this, edited, true);
+            }
+            return ok;
+        }
+
+        public override string ToString() => ShortDescription(false) + " " + Id;
+    }
+
+    public partial class CurveObject : RhinoObject
+    {
+        internal CurveObject(GeometryBase g, ObjectAttributes a) : base(g, a) { }
+        public Curve CurveGeometry => _geometry as Curve;
+        public Curve DuplicateCurveGeometry() => (_geometry as Curve)?.DuplicateCurve();
+    }
+
+    public partial class BrepObject : RhinoObject
+    {
+        internal BrepObject(GeometryBase g, ObjectAttributes a) : base(g, a) { }
+        public Brep BrepGeometry => _geometry as Brep;
+        public Brep DuplicateBrepGeometry() => (_geometry as Brep)?.DuplicateBrep();
+    }
+
+    public partial class SurfaceObject : RhinoObject
+    {
+        internal SurfaceObject(GeometryBase g, ObjectAttributes a) : base(g, a) { }
+        public Surface SurfaceGeometry => _geometry as Surface;
+    }
+
+    public partial class ExtrusionObject : RhinoObject
+    {
+        internal ExtrusionObject(GeometryBase g, ObjectAttributes a) : base(g, a) { }
+        public Extrusion ExtrusionGeometry => _geometry as Extrusion;
+        public Extrusion DuplicateExtrusionGeometry() => (_geometry?.Duplicate()) as Extrusion;
+    }
+
+    public partial class MeshObject : RhinoObject
+    {
+        internal MeshObject(GeometryBase g, ObjectAttributes a) : base(g, a) { }
+        public Mesh MeshGeometry => _geometry as Mesh;
+        public Mesh DuplicateMeshGeometry() => (_geometry as Mesh)?.DuplicateMesh();
+    }
+
+    public partial class PointObject : RhinoObject
+    {
+        internal PointObject(GeometryBase g, ObjectAttributes a) : base(g, a) { }
+        public Point PointGeometry => _geometry as Point;
+        public Point DuplicatePointGeometry() => (_geometry?.Duplicate()) as Point;
+    }
+
+    public partial class TextDotObject : RhinoObject
+    {
+        internal TextDotObject(GeometryBase g, ObjectAttributes a) : base(g, a) { }
+        public TextDot TextDotGeometry => _geometry as TextDot;
+    }
+
+    public partial class AnnotationObjectBase : RhinoObject
+    {
+        internal AnnotationObjectBase(GeometryBase g, ObjectAttributes a) : base(g, a) { }
+        public AnnotationBase AnnotationGeometry => _geometry as AnnotationBase;
+        public string DisplayText => _geometry switch { TextEntity t => t.PlainText, AnnotationBase a => a.PlainText, _ => null };
+    }
+
+    public partial class TextObject : AnnotationObjectBase
+    {
+        internal TextObject(GeometryBase g, ObjectAttributes a) : base(g, a) { }
+        public TextEntity TextGeometry => _geometry as TextEntity;
+    }
+
+    public partial class DimensionObject : AnnotationObjectBase
+    {
+        internal DimensionObject(GeometryBase g, ObjectAttributes a) : base(g, a) { }
+        public Dimension DimensionGeometry => _geometry as Dimension;
+    }
+
+    public partial class HatchObject : RhinoObject
+    {
+        internal HatchObject(GeometryBase g, ObjectAttributes a) : base(g, a) { }
+        public Hatch HatchGeometry => _geometry as Hatch;
+    }
+
+    /// <summary>A block instance: a reference to an instance definition placed by InstanceXform.</summary>
+    public partial class InstanceObject
+    {
+        internal InstanceObject(GeometryBase g, ObjectAttributes a) : base(g, a) { }
+
+        InstanceReferenceGeometry Ref => _geometry as InstanceReferenceGeometry;
+        public Transform InstanceXform => Ref?.Xform ?? Transform.Identity;
+        public Point3d InsertionPoint => InstanceXform * Point3d.Origin;
+
+        public InstanceDefinition InstanceDefinition
+        {
+            get
+            {
+                var id = Ref?.ParentIdefId ?? Guid.Empty;
+                var doc = _doc ?? _idefOwner?._doc;
+                return doc?.InstanceDefinitions.FindId(id);
+            }
+        }
+
+        /// <summary>The definition's member objects with their placement transforms; nested instances are followed when asked.</summary>
+        public void Explode(bool explodeNestedInstances, out RhinoObject[] pieces, out ObjectAttributes[] pieceAttributes, out Transform[] pieceTransforms)
+        {
+            var ps = new List<RhinoObject>(); var pa = new List<ObjectAttributes>(); var px = new List<Transform>();
+            Collect(this, InstanceXform, explodeNestedInstances, ps, pa, px, 0);
+            pieces = ps.ToArray(); pieceAttributes = pa.ToArray(); pieceTransforms = px.ToArray();
+        }
+
+        static void Collect(InstanceObject inst, Transform xf, bool nested, List<RhinoObject> ps, List<ObjectAttributes> pa, List<Transform> px, int depth)
+        {
+            var def = inst.InstanceDefinition;
+            if (def == null || depth > 32) return;
+            foreach (var m in def.GetObjects())
+            {
+                if (nested && m is InstanceObject sub) { Collect(sub, xf * sub.InstanceXform, true, ps, pa, px, depth + 1); continue; }
+                ps.Add(m); pa.Add(m.Attributes.Duplicate()); px.Add(xf);
+            }
+        }
+
+        public RhinoObject[] GetSubObjects()
+        {
+            Explode(false, out var pieces, out _, out var xforms);
+            var result = new RhinoObject[pieces.Length];
+            for (int i = 0; i < pieces.Length; i++)
+            {
+                var g = pieces[i].Geometry.Duplicate();
+                g.Transform(xforms[i]);
+                result[i] = Create(g, pieces[i].Attributes.Duplicate());
+            }
+            return result;
+        }
+
+        public bool UsesDefinition(int definitionIndex, out int nestingLevel)
+        {
+            nestingLevel = -1;
+            var def = InstanceDefinition;
+            if (def == null) return false;
+            if (def.Index == definitionIndex) { nestingLevel = 0; return true; }
+            foreach (var m in def.GetObjects())
+                if (m is InstanceObject io && io.UsesDefinition(definitionIndex, out int lvl)) { nestingLevel = lvl + 1; return true; }
+            return false;
+        }
+    }
+}
