@@ -68,11 +68,6 @@ namespace Rhino.Collections
         public bool Set(string key, GeometryBase val) => SetObject(key, val?.Duplicate());
         public bool Set(string key, ArchivableDictionary val) => SetObject(key, val?.Clone());
 
-        {
-            enumValue = default;
-            return TryGetValue(key, out var v) && v is string s && Enum.TryParse(s, out enumValue);
-        }
-
         bool TryGet<T>(string key, out T value)
         {
             if (key != null && _items.TryGetValue(key, out var v) && v is T t) { value = t; return true; }

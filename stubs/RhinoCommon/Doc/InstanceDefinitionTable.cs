@@ -33,7 +33,7 @@ namespace Rhino.DocObjects
             return box;
         }
 
-        bool Nests(InstanceDefinition target, int depth)
+        internal bool Nests(InstanceDefinition target, int depth)
         {
             if (depth > 64) return false;
             foreach (var m in Members)

@@ -93,18 +93,18 @@ namespace Rhino.DocObjects.Tables
         public Guid AddCurve(Curve curve, ObjectAttributes attributes) => AddGeometry(curve, attributes);
 
         public Guid AddLine(Point3d from, Point3d to) => AddLine(from, to, null);
-        public Guid AddLine(Point3d from, Point3d to, ObjectAttributes attributes) => AddGeometry(new LineCurve(from, to), attributes, false);
+        public Guid AddLine(Point3d from, Point3d to, ObjectAttributes attributes) => AddGeometry(Pending.Line(from, to), attributes, false);
         public Guid AddLine(Line line) => AddLine(line.From, line.To, null);
         public Guid AddLine(Line line, ObjectAttributes attributes) => AddLine(line.From, line.To, attributes);
 
         public Guid AddPolyline(IEnumerable<Point3d> points) => AddPolyline(points, null);
         public Guid AddPolyline(IEnumerable<Point3d> points, ObjectAttributes attributes)
-            => points == null ? Guid.Empty : AddGeometry(new PolylineCurve(points), attributes, false);
+            => points == null ? Guid.Empty : AddGeometry(Pending.Polyline(points), attributes, false);
 
         public Guid AddCircle(Circle circle) => AddCircle(circle, null);
-        public Guid AddCircle(Circle circle, ObjectAttributes attributes) => AddGeometry(new ArcCurve(circle), attributes, false);
+        public Guid AddCircle(Circle circle, ObjectAttributes attributes) => AddGeometry(Pending.Circle(circle), attributes, false);
         public Guid AddArc(Arc arc) => AddArc(arc, null);
-        public Guid AddArc(Arc arc, ObjectAttributes attributes) => AddGeometry(new ArcCurve(arc), attributes, false);
+        public Guid AddArc(Arc arc, ObjectAttributes attributes) => AddGeometry(Pending.Arc(arc), attributes, false);
 
         public Guid AddBrep(Brep brep) => AddGeometry(brep, null);
         public Guid AddBrep(Brep brep, ObjectAttributes attributes) => AddGeometry(brep, attributes);
@@ -119,7 +119,7 @@ namespace Rhino.DocObjects.Tables
         {
             if (surface == null) return Guid.Empty;
             if (surface is Extrusion ex) return AddGeometry(ex, attributes);
-            var brep = Brep.CreateFromSurface(surface);
+            var brep = Pending.FromSurface(surface);
             return brep == null ? Guid.Empty : AddGeometry(brep, attributes, false);
         }
 
@@ -320,7 +320,7 @@ namespace Rhino.DocObjects.Tables
         bool ReplaceGeometry(RhinoObject old, GeometryBase geometry, bool ignoreModes, bool copy = true)
         {
             if (!IsLive(old) || geometry == null || !geometry.IsValid || !ModesAllow(old, ignoreModes)) return false;
-            if (geometry is Surface s && geometry is not Extrusion) geometry = Brep.CreateFromSurface(s);
+            if (geometry is Surface s && geometry is not Extrusion) geometry = Pending.FromSurface(s);
             if (geometry == null) return false;
             var g = copy ? geometry.Duplicate() : geometry;
             ReplaceCore(old, old.CloneWith(g, old._attributes.Duplicate()));
@@ -338,8 +338,8 @@ namespace Rhino.DocObjects.Tables
         public bool Replace(Guid objectId, TextDot dot) => ReplaceGeometry(FindId(objectId), dot, false);
         public bool Replace(Guid objectId, Hatch hatch) => ReplaceGeometry(FindId(objectId), hatch, false);
         public bool Replace(Guid objectId, Point3d point) => ReplaceGeometry(FindId(objectId), new Point(point), false, false);
-        public bool Replace(Guid objectId, Polyline polyline) => polyline != null && ReplaceGeometry(FindId(objectId), new PolylineCurve(polyline), false, false);
-        public bool Replace(Guid objectId, Line line) => ReplaceGeometry(FindId(objectId), new LineCurve(line), false, false);
+        public bool Replace(Guid objectId, Polyline polyline) => polyline != null && ReplaceGeometry(FindId(objectId), Pending.Polyline(polyline), false, false);
+        public bool Replace(Guid objectId, Line line) => ReplaceGeometry(FindId(objectId), Pending.Line(line), false, false);
         public bool Replace(ObjRef objref, Curve curve) => objref != null && ReplaceGeometry(FindId(objref.ObjectId), curve, false);
         public bool Replace(ObjRef objref, Brep brep) => objref != null && ReplaceGeometry(FindId(objref.ObjectId), brep, false);
         public bool Replace(ObjRef objref, Mesh mesh) => objref != null && ReplaceGeometry(FindId(objref.ObjectId), mesh, false);

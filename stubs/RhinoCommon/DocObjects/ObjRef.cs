@@ -58,11 +58,11 @@ namespace Rhino.DocObjects
 
         GeometryBase Whole() => Object()?.Geometry;
 
-        Brep AsBrep(GeometryBase g) => g switch
+        static Rhino.Geometry.Brep AsBrep(GeometryBase g) => g switch
         {
-            Brep b => b,
-            Extrusion e => e.ToBrep(),
-            Surface s => Brep.CreateFromSurface(s),
+            Rhino.Geometry.Brep b => b,
+            Rhino.Geometry.Extrusion e => Pending.ToBrep(e),
+            Rhino.Geometry.Surface s => Pending.FromSurface(s),
             _ => null,
         };
 
@@ -78,7 +78,7 @@ namespace Rhino.DocObjects
         }
 
         public Curve Curve() => GeometryComponentIndex.ComponentIndexType == ComponentIndexType.BrepEdge ? Edge() : Whole() as Curve;
-        public Brep Brep() => AsBrep(Whole());
+        public Rhino.Geometry.Brep Brep() => AsBrep(Whole());
         public Mesh Mesh() => Whole() as Mesh;
         public Point Point() => Whole() as Point;
         public TextEntity TextEntity() => Whole() as TextEntity;
@@ -92,15 +92,15 @@ namespace Rhino.DocObjects
             var b = AsBrep(Whole());
             if (b == null) return null;
             if (GeometryComponentIndex.ComponentIndexType == ComponentIndexType.BrepFace)
-                return GeometryComponentIndex.Index >= 0 && GeometryComponentIndex.Index < b.Faces.Count ? b.Faces[GeometryComponentIndex.Index] : null;
-            return b.Faces.Count == 1 ? b.Faces[0] : null;
+                return GeometryComponentIndex.Index >= 0 && GeometryComponentIndex.Index < Pending.FaceCount(b) ? Pending.Face(b, GeometryComponentIndex.Index) : null;
+            return Pending.FaceCount(b) == 1 ? Pending.Face(b, 0) : null;
         }
 
         public BrepEdge Edge()
         {
             if (GeometryComponentIndex.ComponentIndexType != ComponentIndexType.BrepEdge) return null;
             var b = AsBrep(Whole());
-            return b != null && GeometryComponentIndex.Index >= 0 && GeometryComponentIndex.Index < b.Edges.Count ? b.Edges[GeometryComponentIndex.Index] : null;
+            return b != null && GeometryComponentIndex.Index >= 0 && GeometryComponentIndex.Index < Pending.EdgeCount(b) ? Pending.Edge(b, GeometryComponentIndex.Index) : null;
         }
 
         public Surface Surface() => Face() ?? Whole() as Surface;

@@ -131,7 +131,7 @@ namespace Rhino.DocObjects
                 null => "object",
                 Curve => "curve",
                 Extrusion => "extrusion",
-                Brep b => (b.Faces.Count == 1 ? "surface" : (b.IsSolid ? "closed polysurface" : "open polysurface")),
+                Brep b => (Pending.FaceCount(b) == 1 ? "surface" : (Pending.IsSolid(b) ? "closed polysurface" : "open polysurface")),
                 Mesh => "mesh",
                 Point => "point",
                 TextDot => "text dot",
@@ -144,31 +144,6 @@ namespace Rhino.DocObjects
         }
 
         public GeometryBase DuplicateGeometry() => _geometry?.Duplicate();
-
-        /// <summary>Render meshes: made on first request from the object's geometry (plain polygonal meshing).</summary>
-        public Mesh[] GetMeshes(MeshType meshType)
-        {
-            if (_geometry is Mesh m) return new[] { m };
-            if (_meshes == null) CreateMeshes(meshType, MeshingParameters.Default, false);
-            return _meshes ?? Array.Empty<Mesh>();
-        }
-
-        public int CreateMeshes(MeshType meshType, MeshingParameters parameters, bool ignoreCustomParameters)
-        {
-            Brep brep = _geometry switch
-            {
-                Brep b => b,
-                Extrusion e => e.ToBrep(),
-                Surface s => Brep.CreateFromSurface(s),
-                _ => null,
-            };
-            if (_geometry is Mesh m) { _meshes = new[] { m }; return 1; }
-            if (brep == null) { _meshes = Array.Empty<Mesh>(); return 0; }
-            var meshes = Mesh.CreateFromBrep(brep, parameters ?? MeshingParameters.Default);
-            _meshes = meshes ?? Array.Empty<Mesh>();
-            return _meshes.Length;
-        }
-        public int MeshCount(MeshType meshType, MeshingParameters parameters) => GetMeshes(meshType).Length;
 
         /// <summary>The material that renders the object: from its layer or itself per MaterialSource; the default material when none is set.</summary>
         public Material GetMaterial(bool frontMaterial)
@@ -230,14 +205,14 @@ namespace Rhino.DocObjects
     {
         internal CurveObject(GeometryBase g, ObjectAttributes a) : base(g, a) { }
         public Curve CurveGeometry => _geometry as Curve;
-        public Curve DuplicateCurveGeometry() => (_geometry as Curve)?.DuplicateCurve();
+        public Curve DuplicateCurveGeometry() => _geometry is Curve c ? Pending.DupCurve(c) : null;
     }
 
     public partial class BrepObject : RhinoObject
     {
         internal BrepObject(GeometryBase g, ObjectAttributes a) : base(g, a) { }
         public Brep BrepGeometry => _geometry as Brep;
-        public Brep DuplicateBrepGeometry() => (_geometry as Brep)?.DuplicateBrep();
+        public Brep DuplicateBrepGeometry() => _geometry is Brep b ? Pending.DupBrep(b) : null;
     }
 
     public partial class SurfaceObject : RhinoObject
@@ -257,7 +232,7 @@ namespace Rhino.DocObjects
     {
         internal MeshObject(GeometryBase g, ObjectAttributes a) : base(g, a) { }
         public Mesh MeshGeometry => _geometry as Mesh;
-        public Mesh DuplicateMeshGeometry() => (_geometry as Mesh)?.DuplicateMesh();
+        public Mesh DuplicateMeshGeometry() => _geometry is Mesh m ? Pending.DupMesh(m) : null;
     }
 
     public partial class PointObject : RhinoObject

@@ -33,7 +33,7 @@ namespace Rhino.FileIO
     /// A .3dm file's contents. openNURBS archives cannot be decoded here and the project writes none, so Read gives
     /// null for a missing file and for any file (as Rhino does for one it cannot read).
     /// </summary>
-    public class File3dm : IDisposable
+    public partial class File3dm : IDisposable
     {
         public File3dm() { }
 

@@ -44,7 +44,7 @@ namespace Rhino.Geometry
         {
             Plane = arc.Plane;
             double r = arc.Radius;
-            double a0 = arc.StartAngle, a1 = arc.EndAngle, am = (a0 + a1) / 2;
+            double a0 = arc.AngleDomain.T0, a1 = arc.AngleDomain.T1, am = (a0 + a1) / 2;
             DefPoint1 = new Point2d(r * Math.Cos(a0), r * Math.Sin(a0));
             DefPoint2 = new Point2d(r * Math.Cos(a1), r * Math.Sin(a1));
             DimlinePoint = new Point2d((r + offset) * Math.Cos(am), (r + offset) * Math.Sin(am));

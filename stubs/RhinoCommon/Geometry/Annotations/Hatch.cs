@@ -13,10 +13,10 @@ namespace Rhino.Geometry
         /// <summary>One hatch for a closed planar boundary; an empty array for an open or non-planar curve.</summary>
         public static Hatch[] Create(Curve curve, int hatchPatternIndex, double rotationRadians, double scale, double tolerance)
         {
-            if (curve == null || !curve.IsClosed || !curve.TryGetPlane(out var plane, Math.Max(tolerance, 1e-9))) return Array.Empty<Hatch>();
+            if (curve == null || !Pending.IsClosed(curve) || !Pending.TryGetPlane(curve, out var plane, Math.Max(tolerance, 1e-9))) return Array.Empty<Hatch>();
             var h = new Hatch
             {
-                _outer = curve.DuplicateCurve(),
+                _outer = Pending.DupCurve(curve),
                 Plane = plane,
                 PatternIndex = hatchPatternIndex,
                 PatternRotation = rotationRadians,
@@ -32,7 +32,7 @@ namespace Rhino.Geometry
         public Point3d BasePoint { get; set; } = Point3d.Origin;
 
         /// <summary>The outer boundary (outer true) or the holes (none here) as world curves.</summary>
-        public Curve[] Get3dCurves(bool outer) => outer ? new[] { _outer.DuplicateCurve() } : Array.Empty<Curve>();
+        public Curve[] Get3dCurves(bool outer) => outer ? new[] { Pending.DupCurve(_outer) } : Array.Empty<Curve>();
 
         public override ObjectType ObjectType => ObjectType.Hatch;
         public override bool IsValid => _outer != null && _outer.IsValid;
@@ -40,7 +40,7 @@ namespace Rhino.Geometry
         protected override GeometryBase DuplicateShallowCore()
         {
             var h = (Hatch)MemberwiseClone();
-            h._outer = _outer.DuplicateCurve();
+            h._outer = Pending.DupCurve(_outer);
             return h;
         }
 
