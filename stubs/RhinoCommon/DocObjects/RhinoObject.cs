@@ -78,9 +78,9 @@ namespace Rhino.DocObjects
         Layer LayerOf() => _doc?.Layers.LayerAt(_attributes.LayerIndex);
 
         /// <summary>True when the object's mode is hidden, or it or one of its layers is off.</summary>
-        public bool IsHidden => _attributes.Mode == ObjectMode.Hidden || !_attributes.Visible || (_idefOwner == null && !(_doc?.Layers.IsLayerVisibleAt(_attributes.LayerIndex) ?? true));
+        public bool IsHidden => _attributes.Mode == ObjectMode.Hidden || !_attributes.Visible || !(_doc?.Layers.IsLayerVisibleAt(_attributes.LayerIndex) ?? true);
         /// <summary>True when the object's mode is locked or its layer is locked.</summary>
-        public bool IsLocked => _attributes.Mode == ObjectMode.Locked || (_idefOwner == null && (_doc?.Layers.IsLayerLockedAt(_attributes.LayerIndex) ?? false));
+        public bool IsLocked => _attributes.Mode == ObjectMode.Locked || (_doc?.Layers.IsLayerLockedAt(_attributes.LayerIndex) ?? false);
         public bool IsNormal => !IsHidden && !IsLocked && _attributes.Mode == ObjectMode.Normal;
         public bool Visible => !_deleted && !IsHidden;
 
