@@ -9,38 +9,20 @@ namespace Rhino.Collections
         readonly Dictionary<string, object> _items = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
         public ArchivableDictionary() { }
-        public ArchivableDictionary(int version) { Version = version; }
-        public ArchivableDictionary(int version, string name) { Version = version; Name = name; }
 
-        public int Version { get; set; }
-        public string Name { get; set; }
         public int Count => _items.Count;
         public string[] Keys => _items.Keys.ToArray();
-        public object[] Values => _items.Values.ToArray();
-
-        public object this[string key]
-        {
-            get => _items[key];
-            set => SetObject(key, value);
-        }
 
         public bool ContainsKey(string key) => key != null && _items.ContainsKey(key);
         public bool Remove(string key) => key != null && _items.Remove(key);
         public void Clear() => _items.Clear();
-        public bool TryGetValue(string key, out object value) { value = null; return key != null && _items.TryGetValue(key, out value); }
 
         /// <summary>Deep copy: nested dictionaries and arrays are copied.</summary>
         public ArchivableDictionary Clone()
         {
-            var d = new ArchivableDictionary(Version, Name);
+            var d = new ArchivableDictionary();
             foreach (var kv in _items) d._items[kv.Key] = CopyValue(kv.Value);
             return d;
-        }
-        public bool AddContentsFrom(ArchivableDictionary source)
-        {
-            if (source == null) return false;
-            foreach (var kv in source._items) _items[kv.Key] = CopyValue(kv.Value);
-            return true;
         }
         static object CopyValue(object v) => v switch
         {
@@ -64,9 +46,6 @@ namespace Rhino.Collections
         public bool Set(string key, Guid val) => SetObject(key, val);
         public bool Set(string key, Point3d val) => SetObject(key, val);
         public bool Set(string key, Vector3d val) => SetObject(key, val);
-        public bool Set(string key, Plane val) => SetObject(key, val);
-        public bool Set(string key, GeometryBase val) => SetObject(key, val?.Duplicate());
-        public bool Set(string key, ArchivableDictionary val) => SetObject(key, val?.Clone());
 
         bool TryGet<T>(string key, out T value)
         {
@@ -109,9 +88,6 @@ namespace Rhino.Collections
         public Point3d GetPoint3d(string key, Point3d defaultValue) => Get(key, defaultValue);
         public Vector3d GetVector3d(string key) => GetRequired<Vector3d>(key);
         public Vector3d GetVector3d(string key, Vector3d defaultValue) => Get(key, defaultValue);
-        public Plane GetPlane(string key) => GetRequired<Plane>(key);
-        public ArchivableDictionary GetDictionary(string key) => GetRequired<ArchivableDictionary>(key);
-        public ArchivableDictionary GetDictionary(string key, ArchivableDictionary defaultValue) => Get(key, defaultValue);
 
         public bool TryGetBool(string key, out bool value) => TryGet(key, out value);
         public bool TryGetInteger(string key, out int value)
@@ -125,8 +101,6 @@ namespace Rhino.Collections
         public bool TryGetGuid(string key, out Guid value) => TryGet(key, out value);
         public bool TryGetPoint3d(string key, out Point3d value) => TryGet(key, out value);
         public bool TryGetVector3d(string key, out Vector3d value) => TryGet(key, out value);
-        public bool TryGetPlane(string key, out Plane value) => TryGet(key, out value);
-        public bool TryGetDictionary(string key, out ArchivableDictionary value) => TryGet(key, out value);
 
         public IEnumerator<KeyValuePair<string, object>> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -21,14 +21,7 @@ namespace Rhino.DocObjects.Tables
         public int Count => _styles.Count;
         public DimensionStyle this[int index] => index >= 0 && index < _styles.Count ? _styles[index].Copy() : throw new IndexOutOfRangeException();
 
-        public int CurrentIndex => _current;
         public DimensionStyle Current => _styles[_current].Copy();
-        public bool SetCurrent(int index, bool quiet)
-        {
-            if (index < 0 || index >= _styles.Count || _styles[index].IsDeleted) return false;
-            _current = index;
-            return true;
-        }
 
         static bool SameName(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
         bool NameTaken(string name, DimensionStyle except) => _styles.Any(s => s != except && !s.IsDeleted && SameName(s.Name, name));
@@ -52,7 +45,6 @@ namespace Rhino.DocObjects.Tables
             _doc.RecordUndo(() => _styles[index].IsDeleted = true);
             return index;
         }
-        public int Add(string name) => Add(new DimensionStyle { Name = name }, false);
 
         /// <summary>Copies the settings into the style at the index (its id and index are kept); false for a name another style has.</summary>
         public bool Modify(DimensionStyle newSettings, int dimstyleIndex, bool quiet)
@@ -66,23 +58,8 @@ namespace Rhino.DocObjects.Tables
             _doc.RecordUndo(() => _styles[dimstyleIndex] = cur);
             return true;
         }
-        public bool Modify(DimensionStyle newSettings, Guid dimstyleId, bool quiet)
-        {
-            var s = _styles.FirstOrDefault(x => x.Id == dimstyleId);
-            return s != null && Modify(newSettings, s.Index, quiet);
-        }
 
         public DimensionStyle Find(Guid id, bool ignoreDeleted) => _styles.FirstOrDefault(s => s.Id == id && (!ignoreDeleted || !s.IsDeleted))?.Copy();
-        public DimensionStyle FindName(string name) => _styles.FirstOrDefault(s => !s.IsDeleted && SameName(s.Name, name))?.Copy();
-        public DimensionStyle FindIndex(int index) => index >= 0 && index < _styles.Count ? _styles[index].Copy() : null;
-
-        public bool Delete(int index, bool quiet)
-        {
-            if (index < 0 || index >= _styles.Count || index == _current || _styles[index].IsDeleted) return false;
-            _styles[index].IsDeleted = true;
-            _doc.RecordUndo(() => _styles[index].IsDeleted = false);
-            return true;
-        }
 
         public IEnumerator<DimensionStyle> GetEnumerator() => _styles.Select(s => s.Copy()).ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -18,9 +18,6 @@ namespace Rhino.DocObjects
         public string Name { get; internal set; } = "";
         public string Description { get; internal set; } = "";
         public bool IsDeleted { get; internal set; }
-        public bool IsReference => false;
-        public int ObjectCount => Members.Count;
-        public RhinoObject Object(int index) => index >= 0 && index < Members.Count ? Members[index] : null;
 
         /// <summary>The member objects (block geometry, in definition coordinates).</summary>
         public RhinoObject[] GetObjects() => Members.ToArray();
@@ -67,11 +64,6 @@ namespace Rhino.DocObjects
         }
 
         public bool InUse(int wheretoLook) => GetReferences(wheretoLook).Length > 0;
-        public int UseCount() => GetReferences(0).Length;
-
-        /// <summary>Non-deleted definitions whose members reference this one.</summary>
-        public InstanceDefinition[] GetContainers()
-            => _doc == null ? Array.Empty<InstanceDefinition>() : _doc.InstanceDefinitions.Live().Where(d => d != this && d.Members.Any(m => m.Geometry is InstanceReferenceGeometry r && r.ParentIdefId == Id)).ToArray();
 
         public override string ToString() => Name;
     }
@@ -88,7 +80,6 @@ namespace Rhino.DocObjects.Tables
 
         public RhinoDoc Document => _doc;
         public int Count => _defs.Count;
-        public int ActiveCount => _defs.Count(d => !d.IsDeleted);
         public InstanceDefinition this[int index] => At(index) ?? throw new IndexOutOfRangeException();
 
         internal InstanceDefinition At(int index) => index >= 0 && index < _defs.Count ? _defs[index] : null;
@@ -98,22 +89,7 @@ namespace Rhino.DocObjects.Tables
 
         /// <summary>The non-deleted definition with this name, or null.</summary>
         public InstanceDefinition Find(string instanceDefinitionName) => Live().FirstOrDefault(d => SameName(d.Name, instanceDefinitionName));
-        public InstanceDefinition Find(string instanceDefinitionName, bool ignoreDeletedInstanceDefinitions)
-            => _defs.FirstOrDefault(d => (!ignoreDeletedInstanceDefinitions || !d.IsDeleted) && SameName(d.Name, instanceDefinitionName));
         public InstanceDefinition FindId(Guid id) => Live().FirstOrDefault(d => d.Id == id);
-        public InstanceDefinition Find(Guid instanceId, bool ignoreDeletedInstanceDefinitions)
-            => _defs.FirstOrDefault(d => d.Id == instanceId && (!ignoreDeletedInstanceDefinitions || !d.IsDeleted));
-        public InstanceDefinition[] GetList(bool ignoreDeleted) => _defs.Where(d => !ignoreDeleted || !d.IsDeleted).ToArray();
-
-        public string GetUnusedInstanceDefinitionName() => GetUnusedInstanceDefinitionName("Block");
-        public string GetUnusedInstanceDefinitionName(string root)
-        {
-            for (int i = 1; ; i++)
-            {
-                var name = root + " " + i.ToString("00");
-                if (Find(name) == null) return name;
-            }
-        }
 
         /// <summary>Member objects for a definition: the geometry moved so that basePoint becomes the origin, with copies of the attributes.</summary>
         List<RhinoObject> MakeMembers(InstanceDefinition def, Point3d basePoint, IEnumerable<GeometryBase> geometry, IEnumerable<ObjectAttributes> attributes)
@@ -160,9 +136,6 @@ namespace Rhino.DocObjects.Tables
             _doc.RecordUndo(() => def.IsDeleted = true);
             return def.Index;
         }
-        public int Add(string name, string description, Point3d basePoint, IEnumerable<GeometryBase> geometry) => Add(name, description, basePoint, geometry, null);
-        public int Add(string name, string description, Point3d basePoint, GeometryBase geometry, ObjectAttributes attributes)
-            => Add(name, description, basePoint, new[] { geometry }, new[] { attributes });
 
         /// <summary>Renames and re-describes a definition; false for a name another definition has.</summary>
         public bool Modify(int idefIndex, string newName, string newDescription, bool quiet)
@@ -176,7 +149,6 @@ namespace Rhino.DocObjects.Tables
             _doc.RecordUndo(() => { def.Name = oldName; def.Description = oldDesc; });
             return true;
         }
-        public bool Modify(InstanceDefinition idef, string newName, string newDescription, bool quiet) => idef != null && Modify(idef.Index, newName, newDescription, quiet);
 
         /// <summary>Replaces the definition's members (geometry in definition coordinates); the instances' boxes follow.</summary>
         public bool ModifyGeometry(int idefIndex, IEnumerable<GeometryBase> newGeometry, IEnumerable<ObjectAttributes> newAttributes)
@@ -191,8 +163,6 @@ namespace Rhino.DocObjects.Tables
             RefreshInstanceBoxes(def);
             return true;
         }
-        public bool ModifyGeometry(int idefIndex, IEnumerable<GeometryBase> newGeometry) => ModifyGeometry(idefIndex, newGeometry, null);
-        public bool ModifyGeometry(int idefIndex, GeometryBase newGeometry, ObjectAttributes newAttributes) => ModifyGeometry(idefIndex, new[] { newGeometry }, new[] { newAttributes });
 
         internal void RefreshInstanceBoxes(InstanceDefinition def)
         {
@@ -214,16 +184,6 @@ namespace Rhino.DocObjects.Tables
             def.IsDeleted = true;
             foreach (var m in def.Members) m._deleted = true;
             _doc.RecordUndo(() => { def.IsDeleted = false; foreach (var m in def.Members) m._deleted = false; });
-            return true;
-        }
-        public bool Delete(InstanceDefinition idef) => idef != null && Delete(idef.Index, true, true);
-
-        public bool Undelete(int idefIndex)
-        {
-            var def = At(idefIndex);
-            if (def == null || !def.IsDeleted || Find(def.Name) != null) return false;
-            def.IsDeleted = false;
-            foreach (var m in def.Members) m._deleted = false;
             return true;
         }
 

@@ -34,7 +34,6 @@ namespace Rhino.DocObjects.Tables
 
         public RhinoDoc Document => _doc;
         public int Count => _layers.Count;
-        public int ActiveCount => _layers.Count(l => !l.IsDeleted);
 
         /// <summary>A copy of the layer at the index (Rhino hands out layer references that need Modify/CommitChanges).</summary>
         public Layer this[int index] => index >= 0 && index < _layers.Count ? Snapshot(_layers[index]) : throw new IndexOutOfRangeException();
@@ -69,19 +68,6 @@ namespace Rhino.DocObjects.Tables
         }
 
         public int CurrentLayerIndex => _current;
-        public Layer CurrentLayer => this[_current];
-
-        public bool SetCurrentLayerIndex(int layerIndex, bool quiet)
-        {
-            var l = LayerAt(layerIndex);
-            if (l == null || l.IsDeleted) return false;
-            if (_current == layerIndex) return true;
-            var old = Snapshot(_layers[_current]);
-            _current = layerIndex;
-            if (!l.IsVisible || l.IsLocked) { l.IsVisible = true; l.IsLocked = false; }
-            RhinoDoc.RaiseLayerTableEvent(new LayerTableEventArgs(_doc, LayerTableEventType.Current, layerIndex, old, Snapshot(l)));
-            return true;
-        }
 
         static bool SameName(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
 
@@ -115,18 +101,6 @@ namespace Rhino.DocObjects.Tables
             return index;
         }
 
-        public int Add(string layerName, Color layerColor) => Add(new Layer { Name = layerName, Color = layerColor });
-        public int Add() => Add(new Layer { Name = GetUnusedLayerName() });
-
-        public string GetUnusedLayerName() => GetUnusedLayerName(true);
-        public string GetUnusedLayerName(bool ignoreDeleted)
-        {
-            for (int i = 1; ; i++)
-            {
-                string name = "Layer " + (i < 10 ? "0" : "") + i;
-                if (!_layers.Any(l => (!ignoreDeleted || !l.IsDeleted) && SameName(l.Name, name))) return name;
-            }
-        }
 
         /// <summary>First non-deleted layer with this short name.</summary>
         public Layer FindName(string layerName)
@@ -152,24 +126,6 @@ namespace Rhino.DocObjects.Tables
             return l == null ? null : Snapshot(l);
         }
 
-        public int Find(Guid layerId, bool ignoreDeletedLayers)
-        {
-            var l = _layers.FirstOrDefault(x => x.Id == layerId && (!ignoreDeletedLayers || !x.IsDeleted));
-            return l?.Index ?? -1;
-        }
-
-        public int Find(string layerName, bool ignoreDeletedLayers)
-        {
-            var l = _layers.FirstOrDefault(x => SameName(x.Name, layerName) && (!ignoreDeletedLayers || !x.IsDeleted));
-            return l?.Index ?? -1;
-        }
-
-        public int Find(Guid parentId, string layerName, int notFoundReturnValue)
-        {
-            var l = _layers.FirstOrDefault(x => !x.IsDeleted && x.ParentLayerId == parentId && SameName(x.Name, layerName));
-            return l?.Index ?? notFoundReturnValue;
-        }
-
         /// <summary>Copies the settings of newSettings into the layer at layerIndex (its index and id are kept).</summary>
         public bool Modify(Layer newSettings, int layerIndex, bool quiet)
         {
@@ -188,7 +144,6 @@ namespace Rhino.DocObjects.Tables
             return true;
         }
 
-        public bool Modify(Layer newSettings, Guid layerId, bool quiet) => Modify(newSettings, Find(layerId, true), quiet);
 
         /// <summary>Deletes a layer and its sub-layers. Refused for the current layer and for layers (or sub-layers) that still hold objects.</summary>
         public bool Delete(int layerIndex, bool quiet)
@@ -204,8 +159,6 @@ namespace Rhino.DocObjects.Tables
             return true;
         }
 
-        public bool Delete(Layer layer, bool quiet) => layer != null && Delete(layer.Index, quiet);
-        public bool Delete(Guid layerId, bool quiet) => Delete(Find(layerId, true), quiet);
 
         void DeleteCore(int index, bool quiet)
         {
@@ -217,7 +170,7 @@ namespace Rhino.DocObjects.Tables
             RhinoDoc.RaiseLayerTableEvent(new LayerTableEventArgs(_doc, LayerTableEventType.Deleted, index, old, Snapshot(l)));
         }
 
-        public bool Undelete(int layerIndex)
+        internal bool Undelete(int layerIndex)
         {
             var l = LayerAt(layerIndex);
             if (l == null || !l.IsDeleted) return false;

@@ -83,11 +83,16 @@ namespace Rhino.DocObjects.Tables
         // ------------------------------------------------------------------ adds
 
         public Guid Add(GeometryBase geometry) => Add(geometry, null);
-        public Guid Add(GeometryBase geometry, ObjectAttributes attributes) => geometry switch
+        /// <summary>Like Rhino, a surface is added as a one-face brep.</summary>
+        public Guid Add(GeometryBase geometry, ObjectAttributes attributes)
         {
-            Surface s when s is not Extrusion => AddSurface(s, attributes),
-            _ => AddGeometry(geometry, attributes),
-        };
+            if (geometry is Surface s && geometry is not Extrusion)
+            {
+                var brep = Pending.FromSurface(s);
+                return brep == null ? Guid.Empty : AddGeometry(brep, attributes, false);
+            }
+            return AddGeometry(geometry, attributes);
+        }
 
         public Guid AddCurve(Curve curve) => AddGeometry(curve, null);
         public Guid AddCurve(Curve curve, ObjectAttributes attributes) => AddGeometry(curve, attributes);
@@ -101,27 +106,11 @@ namespace Rhino.DocObjects.Tables
         public Guid AddPolyline(IEnumerable<Point3d> points, ObjectAttributes attributes)
             => points == null ? Guid.Empty : AddGeometry(Pending.Polyline(points), attributes, false);
 
-        public Guid AddCircle(Circle circle) => AddCircle(circle, null);
-        public Guid AddCircle(Circle circle, ObjectAttributes attributes) => AddGeometry(Pending.Circle(circle), attributes, false);
-        public Guid AddArc(Arc arc) => AddArc(arc, null);
-        public Guid AddArc(Arc arc, ObjectAttributes attributes) => AddGeometry(Pending.Arc(arc), attributes, false);
 
         public Guid AddBrep(Brep brep) => AddGeometry(brep, null);
         public Guid AddBrep(Brep brep, ObjectAttributes attributes) => AddGeometry(brep, attributes);
-        public Guid AddExtrusion(Extrusion extrusion) => AddGeometry(extrusion, null);
-        public Guid AddExtrusion(Extrusion extrusion, ObjectAttributes attributes) => AddGeometry(extrusion, attributes);
         public Guid AddMesh(Mesh mesh) => AddGeometry(mesh, null);
         public Guid AddMesh(Mesh mesh, ObjectAttributes attributes) => AddGeometry(mesh, attributes);
-
-        /// <summary>Like Rhino, a surface is added as a one-face brep.</summary>
-        public Guid AddSurface(Surface surface) => AddSurface(surface, null);
-        public Guid AddSurface(Surface surface, ObjectAttributes attributes)
-        {
-            if (surface == null) return Guid.Empty;
-            if (surface is Extrusion ex) return AddGeometry(ex, attributes);
-            var brep = Pending.FromSurface(surface);
-            return brep == null ? Guid.Empty : AddGeometry(brep, attributes, false);
-        }
 
         public Guid AddPoint(Point3d point) => AddPoint(point, null);
         public Guid AddPoint(Point3d point, ObjectAttributes attributes) => point.IsValid ? AddGeometry(new Point(point), attributes, false) : Guid.Empty;
@@ -163,7 +152,6 @@ namespace Rhino.DocObjects.Tables
         public RhinoObject Find(Guid objectId) => FindId(objectId);
         /// <summary>The live object with this id; deleted objects are not found.</summary>
         public RhinoObject FindId(Guid id) => _byId.TryGetValue(id, out var o) ? o : null;
-        public RhinoObject Find(uint runtimeSerialNumber) => _live.FirstOrDefault(o => o.RuntimeSerialNumber == runtimeSerialNumber);
 
         public RhinoObject[] FindByLayer(Layer layer) => layer == null ? Array.Empty<RhinoObject>() : _live.Where(o => o._attributes.LayerIndex == layer.Index).ToArray();
         public RhinoObject[] FindByLayer(string layerName)
@@ -172,9 +160,6 @@ namespace Rhino.DocObjects.Tables
             return l == null ? Array.Empty<RhinoObject>() : FindByLayer(l);
         }
         public RhinoObject[] FindByGroup(int groupIndex) => _live.Where(o => o._attributes.GetGroupList()?.Contains(groupIndex) == true).ToArray();
-        public RhinoObject[] FindByUserString(string key, string value, bool caseSensitive)
-            => _live.Where(o => string.Equals(o._attributes.GetUserString(key), value, caseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase)).ToArray();
-        public RhinoObject MostRecentObject() => _live.OrderByDescending(o => o.RuntimeSerialNumber).FirstOrDefault();
 
         /// <summary>Live objects, including hidden and locked ones, in the order they were added.</summary>
         public IEnumerator<RhinoObject> GetEnumerator() => _live.ToList().GetEnumerator();
@@ -184,39 +169,22 @@ namespace Rhino.DocObjects.Tables
 
         public IEnumerable<RhinoObject> GetObjectList(ObjectType typeFilter)
             => GetObjectList(new ObjectEnumeratorSettings { ObjectTypeFilter = typeFilter });
-        public IEnumerable<RhinoObject> GetObjectList(Type typeFilter)
-            => GetObjectList(new ObjectEnumeratorSettings()).Where(o => typeFilter == null || typeFilter.IsInstanceOfType(o) || typeFilter.IsInstanceOfType(o.Geometry));
 
         /// <summary>Objects matching the settings' state, type, layer, name, selection and visibility filters, in table order.</summary>
         public IEnumerable<RhinoObject> GetObjectList(ObjectEnumeratorSettings settings)
         {
             settings ??= new ObjectEnumeratorSettings();
             var result = new List<RhinoObject>();
-            if (settings.DeletedObjects) { /* deleted objects are kept only inside undo records; none to list */ }
             foreach (var o in _live)
             {
-                if (!settings.ActiveObjects && !o.IsReference) continue;
-                if (!settings.ReferenceObjects && o.IsReference) continue;
                 bool hidden = o.IsHidden, locked = !hidden && o.IsLocked;
                 if (hidden ? !settings.HiddenObjects : locked ? !settings.LockedObjects : !settings.NormalObjects) continue;
                 var tf = settings.ObjectTypeFilter;
                 if (tf != ObjectType.None && tf != ObjectType.AnyObject && (tf & o.ObjectType) == 0) continue;
-                if (settings.LayerIndexFilter >= 0 && o._attributes.LayerIndex != settings.LayerIndexFilter) continue;
-                if (settings.NameFilter != null && !NameMatches(o._attributes.Name, settings.NameFilter)) continue;
-                if (settings.SelectedObjectsFilter && o._selected == 0) continue;
                 if (settings.VisibleFilter && !o.Visible) continue;
-                if (settings.ObjectTypeFilter == ObjectType.None && settings.ClassTypeFilter != null && !settings.ClassTypeFilter.IsInstanceOfType(o)) continue;
                 result.Add(o);
             }
             return result;
-        }
-
-        /// <summary>Rhino name filters accept * and ? wildcards.</summary>
-        static bool NameMatches(string name, string pattern)
-        {
-            name ??= "";
-            var rx = "^" + System.Text.RegularExpressions.Regex.Escape(pattern).Replace("\\*", ".*").Replace("\\?", ".") + "$";
-            return System.Text.RegularExpressions.Regex.IsMatch(name, rx, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
         }
 
         /// <summary>Box around every live object that is not on a hidden layer.</summary>
@@ -228,15 +196,6 @@ namespace Rhino.DocObjects.Tables
                 foreach (var o in _live)
                     if (_doc.Layers.IsLayerVisibleAt(o._attributes.LayerIndex) && o.Geometry != null)
                         box.Union(o.Geometry.GetBoundingBox(true));
-                return box;
-            }
-        }
-        public BoundingBox BoundingBoxVisible
-        {
-            get
-            {
-                var box = BoundingBox.Empty;
-                foreach (var o in _live) if (o.Visible && o.Geometry != null) box.Union(o.Geometry.GetBoundingBox(true));
                 return box;
             }
         }
@@ -366,15 +325,6 @@ namespace Rhino.DocObjects.Tables
         public Guid Transform(Guid objectId, Transform xform, bool deleteOriginal) => Transform(FindId(objectId), xform, deleteOriginal);
         public Guid Transform(ObjRef objref, Transform xform, bool deleteOriginal) => objref == null ? Guid.Empty : Transform(FindId(objref.ObjectId), xform, deleteOriginal);
 
-        public Guid Duplicate(Guid objectId) => Duplicate(FindId(objectId));
-        public Guid Duplicate(RhinoObject source)
-        {
-            if (!IsLive(source)) return Guid.Empty;
-            var a = source._attributes.Duplicate();
-            a.ObjectId = Guid.Empty;
-            return AddGeometry(source.Geometry, a);
-        }
-
         // ------------------------------------------------------------------ attributes
 
         void SetAttributes(RhinoObject obj, ObjectAttributes na, bool record)
@@ -469,7 +419,6 @@ namespace Rhino.DocObjects.Tables
             if (objectIds != null) foreach (var id in objectIds) if (Select(id, true)) n++;
             return n;
         }
-        public bool Unselect(Guid objectId) => Select(objectId, false);
 
         public IEnumerable<RhinoObject> GetSelectedObjects(bool includeLights, bool includeGrips)
             => _live.Where(o => o._selected != 0).ToList();

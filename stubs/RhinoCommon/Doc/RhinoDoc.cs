@@ -6,67 +6,45 @@ namespace Rhino
 {
     public partial class DocumentEventArgs
     {
-        internal DocumentEventArgs(RhinoDoc doc) { Document = doc; DocumentSerialNumber = doc?.RuntimeSerialNumber ?? 0; }
+        internal DocumentEventArgs(RhinoDoc doc) { Document = doc; }
         public RhinoDoc Document { get; }
-        public uint DocumentSerialNumber { get; }
-        public Guid DocumentId => Document?.DocumentId ?? Guid.Empty;
     }
 
     public partial class DocumentOpenEventArgs
     {
-        internal DocumentOpenEventArgs(RhinoDoc doc, string fileName, bool merge, bool reference) : base(doc)
-        { FileName = fileName; Merge = merge; Reference = reference; }
+        internal DocumentOpenEventArgs(RhinoDoc doc, string fileName) : base(doc) { FileName = fileName; }
         public string FileName { get; }
-        public bool Merge { get; }
-        public bool Reference { get; }
     }
 
     public partial class DocumentSaveEventArgs
     {
-        internal DocumentSaveEventArgs(RhinoDoc doc, string fileName, bool exportSelected) : base(doc)
-        { FileName = fileName; ExportSelected = exportSelected; }
+        internal DocumentSaveEventArgs(RhinoDoc doc, string fileName) : base(doc) { FileName = fileName; }
         public string FileName { get; }
-        public bool ExportSelected { get; }
     }
 
     public partial class RhinoDoc : IDisposable
     {
         static uint s_nextSerial = 1;
-        static readonly List<RhinoDoc> s_open = new List<RhinoDoc>();
 
         /// <summary>The document commands act on (set by Create).</summary>
         public static RhinoDoc ActiveDoc { get; set; }
-        public static RhinoDoc[] OpenDocuments() => s_open.ToArray();
-        public static RhinoDoc FromRuntimeSerialNumber(uint serialNumber) => s_open.FirstOrDefault(d => d.RuntimeSerialNumber == serialNumber);
-        public static RhinoDoc FromId(Guid docId) => s_open.FirstOrDefault(d => d.DocumentId == docId);
 
         /// <summary>A new empty document in millimetres (tolerance 0.01, angle tolerance 1 degree) with the layer "Default"; it becomes ActiveDoc and NewDocument is raised.</summary>
         public static RhinoDoc Create(string modelTemplateFileName)
         {
             var doc = new RhinoDoc();
-            s_open.Add(doc);
             ActiveDoc = doc;
             RaiseNewDocument(new DocumentEventArgs(doc));
-            return doc;
-        }
-
-        /// <summary>Stand-in for CreateHeadless: a document that is not made active and raises no NewDocument.</summary>
-        public static RhinoDoc CreateHeadless(string modelTemplateFileName)
-        {
-            var doc = new RhinoDoc();
-            s_open.Add(doc);
             return doc;
         }
 
         RhinoDoc()
         {
             RuntimeSerialNumber = s_nextSerial++;
-            DocumentId = Guid.NewGuid();
             Layers = new LayerTable(this);
             Objects = new ObjectTable(this);
             Groups = new GroupTable(this);
             InstanceDefinitions = new InstanceDefinitionTable(this);
-            Materials = new MaterialTable(this);
             DimStyles = new DimStyleTable(this);
             HatchPatterns = new HatchPatternTable(this);
             Linetypes = new LinetypeTable(this);
@@ -77,9 +55,7 @@ namespace Rhino
         }
 
         public uint RuntimeSerialNumber { get; }
-        public Guid DocumentId { get; }
         bool _disposed;
-        public bool IsAvailable => !_disposed;
 
         /// <summary>Raises CloseDocument; the document stops being ActiveDoc.</summary>
         public void Dispose()
@@ -87,7 +63,6 @@ namespace Rhino
             if (_disposed) return;
             RaiseCloseDocument(new DocumentEventArgs(this));
             _disposed = true;
-            s_open.Remove(this);
             if (ActiveDoc == this) ActiveDoc = null;
         }
 
@@ -96,7 +71,6 @@ namespace Rhino
         public LayerTable Layers { get; }
         public GroupTable Groups { get; }
         public InstanceDefinitionTable InstanceDefinitions { get; }
-        public MaterialTable Materials { get; }
         public DimStyleTable DimStyles { get; }
         public HatchPatternTable HatchPatterns { get; }
         public LinetypeTable Linetypes { get; }
@@ -108,14 +82,12 @@ namespace Rhino
         // ---- file and settings
         public string Name { get; internal set; }
         public string Path { get; internal set; }
-        public bool Modified { get; set; }
-        public string Notes { get; set; } = "";
         EarthAnchorPoint _earthAnchor = new EarthAnchorPoint();
         /// <summary>A copy of the document's earth anchor point; assign one to change it.</summary>
         public EarthAnchorPoint EarthAnchorPoint
         {
             get => _earthAnchor.Copy();
-            set { _earthAnchor = value?.Copy() ?? new EarthAnchorPoint(); Modified = true; }
+            set => _earthAnchor = value?.Copy() ?? new EarthAnchorPoint();
         }
 
         UnitSystem _units = UnitSystem.Millimeters;
@@ -124,29 +96,16 @@ namespace Rhino
             get => _units;
             set => _units = value;
         }
-        public void AdjustModelUnitSystem(UnitSystem newUnitSystem, bool scale)
-        {
-            if (scale && newUnitSystem != _units)
-            {
-                var s = RhinoMath.UnitScale(_units, newUnitSystem);
-                var xf = Rhino.Geometry.Transform.Scale(Rhino.Geometry.Point3d.Origin, s);
-                foreach (var o in Objects.ToList()) Objects.Transform(o, xf, true);
-            }
-            _units = newUnitSystem;
-        }
-        public UnitSystem PageUnitSystem { get; set; } = UnitSystem.Millimeters;
         public double ModelAbsoluteTolerance { get; set; } = 0.01;
-        public double ModelRelativeTolerance { get; set; } = 0.01;
         public double ModelAngleToleranceRadians { get; set; } = Math.PI / 180.0;
         public double ModelAngleToleranceDegrees
         {
             get => ModelAngleToleranceRadians * 180.0 / Math.PI;
             set => ModelAngleToleranceRadians = value * Math.PI / 180.0;
         }
-        public int ModelDistanceDisplayPrecision { get; set; } = 3;
 
         /// <summary>Default attributes of a new object: the current layer.</summary>
-        public ObjectAttributes CreateDefaultAttributes() => new ObjectAttributes { LayerIndex = Layers.CurrentLayerIndex };
+        internal ObjectAttributes CreateDefaultAttributes() => new ObjectAttributes { LayerIndex = Layers.CurrentLayerIndex };
 
         // ---- undo
         sealed class UndoRecord
@@ -156,14 +115,11 @@ namespace Rhino
             public readonly List<Action> Undo = new List<Action>();
         }
         readonly List<UndoRecord> _undoStack = new List<UndoRecord>();
-        readonly List<UndoRecord> _redoStack = new List<UndoRecord>();
         UndoRecord _open;
         uint _nextUndoSerial = 1;
 
         /// <summary>When false, changes are not recorded.</summary>
         public bool UndoRecordingEnabled { get; set; } = true;
-        public bool UndoRecordingIsActive => _open != null;
-        public uint CurrentUndoRecordSerialNumber => _open?.Serial ?? 0;
 
         /// <summary>Opens an undo record; 0 when recording is off or a record is already open (its changes join that one).</summary>
         public uint BeginUndoRecord(string description)
@@ -176,7 +132,7 @@ namespace Rhino
         public bool EndUndoRecord(uint undoRecordSerialNumber)
         {
             if (_open == null || _open.Serial != undoRecordSerialNumber) return false;
-            if (_open.Undo.Count > 0) { _undoStack.Add(_open); _redoStack.Clear(); }
+            if (_open.Undo.Count > 0) _undoStack.Add(_open);
             _open = null;
             return true;
         }
@@ -195,28 +151,15 @@ namespace Rhino
             if (_undoStack.Count == 0) return false;
             var rec = _undoStack[^1];
             _undoStack.RemoveAt(_undoStack.Count - 1);
-            var redo = new UndoRecord { Serial = rec.Serial, Description = rec.Description };
-            RunReverting(rec, redo);
-            _redoStack.Add(redo);
+            RunReverting(rec);
             return true;
         }
 
-        public bool Redo()
-        {
-            if (_open != null || _redoStack.Count == 0) return false;
-            var rec = _redoStack[^1];
-            _redoStack.RemoveAt(_redoStack.Count - 1);
-            var undo = new UndoRecord { Serial = rec.Serial, Description = rec.Description };
-            RunReverting(rec, undo);
-            _undoStack.Add(undo);
-            return true;
-        }
-
-        /// <summary>Runs a record's actions newest first; the changes they make are collected into 'into' (so undo feeds redo and back).</summary>
-        void RunReverting(UndoRecord rec, UndoRecord into)
+        /// <summary>Runs a record's actions newest first; the changes they make are not recorded.</summary>
+        void RunReverting(UndoRecord rec)
         {
             var saved = _open;
-            _open = into;
+            _open = null;
             try
             {
                 for (int i = rec.Undo.Count - 1; i >= 0; i--) rec.Undo[i]();
@@ -224,12 +167,9 @@ namespace Rhino
             finally { _open = saved; }
         }
 
-        public bool ClearUndoRecords(bool purgeDeletedObjects) { _undoStack.Clear(); _redoStack.Clear(); return true; }
-
         // ---- events (static, as in Rhino)
         public static event EventHandler<DocumentEventArgs> NewDocument;
         public static event EventHandler<DocumentEventArgs> CloseDocument;
-        public static event EventHandler<DocumentOpenEventArgs> BeginOpenDocument;
         public static event EventHandler<DocumentOpenEventArgs> EndOpenDocument;
         public static event EventHandler<DocumentSaveEventArgs> BeginSaveDocument;
         public static event EventHandler<DocumentSaveEventArgs> EndSaveDocument;
@@ -246,38 +186,33 @@ namespace Rhino
 
         internal static void RaiseNewDocument(DocumentEventArgs e) => NewDocument?.Invoke(e.Document, e);
         internal static void RaiseCloseDocument(DocumentEventArgs e) => CloseDocument?.Invoke(e.Document, e);
-        internal static void RaiseBeginOpenDocument(DocumentOpenEventArgs e) => BeginOpenDocument?.Invoke(e.Document, e);
         internal static void RaiseEndOpenDocument(DocumentOpenEventArgs e) => EndOpenDocument?.Invoke(e.Document, e);
         internal static void RaiseBeginSaveDocument(DocumentSaveEventArgs e) => BeginSaveDocument?.Invoke(e.Document, e);
         internal static void RaiseEndSaveDocument(DocumentSaveEventArgs e) => EndSaveDocument?.Invoke(e.Document, e);
-        internal static void RaiseAddRhinoObject(RhinoObjectEventArgs e) { Touch(e.TheObject.Document); AddRhinoObject?.Invoke(e.TheObject.Document, e); }
-        internal static void RaiseDeleteRhinoObject(RhinoObjectEventArgs e) { Touch(e.TheObject.Document); DeleteRhinoObject?.Invoke(e.TheObject.Document, e); }
-        internal static void RaiseUndeleteRhinoObject(RhinoObjectEventArgs e) { Touch(e.TheObject.Document); UndeleteRhinoObject?.Invoke(e.TheObject.Document, e); }
-        internal static void RaiseReplaceRhinoObject(RhinoReplaceObjectEventArgs e) { Touch(e.Document); ReplaceRhinoObject?.Invoke(e.Document, e); }
-        internal static void RaiseModifyObjectAttributes(RhinoModifyObjectAttributesEventArgs e) { Touch(e.Document); ModifyObjectAttributes?.Invoke(e.Document, e); }
+        internal static void RaiseAddRhinoObject(RhinoObjectEventArgs e) => AddRhinoObject?.Invoke(e.TheObject.Document, e);
+        internal static void RaiseDeleteRhinoObject(RhinoObjectEventArgs e) => DeleteRhinoObject?.Invoke(e.TheObject.Document, e);
+        internal static void RaiseUndeleteRhinoObject(RhinoObjectEventArgs e) => UndeleteRhinoObject?.Invoke(e.TheObject.Document, e);
+        internal static void RaiseReplaceRhinoObject(RhinoReplaceObjectEventArgs e) => ReplaceRhinoObject?.Invoke(e.Document, e);
+        internal static void RaiseModifyObjectAttributes(RhinoModifyObjectAttributesEventArgs e) => ModifyObjectAttributes?.Invoke(e.Document, e);
         internal static void RaiseSelectObjects(RhinoObjectSelectionEventArgs e) => SelectObjects?.Invoke(e.Document, e);
         internal static void RaiseDeselectObjects(RhinoObjectSelectionEventArgs e) => DeselectObjects?.Invoke(e.Document, e);
         internal static void RaiseDeselectAllObjects(RhinoDeselectAllObjectsEventArgs e) => DeselectAllObjects?.Invoke(e.Document, e);
         internal static void RaiseBeforeTransformObjects(RhinoTransformObjectsEventArgs e) => BeforeTransformObjects?.Invoke(e.Document, e);
-        internal static void RaiseLayerTableEvent(LayerTableEventArgs e) { Touch(e.Document); LayerTableEvent?.Invoke(e.Document, e); }
+        internal static void RaiseLayerTableEvent(LayerTableEventArgs e) => LayerTableEvent?.Invoke(e.Document, e);
 
-        static void Touch(RhinoDoc doc) { if (doc != null) doc.Modified = true; }
-
-        /// <summary>Stand-in hook for the host: marks the document as opened from a file and raises BeginOpenDocument and EndOpenDocument.</summary>
+        /// <summary>Stand-in hook for the host: marks the document as opened from a file (nothing is read) and raises EndOpenDocument.</summary>
         internal void SimulateOpen(string path)
         {
             Path = path; Name = System.IO.Path.GetFileName(path);
-            RaiseBeginOpenDocument(new DocumentOpenEventArgs(this, path, false, false));
-            Modified = false;
-            RaiseEndOpenDocument(new DocumentOpenEventArgs(this, path, false, false));
+            RaiseEndOpenDocument(new DocumentOpenEventArgs(this, path));
         }
 
         /// <summary>Stand-in hook for the host: raises BeginSaveDocument and EndSaveDocument for a save to path (nothing is written).</summary>
         internal void SimulateSave(string path)
         {
-            RaiseBeginSaveDocument(new DocumentSaveEventArgs(this, path, false));
-            Path = path; Name = System.IO.Path.GetFileName(path); Modified = false;
-            RaiseEndSaveDocument(new DocumentSaveEventArgs(this, path, false));
+            RaiseBeginSaveDocument(new DocumentSaveEventArgs(this, path));
+            Path = path; Name = System.IO.Path.GetFileName(path);
+            RaiseEndSaveDocument(new DocumentSaveEventArgs(this, path));
         }
 
         public override string ToString() => Name ?? "Untitled";

@@ -1,4 +1,4 @@
-// Stand-in for RhinoCommon: Rhino.DocObjects.Tables HatchPatternTable, LinetypeTable, MaterialTable, StringTable and LightTable.
+// Stand-in for RhinoCommon: Rhino.DocObjects.Tables HatchPatternTable, LinetypeTable, StringTable and LightTable.
 using System.Collections;
 using Rhino.DocObjects;
 using Rhino.Render;
@@ -36,8 +36,6 @@ namespace Rhino.DocObjects.Tables
         }
 
         public HatchPattern FindName(string name) => _items.FirstOrDefault(p => !p.IsDeleted && string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase))?.Copy();
-        public HatchPattern FindIndex(int index) => this[index];
-        public int Find(string name, bool ignoreDeleted) => _items.FirstOrDefault(p => (!ignoreDeleted || !p.IsDeleted) && string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase))?.Index ?? -1;
 
         public IEnumerator<HatchPattern> GetEnumerator() => _items.Select(p => p.Copy()).ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -68,68 +66,11 @@ namespace Rhino.DocObjects.Tables
         public RhinoDoc Document => _doc;
         public int Count => _items.Count;
         public Linetype this[int index] => index >= 0 && index < _items.Count ? _items[index].Copy() : null;
-        public int CurrentLinetypeIndex { get; set; } = -1;
 
         /// <summary>Index of the linetype with this name ("Continuous" is -1), or -1 when there is none.</summary>
         public int Find(string name) => _items.FirstOrDefault(l => !l.IsDeleted && string.Equals(l.Name, name, StringComparison.OrdinalIgnoreCase))?.Index ?? -1;
-        public Linetype FindName(string name) { int i = Find(name); return i < 0 ? null : _items[i].Copy(); }
-
-        public int Add(Linetype linetype)
-        {
-            if (linetype == null || string.IsNullOrWhiteSpace(linetype.Name) || Find(linetype.Name) >= 0) return -1;
-            var c = linetype.Copy();
-            c.Index = _items.Count;
-            _items.Add(c);
-            _doc.RecordUndo(() => c.IsDeleted = true);
-            return c.Index;
-        }
 
         public IEnumerator<Linetype> GetEnumerator() => _items.Select(l => l.Copy()).ToList().GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
-
-    /// <summary>Render materials by index (a new document has none).</summary>
-    public sealed class MaterialTable : IEnumerable<Material>
-    {
-        readonly RhinoDoc _doc;
-        readonly List<Material> _items = new List<Material>();
-        internal MaterialTable(RhinoDoc doc) { _doc = doc; }
-
-        public RhinoDoc Document => _doc;
-        public int Count => _items.Count;
-        public Material this[int index] => index >= 0 && index < _items.Count ? _items[index].Copy() : null;
-        public int CurrentMaterialIndex { get; set; } = -1;
-
-        public int Add() => Add(new Material());
-        public int Add(Material material)
-        {
-            if (material == null) return -1;
-            var c = material.Copy();
-            c.Index = _items.Count;
-            if (_items.Any(x => x.Id == c.Id)) c.Id = Guid.NewGuid();
-            if (string.IsNullOrEmpty(c.Name)) c.Name = "Material " + (c.Index + 1).ToString("00");
-            _items.Add(c);
-            _doc.RecordUndo(() => c.IsDeleted = true);
-            return c.Index;
-        }
-
-        public int Find(string materialName, bool ignoreDeletedMaterials)
-            => _items.FirstOrDefault(m => (!ignoreDeletedMaterials || !m.IsDeleted) && string.Equals(m.Name, materialName, StringComparison.OrdinalIgnoreCase))?.Index ?? -1;
-        public int Find(Guid materialId, bool ignoreDeletedMaterials)
-            => _items.FirstOrDefault(m => (!ignoreDeletedMaterials || !m.IsDeleted) && m.Id == materialId)?.Index ?? -1;
-
-        public bool Modify(Material newSettings, int materialIndex, bool quiet)
-        {
-            if (newSettings == null || materialIndex < 0 || materialIndex >= _items.Count) return false;
-            var old = _items[materialIndex];
-            var c = newSettings.Copy();
-            c.Index = materialIndex; c.Id = old.Id;
-            _items[materialIndex] = c;
-            _doc.RecordUndo(() => _items[materialIndex] = old);
-            return true;
-        }
-
-        public IEnumerator<Material> GetEnumerator() => _items.Select(m => m.Copy()).ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
@@ -141,43 +82,24 @@ namespace Rhino.DocObjects.Tables
         internal StringTable(RhinoDoc doc) { _doc = doc; }
 
         public RhinoDoc Document => _doc;
-        public int Count => _items.Count;
-        public int DocumentDataCount => _items.Count(kv => kv.Key.Contains('\\'));
-        public int DocumentUserTextCount => _items.Count(kv => !kv.Key.Contains('\\'));
 
         static string Key(string section, string entry) => section + "\\" + entry;
         int IndexOf(string key) => _items.FindIndex(kv => string.Equals(kv.Key, key, StringComparison.OrdinalIgnoreCase));
 
         /// <summary>Sets the value; returns the previous value or null. A null value removes the entry.</summary>
-        public string SetString(string key, string value)
+        public string SetString(string section, string entry, string value)
         {
-            if (string.IsNullOrEmpty(key)) return null;
+            var key = Key(section, entry);
+            if (string.IsNullOrEmpty(section) || entry == null) return null;
             int i = IndexOf(key);
             string previous = i >= 0 ? _items[i].Value : null;
             if (value == null) { if (i >= 0) _items.RemoveAt(i); }
             else if (i >= 0) _items[i] = new KeyValuePair<string, string>(_items[i].Key, value);
             else _items.Add(new KeyValuePair<string, string>(key, value));
-            _doc.Modified = true;
             return previous;
         }
-        public string SetString(string section, string entry, string value) => SetString(Key(section, entry), value);
 
-        public string GetValue(string key) { int i = IndexOf(key); return i >= 0 ? _items[i].Value : null; }
-        public string GetValue(string section, string entry) => GetValue(Key(section, entry));
-        public string GetValue(int i) => i >= 0 && i < _items.Count ? _items[i].Value : null;
-        public string GetKey(int i) => i >= 0 && i < _items.Count ? _items[i].Key : null;
-
-        public string[] GetSectionNames()
-            => _items.Where(kv => kv.Key.Contains('\\')).Select(kv => kv.Key.Substring(0, kv.Key.IndexOf('\\'))).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
-        public string[] GetEntryNames(string section)
-            => _items.Where(kv => kv.Key.StartsWith(section + "\\", StringComparison.OrdinalIgnoreCase)).Select(kv => kv.Key.Substring(section.Length + 1)).ToArray();
-
-        public void Delete(string key) { int i = IndexOf(key); if (i >= 0) _items.RemoveAt(i); }
-        public void Delete(string section, string entry)
-        {
-            if (entry == null) _items.RemoveAll(kv => kv.Key.StartsWith(section + "\\", StringComparison.OrdinalIgnoreCase));
-            else Delete(Key(section, entry));
-        }
+        public string GetValue(string section, string entry) { int i = IndexOf(Key(section, entry)); return i >= 0 ? _items[i].Value : null; }
     }
 
     /// <summary>The document's lights; here only the sun.</summary>
@@ -187,6 +109,5 @@ namespace Rhino.DocObjects.Tables
         internal LightTable(RhinoDoc doc) { _doc = doc; Sun = new Sun(); }
         public RhinoDoc Document => _doc;
         public Sun Sun { get; }
-        public int Count => 0;
     }
 }

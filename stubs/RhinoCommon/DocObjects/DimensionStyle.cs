@@ -9,20 +9,15 @@ namespace Rhino.DocObjects
         public Font(string familyName, FontWeight weight, FontStyle style, bool underlined, bool strikethrough)
         {
             FamilyName = string.IsNullOrEmpty(familyName) ? "Arial" : familyName;
-            Weight = weight; Style = style; Underlined = underlined; Strikeout = strikethrough;
+            Weight = weight; Style = style;
         }
-        public Font(string familyName) : this(familyName, FontWeight.Normal, FontStyle.Upright, false, false) { }
+        internal Font(string familyName) : this(familyName, FontWeight.Normal, FontStyle.Upright, false, false) { }
 
         public string FamilyName { get; }
         public FontWeight Weight { get; }
         public FontStyle Style { get; }
-        public bool Underlined { get; }
-        public bool Strikeout { get; }
         public bool Bold => Weight >= FontWeight.Semibold;
-        public bool Italic => Style == FontStyle.Italic || Style == FontStyle.Oblique;
-        public string FaceName => FamilyName + (Bold ? " Bold" : "") + (Italic ? " Italic" : "");
-        public string QuartetName => FamilyName;
-        public override string ToString() => FaceName;
+        public override string ToString() => FamilyName;
     }
 
     /// <summary>An annotation style. Styles read from the document's table are copies: changes take effect through DimStyleTable.Modify.</summary>
@@ -39,20 +34,11 @@ namespace Rhino.DocObjects
         public bool IsDeleted { get; internal set; }
         public Font Font { get; set; } = new Font("Arial");
         public double TextHeight { get; set; } = 1.0;
-        public double TextGap { get; set; } = 0.25;
         public double ArrowLength { get; set; } = 1.0;
         public ArrowType ArrowType1 { get; set; } = ArrowType.SolidTriangle;
         public ArrowType ArrowType2 { get; set; } = ArrowType.SolidTriangle;
-        public ArrowType LeaderArrowType { get; set; } = ArrowType.SolidTriangle;
-        public double LeaderArrowLength { get; set; } = 1.0;
         public int AngleResolution { get; set; } = 2;
         public AngleDisplayFormat AngleFormat { get; set; } = AngleDisplayFormat.DecimalDegrees;
-        public int LengthResolution { get; set; } = 2;
-        public LengthDisplay DimensionLengthDisplay { get; set; } = LengthDisplay.ModelUnits;
-        public double DimensionScale { get; set; } = 1.0;
-        public double ExtensionLineExtension { get; set; } = 1.0;
-        public double ExtensionLineOffset { get; set; } = 0.5;
-        public double CenterMarkSize { get; set; } = 1.0;
 
         public override string ToString() => Name;
     }

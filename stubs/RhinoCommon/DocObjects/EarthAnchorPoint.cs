@@ -14,11 +14,7 @@ namespace Rhino.DocObjects
         public Point3d ModelBasePoint { get; set; } = Point3d.Origin;
         public Vector3d ModelNorth { get; set; } = new Vector3d(0, 1, 0);
         public Vector3d ModelEast { get; set; } = new Vector3d(1, 0, 0);
-        public string Name { get; set; } = "";
-        public string Description { get; set; } = "";
 
-        public bool EarthLocationIsSet() => EarthBasepointLatitude != 0 || EarthBasepointLongitude != 0 || EarthBasepointElevation != 0;
-        public bool ModelLocationIsSet() => ModelBasePoint.IsValid && ModelNorth.IsValid && ModelEast.IsValid && !ModelNorth.IsZero && !ModelEast.IsZero;
 
         /// <summary>
         /// Model coordinates to earth coordinates (X longitude and Y latitude in degrees, Z elevation in metres), with the

@@ -43,12 +43,9 @@ namespace Rhino.DocObjects
         public RhinoDoc Document { get; }
         public Transform Transform { get; }
         public RhinoObject[] Objects { get; }
-        public int ObjectCount => Objects.Length;
         public bool ObjectsWillBeCopied { get; }
         /// <summary>Grips are never edited here: no grip owners.</summary>
         public RhinoObject[] GripOwners => Array.Empty<RhinoObject>();
-        public int GripOwnerCount => 0;
-        public int GripCount => 0;
     }
 
     public partial class RhinoModifyObjectAttributesEventArgs

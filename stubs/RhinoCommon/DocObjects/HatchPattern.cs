@@ -3,7 +3,7 @@ using System.Drawing;
 
 namespace Rhino.DocObjects
 {
-    public enum HatchPatternFillType { Solid = 0, Lines = 1, Gradient = 2 }
+    internal enum HatchPatternFillType { Solid = 0, Lines = 1, Gradient = 2 }
 
     /// <summary>A hatch pattern: solid, or families of parallel lines (angle in degrees, spacing).</summary>
     public partial class HatchPattern
@@ -12,11 +12,10 @@ namespace Rhino.DocObjects
         internal HatchPattern Copy() { var c = (HatchPattern)MemberwiseClone(); c.Lines = new List<(double, double)>(Lines); return c; }
 
         public string Name { get; set; } = "";
-        public string Description { get; set; } = "";
         public Guid Id { get; internal set; } = Guid.NewGuid();
         public int Index { get; internal set; } = -1;
         public bool IsDeleted { get; internal set; }
-        public HatchPatternFillType FillType { get; set; } = HatchPatternFillType.Solid;
+        internal HatchPatternFillType FillType { get; set; } = HatchPatternFillType.Solid;
         internal List<(double angleDegrees, double spacing)> Lines { get; set; } = new List<(double, double)>();
 
         static HatchPattern Make(string name, params (double, double)[] lines)
@@ -27,13 +26,6 @@ namespace Rhino.DocObjects
         {
             public static HatchPattern Solid => Make("Solid");
             public static HatchPattern Hatch1 => Make("Hatch1", (45, 0.125));
-            public static HatchPattern Hatch2 => Make("Hatch2", (45, 0.375), (45, 0.0625));
-            public static HatchPattern Hatch3 => Make("Hatch3", (45, 0.125), (135, 0.125));
-            public static HatchPattern Dash => Make("Dash", (45, 0.125));
-            public static HatchPattern Grid => Make("Grid", (0, 0.125), (90, 0.125));
-            public static HatchPattern Grid60 => Make("Grid60", (0, 0.125), (60, 0.125), (120, 0.125));
-            public static HatchPattern Plus => Make("Plus", (0, 0.25), (90, 0.25));
-            public static HatchPattern Squares => Make("Squares", (0, 0.125), (90, 0.125));
         }
 
         public override string ToString() => Name;
@@ -42,7 +34,7 @@ namespace Rhino.DocObjects
     /// <summary>A linetype: a repeating pattern of dash (positive) and gap (negative) lengths; empty means continuous.</summary>
     public partial class Linetype
     {
-        public Linetype() { }
+        internal Linetype() { }
         internal Linetype Copy() { var c = (Linetype)MemberwiseClone(); c.Segments = new List<double>(Segments); return c; }
 
         public string Name { get; set; } = "";
@@ -50,13 +42,6 @@ namespace Rhino.DocObjects
         public int Index { get; internal set; } = -1;
         public bool IsDeleted { get; internal set; }
         internal List<double> Segments { get; set; } = new List<double>();
-        public int SegmentCount => Segments.Count;
-        public double PatternLength => Segments.Sum(Math.Abs);
-        public void GetSegment(int index, out double length, out bool isSolid)
-        {
-            length = Math.Abs(Segments[index]); isSolid = Segments[index] > 0;
-        }
-        public int AppendSegment(double length, bool isSolid) { Segments.Add(isSolid ? Math.Abs(length) : -Math.Abs(length)); return Segments.Count - 1; }
         public override string ToString() => Name;
     }
 
@@ -67,22 +52,16 @@ namespace Rhino.DocObjects
         internal Material Copy() => (Material)MemberwiseClone();
 
         public static Material DefaultMaterial => new Material { Name = "Default", DiffuseColor = Color.FromArgb(255, 255, 255) };
-        public static double MaxShine => 255.0;
 
         public string Name { get; set; } = "";
         public Guid Id { get; internal set; } = Guid.NewGuid();
         public int Index { get; internal set; } = -1;
         public bool IsDeleted { get; internal set; }
         public Color DiffuseColor { get; set; } = Color.FromArgb(255, 255, 255);
-        public Color AmbientColor { get; set; } = Color.Black;
         public Color EmissionColor { get; set; } = Color.Black;
         public Color SpecularColor { get; set; } = Color.White;
-        public Color ReflectionColor { get; set; } = Color.White;
-        public Color TransparentColor { get; set; } = Color.White;
         public double Shine { get; set; }
         public double Transparency { get; set; }
-        public double Reflectivity { get; set; }
-        public double IndexOfRefraction { get; set; } = 1.0;
         public override string ToString() => Name;
     }
 }

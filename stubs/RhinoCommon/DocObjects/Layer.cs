@@ -17,15 +17,9 @@ namespace Rhino.DocObjects
         public int Index { get; internal set; } = -1;
         public Guid ParentLayerId { get; set; }
         public Color Color { get; set; } = Color.Black;
-        public Color PlotColor { get; set; } = Color.Black;
-        public double PlotWeight { get; set; }
         public bool IsVisible { get; set; } = true;
         public bool IsLocked { get; set; }
-        public bool IsExpanded { get; set; } = true;
-        public int LinetypeIndex { get; set; } = -1;
-        public int RenderMaterialIndex { get; set; } = -1;
         public bool IsDeleted { get; internal set; }
-        public int SortIndex => Index;
 
         /// <summary>Names of this layer and its parents joined by "::", root first.</summary>
         public string FullPath
@@ -54,19 +48,6 @@ namespace Rhino.DocObjects
             return kids.Length == 0 ? null : kids;
         }
 
-        public bool IsChildOf(Layer otherLayer) => otherLayer != null && IsChildOf(otherLayer.Id);
-        public bool IsChildOf(Guid layerId)
-        {
-            var parentId = ParentLayerId;
-            for (int guard = 0; _doc != null && parentId != Guid.Empty && guard < 256; guard++)
-            {
-                if (parentId == layerId) return true;
-                parentId = _doc.Layers.FindId(parentId)?.ParentLayerId ?? Guid.Empty;
-            }
-            return false;
-        }
-
-        public bool CommitChanges() => _doc != null && Index >= 0 && _doc.Layers.Modify(this, Index, true);
 
         public override string ToString() => FullPath;
     }

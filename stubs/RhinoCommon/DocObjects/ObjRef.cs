@@ -19,8 +19,7 @@ namespace Rhino.Geometry
         public ComponentIndex(ComponentIndexType type, int index) { ComponentIndexType = type; Index = index; }
         public ComponentIndexType ComponentIndexType { get; }
         public int Index { get; }
-        public static ComponentIndex Unset => new ComponentIndex(ComponentIndexType.InvalidType, -1);
-        public bool IsUnset() => ComponentIndexType == ComponentIndexType.InvalidType && Index == -1;
+        internal static ComponentIndex Unset => new ComponentIndex(ComponentIndexType.InvalidType, -1);
         public override string ToString() => $"{ComponentIndexType}[{Index}]";
     }
 }
@@ -49,9 +48,7 @@ namespace Rhino.DocObjects
         }
 
         public Guid ObjectId => _id;
-        public RhinoDoc Document => _doc;
         public ComponentIndex GeometryComponentIndex { get; }
-        public uint RuntimeSerialNumber => Object()?.RuntimeSerialNumber ?? 0;
 
         /// <summary>The live object with the referenced id (or the referenced object itself when it is not in a document).</summary>
         public RhinoObject Object() => _doc?.Objects.FindId(_id) ?? _obj;
@@ -79,12 +76,6 @@ namespace Rhino.DocObjects
 
         public Curve Curve() => GeometryComponentIndex.ComponentIndexType == ComponentIndexType.BrepEdge ? Edge() : Whole() as Curve;
         public Rhino.Geometry.Brep Brep() => AsBrep(Whole());
-        public Mesh Mesh() => Whole() as Mesh;
-        public Point Point() => Whole() as Point;
-        public TextEntity TextEntity() => Whole() as TextEntity;
-        public TextDot TextDot() => Whole() as TextDot;
-        public Hatch Hatch() => Whole() as Hatch;
-        public Extrusion Extrusion() => Whole() as Extrusion;
 
         /// <summary>The picked face, or the only face of a one-face brep or surface; null otherwise.</summary>
         public BrepFace Face()
@@ -103,7 +94,6 @@ namespace Rhino.DocObjects
             return b != null && GeometryComponentIndex.Index >= 0 && GeometryComponentIndex.Index < Pending.EdgeCount(b) ? Pending.Edge(b, GeometryComponentIndex.Index) : null;
         }
 
-        public Surface Surface() => Face() ?? Whole() as Surface;
 
         public Point3d SelectionPoint() => _selectionPoint;
         public RhinoObject InstanceDefinitionPart() => _idefPart;

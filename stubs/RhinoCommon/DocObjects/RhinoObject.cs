@@ -71,11 +71,7 @@ namespace Rhino.DocObjects
         internal void SetCommittedAttributes(ObjectAttributes a) { _attributes = a; _edited = null; }
 
         public bool IsDeleted => _deleted;
-        public bool IsInstanceDefinitionGeometry => _idefOwner != null;
-        public bool IsReference => false;
         public bool IsValid => _geometry != null && _geometry.IsValid;
-
-        Layer LayerOf() => _doc?.Layers.LayerAt(_attributes.LayerIndex);
 
         /// <summary>True when the object's mode is hidden, or it or one of its layers is off.</summary>
         public bool IsHidden => _attributes.Mode == ObjectMode.Hidden || !_attributes.Visible || !(_doc?.Layers.IsLayerVisibleAt(_attributes.LayerIndex) ?? true);
@@ -84,8 +80,8 @@ namespace Rhino.DocObjects
         public bool IsNormal => !IsHidden && !IsLocked && _attributes.Mode == ObjectMode.Normal;
         public bool Visible => !_deleted && !IsHidden;
 
-        public bool IsSelectable() => IsSelectable(false, false, false, false);
-        public bool IsSelectable(bool ignoreSelectionState, bool ignoreGripsState, bool ignoreLayerLocking, bool ignoreLayerVisibility)
+        internal bool IsSelectable() => IsSelectable(false, false, false, false);
+        internal bool IsSelectable(bool ignoreSelectionState, bool ignoreGripsState, bool ignoreLayerLocking, bool ignoreLayerVisibility)
         {
             if (_deleted || _doc == null || _idefOwner != null) return false;
             if (_attributes.Mode != ObjectMode.Normal || !_attributes.Visible) return false;
@@ -117,11 +113,9 @@ namespace Rhino.DocObjects
             return 0;
         }
 
-        public bool IsHighlighted(bool checkSubObjects) => _highlighted;
         public bool Highlight(bool enable) { _highlighted = enable; return true; }
 
         public bool GripsOn { get; set; }
-        public bool GripsSelected => false;
 
         public string ShortDescription(bool plural) => ShortDescriptionCore(plural);
         protected virtual string ShortDescriptionCore(bool plural)
@@ -143,33 +137,11 @@ namespace Rhino.DocObjects
             return plural ? s + "s" : s;
         }
 
-        public GeometryBase DuplicateGeometry() => _geometry?.Duplicate();
+        /// <summary>The material that renders the object. The document's material table is empty here, so this is the default material.</summary>
+        public Material GetMaterial(bool frontMaterial) => Material.DefaultMaterial;
 
-        /// <summary>The material that renders the object: from its layer or itself per MaterialSource; the default material when none is set.</summary>
-        public Material GetMaterial(bool frontMaterial)
-        {
-            int index = -1;
-            switch (_attributes.MaterialSource)
-            {
-                case ObjectMaterialSource.MaterialFromObject: index = _attributes.MaterialIndex; break;
-                case ObjectMaterialSource.MaterialFromLayer:
-                case ObjectMaterialSource.MaterialFromParent:
-                    index = LayerOf()?.RenderMaterialIndex ?? -1; break;
-            }
-            var m = _doc != null && index >= 0 && index < _doc.Materials.Count ? _doc.Materials[index] : null;
-            return m ?? Material.DefaultMaterial;
-        }
-
-        public TextureMapping GetTextureMapping(int channel) => _mappings.TryGetValue(channel, out var m) ? m.mapping : null;
-        public TextureMapping GetTextureMapping(int channel, out Transform objectTransform)
-        {
-            if (_mappings.TryGetValue(channel, out var m)) { objectTransform = m.xform; return m.mapping; }
-            objectTransform = Transform.Identity; return null;
-        }
-        public int[] GetTextureChannels() => _mappings.Keys.OrderBy(k => k).ToArray();
 
         /// <summary>Sets the mapping of a channel; like Rhino this is an object change that CommitChanges records (and Undo reverts).</summary>
-        public bool SetTextureMapping(int channel, TextureMapping tm) => SetTextureMapping(channel, tm, Transform.Identity);
         public bool SetTextureMapping(int channel, TextureMapping tm, Transform objectTransform)
         {
             if (tm == null) return false;
@@ -204,73 +176,56 @@ namespace Rhino.DocObjects
     public partial class CurveObject : RhinoObject
     {
         internal CurveObject(GeometryBase g, ObjectAttributes a) : base(g, a) { }
-        public Curve CurveGeometry => _geometry as Curve;
-        public Curve DuplicateCurveGeometry() => _geometry is Curve c ? Pending.DupCurve(c) : null;
     }
 
     public partial class BrepObject : RhinoObject
     {
         internal BrepObject(GeometryBase g, ObjectAttributes a) : base(g, a) { }
-        public Brep BrepGeometry => _geometry as Brep;
-        public Brep DuplicateBrepGeometry() => _geometry is Brep b ? Pending.DupBrep(b) : null;
     }
 
     public partial class SurfaceObject : RhinoObject
     {
         internal SurfaceObject(GeometryBase g, ObjectAttributes a) : base(g, a) { }
-        public Surface SurfaceGeometry => _geometry as Surface;
     }
 
     public partial class ExtrusionObject : RhinoObject
     {
         internal ExtrusionObject(GeometryBase g, ObjectAttributes a) : base(g, a) { }
-        public Extrusion ExtrusionGeometry => _geometry as Extrusion;
-        public Extrusion DuplicateExtrusionGeometry() => (_geometry?.Duplicate()) as Extrusion;
     }
 
     public partial class MeshObject : RhinoObject
     {
         internal MeshObject(GeometryBase g, ObjectAttributes a) : base(g, a) { }
-        public Mesh MeshGeometry => _geometry as Mesh;
-        public Mesh DuplicateMeshGeometry() => _geometry is Mesh m ? Pending.DupMesh(m) : null;
     }
 
     public partial class PointObject : RhinoObject
     {
         internal PointObject(GeometryBase g, ObjectAttributes a) : base(g, a) { }
-        public Point PointGeometry => _geometry as Point;
-        public Point DuplicatePointGeometry() => (_geometry?.Duplicate()) as Point;
     }
 
     public partial class TextDotObject : RhinoObject
     {
         internal TextDotObject(GeometryBase g, ObjectAttributes a) : base(g, a) { }
-        public TextDot TextDotGeometry => _geometry as TextDot;
     }
 
     public partial class AnnotationObjectBase : RhinoObject
     {
         internal AnnotationObjectBase(GeometryBase g, ObjectAttributes a) : base(g, a) { }
-        public AnnotationBase AnnotationGeometry => _geometry as AnnotationBase;
-        public string DisplayText => _geometry switch { TextEntity t => t.PlainText, AnnotationBase a => a.PlainText, _ => null };
     }
 
     public partial class TextObject : AnnotationObjectBase
     {
         internal TextObject(GeometryBase g, ObjectAttributes a) : base(g, a) { }
-        public TextEntity TextGeometry => _geometry as TextEntity;
     }
 
     public partial class DimensionObject : AnnotationObjectBase
     {
         internal DimensionObject(GeometryBase g, ObjectAttributes a) : base(g, a) { }
-        public Dimension DimensionGeometry => _geometry as Dimension;
     }
 
     public partial class HatchObject : RhinoObject
     {
         internal HatchObject(GeometryBase g, ObjectAttributes a) : base(g, a) { }
-        public Hatch HatchGeometry => _geometry as Hatch;
     }
 
     /// <summary>A block instance: a reference to an instance definition placed by InstanceXform.</summary>
@@ -280,7 +235,6 @@ namespace Rhino.DocObjects
 
         InstanceReferenceGeometry Ref => _geometry as InstanceReferenceGeometry;
         public Transform InstanceXform => Ref?.Xform ?? Transform.Identity;
-        public Point3d InsertionPoint => InstanceXform * Point3d.Origin;
 
         public InstanceDefinition InstanceDefinition
         {
@@ -311,28 +265,5 @@ namespace Rhino.DocObjects
             }
         }
 
-        public RhinoObject[] GetSubObjects()
-        {
-            Explode(false, out var pieces, out _, out var xforms);
-            var result = new RhinoObject[pieces.Length];
-            for (int i = 0; i < pieces.Length; i++)
-            {
-                var g = pieces[i].Geometry.Duplicate();
-                g.Transform(xforms[i]);
-                result[i] = Create(g, pieces[i].Attributes.Duplicate());
-            }
-            return result;
-        }
-
-        public bool UsesDefinition(int definitionIndex, out int nestingLevel)
-        {
-            nestingLevel = -1;
-            var def = InstanceDefinition;
-            if (def == null) return false;
-            if (def.Index == definitionIndex) { nestingLevel = 0; return true; }
-            foreach (var m in def.GetObjects())
-                if (m is InstanceObject io && io.UsesDefinition(definitionIndex, out int lvl)) { nestingLevel = lvl + 1; return true; }
-            return false;
-        }
     }
 }

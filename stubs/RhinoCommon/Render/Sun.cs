@@ -7,17 +7,14 @@ namespace Rhino.Render
     public class Sun
     {
         Vector3d _manualVector = new Vector3d(0, 0, -1);
-        DateTime _utc = new DateTime(2000, 6, 21, 12, 0, 0, DateTimeKind.Utc);
+        readonly DateTime _utc = DateTime.UtcNow;   // Rhino's sun starts at the time the document is made
 
         public bool Enabled { get; set; }
         public bool ManualControlOn { get; set; }
-        public double Latitude { get; set; }
-        public double Longitude { get; set; }
+        internal double Latitude { get; set; }
+        internal double Longitude { get; set; }
         /// <summary>Angle of north in degrees from world +X (90: north is +Y).</summary>
-        public double North { get; set; } = 90.0;
-
-        public void SetDateTime(DateTime time, DateTimeKind kind) => _utc = kind == DateTimeKind.Local ? time.ToUniversalTime() : DateTime.SpecifyKind(time, DateTimeKind.Utc);
-        public DateTime GetDateTime(DateTimeKind kind) => kind == DateTimeKind.Local ? _utc.ToLocalTime() : _utc;
+        internal double North { get; set; } = 90.0;
 
         /// <summary>With manual control the vector that was set; otherwise the sunlight direction for Latitude, Longitude, the date and North.</summary>
         public Vector3d Vector
@@ -30,17 +27,6 @@ namespace Rhino.Render
                 return new Vector3d(d.X * c - d.Y * s, d.X * s + d.Y * c, d.Z);
             }
             set { _manualVector = value; }
-        }
-
-        public double Altitude => Math.Asin(Math.Max(-1, Math.Min(1, -Vector.Z / Math.Max(1e-12, Vector.Length)))) * 180.0 / Math.PI;
-        public double Azimuth
-        {
-            get
-            {
-                var v = Vector;
-                double az = Math.Atan2(-v.X, -v.Y) * 180.0 / Math.PI - (North - 90.0);
-                return ((az % 360) + 360) % 360;
-            }
         }
 
         /// <summary>

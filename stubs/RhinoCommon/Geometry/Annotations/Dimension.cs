@@ -9,7 +9,7 @@ namespace Rhino.Geometry
         public Plane Plane { get; set; } = Plane.WorldXY;
         public Guid DimensionStyleId { get; set; }
         public string PlainText { get; set; } = "";
-        public double TextHeight { get; set; } = 1.0;
+        internal double TextHeight { get; set; } = 1.0;
         public override ObjectType ObjectType => ObjectType.Annotation;
         public override bool IsValid => Plane.IsValid;
 
@@ -33,7 +33,6 @@ namespace Rhino.Geometry
         public bool UseDefaultTextPoint { get; set; } = true;
         /// <summary>Where the text sits, in plane coordinates.</summary>
         public Point2d TextPosition { get; set; }
-        public abstract double NumericValue { get; }
     }
 
     /// <summary>An angle dimension on an arc: the arc's plane with its centre at the origin; points kept in plane coordinates.</summary>
@@ -52,13 +51,11 @@ namespace Rhino.Geometry
             AngleRadians = arc.Angle;
         }
 
-        public Point2d CenterPoint => new Point2d(0, 0);
-        public Point2d DefPoint1 { get; private set; }
-        public Point2d DefPoint2 { get; private set; }
-        public Point2d DimlinePoint { get; private set; }
-        public double AngleRadians { get; private set; }
-        /// <summary>The angle in degrees.</summary>
-        public override double NumericValue => AngleRadians * 180.0 / Math.PI;
+        internal Point2d CenterPoint => new Point2d(0, 0);
+        internal Point2d DefPoint1 { get; private set; }
+        internal Point2d DefPoint2 { get; private set; }
+        internal Point2d DimlinePoint { get; private set; }
+        internal double AngleRadians { get; private set; }
 
         protected override GeometryBase DuplicateShallowCore() => (AngularDimension)MemberwiseClone();
         protected override bool TransformCore(Transform xform)

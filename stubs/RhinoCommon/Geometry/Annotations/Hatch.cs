@@ -25,14 +25,10 @@ namespace Rhino.Geometry
             return new[] { h };
         }
 
-        public Plane Plane { get; private set; }
-        public int PatternIndex { get; set; }
-        public double PatternRotation { get; set; }
-        public double PatternScale { get; set; } = 1.0;
-        public Point3d BasePoint { get; set; } = Point3d.Origin;
-
-        /// <summary>The outer boundary (outer true) or the holes (none here) as world curves.</summary>
-        public Curve[] Get3dCurves(bool outer) => outer ? new[] { Pending.DupCurve(_outer) } : Array.Empty<Curve>();
+        internal Plane Plane { get; private set; }
+        internal int PatternIndex { get; set; }
+        internal double PatternRotation { get; set; }
+        internal double PatternScale { get; set; } = 1.0;
 
         public override ObjectType ObjectType => ObjectType.Hatch;
         public override bool IsValid => _outer != null && _outer.IsValid;
@@ -52,7 +48,6 @@ namespace Rhino.Geometry
             var x = xform * (pl.Origin + pl.XAxis) - o;
             var y = xform * (pl.Origin + pl.YAxis) - o;
             Plane = new Plane(o, x, y);
-            BasePoint = xform * BasePoint;
             return true;
         }
 

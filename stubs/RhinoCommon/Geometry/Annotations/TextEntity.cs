@@ -34,23 +34,17 @@ namespace Rhino.Geometry
                 TextHeight = style?.TextHeight ?? 1.0,
                 Font = style?.Font ?? new Font("Arial"),
                 DimensionStyleId = style?.Id ?? Guid.Empty,
-                TextIsWrapped = wrapped,
-                FormatWidth = rectWidth,
             };
             return te;
         }
 
         public string PlainText { get; set; } = "";
-        public string Text { get => PlainText; set => PlainText = value ?? ""; }
-        public string RichText => PlainText;
         public Plane Plane { get; set; } = Plane.WorldXY;
         public double TextHeight { get; set; } = 1.0;
         public TextJustification Justification { get; set; } = TextJustification.None;
         public TextOrientation TextOrientation { get; set; } = TextOrientation.InPlane;
         public Guid DimensionStyleId { get; set; }
-        public Font Font { get; set; } = new Font("Arial");
-        public bool TextIsWrapped { get; set; }
-        public double FormatWidth { get; set; }
+        internal Font Font { get; set; } = new Font("Arial");
 
         public override ObjectType ObjectType => ObjectType.Annotation;
         public override bool IsValid => Plane.IsValid && TextHeight > 0;
@@ -68,7 +62,7 @@ namespace Rhino.Geometry
         }
 
         /// <summary>The four corners of the text's rectangle in world space.</summary>
-        public Point3d[] GetTextCorners()
+        internal Point3d[] GetTextCorners()
         {
             var (x0, x1, y0, y1) = Extent();
             var pl = Plane;
@@ -102,10 +96,8 @@ namespace Rhino.Geometry
         public TextDot(string text, Point3d location) { Text = text ?? ""; Point = location; }
 
         public string Text { get; set; }
-        public string SecondaryText { get; set; } = "";
         public Point3d Point { get; set; }
         public int FontHeight { get; set; } = 14;
-        public string FontFace { get; set; } = "Arial";
 
         public override ObjectType ObjectType => ObjectType.TextDot;
         public override bool IsValid => Point.IsValid;
