@@ -82,7 +82,6 @@ namespace Rhino.DocObjects.Tables
 
         // ------------------------------------------------------------------ adds
 
-        public Guid Add(GeometryBase geometry) => Add(geometry, null);
         /// <summary>Like Rhino, a surface is added as a one-face brep.</summary>
         public Guid Add(GeometryBase geometry, ObjectAttributes attributes)
         {
@@ -94,48 +93,26 @@ namespace Rhino.DocObjects.Tables
             return AddGeometry(geometry, attributes);
         }
 
-        public Guid AddCurve(Curve curve) => AddGeometry(curve, null);
         public Guid AddCurve(Curve curve, ObjectAttributes attributes) => AddGeometry(curve, attributes);
 
-        public Guid AddLine(Point3d from, Point3d to) => AddLine(from, to, null);
         public Guid AddLine(Point3d from, Point3d to, ObjectAttributes attributes) => AddGeometry(Pending.Line(from, to), attributes, false);
-        public Guid AddLine(Line line) => AddLine(line.From, line.To, null);
-        public Guid AddLine(Line line, ObjectAttributes attributes) => AddLine(line.From, line.To, attributes);
 
-        public Guid AddPolyline(IEnumerable<Point3d> points) => AddPolyline(points, null);
         public Guid AddPolyline(IEnumerable<Point3d> points, ObjectAttributes attributes)
             => points == null ? Guid.Empty : AddGeometry(Pending.Polyline(points), attributes, false);
 
-
-        public Guid AddBrep(Brep brep) => AddGeometry(brep, null);
         public Guid AddBrep(Brep brep, ObjectAttributes attributes) => AddGeometry(brep, attributes);
-        public Guid AddMesh(Mesh mesh) => AddGeometry(mesh, null);
         public Guid AddMesh(Mesh mesh, ObjectAttributes attributes) => AddGeometry(mesh, attributes);
 
         public Guid AddPoint(Point3d point) => AddPoint(point, null);
         public Guid AddPoint(Point3d point, ObjectAttributes attributes) => point.IsValid ? AddGeometry(new Point(point), attributes, false) : Guid.Empty;
-        public Guid AddPoint(double x, double y, double z) => AddPoint(new Point3d(x, y, z), null);
 
-        public Guid AddText(TextEntity text) => AddGeometry(text, null);
         public Guid AddText(TextEntity text, ObjectAttributes attributes) => AddGeometry(text, attributes);
-        public Guid AddText(string text, Plane plane, double height, string fontName, bool bold, bool italic)
-            => AddText(text, plane, height, fontName, bold, italic, TextJustification.None, null);
-        public Guid AddText(string text, Plane plane, double height, string fontName, bool bold, bool italic, TextJustification justification, ObjectAttributes attributes)
-        {
-            var te = new TextEntity { PlainText = text, Plane = plane, TextHeight = height, Justification = justification };
-            te.Font = new Font(fontName ?? "Arial", bold ? Font.FontWeight.Bold : Font.FontWeight.Normal, italic ? Font.FontStyle.Italic : Font.FontStyle.Upright, false, false);
-            return AddGeometry(te, attributes, false);
-        }
 
-        public Guid AddTextDot(TextDot dot) => AddGeometry(dot, null);
         public Guid AddTextDot(TextDot dot, ObjectAttributes attributes) => AddGeometry(dot, attributes);
-        public Guid AddTextDot(string text, Point3d location) => AddGeometry(new TextDot(text, location), null, false);
         public Guid AddTextDot(string text, Point3d location, ObjectAttributes attributes) => AddGeometry(new TextDot(text, location), attributes, false);
 
-        public Guid AddHatch(Hatch hatch) => AddGeometry(hatch, null);
         public Guid AddHatch(Hatch hatch, ObjectAttributes attributes) => AddGeometry(hatch, attributes);
 
-        public Guid AddAngularDimension(AngularDimension dimension) => AddGeometry(dimension, null);
         public Guid AddAngularDimension(AngularDimension dimension, ObjectAttributes attributes) => AddGeometry(dimension, attributes);
 
         /// <summary>A block instance of the definition at instanceDefinitionIndex placed by instanceXform; Empty for a missing or deleted definition.</summary>
@@ -154,11 +131,6 @@ namespace Rhino.DocObjects.Tables
         public RhinoObject FindId(Guid id) => _byId.TryGetValue(id, out var o) ? o : null;
 
         public RhinoObject[] FindByLayer(Layer layer) => layer == null ? Array.Empty<RhinoObject>() : _live.Where(o => o._attributes.LayerIndex == layer.Index).ToArray();
-        public RhinoObject[] FindByLayer(string layerName)
-        {
-            var l = _doc.Layers.FindName(layerName);
-            return l == null ? Array.Empty<RhinoObject>() : FindByLayer(l);
-        }
         public RhinoObject[] FindByGroup(int groupIndex) => _live.Where(o => o._attributes.GetGroupList()?.Contains(groupIndex) == true).ToArray();
 
         /// <summary>Live objects, including hidden and locked ones, in the order they were added.</summary>
@@ -167,8 +139,6 @@ namespace Rhino.DocObjects.Tables
 
         public int Count => _live.Count;
 
-        public IEnumerable<RhinoObject> GetObjectList(ObjectType typeFilter)
-            => GetObjectList(new ObjectEnumeratorSettings { ObjectTypeFilter = typeFilter });
 
         /// <summary>Objects matching the settings' state, type, layer, name, selection and visibility filters, in table order.</summary>
         public IEnumerable<RhinoObject> GetObjectList(ObjectEnumeratorSettings settings)
@@ -230,16 +200,7 @@ namespace Rhino.DocObjects.Tables
             return true;
         }
         public bool Delete(RhinoObject obj, bool quiet) => Delete(obj, quiet, false);
-        public bool Delete(RhinoObject obj) => Delete(obj, true, false);
         public bool Delete(Guid objectId, bool quiet) => Delete(FindId(objectId), quiet, false);
-        public bool Delete(ObjRef objref, bool quiet) => objref != null && Delete(FindId(objref.ObjectId), quiet, false);
-        public bool Delete(ObjRef objref, bool quiet, bool ignoreModes) => objref != null && Delete(FindId(objref.ObjectId), quiet, ignoreModes);
-        public int Delete(IEnumerable<Guid> objectIds, bool quiet)
-        {
-            int n = 0;
-            if (objectIds != null) foreach (var id in objectIds.ToList()) if (Delete(id, quiet)) n++;
-            return n;
-        }
 
         public bool Undelete(RhinoObject rhinoObject)
         {
@@ -287,23 +248,9 @@ namespace Rhino.DocObjects.Tables
         }
 
         public bool Replace(Guid objectId, GeometryBase geometry, bool ignoreModes) => ReplaceGeometry(FindId(objectId), geometry, ignoreModes);
-        public bool Replace(ObjRef objref, GeometryBase geometry, bool ignoreModes) => objref != null && ReplaceGeometry(FindId(objref.ObjectId), geometry, ignoreModes);
-        public bool Replace(Guid objectId, Curve curve) => ReplaceGeometry(FindId(objectId), curve, false);
         public bool Replace(Guid objectId, Brep brep) => ReplaceGeometry(FindId(objectId), brep, false);
-        public bool Replace(Guid objectId, Mesh mesh) => ReplaceGeometry(FindId(objectId), mesh, false);
-        public bool Replace(Guid objectId, Extrusion extrusion) => ReplaceGeometry(FindId(objectId), extrusion, false);
-        public bool Replace(Guid objectId, Surface surface) => ReplaceGeometry(FindId(objectId), surface, false);
-        public bool Replace(Guid objectId, TextEntity text) => ReplaceGeometry(FindId(objectId), text, false);
-        public bool Replace(Guid objectId, TextDot dot) => ReplaceGeometry(FindId(objectId), dot, false);
-        public bool Replace(Guid objectId, Hatch hatch) => ReplaceGeometry(FindId(objectId), hatch, false);
-        public bool Replace(Guid objectId, Point3d point) => ReplaceGeometry(FindId(objectId), new Point(point), false, false);
-        public bool Replace(Guid objectId, Polyline polyline) => polyline != null && ReplaceGeometry(FindId(objectId), Pending.Polyline(polyline), false, false);
-        public bool Replace(Guid objectId, Line line) => ReplaceGeometry(FindId(objectId), Pending.Line(line), false, false);
         public bool Replace(ObjRef objref, Curve curve) => objref != null && ReplaceGeometry(FindId(objref.ObjectId), curve, false);
-        public bool Replace(ObjRef objref, Brep brep) => objref != null && ReplaceGeometry(FindId(objref.ObjectId), brep, false);
-        public bool Replace(ObjRef objref, Mesh mesh) => objref != null && ReplaceGeometry(FindId(objref.ObjectId), mesh, false);
         public bool Replace(ObjRef objref, TextEntity text) => objref != null && ReplaceGeometry(FindId(objref.ObjectId), text, false);
-        public bool Replace(ObjRef objref, Hatch hatch) => objref != null && ReplaceGeometry(FindId(objref.ObjectId), hatch, false);
 
         /// <summary>Transforms an object: with deleteOriginal the object keeps its id (a Replace), otherwise a transformed copy is added. Raises BeforeTransformObjects first.</summary>
         public Guid Transform(RhinoObject obj, Transform xform, bool deleteOriginal)
@@ -323,7 +270,6 @@ namespace Rhino.DocObjects.Tables
             return AddGeometry(g, a, false);
         }
         public Guid Transform(Guid objectId, Transform xform, bool deleteOriginal) => Transform(FindId(objectId), xform, deleteOriginal);
-        public Guid Transform(ObjRef objref, Transform xform, bool deleteOriginal) => objref == null ? Guid.Empty : Transform(FindId(objref.ObjectId), xform, deleteOriginal);
 
         // ------------------------------------------------------------------ attributes
 
@@ -351,7 +297,6 @@ namespace Rhino.DocObjects.Tables
             return true;
         }
         public bool ModifyAttributes(Guid objectId, ObjectAttributes newAttributes, bool quiet) => ModifyAttributes(FindId(objectId), newAttributes, quiet);
-        public bool ModifyAttributes(ObjRef objref, ObjectAttributes newAttributes, bool quiet) => objref != null && ModifyAttributes(FindId(objref.ObjectId), newAttributes, quiet);
 
         /// <summary>Texture-mapping edits committed by RhinoObject.CommitChanges (an attribute change in Rhino).</summary>
         internal bool ChangeMappings(RhinoObject obj, Dictionary<int, (TextureMapping mapping, Transform xform)> mappings)
@@ -382,16 +327,12 @@ namespace Rhino.DocObjects.Tables
         /// <summary>Hides a normal object (one already hidden or locked is left alone); without ignoreLayerMode its layer must be on and unlocked.</summary>
         public bool Hide(RhinoObject obj, bool ignoreLayerMode) => SetMode(obj, ObjectMode.Normal, ObjectMode.Hidden, ignoreLayerMode);
         public bool Hide(Guid objectId, bool ignoreLayerMode) => Hide(FindId(objectId), ignoreLayerMode);
-        public bool Hide(ObjRef objref, bool ignoreLayerMode) => objref != null && Hide(FindId(objref.ObjectId), ignoreLayerMode);
         public bool Show(RhinoObject obj, bool ignoreLayerMode) => SetMode(obj, ObjectMode.Hidden, ObjectMode.Normal, ignoreLayerMode);
         public bool Show(Guid objectId, bool ignoreLayerMode) => Show(FindId(objectId), ignoreLayerMode);
-        public bool Show(ObjRef objref, bool ignoreLayerMode) => objref != null && Show(FindId(objref.ObjectId), ignoreLayerMode);
         public bool Lock(RhinoObject obj, bool ignoreLayerMode) => SetMode(obj, ObjectMode.Normal, ObjectMode.Locked, ignoreLayerMode);
         public bool Lock(Guid objectId, bool ignoreLayerMode) => Lock(FindId(objectId), ignoreLayerMode);
-        public bool Lock(ObjRef objref, bool ignoreLayerMode) => objref != null && Lock(FindId(objref.ObjectId), ignoreLayerMode);
         public bool Unlock(RhinoObject obj, bool ignoreLayerMode) => SetMode(obj, ObjectMode.Locked, ObjectMode.Normal, ignoreLayerMode);
         public bool Unlock(Guid objectId, bool ignoreLayerMode) => Unlock(FindId(objectId), ignoreLayerMode);
-        public bool Unlock(ObjRef objref, bool ignoreLayerMode) => objref != null && Unlock(FindId(objref.ObjectId), ignoreLayerMode);
 
         // ------------------------------------------------------------------ selection
 
@@ -402,7 +343,6 @@ namespace Rhino.DocObjects.Tables
             if (selected) RhinoDoc.RaiseSelectObjects(e); else RhinoDoc.RaiseDeselectObjects(e);
         }
 
-        public bool Select(Guid objectId) => Select(objectId, true);
         public bool Select(Guid objectId, bool select)
         {
             var o = FindId(objectId);
@@ -411,30 +351,21 @@ namespace Rhino.DocObjects.Tables
             o.Select(false);
             return true;
         }
-        public bool Select(ObjRef objref) => objref != null && Select(objref.ObjectId, true);
-        public bool Select(ObjRef objref, bool select) => objref != null && Select(objref.ObjectId, select);
-        public int Select(IEnumerable<Guid> objectIds)
-        {
-            int n = 0;
-            if (objectIds != null) foreach (var id in objectIds) if (Select(id, true)) n++;
-            return n;
-        }
 
         public IEnumerable<RhinoObject> GetSelectedObjects(bool includeLights, bool includeGrips)
             => _live.Where(o => o._selected != 0).ToList();
 
         /// <summary>Unselects every selected object; raises DeselectAllObjects when any was selected.</summary>
-        public int UnselectAll(bool ignorePersistentSelections)
+        public int UnselectAll()
         {
             int n = 0;
             foreach (var o in _live)
             {
-                if (o._selected == 0 || (ignorePersistentSelections && o._selected == 2)) continue;
+                if (o._selected == 0) continue;
                 o._selected = 0; o._highlighted = false; n++;
             }
             if (n > 0) RhinoDoc.RaiseDeselectAllObjects(new RhinoDeselectAllObjectsEventArgs(_doc, n));
             return n;
         }
-        public int UnselectAll() => UnselectAll(false);
     }
 }
