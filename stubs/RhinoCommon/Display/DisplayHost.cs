@@ -35,6 +35,8 @@ namespace Rhino.Display
                 if (view == table.ActiveView) activeFrame = frame;
             }
             _lastFrame = activeFrame ?? lastDrawn;
+            foreach (var view in table.Views)
+                if (view.LastFrame != null && view.LastFrame != _lastFrame) _lastFrame.AdoptErrors(view.LastFrame);
             return true;
         }
 

@@ -52,7 +52,8 @@ namespace Rhino.Display
             return Viewport != null ? Viewport.WorldToClient(p) : new Point2d(p.X, p.Y);
         }
 
-        internal void RecordError(string what) => _errors.Add(what);
+        internal void RecordError(string what) { if (!_errors.Contains(what)) _errors.Add(what); }
+        internal void AdoptErrors(DisplayPipeline other) { foreach (var e in other._errors) RecordError(e); }
         internal void RecordKind(string kind) => Count(kind);
         internal IReadOnlyList<KeyValuePair<string, int>> Counts => _counts;
         internal IReadOnlyList<TextItem> Texts => _texts;
@@ -90,26 +91,20 @@ namespace Rhino.Display
         }
 
         // ---- lines and curves -----------------------------------------------------------------------
-        public void DrawLine(Line line, Color color) => Count("DrawLine");
         public void DrawLine(Line line, Color color, int thickness) => Count("DrawLine");
         public void DrawLine(Point3d from, Point3d to, Color color) => Count("DrawLine");
         public void DrawLine(Point3d from, Point3d to, Color color, int thickness) => Count("DrawLine");
-        public void DrawLines(IEnumerable<Line> lines, Color color) => Count("DrawLines");
         public void DrawLines(IEnumerable<Line> lines, Color color, int thickness) => Count("DrawLines");
         public void DrawDottedLine(Point3d from, Point3d to, Color color) => Count("DrawDottedLine");
-        public void DrawDottedLine(Line line, Color color) => Count("DrawDottedLine");
         public void DrawPatternedLine(Point3d from, Point3d to, Color color, int pattern, int thickness) => Count("DrawPatternedLine");
-        public void DrawPatternedLine(Line line, Color color, int pattern, int thickness) => Count("DrawPatternedLine");
         public void DrawArrow(Line line, Color color) => Count("DrawArrow");
         public void DrawPolyline(IEnumerable<Point3d> polyline, Color color) => Count("DrawPolyline");
         public void DrawPolyline(IEnumerable<Point3d> polyline, Color color, int thickness) => Count("DrawPolyline");
         public void DrawPolygon(IEnumerable<Point3d> points, Color color, bool filled) => Count("DrawPolygon");
-        public void DrawCurve(Curve curve, Color color) => Count("DrawCurve");
         public void DrawCurve(Curve curve, Color color, int thickness) => Count("DrawCurve");
-        public void DrawCircle(Circle circle, Color color) => Count("DrawCircle");
         public void DrawCircle(Circle circle, Color color, int thickness) => Count("DrawCircle");
-        public void DrawBox(BoundingBox box, Color color) => Count("DrawBox");
         public void DrawBox(BoundingBox box, Color color, int thickness) => Count("DrawBox");
+        public void DrawBox(Box box, Color color) => Count("DrawBox");
 
         // ---- points ---------------------------------------------------------------------------------
         public void DrawPoint(Point3d point, Color color) => Count("DrawPoint");
@@ -118,7 +113,6 @@ namespace Rhino.Display
 
         // ---- meshes and breps -------------------------------------------------------------------------
         public void DrawMeshShaded(Mesh mesh, DisplayMaterial material) => Count("DrawMeshShaded");
-        public void DrawMeshWires(Mesh mesh, Color color) => Count("DrawMeshWires");
         public void DrawMeshWires(Mesh mesh, Color color, int thickness) => Count("DrawMeshWires");
         public void DrawMeshFalseColors(Mesh mesh) => Count("DrawMeshFalseColors");
         public void DrawBrepShaded(Brep brep, DisplayMaterial material) => Count("DrawBrepShaded");
@@ -128,26 +122,17 @@ namespace Rhino.Display
         // ---- text and dots ------------------------------------------------------------------------------
         public void DrawDot(TextDot dot, Color fillColor, Color textColor, Color borderColor) { Count("DrawDot"); Text("dot", dot?.Text); }
         public void DrawDot(Point3d worldPosition, string text, Color dotColor, Color textColor) { Count("DrawDot"); Text("dot", text); }
-        public void DrawDot(Point3d worldPosition, string text) { Count("DrawDot"); Text("dot", text); }
 
-        public void Draw2dText(string text, Color color, Point2d screenCoordinate, bool middleJustified)
-            => Draw2dText(text, color, screenCoordinate, middleJustified, 12);
         public void Draw2dText(string text, Color color, Point2d screenCoordinate, bool middleJustified, int height)
         {
             Count("Draw2dText");
             Text("2d", text, screenCoordinate.X, screenCoordinate.Y);
         }
-        public void Draw2dText(string text, Color color, Point2d screenCoordinate, bool middleJustified, int height, string fontface)
-            => Draw2dText(text, color, screenCoordinate, middleJustified, height);
-        public void Draw2dText(string text, Color color, Point3d worldCoordinate, bool middleJustified)
-            => Draw2dText(text, color, worldCoordinate, middleJustified, 12);
         /// <summary>Text at the screen point under a world point.</summary>
         public void Draw2dText(string text, Color color, Point3d worldCoordinate, bool middleJustified, int height)
             => Draw2dText(text, color, ToScreen(worldCoordinate), middleJustified, height);
 
         public void Draw3dText(Text3d text, Color color) { Count("Draw3dText"); Text("3d", text?.Text); }
-        public void Draw3dText(Text3d text, Color color, Plane textPlane) { Count("Draw3dText"); Text("3d", text?.Text); }
-        public void Draw3dText(string text, Color color, Plane textPlane, double height, string fontface) { Count("Draw3dText"); Text("3d", text); }
 
         // ---- screen-space shapes ---------------------------------------------------------------------------
         public void Draw2dLine(System.Drawing.Point from, System.Drawing.Point to, Color color, float thickness) => Count("Draw2dLine");

@@ -14,7 +14,6 @@ namespace Rhino.Display
             _table = table;
             Floating = floating;
             _size = new System.Drawing.Size(Math.Max(1, bounds.Width), Math.Max(1, bounds.Height));
-            ScreenRectangle = new System.Drawing.Rectangle(bounds.Location, _size);
             MainViewport = new RhinoViewport(this, title, projection, _size.Width, _size.Height);
         }
 
@@ -24,8 +23,7 @@ namespace Rhino.Display
         public RhinoViewport ActiveViewport => MainViewport;
         public Guid ActiveViewportID => ActiveViewport.Id;
         public bool Floating { get; }
-        public System.Drawing.Rectangle ScreenRectangle { get; private set; }
-        public bool IsClosed { get; private set; }
+        bool _closed;
 
         /// <summary>Client size; setting it resizes the viewport (aspect follows) and raises Modified.</summary>
         public System.Drawing.Size Size
@@ -35,13 +33,10 @@ namespace Rhino.Display
             {
                 if (value.Width <= 0 || value.Height <= 0 || value == _size) return;
                 _size = value;
-                ScreenRectangle = new System.Drawing.Rectangle(ScreenRectangle.Location, value);
                 MainViewport.SetSize(value.Width, value.Height);
                 Modified?.Invoke(this, new ViewEventArgs(this));
             }
         }
-
-        public System.Drawing.Rectangle ClientRectangle => new System.Drawing.Rectangle(0, 0, _size.Width, _size.Height);
 
         /// <summary>Marks the view for redrawing; the host draws it when it pumps.</summary>
         public void Redraw() { Dirty = true; }
@@ -53,8 +48,8 @@ namespace Rhino.Display
 
         public bool Close()
         {
-            if (IsClosed) return false;
-            IsClosed = true;
+            if (_closed) return false;
+            _closed = true;
             _table?.Remove(this);
             Destroy?.Invoke(this, new ViewEventArgs(this));
             return true;
@@ -70,7 +65,6 @@ namespace Rhino.Display
         }
 
         public System.Drawing.Bitmap CaptureToBitmap(System.Drawing.Size size) => CaptureToBitmap(size, false, false, false);
-        public System.Drawing.Bitmap CaptureToBitmap() => CaptureToBitmap(_size, false, false, false);
 
         public override string ToString() => MainViewport.Name;
 
@@ -81,6 +75,5 @@ namespace Rhino.Display
 
         internal static void RaiseCreate(RhinoView view) => Create?.Invoke(view, new ViewEventArgs(view));
         internal static void RaiseSetActive(RhinoView view) => SetActive?.Invoke(view, new ViewEventArgs(view));
-        internal static void RaiseModified(RhinoView view) => Modified?.Invoke(view, new ViewEventArgs(view));
     }
 }

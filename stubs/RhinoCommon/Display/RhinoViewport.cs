@@ -18,7 +18,7 @@ namespace Rhino.Display
             Name = name;
             Id = Guid.NewGuid();
             Info.SetScreenPort(width, height);
-            SetProjection(projection, name, false);
+            SetProjection(projection, name, true);
             _displayModeId = projection == DefinedViewportProjection.Perspective || projection == DefinedViewportProjection.TwoPointPerspective
                 ? DisplayModeDescription.ShadedId : DisplayModeDescription.WireframeId;
         }
@@ -55,7 +55,6 @@ namespace Rhino.Display
         }
         public Vector3d CameraX => Info.CameraX;
         public Vector3d CameraY => Info.CameraY;
-        public Vector3d CameraZ => Info.CameraZ;
 
         public double Camera35mmLensLength
         {
@@ -70,21 +69,6 @@ namespace Rhino.Display
             if (dir.IsZero) return;
             Info.SetCameraLocation(cameraLocation);
             Info.SetCameraDirection(dir);
-            Info.TargetPoint = targetLocation;
-        }
-
-        public void SetCameraLocation(Point3d cameraLocation, bool updateTargetLocation)
-        {
-            var shift = cameraLocation - Info.CameraLocation;
-            Info.SetCameraLocation(cameraLocation);
-            if (updateTargetLocation) Info.TargetPoint = Info.TargetPoint + shift;
-            else if (!(Info.TargetPoint - cameraLocation).IsZero) Info.SetCameraDirection(Info.TargetPoint - cameraLocation);
-        }
-
-        public void SetCameraTarget(Point3d targetLocation, bool updateCameraLocation)
-        {
-            if (updateCameraLocation) Info.SetCameraLocation(Info.CameraLocation + (targetLocation - Info.TargetPoint));
-            else if (!(targetLocation - Info.CameraLocation).IsZero) Info.SetCameraDirection(targetLocation - Info.CameraLocation);
             Info.TargetPoint = targetLocation;
         }
 
@@ -120,16 +104,16 @@ namespace Rhino.Display
         }
 
         /// <summary>Sets one of the standard projections: the camera looks at the origin from the named side.</summary>
-        public bool SetProjection(DefinedViewportProjection projection, string viewName, bool updateConstructionPlane)
+        internal bool SetProjection(DefinedViewportProjection projection, string viewName, bool updateConstructionPlane)
         {
             Vector3d dir, up;
             switch (projection)
             {
-                case DefinedViewportProjection.Top: dir = -Vector3d.ZAxis; up = Vector3d.YAxis; break;
+                case DefinedViewportProjection.Top: dir = new Vector3d(0, 0, -1); up = Vector3d.YAxis; break;
                 case DefinedViewportProjection.Bottom: dir = Vector3d.ZAxis; up = Vector3d.YAxis; break;
                 case DefinedViewportProjection.Front: dir = Vector3d.YAxis; up = Vector3d.ZAxis; break;
-                case DefinedViewportProjection.Back: dir = -Vector3d.YAxis; up = Vector3d.ZAxis; break;
-                case DefinedViewportProjection.Right: dir = -Vector3d.XAxis; up = Vector3d.ZAxis; break;
+                case DefinedViewportProjection.Back: dir = new Vector3d(0, -1, 0); up = Vector3d.ZAxis; break;
+                case DefinedViewportProjection.Right: dir = new Vector3d(-1, 0, 0); up = Vector3d.ZAxis; break;
                 case DefinedViewportProjection.Left: dir = Vector3d.XAxis; up = Vector3d.ZAxis; break;
                 case DefinedViewportProjection.Perspective:
                 case DefinedViewportProjection.TwoPointPerspective: dir = new Vector3d(-1, 1, -1); up = Vector3d.ZAxis; break;
@@ -174,7 +158,6 @@ namespace Rhino.Display
 
         /// <summary>The world line under a client point, from the near plane to the far plane.</summary>
         public Line ClientToWorld(Point2d clientPoint) => Info.ScreenToWorldLine(clientPoint.X, clientPoint.Y);
-        public Line ClientToWorld(System.Drawing.Point clientPoint) => Info.ScreenToWorldLine(clientPoint.X, clientPoint.Y);
 
         public bool GetWorldToScreenScale(Point3d pointInFrustum, out double pixelsPerUnit)
             => Info.WorldToScreenScale(pointInFrustum, out pixelsPerUnit);
@@ -202,6 +185,5 @@ namespace Rhino.Display
         public bool WorldAxesVisible { get; set; } = true;
 
         public Plane ConstructionPlane() => _cplane;
-        public void SetConstructionPlane(Plane plane) { if (plane.IsValid) _cplane = plane; }
     }
 }

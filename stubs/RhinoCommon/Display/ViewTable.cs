@@ -25,7 +25,6 @@ namespace Rhino.DocObjects.Tables
                                                  ("Right", DefinedViewportProjection.Right), ("Perspective", DefinedViewportProjection.Perspective) })
             {
                 var v = new RhinoView(this, name, proj, new System.Drawing.Rectangle(0, 0, 1000, 700), false);
-                v.MainViewport.SetProjection(proj, name, true);
                 _views.Add(v);
             }
             _active = _views[3];
@@ -62,7 +61,6 @@ namespace Rhino.DocObjects.Tables
         {
             if (projection == DefinedViewportProjection.None || position.Width <= 0 || position.Height <= 0) return null;
             var v = new RhinoView(this, title ?? projection.ToString(), projection, position, floating);
-            v.MainViewport.SetProjection(projection, title ?? projection.ToString(), true);
             _views.Add(v);
             RhinoView.RaiseCreate(v);
             ActiveView = v;

@@ -203,9 +203,6 @@ namespace Rhino.DocObjects
 
         public bool UnlockFrustumSymmetry() { _lrSym = false; _tbSym = false; return true; }
 
-        public bool IsFrustumLeftRightSymmetric => _lrSym;
-        public bool IsFrustumTopBottomSymmetric => _tbSym;
-
         /// <summary>Width over height of the frustum. Setting it keeps the height (or the width when the frustum is taller than wide,
         /// after squaring it) and the centre, as openNURBS does.</summary>
         public double FrustumAspect
@@ -239,12 +236,6 @@ namespace Rhino.DocObjects
         }
 
         // ---- screen port --------------------------------------------------------------------
-        public System.Drawing.Rectangle ScreenPort
-        {
-            get => new System.Drawing.Rectangle(0, 0, _portW, _portH);
-            set => SetScreenPort(value.Width, value.Height);
-        }
-
         internal void SetScreenPort(int width, int height)
         {
             if (width <= 0 || height <= 0) return;
@@ -333,7 +324,7 @@ namespace Rhino.DocObjects
         }
 
         /// <summary>Keeps the view direction and lens; moves the camera (perspective) or sizes the frustum (parallel) so the box fills the view.</summary>
-        public bool DollyExtents(BoundingBox box, double border)
+        internal bool DollyExtents(BoundingBox box, double border)
         {
             if (!box.IsValid) return false;
             Vector3d x = CameraX, y = CameraY, z = CameraZ;
