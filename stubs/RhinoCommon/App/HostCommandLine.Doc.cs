@@ -13,11 +13,21 @@ namespace Rhino.Runtime
         internal static RhinoDoc ActiveDoc => null;
         internal static GeometryBase GeometryOf(RhinoObject obj) => throw new NotImplementedException("needs RhinoObject.Geometry (doc)");
         internal static bool SameObject(ObjRef r, RhinoObject obj) => throw new NotImplementedException("needs ObjRef.ObjectId, RhinoObject.Id (doc)");
-        internal static Point3d OnPlane(Plane plane, Point3d p) => throw new NotImplementedException("needs Plane.ClosestPoint (geomvalues)");
-        internal static Point3d OnLine(Point3d a, Point3d b, Point3d p) => throw new NotImplementedException("needs Point3d/Vector3d arithmetic (geomvalues)");
+        internal static Point3d OnPlane(Plane plane, Point3d p) => plane.ClosestPoint(p);
+        internal static Point3d OnLine(Point3d a, Point3d b, Point3d p) => new Line(a, b).ClosestPoint(p, false);
 
         /// <summary><c>x,y,z</c> or <c>x,y</c> (z = 0), invariant culture.</summary>
-        internal static bool TryParsePoint(string t, out Point3d p) => throw new NotImplementedException("needs Point3d(x, y, z) (geomvalues)");
+        internal static bool TryParsePoint(string t, out Point3d p)
+        {
+            p = Point3d.Unset;
+            var parts = (t ?? "").Split(',');
+            if (parts.Length < 2 || parts.Length > 3) return false;
+            var v = new double[3];
+            for (int i = 0; i < parts.Length; i++)
+                if (!TryParseNumber(parts[i], out v[i])) return false;
+            p = new Point3d(v[0], v[1], v[2]);
+            return true;
+        }
 
         internal static IEnumerable<RhinoObject> NormalObjects(RhinoDoc doc) => throw new NotImplementedException("needs ObjectTable enumeration, RhinoObject.IsNormal (doc)");
         internal static IEnumerable<RhinoObject> SelectedObjects(RhinoDoc doc) => throw new NotImplementedException("needs ObjectTable.GetSelectedObjects (doc)");

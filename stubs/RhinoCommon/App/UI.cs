@@ -12,15 +12,14 @@ namespace Rhino.UI
 
     public static partial class EtoExtensions
     {
-        public static Eto.Drawing.Color ToEto(this System.Drawing.Color color) => ToEtoColor(color);
-        public static System.Drawing.Color ToSystemDrawing(this Eto.Drawing.Color color) => ToSdColor(color);
+        public static Eto.Drawing.Color ToEto(this System.Drawing.Color color) => Eto.Drawing.Color.FromArgb(color.R, color.G, color.B, color.A);
 
         /// <summary>Shows the form modeless, owned by Rhino's main window.</summary>
-        public static void Show(this Eto.Forms.Form form, RhinoDoc doc) => ShowForm(form);
-
-        static Eto.Drawing.Color ToEtoColor(System.Drawing.Color c) => throw new NotImplementedException("needs Eto.Drawing.Color.FromArgb (eto)");
-        static System.Drawing.Color ToSdColor(Eto.Drawing.Color c) => throw new NotImplementedException("needs Eto.Drawing.Color.Ab/Rb/Gb/Bb (eto)");
-        static void ShowForm(Eto.Forms.Form form) => throw new NotImplementedException("needs Eto.Forms.Form.Show (eto)");
+        public static void Show(this Eto.Forms.Form form, RhinoDoc doc)
+        {
+            form.Owner ??= RhinoEtoApp.MainWindow;
+            form.Show();
+        }
     }
 
     public static partial class ThemeSettings
