@@ -9,7 +9,7 @@ namespace Rhino.Runtime
         {
             if (_hooked) return;
             _hooked = true;
-            EtoHost.WindowShown += w => Out.WriteLine(EtoHost.Describe(w));
+            EtoHost.WindowShown += w => Out.WriteLine(EtoHost.Describe(w).TrimEnd('\n', '\r'));
             EtoHost.WindowClosed += w => Out.WriteLine($"Window closed: {w.Title}");
             EtoHost.ModalRunner = RunModal;
             EtoHost.MessageBoxHandler = AnswerMessageBox;
@@ -39,7 +39,7 @@ namespace Rhino.Runtime
         static void PrintTopWindow()
         {
             var top = EtoHost.TopWindow;
-            Out.WriteLine(top == null ? "No window open." : EtoHost.Describe(top));
+            Out.WriteLine(top == null ? "No window open." : EtoHost.Describe(top).TrimEnd('\n', '\r'));
         }
 
         static void CloseTopWindow()
@@ -78,7 +78,7 @@ namespace Rhino.Runtime
             while (true)
             {
                 string t = NextToken("Message box");
-                if (t == null || IsEscape(t))
+                if (t == null || IsEscape(t) || Interrupts(t))
                     return choices.Contains(DialogResult.Cancel) ? DialogResult.Cancel : choices.Contains(DialogResult.No) ? DialogResult.No : DialogResult.Ok;
                 if (IsEnter(t)) return choices[0];
                 foreach (var c in choices)
@@ -100,7 +100,7 @@ namespace Rhino.Runtime
             while (true)
             {
                 string t = NextToken("Colour");
-                if (t == null || IsEscape(t) || t.Equals("Cancel", StringComparison.OrdinalIgnoreCase)) return null;
+                if (t == null || IsEscape(t) || t.Equals("Cancel", StringComparison.OrdinalIgnoreCase) || Interrupts(t)) return null;
                 if (IsEnter(t)) return current;
                 if (Eto.Drawing.Color.TryParse(t, out var c)) return c;
                 Out.WriteLine($"Not a colour: {t} (type r,g,b or #RRGGBB)");

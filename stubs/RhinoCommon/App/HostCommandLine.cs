@@ -162,11 +162,13 @@ namespace Rhino.Runtime
         /// (an empty line answers Enter; end of input answers null, which prompts take as Escape).</summary>
         internal static string NextToken(string prompt)
         {
+            _lastFrom = null;
             for (int i = _sources.Count - 1; i >= 0; i--)
             {
                 var s = _sources[i];
                 if (!s.More) continue;
                 string t = s.Tokens[s.Pos++];
+                _lastFrom = s;
                 Echo(prompt, t);
                 return t;
             }
@@ -198,6 +200,19 @@ namespace Rhino.Runtime
                 if (_sources.Count == 0) return (null, null);
                 _sources[0].Tokens.AddRange(Tokenize(line));
             }
+        }
+
+        static Source _lastFrom;   // where the last prompt token came from (null: from a line read for it)
+
+        /// <summary>A command name typed at a prompt cancels the prompt, as Escape does, and runs after it:
+        /// the token is put back. False (nothing done) for any other token.</summary>
+        internal static bool Interrupts(string token)
+        {
+            if (token == null || !IsCommandName(token)) return false;
+            if (_lastFrom != null && _lastFrom.Pos > 0 && _lastFrom.Tokens[_lastFrom.Pos - 1] == token) _lastFrom.Pos--;
+            else if (_sources.Count > 0) _sources[0].Tokens.Insert(_sources[0].Pos, token);
+            Out.WriteLine($"({token} cancels the prompt)");
+            return true;
         }
 
         static void Echo(string prompt, string token)
