@@ -87,7 +87,7 @@ namespace Rhino.DocObjects.Tables
         {
             if (geometry is Surface s && geometry is not Extrusion)
             {
-                var brep = Pending.FromSurface(s);
+                var brep = Brep.CreateFromSurface(s);
                 return brep == null ? Guid.Empty : AddGeometry(brep, attributes, false);
             }
             return AddGeometry(geometry, attributes);
@@ -95,10 +95,10 @@ namespace Rhino.DocObjects.Tables
 
         public Guid AddCurve(Curve curve, ObjectAttributes attributes) => AddGeometry(curve, attributes);
 
-        public Guid AddLine(Point3d from, Point3d to, ObjectAttributes attributes) => AddGeometry(Pending.Line(from, to), attributes, false);
+        public Guid AddLine(Point3d from, Point3d to, ObjectAttributes attributes) => AddGeometry(new LineCurve(from, to), attributes, false);
 
         public Guid AddPolyline(IEnumerable<Point3d> points, ObjectAttributes attributes)
-            => points == null ? Guid.Empty : AddGeometry(Pending.Polyline(points), attributes, false);
+            => points == null ? Guid.Empty : AddGeometry(new PolylineCurve(points), attributes, false);
 
         public Guid AddBrep(Brep brep, ObjectAttributes attributes) => AddGeometry(brep, attributes);
         public Guid AddMesh(Mesh mesh, ObjectAttributes attributes) => AddGeometry(mesh, attributes);
@@ -240,7 +240,7 @@ namespace Rhino.DocObjects.Tables
         bool ReplaceGeometry(RhinoObject old, GeometryBase geometry, bool ignoreModes, bool copy = true)
         {
             if (!IsLive(old) || geometry == null || !geometry.IsValid || !ModesAllow(old, ignoreModes)) return false;
-            if (geometry is Surface s && geometry is not Extrusion) geometry = Pending.FromSurface(s);
+            if (geometry is Surface s && geometry is not Extrusion) geometry = Brep.CreateFromSurface(s);
             if (geometry == null) return false;
             var g = copy ? geometry.Duplicate() : geometry;
             ReplaceCore(old, old.CloneWith(g, old._attributes.Duplicate()));

@@ -58,8 +58,8 @@ namespace Rhino.DocObjects
         static Rhino.Geometry.Brep AsBrep(GeometryBase g) => g switch
         {
             Rhino.Geometry.Brep b => b,
-            Rhino.Geometry.Extrusion e => Pending.ToBrep(e),
-            Rhino.Geometry.Surface s => Pending.FromSurface(s),
+            Rhino.Geometry.Extrusion e => e.ToBrep(),
+            Rhino.Geometry.Surface s => Rhino.Geometry.Brep.CreateFromSurface(s),
             _ => null,
         };
 
@@ -83,15 +83,15 @@ namespace Rhino.DocObjects
             var b = AsBrep(Whole());
             if (b == null) return null;
             if (GeometryComponentIndex.ComponentIndexType == ComponentIndexType.BrepFace)
-                return GeometryComponentIndex.Index >= 0 && GeometryComponentIndex.Index < Pending.FaceCount(b) ? Pending.Face(b, GeometryComponentIndex.Index) : null;
-            return Pending.FaceCount(b) == 1 ? Pending.Face(b, 0) : null;
+                return GeometryComponentIndex.Index >= 0 && GeometryComponentIndex.Index < b.Faces.Count ? b.Faces[GeometryComponentIndex.Index] : null;
+            return b.Faces.Count == 1 ? b.Faces[0] : null;
         }
 
         public BrepEdge Edge()
         {
             if (GeometryComponentIndex.ComponentIndexType != ComponentIndexType.BrepEdge) return null;
             var b = AsBrep(Whole());
-            return b != null && GeometryComponentIndex.Index >= 0 && GeometryComponentIndex.Index < Pending.EdgeCount(b) ? Pending.Edge(b, GeometryComponentIndex.Index) : null;
+            return b != null && GeometryComponentIndex.Index >= 0 && GeometryComponentIndex.Index < b.Edges.Count ? b.Edges[GeometryComponentIndex.Index] : null;
         }
 
 

@@ -125,7 +125,7 @@ namespace Rhino.DocObjects
                 null => "object",
                 Curve => "curve",
                 Extrusion => "extrusion",
-                Brep b => (Pending.FaceCount(b) == 1 ? "surface" : (Pending.IsSolid(b) ? "closed polysurface" : "open polysurface")),
+                Brep b => (b.Faces.Count == 1 ? "surface" : (b.IsSolid ? "closed polysurface" : "open polysurface")),
                 Mesh => "mesh",
                 Point => "point",
                 TextDot => "text dot",
@@ -135,6 +135,28 @@ namespace Rhino.DocObjects
                 _ => _geometry.ObjectType.ToString().ToLowerInvariant(),
             };
             return plural ? s + "s" : s;
+        }
+
+        /// <summary>The render meshes made by CreateMeshes (none before); a mesh object gives its own mesh.</summary>
+        public Mesh[] GetMeshes(MeshType meshType)
+        {
+            if (_geometry is Mesh m) return new[] { m };
+            return _meshes ?? Array.Empty<Mesh>();
+        }
+
+        /// <summary>Meshes the object's brep, extrusion or surface (polygonal meshing of the surfaces owner); the count made.</summary>
+        public int CreateMeshes(MeshType meshType, MeshingParameters parameters, bool ignoreCustomParameters)
+        {
+            if (_geometry is Mesh) return 1;
+            Brep brep = _geometry switch
+            {
+                Brep b => b,
+                Extrusion e => e.ToBrep(),
+                Surface s => Brep.CreateFromSurface(s),
+                _ => null,
+            };
+            _meshes = brep == null ? Array.Empty<Mesh>() : Mesh.CreateFromBrep(brep, parameters ?? MeshingParameters.Default) ?? Array.Empty<Mesh>();
+            return _meshes.Length;
         }
 
         /// <summary>The material that renders the object. The document's material table is empty here, so this is the default material.</summary>

@@ -13,10 +13,10 @@ namespace Rhino.Geometry
         /// <summary>One hatch for a closed planar boundary; an empty array for an open or non-planar curve.</summary>
         public static Hatch[] Create(Curve curve, int hatchPatternIndex, double rotationRadians, double scale, double tolerance)
         {
-            if (curve == null || !Pending.IsClosed(curve) || !Pending.TryGetPlane(curve, out var plane, Math.Max(tolerance, 1e-9))) return Array.Empty<Hatch>();
+            if (curve == null || !curve.IsClosed || !curve.TryGetPlane(out var plane, Math.Max(tolerance, 1e-9))) return Array.Empty<Hatch>();
             var h = new Hatch
             {
-                _outer = Pending.DupCurve(curve),
+                _outer = curve.DuplicateCurve(),
                 Plane = plane,
                 PatternIndex = hatchPatternIndex,
                 PatternRotation = rotationRadians,
@@ -36,7 +36,7 @@ namespace Rhino.Geometry
         protected override GeometryBase DuplicateShallowCore()
         {
             var h = (Hatch)MemberwiseClone();
-            h._outer = Pending.DupCurve(_outer);
+            h._outer = _outer.DuplicateCurve();
             return h;
         }
 
