@@ -74,19 +74,12 @@ namespace Rhino.Collections
             }
         }
 
-        public bool GetBool(string key) => GetRequired<bool>(key);
         public bool GetBool(string key, bool defaultValue) => Get(key, defaultValue);
-        public int GetInteger(string key) => TryGetInteger(key, out var v) ? v : throw new KeyNotFoundException(key);
         public int GetInteger(string key, int defaultValue) => TryGetInteger(key, out var v) ? v : defaultValue;
-        public double GetDouble(string key) => TryGetNumber(key, out var v) ? v : throw new KeyNotFoundException(key);
         public double GetDouble(string key, double defaultValue) => TryGetNumber(key, out var v) ? v : defaultValue;
         public string GetString(string key) => GetRequired<string>(key);
         public string GetString(string key, string defaultValue) => Get(key, defaultValue);
-        public Guid GetGuid(string key) => GetRequired<Guid>(key);
-        public Guid GetGuid(string key, Guid defaultValue) => Get(key, defaultValue);
-        public Point3d GetPoint3d(string key) => GetRequired<Point3d>(key);
         public Point3d GetPoint3d(string key, Point3d defaultValue) => Get(key, defaultValue);
-        public Vector3d GetVector3d(string key) => GetRequired<Vector3d>(key);
         public Vector3d GetVector3d(string key, Vector3d defaultValue) => Get(key, defaultValue);
 
         public bool TryGetBool(string key, out bool value) => TryGet(key, out value);

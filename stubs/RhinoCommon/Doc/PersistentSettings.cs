@@ -3,7 +3,7 @@ using System.Globalization;
 
 namespace Rhino
 {
-    /// <summary>Named values kept as invariant-culture text, as Rhino keeps them; Get*(key, default) gives the default for a missing key, Get*(key) throws.</summary>
+    /// <summary>Named values kept as invariant-culture text, as Rhino keeps them; Get*(key, default) gives the default for a missing key.</summary>
     public partial class PersistentSettings
     {
         readonly Dictionary<string, string> _values = new Dictionary<string, string>();
@@ -32,13 +32,9 @@ namespace Rhino
         public bool TryGetInteger(string key, out int value) { value = 0; return Raw(key, out var t) && int.TryParse(t, NumberStyles.Integer, Inv, out value); }
         public bool TryGetDouble(string key, out double value) { value = 0; return Raw(key, out var t) && double.TryParse(t, NumberStyles.Float, Inv, out value); }
 
-        public string GetString(string key) => TryGetString(key, out var v) ? v : throw new KeyNotFoundException(key);
         public string GetString(string key, string defaultValue) => TryGetString(key, out var v) ? v : defaultValue;
-        public bool GetBool(string key) => TryGetBool(key, out var v) ? v : throw new KeyNotFoundException(key);
         public bool GetBool(string key, bool defaultValue) => TryGetBool(key, out var v) ? v : defaultValue;
-        public int GetInteger(string key) => TryGetInteger(key, out var v) ? v : throw new KeyNotFoundException(key);
         public int GetInteger(string key, int defaultValue) => TryGetInteger(key, out var v) ? v : defaultValue;
-        public double GetDouble(string key) => TryGetDouble(key, out var v) ? v : throw new KeyNotFoundException(key);
         public double GetDouble(string key, double defaultValue) => TryGetDouble(key, out var v) ? v : defaultValue;
     }
 }
