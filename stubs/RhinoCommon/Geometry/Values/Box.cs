@@ -40,7 +40,7 @@ namespace Rhino.Geometry
 
         public BoundingBox BoundingBox => new BoundingBox(GetCorners());
 
-        public Brep ToBrep() => throw new NotImplementedException("needs Brep.CreateFromBox(Box)");
+        public Brep ToBrep() => Brep.CreateFromBox(this);
 
         public static bool operator ==(Box a, Box b) => a.m_plane == b.m_plane && a.m_dx == b.m_dx && a.m_dy == b.m_dy && a.m_dz == b.m_dz;
         public static bool operator !=(Box a, Box b) => !(a == b);
@@ -64,7 +64,7 @@ namespace Rhino.Geometry
         public double Height2 { get => m_height2; set => m_height2 = value; }
         public bool IsValid => m_basecircle.IsValid && RhinoMath.IsValidDouble(m_height1) && RhinoMath.IsValidDouble(m_height2);
 
-        public Brep ToBrep(bool capBottom, bool capTop) => throw new NotImplementedException("needs Brep.CreateFromCylinder(Cylinder, bool, bool)");
+        public Brep ToBrep(bool capBottom, bool capTop) => Brep.CreateFromCylinder(this, capBottom, capTop);
 
         public static bool operator ==(Cylinder a, Cylinder b) => a.m_basecircle == b.m_basecircle && a.m_height1 == b.m_height1 && a.m_height2 == b.m_height2;
         public static bool operator !=(Cylinder a, Cylinder b) => !(a == b);
@@ -111,7 +111,7 @@ namespace Rhino.Geometry
         /// <summary>The closed polyline of the four corners (five points).</summary>
         public Polyline ToPolyline() => new Polyline(new[] { Corner(0), Corner(1), Corner(2), Corner(3), Corner(0) });
 
-        public NurbsCurve ToNurbsCurve() => throw new NotImplementedException("needs NurbsCurve from a polyline");
+        public NurbsCurve ToNurbsCurve() => ToPolyline().ToNurbsCurve();
 
         public static bool operator ==(Rectangle3d a, Rectangle3d b) => a.m_plane == b.m_plane && a.m_x == b.m_x && a.m_y == b.m_y;
         public static bool operator !=(Rectangle3d a, Rectangle3d b) => !(a == b);

@@ -82,7 +82,7 @@ namespace Rhino.Geometry
             return true;
         }
 
-        public NurbsCurve ToNurbsCurve() => throw new NotImplementedException("needs NurbsCurve of a circle");
+        public NurbsCurve ToNurbsCurve() => new ArcCurve(this).ToNurbsCurve();
 
         public static bool operator ==(Circle a, Circle b) => a.m_plane == b.m_plane && a.m_radius == b.m_radius;
         public static bool operator !=(Circle a, Circle b) => !(a == b);

@@ -87,7 +87,7 @@ namespace Rhino.Geometry
 
         public Polyline Duplicate() => new Polyline(this);
 
-        public PolylineCurve ToPolylineCurve() => throw new NotImplementedException("needs new PolylineCurve(Polyline)");
-        public NurbsCurve ToNurbsCurve() => throw new NotImplementedException("needs NurbsCurve from a polyline");
+        public PolylineCurve ToPolylineCurve() => new PolylineCurve(this);
+        public NurbsCurve ToNurbsCurve() => new PolylineCurve(this).ToNurbsCurve();
     }
 }
