@@ -20,8 +20,6 @@ namespace Rhino.Geometry
         public Vector3d Direction => m_to - m_from;
         public Vector3d UnitTangent { get { var v = m_to - m_from; v.Unitize(); return v; } }
 
-        public BoundingBox BoundingBox => new BoundingBox(new[] { m_from, m_to });
-
         /// <summary>(1-t)*From + t*To; coordinates equal at both ends stay exact.</summary>
         public Point3d PointAt(double t)
         {
@@ -51,18 +49,6 @@ namespace Rhino.Geometry
         }
 
         public double DistanceTo(Point3d testPoint, bool limitToFiniteSegment) => testPoint.DistanceTo(ClosestPoint(testPoint, limitToFiniteSegment));
-
-        /// <summary>Lengthens the line by the distances at each end, along its direction; false for a zero-length line.</summary>
-        public bool Extend(double startLength, double endLength)
-        {
-            if (!IsValid || Length == 0.0) return false;
-            Vector3d tan = UnitTangent;
-            Point3d a = m_from, b = m_to;
-            if (startLength != 0.0) a = m_from - startLength * tan;
-            if (endLength != 0.0) b = m_to + endLength * tan;
-            m_from = a; m_to = b;
-            return true;
-        }
 
         public bool Transform(Transform xform)
         {
