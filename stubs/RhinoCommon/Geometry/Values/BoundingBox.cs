@@ -53,8 +53,6 @@ namespace Rhino.Geometry
         public Point3d ClosestPoint(Point3d point) => new Point3d(
             Math.Max(m_min.X, Math.Min(m_max.X, point.X)), Math.Max(m_min.Y, Math.Min(m_max.Y, point.Y)), Math.Max(m_min.Z, Math.Min(m_max.Z, point.Z)));
 
-        public bool Contains(Point3d point) => Contains(point, false);
-
         /// <summary>Inside or on the boundary; strictly inside when <paramref name="strict"/>.</summary>
         public bool Contains(Point3d point, bool strict)
         {

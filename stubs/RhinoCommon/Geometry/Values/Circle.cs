@@ -42,7 +42,6 @@ namespace Rhino.Geometry
         public Plane Plane { get => m_plane; set => m_plane = value; }
         public double Radius { get => m_radius; set => m_radius = value; }
         public Point3d Center { get => m_plane.Origin; set => m_plane.Origin = value; }
-        public Vector3d Normal => m_plane.ZAxis;
         public bool IsValid => RhinoMath.IsValidDouble(m_radius) && m_radius > 0.0 && m_plane.IsValid;
 
         public Point3d PointAt(double t) => m_plane.PointAt(m_radius * Math.Cos(t), m_radius * Math.Sin(t));

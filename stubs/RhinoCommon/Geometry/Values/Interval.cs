@@ -8,7 +8,6 @@ namespace Rhino.Geometry
         double m_t0, m_t1;
 
         public Interval(double t0, double t1) { m_t0 = t0; m_t1 = t1; }
-        public Interval(Interval other) { m_t0 = other.m_t0; m_t1 = other.m_t1; }
 
         public static Interval Unset => new Interval(RhinoMath.UnsetValue, RhinoMath.UnsetValue);
 

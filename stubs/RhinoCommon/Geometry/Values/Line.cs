@@ -75,7 +75,6 @@ namespace Rhino.Geometry
 
         public Point3d Position => m_p;
         public Vector3d Direction => m_v;
-        public bool IsValid => m_p.IsValid && m_v.IsValid && !m_v.IsZero;
 
         public Point3d PointAt(double t) => m_p + t * m_v;
 

@@ -13,7 +13,6 @@ namespace Rhino.Geometry
         public int C { get => m_c; set => m_c = value; }
         public int D { get => m_d; set => m_d = value; }
 
-        public bool IsTriangle => m_c == m_d;
         public bool IsQuad => m_c != m_d;
 
         public static bool operator ==(MeshFace x, MeshFace y) => x.m_a == y.m_a && x.m_b == y.m_b && x.m_c == y.m_c && x.m_d == y.m_d;

@@ -36,18 +36,6 @@ namespace Rhino.Geometry
             m_zaxis.Unitize();
         }
 
-        /// <summary>Plane through three points: origin at the first, X toward the second, normal by the right hand.</summary>
-        public Plane(Point3d origin, Point3d xPoint, Point3d yPoint)
-        {
-            m_origin = origin;
-            m_zaxis = Vector3d.CrossProduct(xPoint - origin, yPoint - origin);
-            m_zaxis.Unitize();
-            m_xaxis = xPoint - origin;
-            m_xaxis.Unitize();
-            m_yaxis = Vector3d.CrossProduct(m_zaxis, m_xaxis);
-            m_yaxis.Unitize();
-        }
-
         public static Plane WorldXY => new Plane { m_origin = Point3d.Origin, m_xaxis = Vector3d.XAxis, m_yaxis = Vector3d.YAxis, m_zaxis = Vector3d.ZAxis };
         public static Plane Unset => new Plane { m_origin = Point3d.Unset, m_xaxis = Vector3d.Unset, m_yaxis = Vector3d.Unset, m_zaxis = Vector3d.Unset };
 
@@ -100,7 +88,6 @@ namespace Rhino.Geometry
         }
 
         public bool Rotate(double angle, Vector3d axis) => Rotate(Math.Sin(angle), Math.Cos(angle), axis, m_origin);
-        public bool Rotate(double angle, Vector3d axis, Point3d centerOfRotation) => Rotate(Math.Sin(angle), Math.Cos(angle), axis, centerOfRotation);
 
         public bool Rotate(double sinAngle, double cosAngle, Vector3d axis, Point3d centerOfRotation)
         {

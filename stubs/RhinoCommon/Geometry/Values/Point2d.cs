@@ -15,10 +15,6 @@ namespace Rhino.Geometry
 
         public double DistanceTo(Point2d other) => IsValid && other.IsValid ? Vector3d.LengthOf(other.m_x - m_x, other.m_y - m_y, 0.0) : 0.0;
 
-        public static Point2d operator +(Point2d point, Vector2d vector) => new Point2d(point.m_x + vector.X, point.m_y + vector.Y);
-        public static Point2d operator -(Point2d point, Vector2d vector) => new Point2d(point.m_x - vector.X, point.m_y - vector.Y);
-        public static Vector2d operator -(Point2d a, Point2d b) => new Vector2d(a.m_x - b.m_x, a.m_y - b.m_y);
-        public static Point2d operator *(Point2d point, double t) => new Point2d(point.m_x * t, point.m_y * t);
         public static bool operator ==(Point2d a, Point2d b) => a.m_x == b.m_x && a.m_y == b.m_y;
         public static bool operator !=(Point2d a, Point2d b) => !(a == b);
 
@@ -68,13 +64,6 @@ namespace Rhino.Geometry
             return true;
         }
 
-        public static Vector2d operator +(Vector2d a, Vector2d b) => new Vector2d(a.m_x + b.m_x, a.m_y + b.m_y);
-        public static Vector2d operator -(Vector2d a, Vector2d b) => new Vector2d(a.m_x - b.m_x, a.m_y - b.m_y);
-        public static Vector2d operator -(Vector2d v) => new Vector2d(-v.m_x, -v.m_y);
-        public static double operator *(Vector2d a, Vector2d b) => a.m_x * b.m_x + a.m_y * b.m_y;
-        public static Vector2d operator *(Vector2d v, double t) => new Vector2d(v.m_x * t, v.m_y * t);
-        public static Vector2d operator *(double t, Vector2d v) => new Vector2d(v.m_x * t, v.m_y * t);
-        public static Vector2d operator /(Vector2d v, double t) => new Vector2d(v.m_x / t, v.m_y / t);
         public static bool operator ==(Vector2d a, Vector2d b) => a.m_x == b.m_x && a.m_y == b.m_y;
         public static bool operator !=(Vector2d a, Vector2d b) => !(a == b);
 

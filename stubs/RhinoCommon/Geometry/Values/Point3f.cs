@@ -15,8 +15,6 @@ namespace Rhino.Geometry
 
         public bool IsValid => RhinoMath.IsValidSingle(m_x) && RhinoMath.IsValidSingle(m_y) && RhinoMath.IsValidSingle(m_z);
 
-        public double DistanceTo(Point3f other) => ((Point3d)this).DistanceTo(other);
-
         public void Transform(Transform xform)
         {
             Point3d p = xform * (Point3d)this;
@@ -25,7 +23,6 @@ namespace Rhino.Geometry
 
         public static Point3f operator +(Point3f a, Point3f b) => new Point3f(a.m_x + b.m_x, a.m_y + b.m_y, a.m_z + b.m_z);
         public static Point3f operator +(Point3f point, Vector3f vector) => new Point3f(point.m_x + vector.X, point.m_y + vector.Y, point.m_z + vector.Z);
-        public static Point3f operator -(Point3f point, Vector3f vector) => new Point3f(point.m_x - vector.X, point.m_y - vector.Y, point.m_z - vector.Z);
         public static Vector3f operator -(Point3f a, Point3f b) => new Vector3f(a.m_x - b.m_x, a.m_y - b.m_y, a.m_z - b.m_z);
         public static bool operator ==(Point3f a, Point3f b) => a.m_x == b.m_x && a.m_y == b.m_y && a.m_z == b.m_z;
         public static bool operator !=(Point3f a, Point3f b) => !(a == b);
@@ -67,12 +64,8 @@ namespace Rhino.Geometry
             m_x = (float)v.X; m_y = (float)v.Y; m_z = (float)v.Z;
         }
 
-        public static Vector3f operator +(Vector3f a, Vector3f b) => new Vector3f(a.m_x + b.m_x, a.m_y + b.m_y, a.m_z + b.m_z);
-        public static Vector3f operator -(Vector3f a, Vector3f b) => new Vector3f(a.m_x - b.m_x, a.m_y - b.m_y, a.m_z - b.m_z);
         public static Vector3f operator -(Vector3f v) => new Vector3f(-v.m_x, -v.m_y, -v.m_z);
         public static float operator *(Vector3f a, Vector3f b) => a.m_x * b.m_x + a.m_y * b.m_y + a.m_z * b.m_z;
-        public static Vector3f operator *(Vector3f v, float t) => new Vector3f(v.m_x * t, v.m_y * t, v.m_z * t);
-        public static Vector3f operator *(float t, Vector3f v) => new Vector3f(v.m_x * t, v.m_y * t, v.m_z * t);
         public static explicit operator Vector3f(Vector3d vector) => new Vector3f((float)vector.X, (float)vector.Y, (float)vector.Z);
         public static bool operator ==(Vector3f a, Vector3f b) => a.m_x == b.m_x && a.m_y == b.m_y && a.m_z == b.m_z;
         public static bool operator !=(Vector3f a, Vector3f b) => !(a == b);

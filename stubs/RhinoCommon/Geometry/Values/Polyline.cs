@@ -78,14 +78,10 @@ namespace Rhino.Geometry
             return bestT;
         }
 
-        public Point3d ClosestPoint(Point3d testPoint) => PointAt(ClosestParameter(testPoint));
-
         public void Transform(Transform xform)
         {
             for (int i = 0; i < Count; i++) this[i] = xform * this[i];
         }
-
-        public Polyline Duplicate() => new Polyline(this);
 
         public PolylineCurve ToPolylineCurve() => new PolylineCurve(this);
         public NurbsCurve ToNurbsCurve() => new PolylineCurve(this).ToNurbsCurve();

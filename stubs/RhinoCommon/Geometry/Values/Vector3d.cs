@@ -3,13 +3,12 @@ using System.Globalization;
 
 namespace Rhino.Geometry
 {
-    public partial struct Vector3d : IEquatable<Vector3d>, IComparable<Vector3d>, IFormattable
+    public partial struct Vector3d : IEquatable<Vector3d>
     {
         double m_x, m_y, m_z;
 
         public Vector3d(double x, double y, double z) { m_x = x; m_y = y; m_z = z; }
         public Vector3d(Point3d point) { m_x = point.X; m_y = point.Y; m_z = point.Z; }
-        public Vector3d(Vector3d vector) { m_x = vector.m_x; m_y = vector.m_y; m_z = vector.m_z; }
         public Vector3d(Vector3f vector) { m_x = vector.X; m_y = vector.Y; m_z = vector.Z; }
 
         public static Vector3d Zero => new Vector3d(0, 0, 0);
@@ -101,7 +100,6 @@ namespace Rhino.Geometry
         }
 
         /// <summary>+1 parallel, -1 antiparallel, 0 neither (or a zero vector).</summary>
-        public int IsParallelTo(Vector3d other) => IsParallelTo(other, RhinoMath.DefaultAngleTolerance);
         public int IsParallelTo(Vector3d other, double angleTolerance)
         {
             double ll = Length * other.Length;
@@ -134,26 +132,12 @@ namespace Rhino.Geometry
 
         public static bool operator ==(Vector3d a, Vector3d b) => a.m_x == b.m_x && a.m_y == b.m_y && a.m_z == b.m_z;
         public static bool operator !=(Vector3d a, Vector3d b) => !(a == b);
-        public static bool operator <(Vector3d a, Vector3d b) => a.CompareTo(b) < 0;
-        public static bool operator <=(Vector3d a, Vector3d b) => a.CompareTo(b) <= 0;
-        public static bool operator >(Vector3d a, Vector3d b) => a.CompareTo(b) > 0;
-        public static bool operator >=(Vector3d a, Vector3d b) => a.CompareTo(b) >= 0;
 
         public static implicit operator Vector3d(Vector3f vector) => new Vector3d(vector);
-
-        public int CompareTo(Vector3d other)
-        {
-            if (m_x != other.m_x) return m_x < other.m_x ? -1 : 1;
-            if (m_y != other.m_y) return m_y < other.m_y ? -1 : 1;
-            if (m_z != other.m_z) return m_z < other.m_z ? -1 : 1;
-            return 0;
-        }
 
         public bool Equals(Vector3d other) => this == other;
         public override bool Equals(object obj) => obj is Vector3d v && this == v;
         public override int GetHashCode() => m_x.GetHashCode() ^ m_y.GetHashCode() ^ m_z.GetHashCode();
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", m_x, m_y, m_z);
-        public string ToString(string format, IFormatProvider formatProvider) =>
-            string.Join(",", m_x.ToString(format, formatProvider ?? CultureInfo.InvariantCulture), m_y.ToString(format, formatProvider ?? CultureInfo.InvariantCulture), m_z.ToString(format, formatProvider ?? CultureInfo.InvariantCulture));
     }
 }
