@@ -78,16 +78,12 @@ namespace Rhino.Geometry
             return bestT;
         }
 
-        public Point3d ClosestPoint(Point3d testPoint) => PointAt(ClosestParameter(testPoint));
-
         public void Transform(Transform xform)
         {
             for (int i = 0; i < Count; i++) this[i] = xform * this[i];
         }
 
-        public Polyline Duplicate() => new Polyline(this);
-
-        public PolylineCurve ToPolylineCurve() => throw new NotImplementedException("needs new PolylineCurve(Polyline)");
-        public NurbsCurve ToNurbsCurve() => throw new NotImplementedException("needs NurbsCurve from a polyline");
+        public PolylineCurve ToPolylineCurve() => new PolylineCurve(this);
+        public NurbsCurve ToNurbsCurve() => new PolylineCurve(this).ToNurbsCurve();
     }
 }
