@@ -272,7 +272,7 @@ namespace Rhino.Runtime
         /// <summary>Runs the command on the active document, prints "EnglishName: Result", then raises Command.EndCommand.</summary>
         public static Result RunCommand(Command cmd)
         {
-            var doc = ActiveDoc;
+            var doc = RhinoDoc.ActiveDoc;
             Guard("BeginCommand", () => Command.RaiseBegin(cmd, doc));
             Result result;
             try { result = cmd.Run(doc, RunMode.Interactive); }

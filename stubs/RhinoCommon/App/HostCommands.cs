@@ -1,5 +1,12 @@
-// Stand-in for Rhino's own commands that the host offers (Line, Polyline, Rectangle, Circle, Box, PlaneSrf, Objects, Object, Viewport, selection, Exit).
+// Stand-in for Rhino's own commands that the host offers (Line, Polyline, Rectangle, Circle, Box, PlaneSrf, Objects, Object,
+// Viewport, SelAll, SelNone, SelID, SelLast, Delete, Move, Undo, Exit) and the mouse in a view (ViewClick, ViewDoubleClick).
+using System.Globalization;
 using Rhino.Commands;
+using Rhino.DocObjects;
+using Rhino.Geometry;
+using Rhino.Input;
+using Rhino.Input.Custom;
+using Rhino.UI;
 
 namespace Rhino.Runtime
 {
@@ -7,14 +14,233 @@ namespace Rhino.Runtime
     {
         static void RegisterHostCommands()
         {
-            foreach (var c in new Command[] { new ExitCommand() })
+            foreach (var c in new Command[]
+            {
+                new Cmd("Line", LineCmd), new Cmd("Polyline", PolylineCmd), new Cmd("Rectangle", RectangleCmd),
+                new Cmd("Circle", CircleCmd), new Cmd("Box", BoxCmd), new Cmd("PlaneSrf", PlaneSrfCmd),
+                new Cmd("Objects", ObjectsCmd), new Cmd("Object", ObjectCmd), new Cmd("Viewport", ViewportCmd),
+                new Cmd("SelAll", SelAllCmd), new Cmd("SelNone", SelNoneCmd), new Cmd("SelID", SelIdCmd), new Cmd("SelLast", SelLastCmd),
+                new Cmd("Delete", DeleteCmd), new Cmd("Move", MoveCmd), new Cmd("Undo", doc => doc.Undo() ? Result.Success : Result.Nothing), new Cmd("Exit", _ => { Exit(); return Result.Success; }),
+            })
                 _commands[c.EnglishName] = c;
+            _verbs["ViewClick"] = () => ViewMouse(false);
+            _verbs["ViewDoubleClick"] = () => ViewMouse(true);
         }
 
-        sealed class ExitCommand : Command
+        /// <summary>One of Rhino's own commands, run like a plug-in's.</summary>
+        sealed class Cmd : Command
         {
-            public override string EnglishName => "Exit";
-            protected override Result RunCommand(RhinoDoc doc, RunMode mode) { HostCommandLine.Exit(); return Result.Success; }
+            readonly string _name; readonly Func<RhinoDoc, Result> _run;
+            public Cmd(string name, Func<RhinoDoc, Result> run) { _name = name; _run = run; }
+            public override string EnglishName => _name;
+            protected override Result RunCommand(RhinoDoc doc, RunMode mode) => _run(doc);
+        }
+
+        static bool GetPt(string prompt, out Point3d p, bool acceptNothing = false)
+        {
+            var gp = new GetPoint();
+            gp.SetCommandPrompt(prompt);
+            gp.AcceptNothing(acceptNothing);
+            var r = gp.Get();
+            p = gp.Point();
+            return r == GetResult.Point;
+        }
+
+        static bool GetNumber(string prompt, out double v)
+        {
+            v = 0;
+            while (true)
+            {
+                string t = NextToken(prompt);
+                if (t == null || IsEscape(t) || IsEnter(t) || Interrupts(t)) return false;
+                if (TryParseNumber(t, out v)) return true;
+                Out.WriteLine($"Not a number: {t}");
+            }
+        }
+
+        static Result Added(RhinoDoc doc, Guid id, string kind)
+        {
+            if (id == Guid.Empty) return Result.Failure;
+            Out.WriteLine($"Added {kind} {id}");
+            doc.Views.Redraw();
+            return Result.Success;
+        }
+
+        static Result LineCmd(RhinoDoc doc)
+        {
+            if (!GetPt("Start of line", out var a) || !GetPt("End of line", out var b)) return Result.Cancel;
+            return Added(doc, doc.Objects.AddLine(a, b, null), "curve");
+        }
+
+        static Result PolylineCmd(RhinoDoc doc)
+        {
+            var pts = new List<Point3d>();
+            if (!GetPt("Start of polyline", out var p)) return Result.Cancel;
+            pts.Add(p);
+            while (true)
+            {
+                var gp = new GetPoint();
+                gp.SetCommandPrompt("Next point of polyline. Press Enter when done");
+                gp.AcceptNothing(true);
+                var r = gp.Get();
+                if (r == GetResult.Nothing) break;
+                if (r != GetResult.Point) return Result.Cancel;
+                pts.Add(gp.Point());
+                if (pts.Count > 3 && pts[^1].DistanceTo(pts[0]) <= doc.ModelAbsoluteTolerance) { pts[^1] = pts[0]; break; }
+            }
+            if (pts.Count < 2) return Result.Cancel;
+            return Added(doc, doc.Objects.AddPolyline(pts, null), "curve");
+        }
+
+        static Result RectangleCmd(RhinoDoc doc)
+        {
+            if (!GetPt("First corner of rectangle", out var a) || !GetPt("Other corner", out var b)) return Result.Cancel;
+            var pts = new[] { a, new Point3d(b.X, a.Y, a.Z), new Point3d(b.X, b.Y, a.Z), new Point3d(a.X, b.Y, a.Z), a };
+            return Added(doc, doc.Objects.AddPolyline(pts, null), "curve");
+        }
+
+        static Result CircleCmd(RhinoDoc doc)
+        {
+            if (!GetPt("Center of circle", out var c) || !GetNumber("Radius", out double r) || r <= 0) return Result.Cancel;
+            return Added(doc, doc.Objects.AddCurve(new ArcCurve(new Circle(new Plane(c, Vector3d.ZAxis), r)), null), "curve");
+        }
+
+        static Result BoxCmd(RhinoDoc doc)
+        {
+            if (!GetPt("First corner of base", out var a) || !GetPt("Other corner of base", out var b) || !GetNumber("Height", out double h) || h == 0)
+                return Result.Cancel;
+            var bb = new BoundingBox(new[] { a, new Point3d(b.X, b.Y, a.Z), new Point3d(a.X, a.Y, a.Z + h) });
+            return Added(doc, doc.Objects.AddBrep(Brep.CreateFromBox(bb), null), "brep");
+        }
+
+        static Result PlaneSrfCmd(RhinoDoc doc)
+        {
+            if (!GetPt("First corner of plane", out var a) || !GetPt("Other corner", out var b)) return Result.Cancel;
+            var brep = Brep.CreateFromCornerPoints(a, new Point3d(b.X, a.Y, a.Z), new Point3d(b.X, b.Y, a.Z), new Point3d(a.X, b.Y, a.Z), doc.ModelAbsoluteTolerance);
+            return brep == null ? Result.Failure : Added(doc, doc.Objects.AddBrep(brep, null), "brep");
+        }
+
+        static string Describe(RhinoDoc doc, RhinoObject o)
+        {
+            var bb = o.Geometry?.GetBoundingBox(true) ?? BoundingBox.Empty;
+            int li = o.Attributes.LayerIndex;
+            string layer = li >= 0 && li < doc.Layers.Count ? doc.Layers[li].FullPath : li.ToString(CultureInfo.InvariantCulture);
+            string flags = (o.IsHidden ? "  hidden" : "") + (o.IsLocked ? "  locked" : "") + (o.IsSelected(false) > 0 ? "  selected" : "");
+            string name = string.IsNullOrEmpty(o.Attributes.Name) ? "" : $"  name=\"{o.Attributes.Name}\"";
+            string box = bb.IsValid ? $"{Format(bb.Min)} to {Format(bb.Max)}" : "none";
+            return $"{o.Id}  {o.ObjectType}  layer={layer}  bbox={box}{name}{flags}";
+        }
+
+        static Result ObjectsCmd(RhinoDoc doc)
+        {
+            int n = 0;
+            foreach (var o in doc.Objects) { Out.WriteLine(Describe(doc, o)); n++; }
+            Out.WriteLine($"{n} object(s)");
+            return Result.Success;
+        }
+
+        static Result ObjectCmd(RhinoDoc doc)
+        {
+            string t = NextToken("Object id");
+            if (t == null || IsEscape(t) || IsEnter(t)) return Result.Cancel;
+            RhinoObject o = Guid.TryParse(t, out var id) ? doc.Objects.FindId(id)
+                : doc.Objects.Where(x => x.Id.ToString().StartsWith(t, StringComparison.OrdinalIgnoreCase)).Take(2).ToList() is { Count: 1 } one ? one[0] : null;
+            if (o == null) { Out.WriteLine($"No object {t}."); return Result.Nothing; }
+            Out.WriteLine(Describe(doc, o));
+            Out.WriteLine($"  geometry: {o.Geometry?.GetType().Name}");
+            var strings = o.Attributes.GetUserStrings();
+            foreach (string key in strings.AllKeys.OrderBy(k => k, StringComparer.Ordinal))
+                Out.WriteLine($"  {key} = {strings[key]}");
+            return Result.Success;
+        }
+
+        static Result ViewportCmd(RhinoDoc doc)
+        {
+            Redraw();
+            Out.WriteLine(Rhino.Display.DisplayHost.DescribeLastFrame());
+            return Result.Success;
+        }
+
+        static Result SelAllCmd(RhinoDoc doc)
+        {
+            foreach (var o in NormalObjects(doc)) o.Select(true);
+            doc.Views.Redraw();
+            return Result.Success;
+        }
+
+        static Result SelNoneCmd(RhinoDoc doc)
+        {
+            doc.Objects.UnselectAll();
+            doc.Views.Redraw();
+            return Result.Success;
+        }
+
+        static Result SelIdCmd(RhinoDoc doc)
+        {
+            string t = NextToken("Object ID to select");
+            if (t == null || IsEscape(t) || IsEnter(t)) return Result.Cancel;
+            var o = FindObject(doc, t);
+            if (o == null) { Out.WriteLine($"No object {t}."); return Result.Nothing; }
+            o.Select(true);
+            doc.Views.Redraw();
+            return Result.Success;
+        }
+
+        static Result SelLastCmd(RhinoDoc doc)
+        {
+            var o = LastObject(doc);
+            if (o == null) return Result.Nothing;
+            o.Select(true);
+            doc.Views.Redraw();
+            return Result.Success;
+        }
+
+        static Result DeleteCmd(RhinoDoc doc)
+        {
+            var go = new GetObject();
+            go.SetCommandPrompt("Select objects to delete");
+            if (go.GetMultiple(1, 0) != GetResult.Object) return go.CommandResult();
+            foreach (var r in go.Objects()) doc.Objects.Delete(r.ObjectId, true);
+            doc.Views.Redraw();
+            return Result.Success;
+        }
+
+        static Result MoveCmd(RhinoDoc doc)
+        {
+            var go = new GetObject();
+            go.SetCommandPrompt("Select objects to move");
+            if (go.GetMultiple(1, 0) != GetResult.Object) return go.CommandResult();
+            if (!GetPt("Point to move from", out var a) || !GetPt("Point to move to", out var b)) return Result.Cancel;
+            var xf = Transform.Translation(b - a);
+            foreach (var r in go.Objects()) doc.Objects.Transform(r.ObjectId, xf, true);
+            doc.Views.Redraw();
+            return Result.Success;
+        }
+
+        /// <summary><c>ViewClick [x,y] [Right]</c>: the mouse moves to the point of the active view, then a button goes down and up,
+        /// raising the enabled MouseCallbacks; <c>ViewDoubleClick</c> then raises the double click and a second up.</summary>
+        static void ViewMouse(bool doubleClick)
+        {
+            var point = new System.Drawing.Point(0, 0);
+            var button = MouseButton.Left;
+            var src = _sources.LastOrDefault(s => s.More);
+            for (int i = 0; i < 2 && src != null && src.More; i++)
+            {
+                string t = src.Tokens[src.Pos];
+                if (t.Equals("Right", StringComparison.OrdinalIgnoreCase) || t.Equals("Left", StringComparison.OrdinalIgnoreCase))
+                    button = t.Equals("Right", StringComparison.OrdinalIgnoreCase) ? MouseButton.Right : MouseButton.Left;
+                else if (t.Split(',') is { Length: 2 } xy && int.TryParse(xy[0], out int x) && int.TryParse(xy[1], out int y))
+                    point = new System.Drawing.Point(x, y);
+                else break;
+                src.Pos++;
+            }
+            var view = RhinoDoc.ActiveDoc?.Views.ActiveView;
+            MouseCallback.Raise(MouseCallback.Kind.Move, view, point, MouseButton.None);
+            MouseCallback.Raise(MouseCallback.Kind.Down, view, point, button);
+            MouseCallback.Raise(MouseCallback.Kind.Up, view, point, button);
+            if (!doubleClick) return;
+            MouseCallback.Raise(MouseCallback.Kind.DoubleClick, view, point, button);
+            MouseCallback.Raise(MouseCallback.Kind.Up, view, point, button);
         }
     }
 }

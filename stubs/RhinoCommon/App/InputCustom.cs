@@ -32,11 +32,22 @@ namespace Rhino.Input.Custom
         internal string Next() => HostCommandLine.NextToken(_prompt);
     }
 
+    public partial class GetPointDrawEventArgs : Rhino.Display.DrawEventArgs
+    {
+        internal GetPointDrawEventArgs(GetPoint source, Rhino.Display.DisplayPipeline pipeline, Rhino.Display.RhinoViewport viewport, RhinoDoc doc, Point3d point)
+            : base(pipeline, viewport, doc) { Source = source; CurrentPoint = point; }
+        public Point3d CurrentPoint { get; }
+        public GetPoint Source { get; }
+    }
+
     public partial class GetPoint
     {
         Point3d _point;
         Plane? _plane;
         (Point3d from, Point3d to)? _line;
+
+        /// <summary>Raised as the point moves: the host raises it once, in the active viewport, with the point typed.</summary>
+        public event EventHandler<GetPointDrawEventArgs> DynamicDraw;
 
         public void SetBasePoint(Point3d basePoint, bool showDistanceInStatusBar) { }
         public void DrawLineFromPoint(Point3d startPoint, bool showDistanceInStatusBar) { }
@@ -56,19 +67,30 @@ namespace Rhino.Input.Custom
             while (true)
             {
                 string t = Next();
-                if (t == null || HostCommandLine.IsEscape(t)) return SetResult(GetResult.Cancel);
+                if (t == null || HostCommandLine.IsEscape(t) || HostCommandLine.Interrupts(t)) return SetResult(GetResult.Cancel);
                 if (HostCommandLine.IsEnter(t)) return SetResult(AcceptsNothing ? GetResult.Nothing : GetResult.Cancel);
                 if (HostCommandLine.TryParsePoint(t, out var p))
                 {
                     _point = ConstrainPoint(p);
+                    RaiseDynamicDraw();
                     return SetResult(GetResult.Point);
                 }
                 HostCommandLine.Out.WriteLine($"Not a point: {t} (type x,y,z or x,y; Enter; Escape)");
             }
         }
 
+        void RaiseDynamicDraw()
+        {
+            var handlers = DynamicDraw;
+            var doc = RhinoDoc.ActiveDoc;
+            var vp = doc?.Views.ActiveView?.ActiveViewport;
+            if (handlers == null || vp == null) return;
+            var e = new GetPointDrawEventArgs(this, new Rhino.Display.DisplayPipeline(vp), vp, doc, _point);
+            HostCommandLine.Guard("DynamicDraw", () => handlers(this, e));
+        }
+
         Point3d ConstrainPoint(Point3d p) =>
-            _plane is Plane pl ? HostCommandLine.OnPlane(pl, p) : _line is var (a, b) ? HostCommandLine.OnLine(a, b, p) : p;
+            _plane is Plane pl ? pl.ClosestPoint(p) : _line is var (a, b) ? new Line(a, b).ClosestPoint(p, false) : p;
     }
 
     [Flags]
@@ -79,10 +101,14 @@ namespace Rhino.Input.Custom
         ClosedSurface = 2048, OpenSurface = 4096, ClosedPolysrf = 8192, OpenPolysrf = 16384, ClosedMesh = 32768, OpenMesh = 65536,
     }
 
+    /// <summary>Decides whether an object (or the part of it picked) may be selected.</summary>
+    public delegate bool GetObjectGeometryFilter(RhinoObject rhObject, GeometryBase geometry, ComponentIndex componentIndex);
+
     public partial class GetObject
     {
         readonly List<ObjRef> _picked = new List<ObjRef>();
         bool _preSelect = true, _postSelect = true, _ignoreUnacceptable;
+        GetObjectGeometryFilter _custom;
 
         public ObjectType GeometryFilter { get; set; } = ObjectType.AnyObject;
         public GeometryAttributeFilter GeometryAttributeFilter { get; set; }
@@ -96,6 +122,7 @@ namespace Rhino.Input.Custom
         }
 
         public void EnablePostSelect(bool enable) => _postSelect = enable;
+        public void SetCustomGeometryFilter(GetObjectGeometryFilter filter) => _custom = filter;
 
         public int ObjectCount => _picked.Count;
         public ObjRef Object(int index) => _picked[index];
@@ -103,12 +130,14 @@ namespace Rhino.Input.Custom
 
         public GetResult Get() => GetMultiple(1, 1);
 
-        /// <summary>Takes the selected objects that pass the filters when pre-selection is on; else prompts for object ids
-        /// (as <c>Objects</c> prints them), <c>SelLast</c>, <c>SelAll</c>, then <c>Enter</c> (ends at once when <paramref name="maximumNumber"/> is reached).</summary>
+        /// <summary>Takes the selected objects that pass the filters when pre-selection is on (without prompting); else prompts:
+        /// object ids as <c>Objects</c> prints them, with SubObjectSelect a face or edge as <c>id/f2</c> or <c>id/e0</c>, optionally
+        /// the pick point as <c>id@x,y,z</c>; <c>SelLast</c>; <c>SelAll</c>; then <c>Enter</c> (it ends at once when
+        /// <paramref name="maximumNumber"/> is reached). The picks do not change the document's selection.</summary>
         public GetResult GetMultiple(int minimumNumber, int maximumNumber)
         {
             _picked.Clear();
-            var doc = HostCommandLine.ActiveDoc;
+            var doc = RhinoDoc.ActiveDoc;
             if (doc == null) return SetResult(GetResult.Cancel);
             bool Full() => maximumNumber > 0 && _picked.Count >= maximumNumber;
 
@@ -117,7 +146,7 @@ namespace Rhino.Input.Custom
                 foreach (var obj in HostCommandLine.SelectedObjects(doc))
                 {
                     if (Full()) break;
-                    if (Accepts(obj)) Add(doc, obj);
+                    if (Accepts(obj, obj.Geometry, ComponentIndex.Unset)) Add(doc, new ObjRef(obj));
                     else if (!_ignoreUnacceptable) { _picked.Clear(); break; }
                 }
                 if (_picked.Count > 0 && _picked.Count >= Math.Max(1, minimumNumber)) return SetResult(GetResult.Object);
@@ -138,34 +167,65 @@ namespace Rhino.Input.Custom
                 }
                 if (t.Equals("SelAll", StringComparison.OrdinalIgnoreCase))
                 {
-                    foreach (var o in HostCommandLine.NormalObjects(doc)) if (!Full() && Accepts(o)) Add(doc, o);
+                    foreach (var o in HostCommandLine.NormalObjects(doc))
+                        if (!Full() && Accepts(o, o.Geometry, ComponentIndex.Unset)) Add(doc, new ObjRef(o));
                     continue;
                 }
-                RhinoObject pick = t.Equals("SelLast", StringComparison.OrdinalIgnoreCase)
-                    ? HostCommandLine.LastObject(doc)
-                    : HostCommandLine.FindObject(doc, t);
-                if (pick == null) { HostCommandLine.Out.WriteLine($"No object {t}."); continue; }
-                if (!Accepts(pick)) { HostCommandLine.Out.WriteLine($"Not accepted here: {t}"); continue; }
-                Add(doc, pick);
+                if (!t.StartsWith("SelLast", StringComparison.OrdinalIgnoreCase) && HostCommandLine.Interrupts(t)) { _picked.Clear(); return SetResult(GetResult.Cancel); }
+                string error = Pick(doc, t, out var pick);
+                if (error != null) HostCommandLine.Out.WriteLine(error);
+                else Add(doc, pick);
             }
             return SetResult(GetResult.Object);
         }
 
-        void Add(RhinoDoc doc, RhinoObject obj)
+        string Pick(RhinoDoc doc, string token, out ObjRef pick)
         {
-            var members = GroupSelect ? HostCommandLine.GroupMates(doc, obj) : new[] { obj };
-            foreach (var m in members)
-                if (!_picked.Any(r => HostCommandLine.SameObject(r, m)) && (m == obj || Accepts(m)))
-                    _picked.Add(HostCommandLine.MakeObjRef(m));
+            pick = null;
+            string idPart = token, where = null, part = null;
+            int at = idPart.IndexOf('@');
+            if (at >= 0) { where = idPart.Substring(at + 1); idPart = idPart.Substring(0, at); }
+            int slash = idPart.IndexOf('/');
+            if (slash >= 0) { part = idPart.Substring(slash + 1); idPart = idPart.Substring(0, slash); }
+
+            var point = Point3d.Unset;
+            if (where != null && !HostCommandLine.TryParsePoint(where, out point)) return $"Not a point: {where}";
+            var obj = idPart.Equals("SelLast", StringComparison.OrdinalIgnoreCase) ? HostCommandLine.LastObject(doc) : HostCommandLine.FindObject(doc, idPart);
+            if (obj == null) return $"No object {idPart}.";
+
+            var ci = ComponentIndex.Unset;
+            GeometryBase geo = obj.Geometry;
+            if (part != null)
+            {
+                if (!SubObjectSelect) return $"Parts of objects cannot be picked here: {token}";
+                bool face = part.StartsWith("f", StringComparison.OrdinalIgnoreCase), edge = part.StartsWith("e", StringComparison.OrdinalIgnoreCase);
+                var brep = geo switch { Brep b => b, Extrusion e => e.ToBrep(), Surface s => Brep.CreateFromSurface(s), _ => null };
+                if (brep == null || !(face || edge) || !int.TryParse(part.AsSpan(1), out int n) || n < 0 || n >= (face ? brep.Faces.Count : brep.Edges.Count))
+                    return $"No such part: {token} (f<face index> or e<edge index> of a surface or polysurface)";
+                ci = new ComponentIndex(face ? ComponentIndexType.BrepFace : ComponentIndexType.BrepEdge, n);
+                geo = face ? brep.Faces[n] : brep.Edges[n];
+            }
+            if (!Accepts(obj, geo, ci)) return $"Not accepted here: {token}";
+            pick = new ObjRef(obj, ci, point, null);
+            return null;
         }
 
-        bool Accepts(RhinoObject obj)
+        void Add(RhinoDoc doc, ObjRef pick)
         {
-            var geo = HostCommandLine.GeometryOf(obj);
-            if (geo == null) return false;
-            if (!HostCommandLine.PassesTypeFilter(GeometryFilter, geo)) return false;
-            if (!HostCommandLine.PassesAttributeFilter(GeometryAttributeFilter, geo)) return false;
-            return true;
+            if (!_picked.Any(r => r.ObjectId == pick.ObjectId && r.GeometryComponentIndex.Equals(pick.GeometryComponentIndex)))
+                _picked.Add(pick);
+            if (!GroupSelect) return;
+            foreach (var m in HostCommandLine.GroupMates(doc, pick.Object()))
+                if (!_picked.Any(r => r.ObjectId == m.Id) && Accepts(m, m.Geometry, ComponentIndex.Unset))
+                    _picked.Add(new ObjRef(m));
+        }
+
+        bool Accepts(RhinoObject obj, GeometryBase geo, ComponentIndex ci)
+        {
+            if (obj == null || geo == null) return false;
+            if (!HostCommandLine.PassesTypeFilter(GeometryFilter, geo, ci)) return false;
+            if (!HostCommandLine.PassesAttributeFilter(GeometryAttributeFilter, geo, ci)) return false;
+            return _custom == null || _custom(obj, geo, ci);
         }
     }
 }

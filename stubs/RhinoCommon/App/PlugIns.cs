@@ -32,7 +32,7 @@ namespace Rhino.PlugIns
             }
         }
 
-        static PersistentSettings NewSettings() => throw new NotImplementedException("needs PersistentSettings constructor (doc)");
+        static PersistentSettings NewSettings() => new PersistentSettings();
 
         internal LoadReturnCode Load(ref string errorMessage) => OnLoad(ref errorMessage);
     }
