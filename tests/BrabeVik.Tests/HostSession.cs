@@ -1,5 +1,6 @@
 // Test fixture: types lines at the host's command line, as a user would, and returns what was printed.
 using System.Text;
+using Rhino;
 using Rhino.Runtime;
 using Xunit;
 
