@@ -14,7 +14,6 @@ namespace Rhino.Input.Custom
 
         public void SetCommandPrompt(string prompt) => _prompt = prompt ?? "";
         public void AcceptNothing(bool enable) => _acceptNothing = enable;
-        public GetResult Result() => _result;
 
         public Result CommandResult() => _result switch
         {
@@ -24,7 +23,6 @@ namespace Rhino.Input.Custom
             _ => Commands.Result.Success,
         };
 
-        internal string Prompt => _prompt;
         internal bool AcceptsNothing => _acceptNothing;
         internal GetResult SetResult(GetResult r) => _result = r;
 
@@ -34,10 +32,9 @@ namespace Rhino.Input.Custom
 
     public partial class GetPointDrawEventArgs : Rhino.Display.DrawEventArgs
     {
-        internal GetPointDrawEventArgs(GetPoint source, Rhino.Display.DisplayPipeline pipeline, Rhino.Display.RhinoViewport viewport, RhinoDoc doc, Point3d point)
-            : base(pipeline, viewport, doc) { Source = source; CurrentPoint = point; }
+        internal GetPointDrawEventArgs(Rhino.Display.DisplayPipeline pipeline, Rhino.Display.RhinoViewport viewport, RhinoDoc doc, Point3d point)
+            : base(pipeline, viewport, doc) { CurrentPoint = point; }
         public Point3d CurrentPoint { get; }
-        public GetPoint Source { get; }
     }
 
     public partial class GetPoint
@@ -85,7 +82,7 @@ namespace Rhino.Input.Custom
             var doc = RhinoDoc.ActiveDoc;
             var vp = doc?.Views.ActiveView?.ActiveViewport;
             if (handlers == null || vp == null) return;
-            var e = new GetPointDrawEventArgs(this, new Rhino.Display.DisplayPipeline(vp), vp, doc, _point);
+            var e = new GetPointDrawEventArgs(new Rhino.Display.DisplayPipeline(vp), vp, doc, _point);
             HostCommandLine.Guard("DynamicDraw", () => handlers(this, e));
         }
 
