@@ -36,7 +36,7 @@ public sealed class HostSession
     public HostSession()
     {
         _ = Load.Value;
-        while (Eto.Forms.EtoHost.TopWindow != null) Eto.Forms.EtoHost.CloseTop();
+        for (int i = 0; i < 50 && Eto.Forms.EtoHost.TopWindow != null; i++) Eto.Forms.EtoHost.CloseTop();   // windows a previous test left open
         Doc = HostCommandLine.Start();
         HostCommandLine.Pump();
         Take();
