@@ -105,7 +105,7 @@ namespace Rhino.Display
     public partial class DisplayPipeline { }
     public partial class DisplayModeDescription { }
     public partial class Text3d { }
-    public enum PointStyle { Simple = 50, ControlPoint = 51, ActivePoint = 52, X = 53, RoundSimple = 54, RoundControlPoint = 55, RoundActivePoint = 56, Square = 57 }
+    public enum PointStyle { Simple = 50, ControlPoint = 51, ActivePoint = 52, X = 53, RoundSimple = 54, RoundControlPoint = 55, RoundActivePoint = 56, Square = 57, Chevron = 58 }
 }
 namespace Rhino.Commands
 {

@@ -110,6 +110,7 @@ namespace Rhino.Display
         public void DrawPoint(Point3d point, Color color) => Count("DrawPoint");
         public void DrawPoint(Point3d point, PointStyle style, int radius, Color color) => Count("DrawPoint");
         public void DrawPoints(IEnumerable<Point3d> points, PointStyle style, int radius, Color color) => Count("DrawPoints");
+        public void DrawPointCloud(PointCloud cloud, float size, Color color) => Count("DrawPointCloud");
 
         // ---- meshes and breps -------------------------------------------------------------------------
         public void DrawMeshShaded(Mesh mesh, DisplayMaterial material) => Count("DrawMeshShaded");
