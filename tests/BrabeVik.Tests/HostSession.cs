@@ -1,5 +1,6 @@
 // Test fixture: types lines at the host's command line, as a user would, and returns what was printed.
 using System.Text;
+using Rhino;
 using Rhino.Runtime;
 using Xunit;
 
@@ -35,7 +36,7 @@ public sealed class HostSession
     public HostSession()
     {
         _ = Load.Value;
-        while (Eto.Forms.EtoHost.TopWindow != null) Eto.Forms.EtoHost.CloseTop();
+        for (int i = 0; i < 50 && Eto.Forms.EtoHost.TopWindow != null; i++) Eto.Forms.EtoHost.CloseTop();   // windows a previous test left open
         Doc = HostCommandLine.Start();
         HostCommandLine.Pump();
         Take();
