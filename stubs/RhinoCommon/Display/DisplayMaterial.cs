@@ -7,6 +7,11 @@ namespace Rhino.Display
     {
         public DisplayMaterial(System.Drawing.Color diffuse) : this(diffuse, 0) { }
         public DisplayMaterial(System.Drawing.Color diffuse, double transparency) { Diffuse = diffuse; Transparency = transparency; }
+        public DisplayMaterial(Rhino.DocObjects.Material material)
+        {
+            Diffuse = material.DiffuseColor; Specular = material.SpecularColor; Emission = material.EmissionColor;
+            Shine = material.Shine; Transparency = material.Transparency;
+        }
 
         public System.Drawing.Color Diffuse { get; set; }
         public System.Drawing.Color Specular { get; set; } = System.Drawing.Color.White;
