@@ -162,7 +162,7 @@ namespace Rhino.Geometry
         public static Brep CreateFromSurface(Surface surface) => surface?.ToBrep();
 
         /// <summary>One face per mesh face (quads that are not planar become two triangles).</summary>
-        public static Brep CreateFromMesh(Mesh mesh, bool trimmedTriangles)
+        internal static Brep CreateFromMesh(Mesh mesh, bool trimmedTriangles)
         {
             if (mesh == null || mesh.F.Count == 0) return null;
             var b = new Brep();
