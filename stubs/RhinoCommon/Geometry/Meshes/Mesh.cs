@@ -163,8 +163,8 @@ namespace Rhino.Geometry
             if (faceNormals) for (int i = 0; i < FN.Count; i++) FN[i] = -FN[i];
         }
 
-        /// <summary>Merges vertices closer than <paramref name="tolerance"/> (plain weld; no angle test).</summary>
-        public void Weld(double tolerance) => WeldVertices(Math.Max(tolerance, 1e-9));
+        /// <summary>Merges coincident vertices (every crease is welded: the angle is not looked at); normals are recomputed.</summary>
+        public void Weld(double angleToleranceRadians) { WeldExact(); RebuildNormals(); }
 
         internal void WeldVertices(double tol)
         {
