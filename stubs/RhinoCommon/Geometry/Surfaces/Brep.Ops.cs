@@ -60,7 +60,6 @@ namespace Rhino.Geometry
                     // collinear overlap of positive length
                     var d = s.b - s.a; double len = d.Length; if (len <= tol) continue;
                     d /= len;
-                    var pa = Poly.ClosestPointOnSegment(u.a, s.a, s.b); var pb = Poly.ClosestPointOnSegment(u.b, s.a, s.b);
                     var la = new Line(s.a, s.b);
                     if (la.DistanceTo(u.a, false) > tol || la.DistanceTo(u.b, false) > tol) continue;
                     double t0 = (u.a - s.a) * d, t1 = (u.b - s.a) * d;
