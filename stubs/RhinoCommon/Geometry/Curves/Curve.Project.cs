@@ -30,8 +30,6 @@ namespace Rhino.Geometry
         }
 
         /// <summary>Plane and boundary loops (outer first) of each planar face.</summary>
-        // The brep members come with the surfaces part: once it is in main, drop this #if and keep the first body.
-#if SURFACES_IN_MAIN
         static IEnumerable<(Plane plane, List<List<Point3d>> loops)> PlanarFaces(Brep brep, double tol)
         {
             foreach (var face in brep.Faces)
@@ -48,10 +46,6 @@ namespace Rhino.Geometry
                 yield return (plane, loops);
             }
         }
-#else
-        static IEnumerable<(Plane plane, List<List<Point3d>> loops)> PlanarFaces(Brep brep, double tol)
-            => throw new NotImplementedException("needs surfaces in main: Brep.Faces, BrepFace.TryGetPlane(out Plane, double), BrepFace.OuterLoop, BrepFace.FaceIndex, Brep.Loops, BrepLoop.LoopType/Face/To3dCurve(), BrepLoopType");
-#endif
 
         /// <summary>Pieces of the polyline (lying in the plane) inside the region of the rings.</summary>
         static List<List<Point3d>> ClipToRegion(List<Point3d> pts, Plane plane, List<List<Region2d.Pt>> rings, double tol)
