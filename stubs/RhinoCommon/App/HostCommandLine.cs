@@ -97,10 +97,6 @@ namespace Rhino.Runtime
             return plugIn;
         }
 
-        /// <summary>The command registered under this English name (a leading _ - ! is ignored), or null.</summary>
-        public static Command FindCommand(string name) =>
-            _commands.TryGetValue((name ?? "").TrimStart('_', '-', '!'), out var c) ? c : null;
-
         // ---------------------------------------------------------------- lines and tokens
 
         /// <summary>Reads lines until the input ends (or the Exit command), running each; then raises RhinoApp.Closing.</summary>
@@ -225,7 +221,7 @@ namespace Rhino.Runtime
         internal static bool IsEscape(string t) => t != null && (t.Equals("Escape", StringComparison.OrdinalIgnoreCase) || t.Equals("Esc", StringComparison.OrdinalIgnoreCase));
 
         /// <summary>Splits at white space; "double quotes" keep spaces (the quotes are dropped; "" is an empty token).</summary>
-        public static List<string> Tokenize(string line)
+        static List<string> Tokenize(string line)
         {
             var tokens = new List<string>();
             if (line == null) return tokens;
@@ -270,7 +266,7 @@ namespace Rhino.Runtime
         }
 
         /// <summary>Runs the command on the active document, prints "EnglishName: Result", then raises Command.EndCommand.</summary>
-        public static Result RunCommand(Command cmd)
+        static Result RunCommand(Command cmd)
         {
             var doc = RhinoDoc.ActiveDoc;
             Guard("BeginCommand", () => Command.RaiseBegin(cmd, doc));

@@ -25,8 +25,9 @@ namespace Rhino.UI
     public static partial class ThemeSettings
     {
         /// <summary>Raised when Rhino's light/dark theme changes; the host never changes it.</summary>
+#pragma warning disable CS0067
         public static event EventHandler ThemeChanged;
-        internal static void RaiseThemeChanged() => ThemeChanged?.Invoke(null, EventArgs.Empty);
+#pragma warning restore CS0067
     }
 
     public static partial class Dialogs
