@@ -143,7 +143,8 @@ namespace Rhino.Runtime
         {
             string t = NextToken("Object id");
             if (t == null || IsEscape(t) || IsEnter(t)) return Result.Cancel;
-            RhinoObject o = Guid.TryParse(t, out var id) ? doc.Objects.FindId(id)
+            RhinoObject o = t.Equals("SelLast", StringComparison.OrdinalIgnoreCase) ? LastObject(doc)
+                : Guid.TryParse(t, out var id) ? doc.Objects.FindId(id)
                 : doc.Objects.Where(x => x.Id.ToString().StartsWith(t, StringComparison.OrdinalIgnoreCase)).Take(2).ToList() is { Count: 1 } one ? one[0] : null;
             if (o == null) { Out.WriteLine($"No object {t}."); return Result.Nothing; }
             Out.WriteLine(Describe(doc, o));
