@@ -164,7 +164,7 @@ namespace BrabeVik
             clearBtn.Click += (_, _) =>
             {
                 target.History.Clear();
-                SaveTargetHistory(target);
+                SaveHistoryToDoc(target);
                 Rebuild();
             };
             var closeBtn = ZDialog.Btn("Close");
@@ -186,6 +186,10 @@ namespace BrabeVik
             ZDialog.AttachTestShot(dialog, "history_shadow");
             dialog.ShowModal(this);
         }
+
+        // One wrapped text line of the history list.
+        private static Label Line(string text, Color color, Eto.Drawing.Font font) =>
+            new Label { Text = text, TextColor = color, Font = font, Wrap = WrapMode.Word, Width = 320 };
 
         private static List<ZElevationEngine.Stop> ParseGradient(string grad)
         {

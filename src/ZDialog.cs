@@ -141,7 +141,7 @@ namespace BrabeVik
             var displayContent = ZDialog.VStack(6, HorizontalAlignment.Center,
                 displayGradient,
                 displayCheckboxes,
-                ZDialog.SubHeaderRow("Viewport", 275, divider: true),
+                ZDialog.SubHeaderRow("Viewport", 275, showTopRule: true),
                 viewportCheckboxes
             );
             displayContent.Padding = new Padding(10);
@@ -285,7 +285,7 @@ namespace BrabeVik
             _cancelBtn.Click += (_, _) => Close();
             _resetBtn.Click += (_, _) =>
             {
-                LoadSettings(resetToDefaults: true);
+                LoadSettings(defaultsOnly: true);
                 SetHudEnabled(_chkDateLabel.Checked == true);
                 _gaugeHud.Enabled = _chkShowVerdictGauge.Checked == true;
                 SetGradientEnabled(_chkGradient.Checked == true);
@@ -386,7 +386,7 @@ namespace BrabeVik
             ZDialog.AddSpaced(_rangeContent, _latRow, 6);
             ZDialog.AddSpaced(_rangeContent, _lonRow, 6);
             ZDialog.AddSpaced(_rangeContent, _pasteLatLonRow, 6);
-            ZDialog.AddSpaced(_rangeContent, ZDialog.SubHeaderRow("Time", 275, divider: true), 6);
+            ZDialog.AddSpaced(_rangeContent, ZDialog.SubHeaderRow("Time", 275, showTopRule: true), 6);
             ZDialog.AddSpaced(_rangeContent, _dateModeRow, 6);
             if (IsSingleDay) ZDialog.AddSpaced(_rangeContent, _dateRow, 6);
             // Single Day / Key Dates sweep a From-to range; Key Dates just

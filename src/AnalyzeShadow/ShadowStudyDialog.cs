@@ -470,7 +470,7 @@ namespace BrabeVik
                 int baked = 0;
                 foreach (ShadowTarget t in computed)
                 {
-                    (_, Mesh dense) = t.SamplesCache.Value;
+                    (_, Mesh dense, _) = t.SamplesCache.Value;
                     double[] results = t.ResultPointHours;
                     if (results.Length != dense.Vertices.Count)
                     {

@@ -241,8 +241,8 @@ namespace BrabeVik
             SaveOriginalState();
 
             // Populate drop-downs
-            foreach (var s in FrequencyItems) _frequency.Items.Add(s.name);
-            foreach (var s in SizeItems) _size.Items.Add(s.name);
+            foreach (var s in FrequencyItems) _frequency.Items.Add(s.label);
+            foreach (var s in SizeItems) _size.Items.Add(s.label);
 
             _dateMode.Items.Add("Single Day");
             _dateMode.Items.Add("Key Dates");

@@ -65,6 +65,7 @@ public partial class ShadowStudyDialog : Form
                         "actions. Del key removes.";
         label.MouseDown += (_, e) =>
         {
+            if (e.Buttons == MouseButtons.Alternate) { OnTargetRowMouseDown(target, e); return; }
             if (e.Buttons != MouseButtons.Primary) return;
             if ((e.Modifiers & (Keys.Shift | Keys.Control)) != 0)
             {
@@ -117,17 +118,13 @@ public partial class ShadowStudyDialog : Form
                       "density for this boundary, scaled to its\n" +
                       "own footprint area.",
         };
-        density.ValueChanged += (_, _) => target.GridDensity = density.Value;
+        density.ValueChanged += (_, _) => OnTargetDensityChanged(target, density);
 
         // World: orientation is auto-fit to this boundary's own plane.
         var worldIcon = RowIconBtn(DrawGlobeIcon,
             "World: this boundary's sample grid orientation\nis auto-fit to its own plane.",
-            clickable: true, onClick: () =>
-            {
-                target.UseManualPlane = false;
-                RebuildTargetList();
-            },
-            isActive: !target.UseManualPlane);
+            enabled: true, act: () => ResetTargetPlane(target),
+            active: !target.UseManualPlane);
 
         // Pick: pick one edge - its direction becomes the boundary's
         // X axis.
@@ -135,12 +132,8 @@ public partial class ShadowStudyDialog : Form
             "Pick: pick an edge - that edge becomes the\n" +
             "sample grid's X axis. Click again anytime to\n" +
             "re-pick a different edge.",
-            clickable: true, onClick: () =>
-            {
-                target.UseManualPlane = true;
-                RebuildTargetList();
-            },
-            isActive: target.UseManualPlane);
+            enabled: true, act: () => PickGridPlaneLater(target),
+            active: target.UseManualPlane);
         var orientationCtrl = PlanePairGroup(worldIcon, pickIcon);
 
         // History - count badge lives on the badge in the icon's corner.
@@ -148,25 +141,25 @@ public partial class ShadowStudyDialog : Form
             target.History.Count > 0
                 ? $"History ({target.History.Count} record{(target.History.Count == 1 ? "" : "s")})"
                 : "No history yet",
-            clickable: target.History.Count > 0,
-            onClick: () => ShowHistoryPopup(target),
+            enabled: target.History.Count > 0,
+            act: () => ShowHistoryDialog(target),
             badge: target.History.Count > 0 ? target.History.Count : null);
 
         // ▶ run compute for this boundary only.
         var playIcon = RowIconBtn(DrawPlayIcon,
             "Compute cumulative shadow-hours for this\n" +
             "boundary across the current Hour Range.",
-            clickable: true, onClick: () => StartCompute(target));
+            enabled: true, act: () => StartCompute(target));
         var computeIdleRow = new StackLayout
         {
             Orientation = Orientation.Horizontal,
             Items = { playIcon },
         };
-        var spinnerIcon = RowIconBtn(DrawProgressIcon, "Computing...", clickable: false, onClick: () => { });
+        var spinnerIcon = RowIconBtn((g, r, c) => DrawTargetSpinner(target, g, r, c), "Computing...", enabled: false, act: () => { });
         target.SpinnerDrawable = spinnerIcon;
         var stopIcon = RowIconBtn(DrawStopIcon,
             "Stop this boundary's compute.",
-            clickable: true, onClick: () => target.Cts?.Cancel());
+            enabled: true, act: () => target.Cts?.Cancel());
         var computeBusyRow = new StackLayout
         {
             Orientation = Orientation.Horizontal,

@@ -77,6 +77,15 @@ namespace BrabeVik
             form.MinimumSize = Size.Empty;
         }
 
+        /// <summary>Sizes a window's client area to its content's preferred size plus its padding.</summary>
+        public static void SizeToContent(Window window)
+        {
+            if (window.Content == null) return;
+            var pref = window.Content.GetPreferredSize();
+            window.ClientSize = new Size((int)Math.Ceiling(pref.Width) + window.Padding.Left + window.Padding.Right,
+                (int)Math.Ceiling(pref.Height) + window.Padding.Top + window.Padding.Bottom);
+        }
+
         public static Button Btn(string text) =>
             new ZButton { Text = text, Width = BtnW, Height = BtnH, PillStyle = true };
 
