@@ -173,6 +173,7 @@ namespace BrabeVik
                 ? ComputeShadowCoverage(_selectedTarget, _coveragePendingSun)
                 : null;
             UpdateStatsPanel(_coveragePendingWhen, coverage);
+            _doc.Views.Redraw();
         }
 
         private void UpdateStatsPanel(DateTime when, double? coverage)

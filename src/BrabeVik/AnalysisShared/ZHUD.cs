@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
+using Point = System.Drawing.Point;
 
 namespace BrabeVik;
 
