@@ -558,6 +558,9 @@ public partial class ZInspectorForm : Form
 
     private void OnRhinoClosing(object? sender, EventArgs e) => Close();
 
+    // The form holds one document: it closes with it.
+    private void OnDocClosed(object? sender, DocumentEventArgs e) => Close();
+
     private void OnDone()
     {
         ZInspectorMonitor.Scanned -= OnMonitorScanned;

@@ -335,6 +335,8 @@ namespace BrabeVik
       // left hanging behind a modeless dialog.
       Close();
     }
+    // The manager holds one document: it closes with it.
+    private void OnDocClosed(object sender, DocumentEventArgs e) => Close();
     private void OnDone()
     {
       _closed = true;

@@ -118,6 +118,10 @@ public class DuplicateGroup {
   public List<int> IdefIndices = new();
 }
 
+public enum RenameRuleKind { Sequential, FindReplace, PrefixSuffix, Case, CleanRevit }
+
+public enum RenameCase { Upper, Lower, Title }
+
 public class RenameRule {
   public RenameRuleKind Kind;
   public string Find = "";

@@ -195,7 +195,7 @@ public static class ZBlockRenameDialog
             int unchanged = targets.Count - full.Count;
             dlg.SetSummary(err > 0
                 ? $"Will rename {ok:N0}, skip {err:N0} with a name conflict, {unchanged:N0} unchanged."
-                : $"Will rename {ok:N0}, {unchanged:N0} unchanged.", error: err > 0);
+                : $"Will rename {ok:N0}, {unchanged:N0} unchanged.", warn: err > 0);
             dlg.SetChanges(full, seqGroups, seqGroupPreview, null, null);
             if (all)
             {
@@ -243,7 +243,7 @@ public static class ZBlockRenameDialog
         };
 
         dlg = new ZBlockPreviewDialog(result, null, null, null, null, content,
-            title: "Rename Blocks", confirmVerb: "Apply",
+            title: "Rename Blocks", confirmText: "Apply",
             clientSize: new Size(ContentW + 24, ContentW));
         dlg.ConfirmGuard = () => all
             ? MessageBox.Show(dlg, $"Rename ALL {tableOrder.Count:N0} blocks in the document?\nCtrl+Z undoes it.",

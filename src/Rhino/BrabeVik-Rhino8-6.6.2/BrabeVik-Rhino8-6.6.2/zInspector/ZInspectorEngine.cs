@@ -6,6 +6,13 @@ using Rhino.Geometry;
 
 namespace BrabeVik
 {
+    public enum ZInspectorType
+    {
+        Points, OpenCurves, ClosedCurves, OpenSurfaces, OpenPolysurfaces, ClosedPolysurfaces,
+        OpenExtrusions, ClosedExtrusions, OpenMeshes, ClosedMeshes, OpenSubD, ClosedSubD,
+        Blocks, Annotations, Hatches, ClippingPlanes, Lights, Groups, BadGeometry,
+    }
+
     // Classifies document objects into inspector types and counts them per type.
     public static class ZInspectorEngine
     {
