@@ -2,6 +2,12 @@ using System;
 
 namespace BrabeVik
 {
+    public enum StairCodeStd
+    {
+        None, IBC, NFPA101, IBC_I2, NFPA45, A117,
+        ChinaResidential, ChinaPublic, ChinaHospital, ChinaResearch, ChinaCleanroom, ChinaSanatorium
+    }
+
     // 楼梯规范参数：踏步高/宽、梯段净宽、每跑最大升高/踏步数、2R+G 范围、梯井间隙。
     // Stair code profile: riser/going limits, clear width, flight rise/riser caps, 2R+G range, well gap.
     public class StairCodeProfile

@@ -316,7 +316,7 @@ namespace BrabeVik
             outer.Add(null);   // leftover window height pools on the column's own tail
             var mainLayout = new DynamicLayout { Spacing = new Size(0, 8), Padding = new Padding(12) };
             mainLayout.Add(outer);
-            mainLayout.Add(ZDialog.ButtonRow(new[] { _btnReset }, _btnApply, _btnCancel));   // fixed-width footer
+            mainLayout.Add(ZDialog.ButtonRow(new[] { _btnReset }, new[] { _btnApply, _btnCancel }));   // fixed-width footer
 
             Content = mainLayout;
         }

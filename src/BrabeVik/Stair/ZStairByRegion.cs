@@ -45,7 +45,7 @@ namespace BrabeVik.Commands
             if (gp.Get() == GetResult.Point)
                 start = NearestEdge(region, gp.Point(), doc.ModelAbsoluteTolerance);
 
-            var dlg = new ZStairByRegionDialog(doc, region, startEdge: start, sourceId: regionId);
+            var dlg = new ZStairByRegionDialog(doc, region, startEdge: start, regionId: regionId);
             if (!dlg.ShowCentered())
                 return Result.Cancel;
             return Result.Success;

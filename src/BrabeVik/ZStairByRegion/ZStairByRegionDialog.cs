@@ -677,7 +677,7 @@ namespace BrabeVik
             if (isRamp) // ramp slab only for Ramp
                 ZDialog.AddSpaced(generalRows, _rampSlabRow, 6);
             var generalPanel = new Panel();
-            ZDialog.AddSpaced(_dimStack, ZDialog.CollapsibleCaptionRow(ShortLabelW, LayoutSegW, "GENERAL", generalPanel, generalRows, _generalOpen, o => _generalOpen = o, indent: false), 6);
+            ZDialog.AddSpaced(_dimStack, ZDialog.CollapsibleCaptionRow(ShortLabelW, LayoutSegW, "GENERAL", generalPanel, generalRows, _generalOpen, o => _generalOpen = o, showTopRule: false), 6);
             ZDialog.AddSpaced(_dimStack, generalPanel, 6);
 
             var riserRows = new StackLayout
@@ -831,7 +831,7 @@ namespace BrabeVik
                 var r = Compute(weld: true);
                 var pageClr = Color.FromArgb(237, 235, 221);
                 var lineClr = Color.FromArgb(27, 23, 23);     // off-black
-                int toolIdx = ZLayers.EnsureToolLayer(_doc, "zStairByRegion", lineClr, freezeIn3dv: true);
+                int toolIdx = ZLayers.EnsureToolLayer(_doc, "zStairByRegion", lineClr);
                 // per-piece sublayers
                 int treadIdx = ZLayers.EnsureSubLayer(_doc, toolIdx, "Tread", ZMaterials.StructuralColor);
                 int riserIdx = ZLayers.EnsureSubLayer(_doc, toolIdx, "Riser", ZMaterials.StructuralColor);

@@ -20,6 +20,8 @@ namespace BrabeVik
         public StoreyLevel(string label, double h, int count) { Label = label; Height = h; Count = count; }
     }
 
+    public enum StairConstruction { Plank = 0, Monolithic = 1, Ramp = 2, RcSlab = 3 }
+
     public class ZStairParams
     {
         public double Height = 3000.0;          // storey-to-storey rise between floors (mm)
@@ -209,11 +211,11 @@ namespace BrabeVik
         public static Point3d[] ReadFitAnchor(RhinoObject o) =>
             DeserializeBaseline(o.Attributes.GetUserString(K_Fit)).ToArray();
 
-        private static string SerializeLevels(List<StoreyLevel> levels) =>
+        internal static string SerializeLevels(List<StoreyLevel> levels) =>
             string.Join(";", levels.Select(l =>
                 $"{Sanitize(l.Label)}:{D(l.Height)}:{l.Count.ToString(CI)}"));
 
-        private static List<StoreyLevel> DeserializeLevels(string s)
+        internal static List<StoreyLevel> DeserializeLevels(string s)
         {
             var result = new List<StoreyLevel>();
             if (string.IsNullOrWhiteSpace(s)) return result; // caller collapses to single default
@@ -257,7 +259,7 @@ namespace BrabeVik
         private static int I(string s, int def) =>
             int.TryParse(s, NumberStyles.Integer, CI, out var v) ? v : def;
         private static int Clamp(int v, int lo, int hi) => v < lo ? lo : (v > hi ? hi : v);
-        private static List<double> ParseDoubles(string s)
+        internal static List<double> ParseDoubles(string s)
         {
             var result = new List<double>();
             if (string.IsNullOrWhiteSpace(s)) return result;
