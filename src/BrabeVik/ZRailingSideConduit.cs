@@ -206,12 +206,12 @@ namespace BrabeVik
         {
             var outList = new System.Collections.Generic.List<Brep>();
             if (c.PostTopProfile == null || c.PostTopFrames.Count == 0) return outList;
-            foreach (var g in c.PostTopFrames.GroupBy(f => System.Math.Round(f.span, 3)))
+            foreach (var g in c.PostTopFrames.GroupBy(f => System.Math.Round(f.rise, 3)))
             {
                 var template = ZRailingEngine.BuildPostTopTemplate(
                     c.PostTopProfile, c.PostTopFitH, inch, g.Key);
                 if (template.Count == 0) continue;
-                outList.AddRange(Place(template, g.Select(f => f.frame).ToList()));
+                outList.AddRange(Place(template, g.Select(f => f.pl).ToList()));
             }
             return outList;
         }

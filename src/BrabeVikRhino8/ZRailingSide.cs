@@ -2,6 +2,8 @@ using Rhino.Geometry;
 
 namespace BrabeVik;
 
+public enum GlassMountShape { Rect, Cylinder }
+
 // Side-mounted railing settings: base railing plus mount plate and
 // frameless-glass clamp sizes (mm).
 public class ZRailingSideParams

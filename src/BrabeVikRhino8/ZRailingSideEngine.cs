@@ -144,11 +144,11 @@ public static class ZRailingSideEngine
         double nearT = Math.Max(sp.ClampThicknessNear, tol);
         double farT = Math.Max(sp.ClampThicknessFar, tol);
 
+        double glassC = p.Offset + gth * 0.5;
         if (sp.MountShape == GlassMountShape.Cylinder)
         {
             var cylPieces = new List<Brep>();
             double r = Math.Max(sp.ClampDiameter * 0.5, tol);
-            double glassC = p.Offset + gth * 0.5;
             // near sleeve, from the origin along +Y
             var upper = new Cylinder(new Circle(new Plane(new Point3d(0, 0, 0),
                 Vector3d.YAxis), r), nearT).ToBrep(true, true);
@@ -169,7 +169,6 @@ public static class ZRailingSideEngine
         var pieces = new List<Brep>();
         double halfW = Math.Max(sp.ClampWidth * 0.5, tol);
         double clampH = Math.Max(sp.ClampHeight, tol);
-        double glassC = p.Offset + gth * 0.5;
         double z0 = -farT;
         double z1 = clampH - farT;
         var nearJaw = new Box(Plane.WorldXY,

@@ -5,6 +5,23 @@ using Rhino.Geometry;
 
 namespace BrabeVik
 {
+    /// <summary>Profile shape: Round/Circle = 0, Rect/Rectangle = 1 (both names are used).</summary>
+    public enum ProfileKind { Circle = 0, Round = Circle, Rectangle = 1, Rect = Rectangle }
+
+    /// <summary>Infill system; the value is the dialog's System index.</summary>
+    public enum RailingInfill { Guardrail, Balusters, Horizontal, Glass, Metal }
+
+    public enum RailSpacing { Even, Fixed }
+
+    public enum CornerPostMode { Single, Split }
+
+    public enum RailCountMode { Spacing, Count }
+
+    public enum HandReturn { Down, Wall, Loop }
+
+    /// <summary>Handrail connector: Bar / Standoff / Bracket (settings fall back to 1 = Standoff).</summary>
+    public enum HandConnType { Bar, Standoff, Bracket }
+
     /// <summary>
     /// Railing element profile. Circle = solid circle with A as diameter;
     /// other kinds = rectangle A×B.
