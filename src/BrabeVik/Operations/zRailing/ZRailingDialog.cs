@@ -909,7 +909,6 @@ namespace BrabeVik
             _handCornerR.Value = FromModel(p.HandCornerRadius);
             _pendingConn = p.HandConn;
             RebuildConnDropdown();
-            RebuildGuard();
             _suspend = false;
         }
 
