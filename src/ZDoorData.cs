@@ -114,7 +114,7 @@ namespace BrabeVik
                 TransomHeight = P(a.GetUserString(K_TransomHeight), 12),
                 Sidelight = (SidelightMode)Clamp(I(a.GetUserString(K_Sidelight), 0), 0, 3),
                 SidelightWidth = P(a.GetUserString(K_SidelightWidth), 12),
-                Handle = (HandleStyle)Clamp(I(a.GetUserString(K_Handle), 1), 0, 2),
+                Handle = (HandleStyle)Clamp(I(a.GetUserString(K_Handle), 1), 0, 5),
                 HandleHeight = P(a.GetUserString(K_HandleHeight), 38)
             };
         }

@@ -4,6 +4,12 @@ using Rhino.Geometry;
 
 namespace BrabeVik;
 
+public enum DoorType { Single, Double, SingleSwing = Single }
+public enum DoorHingeDir { Left, Right }
+public enum DoorSwingDir { In, Out }
+public enum SidelightMode { None, Left, Right, Both }
+public enum HandleStyle { None, Lever, RoundPull, CShapePull, LadderPull, LShapePull }
+
 /// <summary>
 /// Door builder: turns (wall surface, base point, door parameters) into build
 /// geometry. That is a frame of extruded rectangular bars around the door
@@ -699,8 +705,8 @@ public static class ZDoorEngine
     private static Brep? AsBrep(GeometryBase geo) => geo switch
     {
         Brep b => b,
-        Surface s => s.ToBrep(),
         Extrusion e => e.ToBrep(),
+        Surface s => s.ToBrep(),
         _ => null,
     };
 

@@ -20,7 +20,7 @@ namespace BrabeVik.Commands
             go.SetCommandPrompt("Select the wall surface");
             go.GeometryFilter = ObjectType.Brep | ObjectType.Surface | ObjectType.Extrusion;
             go.SubObjectSelect = true;
-            go.EnablePreSelect(allowSelectNone: true, turnOffOtherTypes: true);
+            go.EnablePreSelect(true, true);
             go.EnablePostSelect(true);
 
             if (go.GetMultiple(1, 0) != GetResult.Object) return Result.Cancel;
@@ -103,7 +103,7 @@ namespace BrabeVik.Commands
                 var gp = new GetPoint();
                 gp.SetCommandPrompt("Pick door base point along the wall's bottom edge");
                 if (bottomLine.HasValue) gp.Constrain(bottomLine.Value.From, bottomLine.Value.To);
-                else gp.Constrain(wallPlane, restrictToPlane: false);
+                else gp.Constrain(wallPlane, false);
 
                 gp.DynamicDraw += (s, e) =>
                 {

@@ -20,7 +20,7 @@ namespace BrabeVik.Commands
             var go = new GetObject();
             go.SetCommandPrompt("Select a zDoor object to edit");
             go.GeometryFilter = DocObjectType.Brep;
-            go.EnablePreSelect(allowSelectNone: true, turnOffOtherTypes: true);
+            go.EnablePreSelect(true, true);
             go.EnablePostSelect(true);
             if (go.Get() != GetResult.Object) return Result.Cancel;
 

@@ -103,7 +103,7 @@ internal class ZWindowCornerDialog : Form
         _rowsRow = ZDialog.NumberFieldRow("Row Height", _rowHeight, "Target height of each glass row.\nThe window height is divided\nevenly into rows to fit (min 1).");
         _glassSplitStack = ZDialog.VStack(6, HorizontalAlignment.Left, _colsRow, _rowsRow);
         _glassSplitStack.Width = colWidth;
-        var glassSplitRow = ZDialog.SectionCollapsibleRow(90, CtrlW, "Glass Split", _glassSplitEnabled, _glassSplitSlot, _glassSplitStack, out _glassSplitCaption, _glassSplitOpen, o => _glassSplitOpen = o, rightAlign: false);
+        var glassSplitRow = ZDialog.SectionCollapsibleRow(90, CtrlW, "Glass Split", _glassSplitEnabled, _glassSplitSlot, _glassSplitStack, out _glassSplitCaption, _glassSplitOpen, o => _glassSplitOpen = o, showTopRule: false);
         var division = ZDialog.VStack(6, HorizontalAlignment.Left, glassSplitRow, _glassSplitSlot);
         division.Padding = new Padding(10);
         UpdateGlassSplitEnabled();
@@ -116,9 +116,9 @@ internal class ZWindowCornerDialog : Form
             ZDialog.NumberFieldRow("Sash Depth", _sashDepth, "Depth of the sash (glazing bead)\nalong the wall normal. Clamped to at\nmost half the Frame Depth."));
         var glassPanel = ZDialog.VStack(6, HorizontalAlignment.Left,
             ZDialog.NumberFieldRow("Glass Thick", _glassThickness, "Glass pane thickness."));
-        var framePanelBox = ZDialog.CollapsibleCaptionRow(90, CtrlW, "Frame", _frameSlot, framePanel, out _, _frameOpen, o => _frameOpen = o, rightAlign: false);
-        var sashPanelBox = ZDialog.CollapsibleCaptionRow(90, CtrlW, "Sash", _sashSlot, _sashStack, out _sashCaption, _sashOpen, o => _sashOpen = o, rightAlign: true);
-        var glassPanelBox = ZDialog.CollapsibleCaptionRow(90, CtrlW, "Glass", _glassSlot, glassPanel, out _, _glassOpen, o => _glassOpen = o, rightAlign: true);
+        var framePanelBox = ZDialog.CollapsibleCaptionRow(90, CtrlW, "Frame", _frameSlot, framePanel, out _, _frameOpen, o => _frameOpen = o, showTopRule: false);
+        var sashPanelBox = ZDialog.CollapsibleCaptionRow(90, CtrlW, "Sash", _sashSlot, _sashStack, out _sashCaption, _sashOpen, o => _sashOpen = o, showTopRule: true);
+        var glassPanelBox = ZDialog.CollapsibleCaptionRow(90, CtrlW, "Glass", _glassSlot, glassPanel, out _, _glassOpen, o => _glassOpen = o, showTopRule: true);
         var dimensions = ZDialog.VStack(6, HorizontalAlignment.Left,
             framePanelBox, _frameSlot,
             sashPanelBox, _sashSlot,

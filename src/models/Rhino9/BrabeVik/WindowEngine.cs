@@ -860,7 +860,7 @@ namespace BrabeVik
                 if (innerSeg != null && innerSeg.TryGetArc(out var shArc, tol)) arcGl = shArc;
             }
             var center = arc.Center;
-            var startPt = arcGl.StartPoint, endPt = arcGl.EndPoint;
+            Point3d startPt = arcGl.StartPoint, endPt = arcGl.EndPoint;
             // AngleOnCircle spans 0..2π.
             double angStart = AngleOnCircle(arcGl.Plane, arcGl.Center, startPt);
             double angEnd   = AngleOnCircle(arcGl.Plane, arcGl.Center, endPt);
