@@ -6,6 +6,15 @@ using Rhino.Geometry;
 
 namespace BrabeVik
 {
+    /// <summary>Roof shape; the value is the index into the dialog's style names.</summary>
+    public enum RoofStyle { Gable = 0, Hip = 1, Gambrel = 2, Mansard = 3 }
+
+    /// <summary>Where a T or cross footprint's stem wing takes its ridge height from.</summary>
+    public enum StemHeightSource { Pitch, MatchMain }
+
+    /// <summary>What caps the mansard's upper break rectangle.</summary>
+    public enum MansardCap { Hip, Flat }
+
     /// <summary>A roof's parameters: style, eave edge, pitches, overhangs, ridge height, end cap, force-pyramid, thickness,
     /// gambrel and mansard figures. Stored on the roof object as "zRoof:*" user strings by ZRoofData.</summary>
     public class ZRoofParams
@@ -127,6 +136,7 @@ namespace BrabeVik
         {
             attr.SetUserString(K_Fit, string.Join(";", corners.Select(pt => $"{D(pt.X)},{D(pt.Y)},{D(pt.Z)}")));
         }
+        public static void StampFitAnchor(ObjectAttributes attr, Point3d c0, Point3d c1, Point3d c2, Point3d c3) { StampFitAnchor(attr, new[] { c0, c1, c2, c3 }); }
         public static bool IsFitAnchor(RhinoObject o) { return o != null && !string.IsNullOrEmpty(o.Attributes.GetUserString(K_Fit)); }
         public static Point3d[] ReadFitAnchor(RhinoObject o) { return DeserializeBaseline(o.Attributes.GetUserString(K_Fit)).ToArray(); }
         private static string SerializeBaseline(Polyline pl) { return string.Join(";", pl.Select(pt => $"{D(pt.X)},{D(pt.Y)},{D(pt.Z)}")); }

@@ -220,7 +220,7 @@ namespace BrabeVik
             return hostPlane.IsValid;
         }
 
-        private static Brep PolygonToBrep(Point3d[] pts, double tol)
+        internal static Brep PolygonToBrep(Point3d[] pts, double tol)
         {
             if (pts.Length < 3) return null;
             if (pts.Length == 3)

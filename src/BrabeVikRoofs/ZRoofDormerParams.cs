@@ -6,6 +6,9 @@ using Rhino.Geometry;
 
 namespace BrabeVik;
 
+/// <summary>Dormer roof shape; the value is the dialog's style index.</summary>
+public enum DormerStyle { Gable, Hip, Shed }
+
 /// <summary>
 /// One standalone dormer's parameters.
 /// </summary>
