@@ -261,10 +261,10 @@ namespace BrabeVik
             _mullionWidthRow = ZDialog.NumberFieldRow("Width", _mullionWidth, "Mullion cross-section width\n(in-plane / along the wall).");
             _mullionDepthRow = ZDialog.NumberFieldRow("Depth", _mullionDepth, "Mullion cross-section depth\n(along the wall normal).");
             _siliconeOn.ToolTip = "Sealant strip width, centered on\neach interior mullion, sealing the\ngap between adjacent glass panes.\nShares the glass panel's own depth.\nIndependent of Mullion itself -- can\nstay on with Mullion off.";
-            _siliconeCaptionRow = ZDialog.SubHeaderRow("Silicone", _collapsibleContentW, _siliconeOn, startExpanded: true);
+            _siliconeCaptionRow = ZDialog.SubHeaderRow("Silicone", _collapsibleContentW, _siliconeOn, showTopRule: true);
             _siliconeWidthRow = ZDialog.NumberFieldRow("Width", _siliconeWidth, "Sealant strip width, centered on\neach interior mullion, sealing the\ngap between adjacent glass panes.\nShares the glass panel's own depth.");
             _capOn.ToolTip = "Pressure-cap layer flush against\nthe glass's own outer face, capping\nthe mullion/glass/cap sandwich.\nRuns the mullion's full height.";
-            _capCaptionRow = ZDialog.SubHeaderRow("Cap", _collapsibleContentW, _capOn, startExpanded: true);
+            _capCaptionRow = ZDialog.SubHeaderRow("Cap", _collapsibleContentW, _capOn, showTopRule: true);
             _capWidthRow = ZDialog.NumberFieldRow("Width", _capWidth, "Cap width, centered on the mullion.\nDefaults to the mullion's own width.");
             _capDepthRow = ZDialog.NumberFieldRow("Depth", _capDepth, "Cap depth, extending outward from\nthe glass's own outer face (which\nsits flush against the mullion's\nouter face).");
 
@@ -272,10 +272,10 @@ namespace BrabeVik
             _transomWidthRow = ZDialog.NumberFieldRow("Width", _transomWidth, "Transom cross-section width\n(vertical dimension).");
             _transomDepthRow = ZDialog.NumberFieldRow("Depth", _transomDepth, "Transom cross-section depth\n(along the wall normal).");
             _transomSiliconeOn.ToolTip = "Sealant strip width, centered on\neach interior transom, sealing the\ngap between adjacent glass panes.\nShares the glass panel's own depth.\nIndependent of Transom itself -- can\nstay on with Transom off.";
-            _transomSiliconeCaptionRow = ZDialog.SubHeaderRow("Silicone", _collapsibleContentW, _transomSiliconeOn, startExpanded: true);
+            _transomSiliconeCaptionRow = ZDialog.SubHeaderRow("Silicone", _collapsibleContentW, _transomSiliconeOn, showTopRule: true);
             _transomSiliconeWidthRow = ZDialog.NumberFieldRow("Width", _transomSiliconeWidth, "Sealant strip width, centered on\neach interior transom, sealing the\ngap between adjacent glass panes.\nShares the glass panel's own depth.");
             _transomCapOn.ToolTip = "Pressure-cap layer flush against\nthe glass's own outer face, capping\nthe transom/glass/cap sandwich.\nBroken at every mullion, same as\nthe transom body itself.";
-            _transomCapCaptionRow = ZDialog.SubHeaderRow("Cap", _collapsibleContentW, _transomCapOn, startExpanded: true);
+            _transomCapCaptionRow = ZDialog.SubHeaderRow("Cap", _collapsibleContentW, _transomCapOn, showTopRule: true);
             _transomCapWidthRow = ZDialog.NumberFieldRow("Width", _transomCapWidth, "Cap width, centered on the transom.\nDefaults to the transom's own width.");
             _transomCapDepthRow = ZDialog.NumberFieldRow("Depth", _transomCapDepth, "Cap depth, extending outward from\nthe glass's own outer face (which\nsits flush against the transom's\nouter face).");
 
@@ -303,7 +303,7 @@ namespace BrabeVik
 
             var content = new DynamicLayout { Spacing = new Size(0, 8), Padding = new Padding(12) };
             content.Add(root);
-            content.Add(ZDialog.ButtonRow(new[] { _btnReset }, _btnApply, _btnCancel));
+            content.Add(ZDialog.ButtonRow(new[] { _btnReset }, new[] { _btnApply, _btnCancel }));
             Content = content;
         }
 
@@ -357,12 +357,12 @@ namespace BrabeVik
             RebuildTransom();
             RebuildPanel();
             _dimStack.Items.Clear();
-            _dimStack.Items.Add(ZDialog.CollapsibleCaptionRow(90, CtrlW, "PANEL", _panelSlot, _panelContent, _panelOpen, o => _panelOpen = o, startExpanded: false));
+            _dimStack.Items.Add(ZDialog.CollapsibleCaptionRow(90, CtrlW, "PANEL", _panelSlot, _panelContent, _panelOpen, o => _panelOpen = o, showTopRule: false));
             _dimStack.Items.Add(_panelSlot);
-            _dimStack.Items.Add(ZDialog.SectionCollapsibleRow(90, CtrlW, "MULLION", _mullionOn, _mullionSlot, _mullionContent, out var mullionHdrLbl, _mullionOpen, o => _mullionOpen = o, startExpanded: true));
+            _dimStack.Items.Add(ZDialog.SectionCollapsibleRow(90, CtrlW, "MULLION", _mullionOn, _mullionSlot, _mullionContent, out var mullionHdrLbl, _mullionOpen, o => _mullionOpen = o, showTopRule: true));
             _dimStack.Items.Add(_mullionSlot);
             ZDialog.SetSectionEnabled(_mullionOn.Checked == true, mullionHdrLbl);
-            _dimStack.Items.Add(ZDialog.SectionCollapsibleRow(90, CtrlW, "TRANSOM", _transomOn, _transomSlot, _transomContent, out var transomHdrLbl, _transomOpen, o => _transomOpen = o, startExpanded: true));
+            _dimStack.Items.Add(ZDialog.SectionCollapsibleRow(90, CtrlW, "TRANSOM", _transomOn, _transomSlot, _transomContent, out var transomHdrLbl, _transomOpen, o => _transomOpen = o, showTopRule: true));
             _dimStack.Items.Add(_transomSlot);
             ZDialog.SetSectionEnabled(_transomOn.Checked == true, transomHdrLbl);
         }
@@ -460,9 +460,9 @@ namespace BrabeVik
                 }));
             }
             _divisionContent.Items.Clear();
-            _divisionContent.Items.Add(ZDialog.CollapsibleCaptionRow(90, CtrlW, "MULLION", _divMullionSlot, _divMullionContent, _divMullionOpen, o => _divMullionOpen = o, startExpanded: false));
+            _divisionContent.Items.Add(ZDialog.CollapsibleCaptionRow(90, CtrlW, "MULLION", _divMullionSlot, _divMullionContent, _divMullionOpen, o => _divMullionOpen = o, showTopRule: false));
             _divisionContent.Items.Add(_divMullionSlot);
-            _divisionContent.Items.Add(ZDialog.CollapsibleCaptionRow(90, CtrlW, "TRANSOM", _divTransomSlot, _divTransomContent, _divTransomOpen, o => _divTransomOpen = o, startExpanded: true));
+            _divisionContent.Items.Add(ZDialog.CollapsibleCaptionRow(90, CtrlW, "TRANSOM", _divTransomSlot, _divTransomContent, _divTransomOpen, o => _divTransomOpen = o, showTopRule: true));
             _divisionContent.Items.Add(_divTransomSlot);
         }
 

@@ -30,6 +30,7 @@ public static class ZCurtainWallData
     private const string K_HorizMode = "zCurtainWall:hMode";
     private const string K_HorizCount = "zCurtainWall:hCount";
     private const string K_HorizSpacing = "zCurtainWall:hSpacing";
+    private const string K_HorizEvenFit = "zCurtainWall:hEvenFit";
     private const string K_VertMode = "zCurtainWall:vMode";
     private const string K_VertCount = "zCurtainWall:vCount";
     private const string K_VertSpacing = "zCurtainWall:vSpacing";
@@ -83,6 +84,7 @@ public static class ZCurtainWallData
         attr.SetUserString(K_HorizMode, ((int)p.HorizMode).ToString(CI));
         attr.SetUserString(K_HorizCount, p.HorizCount.ToString(CI));
         attr.SetUserString(K_HorizSpacing, D(p.HorizSpacing));
+        attr.SetUserString(K_HorizEvenFit, p.HorizEvenFit ? "1" : "0");
         attr.SetUserString(K_VertMode, ((int)p.VertMode).ToString(CI));
         attr.SetUserString(K_VertCount, p.VertCount.ToString(CI));
         attr.SetUserString(K_VertSpacing, D(p.VertSpacing));
@@ -126,6 +128,7 @@ public static class ZCurtainWallData
             HorizMode = (GridMode)Clamp(I(a.GetUserString(K_HorizMode), 0), 0, 1),
             HorizCount = I(a.GetUserString(K_HorizCount), d.HorizCount),
             HorizSpacing = P(a.GetUserString(K_HorizSpacing), d.HorizSpacing),
+            HorizEvenFit = a.GetUserString(K_HorizEvenFit) != "0",
             VertMode = (GridMode)Clamp(I(a.GetUserString(K_VertMode), 0), 0, 1),
             VertCount = I(a.GetUserString(K_VertCount), d.VertCount),
             VertSpacing = P(a.GetUserString(K_VertSpacing), d.VertSpacing),

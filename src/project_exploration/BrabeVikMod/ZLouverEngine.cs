@@ -227,7 +227,7 @@ namespace BrabeVik
             return mp == null ? 0.0 : mp.Area;
         }
 
-        static Brep ExtrudeSolid(Curve c, Vector3d vec, double tol)
+        internal static Brep ExtrudeSolid(Curve c, Vector3d vec, double tol)
         {
             var srf = Surface.CreateExtrusion(c.DuplicateCurve(), vec);
             if (srf == null) return null;
