@@ -9,7 +9,6 @@ namespace Rhino.DocObjects.Tables
     {
         readonly RhinoDoc _doc;
         readonly List<DimensionStyle> _styles = new List<DimensionStyle>();
-        int _current;
 
         internal DimStyleTable(RhinoDoc doc)
         {
@@ -21,7 +20,7 @@ namespace Rhino.DocObjects.Tables
         public int Count => _styles.Count;
         public DimensionStyle this[int index] => index >= 0 && index < _styles.Count ? _styles[index].Copy() : throw new IndexOutOfRangeException();
 
-        public DimensionStyle Current => _styles[_current].Copy();
+        public DimensionStyle Current => _styles[0].Copy();
 
         static bool SameName(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
         bool NameTaken(string name, DimensionStyle except) => _styles.Any(s => s != except && !s.IsDeleted && SameName(s.Name, name));
@@ -36,12 +35,11 @@ namespace Rhino.DocObjects.Tables
             return s.Index;
         }
 
-        /// <summary>Adds a copy of the style; -1 when its name is empty or taken.</summary>
-        public int Add(DimensionStyle dimstyle, bool setCurrent)
+        /// <summary>Adds a copy of the style (not made current; reference styles are not kept apart here); -1 when its name is empty or taken.</summary>
+        public int Add(DimensionStyle dimstyle, bool reference)
         {
             if (dimstyle == null || string.IsNullOrWhiteSpace(dimstyle.Name) || NameTaken(dimstyle.Name, null)) return -1;
             int index = AddCore(dimstyle);
-            if (setCurrent) _current = index;
             _doc.RecordUndo(() => _styles[index].IsDeleted = true);
             return index;
         }
