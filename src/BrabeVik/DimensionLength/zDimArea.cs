@@ -85,7 +85,7 @@ internal class AreaDialog : Form
     // are rebuilt on the next idle.
     private bool _needsRefresh;
     private bool _updating;
-    private readonly ZStatusHud _hud = new("Area Annotation", operational: false);
+    private readonly ZStatusHud _hud = new("Area Annotation", leftAnchored: false);
 
     private readonly DropDown _ddUnit = new() { Height = 18 };
     private readonly ZNumberField _stepDecimals = new()
@@ -213,7 +213,7 @@ internal class AreaDialog : Form
         {
             // Not made current, so dims the user creates manually don't
             // inherit this style.
-            var addedIndex = _doc.DimStyles.Add(style, setCurrent: false);
+            var addedIndex = _doc.DimStyles.Add(style, reference: false);
             return addedIndex < 0 ? Guid.Empty : _doc.DimStyles[addedIndex].Id;
         }
 
@@ -571,7 +571,7 @@ internal class AreaDialog : Form
         }
         foreach (var guid in _annotationIds)
         {
-            _doc.Objects.Delete(guid, ignoreFilter: true);
+            _doc.Objects.Delete(guid, quiet: true);
         }
 
         _annotationIds.Clear();

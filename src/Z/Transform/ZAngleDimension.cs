@@ -341,8 +341,8 @@ namespace BrabeVik
             layout.Add(box3);
 
             layout.Add(ZDialog.ButtonRow(
-                left:  new[] { _btnReset },
-                right: new[] { _btnDone, _btnCancel }
+                leftButtons:  new[] { _btnReset },
+                rightButtons: new[] { _btnDone, _btnCancel }
             ));
 
             Content = layout;
@@ -698,7 +698,7 @@ namespace BrabeVik
             return joined is { Length: > 0 } ? joined : edges.ToArray();
         }
 
-        private static IEnumerable<Curve> ExtractEdges(GeometryBase geo)
+        internal static IEnumerable<Curve> ExtractEdges(GeometryBase geo)
         {
             switch (geo)
             {
