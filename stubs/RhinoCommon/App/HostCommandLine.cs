@@ -271,12 +271,14 @@ namespace Rhino.Runtime
             var doc = RhinoDoc.ActiveDoc;
             Guard("BeginCommand", () => Command.RaiseBegin(cmd, doc));
             Result result;
+            uint undo = doc?.BeginUndoRecord(cmd.EnglishName) ?? 0;   // as in Rhino, a command's changes are one undo step
             try { result = cmd.Run(doc, RunMode.Interactive); }
             catch (Exception ex)
             {
                 Out.WriteLine($"{cmd.EnglishName}: exception {ex}");
                 result = Result.Failure;
             }
+            if (undo != 0) doc.EndUndoRecord(undo);
             Out.WriteLine($"{cmd.EnglishName}: {result}");
             Guard("EndCommand", () => Command.RaiseEnd(cmd, doc, result));
             return result;
