@@ -1,5 +1,5 @@
 // Stand-in for Rhino's own commands that the host offers (Line, Polyline, Rectangle, Circle, Box, PlaneSrf, Objects, Object,
-// Viewport, SelAll, SelNone, SelID, SelLast, Delete, Move, Undo, Exit) and the mouse in a view (ViewClick, ViewDoubleClick).
+// Viewport, SelAll, SelNone, SelID, SelLast, Delete, Move, Undo, Save, Exit) and the mouse in a view (ViewClick, ViewDoubleClick).
 using System.Globalization;
 using Rhino.Commands;
 using Rhino.DocObjects;
@@ -20,7 +20,7 @@ namespace Rhino.Runtime
                 new Cmd("Circle", CircleCmd), new Cmd("Box", BoxCmd), new Cmd("PlaneSrf", PlaneSrfCmd),
                 new Cmd("Objects", ObjectsCmd), new Cmd("Object", ObjectCmd), new Cmd("Viewport", ViewportCmd),
                 new Cmd("SelAll", SelAllCmd), new Cmd("SelNone", SelNoneCmd), new Cmd("SelID", SelIdCmd), new Cmd("SelLast", SelLastCmd),
-                new Cmd("Delete", DeleteCmd), new Cmd("Move", MoveCmd), new Cmd("Undo", doc => doc.Undo() ? Result.Success : Result.Nothing), new Cmd("Exit", _ => { Exit(); return Result.Success; }),
+                new Cmd("Delete", DeleteCmd), new Cmd("Move", MoveCmd), new Cmd("Undo", doc => doc.Undo() ? Result.Success : Result.Nothing), new Cmd("Save", SaveCmd), new Cmd("Exit", _ => { Exit(); return Result.Success; }),
             })
                 _commands[c.EnglishName] = c;
             _verbs["ViewClick"] = () => ViewMouse(false);
@@ -136,6 +136,15 @@ namespace Rhino.Runtime
             int n = 0;
             foreach (var o in doc.Objects) { Out.WriteLine(Describe(doc, o)); n++; }
             Out.WriteLine($"{n} object(s)");
+            return Result.Success;
+        }
+
+        /// <summary><c>Save path</c>: raises BeginSaveDocument, lists the objects as the file would hold them (nothing is written), raises EndSaveDocument.</summary>
+        static Result SaveCmd(RhinoDoc doc)
+        {
+            string t = NextToken("File to save");
+            if (t == null || IsEscape(t) || IsEnter(t)) return Result.Cancel;
+            doc.SimulateSave(t, () => { Out.WriteLine($"Saving {t}:"); ObjectsCmd(doc); });
             return Result.Success;
         }
 

@@ -207,10 +207,12 @@ namespace Rhino
             RaiseEndOpenDocument(new DocumentOpenEventArgs(this, path));
         }
 
-        /// <summary>Stand-in hook for the host: raises BeginSaveDocument and EndSaveDocument for a save to path (nothing is written).</summary>
-        internal void SimulateSave(string path)
+        /// <summary>Stand-in hook for the host: raises BeginSaveDocument and EndSaveDocument for a save to path (nothing is written;
+        /// <paramref name="write"/> runs where the file would be written).</summary>
+        internal void SimulateSave(string path, Action write = null)
         {
             RaiseBeginSaveDocument(new DocumentSaveEventArgs(this, path));
+            write?.Invoke();
             Path = path; Name = System.IO.Path.GetFileName(path);
             RaiseEndSaveDocument(new DocumentSaveEventArgs(this, path));
         }
