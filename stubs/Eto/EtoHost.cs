@@ -173,22 +173,38 @@ namespace Eto.Forms
         static string Clean(string s) => (s ?? "").Trim().TrimEnd(':').Trim();
         static bool Same(string a, string b) => string.Equals(Clean(a), Clean(b), StringComparison.OrdinalIgnoreCase);
         static bool InSection(Row r, string section) => section == null || Same(r.Section, section) || r.Groups.Any(g => Same(g, section));
-        static void MouseEv(Control c, Action<MouseEventArgs> raise, PointF at)
+        static void MouseEv(Control c, Action<MouseEventArgs> raise, PointF at, MouseButtons button = MouseButtons.Primary)
         {
             Forms.Mouse.Position = c.PointToScreen(at);
-            raise(new MouseEventArgs(MouseButtons.Primary, Keyboard.Modifiers, at));
+            raise(new MouseEventArgs(button, Keyboard.Modifiers, at));
         }
-        static void Press(Control c, PointF at)
+        static void Press(Control c, PointF at, MouseButtons button = MouseButtons.Primary)
         {
-            MouseEv(c, c.OnMouseEnter, at);
-            Forms.Mouse.Buttons = MouseButtons.Primary;
-            MouseEv(c, c.OnMouseDown, at);
+            MouseEv(c, c.OnMouseEnter, at, button);
+            Forms.Mouse.Buttons = button;
+            MouseEv(c, c.OnMouseDown, at, button);
             Forms.Mouse.Buttons = MouseButtons.None;
-            MouseEv(c, c.OnMouseUp, at);
+            MouseEv(c, c.OnMouseUp, at, button);
         }
         static PointF Center(Control c) => new PointF(c.Width / 2f, c.Height / 2f);
 
-        public static string Click(string text)
+        public static string Click(string text) => Click(text, MouseButtons.Primary, false);
+        /// <summary>As Click with the secondary button: down and up raised with MouseButtons.Alternate.</summary>
+        public static string RightClick(string text) => Click(text, MouseButtons.Alternate, false);
+        /// <summary>A click, then MouseDoubleClick and a second MouseUp, as Eto raises a double click.</summary>
+        public static string DoubleClick(string text) => Click(text, MouseButtons.Primary, true);
+
+        /// <summary>A key pressed in the top window: its KeyDown is raised (names as in Keys, e.g. Delete, Escape).</summary>
+        public static string Key(string name)
+        {
+            var w = TopWindow;
+            if (w == null) return "no window is open";
+            if (!Enum.TryParse<Keys>(name, true, out var key)) return $"no key named '{name}'";
+            w.OnKeyDown(new KeyEventArgs(key, KeyEventType.KeyDown));
+            return null;
+        }
+
+        static string Click(string text, MouseButtons button, bool twice)
         {
             var w = TopWindow;
             if (w == null) return "no window is open";
@@ -206,6 +222,12 @@ namespace Eto.Forms
             }
             var c = cands[0];
             if (!c.Enabled) return $"'{text}' is disabled";
+            if (button != MouseButtons.Primary || twice)
+            {
+                Press(c, Center(c), button);
+                if (twice) { MouseEv(c, c.OnMouseDoubleClick, Center(c), button); MouseEv(c, c.OnMouseUp, Center(c), button); }
+                return null;
+            }
             switch (c)
             {
                 case Button b: b.Focus(); b.PerformClick(); break;

@@ -34,6 +34,7 @@ namespace Rhino.Runtime
         }
 
         static string ClickTop(string text) => EtoHost.TopWindow == null ? "No window open." : EtoHost.Click(text);
+        static string OnTop(Func<string, string> act, string arg) => EtoHost.TopWindow == null ? "No window open." : act(arg);
         static string SetTop(string label, string value) => EtoHost.TopWindow == null ? "No window open." : EtoHost.Set(label, value);
 
         static void PrintTopWindow()

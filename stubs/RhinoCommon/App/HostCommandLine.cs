@@ -43,6 +43,9 @@ namespace Rhino.Runtime
             RegisterHostCommands();
             _verbs["Click"] = () => Report(ClickTop(NextToken(null) ?? ""));
             _verbs["Set"] = () => { string label = NextToken(null) ?? "", value = NextToken(null) ?? ""; Report(SetTop(label, value)); };
+            _verbs["RightClick"] = () => Report(OnTop(Eto.Forms.EtoHost.RightClick, NextToken(null) ?? ""));
+            _verbs["DoubleClick"] = () => Report(OnTop(Eto.Forms.EtoHost.DoubleClick, NextToken(null) ?? ""));
+            _verbs["Key"] = () => Report(OnTop(Eto.Forms.EtoHost.Key, NextToken(null) ?? ""));
             _verbs["Window"] = PrintTopWindow;
             _verbs["Close"] = CloseTopWindow;
         }
