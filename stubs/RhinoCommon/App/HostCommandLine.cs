@@ -43,6 +43,9 @@ namespace Rhino.Runtime
             RegisterHostCommands();
             _verbs["Click"] = () => Report(ClickTop(NextToken(null) ?? ""));
             _verbs["Set"] = () => { string label = NextToken(null) ?? "", value = NextToken(null) ?? ""; Report(SetTop(label, value)); };
+            _verbs["RightClick"] = () => Report(OnTop(Eto.Forms.EtoHost.RightClick, NextToken(null) ?? ""));
+            _verbs["DoubleClick"] = () => Report(OnTop(Eto.Forms.EtoHost.DoubleClick, NextToken(null) ?? ""));
+            _verbs["Key"] = () => Report(OnTop(Eto.Forms.EtoHost.Key, NextToken(null) ?? ""));
             _verbs["Window"] = PrintTopWindow;
             _verbs["Close"] = CloseTopWindow;
         }
@@ -271,12 +274,14 @@ namespace Rhino.Runtime
             var doc = RhinoDoc.ActiveDoc;
             Guard("BeginCommand", () => Command.RaiseBegin(cmd, doc));
             Result result;
+            uint undo = doc?.BeginUndoRecord(cmd.EnglishName) ?? 0;   // as in Rhino, a command's changes are one undo step
             try { result = cmd.Run(doc, RunMode.Interactive); }
             catch (Exception ex)
             {
                 Out.WriteLine($"{cmd.EnglishName}: exception {ex}");
                 result = Result.Failure;
             }
+            if (undo != 0) doc.EndUndoRecord(undo);
             Out.WriteLine($"{cmd.EnglishName}: {result}");
             Guard("EndCommand", () => Command.RaiseEnd(cmd, doc, result));
             return result;
