@@ -1,4 +1,4 @@
-// Stand-in for Rhino's own commands that the host offers (Line, Polyline, Rectangle, Circle, Box, PlaneSrf, Objects, Object,
+// Stand-in for Rhino's own commands that the host offers (Line, Polyline, Rectangle, Circle, Box, PlaneSrf, SrfPt, Mesh, Objects, Object,
 // Viewport, SelAll, SelNone, SelID, SelLast, Delete, Move, Undo, Save, Exit) and the mouse in a view (ViewClick, ViewDoubleClick).
 using System.Globalization;
 using Rhino.Commands;
@@ -18,6 +18,7 @@ namespace Rhino.Runtime
             {
                 new Cmd("Line", LineCmd), new Cmd("Polyline", PolylineCmd), new Cmd("Rectangle", RectangleCmd),
                 new Cmd("Circle", CircleCmd), new Cmd("Box", BoxCmd), new Cmd("PlaneSrf", PlaneSrfCmd),
+                new Cmd("SrfPt", SrfPtCmd), new Cmd("Mesh", MeshCmd),
                 new Cmd("Objects", ObjectsCmd), new Cmd("Object", ObjectCmd), new Cmd("Viewport", ViewportCmd),
                 new Cmd("SelAll", SelAllCmd), new Cmd("SelNone", SelNoneCmd), new Cmd("SelID", SelIdCmd), new Cmd("SelLast", SelLastCmd),
                 new Cmd("Delete", DeleteCmd), new Cmd("Move", MoveCmd), new Cmd("Undo", doc => doc.Undo() ? Result.Success : Result.Nothing), new Cmd("Save", SaveCmd), new Cmd("Exit", _ => { Exit(); return Result.Success; }),
@@ -118,6 +119,36 @@ namespace Rhino.Runtime
             if (!GetPt("First corner of plane", out var a) || !GetPt("Other corner", out var b)) return Result.Cancel;
             var brep = Brep.CreateFromCornerPoints(a, new Point3d(b.X, a.Y, a.Z), new Point3d(b.X, b.Y, a.Z), new Point3d(a.X, b.Y, a.Z), doc.ModelAbsoluteTolerance);
             return brep == null ? Result.Failure : Added(doc, doc.Objects.AddBrep(brep, null), "brep");
+        }
+
+        /// <summary><c>SrfPt p1 p2 p3 [p4|Enter]</c>: a surface from three or four corner points.</summary>
+        static Result SrfPtCmd(RhinoDoc doc)
+        {
+            var c = new Point3d[4];
+            for (int i = 0; i < 3; i++) if (!GetPt($"Corner {i + 1} of surface", out c[i])) return Result.Cancel;
+            var brep = GetPt("Corner 4 of surface. Press Enter for three corners", out c[3], true)
+                ? Brep.CreateFromCornerPoints(c[0], c[1], c[2], c[3], doc.ModelAbsoluteTolerance)
+                : Brep.CreateFromCornerPoints(c[0], c[1], c[2], doc.ModelAbsoluteTolerance);
+            return brep == null ? Result.Failure : Added(doc, doc.Objects.AddBrep(brep, null), "brep");
+        }
+
+        /// <summary><c>Mesh ids Enter</c>: one mesh per picked surface or polysurface, with the default meshing parameters.</summary>
+        static Result MeshCmd(RhinoDoc doc)
+        {
+            var go = new GetObject();
+            go.SetCommandPrompt("Select surfaces, polysurfaces, or extrusions to mesh");
+            go.GeometryFilter = ObjectType.Surface | ObjectType.Brep | ObjectType.Extrusion;
+            if (go.GetMultiple(1, 0) != GetResult.Object) return go.CommandResult();
+            var result = Result.Nothing;
+            foreach (var r in go.Objects())
+            {
+                var brep = r.Geometry() is Extrusion ex ? ex.ToBrep() : r.Geometry() as Brep;
+                var parts = brep == null ? null : Mesh.CreateFromBrep(brep, MeshingParameters.Default);
+                if (parts == null) continue;
+                var m = new Mesh(); m.Append(parts);
+                result = Added(doc, doc.Objects.AddMesh(m, null), "mesh");
+            }
+            return result;
         }
 
         static string Describe(RhinoDoc doc, RhinoObject o)

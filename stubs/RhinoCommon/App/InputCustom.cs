@@ -157,7 +157,7 @@ namespace Rhino.Input.Custom
                 if (t == null || HostCommandLine.IsEscape(t)) { _picked.Clear(); return SetResult(GetResult.Cancel); }
                 if (HostCommandLine.IsEnter(t))
                 {
-                    if (_picked.Count == 0) return SetResult(AcceptsNothing ? GetResult.Nothing : GetResult.Cancel);
+                    if (_picked.Count == 0) return SetResult(AcceptsNothing || minimumNumber == 0 ? GetResult.Nothing : GetResult.Cancel);
                     if (_picked.Count >= minimumNumber) break;
                     HostCommandLine.Out.WriteLine($"Select {minimumNumber - _picked.Count} more.");
                     continue;
