@@ -212,10 +212,12 @@ namespace Eto.Forms
             string qual = null, key = text;
             var cands = Candidates(rows, null, key);
             if (cands.Count == 0 && text.Contains('/')) { int k = text.LastIndexOf('/'); qual = text[..k]; key = text[(k + 1)..]; cands = Candidates(rows, qual, key); }
-            if (cands.Count == 0)
+            Control Seg(Func<string, bool> same) => rows.Where(r => r.Header == null && (qual == null || InSection(r, qual) || r.Items.OfType<Label>().Any(l => Same(l.Text, qual))))
+                .SelectMany(r => r.Items).FirstOrDefault(c => !(c is ListControl) && Options(c)?.Any(same) == true);
+            // a segment option written as typed wins over a text that matches only when the case is ignored
+            if (cands.Count == 0 || !cands.Any(c => KeyText(c).Trim() == key.Trim()) && Seg(o => o == key) != null)
             {   // an option of a segmented control, clicked by its text
-                var seg = rows.Where(r => r.Header == null && (qual == null || InSection(r, qual) || r.Items.OfType<Label>().Any(l => Same(l.Text, qual))))
-                    .SelectMany(r => r.Items).FirstOrDefault(c => !(c is ListControl) && Options(c)?.Any(o => Same(o, key)) == true);
+                var seg = Seg(o => Same(o, key));
                 if (seg == null) return $"nothing to click named '{text}' in '{w.Title}'";
                 if (!seg.Enabled) return $"'{text}' is disabled";
                 return Pick(seg, Options(seg).FindIndex(o => Same(o, key))) ? null : $"'{text}' cannot be clicked";
