@@ -450,7 +450,7 @@ namespace BrabeVik
             g.Unitize();
             var nh = new Vector2d(north.X, north.Y);
             nh.Unitize();
-            var ne = new Vector2d(-nh.Y, nh.X);
+            var ne = new Vector2d(nh.Y, -nh.X);
 
             double a = g.X * nh.X + g.Y * nh.Y;
             double east = g.X * ne.X + g.Y * ne.Y;
@@ -555,7 +555,7 @@ namespace BrabeVik
 
             nh.Unitize();
 
-            var ne = new Vector2d(-nh.Y, nh.X);
+            var ne = new Vector2d(nh.Y, -nh.X);
             int fc = m.Faces.Count;
             var faces = m.Faces.ToIntArray(false);
             var pts = m.Vertices.ToPoint3fArray();

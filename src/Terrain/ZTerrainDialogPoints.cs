@@ -987,7 +987,7 @@ namespace BrabeVik
             RhinoApp.Wait();
             using var bmp = view.CaptureToBitmap(size, true, false, true);
             if (bmp == null) return;
-            bmp.Save(path, ImageFormat.Png);
+            bmp.Save(path, System.Drawing.Imaging.ImageFormat.Png);
         }
     }
 }
