@@ -173,6 +173,7 @@ namespace BrabeVik
                 ? ComputeShadowCoverage(_selectedTarget, _coveragePendingSun)
                 : null;
             UpdateStatsPanel(_coveragePendingWhen, coverage);
+            _doc.Views.Redraw();
         }
 
         private void UpdateStatsPanel(DateTime when, double? coverage)
@@ -470,7 +471,7 @@ namespace BrabeVik
                 int baked = 0;
                 foreach (ShadowTarget t in computed)
                 {
-                    (_, Mesh dense) = t.SamplesCache.Value;
+                    (_, Mesh dense, _) = t.SamplesCache.Value;
                     double[] results = t.ResultPointHours;
                     if (results.Length != dense.Vertices.Count)
                     {
