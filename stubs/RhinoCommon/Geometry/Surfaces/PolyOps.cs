@@ -235,9 +235,15 @@ namespace Rhino.Geometry
             if (groups.Count == 0) return null;
             var welder = new PointWelder(eps);
             var brep = new Brep();
+            // A plane's further pieces go after the first piece of every plane: a face that survives keeps its index.
+            var later = new List<(List<List<Point3d>> loops, Vector3d n)>();
             foreach (var g in groups)
-                foreach (var loops in MergeCoplanar(g.polys, g.n, welder, eps))
-                    brep.AddFace(new BrepFace(loops, g.n));
+            {
+                var faces = MergeCoplanar(g.polys, g.n, welder, eps);
+                for (int i = 0; i < faces.Count; i++)
+                    if (i == 0) brep.AddFace(new BrepFace(faces[i], g.n)); else later.Add((faces[i], g.n));
+            }
+            foreach (var (loops, n) in later) brep.AddFace(new BrepFace(loops, n));
             return brep.FaceList.Count > 0 ? brep : null;
         }
 
