@@ -864,7 +864,7 @@ namespace BrabeVik {
             _springOffset.Value = 0;
             // Operable types (Hung/Casement/Sliding) use a 2in sash, Fixed uses
             // 1in (bead mode rebrands the same two rows as framing beads).
-            double sashDefault = CurrentType() == WindowType.Fixed ? BeadDefault : SashDefault;
+            double sashDefault = ZDialog.FromInch(CurrentType() == WindowType.Fixed ? BeadDefault : SashDefault, unit == 0);
             _sashWidth.Value = Get(prefix + "sashWidth", sashDefault);
             _sashDepth.Value = Get(prefix + "sashDepth", sashDefault);
         }

@@ -204,7 +204,7 @@ internal class ZWindowCornerDialog : Form
     // Show unit <-> model unit.
     private double ToModel(double v)
     {
-        var show = _unit.SelectedIndex == 1 ? UnitSystem.Inches : UnitSystem.Millimeters;
+        var show = _curUnit == 1 ? UnitSystem.Inches : UnitSystem.Millimeters;
         return show == _doc.ModelUnitSystem ? v : v * RhinoMath.UnitScale(show, _doc.ModelUnitSystem);
     }
 
