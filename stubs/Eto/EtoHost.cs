@@ -182,7 +182,9 @@ namespace Eto.Forms
         {
             MouseEv(c, c.OnMouseEnter, at);
             Forms.Mouse.Buttons = MouseButtons.Primary;
-            MouseEv(c, c.OnMouseDown, at);
+            // MouseDown bubbles up the parents until a handler marks it handled, as WPF's routed event does.
+            var down = new MouseEventArgs(MouseButtons.Primary, Keyboard.Modifiers, at);
+            for (Control p = c; p != null && !down.Handled; p = p.Parent) p.OnMouseDown(down);
             Forms.Mouse.Buttons = MouseButtons.None;
             MouseEv(c, c.OnMouseUp, at);
         }
