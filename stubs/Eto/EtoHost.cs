@@ -199,9 +199,11 @@ namespace Eto.Forms
             var cands = Candidates(rows, null, key);
             if (cands.Count == 0 && text.Contains('/')) { int k = text.LastIndexOf('/'); qual = text[..k]; key = text[(k + 1)..]; cands = Candidates(rows, qual, key); }
             if (cands.Count == 0)
-            {   // an option of a segmented control, clicked by its text
-                var seg = rows.Where(r => r.Header == null && (qual == null || InSection(r, qual) || r.Items.OfType<Label>().Any(l => Same(l.Text, qual))))
-                    .SelectMany(r => r.Items).FirstOrDefault(c => !(c is ListControl) && Options(c)?.Any(o => Same(o, key)) == true);
+            {   // an option of a segmented control, clicked by its text (the whole text first: an option may hold a '/')
+                Control Seg(string q, string k) => rows.Where(r => r.Header == null && (q == null || InSection(r, q) || r.Items.OfType<Label>().Any(l => Same(l.Text, q))))
+                    .SelectMany(r => r.Items).FirstOrDefault(c => !(c is ListControl) && Options(c)?.Any(o => Same(o, k)) == true);
+                var seg = Seg(null, text);
+                if (seg != null) key = text; else seg = Seg(qual, key);
                 if (seg == null) return $"nothing to click named '{text}' in '{w.Title}'";
                 if (!seg.Enabled) return $"'{text}' is disabled";
                 return Pick(seg, Options(seg).FindIndex(o => Same(o, key))) ? null : $"'{text}' cannot be clicked";
