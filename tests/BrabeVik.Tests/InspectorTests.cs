@@ -49,6 +49,16 @@ public class InspectorTests
     }
 
     [Fact]
+    public void SelBackfacesSelectsTheSurfaceFacingAwayFromTheCamera()
+    {
+        host.Type("PlaneSrf 0,0,0 10,10,0", "PlaneSrf 30,0,0 20,10,0", "Box 40,0,0 50,10,0 10");   // the second one's corners run clockwise: it faces down
+        string shown = host.Type("zInspector", "Click SelBackfaces", "SelAll", "Enter");
+        Assert.Contains("selected 1 back-facing single-surface object(s) out of 2 checked.", shown);
+        var selected = host.Doc.Objects.GetSelectedObjects(false, false).Single();
+        Assert.Equal(20, selected.Geometry.GetBoundingBox(true).Min.X);
+    }
+
+    [Fact]
     public void ToggleFlipsTheCountDisplay()
     {
         host.Type(Scene);
