@@ -114,7 +114,6 @@ public static class ZBlockEngine {
         HasNestedChildren = result.Children[d.Index].Count > 0,
         IsUnused = top.Count == 0 && nested == 0,
         IsVisible = top.All(io => !io.IsHidden),
-        BasePoint = Point3d.Origin,
       });
     }
     return result;
