@@ -948,7 +948,7 @@ namespace BrabeVik
                 uint record = _doc.BeginUndoRecord("zCurtainWall");
                 try
                 {
-                    foreach (var rid in _replace) _doc.Objects.Delete(rid, quiet: true);
+                    foreach (var rid in _replace) _doc.Objects.Delete(_doc.Objects.FindId(rid), true, true);
 
                     var r = Compute();
 

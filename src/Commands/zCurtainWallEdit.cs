@@ -32,7 +32,7 @@ namespace BrabeVik.Commands
 
             System.Guid id = ZCurtainWallData.ReadId(picked);
             var p = ZCurtainWallData.ReadParams(picked);
-            var members = doc.Objects.Where(o => ZCurtainWallData.IsCurtainWall(o) && ZCurtainWallData.ReadId(o) == id).ToList();
+            var members = doc.Objects.GetObjectList(new ObjectEnumeratorSettings { HiddenObjects = true }).Where(o => ZCurtainWallData.IsCurtainWall(o) && ZCurtainWallData.ReadId(o) == id).ToList();
             var memberIds = members.Select(o => o.Id).ToList();
 
             var curves = ZCurtainWallData.ReadCurves(picked);
