@@ -115,7 +115,16 @@ namespace Rhino.Runtime
 
         static Result PlaneSrfCmd(RhinoDoc doc)
         {
-            if (!GetPt("First corner of plane", out var a) || !GetPt("Other corner", out var b)) return Result.Cancel;
+            string t = NextToken("First corner of plane ( Vertical )");
+            if (t != null && t.Equals("Vertical", StringComparison.OrdinalIgnoreCase))
+            {
+                // Rhino's Vertical option: an edge and a height above it.
+                if (!GetPt("Start of edge", out var s) || !GetPt("End of edge", out var e) || !GetNumber("Height", out double h) || h == 0) return Result.Cancel;
+                var up = new Vector3d(0, 0, h);
+                var vertical = Brep.CreateFromCornerPoints(s, e, e + up, s + up, doc.ModelAbsoluteTolerance);
+                return vertical == null ? Result.Failure : Added(doc, doc.Objects.AddBrep(vertical, null), "brep");
+            }
+            if (t == null || !TryParsePoint(t, out var a) || !GetPt("Other corner", out var b)) return Result.Cancel;
             var brep = Brep.CreateFromCornerPoints(a, new Point3d(b.X, a.Y, a.Z), new Point3d(b.X, b.Y, a.Z), new Point3d(a.X, b.Y, a.Z), doc.ModelAbsoluteTolerance);
             return brep == null ? Result.Failure : Added(doc, doc.Objects.AddBrep(brep, null), "brep");
         }
