@@ -182,7 +182,9 @@ namespace Eto.Forms
         {
             MouseEv(c, c.OnMouseEnter, at, button);
             Forms.Mouse.Buttons = button;
-            MouseEv(c, c.OnMouseDown, at, button);
+            // MouseDown bubbles up the parents until a handler marks it handled, as WPF's routed event does.
+            var down = new MouseEventArgs(button, Keyboard.Modifiers, at);
+            for (Control p = c; p != null && !down.Handled; p = p.Parent) p.OnMouseDown(down);
             Forms.Mouse.Buttons = MouseButtons.None;
             MouseEv(c, c.OnMouseUp, at, button);
         }
@@ -212,12 +214,13 @@ namespace Eto.Forms
             string qual = null, key = text;
             var cands = Candidates(rows, null, key);
             if (cands.Count == 0 && text.Contains('/')) { int k = text.LastIndexOf('/'); qual = text[..k]; key = text[(k + 1)..]; cands = Candidates(rows, qual, key); }
-            Control Seg(Func<string, bool> same) => rows.Where(r => r.Header == null && (qual == null || InSection(r, qual) || r.Items.OfType<Label>().Any(l => Same(l.Text, qual))))
-                .SelectMany(r => r.Items).FirstOrDefault(c => !(c is ListControl) && Options(c)?.Any(same) == true);
+            Control Seg(string q, string k, bool exactCase = false) => rows.Where(r => r.Header == null && (q == null || InSection(r, q) || r.Items.OfType<Label>().Any(l => Same(l.Text, q))))
+                .SelectMany(r => r.Items).FirstOrDefault(c => !(c is ListControl) && Options(c)?.Any(o => exactCase ? o == k : Same(o, k)) == true);
             // a segment option written as typed wins over a text that matches only when the case is ignored
-            if (cands.Count == 0 || !cands.Any(c => KeyText(c).Trim() == key.Trim()) && Seg(o => o == key) != null)
-            {   // an option of a segmented control, clicked by its text
-                var seg = Seg(o => Same(o, key));
+            if (cands.Count == 0 || !cands.Any(c => KeyText(c).Trim() == key.Trim()) && Seg(qual, key, true) != null)
+            {   // an option of a segmented control, clicked by its text (the whole text first: an option may hold a '/')
+                var seg = Seg(null, text);
+                if (seg != null) key = text; else seg = Seg(qual, key);
                 if (seg == null) return $"nothing to click named '{text}' in '{w.Title}'";
                 if (!seg.Enabled) return $"'{text}' is disabled";
                 return Pick(seg, Options(seg).FindIndex(o => Same(o, key))) ? null : $"'{text}' cannot be clicked";
