@@ -173,7 +173,7 @@ namespace BrabeVik
             _btnRepick.Click += (s, e) => RepickPlane();
             _btnPickEdge.Click += (s, e) => PickShrinkEdge();
 
-            mainLayout.Add(ZDialog.ButtonRow(new[] { _btnReset }, okBtn, cancelBtn));
+            mainLayout.Add(ZDialog.ButtonRow(new[] { _btnReset }, new[] { okBtn, cancelBtn }));
 
             Content = mainLayout;
 

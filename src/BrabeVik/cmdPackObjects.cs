@@ -56,7 +56,7 @@ public class PackDialog : Form
         Title = "Pack Objects";
 
         _conduit = new ZPO_Conduit(_dataList) { Enabled = true };
-        this.MakeFixed();
+        ZDialog.MakeFixed(this);
 
         InitUI();
         LoadSettings();

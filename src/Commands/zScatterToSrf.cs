@@ -66,7 +66,7 @@ namespace BrabeVik
             _doc = doc;
             _grounds = grounds;
             _groundMeshes = BuildGroundMeshes(grounds);
-            _objPool = ZObjectSelector.Build(srcIds, doc, fillToCapacity: true);
+            _objPool = ZObjectSelector.Build(srcIds, doc, groupAware: true);
             _conduit = new ScatterToSrfConduit { Enabled = true };
 
             Title = "Scatter to Surfaces";
