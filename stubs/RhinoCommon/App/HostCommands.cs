@@ -167,11 +167,15 @@ namespace Rhino.Runtime
             if (o == null) { Out.WriteLine($"No object {t}."); return Result.Nothing; }
             Out.WriteLine(Describe(doc, o));
             Out.WriteLine($"  geometry: {o.Geometry?.GetType().Name}");
+            foreach (var (ch, (m, xf)) in o._mappings.OrderBy(k => k.Key))
+                Out.WriteLine($"  mapping {ch}: {m.MappingType} origin {Format(m.Plane.Origin)} x-axis {Format(new Point3d(m.Plane.XAxis))} size {Span(m.DX)} {Span(m.DY)} {Span(m.DZ)} uvw {(xf.IsIdentity ? "identity" : "moved")}");
             var strings = o.Attributes.GetUserStrings();
             foreach (string key in strings.AllKeys.OrderBy(k => k, StringComparer.Ordinal))
                 Out.WriteLine($"  {key} = {strings[key]}");
             return Result.Success;
         }
+
+        static string Span(Interval i) => string.Format(CultureInfo.InvariantCulture, "[{0:0.###},{1:0.###}]", i.Min, i.Max);
 
         static Result ViewportCmd(RhinoDoc doc)
         {
