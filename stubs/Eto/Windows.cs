@@ -31,6 +31,7 @@ namespace Eto.Forms
             get => _location;
             set { if (_location == value) return; _location = value; OnLocationChanged(EventArgs.Empty); }
         }
+        public Rectangle Bounds => new Rectangle(Location, Size);
         // Client area: the window size less a 30 px title bar and 1 px frame.
         public Size ClientSize { get => new Size(Math.Max(0, Width - 2), Math.Max(0, Height - 31)); set => Size = new Size(value.Width + 2, value.Height + 31); }
         public override bool Visible
