@@ -512,25 +512,9 @@ namespace BrabeVik
         /// longitude, rotated from model +Y onto the document's north direction.
         /// <paramref name="altitudeDeg"/> receives the sun's altitude in degrees.</summary>
         Vector3d ResolveSunVector(DateTime whenLocal, out double altitudeDeg)
-        {
-            // Convert the local hour to UTC using the time zone estimated from the longitude.
-            var solarUtc = whenLocal.AddHours(-EstimatedTimeZone(_longitude.Value));
-            var dir = Sun.SunDirection(_latitude.Value, _longitude.Value, solarUtc);
+            => ZSunMath.SunVector(_doc, _latitude.Value, _longitude.Value, whenLocal, out altitudeDeg);
 
-            // Rotate from model +Y onto the document's north direction.
-            var trueNorth = ZHudPanel.NorthDirection(_doc);
-            var modelYAngle = System.Math.Atan2(Vector3d.YAxis.Y, Vector3d.YAxis.X);
-            var trueAngle = System.Math.Atan2(trueNorth.Y, trueNorth.X);
-            dir.Rotate(trueAngle - modelYAngle, Vector3d.ZAxis);
-
-            altitudeDeg = RhinoMath.ToDegrees(Math.Asin(RhinoMath.Clamp(-dir.Z / Math.Max(1e-9, dir.Length), -1, 1)));
-            return dir;
-        }
-
-        static DateTime CombineDateHour(DateTime date, double hour)
-        {
-            return new DateTime(date.Year, date.Month, date.Day, 0, 0, 0, DateTimeKind.Unspecified).AddHours(hour);
-        }
+        static DateTime CombineDateHour(DateTime date, double hour) => ZSunMath.CombineDateHour(date, hour);
 
         private Control AddBoundaryRow()
         {

@@ -88,37 +88,25 @@ namespace BrabeVik
             var progress = new Progress<int>(v =>
             {
                 target.ProgressPercent = v;
-                ZMarquee.Step(target.Marquee);
+                target.SpinnerDrawable?.Invalidate();
                 RebuildTargetList();
                 _doc.Views.Redraw();
             });
 
-            Task.Run(() =>
-                {
-                    var sda = ZDaylightEngine.ComputeSdaGrid(
-                        samplePoints, pointNormals, occluders, epw,
-                        thresholdLux, occupiedFraction, occStart, occEnd, ct, progress,
-                        reflectance, showAse || showUdi);
-                    var ase = showAse
-                        ? ZDaylightEngine.ComputeAseGrid(samplePoints, pointNormals, occluders, epw,
-                            aseThresholdLux, aseMaxHours, occStart, occEnd, ct, progress)
-                        : new ZDaylightEngine.AseResult(Array.Empty<double>(), 0, 0);
-                    var udi = showUdi
-                        ? ZDaylightEngine.ComputeUdiGrid(samplePoints, pointNormals, occluders, epw,
-                            udiLowerLux, udiUpperLux, occStart, occEnd, ct, progress, reflectance)
-                        : new ZDaylightEngine.UdiResult(Array.Empty<double>(), Array.Empty<double>(), Array.Empty<double>(), Array.Empty<double>(), 0, 0);
-                    return (sda, ase, udi);
-                }, ct)
+            Task.Run(() => ZDaylightEngine.ComputeAnnualDaylight(
+                        _doc, samplePoints, pointNormals, epw, occluders,
+                        thresholdLux, occupiedFraction, aseThresholdLux, aseMaxHours, occStart, occEnd,
+                        reflectance, ct, progress, udiLowerLux, udiUpperLux), ct)
                 .ContinueWith(task => Application.Instance.AsyncInvoke(() =>
                 {
                     target.Cts = null;
                     target.Computing = false;
                     target.ProgressPercent = -1;
                     SetTargetComputeSlotBusy(target, false);
-                    if (task.IsFaulted || task.IsCanceled || task.Result.sda == null)
+                    if (task.IsFaulted || task.IsCanceled)
                     {
                         if (task.IsFaulted && task.Exception != null)
-                            LogPanel.AppendError($"Daylight: {task.Exception.GetBaseException().Message}");
+                            RhinoApp.WriteLine($"Daylight: {task.Exception.GetBaseException().Message}");
                         target.Status = task.IsCanceled ? "cancelled" : "failed";
                         RebuildTargetList();
                         if (task.IsFaulted)
@@ -171,16 +159,16 @@ namespace BrabeVik
                         target.UdiExceededPercent = null;
                     }
                     target.Status = aseOut ? $"ASE {result.ase.FailPercent:F0}%" : udiOut ? $"UDI {result.udi.AutonomousPercent:F0}%" : $"{result.sda.SdaPercent:F0}%";
-                    RecordHistoryEntry(target);
 
                     var resultMesh = sourceMesh.DuplicateMesh();
                     target.ResultMesh = resultMesh;
                     target.ResultVertexPct = values;
                     ShowPreview(target);
+                    RecordHistoryEntry(target);
                     UpdateExportPreview();
                     RebuildPointLabels();
                     _lastComputedMetric = CurrentMetric;
-                    if (_selectedTarget == null)
+                    if (_selectedTarget == null || _selectedTarget == target)
                     {
                         _selectedTarget = target;
                         UpdateStats(result.sda.PointCount);
@@ -382,7 +370,7 @@ namespace BrabeVik
                     string metricName = entry.Metric switch { zAnalyzeDaylightMetricKind.Ase => "ASE", zAnalyzeDaylightMetricKind.Udi => "UDI", _ => "sDA" };
                     var btn = new Button
                     {
-                        Text = entry.Label(metricName), BackgroundColor = Eto.Drawing.Colors.Transparent,
+                        Text = entry.Summary, BackgroundColor = Eto.Drawing.Colors.Transparent,
                         TextColor = inkEto, Height = 28
                     };
                     btn.Click += (s, ev) => { RestoreHistoryEntry(target, entry); d.Close(); };
@@ -409,7 +397,7 @@ namespace BrabeVik
                 var screen = Eto.Forms.Screen.PrimaryScreen;
                 double screenW = screen?.WorkingArea.Width ?? 1920;
                 double screenH = screen?.WorkingArea.Height ?? 1080;
-                var idealW = (int)(target.History.Count > 0 ? target.History.Max(h => h.Label("").Length) * 6.5 + 100 : 400);
+                var idealW = (int)(target.History.Count > 0 ? target.History.Max(h => h.Summary.Length) * 6.5 + 100 : 400);
                 d.ClientSize = new Eto.Drawing.Size((int)Math.Clamp(idealW, 320, (int)Math.Min(screenW - 40, 500)),
                     (int)Math.Min(Math.Max(target.History.Count * 36 + 120, target.History.Count == 0 ? 230d : 0d), screenH - 40));
 
@@ -432,7 +420,7 @@ namespace BrabeVik
 
         void ShowPreview(AnalysisTarget target)
         {
-            Bake(target, preview: true);
+            Bake(target, intoPreview: true);
         }
         void RecolorPreview()
         {

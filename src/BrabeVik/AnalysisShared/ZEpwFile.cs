@@ -63,9 +63,9 @@ public sealed class ZEpwFile
             double dhiWm2 = ParseInvariant(c[15]);
             double dniLux = ParseInvariant(c[17]);
             double dhiLux = ParseInvariant(c[18]);
-            // EPW missing-illuminance sentinel (9999) -> derive from W/m2 x ~110 lm/W.
-            if (dniLux >= 9999) dniLux = dniWm2 * 110.0;
-            if (dhiLux >= 9999) dhiLux = dhiWm2 * 110.0;
+            // EPW missing-illuminance sentinel (999999) -> derive from W/m2 x ~110 lm/W.
+            if (dniLux >= 999900) dniLux = dniWm2 * 110.0;
+            if (dhiLux >= 999900) dhiLux = dhiWm2 * 110.0;
             f.Hours.Add(new HourRecord(month, day, hour, dniWm2, dhiWm2, dniLux, dhiLux));
         }
         return f;

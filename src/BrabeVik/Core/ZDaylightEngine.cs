@@ -330,12 +330,19 @@ namespace BrabeVik
             public double[] Fraction;
             public double SdaPercent;
             public int OccupiedHourCount;
+            public double[] VertexSdaPercent => Fraction?.Select(f => 100.0 * f).ToArray();
+            public int PointCount => Fraction?.Length ?? 0;
         }
 
         public struct AseResult
         {
             public int[] ExceedHours;
             public double AseFailPercent;
+            public int MaxHours;
+            /// <summary>Per-point exceed hours on a scale where 100 is the Max Hours line (≤ 100 passes).</summary>
+            public double[] VertexAseValid { get { int max = MaxHours; return ExceedHours?.Select(h => 100.0 * h / max).ToArray(); } }
+            public int FailCount { get { int max = MaxHours; return ExceedHours?.Count(h => h > max) ?? 0; } }
+            public double FailPercent => AseFailPercent;
         }
 
         public struct UdiResult
@@ -348,6 +355,8 @@ namespace BrabeVik
             public double SupplementPercent;
             public double AutonomousPercent;
             public double ExceededPercent;
+            public double[] VertexAutonomousPercent => AutonomousFraction?.Select(f => 100.0 * f).ToArray();
+            public int TotalCount => AutonomousFraction?.Length ?? 0;
         }
 
         /// <summary>Four UDI ranges split at the 300 lux supplement boundary.</summary>
@@ -374,7 +383,7 @@ namespace BrabeVik
             double tol = doc.ModelAbsoluteTolerance;
             int n = samplePoints.Count;
             var sda = new SdaResult { Fraction = new double[n] };
-            var ase = new AseResult { ExceedHours = new int[n] };
+            var ase = new AseResult { ExceedHours = new int[n], MaxHours = aseMaxHours };
             var udi = new UdiResult
             {
                 FellFraction = new double[n],

@@ -15,7 +15,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using BrabeVik.Views.DaylightStudy;
 using TextBox = Eto.Forms.TextBox;
 
 namespace BrabeVik
@@ -145,6 +144,12 @@ namespace BrabeVik
             e.Display.DrawMeshFalseColors(PreviewMesh);
         }
     }
+
+    /// <summary>The Metric segment's order: sDA, ASE, UDI.</summary>
+    public enum zAnalyzeDaylightMetricKind { Sda = 0, Ase = 1, Udi = 2 }
+
+    /// <summary>The Occluders segment's order: every visible object, or only the picked ones.</summary>
+    public enum OccluderMode { All = 0, Custom = 1 }
 
     public class AnalysisTarget
     {

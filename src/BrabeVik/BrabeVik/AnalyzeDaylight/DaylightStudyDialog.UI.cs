@@ -117,7 +117,7 @@ public partial class DaylightStudyDialog
     {
         if (target.ResultMesh == null || target.ResultVertexPct == null)
         {
-            if (!intoPreview) SetStatus(target.Id.ToString(), $"{target.Name}: nothing computed yet - click Compute.", isError: true);
+            if (!intoPreview) SetStatus(target.Id.ToString(), $"{target.Name}: nothing computed yet - click Compute.", isWarning: true);
             return;
         }
         bool wasRecording = _doc.UndoRecordingEnabled;
@@ -134,7 +134,7 @@ public partial class DaylightStudyDialog
             if (!layer.IsVisible) { layer.IsVisible = true; _doc.Layers.Modify(layer, layerIndex, quiet: true); }
             var colored = ZDaylightEngine.ColorByDaylight(
                 target.ResultMesh.DuplicateMesh(), target.ResultVertexPct, _stops, target.MinPct, target.MaxPct,
-                blurGradient: _chkBlurGradient.Checked == true);
+                blur: _chkBlurGradient.Checked == true);
             // Strip the user-deleted faces so the colored copy shows the hole.
             RemoveExcludedFaces(colored, target.ResultMesh, target.Excluded);
             var attrs = new ObjectAttributes { ColorSource = ObjectColorSource.ColorFromObject, LayerIndex = layerIndex };
@@ -179,7 +179,7 @@ public partial class DaylightStudyDialog
         var computed = _targets.Where(t => t.ResultMesh != null).ToList();
         if (computed.Count == 0)
         {
-            SetStatus("bakeall", "Nothing computed yet - click Compute.", isError: true);
+            SetStatus("bakeall", "Nothing computed yet - click Compute.", isWarning: true);
             return;
         }
         foreach (var target in computed) Bake(target);

@@ -474,7 +474,6 @@ namespace BrabeVik
                         _lastRenameCommit = DateTime.Now;
                         RebuildPointLabels();
                         RebuildTargetList();
-                        RefreshHistoryIfOpen(target);
                     },
                     maxWidth: maxEditWidth);
                 e.Handled = true;
@@ -485,26 +484,26 @@ namespace BrabeVik
             {
                 target.ManualPlane = null;
                 target.UseManualPlane = false;
-                PersistTargetGridOrientation(target);
+                SaveManualPlaneToObject(target);
                 RebuildTargetList();
-                PreviewTargetGrid(target);
+                RebuildGridPreview(target);
             }, active: !target.UseManualPlane);
             var targetTip = "Pick: pick an edge - that edge becomes the grid's X axis (Z always world-up, Y auto-derived). Click again anytime to re-pick a different edge.";
-            var targetBtn = RowIconBtn(DrawTargetIcon, targetTip, true, () => Application.Instance.AsyncInvoke(() => StartPickGridOrigin(target)),
+            var targetBtn = RowIconBtn(DrawTargetIcon, targetTip, true, () => Application.Instance.AsyncInvoke(() => PickGridPlane(target)),
                 active: target.UseManualPlane);
             var planePairGroup = PlanePairGroup(globeBtn, targetBtn);
 
-            var playBtn    = RowIconBtn(DrawPlayIcon,    "Compute annual sDA/ASE/UDI for this object.", true, () => RunTargetSimulation(target));
+            var playBtn    = RowIconBtn(DrawPlayIcon,    "Compute annual sDA/ASE/UDI for this object.", true, () => StartComputeAnnual(target));
             var idleSlot   = new StackLayout { Orientation = Orientation.Horizontal, Items = { playBtn } };
             // In-flight spinner: ring is a passive indicator (no click handler), Stop sits next to it.
-            var spinner = RowIconBtn((g, r, c) => DrawSpinnerIcon(g, r, c, target.Progress), "Computing...", false, () => { });
+            var spinner = RowIconBtn((g, r, c) => DrawSpinnerIcon(g, r, c, target.ProgressPercent), "Computing...", false, () => { });
             target.SpinnerDrawable = spinner;
             var stopBtn = RowIconBtn((g, r, c) =>
             {
                 // Filled square reads as "Stop".
                 var inner = new RectangleF(r.X + r.Width * 0.22f, r.Y + r.Height * 0.22f, r.Width * 0.56f, r.Height * 0.56f);
                 g.FillRectangle(c, inner);
-            }, "Stop this object's compute.", true, () => CancelTargetSimulation(target));
+            }, "Stop this object's compute.", true, () => target.Cts?.Cancel());
             var busySlot = new StackLayout
             {
                 Orientation = Orientation.Horizontal,
@@ -545,7 +544,7 @@ namespace BrabeVik
             var histBtn = RowIconBtn(DrawHistoryIcon,
                 target.History.Count == 0 ? "No history yet" : $"History ({target.History.Count} record{(target.History.Count==1?"":"s")})",
                 target.History.Count > 0,
-                () => OpenHistoryDialog(target),
+                () => ShowHistoryDialog(target),
                 badge: target.History.Count > 0 ? (int?)target.History.Count : null);
 
             var ctrlHandle = TargetGripHandle(target);

@@ -60,6 +60,8 @@ namespace BrabeVik
         private const int TargetDragBoundaryHeight = 3;
         private Eto.Forms.Panel _targetColumnHeaderSlot;
         private bool _targetSortDescending;
+        /// <summary>When the last row rename was committed (a double-click right after it is ignored).</summary>
+        private DateTime _lastRenameCommit;
 
         /// <summary>
         /// Range grid density slider value `[0,1]`.

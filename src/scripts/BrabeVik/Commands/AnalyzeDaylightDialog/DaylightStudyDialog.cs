@@ -25,6 +25,71 @@ namespace BrabeVik
 
         public DaylightStudyDialog(RhinoDoc doc, IEnumerable<ObjRef> initialPicks = null)
         {
+            // Controls and conduits (values are set again by LoadSettings below).
+            _stats = new StatsConduit();
+            _colorBar = new ColorBarConduit();
+            _gaugeHud = new GaugeConduit();
+            _histHud = new HistogramConduit();
+            _wireHide = new DaylightWireHideConduit();
+            _classPreview = new ClassificationPreviewConduit();
+            _safeFrameConduit = new SafeFrameConduit();
+            _statWarnings = new Dictionary<string, ZWarning>();
+            _multiSel = new HashSet<AnalysisTarget>();
+            _gridPreviewByTarget = new Dictionary<string, Mesh>();
+            _manualOccluderIds = new List<Guid>();
+            _stops = new List<ZElevationEngine.Stop>();
+
+            _globalDensity = new ZNumberField
+            {
+                MinValue = 0.0, MaxValue = 1.0, VisualMin = 0.0, VisualMax = 1.0, DecimalPlaces = 1, Increment = 0.1, Value = 0.5,
+                Width = 36,
+                ToolTip = "Set every object's Grid Density to this\nvalue at once.",
+            };
+            _btnBrowseEpw = ZDialog.Btn("Browse...");
+            _epwLabel = new Label { Text = "", TextColor = ZTokens.HintColor, Wrap = WrapMode.None };
+            _occluderCountLabel = new Label { Text = "", TextColor = ZTokens.HintColor, Wrap = WrapMode.None };
+            _hourRange = new ZRangeSlider(0.0, 24.0) { DecimalPlaces = 0, Increment = 1.0, Width = 160 };
+            _occluderMode = new ZSegment(new[] { "All", "Pick" }) { Width = 160 };
+            _reflMode = new ZSegment(new[] { "Per-Category", "Equal for All" }) { Width = 160 };
+            _reflCeiling = new ZNumberField { MinValue = 0.0, MaxValue = 1.0, VisualMin = 0.0, VisualMax = 1.0, DecimalPlaces = 2, Increment = 0.05, Value = 0.80, Width = 160 };
+            _reflWall = new ZNumberField { MinValue = 0.0, MaxValue = 1.0, VisualMin = 0.0, VisualMax = 1.0, DecimalPlaces = 2, Increment = 0.05, Value = 0.50, Width = 160 };
+            _reflFloor = new ZNumberField { MinValue = 0.0, MaxValue = 1.0, VisualMin = 0.0, VisualMax = 1.0, DecimalPlaces = 2, Increment = 0.05, Value = 0.20, Width = 160 };
+            _reflOther = new ZNumberField { MinValue = 0.0, MaxValue = 1.0, VisualMin = 0.0, VisualMax = 1.0, DecimalPlaces = 2, Increment = 0.05, Value = 0.35, Width = 160 };
+            _reflUniform = new ZNumberField { MinValue = 0.0, MaxValue = 1.0, VisualMin = 0.0, VisualMax = 1.0, DecimalPlaces = 2, Increment = 0.05, Value = 0.50, Width = 160 };
+
+            _metricMode = new ZSegment(new[] { "sDA", "ASE", "UDI" }) { Width = 160 };
+            _illumThreshold = new ZNumberField { MinValue = 0, MaxValue = 100000, VisualMin = 0, VisualMax = 2000, DecimalPlaces = 0, Increment = 50, Value = 300, Width = 160 };
+            _occupiedPct = new ZNumberField { MinValue = 0, MaxValue = 100, VisualMin = 0, VisualMax = 100, DecimalPlaces = 0, Increment = 5, Value = 50, Width = 160 };
+            _sdaPassPct = new ZNumberField { MinValue = 0, MaxValue = 100, VisualMin = 0, VisualMax = 100, DecimalPlaces = 0, Increment = 5, Value = 55, Width = 160 };
+            _aseThreshold = new ZNumberField { MinValue = 0, MaxValue = 100000, VisualMin = 0, VisualMax = 5000, DecimalPlaces = 0, Increment = 100, Value = 1000, Width = 160 };
+            _aseMaxHours = new ZNumberField { MinValue = 1, MaxValue = 8760, VisualMin = 1, VisualMax = 1000, DecimalPlaces = 0, Increment = 10, Value = 250, Width = 160 };
+            _asePassPct = new ZNumberField { MinValue = 0, MaxValue = 100, VisualMin = 0, VisualMax = 100, DecimalPlaces = 0, Increment = 5, Value = 10, Width = 160 };
+            _udiLowerThreshold = new ZNumberField { MinValue = 0, MaxValue = 100000, VisualMin = 0, VisualMax = 1000, DecimalPlaces = 0, Increment = 50, Value = 100, Width = 160 };
+            _udiUpperThreshold = new ZNumberField { MinValue = 0, MaxValue = 100000, VisualMin = 0, VisualMax = 10000, DecimalPlaces = 0, Increment = 100, Value = 3000, Width = 160 };
+            _udiAutoTargetPct = new ZNumberField { MinValue = 0, MaxValue = 100, VisualMin = 0, VisualMax = 100, DecimalPlaces = 0, Increment = 5, Value = 50, Width = 160 };
+
+            _chkShowGrid = new ZCheckBox { Text = "Grid Divisions", Checked = true };
+            _chkBlurGradient = new ZCheckBox { Text = "Blur Gradient", Checked = false };
+            _chkShowPointValues = new ZCheckBox { Text = "Point Values", Checked = false };
+            _chkPreviewClass = new ZCheckBox { Text = "Classify Faces", Checked = false };
+            _chkLabel = new ZCheckBox { Text = "Basic HUD", Checked = true };
+            _chkShowBuildingSda = new ZCheckBox { Text = "Building Total", Checked = false };
+            _chkShowVerdictGauge = new ZCheckBox { Text = "Verdict Gauge", Checked = true };
+            _chkShowBinHistogram = new ZCheckBox { Text = "Histogram", Checked = true };
+            _chkNorthArrow = new ZCheckBox { Text = "North Arrow", Checked = true };
+            _chkGradient = new ZCheckBox { Text = "Gradient", Checked = true };
+
+            _size = new DropDown { Width = 160, Height = 18 };
+            _customW = new ZNumberField { MinValue = 1, MaxValue = 16384, VisualMin = 1, VisualMax = 8192, DecimalPlaces = 0, Increment = 16, Value = 1920, Width = HalfCtrlW };
+            _customH = new ZNumberField { MinValue = 1, MaxValue = 16384, VisualMin = 1, VisualMax = 8192, DecimalPlaces = 0, Increment = 16, Value = 1080, Width = HalfCtrlW };
+            _chkImagePreview = new ZCheckBox { Text = "Floating Viewport", Checked = false };
+
+            _btnReset = ZDialog.Btn("Reset");
+            _btnExportExcel = ZDialog.Btn("Export Excel");
+            _btnExportPng = ZDialog.Btn("Export PNG");
+            _btnBake = ZDialog.Btn("Bake");
+            _btnClose = ZDialog.Btn("Close");
+
             KeyDown += OnListKeyDown;
             _doc = doc;
             Title = "Analyze Daylight (sDA)";
@@ -35,7 +100,7 @@ namespace BrabeVik
             _colorBar.SafeFrame = _safeFrameConduit;
             _gaugeHud.Stats = _stats;
             _histHud.Gauge = _gaugeHud;
-            foreach (var r in SizeItems) _size.Items.Add(r.Label);
+            foreach (var r in SizeItems) _size.Items.Add(r.Name);
             LoadSettings(false);
             _btnBrowseEpw.Click += (_, __) => BrowseEpw();
 
@@ -131,12 +196,12 @@ namespace BrabeVik
                 ZDialog.SubHeaderRow("Weather", 275),
                 EpwFileRow(),
                 _occupiedHoursRow,
-                ZDialog.SubHeaderRow("Occluders", 275, sectionTop: true),
+                ZDialog.SubHeaderRow("Occluders", 275, showTopRule: true),
                 ZDialog.SegmentRow("Occluders", _occluderMode,
                     "Which geometry blocks light from\nreaching the analysis points.",
                     "All (default): every visible object except\nthe analyzed surface occludes daylight.",
                     "Pick: only picked objects occlude;\neverything else is ignored, even if visible."),
-                ZDialog.SubHeaderRow("Reflectance", 275, sectionTop: true),
+                ZDialog.SubHeaderRow("Reflectance", 275, showTopRule: true),
                 _reflCategoryRows);
             setupCol.Padding = new Padding(10);
 
@@ -222,7 +287,7 @@ namespace BrabeVik
             var displayCol = ZDialog.VStack(6, HorizontalAlignment.Left,
                 gradientRow,
                 displayOptionsGrid,
-                ZDialog.SubHeaderRow("Viewport", 275, sectionTop: true),
+                ZDialog.SubHeaderRow("Viewport", 275, showTopRule: true),
                 innerTables);
             displayCol.Padding = new Padding(10);
             _displayContent = displayCol;
