@@ -9,6 +9,17 @@ using Rhino.Geometry;
 
 namespace BrabeVik
 {
+    public class ScoredObjectRow
+    {
+        public readonly Guid Id;
+        public string Name;
+        public double Score;
+        public string Tag = "";
+        public ScoredObjectRow(Guid id, string name, double score)
+        {
+            Id = id; Name = name; Score = score;
+        }
+    }
     internal class ZScoredObjectsWindow : Form
     {
         private const string KeyLink = "zAnalyzeViewQuality_scored_link";

@@ -14,17 +14,6 @@ using Color = System.Drawing.Color;
 
 namespace BrabeVik
 {
-    public class ScoredObjectRow
-    {
-        public readonly Guid Id;
-        public string Name;
-        public double Score;
-        public string Tag = "";
-        public ScoredObjectRow(Guid id, string name, double score)
-        {
-            Id = id; Name = name; Score = score;
-        }
-    }
     public class zArrayBetween : Command
     {
         public override string EnglishName { get { return "zArrayBetween"; } }
