@@ -236,7 +236,9 @@ public partial class ViewAnalysisDialog : Form
             ? ((Curve?)null, Plane.WorldXY)
             : EffectiveBoundary(target);
 
-        if (_quality) { StartQualityCompute(target, sourceMesh, points, sampleFaceZ, maxDist, rayCount, tol); return; }
+        // Eyes are lifted by Elevation along world Z; sampleFaceZ keeps the face Z for the exclusion test.
+        var eyes = points.Select(p => p + Vector3d.ZAxis * _eyeHeight.Value).ToList();
+        if (_quality) { StartQualityCompute(target, sourceMesh, eyes, sampleFaceZ, maxDist, rayCount, tol); return; }
 
         target.Computing = true;
         target.ProgressPercent = 0;
@@ -246,8 +248,8 @@ public partial class ViewAnalysisDialog : Form
         target.Cts = new CancellationTokenSource();
         var ct = target.Cts.Token;
         var progress = new Progress<int>(p => { target.ProgressPercent = p; RebuildTargetList(); _doc.Views.Redraw(); });
-        Task.Run(() => ZViewEngine.Sweep(sourceMesh, points, sampleFaceZ, occluders, boundary, boundaryPlane,
-            maxDist, rayCount, false, tol, progress, ct), ct)
+        Task.Run(() => ZViewEngine.ComputeIsovistSweep(eyes, sampleFaceZ, rayCount, occluders, boundary, boundaryPlane,
+            maxDist, tol, ct, progress), ct)
             .ContinueWith(t =>
             {
                 Rhino.RhinoApp.InvokeOnUiThread(() =>
@@ -255,7 +257,7 @@ public partial class ViewAnalysisDialog : Form
                     target.Computing = false;
                     SetTargetComputeSlotBusy(target, false);
                     target.Cts = null;
-                    if (t.IsFaulted || t.IsCanceled || t.Result == null || t.Result.Values.Length == 0)
+                    if (t.IsFaulted || t.IsCanceled || t.Result.OutdoorFraction.Length == 0)
                     {
                         string? error = t.IsFaulted ? t.Exception?.GetBaseException().Message : null;
                         target.Status = "Cancelled";
@@ -263,28 +265,41 @@ public partial class ViewAnalysisDialog : Form
                         SetStatus(target.Uid.ToString(), error != null ? $"Analysis failed: {error}" : "Analysis cancelled.", true);
                         return;
                     }
-                    target.Result = t.Result;
+                    var result = t.Result;
                     ClearStatus(target.Uid.ToString());
-                    target.Built = true;
-                    // Man-made occluders only - the ground Mesh was never a visibility occluder, only a
-                    // sample surface, and counting it made "X of Y occluders" too high.
-                    (target.OccluderMeshCount, _) = ZDaylightEngine.CountConstructionOccluders(_doc, occluders);
-                    // Candidates are geometry that could go here: not the ground, not this observer's own
-                    // objects, and not the grid meshes.
-                    var occPool = new Mesh();
-                    foreach (var v in occluders.Vertices) occPool.Vertices.Add(v);
-                    foreach (ViewTarget o in _targets)
-                    {
-                        if (ReferenceEquals(o, target) || o.IsGridMesh) continue;
-                        foreach (var v in o.OccluderMesh.Vertices) occPool.Vertices.Add(v);
-                    }
-                    target.Candidates = ZPlantEngine.BuildCandidateSet(occPool, t.Result.Bbox);
-                    target.RuleText = ComposeConstraintDescription(target);
-                    target.LastComputedConstraintDescription = target.RuleText;
-                    target.CacheKey = ComputeTargetCacheKey(target, true);
-                    UpdateHudStats(target);
-                    PersistResult(target);
+                    // Openness: the average visible distance as a share of View Range (sqrt of area ratio).
+                    double fullArea = Math.PI * maxDist * maxDist;
+                    var area = result.Area.Select(a => Math.Min(100.0, 100.0 * Math.Sqrt(a / fullArea))).ToArray();
+                    var keptIdx = Enumerable.Range(0, area.Length).Where(i => !result.Excluded[i]).ToList();
+                    var kept = keptIdx.Select(i => result.OutdoorFraction[i] * 100.0).ToArray();
+                    var keptArea = keptIdx.Select(i => area[i]).ToArray();
+                    target.AvgPct = kept.Length != 0 ? kept.Average() : 0.0;
+                    target.MinPct = kept.Length != 0 ? kept.Min() : 0.0;
+                    target.MaxPct = kept.Length != 0 ? kept.Max() : 0.0;
+                    target.AvgArea = keptArea.Length != 0 ? keptArea.Average() : 0.0;
+                    target.MinArea = keptArea.Length != 0 ? keptArea.Min() : 0.0;
+                    target.MaxArea = keptArea.Length != 0 ? keptArea.Max() : 0.0;
+
+                    NudgeMeshOffSurface(sourceMesh);
+                    target.ResultMesh = sourceMesh;
+                    target.ResultFraction = result.OutdoorFraction;
+                    target.ResultSky = null;
+                    target.ResultScored = null;
+                    target.ResultArea = area;
+                    target.ResultIsovists = result.FullIsovists;
+                    target.ResultExcluded = result.Excluded;
+                    target.Status = $"Avg {target.AvgPct:F0}% ({kept.Length} pts)";
+                    _selectedTarget = target;
+
+                    target.History.Insert(0, new ViewComputeHistoryEntry(target.AvgPct, target.MinPct, target.MaxPct,
+                        kept.Length, _eyeHeight.Value, maxDist, target.GridDensity, rayCount, result.OutdoorFraction, sourceMesh));
+                    if (target.History.Count > 20) target.History.RemoveRange(20, target.History.Count - 20);
+
+                    SaveResultToObject(target);
                     RebuildTargetList();
+                    ShowPreview(target, false);
+                    UpdateHudStats(target);
+                    RebuildPointLabels();
                     _doc.Views.Redraw();
                 });
             });

@@ -238,8 +238,8 @@ namespace BrabeVik
             rightAll.Padding = new Padding(10);
 
             _isovistColor.ToolTip = "Color of the picked isovist (boundary,\nfill and rays). Double-click or right-click\nto change.";
-            _isovistColor.ValueChanged += (_, _) => UpdateIsovistColor();
-            UpdateIsovistColor();
+            _isovistColor.ValueChanged += (_, _) => ApplyIsovistColor();
+            ApplyIsovistColor();
 
             var rightIsovist = ZDialog.VStack(6, HorizontalAlignment.Left,
                 ZDialog.CustomRow("Point", isovistButtons, "Pick a sample point to show its isovist,\nor Unpick to clear it."),

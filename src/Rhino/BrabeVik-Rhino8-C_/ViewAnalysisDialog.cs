@@ -174,7 +174,7 @@ public partial class ViewAnalysisDialog : Form
             gp.EnableSnapToCurves(false);
             gp.DynamicDraw += (_, e) =>
             {
-                var vp = e.DrawArgs.Viewport;
+                var vp = e.Viewport;
                 var around = vp.WorldToClient(e.CurrentPoint);
                 double best = double.MaxValue;
                 hovered = null;
@@ -187,17 +187,17 @@ public partial class ViewAnalysisDialog : Form
                 if (best > 40) hovered = null;
                 if (hovered == null) return;
 
-                e.DrawArgs.Display.DrawPoint(hovered.Value.pt, PointStyle.ActivePoint, 6, IsovistHoverConduit.IsovistColor);
+                e.Display.DrawPoint(hovered.Value.pt, PointStyle.ActivePoint, 6, IsovistHoverConduit.IsovistColor);
                 var rays = hovered.Value.target.ResultIsovists;
                 if (rays == null) return;
                 var pts = rays[hovered.Value.index];
-                IsovistHoverConduit.DrawIsovistFill(e.DrawArgs.Display, hovered.Value.pt, pts);
+                IsovistHoverConduit.DrawIsovistFill(e.Display, hovered.Value.pt, pts);
                 foreach (var p in pts)
-                    e.DrawArgs.Display.DrawLine(hovered.Value.pt, p, IsovistHoverConduit.RayColor);
+                    e.Display.DrawLine(hovered.Value.pt, p, IsovistHoverConduit.RayColor);
                 var boundary = new Point3d[pts.Length + 1];
                 Array.Copy(pts, boundary, pts.Length);
                 boundary[pts.Length] = pts[0];
-                e.DrawArgs.Display.DrawPolyline(boundary, IsovistHoverConduit.IsovistColor, 3);
+                e.Display.DrawPolyline(boundary, IsovistHoverConduit.IsovistColor, 3);
             };
             if (gp.Get() != GetResult.Point) return null;
             if (hovered == null) SetStatus("isovistpick", "No sample point near the click.", false);

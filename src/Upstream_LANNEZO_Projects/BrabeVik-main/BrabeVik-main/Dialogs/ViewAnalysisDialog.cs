@@ -23,37 +23,37 @@ namespace BrabeVik
                 Width = 142,
             };
             nameLabel.ToolTip = "Click to show stats in the HUD. Shift/Ctrl+click\nto multi-select. Double-click to rename.\nRight-click for more actions. Del key removes.";
-            nameLabel.MouseDown += (s, e) => OnTargetNameMouseDown(target, e);
-            nameLabel.MouseDoubleClick += (s, e) => OnTargetNameDoubleClick(target, e);
+            nameLabel.MouseDown += (s, e) => ClickSelectTarget(target, e.Modifiers);
+            nameLabel.MouseDoubleClick += (s, e) => DoRenameTarget(target);
             var namePanel = new Panel { Padding = new Padding(4, 2), Content = nameLabel };
             namePanel.Width = ObjectColW;
             namePanel.BackgroundColor = selected || _multiSel.Contains(target) ? ZTheme.RowSelBg : Colors.Transparent;
 
             var worldBtn = RowIconBtn(DrawGlobeIcon,
                 "World: this target's sample grid orientation is auto-fit to its own vertices.",
-                true, () => SetTargetWorldPlane(target), null, !target.UseManualPlane, false);
+                true, () => { target.UseManualPlane = false; RebuildGridPreview(target); }, null, !target.UseManualPlane, false);
             var pickBtn = RowIconBtn(DrawTargetIcon,
                 "Pick: pick an edge - that edge becomes the grid's X axis (Z always world-up, Y auto-derived). Click again anytime to re-pick.",
-                true, () => PickTargetPlane(target), null, target.UseManualPlane, false);
+                true, () => PickGridPlane(target), null, target.UseManualPlane, false);
             var planeGroup = PlanePairGroup(worldBtn, pickBtn);
 
             var boundaryBtn = RowIconBtn(DrawBoundaryIcon,
                 "Pick a boundary curve just for this\nobject, independent of the shared one.\nClick again anytime to re-pick.",
-                true, () => PickTargetBoundary(target), null, target.UseOwnBoundary, false);
+                true, () => PickBoundaryForTarget(target), null, target.UseOwnBoundary, false);
             var boundaryRow = new StackLayout { Orientation = Orientation.Horizontal, Spacing = 0, Items = { boundaryBtn } };
 
             var computeBtn = RowIconBtn(DrawPlayIcon, "Compute the isovist sweep for this object.",
-                true, () => RunCompute(target), null, false, false);
+                true, () => StartCompute(target), null, false, false);
             var idleRow = new StackLayout { Orientation = Orientation.Horizontal, Items = { computeBtn } };
 
-            var spinner = RowIconBtn((g, r, ink) => DrawComputeSpinner(target, g, r, ink), "Computing...",
+            var spinner = RowIconBtn((g, r, ink) => DrawSpinnerIcon(g, r, ink, target.ProgressPercent), "Computing...",
                 false, () => { }, null, false, false);
             target.SpinnerDrawable = spinner;
             var stopBtn = RowIconBtn((g, r, ink) =>
                 {
                     var square = new RectangleF(r.X + r.Width * 0.22f, r.Y + r.Height * 0.22f, r.Width * 0.56f, r.Height * 0.56f);
                     g.FillRectangle(ink, square);
-                }, "Stop this object's compute.", true, () => StopCompute(target), null, false, false);
+                }, "Stop this object's compute.", true, () => target.Cts?.Cancel(), null, false, false);
             var busyRow = new StackLayout
             {
                 Orientation = Orientation.Horizontal,
@@ -79,7 +79,7 @@ namespace BrabeVik
                 Width = 36,
                 ToolTip = "0 (coarsest) to 1 (finest) sample-grid\ndensity for this object, scaled to its\nown footprint area.",
             };
-            densityField.ValueChanged += (s, e) => OnTargetDensityChanged(target, densityField);
+            densityField.ValueChanged += (s, e) => { target.GridDensity = densityField.Value; RebuildGridPreview(target); SaveResultToObject(target); };
 
             var statusLabel = new Label
             {
@@ -96,7 +96,7 @@ namespace BrabeVik
                 ? "No history yet"
                 : $"History ({historyCount} record{(historyCount == 1 ? "" : "s")})";
             var historyBtn = RowIconBtn(DrawHistoryIcon, historyTip, historyCount > 0,
-                () => ShowTargetHistory(target), historyCount > 0 ? historyCount : (int?)null, false, false);
+                () => ShowHistoryDialog(target), historyCount > 0 ? historyCount : (int?)null, false, false);
 
             var grip = TargetGripHandle(target);
             var row = new StackLayout { Orientation = Orientation.Horizontal, Spacing = 8, VerticalContentAlignment = VerticalAlignment.Center };
