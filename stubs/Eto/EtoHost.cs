@@ -263,6 +263,7 @@ namespace Eto.Forms
             var rows = Rows(w);
             var found = Find(rows, null, label);
             if (found.Count == 0 && label.Contains('/')) { int k = label.LastIndexOf('/'); found = Find(rows, label[..k], label[(k + 1)..]); }
+            if (found.Count == 0) found = Above(rows, label);
             if (found.Count == 0) return $"no field '{label}' in '{w.Title}'";
             if (found.Count > 1) return $"'{label}' names {found.Count} fields; write Section/{label}";
             var c = found[0];
@@ -287,6 +288,15 @@ namespace Eto.Forms
                     if (hit != null && !res.Contains(hit)) { res.Add(hit); break; }
                 }
             }
+            return res;
+        }
+        // A label alone on its row names the first editable control of the row below it.
+        static List<Control> Above(List<Row> rows, string label)
+        {
+            var res = new List<Control>();
+            for (int i = 0; i + 1 < rows.Count; i++)
+                if (rows[i].Header == null && rows[i].Items.Count == 1 && rows[i].Items[0] is Label l && Same(l.Text, label)
+                    && rows[i + 1].Items.FirstOrDefault(IsEditable) is Control c) res.Add(c);
             return res;
         }
         static string SetValue(Control c, string value)
