@@ -282,14 +282,14 @@ namespace BrabeVik.Commands
 
             // CAMERA CONTROL section
             StackLayout camInner = ZDialog.VStack(6, HorizontalAlignment.Left,
-                ZDialog.SubHeaderRow("LENS", labelWidth + 8 + ctrlWidth, null, topSpace: false),
+                ZDialog.SubHeaderRow("LENS", labelWidth + 8 + ctrlWidth, null, showTopRule: false),
                 BigParameterRow("Lens Length (mm)", _lensStepper, labelWidth),
-                ZDialog.SubHeaderRow("POSITION", labelWidth + 8 + ctrlWidth, null, topSpace: true),
+                ZDialog.SubHeaderRow("POSITION", labelWidth + 8 + ctrlWidth, null, showTopRule: true),
                 BigParameterRow("Eye Height", _eyeHeightPresetDropDown, labelWidth),
                 BigParameterRow("Camera Height", _camHeightStepper, labelWidth),
                 BigParameterRow("Camera Dolly", _dollyStepper, labelWidth),
                 BigParameterRow("Camera Strafe", _strafeStepper, labelWidth),
-                ZDialog.SubHeaderRow("FRUSTUM SHIFT", labelWidth + 8 + ctrlWidth, null, topSpace: true),
+                ZDialog.SubHeaderRow("FRUSTUM SHIFT", labelWidth + 8 + ctrlWidth, null, showTopRule: true),
                 BigParameterRow("Vertical Shift", _vStepper, labelWidth),
                 BigParameterRow("Horizontal Shift", _hStepper, labelWidth));
             camInner.Padding = new Padding(10);
