@@ -264,6 +264,7 @@ namespace Eto.Forms
             var found = Find(rows, null, label);
             if (found.Count == 0 && label.Contains('/')) { int k = label.LastIndexOf('/'); found = Find(rows, label[..k], label[(k + 1)..]); }
             if (found.Count == 0) found = Above(rows, label);
+            if (found.Count == 0 && label.Contains('/')) { int k = label.LastIndexOf('/'); found = Cell(rows, label[..k], label[(k + 1)..]); }
             if (found.Count == 0) return $"no field '{label}' in '{w.Title}'";
             if (found.Count > 1) return $"'{label}' names {found.Count} fields; write Section/{label}";
             var c = found[0];
@@ -297,6 +298,19 @@ namespace Eto.Forms
             for (int i = 0; i + 1 < rows.Count; i++)
                 if (rows[i].Header == null && rows[i].Items.Count == 1 && rows[i].Items[0] is Label l && Same(l.Text, label)
                     && rows[i + 1].Items.FirstOrDefault(IsEditable) is Control c) res.Add(c);
+            return res;
+        }
+        // Row/Column in a table: the control of the row labelled Row that stands under the header label Column of the nearest header row above it.
+        static List<Control> Cell(List<Row> rows, string row, string column)
+        {
+            var res = new List<Control>();
+            for (int i = 0; i < rows.Count; i++)
+            {
+                if (!rows[i].Items.OfType<Label>().Any(l => Same(l.Text, row))) continue;
+                var head = rows.Take(i).LastOrDefault(r => r.Header == null && r.Items.Count > 1 && r.Items.All(x => x is Label));
+                int k = head?.Items.FindIndex(x => Same(((Label)x).Text, column)) ?? -1;
+                if (k >= 0 && k < rows[i].Items.Count && IsEditable(rows[i].Items[k])) res.Add(rows[i].Items[k]);
+            }
             return res;
         }
         static string SetValue(Control c, string value)
