@@ -277,7 +277,7 @@ namespace BrabeVik
                 return;
             }
 
-            List<ZRevitMapping.ImportRow> rows;
+            List<(string, string, string, string)> rows;
             List<ZRevitMapping.ImportRow> applied;
             try
             {
