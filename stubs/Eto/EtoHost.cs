@@ -214,10 +214,11 @@ namespace Eto.Forms
             string qual = null, key = text;
             var cands = Candidates(rows, null, key);
             if (cands.Count == 0 && text.Contains('/')) { int k = text.LastIndexOf('/'); qual = text[..k]; key = text[(k + 1)..]; cands = Candidates(rows, qual, key); }
-            if (cands.Count == 0)
+            Control Seg(string q, string k, bool exactCase = false) => rows.Where(r => r.Header == null && (q == null || InSection(r, q) || r.Items.OfType<Label>().Any(l => Same(l.Text, q))))
+                .SelectMany(r => r.Items).FirstOrDefault(c => !(c is ListControl) && Options(c)?.Any(o => exactCase ? o == k : Same(o, k)) == true);
+            // a segment option written as typed wins over a text that matches only when the case is ignored
+            if (cands.Count == 0 || !cands.Any(c => KeyText(c).Trim() == key.Trim()) && Seg(qual, key, true) != null)
             {   // an option of a segmented control, clicked by its text (the whole text first: an option may hold a '/')
-                Control Seg(string q, string k) => rows.Where(r => r.Header == null && (q == null || InSection(r, q) || r.Items.OfType<Label>().Any(l => Same(l.Text, q))))
-                    .SelectMany(r => r.Items).FirstOrDefault(c => !(c is ListControl) && Options(c)?.Any(o => Same(o, k)) == true);
                 var seg = Seg(null, text);
                 if (seg != null) key = text; else seg = Seg(qual, key);
                 if (seg == null) return $"nothing to click named '{text}' in '{w.Title}'";
