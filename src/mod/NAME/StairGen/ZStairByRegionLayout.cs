@@ -735,9 +735,9 @@ public static class ZStairByRegionLayout
             {
                 int segLen = bounds[q + 1] - bounds[q];
                 int segMax = _cap == int.MaxValue ? segLen : Math.Max(1, _cap);
-                if (segLen <= segMax) { sizes.Add(segLen); continue; }
+                if (segLen - 1 <= segMax) { sizes.Add(segLen - 1); continue; }
                 int k2 = Math.Max(1, (int)Math.Ceiling((double)segLen / (segMax + 1)));
-                int maxSched = Math.Max(0, segLen - (k2 - 1));
+                int maxSched = Math.Max(0, segLen - k2);
                 sizes.AddRange(Distribute(maxSched, k2));
             }
             flights = sizes.Count;
