@@ -247,7 +247,7 @@ namespace Eto.Forms
                 .SelectMany(r => r.Items).Where(c => c is Button || c is Label || c is CheckBox || string.IsNullOrEmpty(TextOf(c)) || Custom(c)).ToList();
             var exact = pool.Where(c => KeyText(c).Trim() == key.Trim()).ToList();
             if (exact.Count == 0) exact = pool.Where(c => Same(KeyText(c), key)).ToList();
-            if (exact.Count > 0) return exact;
+            if (exact.Count > 0) return exact.OrderBy(c => c is Label ? 1 : 0).ToList();   // a button before the row label of the same text
             var pre = pool.Where(c => KeyText(c).Trim().StartsWith(key.Trim(), StringComparison.OrdinalIgnoreCase)).ToList();
             return pre.Count == 1 ? pre : new List<Control>();
         }
