@@ -889,6 +889,7 @@ namespace BrabeVik
                     }
 
                     xStore.Reverse = false; // the baked path curve is already reversed, so the stored flag is cleared
+                    if (x.Reverse) { xStore.LandingSegments = xStore.LandingSegments.Select(i => SegCount() - 1 - i).ToList(); }
                     var layerColor = Color.FromArgb(27, 23, 23);
                     var railingLayerColor = Color.FromArgb(237, 235, 221);
                     int layer = ZLayers.EnsureToolLayer(_doc, "zStairByCrv", layerColor, true);
