@@ -56,7 +56,7 @@ namespace BrabeVik
             double platT = ramp ? p.RampThickness : mono ? p.SlabThickness : treadT;
             double dR = plan.DThetaRiser, dN = plan.DThetaNosing;
             var storeys = p.ExpandStoreys();
-            double zBase = edgeA.Z - plan.ZDatum;
+            double zFloor = edgeA.Z - plan.ZDatum, zBase = zFloor;
             for (int s = 0; s < storeys.Count; s++)
             {
                 int[] groups = s < plan.StoreySegRisers.Length ? plan.StoreySegRisers[s] : new[] { plan.StoreyN[s] };
@@ -93,10 +93,9 @@ namespace BrabeVik
                         th += dL + dR;
                     }
                 }
-                if (ramp) Band(res.Treads, At, slope, rIn, rOut, p.RampThickness, double.MinValue, tol);
+                if (ramp) Band(res.Treads, At, slope, rIn, rOut, p.RampThickness, zFloor, tol);
                 Platform(res.Treads, At, beta, rIn, rOut, z, platT, p.TrimPlatform, tol);
 
-                double zFloor = edgeA.Z - plan.ZDatum;
                 if (!ramp && p.StringerDepth > tol && p.StringerThick > tol)
                 {
                     if (p.StringerIn) Band(res.Stringers, At, pitch, rIn - p.StringerThick, rIn, p.StringerDepth, zFloor, tol);
