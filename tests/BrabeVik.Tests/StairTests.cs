@@ -47,10 +47,12 @@ public class StairTests
     public void ZStairByRegionEditReplacesTheStairWithTheNewRiser()
     {
         host.Type("Rectangle 0,0 1200,4000", "zStairByRegion SelLast 600,0", "Click Reset", "Set Style Straight", "Click Bake");
+        host.Type("Move SelAll Enter 0,0 0,5000");
         var old = host.Doc.Objects.Select(o => o.Id).ToList();
         Assert.Contains("Edit Stair By Region", host.Type("zStairByRegionEdit " + Id("zStairByRegion::Tread")));
         host.Type("Set Riser 160", "Click Bake");
         Assert.Equal(18, On("zStairByRegion::Tread").Count);      // 19 risers of 157.9
+        Assert.Equal(5000, On("zStairByRegion::Riser").Min(o => Box(o).Min.Y), 6);
         Assert.Single(host.Doc.Objects, o => old.Contains(o.Id));  // only the rectangle stays
         OneGroup("zStairByRegion");
     }
@@ -74,12 +76,12 @@ public class StairTests
     [Fact]
     public void ZStairByCrvEditReplacesTheStairOnItsStoredPath()
     {
-        host.Type(LPath, "zStairByCrv SelLast 0,0", "Click Reset", "Click Bake");
+        host.Type(LPath, "zStairByCrv SelLast 0,0", "Click Reset", "Click Bake", "Move SelAll Enter 0,0 0,5000");
         Assert.Contains("Edit Stair By Curves", host.Type("zStairByCrvEdit " + Id("zStairByCrv::Path")));
         host.Type("Set Riser 160", "Click Bake");
         Assert.Equal(19, On("zStairByCrv::Riser").Count);
         Assert.Equal(2, host.Doc.Objects.Count(o => o.Geometry is Curve));   // the polyline and the new path only
-        Assert.Single(On("zStairByCrv::Tread"), o => Box(o).Contains(new Point3d(4000, 0, Box(o).Max.Z), false));
+        Assert.Single(On("zStairByCrv::Tread"), o => Box(o).Contains(new Point3d(4000, 5000, Box(o).Max.Z), false));
     }
 
     [Fact]
@@ -124,11 +126,12 @@ public class StairTests
     [Fact]
     public void ZSpiralStairEditReplacesTheStairWithTheNewRiser()
     {
-        host.Type("Line 0,0,0 1200,0,0", Spiral, "Click Bake");
+        host.Type("Line 0,0,0 1200,0,0", Spiral, "Click Bake", "Move SelAll Enter 0,0 0,5000");
         Assert.Contains("Edit Spiral Stair", host.Type("zSpiralStairEdit " + Id("zSpiralStair::Tread")));
         host.Type("Set Riser 160", "Click Bake");
         Assert.Equal(19, On("zSpiralStair::Riser").Count);
         Assert.Equal(18, On("zSpiralStair::Nosing").Count);
+        Assert.Equal(5000, On("zSpiralStair::Tread").Max(o => Box(o).Max.Y), 6);
         Assert.Single(On("zSpiralStair"));
     }
 }
