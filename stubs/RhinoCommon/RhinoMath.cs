@@ -1,7 +1,9 @@
-// Stand-in for RhinoCommon: Rhino.RhinoMath (constants, angle and unit conversions).
+// Stand-in for RhinoCommon: Rhino.RhinoMath (constants, angle and unit conversions) and Rhino.UnitSystem.
 namespace Rhino
 {
-    public static partial class RhinoMath
+    public enum UnitSystem { None = 0, Microns = 1, Millimeters = 2, Centimeters = 3, Meters = 4, Kilometers = 5, Microinches = 6, Mils = 7, Inches = 8, Feet = 9, Miles = 10, CustomUnits = 11, Angstroms = 12, Nanometers = 13, Decimeters = 14, Dekameters = 15, Hectometers = 16, Megameters = 17, Gigameters = 18, Yards = 19, PrinterPoints = 20, PrinterPicas = 21, NauticalMiles = 22, AstronomicalUnits = 23, LightYears = 24, Parsecs = 25, Unset = 255 }
+
+    public static class RhinoMath
     {
         public const double UnsetValue = -1.23432101234321e+308;
         public const float UnsetSingle = -1.234321e+38f;

@@ -1,9 +1,9 @@
-// Stand-in for RhinoCommon: Rhino.Commands (Command and its BeginCommand/EndCommand events, CommandEventArgs).
+// Stand-in for RhinoCommon: Rhino.Commands (Command and its BeginCommand/EndCommand events, Result, RunMode, CommandEventArgs).
 using Rhino.PlugIns;
 
 namespace Rhino.Commands
 {
-    public abstract partial class Command
+    public abstract class Command
     {
         /// <summary>Raised by the host before a command runs.</summary>
         public static event EventHandler<CommandEventArgs> BeginCommand;
@@ -11,6 +11,9 @@ namespace Rhino.Commands
         public static event EventHandler<CommandEventArgs> EndCommand;
 
         protected Command() { }
+
+        public abstract string EnglishName { get; }
+        protected abstract Result RunCommand(RhinoDoc doc, RunMode mode);
 
         public PlugIn PlugIn { get; internal set; }
 
@@ -23,7 +26,10 @@ namespace Rhino.Commands
             EndCommand?.Invoke(cmd, new CommandEventArgs(cmd, doc, result));
     }
 
-    public partial class CommandEventArgs
+    public enum Result { Success = 0, Cancel = 1, Nothing = 2, Failure = 3, UnknownCommand = 4, CancelModalDialog = 5, ExitRhino = 0x0FFFFFFF }
+    public enum RunMode { Interactive = 0, Scripted = 1 }
+
+    public class CommandEventArgs : EventArgs
     {
         internal CommandEventArgs(Command cmd, RhinoDoc doc, Result result)
         {

@@ -6,7 +6,7 @@ using Rhino.Runtime;
 
 namespace Rhino.Input.Custom
 {
-    public partial class GetBaseClass
+    public class GetBaseClass
     {
         string _prompt = "";
         bool _acceptNothing;
@@ -30,14 +30,14 @@ namespace Rhino.Input.Custom
         internal string Next() => HostCommandLine.NextToken(_prompt);
     }
 
-    public partial class GetPointDrawEventArgs : Rhino.Display.DrawEventArgs
+    public class GetPointDrawEventArgs : Rhino.Display.DrawEventArgs
     {
         internal GetPointDrawEventArgs(Rhino.Display.DisplayPipeline pipeline, Rhino.Display.RhinoViewport viewport, RhinoDoc doc, Point3d point)
             : base(pipeline, viewport, doc) { CurrentPoint = point; }
         public Point3d CurrentPoint { get; }
     }
 
-    public partial class GetPoint
+    public class GetPoint : GetBaseClass
     {
         Point3d _point;
         Plane? _plane;
@@ -101,7 +101,7 @@ namespace Rhino.Input.Custom
     /// <summary>Decides whether an object (or the part of it picked) may be selected.</summary>
     public delegate bool GetObjectGeometryFilter(RhinoObject rhObject, GeometryBase geometry, ComponentIndex componentIndex);
 
-    public partial class GetObject
+    public class GetObject : GetBaseClass
     {
         readonly List<ObjRef> _picked = new List<ObjRef>();
         bool _preSelect = true, _postSelect = true, _ignoreUnacceptable;

@@ -1,7 +1,7 @@
-// Stand-in for RhinoCommon: Rhino.PlugIns.PlugIn (settings, load).
+// Stand-in for RhinoCommon: Rhino.PlugIns.PlugIn (settings, load), PlugInLoadTime and LoadReturnCode.
 namespace Rhino.PlugIns
 {
-    public abstract partial class PlugIn
+    public abstract class PlugIn
     {
         // The settings live in memory for the run, one set per plug-in id, so a plug-in loaded again keeps them.
         static readonly Dictionary<Guid, PersistentSettings> _settings = new Dictionary<Guid, PersistentSettings>();
@@ -34,6 +34,11 @@ namespace Rhino.PlugIns
 
         static PersistentSettings NewSettings() => new PersistentSettings();
 
+        public virtual PlugInLoadTime LoadTime => PlugInLoadTime.WhenNeeded;
+        protected virtual LoadReturnCode OnLoad(ref string errorMessage) => LoadReturnCode.Success;
         internal LoadReturnCode Load(ref string errorMessage) => OnLoad(ref errorMessage);
     }
+
+    public enum PlugInLoadTime { Disabled = 0, AtStartup = 1, WhenNeeded = 2, WhenNeededIgnoreDockingBars = 6, WhenNeededOrOptionsDialog = 10, WhenNeededOrTabbedDockBar = 18 }
+    public enum LoadReturnCode { Success = 1, ErrorShowDialog = 0, ErrorNoDialog = -1 }
 }

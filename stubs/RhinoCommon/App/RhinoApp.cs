@@ -4,7 +4,7 @@ using Rhino.Runtime;
 
 namespace Rhino
 {
-    public static partial class RhinoApp
+    public static class RhinoApp
     {
         /// <summary>Raised by HostCommandLine.Pump when the queues are empty.</summary>
         public static event EventHandler Idle;

@@ -3,14 +3,14 @@ using Rhino.Runtime;
 
 namespace Rhino.UI
 {
-    public static partial class RhinoEtoApp
+    public static class RhinoEtoApp
     {
         static Eto.Forms.Window _main;
         /// <summary>Rhino's main window: a form that is never shown; dialogs use it as their owner.</summary>
         public static Eto.Forms.Window MainWindow => _main ??= new Eto.Forms.Form();
     }
 
-    public static partial class EtoExtensions
+    public static class EtoExtensions
     {
         public static Eto.Drawing.Color ToEto(this System.Drawing.Color color) => Eto.Drawing.Color.FromArgb(color.R, color.G, color.B, color.A);
 
@@ -22,7 +22,7 @@ namespace Rhino.UI
         }
     }
 
-    public static partial class ThemeSettings
+    public static class ThemeSettings
     {
         /// <summary>Raised when Rhino's light/dark theme changes; the host never changes it.</summary>
 #pragma warning disable CS0067
@@ -30,7 +30,7 @@ namespace Rhino.UI
 #pragma warning restore CS0067
     }
 
-    public static partial class Dialogs
+    public static class Dialogs
     {
         /// <summary>A modal edit box: the host prints title and message and takes the next token as the text
         /// (<c>Enter</c> keeps the default, <c>Escape</c> cancels).</summary>
@@ -46,7 +46,7 @@ namespace Rhino.UI
 
     public enum MouseButton { None = 0, Left = 1, Right = 2, Middle = 4, XButton1 = 8, XButton2 = 16 }
 
-    public partial class MouseCallbackEventArgs
+    public class MouseCallbackEventArgs : EventArgs
     {
         internal MouseCallbackEventArgs(Rhino.Display.RhinoView view, System.Drawing.Point point, MouseButton button)
         {
@@ -59,7 +59,7 @@ namespace Rhino.UI
         public bool Cancel { get; set; }
     }
 
-    public abstract partial class MouseCallback
+    public abstract class MouseCallback
     {
         static readonly List<MouseCallback> _enabled = new List<MouseCallback>();
         bool _on;
@@ -75,6 +75,11 @@ namespace Rhino.UI
                 lock (_enabled) { if (value) _enabled.Add(this); else _enabled.Remove(this); }
             }
         }
+
+        protected virtual void OnMouseDown(MouseCallbackEventArgs e) { }
+        protected virtual void OnMouseUp(MouseCallbackEventArgs e) { }
+        protected virtual void OnMouseMove(MouseCallbackEventArgs e) { }
+        protected virtual void OnMouseDoubleClick(MouseCallbackEventArgs e) { }
 
         internal enum Kind { Move, Down, Up, DoubleClick }
 

@@ -1,7 +1,7 @@
 // Stand-in for RhinoCommon: Rhino.Display.DisplayConduit (enabling registers the conduit; the host's redraw calls it).
 namespace Rhino.Display
 {
-    public abstract partial class DisplayConduit
+    public abstract class DisplayConduit
     {
         static readonly List<DisplayConduit> _enabled = new List<DisplayConduit>();
         bool _isEnabled;
@@ -19,6 +19,15 @@ namespace Rhino.Display
         }
 
         internal static DisplayConduit[] EnabledConduits => _enabled.ToArray();
+
+        protected virtual void CalculateBoundingBox(CalculateBoundingBoxEventArgs e) { }
+        protected virtual void CalculateBoundingBoxZoomExtents(CalculateBoundingBoxEventArgs e) { }
+        protected virtual void PreDrawObjects(DrawEventArgs e) { }
+        protected virtual void PreDrawObject(DrawObjectEventArgs e) { }
+        protected virtual void PostDrawObjects(DrawEventArgs e) { }
+        protected virtual void DrawForeground(DrawEventArgs e) { }
+        protected virtual void DrawOverlay(DrawEventArgs e) { }
+        protected virtual void ObjectCulling(CullObjectEventArgs e) { }
 
         // the host's redraw reaches the protected virtuals through these
         internal void CallCalculateBoundingBox(CalculateBoundingBoxEventArgs e) => CalculateBoundingBox(e);

@@ -3,7 +3,7 @@ using Rhino.Geometry;
 
 namespace Rhino.Display
 {
-    public partial class DisplayMaterial
+    public class DisplayMaterial
     {
         public DisplayMaterial(System.Drawing.Color diffuse) : this(diffuse, 0) { }
         public DisplayMaterial(System.Drawing.Color diffuse, double transparency) { Diffuse = diffuse; Transparency = transparency; }
@@ -22,7 +22,7 @@ namespace Rhino.Display
         public double Shine { get; set; }
     }
 
-    public partial class Text3d : IDisposable
+    public class Text3d : IDisposable
     {
         public Text3d(string text, Plane plane, double height) { Text = text; TextPlane = plane; Height = height; }
 

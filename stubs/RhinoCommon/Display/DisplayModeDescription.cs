@@ -5,7 +5,7 @@ using System.Text;
 
 namespace Rhino.Display
 {
-    public partial class DisplayPipelineAttributes
+    public class DisplayPipelineAttributes
     {
         public enum LightingSchema { None = 0, DefaultLighting = 1, SceneLighting = 2, CustomLighting = 3, AmbientOcclusion = 4 }
 
@@ -22,7 +22,7 @@ namespace Rhino.Display
         internal DisplayPipelineAttributes Copy() => (DisplayPipelineAttributes)MemberwiseClone();
     }
 
-    public partial class DisplayModeDescription
+    public class DisplayModeDescription
     {
         static readonly List<DisplayModeDescription> _modes = new List<DisplayModeDescription>();
 

@@ -1,4 +1,4 @@
-// Stand-in for RhinoCommon: Rhino.Display.DisplayPipeline. Nothing is drawn: every draw call is recorded (a count per kind; texts, dots and 2D HUD text kept in order).
+// Stand-in for RhinoCommon: Rhino.Display.DisplayPipeline and PointStyle. Nothing is drawn: every draw call is recorded (a count per kind; texts, dots and 2D HUD text kept in order).
 using System.Drawing;
 using System.Globalization;
 using System.Text;
@@ -6,7 +6,9 @@ using Rhino.Geometry;
 
 namespace Rhino.Display
 {
-    public partial class DisplayPipeline
+    public enum PointStyle { Simple = 50, ControlPoint = 51, ActivePoint = 52, X = 53, RoundSimple = 54, RoundControlPoint = 55, RoundActivePoint = 56, Square = 57, Chevron = 58 }
+
+    public class DisplayPipeline
     {
         /// <summary>One recorded text: its kind ("2d", "3d", "dot"), the text, and for 2D text its screen position.</summary>
         internal readonly struct TextItem

@@ -4,7 +4,7 @@ using Rhino.Geometry;
 
 namespace Rhino.Display
 {
-    public partial class DrawEventArgs
+    public class DrawEventArgs : EventArgs
     {
         internal DrawEventArgs(DisplayPipeline pipeline, RhinoViewport viewport, RhinoDoc doc)
         {
@@ -15,7 +15,7 @@ namespace Rhino.Display
         public RhinoDoc RhinoDoc { get; }
     }
 
-    public partial class CalculateBoundingBoxEventArgs
+    public class CalculateBoundingBoxEventArgs : DrawEventArgs
     {
         BoundingBox _box = BoundingBox.Empty;
         internal CalculateBoundingBoxEventArgs(DisplayPipeline pipeline, RhinoViewport viewport, RhinoDoc doc) : base(pipeline, viewport, doc) { }
@@ -23,7 +23,7 @@ namespace Rhino.Display
         public void IncludeBoundingBox(BoundingBox box) { if (box.IsValid) _box = _box.IsValid ? BoundingBox.Union(_box, box) : box; }
     }
 
-    public partial class DrawObjectEventArgs
+    public class DrawObjectEventArgs : DrawEventArgs
     {
         internal DrawObjectEventArgs(DisplayPipeline pipeline, RhinoViewport viewport, RhinoDoc doc, RhinoObject obj) : base(pipeline, viewport, doc) { RhinoObject = obj; }
         public RhinoObject RhinoObject { get; }
@@ -31,14 +31,14 @@ namespace Rhino.Display
         public bool DrawObject { get; set; } = true;
     }
 
-    public partial class CullObjectEventArgs
+    public class CullObjectEventArgs : DrawEventArgs
     {
         internal CullObjectEventArgs(DisplayPipeline pipeline, RhinoViewport viewport, RhinoDoc doc, RhinoObject obj) : base(pipeline, viewport, doc) { RhinoObject = obj; }
         public RhinoObject RhinoObject { get; }
         public bool CullObject { get; set; }
     }
 
-    public partial class ViewEventArgs
+    public class ViewEventArgs : EventArgs
     {
         public ViewEventArgs(RhinoView view) { View = view; }
         public RhinoView View { get; }

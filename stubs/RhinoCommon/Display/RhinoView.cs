@@ -4,7 +4,7 @@ using Rhino.DocObjects.Tables;
 
 namespace Rhino.Display
 {
-    public partial class RhinoView
+    public class RhinoView
     {
         readonly ViewTable _table;
         System.Drawing.Size _size;

@@ -11,7 +11,7 @@ namespace Rhino.Display
 namespace Rhino.DocObjects.Tables
 {
     /// <summary>The document's views. A new document has Top, Front, Right and Perspective; Perspective is active.</summary>
-    public partial class ViewTable : IEnumerable<RhinoView>
+    public class ViewTable : IEnumerable<RhinoView>
     {
         readonly List<RhinoView> _views = new List<RhinoView>();
         RhinoView _active;
@@ -104,7 +104,7 @@ namespace Rhino.DocObjects.Tables
     }
 
     /// <summary>The document's named views: a name with a copy of a viewport's camera.</summary>
-    public partial class NamedViewTable : IEnumerable<ViewInfo>
+    public class NamedViewTable : IEnumerable<ViewInfo>
     {
         readonly List<ViewInfo> _items = new List<ViewInfo>();
 

@@ -13,7 +13,7 @@ namespace Rhino.DocObjects
     /// Clip coordinates: -1..1 on each axis (near plane z = -1). Screen: x 0..width left to right,
     /// y 0..height top to bottom, z 0 (near) .. 1 (far).
     /// </summary>
-    public partial class ViewportInfo
+    public class ViewportInfo
     {
         bool _parallel = true, _twoPoint;
         Point3d _loc = new Point3d(0, 0, 100);
@@ -365,7 +365,7 @@ namespace Rhino.DocObjects
     }
 
     /// <summary>A named view: its name and the camera it keeps.</summary>
-    public partial class ViewInfo
+    public class ViewInfo
     {
         internal ViewInfo(string name, ViewportInfo viewport, DisplayModeDescription mode)
         {

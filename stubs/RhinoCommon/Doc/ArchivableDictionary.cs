@@ -4,7 +4,7 @@ using Rhino.Geometry;
 
 namespace Rhino.Collections
 {
-    public partial class ArchivableDictionary : IEnumerable<KeyValuePair<string, object>>
+    public class ArchivableDictionary : IEnumerable<KeyValuePair<string, object>>
     {
         readonly Dictionary<string, object> _items = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 

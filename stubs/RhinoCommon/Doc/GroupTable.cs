@@ -4,7 +4,7 @@ using Rhino.DocObjects;
 
 namespace Rhino.DocObjects
 {
-    public partial class Group
+    public class Group
     {
         internal Group() { }
         public string Name { get; internal set; }

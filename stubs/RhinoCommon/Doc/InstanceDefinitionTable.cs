@@ -6,7 +6,7 @@ using Rhino.Geometry;
 namespace Rhino.DocObjects
 {
     /// <summary>A block definition: named member objects in definition coordinates (the base point is the origin).</summary>
-    public partial class InstanceDefinition
+    public class InstanceDefinition
     {
         internal RhinoDoc _doc;
         internal List<RhinoObject> Members = new List<RhinoObject>();

@@ -7,7 +7,7 @@ namespace Rhino.DocObjects.Tables
 {
     public enum LayerTableEventType { Added = 0, Deleted = 1, Undeleted = 2, Modified = 3, Sorted = 4, Current = 5 }
 
-    public partial class LayerTableEventArgs
+    public class LayerTableEventArgs : EventArgs
     {
         internal LayerTableEventArgs(RhinoDoc doc, LayerTableEventType type, int index, Layer oldState, Layer newState)
         { Document = doc; EventType = type; LayerIndex = index; OldState = oldState; NewState = newState; }

@@ -4,7 +4,7 @@ using System.Globalization;
 namespace Rhino
 {
     /// <summary>Named values kept as invariant-culture text, as Rhino keeps them; Get*(key, default) gives the default for a missing key.</summary>
-    public partial class PersistentSettings
+    public class PersistentSettings
     {
         readonly Dictionary<string, string> _values = new Dictionary<string, string>();
         static readonly CultureInfo Inv = CultureInfo.InvariantCulture;

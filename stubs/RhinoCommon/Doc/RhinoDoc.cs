@@ -4,25 +4,25 @@ using Rhino.DocObjects.Tables;
 
 namespace Rhino
 {
-    public partial class DocumentEventArgs
+    public class DocumentEventArgs : EventArgs
     {
         internal DocumentEventArgs(RhinoDoc doc) { Document = doc; }
         public RhinoDoc Document { get; }
     }
 
-    public partial class DocumentOpenEventArgs
+    public class DocumentOpenEventArgs : DocumentEventArgs
     {
         internal DocumentOpenEventArgs(RhinoDoc doc, string fileName) : base(doc) { FileName = fileName; }
         public string FileName { get; }
     }
 
-    public partial class DocumentSaveEventArgs
+    public class DocumentSaveEventArgs : DocumentEventArgs
     {
         internal DocumentSaveEventArgs(RhinoDoc doc, string fileName) : base(doc) { FileName = fileName; }
         public string FileName { get; }
     }
 
-    public partial class RhinoDoc : IDisposable
+    public class RhinoDoc : IDisposable
     {
         static uint s_nextSerial = 1;
 

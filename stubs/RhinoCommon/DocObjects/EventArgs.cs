@@ -3,14 +3,14 @@ using Rhino.Geometry;
 
 namespace Rhino.DocObjects
 {
-    public partial class RhinoObjectEventArgs
+    public class RhinoObjectEventArgs : EventArgs
     {
         internal RhinoObjectEventArgs(RhinoObject obj) { TheObject = obj; }
         public RhinoObject TheObject { get; }
         public Guid ObjectId => TheObject?.Id ?? Guid.Empty;
     }
 
-    public partial class RhinoReplaceObjectEventArgs
+    public class RhinoReplaceObjectEventArgs : EventArgs
     {
         internal RhinoReplaceObjectEventArgs(RhinoDoc doc, Guid id, RhinoObject oldObject, RhinoObject newObject)
         { Document = doc; ObjectId = id; OldRhinoObject = oldObject; NewRhinoObject = newObject; }
@@ -20,7 +20,7 @@ namespace Rhino.DocObjects
         public RhinoObject NewRhinoObject { get; }
     }
 
-    public partial class RhinoObjectSelectionEventArgs
+    public class RhinoObjectSelectionEventArgs : EventArgs
     {
         internal RhinoObjectSelectionEventArgs(RhinoDoc doc, bool selected, RhinoObject[] objects)
         { Document = doc; Selected = selected; RhinoObjects = objects; }
@@ -29,14 +29,14 @@ namespace Rhino.DocObjects
         public RhinoObject[] RhinoObjects { get; }
     }
 
-    public partial class RhinoDeselectAllObjectsEventArgs
+    public class RhinoDeselectAllObjectsEventArgs : EventArgs
     {
         internal RhinoDeselectAllObjectsEventArgs(RhinoDoc doc, int count) { Document = doc; ObjectCount = count; }
         public RhinoDoc Document { get; }
         public int ObjectCount { get; }
     }
 
-    public partial class RhinoTransformObjectsEventArgs
+    public class RhinoTransformObjectsEventArgs : EventArgs
     {
         internal RhinoTransformObjectsEventArgs(RhinoDoc doc, Transform xform, RhinoObject[] objects, bool willBeCopied)
         { Document = doc; Transform = xform; Objects = objects; ObjectsWillBeCopied = willBeCopied; }
@@ -48,7 +48,7 @@ namespace Rhino.DocObjects
         public RhinoObject[] GripOwners => Array.Empty<RhinoObject>();
     }
 
-    public partial class RhinoModifyObjectAttributesEventArgs
+    public class RhinoModifyObjectAttributesEventArgs : EventArgs
     {
         internal RhinoModifyObjectAttributesEventArgs(RhinoDoc doc, RhinoObject obj, ObjectAttributes oldAttributes, ObjectAttributes newAttributes)
         { Document = doc; RhinoObject = obj; OldAttributes = oldAttributes; NewAttributes = newAttributes; }

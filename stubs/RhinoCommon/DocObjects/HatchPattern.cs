@@ -6,7 +6,7 @@ namespace Rhino.DocObjects
     internal enum HatchPatternFillType { Solid = 0, Lines = 1, Gradient = 2 }
 
     /// <summary>A hatch pattern: solid, or families of parallel lines (angle in degrees, spacing).</summary>
-    public partial class HatchPattern
+    public class HatchPattern
     {
         public HatchPattern() { }
         internal HatchPattern Copy() { var c = (HatchPattern)MemberwiseClone(); c.Lines = new List<(double, double)>(Lines); return c; }
@@ -32,7 +32,7 @@ namespace Rhino.DocObjects
     }
 
     /// <summary>A linetype: a repeating pattern of dash (positive) and gap (negative) lengths; empty means continuous.</summary>
-    public partial class Linetype
+    public class Linetype
     {
         internal Linetype() { }
         internal Linetype Copy() { var c = (Linetype)MemberwiseClone(); c.Segments = new List<double>(Segments); return c; }
@@ -46,7 +46,7 @@ namespace Rhino.DocObjects
     }
 
     /// <summary>A render material (the colours and finish the display and renderers use).</summary>
-    public partial class Material
+    public class Material
     {
         public Material() { }
         internal Material Copy() => (Material)MemberwiseClone();

@@ -4,7 +4,7 @@ using System.Drawing;
 namespace Rhino.DocObjects
 {
     /// <summary>A layer. Layers read from a document's table are copies: changes take effect through LayerTable.Modify or CommitChanges.</summary>
-    public partial class Layer
+    public class Layer
     {
         internal RhinoDoc _doc;
 

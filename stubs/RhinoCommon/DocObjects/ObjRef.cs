@@ -27,7 +27,7 @@ namespace Rhino.Geometry
 namespace Rhino.DocObjects
 {
     /// <summary>A reference to a document object, optionally to one of its parts (GeometryComponentIndex) and to the block member picked.</summary>
-    public partial class ObjRef : IDisposable
+    public class ObjRef : IDisposable
     {
         readonly RhinoDoc _doc;
         readonly Guid _id;

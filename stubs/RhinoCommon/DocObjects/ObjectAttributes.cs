@@ -5,10 +5,11 @@ using Rhino.Collections;
 
 namespace Rhino.DocObjects
 {
+    public enum ObjectColorSource { ColorFromLayer = 0, ColorFromObject = 1, ColorFromMaterial = 2, ColorFromParent = 3 }
     public enum ObjectLinetypeSource { LinetypeFromLayer = 0, LinetypeFromObject = 1, LinetypeFromParent = 3 }
     public enum ObjectPlotWeightSource { PlotWeightFromLayer = 0, PlotWeightFromObject = 1, PlotWeightFromParent = 3 }
 
-    public partial class ObjectAttributes
+    public class ObjectAttributes
     {
         Dictionary<string, string> _userStrings = new Dictionary<string, string>();
         List<int> _groups = new List<int>();

@@ -2,7 +2,7 @@
 namespace Rhino.DocObjects
 {
     /// <summary>Defaults as in Rhino: normal and locked objects (not hidden or deleted), reference objects too, no lights or grips, any type.</summary>
-    public partial class ObjectEnumeratorSettings
+    public class ObjectEnumeratorSettings
     {
         public bool NormalObjects { get; set; } = true;
         public bool LockedObjects { get; set; } = true;

@@ -1,12 +1,13 @@
-// Stand-in for RhinoCommon: Rhino.DocObjects.RhinoObject and its subclasses (document objects).
+// Stand-in for RhinoCommon: Rhino.DocObjects.RhinoObject and its subclasses (document objects), ObjectType and ObjectMode.
 using Rhino.Geometry;
 using Rhino.Render;
 
 namespace Rhino.DocObjects
 {
+    [Flags] public enum ObjectType : uint { None = 0, Point = 1, PointSet = 2, Curve = 4, Surface = 8, Brep = 0x10, Mesh = 0x20, Light = 0x100, Annotation = 0x200, InstanceDefinition = 0x800, InstanceReference = 0x1000, TextDot = 0x2000, Grip = 0x4000, Detail = 0x8000, Hatch = 0x10000, MorphControl = 0x20000, SubD = 0x40000, BrepLoop = 0x80000, PolysrfFilter = 0x200000, EdgeFilter = 0x400000, PolyedgeFilter = 0x800000, MeshVertex = 0x01000000, MeshEdge = 0x02000000, MeshFace = 0x04000000, Cage = 0x08000000, Phantom = 0x10000000, ClipPlane = 0x20000000, Extrusion = 0x40000000, AnyObject = 0xFFFFFFFF }
     public enum ObjectMode { Normal = 0, Hidden = 1, Locked = 2, InstanceDefinitionObject = 3 }
 
-    public partial class RhinoObject
+    public class RhinoObject
     {
         static uint s_nextSerial = 1;
         internal GeometryBase _geometry;
@@ -195,63 +196,63 @@ namespace Rhino.DocObjects
         public override string ToString() => ShortDescription(false) + " " + Id;
     }
 
-    public partial class CurveObject : RhinoObject
+    public class CurveObject : RhinoObject
     {
         internal CurveObject(GeometryBase g, ObjectAttributes a) : base(g, a) { }
     }
 
-    public partial class BrepObject : RhinoObject
+    public class BrepObject : RhinoObject
     {
         internal BrepObject(GeometryBase g, ObjectAttributes a) : base(g, a) { }
     }
 
-    public partial class SurfaceObject : RhinoObject
+    public class SurfaceObject : RhinoObject
     {
         internal SurfaceObject(GeometryBase g, ObjectAttributes a) : base(g, a) { }
     }
 
-    public partial class ExtrusionObject : RhinoObject
+    public class ExtrusionObject : RhinoObject
     {
         internal ExtrusionObject(GeometryBase g, ObjectAttributes a) : base(g, a) { }
     }
 
-    public partial class MeshObject : RhinoObject
+    public class MeshObject : RhinoObject
     {
         internal MeshObject(GeometryBase g, ObjectAttributes a) : base(g, a) { }
     }
 
-    public partial class PointObject : RhinoObject
+    public class PointObject : RhinoObject
     {
         internal PointObject(GeometryBase g, ObjectAttributes a) : base(g, a) { }
     }
 
-    public partial class TextDotObject : RhinoObject
+    public class TextDotObject : RhinoObject
     {
         internal TextDotObject(GeometryBase g, ObjectAttributes a) : base(g, a) { }
     }
 
-    public partial class AnnotationObjectBase : RhinoObject
+    public class AnnotationObjectBase : RhinoObject
     {
         internal AnnotationObjectBase(GeometryBase g, ObjectAttributes a) : base(g, a) { }
     }
 
-    public partial class TextObject : AnnotationObjectBase
+    public class TextObject : AnnotationObjectBase
     {
         internal TextObject(GeometryBase g, ObjectAttributes a) : base(g, a) { }
     }
 
-    public partial class DimensionObject : AnnotationObjectBase
+    public class DimensionObject : AnnotationObjectBase
     {
         internal DimensionObject(GeometryBase g, ObjectAttributes a) : base(g, a) { }
     }
 
-    public partial class HatchObject : RhinoObject
+    public class HatchObject : RhinoObject
     {
         internal HatchObject(GeometryBase g, ObjectAttributes a) : base(g, a) { }
     }
 
     /// <summary>A block instance: a reference to an instance definition placed by InstanceXform.</summary>
-    public partial class InstanceObject
+    public class InstanceObject : RhinoObject
     {
         internal InstanceObject(GeometryBase g, ObjectAttributes a) : base(g, a) { }
 

@@ -37,7 +37,7 @@ namespace Rhino.FileIO
     /// "preview &lt;base64 PNG&gt;" (the preview image). Read gives null for a missing file and for any other file
     /// (as Rhino does for one it cannot read).
     /// </summary>
-    public partial class File3dm : IDisposable
+    public class File3dm : IDisposable
     {
         public const string PlainHeader = "BrabeVik plain 3dm 1";
         byte[] _preview;

@@ -3,13 +3,13 @@ using Rhino.DocObjects;
 
 namespace Rhino.Geometry
 {
-    /// <summary>Base of dimensions: a plane, a style and the text shown.</summary>
+    /// <summary>Base of texts and dimensions: a plane, a style and the text shown.</summary>
     public abstract class AnnotationBase : GeometryBase
     {
         public Plane Plane { get; set; } = Plane.WorldXY;
         public Guid DimensionStyleId { get; set; }
         public string PlainText { get; set; } = "";
-        internal double TextHeight { get; set; } = 1.0;
+        public double TextHeight { get; set; } = 1.0;
         public override ObjectType ObjectType => ObjectType.Annotation;
         public override bool IsValid => Plane.IsValid;
 

@@ -4,7 +4,7 @@ using Rhino.DocObjects;
 namespace Rhino.Geometry
 {
     /// <summary>A planar region bounded by a closed curve, filled with the pattern at patternIndex (rotated and scaled).</summary>
-    public partial class Hatch
+    public class Hatch : GeometryBase
     {
         Curve _outer;
 

@@ -18,7 +18,7 @@ namespace Rhino.Geometry
     /// A text object: plain text on a plane at a height. Its extent is estimated (each character 0.6 × height wide,
     /// lines 1.6 × height apart) and placed on the plane by the justification.
     /// </summary>
-    public partial class TextEntity
+    public class TextEntity : AnnotationBase
     {
         public TextEntity() { }
 
@@ -38,15 +38,10 @@ namespace Rhino.Geometry
             return te;
         }
 
-        public string PlainText { get; set; } = "";
-        public Plane Plane { get; set; } = Plane.WorldXY;
-        public double TextHeight { get; set; } = 1.0;
         public TextJustification Justification { get; set; } = TextJustification.None;
         public TextOrientation TextOrientation { get; set; } = TextOrientation.InPlane;
-        public Guid DimensionStyleId { get; set; }
         internal Font Font { get; set; } = new Font("Arial");
 
-        public override ObjectType ObjectType => ObjectType.Annotation;
         public override bool IsValid => Plane.IsValid && TextHeight > 0;
 
         /// <summary>Plane-space rectangle of the text: x0, x1, y0, y1.</summary>
@@ -74,13 +69,7 @@ namespace Rhino.Geometry
         /// <summary>Moves the plane; a scaling transform scales the height.</summary>
         protected override bool TransformCore(Transform xform)
         {
-            var pl = Plane;
-            var o = xform * pl.Origin;
-            var x = xform * (pl.Origin + pl.XAxis) - o;
-            var y = xform * (pl.Origin + pl.YAxis) - o;
-            double s = x.Length;
-            if (s <= 0 || y.Length <= 0) return false;
-            Plane = new Plane(o, x, y);
+            if (!TransformPlane(xform, out double s)) return false;
             TextHeight *= s;
             return true;
         }
@@ -91,7 +80,7 @@ namespace Rhino.Geometry
     }
 
     /// <summary>A text dot: a label at a point, drawn at a fixed screen size.</summary>
-    public partial class TextDot
+    public class TextDot : GeometryBase
     {
         public TextDot(string text, Point3d location) { Text = text ?? ""; Point = location; }
 
@@ -108,7 +97,7 @@ namespace Rhino.Geometry
     }
 
     /// <summary>A point object's geometry.</summary>
-    public partial class Point
+    public class Point : GeometryBase
     {
         public Point(Point3d location) { Location = location; }
         public Point3d Location { get; set; }

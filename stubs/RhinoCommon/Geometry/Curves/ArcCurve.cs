@@ -1,7 +1,7 @@
 // Stand-in for RhinoCommon: Rhino.Geometry.ArcCurve, an arc or circle as a curve (domain [0, arc length] by default, linear in angle).
 namespace Rhino.Geometry
 {
-    public partial class ArcCurve
+    public class ArcCurve : Curve
     {
         Arc m_arc;
         Interval m_t;

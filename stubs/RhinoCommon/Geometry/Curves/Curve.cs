@@ -3,7 +3,7 @@ using Rhino.DocObjects;
 
 namespace Rhino.Geometry
 {
-    public abstract partial class Curve
+    public abstract partial class Curve : GeometryBase
     {
         // ---- Hooks. LineCurve, PolylineCurve, ArcCurve, NurbsCurve and PolyCurve override them. A curve class of another
         // part (BrepEdge) either overrides ProxyCurve (every hook and member then works on that curve) or overrides Domain and

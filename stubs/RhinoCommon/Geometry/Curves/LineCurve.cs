@@ -1,7 +1,7 @@
 // Stand-in for RhinoCommon: Rhino.Geometry.LineCurve, a line segment as a curve (domain [0, length] by default).
 namespace Rhino.Geometry
 {
-    public partial class LineCurve
+    public class LineCurve : Curve
     {
         Line m_line;
         Interval m_t;

@@ -16,7 +16,7 @@ namespace Rhino.Geometry
         public override string ToString() => m_pt + "," + m_w.ToString(System.Globalization.CultureInfo.InvariantCulture);
     }
 
-    public partial class NurbsCurve
+    public class NurbsCurve : Curve
     {
         int m_dim = 3, m_order;
         bool m_rational;

@@ -2,7 +2,7 @@
 // polycurve's domain, mapped linearly onto the segment's own domain.
 namespace Rhino.Geometry
 {
-    public partial class PolyCurve
+    public class PolyCurve : Curve
     {
         readonly List<Curve> m_segs = new List<Curve>();
         readonly List<double> m_t = new List<double>();

@@ -1,7 +1,7 @@
 // Stand-in for RhinoCommon: Rhino.Geometry.PolylineCurve, a polyline as a curve (vertex i at parameter i by default).
 namespace Rhino.Geometry
 {
-    public partial class PolylineCurve
+    public class PolylineCurve : Curve
     {
         List<Point3d> m_pts = new List<Point3d>();
         List<double> m_t = new List<double>();

@@ -1,7 +1,7 @@
 // Stand-in for RhinoCommon: Rhino.Geometry.MeshingParameters (kept settings; planar polyhedral faces are meshed exactly, so they change no result).
 namespace Rhino.Geometry
 {
-    public partial class MeshingParameters
+    public class MeshingParameters
     {
         public static MeshingParameters Default => new MeshingParameters { GridAmplification = 1, GridAngle = 20 * Math.PI / 180 };
         public static MeshingParameters FastRenderMesh => new MeshingParameters { GridAmplification = 1, GridAngle = 20 * Math.PI / 180, GridAspectRatio = 6 };

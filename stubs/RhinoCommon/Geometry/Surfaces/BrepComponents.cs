@@ -9,7 +9,7 @@ namespace Rhino.Geometry
     public enum BrepLoopType { Unknown = 0, Outer = 1, Inner = 2, Slit = 3, CurveOnSurface = 4, PointOnSurface = 5 }
 
     /// <summary>A planar polygon face: its plane (the surface under it) and its loops as 3D polylines, outer first.</summary>
-    public partial class BrepFace : Surface
+    public class BrepFace : Surface
     {
         internal Brep Owner;
         internal int Index = -1;
@@ -157,7 +157,7 @@ namespace Rhino.Geometry
     }
 
     /// <summary>A straight edge between two brep vertices, shared by the faces around it.</summary>
-    public partial class BrepEdge : Curve
+    public class BrepEdge : Curve
     {
         readonly Brep _brep;
         internal readonly Point3d Start, End;
@@ -172,7 +172,7 @@ namespace Rhino.Geometry
         internal override Curve ProxyCurve => _line ??= new LineCurve(Start, End);
     }
 
-    public partial class BrepVertex : GeometryBase
+    public class BrepVertex : GeometryBase
     {
         readonly Brep _brep;
         internal BrepVertex(Brep brep, int index, Point3d location) { _brep = brep; Location = location; }
@@ -184,7 +184,7 @@ namespace Rhino.Geometry
         protected override BoundingBox BoundingBoxCore() => new BoundingBox(new[] { Location });
     }
 
-    public partial class BrepLoop : GeometryBase
+    public class BrepLoop : GeometryBase
     {
         readonly Brep _brep;
         internal readonly int FaceIndexInternal, LoopIndexInFace;

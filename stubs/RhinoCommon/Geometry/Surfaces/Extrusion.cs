@@ -3,7 +3,7 @@ using Rhino.DocObjects;
 
 namespace Rhino.Geometry
 {
-    public partial class Extrusion : Surface
+    public class Extrusion : Surface
     {
         Curve _profile;
         Vector3d _dir;

@@ -4,7 +4,7 @@ using Rhino.Geometry.Collections;
 
 namespace Rhino.Geometry
 {
-    public partial class NurbsSurface : Surface
+    public class NurbsSurface : Surface
     {
         internal int OrderU, OrderV, CountU, CountV;
         internal bool Rational;

@@ -1,7 +1,7 @@
 // Stand-in for RhinoCommon: Rhino.Geometry.PlaneSurface (a rectangle of a plane; exact).
 namespace Rhino.Geometry
 {
-    public partial class PlaneSurface : Surface
+    public class PlaneSurface : Surface
     {
         Plane _plane; Interval _x, _y;
 

@@ -3,7 +3,7 @@ using Rhino.DocObjects;
 
 namespace Rhino.Geometry
 {
-    public abstract partial class Surface : GeometryBase
+    public abstract class Surface : GeometryBase
     {
         public override ObjectType ObjectType => ObjectType.Surface;
 

@@ -3,7 +3,7 @@ using System.Globalization;
 
 namespace Rhino.Geometry
 {
-    public partial struct Arc : IEquatable<Arc>
+    public struct Arc : IEquatable<Arc>
     {
         Plane m_plane;
         double m_radius;

@@ -3,7 +3,7 @@ using System.Globalization;
 
 namespace Rhino.Geometry
 {
-    public partial struct BoundingBox : IEquatable<BoundingBox>
+    public struct BoundingBox : IEquatable<BoundingBox>
     {
         Point3d m_min, m_max;
 

@@ -3,7 +3,7 @@ using System.Globalization;
 
 namespace Rhino.Geometry
 {
-    public partial struct Box : IEquatable<Box>
+    public struct Box : IEquatable<Box>
     {
         Plane m_plane;
         Interval m_dx, m_dy, m_dz;
@@ -50,7 +50,7 @@ namespace Rhino.Geometry
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "Plane={0} X={1} Y={2} Z={3}", m_plane, m_dx, m_dy, m_dz);
     }
 
-    public partial struct Cylinder : IEquatable<Cylinder>
+    public struct Cylinder : IEquatable<Cylinder>
     {
         Circle m_basecircle;
         double m_height1, m_height2;
@@ -73,7 +73,7 @@ namespace Rhino.Geometry
         public override int GetHashCode() => m_basecircle.GetHashCode() ^ m_height1.GetHashCode() ^ m_height2.GetHashCode();
     }
 
-    public partial struct Rectangle3d : IEquatable<Rectangle3d>
+    public struct Rectangle3d : IEquatable<Rectangle3d>
     {
         Plane m_plane;
         Interval m_x, m_y;

@@ -3,7 +3,7 @@ using System.Globalization;
 
 namespace Rhino.Geometry
 {
-    public partial struct Circle : IEquatable<Circle>
+    public struct Circle : IEquatable<Circle>
     {
         Plane m_plane;
         double m_radius;

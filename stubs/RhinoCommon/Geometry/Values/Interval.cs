@@ -3,7 +3,7 @@ using System.Globalization;
 
 namespace Rhino.Geometry
 {
-    public partial struct Interval : IEquatable<Interval>
+    public struct Interval : IEquatable<Interval>
     {
         double m_t0, m_t1;
 

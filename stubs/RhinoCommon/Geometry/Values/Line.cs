@@ -3,7 +3,7 @@ using System.Globalization;
 
 namespace Rhino.Geometry
 {
-    public partial struct Line : IEquatable<Line>
+    public struct Line : IEquatable<Line>
     {
         Point3d m_from, m_to;
 
@@ -66,7 +66,7 @@ namespace Rhino.Geometry
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1}", m_from, m_to);
     }
 
-    public partial struct Ray3d : IEquatable<Ray3d>
+    public struct Ray3d : IEquatable<Ray3d>
     {
         Point3d m_p;
         Vector3d m_v;

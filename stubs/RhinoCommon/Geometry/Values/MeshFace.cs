@@ -1,7 +1,7 @@
 // Stand-in for RhinoCommon: Rhino.Geometry.MeshFace (vertex indices; a triangle repeats C as D).
 namespace Rhino.Geometry
 {
-    public partial struct MeshFace : IEquatable<MeshFace>
+    public struct MeshFace : IEquatable<MeshFace>
     {
         int m_a, m_b, m_c, m_d;
 

@@ -5,7 +5,7 @@ namespace Rhino.Geometry
 {
     public enum PlaneFitResult { Success = 0, Inconclusive = 1, Failure = -1 }
 
-    public partial struct Plane : IEquatable<Plane>
+    public struct Plane : IEquatable<Plane>
     {
         Point3d m_origin;
         Vector3d m_xaxis, m_yaxis, m_zaxis;

@@ -3,7 +3,7 @@ using System.Globalization;
 
 namespace Rhino.Geometry
 {
-    public partial struct Point2d : IEquatable<Point2d>
+    public struct Point2d : IEquatable<Point2d>
     {
         double m_x, m_y;
 
@@ -24,7 +24,7 @@ namespace Rhino.Geometry
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1}", m_x, m_y);
     }
 
-    public partial struct Point2f : IEquatable<Point2f>
+    public struct Point2f : IEquatable<Point2f>
     {
         float m_x, m_y;
 
@@ -42,7 +42,7 @@ namespace Rhino.Geometry
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1}", m_x, m_y);
     }
 
-    public partial struct Vector2d : IEquatable<Vector2d>
+    public struct Vector2d : IEquatable<Vector2d>
     {
         double m_x, m_y;
 

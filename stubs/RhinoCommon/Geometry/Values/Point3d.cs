@@ -3,7 +3,7 @@ using System.Globalization;
 
 namespace Rhino.Geometry
 {
-    public partial struct Point3d : IEquatable<Point3d>
+    public struct Point3d : IEquatable<Point3d>
     {
         double m_x, m_y, m_z;
 

@@ -3,7 +3,7 @@ using System.Globalization;
 
 namespace Rhino.Geometry
 {
-    public partial struct Point3f : IEquatable<Point3f>
+    public struct Point3f : IEquatable<Point3f>
     {
         float m_x, m_y, m_z;
 
@@ -33,7 +33,7 @@ namespace Rhino.Geometry
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", m_x, m_y, m_z);
     }
 
-    public partial struct Vector3f : IEquatable<Vector3f>
+    public struct Vector3f : IEquatable<Vector3f>
     {
         float m_x, m_y, m_z;
 

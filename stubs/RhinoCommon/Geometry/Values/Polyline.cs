@@ -1,7 +1,7 @@
 // Stand-in for RhinoCommon: Rhino.Geometry.Polyline (a list of points; parameter i + t lies on segment i).
 namespace Rhino.Geometry
 {
-    public partial class Polyline
+    public class Polyline : List<Point3d>
     {
         public Polyline() { }
         public Polyline(IEnumerable<Point3d> collection) : base(collection ?? Enumerable.Empty<Point3d>()) { }

@@ -3,7 +3,7 @@ using System.Globalization;
 
 namespace Rhino.Geometry
 {
-    public partial struct Transform : IEquatable<Transform>
+    public struct Transform : IEquatable<Transform>
     {
         double m_00, m_01, m_02, m_03;
         double m_10, m_11, m_12, m_13;

@@ -3,7 +3,7 @@ using System.Globalization;
 
 namespace Rhino.Geometry
 {
-    public partial struct Vector3d : IEquatable<Vector3d>
+    public struct Vector3d : IEquatable<Vector3d>
     {
         double m_x, m_y, m_z;
 
