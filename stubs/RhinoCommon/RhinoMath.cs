@@ -18,15 +18,6 @@ namespace Rhino
         public static bool IsValidDouble(double x) => x != UnsetValue && !double.IsInfinity(x) && !double.IsNaN(x);
         public static bool IsValidSingle(float x) => x != UnsetSingle && !float.IsInfinity(x) && !float.IsNaN(x);
 
-        public static bool EpsilonEquals(double x, double y, double epsilon)
-        {
-            if (double.IsNaN(x) || double.IsNaN(y)) return false;
-            if (double.IsPositiveInfinity(x)) return double.IsPositiveInfinity(y);
-            if (double.IsNegativeInfinity(x)) return double.IsNegativeInfinity(y);
-            if (Math.Abs(x) < epsilon && Math.Abs(y) < epsilon) return Math.Abs(x - y) < epsilon;
-            return x >= y - epsilon && x <= y + epsilon;
-        }
-
         public static int Clamp(int value, int bound1, int bound2)
         {
             int min = Math.Min(bound1, bound2), max = Math.Max(bound1, bound2);

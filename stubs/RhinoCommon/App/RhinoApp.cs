@@ -13,14 +13,10 @@ namespace Rhino
 
         static readonly ConcurrentQueue<Action> _uiQueue = new ConcurrentQueue<Action>();
 
-        public static void Write(string message) => HostCommandLine.Out.Write(message);
-        public static void WriteLine() => HostCommandLine.Out.WriteLine();
         public static void WriteLine(string message) => HostCommandLine.Out.WriteLine(message);
-        public static void WriteLine(string format, params object[] args) => HostCommandLine.Out.WriteLine(string.Format(format, args));
 
         /// <summary>Runs the script through the host's command line at once; commands it doesn't know are printed and skipped.</summary>
         public static bool RunScript(string script, bool echo) => HostCommandLine.RunScript(script, echo);
-        public static bool RunScript(string script, string mruDisplayString, bool echo) => HostCommandLine.RunScript(script, echo);
 
         /// <summary>Rhino pumps its message queue here: the host runs the queued UI work and redraws, without Idle.</summary>
         public static void Wait() => HostCommandLine.Wait();

@@ -58,9 +58,6 @@ namespace Rhino.Display
         public static Guid TechId => IdFromName("Technical");
         public static Guid ArcticId => IdFromName("Arctic");
 
-        /// <summary>Every registered mode (copies; change one and pass it to UpdateDisplayMode).</summary>
-        public static DisplayModeDescription[] GetDisplayModes() => _modes.Select(m => m.Copy()).ToArray();
-
         public static DisplayModeDescription GetDisplayMode(Guid id) => _modes.FirstOrDefault(m => m.Id == id)?.Copy();
 
         public static DisplayModeDescription FindByName(string englishName)

@@ -57,8 +57,6 @@ namespace Rhino.Display
         internal void RecordError(string what) { if (!_errors.Contains(what)) _errors.Add(what); }
         internal void AdoptErrors(DisplayPipeline other) { foreach (var e in other._errors) RecordError(e); }
         internal void RecordKind(string kind) => Count(kind);
-        internal IReadOnlyList<KeyValuePair<string, int>> Counts => _counts;
-        internal IReadOnlyList<TextItem> Texts => _texts;
 
         /// <summary>The frame as text: the view, a count per kind of call, then every text, dot and HUD row in drawing order.
         /// 2D texts drawn on one baseline one after another make one HUD row (an exact repeat within a pixel, as bold text is drawn, is shown once).</summary>

@@ -64,8 +64,6 @@ namespace Rhino.Display
             return bmp;
         }
 
-        public System.Drawing.Bitmap CaptureToBitmap(System.Drawing.Size size) => CaptureToBitmap(size, false, false, false);
-
         public override string ToString() => MainViewport.Name;
 
         public static event EventHandler<ViewEventArgs> Create;

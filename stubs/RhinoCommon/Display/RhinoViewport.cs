@@ -77,19 +77,11 @@ namespace Rhino.Display
         public bool IsPerspectiveProjection => Info.IsPerspectiveProjection;
         public bool IsTwoPointPerspectiveProjection => Info.IsTwoPointPerspectiveProjection;
 
-        public bool ChangeToParallelProjection(bool symmetricFrustum) => Info.ChangeToParallelProjection(symmetricFrustum);
-
-        public bool ChangeToPerspectiveProjection(bool symmetricFrustum, double lensLength)
-            => Info.ChangeToPerspectiveProjection(Info.TargetDistance, symmetricFrustum, lensLength);
 
         /// <summary>Two-point perspective with world Z up, at the current target distance.</summary>
         public bool ChangeToTwoPointPerspectiveProjection(double lensLength)
             => Info.ChangeToTwoPointPerspectiveProjection(Info.TargetDistance, Vector3d.ZAxis, lensLength);
 
-        public bool GetFrustum(out double left, out double right, out double bottom, out double top, out double nearDistance, out double farDistance)
-            => Info.GetFrustum(out left, out right, out bottom, out top, out nearDistance, out farDistance);
-
-        public double FrustumAspect => Info.FrustumAspect;
 
         /// <summary>Takes the camera and frustum of the given viewport; the screen port stays this viewport's.</summary>
         public bool SetViewProjection(ViewportInfo projection, bool updateTargetLocation)
@@ -151,13 +143,8 @@ namespace Rhino.Display
         }
 
         // ---- transforms -----------------------------------------------------------------------------
-        public Transform GetTransform(CoordinateSystem sourceSystem, CoordinateSystem destinationSystem)
-            => Info.GetXform(sourceSystem, destinationSystem);
 
         public Point2d WorldToClient(Point3d worldPoint) => Info.WorldToScreen(worldPoint);
-
-        /// <summary>The world line under a client point, from the near plane to the far plane.</summary>
-        public Line ClientToWorld(Point2d clientPoint) => Info.ScreenToWorldLine(clientPoint.X, clientPoint.Y);
 
         public bool GetWorldToScreenScale(Point3d pointInFrustum, out double pixelsPerUnit)
             => Info.WorldToScreenScale(pointInFrustum, out pixelsPerUnit);

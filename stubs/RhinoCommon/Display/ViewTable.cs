@@ -43,18 +43,10 @@ namespace Rhino.DocObjects.Tables
             }
         }
 
-        public int Count => _views.Count;
-
         public RhinoView[] GetViewList(ViewTypeFilter filter) => (filter & ViewTypeFilter.Model) != 0 ? _views.ToArray() : new RhinoView[0];
-
-        /// <summary>The four views every new model has, in the order Top, Front, Right, Perspective (those still open).</summary>
-        public RhinoView[] GetStandardRhinoViews() => _views.Where(v => !v.Floating).ToArray();
 
         /// <summary>The view whose main viewport has this id, or null (a closed view is gone).</summary>
         public RhinoView Find(Guid mainViewportId) => _views.FirstOrDefault(v => v.MainViewport.Id == mainViewportId);
-
-        public RhinoView Find(string mainViewportName, bool compareCaptions)
-            => _views.FirstOrDefault(v => string.Equals(v.MainViewport.Name, mainViewportName, StringComparison.OrdinalIgnoreCase));
 
         /// <summary>Opens a view with the given title and standard projection; position gives its screen place and client size. The new view becomes active.</summary>
         public RhinoView Add(string title, DefinedViewportProjection projection, System.Drawing.Rectangle position, bool floating)
@@ -86,12 +78,6 @@ namespace Rhino.DocObjects.Tables
         bool _redrawPending;
         public bool RedrawEnabled { get; set; } = true;
 
-        public void EnableRedraw(bool enable, bool redrawDocument, bool redrawLayers)
-        {
-            RedrawEnabled = enable;
-            if (enable && (redrawDocument || _redrawPending)) { _redrawPending = false; Redraw(); }
-        }
-
         /// <summary>The camera icon (shown in the other views for one view's camera).</summary>
         public bool IsCameraIconVisible(RhinoView forThisView) => _cameraIconView != null && (forThisView == null || forThisView == _cameraIconView);
 
@@ -111,8 +97,6 @@ namespace Rhino.DocObjects.Tables
         internal NamedViewTable(RhinoDoc doc) { Document = doc; }
 
         public RhinoDoc Document { get; }
-        public int Count => _items.Count;
-        public ViewInfo this[int index] => index >= 0 && index < _items.Count ? _items[index] : null;
 
         /// <summary>Index of the named view (names compare case-insensitively), or -1.</summary>
         public int FindByName(string name) => _items.FindIndex(v => string.Equals(v.Name, name, StringComparison.OrdinalIgnoreCase));
@@ -134,18 +118,6 @@ namespace Rhino.DocObjects.Tables
         {
             if (index < 0 || index >= _items.Count) return false;
             _items.RemoveAt(index);
-            return true;
-        }
-
-        /// <summary>Puts the named view's camera (and display mode) into the viewport.</summary>
-        public bool Restore(int index, RhinoViewport viewport)
-        {
-            var item = this[index];
-            if (item == null || viewport == null) return false;
-            viewport.SetViewProjection(item.Viewport, true);
-            var mode = DisplayModeDescription.GetDisplayMode(item.DisplayModeId);
-            if (mode != null) viewport.DisplayMode = mode;
-            viewport.ParentView?.Redraw();
             return true;
         }
 

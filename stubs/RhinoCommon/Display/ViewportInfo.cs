@@ -307,13 +307,6 @@ namespace Rhino.DocObjects
             return new Point2d(s.X, s.Y);
         }
 
-        /// <summary>Line from the near plane to the far plane through a screen point.</summary>
-        internal Line ScreenToWorldLine(double x, double y)
-        {
-            var xf = GetXform(CoordinateSystem.Screen, CoordinateSystem.World);
-            return new Line(xf * new Point3d(x, y, 0), xf * new Point3d(x, y, 1));
-        }
-
         /// <summary>Pixels per world unit at the depth of the point.</summary>
         internal bool WorldToScreenScale(Point3d p, out double pixelsPerUnit)
         {

@@ -10,12 +10,8 @@ namespace Rhino.Collections
 
         public ArchivableDictionary() { }
 
-        public int Count => _items.Count;
-        public string[] Keys => _items.Keys.ToArray();
-
         public bool ContainsKey(string key) => key != null && _items.ContainsKey(key);
         public bool Remove(string key) => key != null && _items.Remove(key);
-        public void Clear() => _items.Clear();
 
         /// <summary>Deep copy: nested dictionaries and arrays are copied.</summary>
         public ArchivableDictionary Clone()
@@ -39,11 +35,9 @@ namespace Rhino.Collections
             return true;
         }
 
-        public bool Set(string key, bool val) => SetObject(key, val);
         public bool Set(string key, int val) => SetObject(key, val);
         public bool Set(string key, double val) => SetObject(key, val);
         public bool Set(string key, string val) => SetObject(key, val);
-        public bool Set(string key, Guid val) => SetObject(key, val);
         public bool Set(string key, Point3d val) => SetObject(key, val);
         public bool Set(string key, Vector3d val) => SetObject(key, val);
 
@@ -74,7 +68,6 @@ namespace Rhino.Collections
             }
         }
 
-        public bool GetBool(string key, bool defaultValue) => Get(key, defaultValue);
         public int GetInteger(string key, int defaultValue) => TryGetInteger(key, out var v) ? v : defaultValue;
         public double GetDouble(string key, double defaultValue) => TryGetNumber(key, out var v) ? v : defaultValue;
         public string GetString(string key) => GetRequired<string>(key);
@@ -82,18 +75,12 @@ namespace Rhino.Collections
         public Point3d GetPoint3d(string key, Point3d defaultValue) => Get(key, defaultValue);
         public Vector3d GetVector3d(string key, Vector3d defaultValue) => Get(key, defaultValue);
 
-        public bool TryGetBool(string key, out bool value) => TryGet(key, out value);
         public bool TryGetInteger(string key, out int value)
         {
             if (TryGet(key, out value)) return true;
             if (TryGetNumber(key, out var d) && d == Math.Floor(d) && d >= int.MinValue && d <= int.MaxValue) { value = (int)d; return true; }
             value = 0; return false;
         }
-        public bool TryGetDouble(string key, out double value) => TryGetNumber(key, out value);
-        public bool TryGetString(string key, out string value) => TryGet(key, out value);
-        public bool TryGetGuid(string key, out Guid value) => TryGet(key, out value);
-        public bool TryGetPoint3d(string key, out Point3d value) => TryGet(key, out value);
-        public bool TryGetVector3d(string key, out Vector3d value) => TryGet(key, out value);
 
         public IEnumerator<KeyValuePair<string, object>> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -16,7 +16,6 @@ namespace Rhino.DocObjects.Tables
             AddCore(new DimensionStyle { Name = "Default" });
         }
 
-        public RhinoDoc Document => _doc;
         public int Count => _styles.Count;
         public DimensionStyle this[int index] => index >= 0 && index < _styles.Count ? _styles[index].Copy() : throw new IndexOutOfRangeException();
 

@@ -9,7 +9,6 @@ namespace Rhino.DocObjects
         internal Group() { }
         public string Name { get; internal set; }
         public int Index { get; internal set; }
-        public Guid Id { get; internal set; } = Guid.NewGuid();
         public bool IsDeleted { get; internal set; }
     }
 }
@@ -23,8 +22,6 @@ namespace Rhino.DocObjects.Tables
         readonly List<Group> _groups = new List<Group>();
         internal GroupTable(RhinoDoc doc) { _doc = doc; }
 
-        public RhinoDoc Document => _doc;
-        public int Count => _groups.Count;
         public Group this[int index] => index >= 0 && index < _groups.Count ? _groups[index] : null;
 
         /// <summary>A new group named "Group NN" (or the given unused name); its index, or -1 when the name is taken.</summary>

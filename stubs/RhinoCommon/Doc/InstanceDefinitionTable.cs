@@ -78,7 +78,6 @@ namespace Rhino.DocObjects.Tables
         readonly List<InstanceDefinition> _defs = new List<InstanceDefinition>();
         internal InstanceDefinitionTable(RhinoDoc doc) { _doc = doc; }
 
-        public RhinoDoc Document => _doc;
         public int Count => _defs.Count;
         public InstanceDefinition this[int index] => At(index) ?? throw new IndexOutOfRangeException();
 
@@ -184,17 +183,6 @@ namespace Rhino.DocObjects.Tables
             def.IsDeleted = true;
             foreach (var m in def.Members) m._deleted = true;
             _doc.RecordUndo(() => { def.IsDeleted = false; foreach (var m in def.Members) m._deleted = false; });
-            return true;
-        }
-
-        /// <summary>Removes a definition that nothing uses, with its geometry, for good.</summary>
-        public bool Purge(int idefIndex)
-        {
-            var def = At(idefIndex);
-            if (def == null || def.InUse(2)) return false;
-            def.IsDeleted = true;
-            foreach (var m in def.Members) m._deleted = true;
-            def.Members = new List<RhinoObject>();
             return true;
         }
 

@@ -32,7 +32,6 @@ namespace Rhino.DocObjects.Tables
             _current = 0;
         }
 
-        public RhinoDoc Document => _doc;
         public int Count => _layers.Count;
 
         /// <summary>A copy of the layer at the index (Rhino hands out layer references that need Modify/CommitChanges).</summary>

@@ -21,8 +21,6 @@ namespace Rhino.DocObjects.Tables
 
         internal ObjectTable(RhinoDoc doc) { _doc = doc; }
 
-        public RhinoDoc Document => _doc;
-
         // ------------------------------------------------------------------ storage
 
         void Insert(RhinoObject obj)
@@ -109,7 +107,6 @@ namespace Rhino.DocObjects.Tables
         public Guid AddText(TextEntity text, ObjectAttributes attributes) => AddGeometry(text, attributes);
 
         public Guid AddTextDot(TextDot dot, ObjectAttributes attributes) => AddGeometry(dot, attributes);
-        public Guid AddTextDot(string text, Point3d location, ObjectAttributes attributes) => AddGeometry(new TextDot(text, location), attributes, false);
 
         public Guid AddHatch(Hatch hatch, ObjectAttributes attributes) => AddGeometry(hatch, attributes);
 
@@ -136,8 +133,6 @@ namespace Rhino.DocObjects.Tables
         /// <summary>Live objects, including hidden and locked ones, in the order they were added.</summary>
         public IEnumerator<RhinoObject> GetEnumerator() => _live.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-
-        public int Count => _live.Count;
 
 
         /// <summary>Objects matching the settings' state, type, layer, name, selection and visibility filters, in table order.</summary>
@@ -201,13 +196,6 @@ namespace Rhino.DocObjects.Tables
         }
         public bool Delete(RhinoObject obj, bool quiet) => Delete(obj, quiet, false);
         public bool Delete(Guid objectId, bool quiet) => Delete(FindId(objectId), quiet, false);
-
-        public bool Undelete(RhinoObject rhinoObject)
-        {
-            if (rhinoObject == null || !rhinoObject._deleted || rhinoObject._doc != _doc || _byId.ContainsKey(rhinoObject.Id)) return false;
-            UndeleteCore(rhinoObject);
-            return true;
-        }
 
         // ------------------------------------------------------------------ replace / transform
 

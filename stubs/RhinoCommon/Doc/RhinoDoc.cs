@@ -12,8 +12,7 @@ namespace Rhino
 
     public class DocumentOpenEventArgs : DocumentEventArgs
     {
-        internal DocumentOpenEventArgs(RhinoDoc doc, string fileName) : base(doc) { FileName = fileName; }
-        public string FileName { get; }
+        internal DocumentOpenEventArgs(RhinoDoc doc) : base(doc) { }
     }
 
     public class DocumentSaveEventArgs : DocumentEventArgs
@@ -97,12 +96,6 @@ namespace Rhino
             set => _units = value;
         }
         public double ModelAbsoluteTolerance { get; set; } = 0.01;
-        public double ModelAngleToleranceRadians { get; set; } = Math.PI / 180.0;
-        public double ModelAngleToleranceDegrees
-        {
-            get => ModelAngleToleranceRadians * 180.0 / Math.PI;
-            set => ModelAngleToleranceRadians = value * Math.PI / 180.0;
-        }
 
         /// <summary>Default attributes of a new object: the current layer.</summary>
         internal ObjectAttributes CreateDefaultAttributes() => new ObjectAttributes { LayerIndex = Layers.CurrentLayerIndex };
@@ -186,7 +179,6 @@ namespace Rhino
 
         internal static void RaiseNewDocument(DocumentEventArgs e) => NewDocument?.Invoke(e.Document, e);
         internal static void RaiseCloseDocument(DocumentEventArgs e) => CloseDocument?.Invoke(e.Document, e);
-        internal static void RaiseEndOpenDocument(DocumentOpenEventArgs e) => EndOpenDocument?.Invoke(e.Document, e);
         internal static void RaiseBeginSaveDocument(DocumentSaveEventArgs e) => BeginSaveDocument?.Invoke(e.Document, e);
         internal static void RaiseEndSaveDocument(DocumentSaveEventArgs e) => EndSaveDocument?.Invoke(e.Document, e);
         internal static void RaiseAddRhinoObject(RhinoObjectEventArgs e) => AddRhinoObject?.Invoke(e.TheObject.Document, e);
@@ -199,13 +191,6 @@ namespace Rhino
         internal static void RaiseDeselectAllObjects(RhinoDeselectAllObjectsEventArgs e) => DeselectAllObjects?.Invoke(e.Document, e);
         internal static void RaiseBeforeTransformObjects(RhinoTransformObjectsEventArgs e) => BeforeTransformObjects?.Invoke(e.Document, e);
         internal static void RaiseLayerTableEvent(LayerTableEventArgs e) => LayerTableEvent?.Invoke(e.Document, e);
-
-        /// <summary>Stand-in hook for the host: marks the document as opened from a file (nothing is read) and raises EndOpenDocument.</summary>
-        internal void SimulateOpen(string path)
-        {
-            Path = path; Name = System.IO.Path.GetFileName(path);
-            RaiseEndOpenDocument(new DocumentOpenEventArgs(this, path));
-        }
 
         /// <summary>Stand-in hook for the host: raises BeginSaveDocument and EndSaveDocument for a save to path (nothing is written;
         /// <paramref name="write"/> runs where the file would be written).</summary>

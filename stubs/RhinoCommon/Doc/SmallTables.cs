@@ -12,9 +12,6 @@ namespace Rhino.DocObjects.Tables
         readonly List<HatchPattern> _items = new List<HatchPattern>();
         internal HatchPatternTable(RhinoDoc doc) { _doc = doc; AddCore(HatchPattern.Defaults.Solid); }
 
-        public RhinoDoc Document => _doc;
-        public int Count => _items.Count;
-        public HatchPattern this[int index] => index >= 0 && index < _items.Count ? _items[index].Copy() : null;
         public int CurrentHatchPatternIndex { get; set; }
 
         int AddCore(HatchPattern p)
@@ -63,10 +60,6 @@ namespace Rhino.DocObjects.Tables
             _items.Add(new Linetype { Name = name, Index = _items.Count, Segments = segments.ToList() });
         }
 
-        public RhinoDoc Document => _doc;
-        public int Count => _items.Count;
-        public Linetype this[int index] => index >= 0 && index < _items.Count ? _items[index].Copy() : null;
-
         /// <summary>Index of the linetype with this name ("Continuous" is -1), or -1 when there is none.</summary>
         public int Find(string name) => _items.FirstOrDefault(l => !l.IsDeleted && string.Equals(l.Name, name, StringComparison.OrdinalIgnoreCase))?.Index ?? -1;
 
@@ -80,8 +73,6 @@ namespace Rhino.DocObjects.Tables
         readonly RhinoDoc _doc;
         readonly List<KeyValuePair<string, string>> _items = new List<KeyValuePair<string, string>>();
         internal StringTable(RhinoDoc doc) { _doc = doc; }
-
-        public RhinoDoc Document => _doc;
 
         static string Key(string section, string entry) => section + "\\" + entry;
         int IndexOf(string key) => _items.FindIndex(kv => string.Equals(kv.Key, key, StringComparison.OrdinalIgnoreCase));
@@ -107,7 +98,6 @@ namespace Rhino.DocObjects.Tables
     {
         readonly RhinoDoc _doc;
         internal LightTable(RhinoDoc doc) { _doc = doc; Sun = new Sun(); }
-        public RhinoDoc Document => _doc;
         public Sun Sun { get; }
     }
 }

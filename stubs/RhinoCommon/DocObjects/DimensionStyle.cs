@@ -16,7 +16,6 @@ namespace Rhino.DocObjects
         public string FamilyName { get; }
         public FontWeight Weight { get; }
         public FontStyle Style { get; }
-        public bool Bold => Weight >= FontWeight.Semibold;
         public override string ToString() => FamilyName;
     }
 

@@ -38,7 +38,6 @@ namespace Rhino.DocObjects
         internal Linetype Copy() { var c = (Linetype)MemberwiseClone(); c.Segments = new List<double>(Segments); return c; }
 
         public string Name { get; set; } = "";
-        public Guid Id { get; internal set; } = Guid.NewGuid();
         public int Index { get; internal set; } = -1;
         public bool IsDeleted { get; internal set; }
         internal List<double> Segments { get; set; } = new List<double>();
@@ -49,14 +48,10 @@ namespace Rhino.DocObjects
     public class Material
     {
         public Material() { }
-        internal Material Copy() => (Material)MemberwiseClone();
 
         public static Material DefaultMaterial => new Material { Name = "Default", DiffuseColor = Color.FromArgb(255, 255, 255) };
 
         public string Name { get; set; } = "";
-        public Guid Id { get; internal set; } = Guid.NewGuid();
-        public int Index { get; internal set; } = -1;
-        public bool IsDeleted { get; internal set; }
         public Color DiffuseColor { get; set; } = Color.FromArgb(255, 255, 255);
         public Color EmissionColor { get; set; } = Color.Black;
         public Color SpecularColor { get; set; } = Color.White;

@@ -36,7 +36,6 @@ namespace Rhino.DocObjects
         readonly RhinoObject _idefPart;
 
         public ObjRef(RhinoObject rhinoObject) { _obj = rhinoObject; _doc = rhinoObject?.Document; _id = rhinoObject?.Id ?? Guid.Empty; GeometryComponentIndex = ComponentIndex.Unset; }
-        public ObjRef(Guid id) : this(RhinoDoc.ActiveDoc, id) { }
         public ObjRef(RhinoDoc doc, Guid id) { _doc = doc; _id = id; _obj = doc?.Objects.FindId(id); GeometryComponentIndex = ComponentIndex.Unset; }
 
         /// <summary>For picking code (GetObject): a reference to a part of an object, where it was picked, and the block member under the pick.</summary>

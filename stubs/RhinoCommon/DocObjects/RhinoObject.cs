@@ -61,7 +61,6 @@ namespace Rhino.DocObjects
         public RhinoDoc Document => _doc;
         public GeometryBase Geometry => _geometry;
         public virtual ObjectType ObjectType => _geometry?.ObjectType ?? ObjectType.None;
-        public string Name => _attributes.Name;
 
         /// <summary>The object's attributes. Edits to the returned copy take effect through CommitChanges or ObjectTable.ModifyAttributes.</summary>
         public ObjectAttributes Attributes
@@ -72,7 +71,6 @@ namespace Rhino.DocObjects
         internal void SetCommittedAttributes(ObjectAttributes a) { _attributes = a; _edited = null; }
 
         public bool IsDeleted => _deleted;
-        public bool IsValid => _geometry != null && _geometry.IsValid;
 
         /// <summary>True when the object's mode is hidden, or it or one of its layers is off.</summary>
         public bool IsHidden => _attributes.Mode == ObjectMode.Hidden || !_attributes.Visible || !(_doc?.Layers.IsLayerVisibleAt(_attributes.LayerIndex) ?? true);
@@ -94,7 +92,6 @@ namespace Rhino.DocObjects
         public int IsSelected(bool checkSubObjects) => _selected;
 
         public int Select(bool on) => Select(on, true, true, false, false, false);
-        public int Select(bool on, bool syncHighlight) => Select(on, syncHighlight, true, false, false, false);
         public int Select(bool on, bool syncHighlight, bool persistentSelect, bool ignoreGripsState, bool ignoreLayerLocking, bool ignoreLayerVisibility)
         {
             if (_doc == null || _deleted) return 0;

@@ -8,7 +8,6 @@ namespace Rhino.FileIO
     public class File3dmSettings
     {
         public UnitSystem ModelUnitSystem { get; set; } = UnitSystem.Millimeters;
-        public double ModelAbsoluteTolerance { get; set; } = 0.01;
     }
 
     public class File3dmObject
@@ -16,7 +15,6 @@ namespace Rhino.FileIO
         internal File3dmObject(GeometryBase geometry, ObjectAttributes attributes) { Geometry = geometry; Attributes = attributes; }
         public GeometryBase Geometry { get; }
         public ObjectAttributes Attributes { get; }
-        public Guid Id => Attributes.ObjectId;
     }
 
     public class File3dmObjectTable : IEnumerable<File3dmObject>
@@ -24,8 +22,6 @@ namespace Rhino.FileIO
         readonly List<File3dmObject> _items = new List<File3dmObject>();
         internal File3dmObjectTable() { }
         internal void Add(File3dmObject item) => _items.Add(item);
-        public int Count => _items.Count;
-        public File3dmObject this[int index] => _items[index];
         public IEnumerator<File3dmObject> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

@@ -4,8 +4,6 @@ namespace Rhino.Geometry
     public abstract partial class GeometryBase
     {
         public bool Translate(Vector3d translationVector) => Transform(Rhino.Geometry.Transform.Translation(translationVector));
-        public bool Rotate(double angleRadians, Vector3d rotationAxis, Point3d rotationCenter) => Transform(Rhino.Geometry.Transform.Rotation(angleRadians, rotationAxis, rotationCenter));
-        public bool Scale(double scaleFactor) => Transform(Rhino.Geometry.Transform.Scale(Point3d.Origin, scaleFactor));
 
         /// <summary>Tight box of the geometry in the plane's coordinates.</summary>
         public BoundingBox GetBoundingBox(Plane plane)

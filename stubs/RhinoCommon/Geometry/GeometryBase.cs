@@ -19,7 +19,6 @@ namespace Rhino.Geometry
 
         public virtual ObjectType ObjectType => ObjectType.None;
         public virtual bool IsValid => true;
-        public bool IsDocumentControlled => false;
 
         public GeometryBase Duplicate()
         {
@@ -38,25 +37,6 @@ namespace Rhino.Geometry
             return copy.BoundingBoxCore();
         }
 
-        public bool SetUserString(string key, string value)
-        {
-            if (key == null) return false;
-            if (value == null) _userStrings.Remove(key); else _userStrings[key] = value;
-            return true;
-        }
-        public string GetUserString(string key) => key != null && _userStrings.TryGetValue(key, out var v) ? v : null;
-        public System.Collections.Specialized.NameValueCollection GetUserStrings()
-        {
-            var c = new System.Collections.Specialized.NameValueCollection();
-            foreach (var kv in _userStrings) c[kv.Key] = kv.Value;
-            return c;
-        }
-        public int UserStringCount => _userStrings.Count;
-        public bool DeleteUserString(string key) => _userStrings.Remove(key);
-        public void DeleteAllUserStrings() => _userStrings.Clear();
-
-        ArchivableDictionary _userDictionary;
-        public ArchivableDictionary UserDictionary => _userDictionary ??= new ArchivableDictionary();
 
         public void Dispose() { }
     }

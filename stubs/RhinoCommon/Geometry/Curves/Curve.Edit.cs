@@ -535,21 +535,5 @@ namespace Rhino.Geometry
         }
 
         // ---- projection
-
-        /// <summary>Orthographic projection onto the plane (arcs that tilt become NURBS).</summary>
-        public static Curve ProjectToPlane(Curve curve, Plane plane)
-        {
-            if (curve == null || !plane.IsValid) return null;
-            var nrm = plane.ZAxis; nrm.Unitize();
-            double k = (Point3d.Origin - plane.Origin) * nrm;
-            var x = Rhino.Geometry.Transform.Identity;
-            x.M00 = 1 - nrm.X * nrm.X; x.M01 = -nrm.X * nrm.Y; x.M02 = -nrm.X * nrm.Z; x.M03 = -k * nrm.X;
-            x.M10 = -nrm.Y * nrm.X; x.M11 = 1 - nrm.Y * nrm.Y; x.M12 = -nrm.Y * nrm.Z; x.M13 = -k * nrm.Y;
-            x.M20 = -nrm.Z * nrm.X; x.M21 = -nrm.Z * nrm.Y; x.M22 = 1 - nrm.Z * nrm.Z; x.M23 = -k * nrm.Z;
-            var c = curve.DuplicateCurve();
-            if (c.Transform(x)) return c;
-            var nc = curve.ToNurbsCurve();
-            return nc != null && nc.Transform(x) ? nc : null;
-        }
     }
 }

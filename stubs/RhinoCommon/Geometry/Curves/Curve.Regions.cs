@@ -64,9 +64,6 @@ namespace Rhino.Geometry
         public static Curve[] CreateBooleanIntersection(Curve curveA, Curve curveB, double tolerance)
             => CreateBoolean(curveA, curveB, tolerance, Region2d.Op.Intersection);
 
-        public static Curve[] CreateBooleanDifference(Curve curveA, Curve curveB, double tolerance)
-            => CreateBoolean(curveA, curveB, tolerance, Region2d.Op.Difference);
-
         static Curve[] CreateBoolean(Curve a, Curve b, double tolerance, Region2d.Op op)
         {
             if (a == null || b == null) return null;

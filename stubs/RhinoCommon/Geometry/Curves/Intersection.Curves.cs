@@ -30,8 +30,6 @@ namespace Rhino.Geometry.Intersect
 
     public static partial class Intersection
     {
-        public static bool LineLine(Line lineA, Line lineB, out double a, out double b) => LineLine(lineA, lineB, out a, out b, 0.0, false);
-
         /// <summary>Closest points of two lines (parallel lines: false). Finite segments keep the parameters in [0, 1].
         /// With a positive tolerance the points must be that close.</summary>
         public static bool LineLine(Line lineA, Line lineB, out double a, out double b, double tolerance, bool finiteSegments)
@@ -40,15 +38,6 @@ namespace Rhino.Geometry.Intersect
             if (finiteSegments && (a < 0 || a > 1 || b < 0 || b > 1))
                 CurveUtil.SegmentSegment(lineA.From, lineA.To, lineB.From, lineB.To, out a, out b);
             return !(tolerance > 0) || lineA.PointAt(a).DistanceTo(lineB.PointAt(b)) <= tolerance;
-        }
-
-        public static bool LinePlane(Line line, Plane plane, out double lineParameter)
-        {
-            lineParameter = RhinoMath.UnsetValue;
-            double den = line.Direction * plane.ZAxis;
-            if (Math.Abs(den) <= 1e-14 * line.Direction.Length * plane.ZAxis.Length) return false;
-            lineParameter = ((plane.Origin - line.From) * plane.ZAxis) / den;
-            return true;
         }
 
         sealed class CurvePoly
@@ -98,20 +87,6 @@ namespace Rhino.Geometry.Intersect
                 }
             }
             return CrvCollect(a, b, points, overlaps, tol);
-        }
-
-        public static CurveIntersections CurveLine(Curve curve, Line line, double tolerance, double overlapTolerance)
-        {
-            if (curve == null || !line.IsValid) return null;
-            // the infinite line, cut well beyond the curve
-            var bb = curve.GetBoundingBox(true);
-            double lo = double.MaxValue, hi = double.MinValue;
-            var dir = line.Direction; double l2 = dir * dir;
-            foreach (var c in bb.GetCorners()) { double s = ((c - line.From) * dir) / l2; lo = Math.Min(lo, s); hi = Math.Max(hi, s); }
-            double pad = Math.Max(1.0, hi - lo);
-            lo -= pad; hi += pad;
-            var lc = new LineCurve(new Line(line.PointAt(lo), line.PointAt(hi)), lo, hi);
-            return CurveCurve(curve, lc, tolerance, overlapTolerance);
         }
 
         /// <summary>Where the curve crosses itself (segments that are not neighbours along the curve).</summary>

@@ -53,7 +53,6 @@ namespace Rhino.Geometry
         internal double[] RawWeights => m_w;
         internal double[] RawKnots => m_knot;
 
-        internal int Order => m_order;
         public int Degree => m_order - 1;
         public NurbsCurvePointList Points => m_points ??= new NurbsCurvePointList(this);
         public NurbsCurveKnotList Knots => m_knots ??= new NurbsCurveKnotList(this);
@@ -404,7 +403,6 @@ namespace Rhino.Geometry.Collections
 
         public ControlPoint this[int index] => new ControlPoint(m_owner.RawPoints[index], m_owner.RawWeights[index]);
 
-        public bool SetPoint(int index, Point3d point) { m_owner.SetControlPoint(index, point, m_owner.RawWeights[index]); return true; }
         /// <summary>Euclidean point and weight (the homogeneous point is (x*w, y*w, z*w, w)).</summary>
         public bool SetPoint(int index, Point3d point, double weight) { m_owner.SetControlPoint(index, point, weight); return true; }
 

@@ -156,15 +156,6 @@ namespace Rhino.Geometry
             ComputeVertexNormals();
         }
 
-        public void Flip(bool vertexNormals, bool faceNormals, bool faceOrientation)
-        {
-            if (faceOrientation) { for (int i = 0; i < F.Count; i++) F[i] = Poly.FlipFace(F[i]); Touch(); }
-            if (vertexNormals) for (int i = 0; i < N.Count; i++) N[i] = -N[i];
-            if (faceNormals) for (int i = 0; i < FN.Count; i++) FN[i] = -FN[i];
-        }
-
-        /// <summary>Merges coincident vertices (every crease is welded: the angle is not looked at); normals are recomputed.</summary>
-        public void Weld(double angleToleranceRadians) { WeldExact(); RebuildNormals(); }
 
         internal void WeldVertices(double tol)
         {
@@ -184,15 +175,6 @@ namespace Rhino.Geometry
 
 
 
-        internal double FaceArea(int fi)
-        {
-            var f = F[fi];
-            double a = 0.5 * Vector3d.CrossProduct(V[f.B] - V[f.A], V[f.C] - V[f.A]).Length;
-            if (f.IsQuad) a += 0.5 * Vector3d.CrossProduct(V[f.C] - V[f.A], V[f.D] - V[f.A]).Length;
-            return a;
-        }
-
-        public double Volume() => VolumeMassProperties.SignedVolume(this);
 
         /// <summary>True when every edge is shared by exactly two faces.</summary>
         public bool IsClosed
@@ -247,29 +229,8 @@ namespace Rhino.Geometry
             return new MeshPoint(this, fi, q, t);
         }
 
-        public Point3d ClosestPoint(Point3d testPoint)
-        {
-            var mp = ClosestMeshPoint(testPoint, 0);
-            return mp == null ? Point3d.Unset : mp.Point;
-        }
 
-        public int ClosestPoint(Point3d testPoint, out Point3d pointOnMesh, double maximumDistance)
-        {
-            var mp = ClosestMeshPoint(testPoint, maximumDistance);
-            pointOnMesh = mp == null ? Point3d.Unset : mp.Point;
-            return mp == null ? -1 : mp.FaceIndex;
-        }
 
-        public Point3d PointAt(MeshPoint meshPoint) => meshPoint == null ? Point3d.Unset : PointAt(meshPoint.FaceIndex, meshPoint.T[0], meshPoint.T[1], meshPoint.T[2], meshPoint.T[3]);
-
-        public Point3d PointAt(int faceIndex, double t0, double t1, double t2, double t3)
-        {
-            if (faceIndex < 0 || faceIndex >= F.Count) return Point3d.Unset;
-            var f = F[faceIndex];
-            var v = t0 * (Vector3d)V[f.A] + t1 * (Vector3d)V[f.B] + t2 * (Vector3d)V[f.C];
-            if (f.IsQuad) v += t3 * (Vector3d)V[f.D];
-            return (Point3d)v;
-        }
 
         public Vector3d NormalAt(MeshPoint meshPoint) => meshPoint == null ? Vector3d.Unset : NormalAt(meshPoint.FaceIndex, meshPoint.T[0], meshPoint.T[1], meshPoint.T[2], meshPoint.T[3]);
 
@@ -322,8 +283,6 @@ namespace Rhino.Geometry
             return m;
         }
 
-        public static Mesh[] CreateFromBrep(Brep brep) => CreateFromBrep(brep, MeshingParameters.Default);
-
         /// <summary>The SubD's control net, triangulated where faces have more than four sides (no subdivision).</summary>
         public static Mesh CreateFromSubD(SubD subd, int displayDensity) => subd?.ControlNetMesh();
 
@@ -334,80 +293,10 @@ namespace Rhino.Geometry
         }
         public static Mesh CreateFromSurface(Surface surface) => CreateFromSurface(surface, MeshingParameters.Default);
 
-        public static Mesh CreateFromPlane(Plane plane, Interval xInterval, Interval yInterval, int xCount, int yCount)
-        {
-            xCount = Math.Max(1, xCount); yCount = Math.Max(1, yCount);
-            var m = new Mesh();
-            for (int j = 0; j <= yCount; j++)
-                for (int i = 0; i <= xCount; i++)
-                    m.V.Add(plane.PointAt(xInterval.ParameterAt((double)i / xCount), yInterval.ParameterAt((double)j / yCount)));
-            for (int j = 0; j < yCount; j++)
-                for (int i = 0; i < xCount; i++)
-                {
-                    int a = j * (xCount + 1) + i;
-                    m.F.Add(new MeshFace(a, a + 1, a + xCount + 2, a + xCount + 1));
-                }
-            m.RebuildNormals();
-            return m;
-        }
 
-        public static Mesh CreateFromBox(BoundingBox box, int xCount, int yCount, int zCount) => CreateFromBox(new Box(box), xCount, yCount, zCount);
 
-        public static Mesh CreateFromBox(Box box, int xCount, int yCount, int zCount)
-        {
-            var c = box.GetCorners();
-            return CreateFromBox(c, xCount, yCount, zCount);
-        }
 
-        /// <summary>Eight corners in Rhino's box order (bottom counter-clockwise, then top); each side divided into a grid.</summary>
-        public static Mesh CreateFromBox(IEnumerable<Point3d> corners, int xCount, int yCount, int zCount)
-        {
-            var c = corners?.ToArray();
-            if (c == null || c.Length < 8) return null;
-            xCount = Math.Max(1, xCount); yCount = Math.Max(1, yCount); zCount = Math.Max(1, zCount);
-            var m = new Mesh();
-            Point3d P(double s, double t, double u)
-            {
-                Point3d b = Lerp(Lerp(c[0], c[1], s), Lerp(c[3], c[2], s), t);
-                Point3d tp = Lerp(Lerp(c[4], c[5], s), Lerp(c[7], c[6], s), t);
-                return Lerp(b, tp, u);
-            }
-            void Side(Func<double, double, Point3d> at, int nu, int nv)
-            {
-                int off = m.V.Count;
-                for (int j = 0; j <= nv; j++) for (int i = 0; i <= nu; i++) m.V.Add(at((double)i / nu, (double)j / nv));
-                for (int j = 0; j < nv; j++) for (int i = 0; i < nu; i++)
-                    { int a = off + j * (nu + 1) + i; m.F.Add(new MeshFace(a, a + 1, a + nu + 2, a + nu + 1)); }
-            }
-            Side((s, t) => P(t, s, 0), yCount, xCount);        // bottom, facing -z
-            Side((s, t) => P(s, t, 1), xCount, yCount);        // top
-            Side((s, t) => P(s, 0, t), xCount, zCount);        // front (y = 0)
-            Side((s, t) => P(1, s, t), yCount, zCount);        // right
-            Side((s, t) => P(1 - s, 1, t), xCount, zCount);    // back
-            Side((s, t) => P(0, 1 - s, t), yCount, zCount);    // left
-            m.WeldExact();
-            if (m.Volume() < 0) m.Flip(false, false, true);
-            m.RebuildNormals();
-            return m;
-        }
 
-        static Point3d Lerp(Point3d a, Point3d b, double t) => new Point3d(a.X + (b.X - a.X) * t, a.Y + (b.Y - a.Y) * t, a.Z + (b.Z - a.Z) * t);
-
-        /// <summary>Triangulates a closed planar polyline (ear clipping).</summary>
-        public static Mesh CreateFromClosedPolyline(Polyline polyline)
-        {
-            if (polyline == null || polyline.Count < 4 || polyline[0].DistanceTo(polyline[polyline.Count - 1]) > 1e-9) return null;
-            var loop = Poly.OpenLoop(polyline);
-            if (loop.Count < 3) return null;
-            var n = Poly.UnitNormal(loop);
-            var m = new Mesh();
-            m.V.AddRange(loop);
-            var tris = Poly.Triangulate(new List<List<Point3d>> { loop }, n, out var pts);
-            if (tris == null) return null;
-            foreach (var t in tris) m.F.Add(new MeshFace(t[0], t[1], t[2]));
-            m.RebuildNormals();
-            return m;
-        }
 
         /// <summary>Plane sections of the mesh, one set of joined polylines per level from start towards end.</summary>
         public static Curve[] CreateContourCurves(Mesh meshToContour, Point3d contourStart, Point3d contourEnd, double interval, double tolerance)
@@ -425,14 +314,6 @@ namespace Rhino.Geometry
                 foreach (var poly in Poly.MeshPlaneSections(meshToContour, pl, Math.Max(tolerance, 1e-9)))
                     if (poly.Count >= 2) res.Add(new PolylineCurve(poly));
             }
-            return res.ToArray();
-        }
-
-        public static Curve[] CreateContourCurves(Mesh meshToContour, Plane sectionPlane)
-        {
-            if (meshToContour == null) return null;
-            var res = new List<Curve>();
-            foreach (var poly in Poly.MeshPlaneSections(meshToContour, sectionPlane, 1e-6)) if (poly.Count >= 2) res.Add(new PolylineCurve(poly));
             return res.ToArray();
         }
 

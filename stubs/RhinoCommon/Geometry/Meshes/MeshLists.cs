@@ -22,7 +22,6 @@ namespace Rhino.Geometry.Collections
         public void AddVertices(IEnumerable<Point3f> vertices) { if (vertices != null) foreach (var v in vertices) _m.V.Add(v); _m.Touch(); }
         public Point3d[] ToPoint3dArray() => _m.V.ToArray();
         public Point3f[] ToPoint3fArray() => _m.V.Select(Mesh.ToF).ToArray();
-        public void Clear() { _m.V.Clear(); _m.N.Clear(); _m.C.Clear(); _m.Touch(); }
         /// <summary>Removes vertices that no face uses; returns how many went.</summary>
         public int CullUnused() => _m.CullUnusedVertices();
         public IEnumerator<Point3f> GetEnumerator() { for (int i = 0; i < _m.V.Count; i++) yield return Mesh.ToF(_m.V[i]); }
@@ -58,7 +57,6 @@ namespace Rhino.Geometry.Collections
             if (compact) _m.CullUnusedVertices();
             return del.Count;
         }
-        public void Clear() { _m.F.Clear(); _m.FN.Clear(); _m.Touch(); }
 
         /// <summary>Vertex indices of every face, four per face (triangles repeat C), or as triangles (quads split along A-C).</summary>
         public int[] ToIntArray(bool asTriangles)

@@ -226,14 +226,6 @@ namespace Rhino.Geometry
             return comps.Select(c => Poly.BrepFromFrags(this, frags, c, eps * 10)).Where(b => b != null).ToArray();
         }
 
-        public Brep[] Split(IEnumerable<Brep> cutters, double intersectionTolerance)
-        {
-            var cl = cutters?.Where(c => c != null).ToList();
-            if (cl == null || cl.Count == 0) return new Brep[0];
-            var all = new Brep(); foreach (var c in cl) all.Append(c);
-            return Split(all, intersectionTolerance);
-        }
-
         /// <summary>Keeps the part behind the plane (opposite its normal), exactly; open where cut. Empty when the plane does not cut the brep.</summary>
         public Brep[] Trim(Plane cutter, double intersectionTolerance)
         {

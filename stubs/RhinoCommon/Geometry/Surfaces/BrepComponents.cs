@@ -54,17 +54,6 @@ namespace Rhino.Geometry
             Frame = pl;
         }
 
-        internal double Area
-        {
-            get
-            {
-                double a = 0;
-                var n = EffectiveNormal;
-                foreach (var l in Rings) a += Poly.SignedArea(l, n);
-                return Math.Abs(a);
-            }
-        }
-
         internal List<(double x, double y)[]> Loops2 => Rings.Select(l => l.Select(p => Poly.To2(Frame, p)).ToArray()).ToList();
 
         /// <summary>Nearest point of the trimmed face (inside it, or on its boundary).</summary>
@@ -85,7 +74,6 @@ namespace Rhino.Geometry
         }
 
         public int FaceIndex => Index;
-        public Brep Brep => Owner;
         public bool OrientationIsReversed
         {
             get => Rev;
@@ -141,8 +129,6 @@ namespace Rhino.Geometry
                                   : new LineCurve(PointAt(constantParameter, D.T0), PointAt(constantParameter, D.T1));
         }
 
-        /// <summary>The face's loops, outer first.</summary>
-        public BrepLoopList Loops => Owner == null ? null : new BrepLoopList(Owner, Index);
         public BrepLoop OuterLoop => Owner == null ? null : Owner.T.Loops.FirstOrDefault(l => l.FaceIndexInternal == Index && l.LoopIndexInFace == 0);
 
 
@@ -164,7 +150,6 @@ namespace Rhino.Geometry
         internal BrepEdge(Brep brep, int index, Point3d start, Point3d end) { _brep = brep; EdgeIndex = index; Start = start; End = end; }
 
         public int EdgeIndex { get; }
-        public Brep Brep => _brep;
         public Curve EdgeCurve => new LineCurve(Start, End);
 
         LineCurve _line;
@@ -177,7 +162,6 @@ namespace Rhino.Geometry
         readonly Brep _brep;
         internal BrepVertex(Brep brep, int index, Point3d location) { _brep = brep; Location = location; }
         public Point3d Location { get; }
-        public Brep Brep => _brep;
         public override ObjectType ObjectType => ObjectType.Point;
         protected override GeometryBase DuplicateShallowCore() => new BrepVertex(null, -1, Location);
         protected override bool TransformCore(Transform xform) => false;
@@ -190,7 +174,6 @@ namespace Rhino.Geometry
         internal readonly int FaceIndexInternal, LoopIndexInFace;
         internal BrepLoop(Brep brep, int face, int loopInFace) { _brep = brep; FaceIndexInternal = face; LoopIndexInFace = loopInFace; }
         public BrepFace Face => _brep.FaceList[FaceIndexInternal];
-        public Brep Brep => _brep;
         public BrepLoopType LoopType => LoopIndexInFace == 0 ? BrepLoopType.Outer : BrepLoopType.Inner;
         List<Point3d> Pts => _brep.FaceList[FaceIndexInternal].Rings[LoopIndexInFace];
         /// <summary>The loop as a closed polyline.</summary>
@@ -209,17 +192,9 @@ namespace Rhino.Geometry.Collections
         internal BrepFaceList(Brep b) { _b = b; }
         public int Count => _b.FaceList.Count;
         public BrepFace this[int index] => _b.FaceList[index];
-        /// <summary>Faces are planar polygons already: nothing to split.</summary>
-        public bool SplitKinkyFaces() => true;
         public bool SplitKinkyFaces(double kinkTolerance) => true;
-        public bool SplitKinkyFaces(double kinkTolerance, bool compact) => true;
         /// <summary>Faces hug their loops already: nothing to shrink.</summary>
         public bool ShrinkFaces() => true;
-        public void Flip(bool onlyReversedFaces)
-        {
-            foreach (var f in _b.FaceList) if (!onlyReversedFaces || f.Rev) f.ToggleReversed();
-            _b.Changed();
-        }
         public IEnumerator<BrepFace> GetEnumerator() => _b.FaceList.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -239,7 +214,6 @@ namespace Rhino.Geometry.Collections
         readonly Brep _b;
         internal BrepVertexList(Brep b) { _b = b; }
         public int Count => _b.T.Vertices.Count;
-        public BrepVertex this[int index] => _b.T.Vertices[index];
         public IEnumerator<BrepVertex> GetEnumerator() => _b.T.Vertices.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

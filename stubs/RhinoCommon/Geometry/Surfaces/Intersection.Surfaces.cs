@@ -163,46 +163,5 @@ namespace Rhino.Geometry.Intersect
             foreach (var c in cross) if (c.DistanceTo(s0) > s1.DistanceTo(s0)) s1 = c;
             return s0.DistanceTo(s1) > eps;
         }
-
-        /// <summary>Sections of the mesh by the plane, as polylines (null when there are none).</summary>
-        public static Polyline[] MeshPlane(Mesh mesh, Plane plane)
-        {
-            if (mesh == null) return null;
-            var r = PK.MeshPlaneSections(mesh, plane, 1e-6);
-            return r.Count == 0 ? null : r.ToArray();
-        }
-
-        /// <summary>Where the plane cuts the faces: joined section polylines, and points where it only touches a vertex.</summary>
-        public static bool BrepPlane(Brep brep, Plane plane, double tolerance, out Curve[] intersectionCurves, out Point3d[] intersectionPoints)
-        {
-            intersectionCurves = new Curve[0]; intersectionPoints = new Point3d[0];
-            if (brep == null) return false;
-            var n = plane.ZAxis; n.Unitize();
-            double eps = Math.Max(1e-12, brep.Size * 1e-12);
-            var segs = new List<(Point3d, Point3d)>();
-            foreach (var f in brep.FaceList)
-            {
-                var dir = Vector3d.CrossProduct(f.EffectiveNormal, n);
-                if (!dir.Unitize()) continue;   // face parallel to the plane
-                var hits = new List<double>(); Point3d o = Point3d.Unset;
-                foreach (var l in f.Rings)
-                    for (int i = 0; i < l.Count; i++)
-                    {
-                        var a = l[i]; var b = l[(i + 1) % l.Count];
-                        double da = (a - plane.Origin) * n, db = (b - plane.Origin) * n;
-                        // half-open rule so a vertex on the plane counts once
-                        if ((da > 0) == (db > 0)) continue;
-                        var p = a + (b - a) * (da / (da - db));
-                        if (!o.IsValid) o = p;
-                        hits.Add((p - o) * dir);
-                    }
-                hits.Sort();
-                for (int k = 0; k + 1 < hits.Count; k += 2)
-                    if (hits[k + 1] - hits[k] > eps) segs.Add((o + dir * hits[k], o + dir * hits[k + 1]));
-            }
-            var polys = PK.ChainUndirected(segs, Math.Max(tolerance * 0.01, eps * 10));
-            intersectionCurves = polys.Select(p => (Curve)new PolylineCurve(p)).ToArray();
-            return true;
-        }
     }
 }

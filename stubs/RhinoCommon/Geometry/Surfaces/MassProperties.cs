@@ -58,18 +58,6 @@ namespace Rhino.Geometry
             return area <= 0 ? null : new AreaMassProperties(area, (Point3d)(m / area));
         }
 
-        public static AreaMassProperties Compute(IEnumerable<GeometryBase> geometry)
-        {
-            double area = 0; Vector3d m = Vector3d.Zero;
-            foreach (var g in geometry ?? Enumerable.Empty<GeometryBase>())
-            {
-                var p = g switch { Curve c => Compute(c), Brep b => Compute(b), Mesh me => Compute(me), Surface s => Compute(s), _ => null };
-                if (p == null) continue;
-                area += p.Area; m += p.Area * (Vector3d)p.Centroid;
-            }
-            return area <= 0 ? null : new AreaMassProperties(area, (Point3d)(m / area));
-        }
-
         /// <summary>Area and centroid of a planar polygon with holes (loops oriented about n: holes count negative).</summary>
         internal static void Accumulate(List<List<Point3d>> loops, Vector3d n, out double area, out Point3d centroid)
         {
@@ -114,10 +102,7 @@ namespace Rhino.Geometry
             return v == 0 ? null : new VolumeMassProperties(Math.Abs(v), c);
         }
 
-        public static VolumeMassProperties Compute(Surface surface) => Compute(surface?.ToBrep());
-
         internal static double SignedVolume(Brep b) { Sum(Triangles(b), out double v, out _); return v; }
-        internal static double SignedVolume(Mesh m) { Sum(Triangles(m), out double v, out _); return v; }
 
         static IEnumerable<(Point3d, Point3d, Point3d)> Triangles(Brep b)
         {

@@ -28,17 +28,6 @@ namespace Rhino.Geometry
             return s;
         }
 
-        /// <summary>Bilinear patch through the corners (degree 1, domain [0,1] x [0,1]).</summary>
-        public static NurbsSurface CreateFromCorners(Point3d corner1, Point3d corner2, Point3d corner3, Point3d corner4) => CreateFromCorners(corner1, corner2, corner3, corner4, 0);
-        public static NurbsSurface CreateFromCorners(Point3d corner1, Point3d corner2, Point3d corner3, Point3d corner4, double tolerance)
-        {
-            var s = Create(3, false, 2, 2, 2, 2);
-            s.Points.SetPoint(0, 0, corner1); s.Points.SetPoint(1, 0, corner2);
-            s.Points.SetPoint(1, 1, corner3); s.Points.SetPoint(0, 1, corner4);
-            return s;
-        }
-        public static NurbsSurface CreateFromCorners(Point3d corner1, Point3d corner2, Point3d corner3) => CreateFromCorners(corner1, corner2, corner3, corner3, 0);
-
         public int Degree(int direction) => (direction == 0 ? OrderU : OrderV) - 1;
         public NurbsSurfacePointList Points => new NurbsSurfacePointList(this);
 
@@ -179,7 +168,6 @@ namespace Rhino.Geometry.Collections
 
         public int CountU => _s.CountU;
         public int CountV => _s.CountV;
-        public int Count => _s.CountU * _s.CountV;
 
         public ControlPoint GetControlPoint(int u, int v)
         {
@@ -195,8 +183,6 @@ namespace Rhino.Geometry.Collections
             return true;
         }
         public bool SetPoint(int u, int v, Point3d point) => SetControlPoint(u, v, new ControlPoint(point.X, point.Y, point.Z, GetWeight(u, v)));
-        public bool SetPoint(int u, int v, Point3d point, double weight) => SetControlPoint(u, v, new ControlPoint(point.X, point.Y, point.Z, weight));
-        public bool GetPoint(int u, int v, out Point3d point) { point = GetControlPoint(u, v).Location; return true; }
         internal double GetWeight(int u, int v) => _s.CV[u, v, 3];
 
         public IEnumerator<ControlPoint> GetEnumerator()

@@ -36,7 +36,6 @@ namespace Rhino.Geometry
     {
         // ---------------- small value helpers ----------------
         public static bool ValidFace(MeshFace f, int n) => f.A >= 0 && f.B >= 0 && f.C >= 0 && f.D >= 0 && f.A < n && f.B < n && f.C < n && f.D < n;
-        public static MeshFace FlipFace(MeshFace f) => f.IsQuad ? new MeshFace(f.A, f.D, f.C, f.B) : new MeshFace(f.A, f.C, f.B);
         public static Plane FlipPlane(Plane p) => new Plane(p.Origin, p.YAxis, p.XAxis);
         public static bool BoxesOverlap(BoundingBox a, BoundingBox b) =>
             a.Min.X <= b.Max.X && b.Min.X <= a.Max.X && a.Min.Y <= b.Max.Y && b.Min.Y <= a.Max.Y && a.Min.Z <= b.Max.Z && b.Min.Z <= a.Max.Z;

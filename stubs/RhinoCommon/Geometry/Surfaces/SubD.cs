@@ -13,9 +13,6 @@ namespace Rhino.Geometry
         Mesh _net;
         SubD() { }
 
-        /// <summary>A SubD whose control net is the mesh.</summary>
-        public static SubD CreateFromMesh(Mesh mesh) => mesh == null || mesh.F.Count == 0 ? null : new SubD { _net = mesh.DuplicateMesh() };
-
         internal Mesh ControlNetMesh() { var m = _net.DuplicateMesh(); m.RebuildNormals(); return m; }
 
         public override ObjectType ObjectType => ObjectType.SubD;

@@ -133,7 +133,6 @@ namespace Rhino.Geometry
             return true;
         }
         public bool TryGetPlane(out Plane plane) => TryGetPlane(out plane, RhinoMath.ZeroTolerance);
-        public bool IsPlanar() => IsPlanar(RhinoMath.ZeroTolerance);
         public bool IsPlanar(double tolerance) => TryGetPlane(out _, tolerance);
 
         /// <summary>The profile moved along the vector (a ruled surface; not capped).</summary>

@@ -67,7 +67,6 @@ namespace Rhino.Geometry
         Circle AsCircle => new Circle(m_plane, m_radius);
 
         public Point3d PointAt(double t) => AsCircle.PointAt(t);
-        public Vector3d TangentAt(double t) => AsCircle.TangentAt(t);
 
         /// <summary>Angle parameter of the closest point on the arc (an end when the circle's closest point lies outside it).</summary>
         public double ClosestParameter(Point3d testPoint)

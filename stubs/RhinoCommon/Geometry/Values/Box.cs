@@ -22,10 +22,8 @@ namespace Rhino.Geometry
             m_dz = new Interval(bbox.Min.Z, bbox.Max.Z);
         }
 
-        public Plane Plane { get => m_plane; set => m_plane = value; }
         public Interval X { get => m_dx; set => m_dx = value; }
         public Interval Y { get => m_dy; set => m_dy = value; }
-        public Interval Z { get => m_dz; set => m_dz = value; }
 
         public bool IsValid => m_plane.IsValid && m_dx.IsIncreasing && m_dy.IsIncreasing && m_dz.IsIncreasing;
 
@@ -37,8 +35,6 @@ namespace Rhino.Geometry
             m_plane.PointAt(m_dx.T0, m_dy.T0, m_dz.T1), m_plane.PointAt(m_dx.T1, m_dy.T0, m_dz.T1),
             m_plane.PointAt(m_dx.T1, m_dy.T1, m_dz.T1), m_plane.PointAt(m_dx.T0, m_dy.T1, m_dz.T1),
         };
-
-        public BoundingBox BoundingBox => new BoundingBox(GetCorners());
 
         public Brep ToBrep() => Brep.CreateFromBox(this);
 
@@ -90,11 +86,6 @@ namespace Rhino.Geometry
             m_y = new Interval(t0, t1);
             MakeIncreasing();
         }
-
-        public Plane Plane { get => m_plane; set => m_plane = value; }
-        public Interval X { get => m_x; set => m_x = value; }
-        public Interval Y { get => m_y; set => m_y = value; }
-        public bool IsValid => m_plane.IsValid && m_x.IsValid && m_y.IsValid;
 
         public void MakeIncreasing() { m_x.MakeIncreasing(); m_y.MakeIncreasing(); }
 

@@ -10,14 +10,6 @@ namespace Rhino.Geometry
 
         public Circle(Plane plane, double radius) { m_plane = plane; m_radius = radius; }
 
-        /// <summary>Circle through three points; its X axis points from the center to the first point and its
-        /// normal follows the right hand from the first to the second to the third. Invalid for collinear points.</summary>
-        public Circle(Point3d point1, Point3d point2, Point3d point3)
-        {
-            this = Unset;
-            if (TryThroughPoints(point1, point2, point3, out Plane plane, out double radius)) { m_plane = plane; m_radius = radius; }
-        }
-
         internal static bool TryThroughPoints(Point3d p, Point3d q, Point3d r, out Plane plane, out double radius)
         {
             plane = Plane.Unset; radius = 0.0;
@@ -46,14 +38,6 @@ namespace Rhino.Geometry
 
         public Point3d PointAt(double t) => m_plane.PointAt(m_radius * Math.Cos(t), m_radius * Math.Sin(t));
 
-        /// <summary>Unit tangent at angle t (counter-clockwise about the normal).</summary>
-        public Vector3d TangentAt(double t)
-        {
-            Vector3d v = -Math.Sin(t) * m_plane.XAxis + Math.Cos(t) * m_plane.YAxis;
-            v.Unitize();
-            return v;
-        }
-
         /// <summary>Angle in [0, 2pi) of the point's projection; 0 for the center.</summary>
         public bool ClosestParameter(Point3d testPoint, out double t)
         {
@@ -62,12 +46,6 @@ namespace Rhino.Geometry
             t = Math.Atan2(v, u);
             if (t < 0.0) t += 2.0 * Math.PI;
             return true;
-        }
-
-        public Point3d ClosestPoint(Point3d testPoint)
-        {
-            ClosestParameter(testPoint, out double t);
-            return PointAt(t);
         }
 
         public bool Transform(Transform xform)

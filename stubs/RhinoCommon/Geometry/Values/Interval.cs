@@ -13,11 +13,6 @@ namespace Rhino.Geometry
 
         public double T0 { get => m_t0; set => m_t0 = value; }
         public double T1 { get => m_t1; set => m_t1 = value; }
-        public double this[int index]
-        {
-            get => index == 0 ? m_t0 : index == 1 ? m_t1 : throw new IndexOutOfRangeException();
-            set { if (index == 0) m_t0 = value; else if (index == 1) m_t1 = value; else throw new IndexOutOfRangeException(); }
-        }
 
         public double Min => m_t0 <= m_t1 ? m_t0 : m_t1;
         public double Max => m_t0 <= m_t1 ? m_t1 : m_t0;

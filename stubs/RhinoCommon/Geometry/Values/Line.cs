@@ -15,7 +15,6 @@ namespace Rhino.Geometry
         public Point3d From { get => m_from; set => m_from = value; }
         public Point3d To { get => m_to; set => m_to = value; }
 
-        public bool IsValid => m_from != m_to && m_from.IsValid && m_to.IsValid;
         public double Length => m_from.DistanceTo(m_to);
         public Vector3d Direction => m_to - m_from;
         public Vector3d UnitTangent { get { var v = m_to - m_from; v.Unitize(); return v; } }
@@ -49,13 +48,6 @@ namespace Rhino.Geometry
         }
 
         public double DistanceTo(Point3d testPoint, bool limitToFiniteSegment) => testPoint.DistanceTo(ClosestPoint(testPoint, limitToFiniteSegment));
-
-        public bool Transform(Transform xform)
-        {
-            m_from = xform * m_from;
-            m_to = xform * m_to;
-            return true;
-        }
 
         public static bool operator ==(Line a, Line b) => a.m_from == b.m_from && a.m_to == b.m_to;
         public static bool operator !=(Line a, Line b) => !(a == b);

@@ -104,13 +104,6 @@ namespace Rhino.Geometry
             return rc;
         }
 
-        public bool Translate(Vector3d delta)
-        {
-            if (!delta.IsValid) return false;
-            m_origin += delta;
-            return true;
-        }
-
         /// <summary>Transforms origin and axes, then rebuilds a right-handed frame from the images of X and Y.</summary>
         public bool Transform(Transform xform)
         {

@@ -24,24 +24,6 @@ namespace Rhino.Geometry
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1}", m_x, m_y);
     }
 
-    public struct Point2f : IEquatable<Point2f>
-    {
-        float m_x, m_y;
-
-        public Point2f(float x, float y) { m_x = x; m_y = y; }
-
-        public float X { get => m_x; set => m_x = value; }
-        public float Y { get => m_y; set => m_y = value; }
-
-        public static bool operator ==(Point2f a, Point2f b) => a.m_x == b.m_x && a.m_y == b.m_y;
-        public static bool operator !=(Point2f a, Point2f b) => !(a == b);
-
-        public bool Equals(Point2f other) => this == other;
-        public override bool Equals(object obj) => obj is Point2f p && this == p;
-        public override int GetHashCode() => m_x.GetHashCode() ^ m_y.GetHashCode();
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1}", m_x, m_y);
-    }
-
     public struct Vector2d : IEquatable<Vector2d>
     {
         double m_x, m_y;

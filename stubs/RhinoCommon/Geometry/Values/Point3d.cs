@@ -18,12 +18,6 @@ namespace Rhino.Geometry
         public double Y { get => m_y; set => m_y = value; }
         public double Z { get => m_z; set => m_z = value; }
 
-        public double this[int index]
-        {
-            get => index switch { 0 => m_x, 1 => m_y, 2 => m_z, _ => throw new IndexOutOfRangeException() };
-            set { if (index == 0) m_x = value; else if (index == 1) m_y = value; else if (index == 2) m_z = value; else throw new IndexOutOfRangeException(); }
-        }
-
         public bool IsValid => RhinoMath.IsValidDouble(m_x) && RhinoMath.IsValidDouble(m_y) && RhinoMath.IsValidDouble(m_z);
 
         public double DistanceTo(Point3d other) =>
@@ -40,7 +34,6 @@ namespace Rhino.Geometry
         public void Transform(Transform xform) => this = xform * this;
 
         public static Point3d operator +(Point3d point, Vector3d vector) => new Point3d(point.m_x + vector.X, point.m_y + vector.Y, point.m_z + vector.Z);
-        public static Point3d operator +(Vector3d vector, Point3d point) => new Point3d(point.m_x + vector.X, point.m_y + vector.Y, point.m_z + vector.Z);
         public static Point3d operator +(Point3d point1, Point3d point2) => new Point3d(point1.m_x + point2.m_x, point1.m_y + point2.m_y, point1.m_z + point2.m_z);
         public static Vector3d operator -(Point3d point1, Point3d point2) => new Vector3d(point1.m_x - point2.m_x, point1.m_y - point2.m_y, point1.m_z - point2.m_z);
         public static Point3d operator -(Point3d point, Vector3d vector) => new Point3d(point.m_x - vector.X, point.m_y - vector.Y, point.m_z - vector.Z);

@@ -13,13 +13,6 @@ namespace Rhino.Geometry
         public float Y { get => m_y; set => m_y = value; }
         public float Z { get => m_z; set => m_z = value; }
 
-        public bool IsValid => RhinoMath.IsValidSingle(m_x) && RhinoMath.IsValidSingle(m_y) && RhinoMath.IsValidSingle(m_z);
-
-        public void Transform(Transform xform)
-        {
-            Point3d p = xform * (Point3d)this;
-            m_x = (float)p.X; m_y = (float)p.Y; m_z = (float)p.Z;
-        }
 
         public static Point3f operator +(Point3f a, Point3f b) => new Point3f(a.m_x + b.m_x, a.m_y + b.m_y, a.m_z + b.m_z);
         public static Point3f operator +(Point3f point, Vector3f vector) => new Point3f(point.m_x + vector.X, point.m_y + vector.Y, point.m_z + vector.Z);
@@ -47,24 +40,7 @@ namespace Rhino.Geometry
         public bool IsValid => RhinoMath.IsValidSingle(m_x) && RhinoMath.IsValidSingle(m_y) && RhinoMath.IsValidSingle(m_z);
         public bool IsZero => m_x == 0f && m_y == 0f && m_z == 0f;
 
-        public bool Unitize()
-        {
-            if (!IsValid) return false;
-            double d = Vector3d.LengthOf(m_x, m_y, m_z);
-            if (!(d > 0.0)) return false;
-            d = 1.0 / d;
-            m_x = (float)(m_x * d); m_y = (float)(m_y * d); m_z = (float)(m_z * d);
-            return true;
-        }
 
-        public void Transform(Transform transformation)
-        {
-            Vector3d v = this;
-            v.Transform(transformation);
-            m_x = (float)v.X; m_y = (float)v.Y; m_z = (float)v.Z;
-        }
-
-        public static Vector3f operator -(Vector3f v) => new Vector3f(-v.m_x, -v.m_y, -v.m_z);
         public static float operator *(Vector3f a, Vector3f b) => a.m_x * b.m_x + a.m_y * b.m_y + a.m_z * b.m_z;
         public static explicit operator Vector3f(Vector3d vector) => new Vector3f((float)vector.X, (float)vector.Y, (float)vector.Z);
         public static bool operator ==(Vector3f a, Vector3f b) => a.m_x == b.m_x && a.m_y == b.m_y && a.m_z == b.m_z;

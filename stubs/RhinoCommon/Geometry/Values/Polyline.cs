@@ -51,32 +51,6 @@ namespace Rhino.Geometry
         public Line SegmentAt(int index) =>
             index < 0 || index >= Count - 1 ? Line.Unset : new Line(this[index], this[index + 1]);
 
-        /// <summary>Point at parameter t: segment floor(t) (clamped to the segments), at t minus that index along it.</summary>
-        public Point3d PointAt(double t)
-        {
-            if (Count == 0) return Point3d.Unset;
-            if (Count == 1) return this[0];
-            int i = (int)Math.Floor(t);
-            if (i < 0) i = 0; else if (i > Count - 2) i = Count - 2;
-            t -= i;
-            return (1.0 - t) * this[i] + t * this[i + 1];
-        }
-
-        /// <summary>Parameter of the closest point over all segments (the first one on a tie).</summary>
-        public double ClosestParameter(Point3d testPoint)
-        {
-            if (Count == 0) return -1.0;
-            if (Count == 1) return 0.0;
-            double best = double.MaxValue, bestT = 0.0;
-            for (int i = 0; i < Count - 1; i++)
-            {
-                var seg = new Line(this[i], this[i + 1]);
-                double t = Math.Max(0.0, Math.Min(1.0, seg.ClosestParameter(testPoint)));
-                double d = testPoint.DistanceTo(seg.PointAt(t));
-                if (d < best) { best = d; bestT = i + t; }
-            }
-            return bestT;
-        }
 
         public void Transform(Transform xform)
         {

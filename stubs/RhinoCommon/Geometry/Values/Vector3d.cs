@@ -58,13 +58,6 @@ namespace Rhino.Geometry
             return true;
         }
 
-        public bool Reverse()
-        {
-            bool rc = IsValid;
-            m_x = -m_x; m_y = -m_y; m_z = -m_z;
-            return rc;
-        }
-
         public void Transform(Transform transformation)
         {
             double x = transformation.M00 * m_x + transformation.M01 * m_y + transformation.M02 * m_z;
