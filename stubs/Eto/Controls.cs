@@ -199,15 +199,12 @@ namespace Eto.Forms
     public class GroupBox : Panel
     {
         public string Text { get; set; }
-        public Font Font { get; set; }
-        public Color TextColor { get; set; }
         protected internal override SizeF EstimateSize() { var s = base.EstimateSize(); return new SizeF(s.Width + 8, s.Height + 24); }
     }
 
     public class PaintEventArgs : EventArgs
     {
         public Graphics Graphics { get; }
-        public PaintEventArgs(Graphics graphics, RectangleF clipRectangle) { Graphics = graphics; }
     }
 
     public class Drawable : Panel
@@ -249,7 +246,6 @@ namespace Eto.Forms
         public StackLayoutItem(Control control, HorizontalAlignment? alignment, bool expand = false) { Control = control; HorizontalAlignment = alignment; Expand = expand; }
         public StackLayoutItem(Control control, VerticalAlignment? alignment, bool expand = false) { Control = control; VerticalAlignment = alignment; Expand = expand; }
         public static implicit operator StackLayoutItem(Control control) => new StackLayoutItem(control);
-        public static implicit operator StackLayoutItem(string text) => new StackLayoutItem(new Label { Text = text });
     }
 
     public class StackLayout : Layout
@@ -263,7 +259,6 @@ namespace Eto.Forms
         {
             Items = new HookedCollection<StackLayoutItem> { Added = i => Adopt(i?.Control), Removed = i => { if (i?.Control != null && !Items.Any(x => x?.Control == i.Control)) Release(i.Control); } };
         }
-        public StackLayout(params StackLayoutItem[] items) : this() { foreach (var i in items) Items.Add(i); }
         public override IEnumerable<Control> Controls => Items.Where(i => i?.Control != null).Select(i => i.Control);
         protected internal override SizeF EstimateSize()
         {
@@ -312,7 +307,6 @@ namespace Eto.Forms
         public TableRow(params TableCell[] cells) : this() { foreach (var c in cells ?? Array.Empty<TableCell>()) Cells.Add(c); }
         public TableRow(IEnumerable<TableCell> cells) : this(cells?.ToArray()) { }
         public static implicit operator TableRow(Control control) => new TableRow(new TableCell(control));
-        public static implicit operator TableRow(TableCell cell) => new TableRow(cell);
     }
 
     public class TableLayout : Layout
@@ -328,7 +322,6 @@ namespace Eto.Forms
             };
         }
         public TableLayout(params TableRow[] rows) : this() { foreach (var r in rows ?? Array.Empty<TableRow>()) Rows.Add(r); }
-        public TableLayout(IEnumerable<TableRow> rows) : this(rows?.ToArray()) { }
         public override IEnumerable<Control> Controls => Rows.Where(r => r != null).SelectMany(r => r.Cells).Where(c => c?.Control != null).Select(c => c.Control);
         protected internal override SizeF EstimateSize()
         {
@@ -446,7 +439,6 @@ namespace Eto.Forms
         string _key;
         public string Text { get; set; }
         public string Key { get => _key ?? Text; set => _key = value; }
-        public static implicit operator ListItem(string text) => new ListItem { Text = text };
         public override string ToString() => Text;
     }
 
@@ -507,7 +499,6 @@ namespace Eto.Forms
     public class DropDown : ListControl
     {
         public Font Font { get; set; }
-        public Color TextColor { get; set; }
         protected internal override SizeF EstimateSize()
         {
             var f = Font ?? SystemFonts.Default();

@@ -77,7 +77,6 @@ namespace Eto.Forms
     public class Form : Window
     {
         public Form() { }
-        public Form(Control content) { Content = content; }
         public void Show() => ShowCore();
     }
 
@@ -94,14 +93,12 @@ namespace Eto.Forms
             EtoHost.ModalRunner?.Invoke(this);
             if (!IsClosed) { IsClosed = true; Visible = false; RaiseUnload(); OnClosed(EventArgs.Empty); EtoHost.Closed(this); }
         }
-        public void ShowModal() => RunModal(null);
         public void ShowModal(Control owner) => RunModal(owner);
     }
 
     public class Dialog<T> : Dialog
     {
         public T Result { get; set; }
-        public new T ShowModal() { RunModal(null); return Result; }
         public new T ShowModal(Control owner) { RunModal(owner); return Result; }
         public void Close(T result) { Result = result; Close(); }
     }
@@ -112,8 +109,6 @@ namespace Eto.Forms
         internal readonly System.Collections.Concurrent.ConcurrentQueue<Action> Queue = new();   // background tasks queue too
         public static Application Instance => _instance ??= new Application();
         public Application() { _instance ??= this; }
-        public void Invoke(Action action) => action();
-        public T Invoke<T>(Func<T> func) => func();
         public void AsyncInvoke(Action action) { if (action != null) Queue.Enqueue(action); }
     }
 
@@ -124,7 +119,6 @@ namespace Eto.Forms
         internal double Due;
         internal long Seq;
         public UITimer() { }
-        public UITimer(EventHandler<EventArgs> elapsed) { Elapsed += elapsed; }
         public double Interval { get => _interval; set { _interval = Math.Max(0, value); if (Started) Due = Math.Round(EtoHost.Now + _interval, 9); } }
         public bool Started { get; private set; }
         public event EventHandler<EventArgs> Elapsed;
@@ -139,13 +133,8 @@ namespace Eto.Forms
     {
         static DialogResult Ask(string text, string caption, MessageBoxButtons buttons)
             => EtoHost.MessageBoxHandler?.Invoke(text ?? "", caption ?? "", buttons) ?? DialogResult.Ok;
-        public static DialogResult Show(string text, MessageBoxType type = MessageBoxType.Information) => Ask(text, null, MessageBoxButtons.OK);
-        public static DialogResult Show(string text, string caption, MessageBoxType type = MessageBoxType.Information) => Ask(text, caption, MessageBoxButtons.OK);
-        public static DialogResult Show(string text, MessageBoxButtons buttons, MessageBoxType type = MessageBoxType.Information, MessageBoxDefaultButton defaultButton = MessageBoxDefaultButton.Default) => Ask(text, null, buttons);
         public static DialogResult Show(string text, string caption, MessageBoxButtons buttons, MessageBoxType type = MessageBoxType.Information, MessageBoxDefaultButton defaultButton = MessageBoxDefaultButton.Default) => Ask(text, caption, buttons);
-        public static DialogResult Show(Control parent, string text, MessageBoxType type = MessageBoxType.Information) => Ask(text, null, MessageBoxButtons.OK);
         public static DialogResult Show(Control parent, string text, string caption, MessageBoxType type = MessageBoxType.Information) => Ask(text, caption, MessageBoxButtons.OK);
-        public static DialogResult Show(Control parent, string text, MessageBoxButtons buttons, MessageBoxType type = MessageBoxType.Information, MessageBoxDefaultButton defaultButton = MessageBoxDefaultButton.Default) => Ask(text, null, buttons);
         public static DialogResult Show(Control parent, string text, string caption, MessageBoxButtons buttons, MessageBoxType type = MessageBoxType.Information, MessageBoxDefaultButton defaultButton = MessageBoxDefaultButton.Default) => Ask(text, caption, buttons);
     }
 
@@ -153,7 +142,6 @@ namespace Eto.Forms
     {
         public string Title { get; set; }
         public abstract DialogResult ShowDialog(Control parent);
-        public DialogResult ShowDialog() => ShowDialog(null);
     }
 
     public class FileFilter
@@ -168,7 +156,6 @@ namespace Eto.Forms
     public abstract class FileDialog : CommonDialog
     {
         public string FileName { get; set; }
-        public Uri Directory { get; set; }
         public HookedCollection<FileFilter> Filters { get; } = new();
         protected abstract string Kind { get; }
         public override DialogResult ShowDialog(Control parent)
@@ -233,7 +220,6 @@ namespace Eto.Forms
         public Keys KeyData { get; }
         public KeyEventType KeyEventType { get; }
         public Keys Key => KeyData & ~Keys.ModifierMask;
-        public Keys Modifiers => KeyData & Keys.ModifierMask;
         public bool Handled { get; set; }
     }
 
