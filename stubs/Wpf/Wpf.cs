@@ -3,9 +3,6 @@ namespace System.Windows
 {
     public class DependencyObject
     {
-        readonly Dictionary<DependencyProperty, object> _values = new();
-        public void SetValue(DependencyProperty property, object value) => _values[property] = value;
-        public object GetValue(DependencyProperty property) => _values.TryGetValue(property, out var v) ? v : null;
     }
     public sealed class DependencyProperty
     {
@@ -40,7 +37,6 @@ namespace System.Windows
         public double ActualWidth => double.IsNaN(Width) ? 0 : Width;
         public double ActualHeight => double.IsNaN(Height) ? 0 : Height;
         public Thickness Margin { get; set; }
-        public VerticalAlignment VerticalAlignment { get; set; }
     }
     public class FrameworkElementFactory
     {
@@ -88,7 +84,6 @@ namespace System.Windows
     {
         public double X { get; set; }
         public double Y { get; set; }
-        public Point(double x, double y) { X = x; Y = y; }
     }
     public struct Rect
     {
@@ -121,7 +116,6 @@ namespace System.Windows.Controls
     }
     public class TextBox : Control
     {
-        public string Text { get; set; } = "";
         public Brush CaretBrush { get; set; }
         public Brush SelectionBrush { get; set; }
     }
