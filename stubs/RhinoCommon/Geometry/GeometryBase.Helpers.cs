@@ -1,4 +1,4 @@
-// Stand-in for RhinoCommon: Rhino.Geometry.GeometryBase helpers (translate, rotate, scale, boxes in plane coordinates).
+// Stand-in for RhinoCommon: Rhino.Geometry.GeometryBase helpers (translate, boxes in plane coordinates).
 namespace Rhino.Geometry
 {
     public abstract partial class GeometryBase

@@ -1,8 +1,7 @@
-// Stand-in for RhinoCommon: Rhino.Geometry.Curve planar region work: orientation, point containment, region relationship,
-// and boolean union / intersection / difference of closed planar curves (polygon clipping on their polylines: exact for
-// polygons, curved curves through a fine polyline).
+// Stand-in for RhinoCommon: Rhino.Geometry.Curve planar region work (orientation, point containment, region relationship, booleans of closed planar curves).
 namespace Rhino.Geometry
 {
+    // The booleans clip polygons: the curves' polylines (exact for polygons, curved curves through a fine polyline).
     public abstract partial class Curve
     {
         public CurveOrientation ClosedCurveOrientation(Vector3d upDirection)

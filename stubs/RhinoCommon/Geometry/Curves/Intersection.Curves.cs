@@ -1,6 +1,4 @@
-// Stand-in for RhinoCommon: the curve part of Rhino.Geometry.Intersect: Intersection (curve-curve, curve-self, curve-plane,
-// curve-line, line-line, line-plane), CurveIntersections and IntersectionEvent. Curves are met through their polylines (exact
-// for lines and polylines); points on curved curves are then refined on the curves themselves.
+// Stand-in for RhinoCommon: the curve part of Rhino.Geometry.Intersect (Intersection curve-curve, curve-self, curve-plane, line-line; CurveIntersections, IntersectionEvent).
 namespace Rhino.Geometry.Intersect
 {
     public class IntersectionEvent
@@ -28,6 +26,7 @@ namespace Rhino.Geometry.Intersect
         public void Dispose() { }
     }
 
+    // Curves are met through their polylines (exact for lines and polylines); points on curved curves are then refined on the curves themselves.
     public static partial class Intersection
     {
         /// <summary>Closest points of two lines (parallel lines: false). Finite segments keep the parameters in [0, 1].

@@ -1,6 +1,4 @@
-// Stand-in for RhinoCommon: Rhino.Geometry.NurbsCurve (de Boor / basis-function evaluation, knot insertion, trimming,
-// degree elevation), its control point and knot lists, and Rhino.Geometry.ControlPoint. Knots are kept as Rhino keeps them:
-// point count + order - 2 values, domain [knot[degree-1], knot[count-1]].
+// Stand-in for RhinoCommon: Rhino.Geometry.NurbsCurve (de Boor evaluation, knot insertion, trimming, degree elevation), its control point and knot lists, ControlPoint.
 using Rhino.Geometry.Collections;
 
 namespace Rhino.Geometry
@@ -16,6 +14,7 @@ namespace Rhino.Geometry
         public override string ToString() => m_pt + "," + m_w.ToString(System.Globalization.CultureInfo.InvariantCulture);
     }
 
+    // Knots are kept as Rhino keeps them: point count + order - 2 values, domain [knot[degree-1], knot[count-1]].
     public class NurbsCurve : Curve
     {
         int m_dim = 3, m_order;

@@ -1,7 +1,7 @@
-// Stand-in for RhinoCommon: Rhino.Geometry.PolyCurve, a chain of curve segments; segment i runs over [T[i], T[i+1]] of the
-// polycurve's domain, mapped linearly onto the segment's own domain.
+// Stand-in for RhinoCommon: Rhino.Geometry.PolyCurve, a chain of curve segments.
 namespace Rhino.Geometry
 {
+    // Segment i runs over [T[i], T[i+1]] of the polycurve's domain, mapped linearly onto the segment's own domain.
     public class PolyCurve : Curve
     {
         readonly List<Curve> m_segs = new List<Curve>();

@@ -1,4 +1,4 @@
-// Stand-in for RhinoCommon: Rhino.Geometry.Point2d, Point2f and Vector2d.
+// Stand-in for RhinoCommon: Rhino.Geometry.Point2d and Vector2d.
 using System.Globalization;
 
 namespace Rhino.Geometry
