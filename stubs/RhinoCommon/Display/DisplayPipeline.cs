@@ -1,6 +1,5 @@
 // Stand-in for RhinoCommon: Rhino.Display.DisplayPipeline and PointStyle. Nothing is drawn: every draw call is recorded (a count per kind; texts, dots and 2D HUD text kept in order).
 using System.Drawing;
-using System.Globalization;
 using System.Text;
 using Rhino.Geometry;
 

@@ -77,11 +77,9 @@ namespace Rhino.Display
         public bool IsPerspectiveProjection => Info.IsPerspectiveProjection;
         public bool IsTwoPointPerspectiveProjection => Info.IsTwoPointPerspectiveProjection;
 
-
         /// <summary>Two-point perspective with world Z up, at the current target distance.</summary>
         public bool ChangeToTwoPointPerspectiveProjection(double lensLength)
             => Info.ChangeToTwoPointPerspectiveProjection(Info.TargetDistance, Vector3d.ZAxis, lensLength);
-
 
         /// <summary>Takes the camera and frustum of the given viewport; the screen port stays this viewport's.</summary>
         public bool SetViewProjection(ViewportInfo projection, bool updateTargetLocation)
@@ -143,7 +141,6 @@ namespace Rhino.Display
         }
 
         // ---- transforms -----------------------------------------------------------------------------
-
         public Point2d WorldToClient(Point3d worldPoint) => Info.WorldToScreen(worldPoint);
 
         public bool GetWorldToScreenScale(Point3d pointInFrustum, out double pixelsPerUnit)

@@ -1,6 +1,5 @@
 // Stand-in for RhinoCommon: Rhino.DocObjects.Tables.ViewTable and NamedViewTable, Rhino.Display.ViewTypeFilter.
 using Rhino.Display;
-using Rhino.DocObjects;
 
 namespace Rhino.Display
 {
@@ -71,11 +70,10 @@ namespace Rhino.DocObjects.Tables
         /// <summary>Marks every view dirty; the host draws them when it pumps (DisplayHost.DrawIfDirty).</summary>
         public void Redraw()
         {
-            if (!RedrawEnabled) { _redrawPending = true; return; }
+            if (!RedrawEnabled) return;
             foreach (var v in _views) v.Redraw();
         }
 
-        bool _redrawPending;
         public bool RedrawEnabled { get; set; } = true;
 
         /// <summary>The camera icon (shown in the other views for one view's camera).</summary>

@@ -1,6 +1,5 @@
 // Stand-in for RhinoCommon: Rhino.DocObjects.Tables.DimStyleTable (annotation styles).
 using System.Collections;
-using Rhino.DocObjects;
 
 namespace Rhino.DocObjects.Tables
 {

@@ -1,6 +1,5 @@
 // Stand-in for RhinoCommon: Rhino.DocObjects.Tables.GroupTable and Rhino.DocObjects.Group.
 using System.Collections;
-using Rhino.DocObjects;
 
 namespace Rhino.DocObjects
 {

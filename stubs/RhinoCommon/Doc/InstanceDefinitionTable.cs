@@ -1,6 +1,5 @@
 // Stand-in for RhinoCommon: Rhino.DocObjects.Tables.InstanceDefinitionTable and Rhino.DocObjects.InstanceDefinition (blocks).
 using System.Collections;
-using Rhino.DocObjects;
 using Rhino.Geometry;
 
 namespace Rhino.DocObjects

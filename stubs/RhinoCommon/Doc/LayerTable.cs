@@ -1,7 +1,6 @@
 // Stand-in for RhinoCommon: Rhino.DocObjects.Tables.LayerTable and LayerTableEventArgs.
 using System.Collections;
 using System.Drawing;
-using Rhino.DocObjects;
 
 namespace Rhino.DocObjects.Tables
 {

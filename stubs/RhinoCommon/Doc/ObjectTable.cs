@@ -1,6 +1,5 @@
 // Stand-in for RhinoCommon: Rhino.DocObjects.Tables.ObjectTable (the document's objects).
 using System.Collections;
-using Rhino.DocObjects;
 using Rhino.Geometry;
 using Rhino.Render;
 

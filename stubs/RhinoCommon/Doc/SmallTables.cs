@@ -1,6 +1,5 @@
 // Stand-in for RhinoCommon: Rhino.DocObjects.Tables HatchPatternTable, LinetypeTable, StringTable and LightTable.
 using System.Collections;
-using Rhino.DocObjects;
 using Rhino.Render;
 
 namespace Rhino.DocObjects.Tables
@@ -41,11 +40,9 @@ namespace Rhino.DocObjects.Tables
     /// <summary>Linetypes by index; "Continuous" is index -1 and not in the table. A new document has the common dashed patterns.</summary>
     public sealed class LinetypeTable : IEnumerable<Linetype>
     {
-        readonly RhinoDoc _doc;
         readonly List<Linetype> _items = new List<Linetype>();
         internal LinetypeTable(RhinoDoc doc)
         {
-            _doc = doc;
             // The linetypes of Rhino's default model templates (lengths in millimetres).
             AddCore("Border", 12, -3, 12, -3, 1, -3);
             AddCore("Center", 32, -6, 6, -6);
@@ -70,9 +67,8 @@ namespace Rhino.DocObjects.Tables
     /// <summary>The document's text entries. A section/entry pair is stored as the key "section\entry".</summary>
     public sealed class StringTable
     {
-        readonly RhinoDoc _doc;
         readonly List<KeyValuePair<string, string>> _items = new List<KeyValuePair<string, string>>();
-        internal StringTable(RhinoDoc doc) { _doc = doc; }
+        internal StringTable(RhinoDoc doc) { }
 
         static string Key(string section, string entry) => section + "\\" + entry;
         int IndexOf(string key) => _items.FindIndex(kv => string.Equals(kv.Key, key, StringComparison.OrdinalIgnoreCase));
@@ -96,8 +92,7 @@ namespace Rhino.DocObjects.Tables
     /// <summary>The document's lights; here only the sun.</summary>
     public sealed class LightTable
     {
-        readonly RhinoDoc _doc;
-        internal LightTable(RhinoDoc doc) { _doc = doc; Sun = new Sun(); }
+        internal LightTable(RhinoDoc doc) { Sun = new Sun(); }
         public Sun Sun { get; }
     }
 }

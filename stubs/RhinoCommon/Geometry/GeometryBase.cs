@@ -1,14 +1,11 @@
 // Stand-in for RhinoCommon: Rhino.Geometry.GeometryBase, the base of every geometry class.
-using Rhino.Collections;
 using Rhino.DocObjects;
 
 namespace Rhino.Geometry
 {
     public abstract partial class GeometryBase : IDisposable
     {
-        readonly Dictionary<string, string> _userStrings = new Dictionary<string, string>();
-
-        /// <summary>Every concrete subclass overrides the three *Core members. Each copies itself (deep copy of its own data; the user strings are copied here).</summary>
+        /// <summary>Every concrete subclass overrides the three *Core members. Each copies itself (deep copy of its own data).</summary>
         protected virtual GeometryBase DuplicateShallowCore() => throw new NotImplementedException(GetType().Name);
 
         /// <summary>Applies the transform to the geometry's own data.</summary>
@@ -20,12 +17,7 @@ namespace Rhino.Geometry
         public virtual ObjectType ObjectType => ObjectType.None;
         public virtual bool IsValid => true;
 
-        public GeometryBase Duplicate()
-        {
-            var copy = DuplicateShallowCore();
-            foreach (var kv in _userStrings) copy._userStrings[kv.Key] = kv.Value;
-            return copy;
-        }
+        public GeometryBase Duplicate() => DuplicateShallowCore();
 
         public bool Transform(Transform xform) => TransformCore(xform);
 
@@ -36,7 +28,6 @@ namespace Rhino.Geometry
             copy.TransformCore(xform);
             return copy.BoundingBoxCore();
         }
-
 
         public void Dispose() { }
     }

@@ -1,4 +1,4 @@
-// Stand-in for RhinoCommon: Rhino.Geometry.Curve editing: trim, split, extend, join, offset, corner fillets, projection.
+// Stand-in for RhinoCommon: Rhino.Geometry.Curve editing: trim, split, extend, join, offset, corner fillets.
 namespace Rhino.Geometry
 {
     public abstract partial class Curve
@@ -533,7 +533,5 @@ namespace Rhino.Geometry
             }
             return rc.SegmentCount > 0 ? rc : null;
         }
-
-        // ---- projection
     }
 }

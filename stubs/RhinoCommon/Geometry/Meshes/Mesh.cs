@@ -1,4 +1,4 @@
-// Stand-in for RhinoCommon: Rhino.Geometry.Mesh (vertices, faces, normals, colours; building, welding, splitting, contours).
+// Stand-in for RhinoCommon: Rhino.Geometry.Mesh (vertices, faces, normals, colours; building, compacting, splitting, contours).
 using System.Drawing;
 using Rhino.DocObjects;
 using Rhino.Geometry.Collections;
@@ -156,7 +156,6 @@ namespace Rhino.Geometry
             ComputeVertexNormals();
         }
 
-
         internal void WeldVertices(double tol)
         {
             var w = new PointWelder(tol);
@@ -173,9 +172,6 @@ namespace Rhino.Geometry
             Compact();
         }
 
-
-
-
         /// <summary>True when every edge is shared by exactly two faces.</summary>
         public bool IsClosed
         {
@@ -187,7 +183,6 @@ namespace Rhino.Geometry
                 return true;
             }
         }
-
 
         /// <summary>Boundary edges (used by one face) chained into polylines; null when there are none.</summary>
         public Polyline[] GetNakedEdges()
@@ -229,9 +224,6 @@ namespace Rhino.Geometry
             return new MeshPoint(this, fi, q, t);
         }
 
-
-
-
         public Vector3d NormalAt(MeshPoint meshPoint) => meshPoint == null ? Vector3d.Unset : NormalAt(meshPoint.FaceIndex, meshPoint.T[0], meshPoint.T[1], meshPoint.T[2], meshPoint.T[3]);
 
         /// <summary>Interpolates the vertex normals (or the face normal when the mesh has none).</summary>
@@ -254,7 +246,6 @@ namespace Rhino.Geometry
         public Mesh[] Split(Mesh mesh) => mesh == null ? new Mesh[0] : Poly.SplitMesh(this, Poly.CutFacesOf(mesh), SplitEps()) ?? new Mesh[0];
 
         double SplitEps() => Math.Max(1e-9, Poly.Size(V) * 1e-9);
-
 
         // ---------- factories ----------
         /// <summary>One mesh per face (as Rhino): each planar face triangulated by ear clipping, holes bridged in.</summary>
@@ -292,11 +283,6 @@ namespace Rhino.Geometry
             return b == null ? null : FromBrepJoined(b);
         }
         public static Mesh CreateFromSurface(Surface surface) => CreateFromSurface(surface, MeshingParameters.Default);
-
-
-
-
-
 
         /// <summary>Plane sections of the mesh, one set of joined polylines per level from start towards end.</summary>
         public static Curve[] CreateContourCurves(Mesh meshToContour, Point3d contourStart, Point3d contourEnd, double interval, double tolerance)

@@ -1,7 +1,6 @@
 // Stand-in for RhinoCommon: Rhino.Geometry.BrepFace, BrepEdge, BrepVertex, BrepLoop, their lists and the related enums.
 using System.Collections;
 using Rhino.DocObjects;
-using Rhino.Geometry.Collections;
 
 namespace Rhino.Geometry
 {
@@ -145,9 +144,8 @@ namespace Rhino.Geometry
     /// <summary>A straight edge between two brep vertices, shared by the faces around it.</summary>
     public class BrepEdge : Curve
     {
-        readonly Brep _brep;
         internal readonly Point3d Start, End;
-        internal BrepEdge(Brep brep, int index, Point3d start, Point3d end) { _brep = brep; EdgeIndex = index; Start = start; End = end; }
+        internal BrepEdge(Brep brep, int index, Point3d start, Point3d end) { EdgeIndex = index; Start = start; End = end; }
 
         public int EdgeIndex { get; }
         public Curve EdgeCurve => new LineCurve(Start, End);
@@ -159,8 +157,7 @@ namespace Rhino.Geometry
 
     public class BrepVertex : GeometryBase
     {
-        readonly Brep _brep;
-        internal BrepVertex(Brep brep, int index, Point3d location) { _brep = brep; Location = location; }
+        internal BrepVertex(Brep brep, int index, Point3d location) { Location = location; }
         public Point3d Location { get; }
         public override ObjectType ObjectType => ObjectType.Point;
         protected override GeometryBase DuplicateShallowCore() => new BrepVertex(null, -1, Location);

@@ -1,6 +1,4 @@
-// Stand-in for RhinoCommon: the brep, surface and mesh part of Rhino.Geometry.Intersect.Intersection (rays, projections, plane sections, mesh/mesh).
-using PK = Rhino.Geometry.Poly;
-
+// Stand-in for RhinoCommon: the brep, surface and mesh part of Rhino.Geometry.Intersect.Intersection (rays, projections, mesh/mesh).
 namespace Rhino.Geometry.Intersect
 {
     public static partial class Intersection

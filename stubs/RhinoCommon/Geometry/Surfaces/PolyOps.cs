@@ -376,7 +376,7 @@ namespace Rhino.Geometry
         internal sealed class CutFace
         {
             public Plane Pl; public Vector3d N; public double W; public bool Infinite;
-            public List<(double x, double y)[]> Loops2; public BoundingBox Box; double _size;
+            public List<(double x, double y)[]> Loops2; public BoundingBox Box;
             public CutFace(Plane pl) { Pl = pl; N = pl.ZAxis; N.Unitize(); W = N * (Vector3d)pl.Origin; Infinite = true; }
             public CutFace(List<List<Point3d>> loops, Vector3d n)
             {
@@ -385,7 +385,6 @@ namespace Rhino.Geometry
                 W = N * (Vector3d)loops[0][0];
                 Loops2 = loops.Select(l => l.Select(p => To2(Pl, p)).ToArray()).ToList();
                 Box = new BoundingBox(loops.SelectMany(l => l));
-                _size = Box.Diagonal.Length;
             }
             public bool Contains(Point3d p, double eps)
             {

@@ -13,7 +13,6 @@ namespace Rhino.Geometry
         public float Y { get => m_y; set => m_y = value; }
         public float Z { get => m_z; set => m_z = value; }
 
-
         public static Point3f operator +(Point3f a, Point3f b) => new Point3f(a.m_x + b.m_x, a.m_y + b.m_y, a.m_z + b.m_z);
         public static Point3f operator +(Point3f point, Vector3f vector) => new Point3f(point.m_x + vector.X, point.m_y + vector.Y, point.m_z + vector.Z);
         public static Vector3f operator -(Point3f a, Point3f b) => new Vector3f(a.m_x - b.m_x, a.m_y - b.m_y, a.m_z - b.m_z);
@@ -39,7 +38,6 @@ namespace Rhino.Geometry
         public float Length => (float)Vector3d.LengthOf(m_x, m_y, m_z);
         public bool IsValid => RhinoMath.IsValidSingle(m_x) && RhinoMath.IsValidSingle(m_y) && RhinoMath.IsValidSingle(m_z);
         public bool IsZero => m_x == 0f && m_y == 0f && m_z == 0f;
-
 
         public static float operator *(Vector3f a, Vector3f b) => a.m_x * b.m_x + a.m_y * b.m_y + a.m_z * b.m_z;
         public static explicit operator Vector3f(Vector3d vector) => new Vector3f((float)vector.X, (float)vector.Y, (float)vector.Z);

@@ -51,7 +51,6 @@ namespace Rhino.Geometry
         public Line SegmentAt(int index) =>
             index < 0 || index >= Count - 1 ? Line.Unset : new Line(this[index], this[index + 1]);
 
-
         public void Transform(Transform xform)
         {
             for (int i = 0; i < Count; i++) this[i] = xform * this[i];
