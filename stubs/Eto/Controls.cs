@@ -241,7 +241,6 @@ namespace Eto.Forms
         public bool Expand { get; set; }
         public HorizontalAlignment? HorizontalAlignment { get; set; }
         public VerticalAlignment? VerticalAlignment { get; set; }
-        public StackLayoutItem() { }
         public StackLayoutItem(Control control, bool expand = false) { Control = control; Expand = expand; }
         public StackLayoutItem(Control control, HorizontalAlignment? alignment, bool expand = false) { Control = control; HorizontalAlignment = alignment; Expand = expand; }
         public StackLayoutItem(Control control, VerticalAlignment? alignment, bool expand = false) { Control = control; VerticalAlignment = alignment; Expand = expand; }

@@ -148,7 +148,6 @@ namespace Eto.Forms
     {
         public string Name { get; set; }
         public string[] Extensions { get; set; }
-        public FileFilter() { }
         public FileFilter(string name, params string[] extensions) { Name = name; Extensions = extensions; }
         public override string ToString() => $"{Name} ({string.Join(";", Extensions ?? Array.Empty<string>())})";
     }

@@ -5,7 +5,6 @@ namespace Rhino.Geometry
     {
         readonly List<Point3d> _points = new List<Point3d>();
 
-        public PointCloud() { }
         public PointCloud(IEnumerable<Point3d> points) { _points.AddRange(points); }
 
         public override Rhino.DocObjects.ObjectType ObjectType => Rhino.DocObjects.ObjectType.PointSet;
