@@ -1,4 +1,4 @@
-// Stand-in for Rhino's own commands that the host offers (Line, Polyline, Rectangle, Circle, Box, PlaneSrf, SrfPt, Mesh, Objects, Object,
+// Stand-in for Rhino's own commands that the host offers (Line, Polyline, Rectangle, Circle, Box, PlaneSrf, SrfPt, Mesh, MeshCone, Objects, Object,
 // Viewport, SelAll, SelNone, SelID, SelLast, Delete, Move, Undo, Save, Exit) and the mouse in a view (ViewClick, ViewDoubleClick).
 using System.Globalization;
 using Rhino.Commands;
@@ -18,7 +18,7 @@ namespace Rhino.Runtime
             {
                 new Cmd("Line", LineCmd), new Cmd("Polyline", PolylineCmd), new Cmd("Rectangle", RectangleCmd),
                 new Cmd("Circle", CircleCmd), new Cmd("Box", BoxCmd), new Cmd("PlaneSrf", PlaneSrfCmd),
-                new Cmd("SrfPt", SrfPtCmd), new Cmd("Mesh", MeshCmd),
+                new Cmd("SrfPt", SrfPtCmd), new Cmd("Mesh", MeshCmd), new Cmd("MeshCone", MeshConeCmd),
                 new Cmd("Objects", ObjectsCmd), new Cmd("Object", ObjectCmd), new Cmd("Viewport", ViewportCmd),
                 new Cmd("SelAll", SelAllCmd), new Cmd("SelNone", SelNoneCmd), new Cmd("SelID", SelIdCmd), new Cmd("SelLast", SelLastCmd),
                 new Cmd("Delete", DeleteCmd), new Cmd("Move", MoveCmd), new Cmd("Undo", doc => doc.Undo() ? Result.Success : Result.Nothing), new Cmd("Save", SaveCmd), new Cmd("Exit", _ => { Exit(); return Result.Success; }),
@@ -158,6 +158,20 @@ namespace Rhino.Runtime
                 result = Added(doc, doc.Objects.AddMesh(m, null), "mesh");
             }
             return result;
+        }
+
+        /// <summary><c>MeshCone base radius height</c>: a closed mesh cone standing on its base, ten faces around.</summary>
+        static Result MeshConeCmd(RhinoDoc doc)
+        {
+            if (!GetPt("Base of cone", out var c) || !GetNumber("Radius", out double r) || r <= 0 || !GetNumber("End of cone", out double h) || h == 0)
+                return Result.Cancel;
+            const int n = 10;
+            var m = new Mesh();
+            for (int i = 0; i < n; i++) m.Vertices.Add(c + new Vector3d(r * Math.Cos(2 * Math.PI * i / n), r * Math.Sin(2 * Math.PI * i / n), 0));
+            int tip = m.Vertices.Add(c + new Vector3d(0, 0, h)), mid = m.Vertices.Add(c);
+            for (int i = 0; i < n; i++) { m.Faces.AddFace(i, (i + 1) % n, tip); m.Faces.AddFace((i + 1) % n, i, mid); }
+            m.Normals.ComputeNormals();
+            return Added(doc, doc.Objects.AddMesh(m, null), "mesh");
         }
 
         static string Describe(RhinoDoc doc, RhinoObject o)
