@@ -266,10 +266,14 @@ namespace Eto.Forms
             if (found.Count == 0) return $"no field '{label}' in '{w.Title}'";
             if (found.Count > 1) return $"'{label}' names {found.Count} fields; write Section/{label}";
             var c = found[0];
+            if (value.Trim().ToLowerInvariant() is "on" or "off" && c is not CheckBox && CheckBefore(rows, label) is CheckBox cb) c = cb;
             if (!c.Enabled) return $"'{label}' is disabled";
             try { return SetValue(c, value); }
             catch (TargetInvocationException e) { throw e.InnerException ?? e; }
         }
+        // "[ ] Scale [range]": a check box without a caption just before the label, the one that on/off sets.
+        static CheckBox CheckBefore(List<Row> rows, string label) => rows.SelectMany(r => r.Items.Skip(1).Select((c, i) => (c, prev: r.Items[i])))
+            .Where(x => x.c is Label l && Same(l.Text, label) && x.prev is CheckBox b && string.IsNullOrEmpty(b.Text)).Select(x => (CheckBox)x.prev).FirstOrDefault();
         // The first editable control after the matching label in its row (or the row's first), or a control labelled by itself.
         static List<Control> Find(List<Row> rows, string section, string label)
         {
