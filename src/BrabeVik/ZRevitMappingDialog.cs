@@ -161,9 +161,9 @@ namespace BrabeVik
             {
                 ZRevitMapping.ResetMapping(command);
                 var (cat, fam, typ) = ZRevitMapping.GetMapping(command);
-                categoryDrop.SelectedValue = cat;
                 familyBox.Text = fam;
                 typeBox.Text = typ;
+                categoryDrop.SelectedValue = cat;
                 RefreshGlassFromControls();
             };
 
@@ -303,9 +303,9 @@ namespace BrabeVik
                 }
 
                 var (cat, fam, typ) = ZRevitMapping.GetMapping(command);
-                ctrls.cat.SelectedValue = cat;
                 ctrls.fam.Text = fam;
                 ctrls.typ.Text = typ;
+                ctrls.cat.SelectedValue = cat;
 
                 if (_glassFamilyTypeControls.TryGetValue(command, out var glassRow))
                 {

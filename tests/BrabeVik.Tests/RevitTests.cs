@@ -1,4 +1,4 @@
-// Revit helpers typed at the host: zRevitMapping (a table edit and an .xlsx import read by the next zRoof bake)
+// Revit helpers typed at the host: zRevitMapping (an .xlsx import and a table edit read by the next zRoof bake, then Reset)
 // and zImportDWG on a small Revit export (objects and a block on Revit layer names, an unused block).
 using ClosedXML.Excel;
 using Rhino.DocObjects;
@@ -26,20 +26,23 @@ public class RevitTests : IDisposable
         using (var wb = new XLWorkbook())
         {
             var ws = wb.Worksheets.Add("Sheet1");
-            string[][] cells = { new[] { "Command", "Category", "Family", "Type" }, new[] { "zRoof", "Roofs", "Basic Roof", "Timber 200" }, new[] { "zFoo", "Walls", "x", "y" } };
+            string[][] cells = { new[] { "Command", "Category", "Family", "Type" }, new[] { "zRoof", "Floors", "Basic Roof", "Timber 200" }, new[] { "zFoo", "Walls", "x", "y" } };
             for (int r = 0; r < cells.Length; r++)
                 for (int c = 0; c < 4; c++) ws.Cell(r + 1, c + 1).Value = cells[r][c];
             wb.SaveAs(xlsx);
         }
         string printed = host.Type("zRevitMapping", "Click Import...", $"\"{xlsx}\"", "OK");
         Assert.Contains("Imported 1 row(s).\n\nUnrecognized command name(s), skipped:\nzFoo", printed.Replace("\r", ""));
+        Assert.Equal(("Floors", "Basic Roof", "Timber 200"), ZRevitMapping.GetMapping("zRoof"));
         host.Type("Set Roof/Family \"Green Roof\"", "Click OK");
 
         host.Type("Polyline 0,0,0 10000,0,0 10000,6000,0 0,6000,0 0,0,0 Enter", "zRoof SelLast Enter", "Click Bake");
         var roof = host.Doc.Objects.Where(o => o.Attributes.GetUserString("zRoof") == "1").ToList();
         Assert.NotEmpty(roof);
-        Assert.All(roof, o => Assert.Equal(("Roofs", "Green Roof", "Timber 200"),
+        Assert.All(roof, o => Assert.Equal(("Floors", "Green Roof", "Timber 200"),
             (o.Attributes.GetUserString("RVT_Category"), o.Attributes.GetUserString("RVT_Family"), o.Attributes.GetUserString("RVT_Type"))));
+        host.Type("zRevitMapping", "Click Roof/Reset");
+        Assert.Equal(("Roofs", "Basic Roof", "Generic - 9\""), ZRevitMapping.GetMapping("zRoof"));
     }
 
     [Fact]
