@@ -238,11 +238,11 @@ public static class ZAssetLibraryEngine
             if (geometry.Count == 0)
                 return new InsertResult { Success = false, Message = $"Asset has no geometry: {entry.RelativePath}" };
 
-            // A same-named definition that is still in use gets a unique name
+            // A same-named definition that is still there (unused) gets a unique name
             // so the new definition doesn't collide with it.
             var defName = entry.Name;
             var existing = targetDoc.InstanceDefinitions.Find(defName);
-            if (existing != null && !existing.IsDeleted && existing.InUse(1))
+            if (existing != null && !existing.IsDeleted)
                 defName = MakeUniqueDefName(targetDoc, entry.Name);
 
             int idx = targetDoc.InstanceDefinitions.Add(

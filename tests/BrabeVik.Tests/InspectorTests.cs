@@ -88,6 +88,10 @@ public class InspectorTests
         Assert.Equal(new Point3d(100, 200, 0), boxes[0].Min);
         Assert.Equal(new Point3d(1100, 1200, 1000), boxes[0].Max);
         Assert.Equal(new Point3d(1000, 1000, 1000), boxes[1].Max);
+        // Once its instances are gone the definition is left as it is and the next insert makes a new one.
+        host.Type("Delete SelAll Enter");
+        Assert.Contains("Inserted 'Chair'.", host.Type("zAssetLibrary", "Click Chair", "Click Insert", "0,0,0", "Window"));
+        Assert.Equal("Chair (2)", host.Doc.Objects.OfType<InstanceObject>().Single().InstanceDefinition.Name);
     }
 
     [Fact]
