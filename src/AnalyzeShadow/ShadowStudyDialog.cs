@@ -107,7 +107,7 @@ namespace BrabeVik
             _imagePreviewView.Redraw();
         }
 
-        private static double EstimatedTimeZone(double longitudeDeg)
+        internal static double EstimatedTimeZone(double longitudeDeg)
             => Math.Round(longitudeDeg / 15.0);
 
         private void ClampPreviewHour()

@@ -15,7 +15,7 @@ namespace BrabeVik
         public static Vector3d SunVector(RhinoDoc doc, double latitude, double longitude, DateTime local, out double altitudeDeg)
         {
             // Convert the local hour to UTC using the time zone estimated from the longitude.
-            var solarUtc = local.AddHours(-Math.Round(longitude / 15.0));
+            var solarUtc = local.AddHours(-ShadowStudyDialog.EstimatedTimeZone(longitude));
             var dir = Sun.SunDirection(latitude, longitude, solarUtc);
 
             // Rotate from model +Y onto the document's north direction.
