@@ -61,6 +61,8 @@ public class ViewTests
         host.Type("Click \"Export Isovist\"", "Click Bake");
         var isovist = host.Doc.Objects.Where(o => host.Doc.Layers[o.Attributes.LayerIndex].Name == "Isovist").ToList();
         Assert.Equal(145, isovist.Count);   // the closed ring and one line per ray
+        Assert.All(isovist.Select(o => o.Geometry).OfType<Rhino.Geometry.LineCurve>(),
+            ray => Assert.Equal(1.5, ray.PointAtStart.Z, 6));   // from the eye the rays were cast from, level
         Assert.Equal(2, host.Doc.Objects.Count(o => o.Geometry is Rhino.Geometry.Mesh
             && host.Doc.Layers[o.Attributes.LayerIndex].Name == "zAnalyzeView"));   // the preview and the baked copy
     }

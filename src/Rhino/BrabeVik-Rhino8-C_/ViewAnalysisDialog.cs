@@ -291,13 +291,14 @@ public partial class ViewAnalysisDialog : Form
         }
 
         var verts = target.ResultMesh.Vertices;
-        var eye = new Point3d(verts[index]) + Vector3d.ZAxis * _eyeHeight.Value;
         var isovist = target.ResultIsovists[index];
         if (isovist.Length < 3)
         {
             SetStatus("isovistexport", "Isovist has too few points to export.", true);
             return;
         }
+        // The rays are level: the eye sits at the ring's height (the result mesh is nudged off the face).
+        var eye = new Point3d(verts[index].X, verts[index].Y, isovist[0].Z);
 
         var urs = _doc.BeginUndoRecord("Export Isovist");
         try
