@@ -159,7 +159,7 @@ namespace BrabeVik
                 bool ok = geo is Mesh || geo is Brep || geo is Extrusion || geo is SubD
                     || geo is InstanceReferenceGeometry;
                 if (!ok) continue;
-                if (_targets.Any(t => t.Id == obj.Id && !t.IsBlockMember)) continue;
+                if (_targets.Any(t => (t.Id == obj.Id && !t.IsBlockMember) || t.PreviewMeshId == obj.Id)) continue;
                 if (!ZDaylightEngine.IsObjectVisible(_doc, obj)) continue;
                 count++;
             }

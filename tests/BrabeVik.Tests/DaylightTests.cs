@@ -45,6 +45,7 @@ public class DaylightTests
         Open();
         Assert.Equal("30 pts", Status());
         Assert.Equal("100%", Computed());
+        Assert.Contains("Participating Occluders: 0", host.Type("Window"));   // the preview mesh is no occluder
         string hud = host.Type("Viewport");
         Assert.Contains("hud: sDA: | 100%", hud);
         Assert.Contains("hud: sDA  100%  ·  PASS", hud);

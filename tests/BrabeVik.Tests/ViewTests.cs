@@ -74,7 +74,9 @@ public class ViewTests
         Compute("Avg 100% (30 pts)");
         Assert.Contains("hud: Avg: | 100%", host.Type("Set Metric Openness", "Viewport"));   // a full circle of View Range
         host.Type(Walls(false));
-        Assert.Contains("History (2 records)", Compute("Avg 0% (30 pts)"));
+        string window = Compute("Avg 0% (30 pts)");
+        Assert.Contains("History (2 records)", window);
+        Assert.Contains("Participating Occluders: 4", window);   // the walls, not the preview mesh
     }
 
     [Fact]

@@ -94,7 +94,7 @@ public partial class DaylightStudyDialog : Form
     }
 
     // Manual mode shows the picked count; auto mode counts the visible
-    // occluder-type objects that aren't whole-object targets
+    // occluder-type objects that aren't whole-object targets or their preview meshes
     private void UpdateOccluderCountLabel()
     {
         if (_occluderMode.SelectedIndex == 1)
@@ -112,7 +112,7 @@ public partial class DaylightStudyDialog : Form
             var geo = obj.Geometry;
             var isOccluderType = geo is gfxMesh || geo is Brep || geo is Extrusion || geo is SubD || geo is InstanceReferenceGeometry;
             if (isOccluderType
-                && !_targets.Any(t => t.Id == obj.Id && !t.IsBlockMember)
+                && !_targets.Any(t => (t.Id == obj.Id && !t.IsBlockMember) || t.PreviewMeshId == obj.Id)
                 && ZDaylightEngine.IsObjectVisible(_doc, obj))
                 count++;
         }
