@@ -607,7 +607,8 @@ namespace BrabeVik
                 foreach (var v in t.ResultVertexPct)
                 {
                     total++;
-                    if (v >= barMetric) passCount++;
+                    // ASE fails only above Max Hours (100 on its scale); sDA passes at Occupied % and up
+                    if (CurrentMetric == zAnalyzeDaylightMetricKind.Ase ? v > barMetric : v >= barMetric) passCount++;
                 }
             }
             double barMax = total > 0 ? 100.0 * passCount / total : 0;

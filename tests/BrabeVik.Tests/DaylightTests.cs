@@ -127,6 +127,11 @@ public class DaylightTests
         host.Type("Set Metric ASE", "Set \"Max Hours\" 5");
         Assert.Equal("ASE 100%", Computed());
         Assert.Contains("hud: ASE  100%  ·  FAIL", host.Type("Viewport"));
+
+        // Sunlit exactly Max Hours (all 11 occupied hours) passes, for the object and for the building total alike.
+        host.Type("Set \"Max Hours\" 11", "Set \"Building Total\" on");
+        Assert.Equal("ASE 0%", Computed());
+        Assert.Contains("hud: ASE  0%  ·  PASS", host.Type("Viewport"));
     }
 
     [Fact]
