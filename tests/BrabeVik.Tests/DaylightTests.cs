@@ -135,6 +135,13 @@ public class DaylightTests
     }
 
     [Fact]
+    public void AWholeSolidPickedAtTheStartIsSampledOnItsTopFace()
+    {
+        host.Type("Box 0,0,0 10,10,0 20", "zAnalyzeDaylight SelLast Enter");
+        Assert.Equal("30 pts", Status());   // as the 10x10 floor; its 10x20 side would give 50
+    }
+
+    [Fact]
     public void ComputeWithoutAnEpwWarnsAndComputesNothing()
     {
         BrabeVikPlugIn.Instance.Settings.SetString("zAnalyzeDaylight_epwPath", "");

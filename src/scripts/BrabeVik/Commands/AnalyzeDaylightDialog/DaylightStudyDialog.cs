@@ -550,6 +550,7 @@ namespace BrabeVik
                     var parentInstance = obj is InstanceObject
                         ? objRef.InstanceDefinitionPart()
                         : null;
+                    geom = ResolveTopFaceIfWholeSolid(objRef, geom);
                     if (AddTarget(
                             objRef.ObjectId,
                             geom,
