@@ -142,6 +142,15 @@ public class DaylightTests
     }
 
     [Fact]
+    public void WorldForgetsTheGridPlanePickedOnTheObject()
+    {
+        host.Type("PlaneSrf 0,0,0 10,10,0", "zAnalyzeDaylight SelLast Enter", "Click \"Pick: pick an edge\"", "5,0,0");
+        Assert.True(Floor.Attributes.UserDictionary.ContainsKey("zAnalyzeDaylight_GridPlane_Origin"));
+        host.Type("Click \"World: this target\"");
+        Assert.False(Floor.Attributes.UserDictionary.ContainsKey("zAnalyzeDaylight_GridPlane_Origin"));
+    }
+
+    [Fact]
     public void ComputeWithoutAnEpwWarnsAndComputesNothing()
     {
         BrabeVikPlugIn.Instance.Settings.SetString("zAnalyzeDaylight_epwPath", "");

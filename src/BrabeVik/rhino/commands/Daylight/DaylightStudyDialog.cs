@@ -331,13 +331,19 @@ public partial class DaylightStudyDialog : Form
     private void SaveManualPlaneToObject(AnalysisTarget target)
     {
         var obj = _doc.Objects.FindId(target.Id);
-        if (obj is null || target.ManualPlane is not Plane plane)
+        if (obj is null)
             return;
         var key = target.IsBlockMember ? $"{PlaneDictKey}_{target.MemberId}" : PlaneDictKey;
         var attrs = obj.Attributes.Duplicate();
-        attrs.UserDictionary.Set(key + "_Origin", plane.Origin);
-        attrs.UserDictionary.Set(key + "_X", plane.XAxis);
-        attrs.UserDictionary.Set(key + "_Y", plane.YAxis);
+        // No plane (World): the saved plane is removed, so a later session starts from World too
+        foreach (var suffix in new[] { "_Origin", "_X", "_Y" })
+            attrs.UserDictionary.Remove(key + suffix);
+        if (target.ManualPlane is Plane plane)
+        {
+            attrs.UserDictionary.Set(key + "_Origin", plane.Origin);
+            attrs.UserDictionary.Set(key + "_X", plane.XAxis);
+            attrs.UserDictionary.Set(key + "_Y", plane.YAxis);
+        }
         // Hidden objects are shown for the modify and hidden again afterwards;
         // a failed modify is retried against a fresh lookup
         var wasHidden = obj.IsHidden;
