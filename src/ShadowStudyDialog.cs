@@ -166,6 +166,7 @@ namespace BrabeVik
                 target.History.Clear();
                 SaveHistoryToDoc(target);
                 Rebuild();
+                RebuildTargetList();
             };
             var closeBtn = ZDialog.Btn("Close");
             closeBtn.Click += (_, _) => dialog.Close();

@@ -47,6 +47,15 @@ public class ShadowTests
     }
 
     [Fact]
+    public void ClearHistoryEmptiesTheRowsHistory()
+    {
+        host.Type(Scene);
+        Assert.Contains("(History (1 record))", Computed());
+        string window = host.Type("Click \"History (1\"", "Click \"Clear History\"", "Close", "Window");
+        Assert.DoesNotContain("(History (1 record))", window.Substring(window.LastIndexOf("Boundary 1")));
+    }
+
+    [Fact]
     public void BakeAddsTheColouredMeshOnceAndNothingBeforeCompute()
     {
         host.Type(Scene);
