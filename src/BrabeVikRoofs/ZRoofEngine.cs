@@ -74,6 +74,7 @@ namespace BrabeVik
                 var brep = thick ? Slab(f, p.Thickness, tol) : ZRoofDormerEngine.PolygonToBrep(f, tol);
                 if (brep == null) continue;
                 brep.Transform(toWorld);
+                if (kind == FootprintKind.TShape) brep.Flip();   // a T comes turned over: its bake flips it back up (ZRoofDialog.OnClosed)
                 r.RoofPlanes.Add(brep);
             }
             foreach (var c in caps)

@@ -58,6 +58,9 @@ public class RoofTests
         Assert.Equal(1732.05, plane.GetBoundingBox(true).Max.Z, 2);   // the 6000 wide wing's ridge
         double plan = plane.Faces.Sum(f => AreaMassProperties.Compute(f.DuplicateFace(false)).Area * Math.Abs(f.NormalAt(0, 0).Z));
         Assert.Equal(10900.0 * 4900 + 6900.0 * 6000, plan, 0);  // the footprint plus 450 all round, covered once
+        host.Type("Polyline 0,0,0 12000,0,0 12000,4000,0 8000,4000,0 8000,8000,0 4000,8000,0 4000,4000,0 0,4000,0 0,0,0 Enter", "zRoof SelLast Enter", "Click Reset", "Click Bake");
+        var t = (Brep)OnLayer("zRoof::Plane").Single(o => Box(o).Max.X > 12000).Geometry;   // the T (its bake turns T roofs over)
+        Assert.All(t.Faces, f => Assert.True(f.NormalAt(0, 0).Z > 0 != f.OrientationIsReversed, "T roof faces point up"));
     }
 
     [Fact]
