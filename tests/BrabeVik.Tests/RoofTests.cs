@@ -78,18 +78,21 @@ public class RoofTests
     }
 
     [Fact]
-    public void EditAfterMoveRebuildsWithTheNewPitchWhereTheRoofIs()
+    public void EditAfterMoveRebuildsWithTheNewPitchAndDormerWhereTheRoofIs()
     {
-        host.Type(Rect, "zRoof SelLast Enter", "Click Reset", "Click Bake");
+        host.Type(Rect, "zRoof SelLast Enter", "Click Reset", "Click \"+  Add Dormer\"", "5000,1500,866", "Click Bake");
         var roof = host.Doc.Objects.Where(o => o.Attributes.GetUserString("zRoof") == "1").Select(o => o.Id).ToList();
         host.Type($"Move {string.Join(" ", roof)} Enter 0,0,0 2000,0,0");
         var slope = OnLayer("zRoof::Plane")[0].Id;
         Assert.Contains("Edit Roof", host.Type($"zRoofEdit {slope}"));
         host.Type("Set Pitch 45", "Click Bake");
         Assert.All(roof, id => Assert.Null(host.Doc.Objects.Find(id)));
-        var box = Box(Assert.Single(OnLayer("zRoof::Plane")));
+        var planes = OnLayer("zRoof::Plane");
+        Assert.Equal(2, planes.Count);
+        var box = Box(planes.Single(o => Box(o).Min.X < 4000));
         Assert.Equal(3000, box.Max.Z, 2);                        // 3000 x tan 45
         Assert.Equal(1850, box.Min.X, 3);
+        Assert.Equal(6400, Box(planes.Single(o => Box(o).Min.X > 4000)).Min.X, 3);   // the dormer came along with the move
         Assert.Equal(2, OnLayer("zRoof::EndCap").Count);
     }
 

@@ -35,6 +35,7 @@ namespace BrabeVik.Commands
             var id = ZRoofData.ReadId(seed);
             var p = ZRoofData.ReadParams(seed);
             var baseline = ZRoofData.ReadBaseline(seed);
+            var dormers = ZRoofDormerData.ReadFrom(seed);
             if (baseline.Count < 4)
             {
                 RhinoApp.WriteLine("zRoofEdit: stored baseline is missing or invalid.");
@@ -66,10 +67,11 @@ namespace BrabeVik.Commands
             if (rigidMove != Transform.Identity)
             {
                 baseline.Transform(rigidMove);
+                foreach (var d in dormers) d.Center = rigidMove * d.Center;
             }
 
             // 4. Open the dialog with the (possibly recovered) id and the member objects.
-            var dlg = new ZRoofDialog(doc, baseline, p, recoveredId, memberIds);
+            var dlg = new ZRoofDialog(doc, baseline, p, recoveredId, memberIds, dormers: dormers);
             if (!dlg.ShowCentered()) return Result.Cancel;
             return Result.Success;
         }

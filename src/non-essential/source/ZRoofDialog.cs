@@ -147,7 +147,7 @@ internal class ZRoofDialog : Form
     };
 
     public ZRoofDialog(RhinoDoc doc, Polyline region, ZRoofParams preset = null, Guid? existingId = null,
-                      List<Guid> replace = null, int startEdge = 0, Guid? regionId = null)
+                      List<Guid> replace = null, int startEdge = 0, Guid? regionId = null, List<ZRoofDormerParams> dormers = null)
     {
         _doc = doc; _region = region;
         _regionId = regionId ?? Guid.Empty;
@@ -201,6 +201,7 @@ internal class ZRoofDialog : Form
         _unit.SelectedIndex = _curUnit;
         if (preset is not null) ApplyParams(preset);
         else { LoadGlobal(); LoadLengths(_curUnit, false); }
+        if (dormers is not null) _dormers.AddRange(dormers);
         UpdateVisualRanges();
 
         _footprintKind = ZRoofEngine.ClassifyFootprint(_region, EffectiveStartEdge(), _doc.ModelAbsoluteTolerance);
