@@ -36,6 +36,7 @@ namespace BrabeVik
         const string K_SidelightWidth = "zDoor:sidelightWidth";
         const string K_Handle = "zDoor:handle";
         const string K_HandleHeight = "zDoor:handleHeight";
+        const string K_PullLength = "zDoor:pullLength";
 
         static readonly CultureInfo CI = CultureInfo.InvariantCulture;
 
@@ -88,6 +89,7 @@ namespace BrabeVik
             attr.SetUserString(K_SidelightWidth, D(p.SidelightWidth));
             attr.SetUserString(K_Handle, ((int)p.Handle).ToString(CI));
             attr.SetUserString(K_HandleHeight, D(p.HandleHeight));
+            attr.SetUserString(K_PullLength, D(p.PullLength));
         }
 
         public static ZDoorEngine.Params ReadParams(RhinoObject o)
@@ -115,7 +117,8 @@ namespace BrabeVik
                 Sidelight = (SidelightMode)Clamp(I(a.GetUserString(K_Sidelight), 0), 0, 3),
                 SidelightWidth = P(a.GetUserString(K_SidelightWidth), 12),
                 Handle = (HandleStyle)Clamp(I(a.GetUserString(K_Handle), 1), 0, 5),
-                HandleHeight = P(a.GetUserString(K_HandleHeight), 38)
+                HandleHeight = P(a.GetUserString(K_HandleHeight), 38),
+                PullLength = P(a.GetUserString(K_PullLength), 0)
             };
         }
 

@@ -134,17 +134,18 @@ public class DoorWindowTests
         Assert.True(Volume(wall) < WallVolume - 2000.0 * 200 * 1219);
     }
 
-    // Single doors build one leaf (DoorType.SingleSwing is Single), double doors two; type and handle style survive an edit.
+    // Single doors build one leaf (DoorType.SingleSwing is Single), double doors two; type, handle style and pull length survive an edit.
     [Fact]
     public void DoubleDoorBuildsTwoLeavesAndKeepsItsHandleStyleOnEdit()
     {
-        var frame = Door(Wall(), "Click Double", "Set Handle \"L-Shape Pull\"");
+        var frame = Door(Wall(), "Click Double", "Set Handle \"L-Shape Pull\"", "Set Length 500");
         Assert.Equal(2, On("zDoor::Glass").Count);
         var box = Box(On("zDoor::Frame"));
         Assert.Equal((1250, 2750), (R(box.Min.X), R(box.Max.X)));
         string edit = host.Type($"zDoorEdit {frame}");
         Assert.Contains("*Double*", edit);
         Assert.Contains("*L-Shape Pull*", edit);
+        Assert.Contains("Length  [500]", edit);
     }
 
     [Fact]
