@@ -86,11 +86,12 @@ public class RailingTests
     [Fact]
     public void SideRailingEditReplacesTheMovedSetWithTheNewDrop()
     {
-        Bake("zRailingSide");
+        host.Type("Line 0,0,0 3000,0,0", "zRailingSide SelLast Enter", "Click Reset", "Set System Metal", "Set \"Inset T/B\" 20", "Click Bake");
         var old = Tagged("zRailingSide");
-        host.Type("Move SelAll Enter 0,0,0 0,500,0", $"zRailingSideEdit {old[0].Id}", "Set \"Below Slab\" 300", "Click Bake");
+        Assert.Contains("Inset T/B  [20]", host.Type("Move SelAll Enter 0,0,0 0,500,0", $"zRailingSideEdit {old[0].Id}"));   // the metal insets came back
+        host.Type("Set \"Below Slab\" 300", "Click Bake");
         var set = Tagged("zRailingSide");
-        Assert.Equal(34, set.Count);
+        Assert.Equal(old.Count, set.Count);
         Assert.DoesNotContain(set, o => old.Any(x => x.Id == o.Id));
         OneSet(set, "zRailingSide:id");
         Assert.All(On(set, "zRailingSide::MainPosts"), b => { Near(531.5, b.Center.Y); Near(-300, b.Min.Z); });

@@ -41,6 +41,10 @@ namespace BrabeVik
         const string K_MGap = K_Tag + ":metalGap";
         const string K_MClr = K_Tag + ":metalClr";
         const string K_MFix = K_Tag + ":metalFix";
+        const string K_MInsetT = K_Tag + ":metalInsetT";
+        const string K_MInsetB = K_Tag + ":metalInsetB";
+        const string K_MInsetL = K_Tag + ":metalInsetL";
+        const string K_MInsetR = K_Tag + ":metalInsetR";
         const string K_TopOn = K_Tag + ":topOn";
         const string K_TopProf = K_Tag + ":topProf";
         const string K_IntermedOn = K_Tag + ":intermedOn";
@@ -116,6 +120,10 @@ namespace BrabeVik
             attr.SetUserString(K_MGap, ZRailingData.D(b.MetalGap));
             attr.SetUserString(K_MClr, ZRailingData.D(b.MetalClearance));
             attr.SetUserString(K_MFix, b.MetalFixings ? "1" : "0");
+            attr.SetUserString(K_MInsetT, ZRailingData.D(b.MetalInsetTop));
+            attr.SetUserString(K_MInsetB, ZRailingData.D(b.MetalInsetBottom));
+            attr.SetUserString(K_MInsetL, ZRailingData.D(b.MetalInsetLeft));
+            attr.SetUserString(K_MInsetR, ZRailingData.D(b.MetalInsetRight));
             attr.SetUserString(K_TopOn, b.TopOn ? "1" : "0");
             attr.SetUserString(K_TopProf, b.TopProfile.Serialize());
             attr.SetUserString(K_IntermedOn, b.IntermediateOn ? "1" : "0");
@@ -181,6 +189,10 @@ namespace BrabeVik
                 MetalGap = ZRailingData.P(attr.GetUserString(K_MGap), d.MetalGap),
                 MetalClearance = ZRailingData.P(attr.GetUserString(K_MClr), d.MetalClearance),
                 MetalFixings = attr.GetUserString(K_MFix) == "1",
+                MetalInsetTop = ZRailingData.P(attr.GetUserString(K_MInsetT), d.MetalInsetTop),
+                MetalInsetBottom = ZRailingData.P(attr.GetUserString(K_MInsetB), d.MetalInsetBottom),
+                MetalInsetLeft = ZRailingData.P(attr.GetUserString(K_MInsetL), d.MetalInsetLeft),
+                MetalInsetRight = ZRailingData.P(attr.GetUserString(K_MInsetR), d.MetalInsetRight),
                 TopOn = attr.GetUserString(K_TopOn) != "0",
                 TopProfile = ZProfile.Deserialize(attr.GetUserString(K_TopProf), d.TopProfile),
                 IntermediateOn = attr.GetUserString(K_IntermedOn) != "0",
