@@ -45,6 +45,7 @@ public class DaylightTests
         Open();
         Assert.Equal("30 pts", Status());
         Assert.Equal("100%", Computed());
+        Assert.Contains("Participating Occluders: 0", host.Type("Window"));   // the preview mesh is no occluder
         string hud = host.Type("Viewport");
         Assert.Contains("hud: sDA: | 100%", hud);
         Assert.Contains("hud: sDA  100%  ·  PASS", hud);
@@ -126,6 +127,27 @@ public class DaylightTests
         host.Type("Set Metric ASE", "Set \"Max Hours\" 5");
         Assert.Equal("ASE 100%", Computed());
         Assert.Contains("hud: ASE  100%  ·  FAIL", host.Type("Viewport"));
+
+        // Sunlit exactly Max Hours (all 11 occupied hours) passes, for the object and for the building total alike.
+        host.Type("Set \"Max Hours\" 11", "Set \"Building Total\" on");
+        Assert.Equal("ASE 0%", Computed());
+        Assert.Contains("hud: ASE  0%  ·  PASS", host.Type("Viewport"));
+    }
+
+    [Fact]
+    public void AWholeSolidPickedAtTheStartIsSampledOnItsTopFace()
+    {
+        host.Type("Box 0,0,0 10,10,0 20", "zAnalyzeDaylight SelLast Enter");
+        Assert.Equal("30 pts", Status());   // as the 10x10 floor; its 10x20 side would give 50
+    }
+
+    [Fact]
+    public void WorldForgetsTheGridPlanePickedOnTheObject()
+    {
+        host.Type("PlaneSrf 0,0,0 10,10,0", "zAnalyzeDaylight SelLast Enter", "Click \"Pick: pick an edge\"", "5,0,0");
+        Assert.True(Floor.Attributes.UserDictionary.ContainsKey("zAnalyzeDaylight_GridPlane_Origin"));
+        host.Type("Click \"World: this target\"");
+        Assert.False(Floor.Attributes.UserDictionary.ContainsKey("zAnalyzeDaylight_GridPlane_Origin"));
     }
 
     [Fact]
