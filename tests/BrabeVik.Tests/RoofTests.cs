@@ -58,6 +58,9 @@ public class RoofTests
         Assert.Equal(1732.05, plane.GetBoundingBox(true).Max.Z, 2);   // the 6000 wide wing's ridge
         double plan = plane.Faces.Sum(f => AreaMassProperties.Compute(f.DuplicateFace(false)).Area * Math.Abs(f.NormalAt(0, 0).Z));
         Assert.Equal(10900.0 * 4900 + 6900.0 * 6000, plan, 0);  // the footprint plus 450 all round, covered once
+        host.Type("Polyline 0,0,0 12000,0,0 12000,4000,0 8000,4000,0 8000,8000,0 4000,8000,0 4000,4000,0 0,4000,0 0,0,0 Enter", "zRoof SelLast Enter", "Click Reset", "Click Bake");
+        var t = (Brep)OnLayer("zRoof::Plane").Single(o => Box(o).Max.X > 12000).Geometry;   // the T (its bake turns T roofs over)
+        Assert.All(t.Faces, f => Assert.True(f.NormalAt(0, 0).Z > 0 != f.OrientationIsReversed, "T roof faces point up"));
     }
 
     [Fact]
@@ -75,18 +78,21 @@ public class RoofTests
     }
 
     [Fact]
-    public void EditAfterMoveRebuildsWithTheNewPitchWhereTheRoofIs()
+    public void EditAfterMoveRebuildsWithTheNewPitchAndDormerWhereTheRoofIs()
     {
-        host.Type(Rect, "zRoof SelLast Enter", "Click Reset", "Click Bake");
+        host.Type(Rect, "zRoof SelLast Enter", "Click Reset", "Click \"+  Add Dormer\"", "5000,1500,866", "Click Bake");
         var roof = host.Doc.Objects.Where(o => o.Attributes.GetUserString("zRoof") == "1").Select(o => o.Id).ToList();
         host.Type($"Move {string.Join(" ", roof)} Enter 0,0,0 2000,0,0");
         var slope = OnLayer("zRoof::Plane")[0].Id;
         Assert.Contains("Edit Roof", host.Type($"zRoofEdit {slope}"));
         host.Type("Set Pitch 45", "Click Bake");
         Assert.All(roof, id => Assert.Null(host.Doc.Objects.Find(id)));
-        var box = Box(Assert.Single(OnLayer("zRoof::Plane")));
+        var planes = OnLayer("zRoof::Plane");
+        Assert.Equal(2, planes.Count);
+        var box = Box(planes.Single(o => Box(o).Min.X < 4000));
         Assert.Equal(3000, box.Max.Z, 2);                        // 3000 x tan 45
         Assert.Equal(1850, box.Min.X, 3);
+        Assert.Equal(6400, Box(planes.Single(o => Box(o).Min.X > 4000)).Min.X, 3);   // the dormer came along with the move
         Assert.Equal(2, OnLayer("zRoof::EndCap").Count);
     }
 
