@@ -114,6 +114,7 @@ namespace Eto.Forms
         public void Invoke(Action action) => action();
         public T Invoke<T>(Func<T> func) => func();
         public void AsyncInvoke(Action action) { if (action != null) Queue.Enqueue(action); }
+        public void Open(string url) { }   // no browser here
     }
 
     // Ticks only when the host advances the virtual clock (EtoHost.FireNextTimer).
