@@ -18,7 +18,7 @@ public static class ZOvertureTransportationClient
     private const string FallbackRelease = "2026-08-19.0";
     private const int MaxSegments = 3000;
 
-    private static string TransportPathFor(string release) => $"s3://overturemaps-us-west-2/release/{release}/theme=transportation/type=segment/*";
+    private static string TransportPathFor(string release) => ZSiteServices.Url($"s3://overturemaps-us-west-2/release/{release}/theme=transportation/type=segment/*");
 
     private static Task<DuckDBConnection> OpenConnectionAsync(CancellationToken ct) =>
         ZDuckDbExtensions.OpenOvertureConnectionAsync(" SET s3_region='us-west-2';", ct);

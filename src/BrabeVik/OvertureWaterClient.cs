@@ -60,7 +60,7 @@ public static class ZOvertureWaterClient
     private const string FallbackRelease = "2026-08-19.0";
     private const int MaxFeatures = 3000;
 
-    private static string WaterPathFor(string release) => $"s3://overturemaps-us-west-2/release/{release}/theme=base/type=water/*";
+    private static string WaterPathFor(string release) => ZSiteServices.Url($"s3://overturemaps-us-west-2/release/{release}/theme=base/type=water/*");
 
     private static Task<DuckDBConnection> OpenConnectionAsync(CancellationToken ct) =>
         ZDuckDbExtensions.OpenOvertureConnectionAsync(" SET s3_region='us-west-2';", ct);

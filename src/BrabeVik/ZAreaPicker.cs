@@ -277,7 +277,7 @@ qEl.addEventListener(""keydown"",function(e){if(e.key===""Enter"")search();});
             _lastSearchUtc = DateTime.UtcNow;
             try
             {
-                var url = "https://nominatim.openstreetmap.org/search?format=jsonv2&limit=5&q=" +
+                var url = ZSiteServices.Url("https://nominatim.openstreetmap.org/search?format=jsonv2&limit=5&q=") +
                           Uri.EscapeDataString(q);
                 var json = SearchHttp.GetStringAsync(url).GetAwaiter().GetResult();
                 if (SearchCache.Count > 50) SearchCache.Clear();

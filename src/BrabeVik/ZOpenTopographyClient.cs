@@ -119,7 +119,7 @@ namespace BrabeVik
             string demType, double west, double south, double east, double north,
             string apiKey, CancellationToken ct)
         {
-            string baseUrl = IsUsgsDataset(demType) ? UsgsDemUrl : GlobalDemUrl;
+            string baseUrl = ZSiteServices.Url(IsUsgsDataset(demType) ? UsgsDemUrl : GlobalDemUrl);
             string url = FormattableString.Invariant($"{baseUrl}?demtype={demType}&south={south}&north={north}&west={west}&east={east}") +
                          $"&outputFormat=AAIGrid&API_Key={Uri.EscapeDataString(apiKey)}";
 

@@ -72,7 +72,7 @@ public static class ZUsgs1mClient
     private static async Task<List<string>> QueryTileUrlsAsync(double west, double south, double east, double north, CancellationToken ct)
     {
         string bbox = $"{west.ToString(CultureInfo.InvariantCulture)},{south.ToString(CultureInfo.InvariantCulture)},{east.ToString(CultureInfo.InvariantCulture)},{north.ToString(CultureInfo.InvariantCulture)}";
-        string url = $"{TnmProductsUrl}?bbox={bbox}&datasets={Uri.EscapeDataString(DatasetName)}&max=50";
+        string url = $"{ZSiteServices.Url(TnmProductsUrl)}?bbox={bbox}&datasets={Uri.EscapeDataString(DatasetName)}&max=50";
         string json = await Http.GetStringAsync(url, ct);
         return DownloadUrlPattern.Matches(json).Select(m => m.Groups[1].Value).Distinct().ToList();
     }

@@ -14,7 +14,7 @@ public static class ZOvertureBuildingsClient
     const string FallbackRelease = "2026-07-22.0";
 
     static string BuildingsPathFor(string release) =>
-        $"s3://overturemaps-us-west-2/release/{release}/theme=buildings/type=building/*";
+        ZSiteServices.Url($"s3://overturemaps-us-west-2/release/{release}/theme=buildings/type=building/*");
 
     static Task<DuckDBConnection> OpenConnectionAsync(CancellationToken ct) =>
         ZDuckDbExtensions.OpenOvertureConnectionAsync("", ct);  // buildings reads scattered partitions -> extensions only, no bulk-metadata tuning

@@ -14,7 +14,7 @@ public static class ZOvertureLandUseClient
     const string FallbackRelease = "2026-08-19.0";
 
     static string LandUsePathFor(string release) =>
-        $"s3://overturemaps-us-west-2/release/{release}/theme=base/type=land_use/*";
+        ZSiteServices.Url($"s3://overturemaps-us-west-2/release/{release}/theme=base/type=land_use/*");
 
     static readonly HashSet<string> GreenSpaceSubtypes = new()
     {

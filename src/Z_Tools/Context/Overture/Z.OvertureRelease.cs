@@ -31,7 +31,7 @@ public static class ZOvertureRelease
                 return _cached;
             try
             {
-                var xml = await Http.GetStringAsync(ListUrl, ct);
+                var xml = await Http.GetStringAsync(ZSiteServices.Url(ListUrl), ct);
                 var latest = Pick(xml);
                 if (latest != null)
                 {

@@ -133,7 +133,7 @@ namespace BrabeVik
                 new KeyValuePair<string, string>("data", query)
             });
 
-            using var resp = await Http.PostAsync(Endpoint, content, ct);
+            using var resp = await Http.PostAsync(ZSiteServices.Url(Endpoint), content, ct);
             var body = await resp.Content.ReadAsStringAsync(ct);
             if (!resp.IsSuccessStatusCode)
             {

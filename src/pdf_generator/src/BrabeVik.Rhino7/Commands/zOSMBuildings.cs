@@ -120,7 +120,7 @@ namespace BrabeVik
                 new System.Collections.Generic.KeyValuePair<string, string>("data", query)
             });
 
-            using var resp = await Http.PostAsync(Endpoint, content, ct);
+            using var resp = await Http.PostAsync(ZSiteServices.Url(Endpoint), content, ct);
             var body = await resp.Content.ReadAsStringAsync(ct);
             if (!resp.IsSuccessStatusCode)
             {
