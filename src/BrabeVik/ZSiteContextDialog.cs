@@ -187,7 +187,6 @@ namespace BrabeVik
             var ct = _cts.Token;
             _fetch.Enabled = false;
             Mesh terrain = null;
-            uint undo = _doc.BeginUndoRecord("zSiteContext");
             try
             {
                 async Task Step(string name, Func<Task<string>> job)
@@ -267,7 +266,6 @@ namespace BrabeVik
             }
             finally
             {
-                _doc.EndUndoRecord(undo);
                 _status.SetBusy(false);
                 _fetch.Enabled = true;
                 _doc.Views.Redraw();
@@ -278,7 +276,10 @@ namespace BrabeVik
         {
             int root = ZLayers.EnsureToolLayer(_doc, "zSiteContext");
             var attr = new ObjectAttributes { LayerIndex = ZLayers.EnsureSubLayerPreserveColor(_doc, root, layer, ZLayers.DefaultColor) };
-            return items.Count(g => g != null && _doc.Objects.Add(g, attr) != Guid.Empty);
+            uint undo = _doc.BeginUndoRecord("zSiteContext " + layer);
+            int n = items.Count(g => g != null && _doc.Objects.Add(g, attr) != Guid.Empty);
+            _doc.EndUndoRecord(undo);
+            return n;
         }
 
         protected override void OnClosed(EventArgs e)
