@@ -61,6 +61,8 @@ public class ViewTests
         host.Type("Click \"Export Isovist\"", "Click Bake");
         var isovist = host.Doc.Objects.Where(o => host.Doc.Layers[o.Attributes.LayerIndex].Name == "Isovist").ToList();
         Assert.Equal(145, isovist.Count);   // the closed ring and one line per ray
+        Assert.All(isovist.Select(o => o.Geometry).OfType<Rhino.Geometry.LineCurve>(),
+            ray => Assert.Equal(1.5, ray.PointAtStart.Z, 6));   // from the eye the rays were cast from, level
         Assert.Equal(2, host.Doc.Objects.Count(o => o.Geometry is Rhino.Geometry.Mesh
             && host.Doc.Layers[o.Attributes.LayerIndex].Name == "zAnalyzeView"));   // the preview and the baked copy
     }
@@ -72,7 +74,9 @@ public class ViewTests
         Compute("Avg 100% (30 pts)");
         Assert.Contains("hud: Avg: | 100%", host.Type("Set Metric Openness", "Viewport"));   // a full circle of View Range
         host.Type(Walls(false));
-        Assert.Contains("History (2 records)", Compute("Avg 0% (30 pts)"));
+        string window = Compute("Avg 0% (30 pts)");
+        Assert.Contains("History (2 records)", window);
+        Assert.Contains("Participating Occluders: 4", window);   // the walls, not the preview mesh
     }
 
     [Fact]
