@@ -214,10 +214,11 @@ namespace Eto.Forms
             string qual = null, key = text;
             var cands = Candidates(rows, null, key);
             if (cands.Count == 0 && text.Contains('/')) { int k = text.LastIndexOf('/'); qual = text[..k]; key = text[(k + 1)..]; cands = Candidates(rows, qual, key); }
-            if (cands.Count == 0)
+            Control Seg(string q, string k, bool exactCase = false) => rows.Where(r => r.Header == null && (q == null || InSection(r, q) || r.Items.OfType<Label>().Any(l => Same(l.Text, q))))
+                .SelectMany(r => r.Items).FirstOrDefault(c => !(c is ListControl) && Options(c)?.Any(o => exactCase ? o == k : Same(o, k)) == true);
+            // a segment option written as typed wins over a text that matches only when the case is ignored
+            if (cands.Count == 0 || !cands.Any(c => KeyText(c).Trim() == key.Trim()) && Seg(qual, key, true) != null)
             {   // an option of a segmented control, clicked by its text (the whole text first: an option may hold a '/')
-                Control Seg(string q, string k) => rows.Where(r => r.Header == null && (q == null || InSection(r, q) || r.Items.OfType<Label>().Any(l => Same(l.Text, q))))
-                    .SelectMany(r => r.Items).FirstOrDefault(c => !(c is ListControl) && Options(c)?.Any(o => Same(o, k)) == true);
                 var seg = Seg(null, text);
                 if (seg != null) key = text; else seg = Seg(qual, key);
                 if (seg == null) return $"nothing to click named '{text}' in '{w.Title}'";
@@ -251,7 +252,7 @@ namespace Eto.Forms
                 .SelectMany(r => r.Items).Where(c => c is Button || c is Label || c is CheckBox || string.IsNullOrEmpty(TextOf(c)) || Custom(c)).ToList();
             var exact = pool.Where(c => KeyText(c).Trim() == key.Trim()).ToList();
             if (exact.Count == 0) exact = pool.Where(c => Same(KeyText(c), key)).ToList();
-            if (exact.Count > 0) return exact;
+            if (exact.Count > 0) return exact.OrderBy(c => c is Label ? 1 : 0).ToList();   // a button before the row label of the same text
             var pre = pool.Where(c => KeyText(c).Trim().StartsWith(key.Trim(), StringComparison.OrdinalIgnoreCase)).ToList();
             return pre.Count == 1 ? pre : new List<Control>();
         }
@@ -263,6 +264,8 @@ namespace Eto.Forms
             var rows = Rows(w);
             var found = Find(rows, null, label);
             if (found.Count == 0 && label.Contains('/')) { int k = label.LastIndexOf('/'); found = Find(rows, label[..k], label[(k + 1)..]); }
+            if (found.Count == 0) found = Above(rows, label);
+            if (found.Count == 0 && label.Contains('/')) { int k = label.LastIndexOf('/'); found = Cell(rows, label[..k], label[(k + 1)..]); }
             if (found.Count == 0) return $"no field '{label}' in '{w.Title}'";
             if (found.Count > 1) return $"'{label}' names {found.Count} fields; write Section/{label}";
             var c = found[0];
@@ -290,6 +293,28 @@ namespace Eto.Forms
                         hit = c;
                     if (hit != null && !res.Contains(hit)) { res.Add(hit); break; }
                 }
+            }
+            return res;
+        }
+        // A label alone on its row names the first editable control of the row below it.
+        static List<Control> Above(List<Row> rows, string label)
+        {
+            var res = new List<Control>();
+            for (int i = 0; i + 1 < rows.Count; i++)
+                if (rows[i].Header == null && rows[i].Items.Count == 1 && rows[i].Items[0] is Label l && Same(l.Text, label)
+                    && rows[i + 1].Items.FirstOrDefault(IsEditable) is Control c) res.Add(c);
+            return res;
+        }
+        // Row/Column in a table: the control of the row labelled Row that stands under the header label Column of the nearest header row above it.
+        static List<Control> Cell(List<Row> rows, string row, string column)
+        {
+            var res = new List<Control>();
+            for (int i = 0; i < rows.Count; i++)
+            {
+                if (!rows[i].Items.OfType<Label>().Any(l => Same(l.Text, row))) continue;
+                var head = rows.Take(i).LastOrDefault(r => r.Header == null && r.Items.Count > 1 && r.Items.All(x => x is Label));
+                int k = head?.Items.FindIndex(x => Same(((Label)x).Text, column)) ?? -1;
+                if (k >= 0 && k < rows[i].Items.Count && IsEditable(rows[i].Items[k])) res.Add(rows[i].Items[k]);
             }
             return res;
         }

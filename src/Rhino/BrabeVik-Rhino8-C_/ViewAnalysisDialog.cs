@@ -174,7 +174,7 @@ public partial class ViewAnalysisDialog : Form
             gp.EnableSnapToCurves(false);
             gp.DynamicDraw += (_, e) =>
             {
-                var vp = e.DrawArgs.Viewport;
+                var vp = e.Viewport;
                 var around = vp.WorldToClient(e.CurrentPoint);
                 double best = double.MaxValue;
                 hovered = null;
@@ -187,17 +187,17 @@ public partial class ViewAnalysisDialog : Form
                 if (best > 40) hovered = null;
                 if (hovered == null) return;
 
-                e.DrawArgs.Display.DrawPoint(hovered.Value.pt, PointStyle.ActivePoint, 6, IsovistHoverConduit.IsovistColor);
+                e.Display.DrawPoint(hovered.Value.pt, PointStyle.ActivePoint, 6, IsovistHoverConduit.IsovistColor);
                 var rays = hovered.Value.target.ResultIsovists;
                 if (rays == null) return;
                 var pts = rays[hovered.Value.index];
-                IsovistHoverConduit.DrawIsovistFill(e.DrawArgs.Display, hovered.Value.pt, pts);
+                IsovistHoverConduit.DrawIsovistFill(e.Display, hovered.Value.pt, pts);
                 foreach (var p in pts)
-                    e.DrawArgs.Display.DrawLine(hovered.Value.pt, p, IsovistHoverConduit.RayColor);
+                    e.Display.DrawLine(hovered.Value.pt, p, IsovistHoverConduit.RayColor);
                 var boundary = new Point3d[pts.Length + 1];
                 Array.Copy(pts, boundary, pts.Length);
                 boundary[pts.Length] = pts[0];
-                e.DrawArgs.Display.DrawPolyline(boundary, IsovistHoverConduit.IsovistColor, 3);
+                e.Display.DrawPolyline(boundary, IsovistHoverConduit.IsovistColor, 3);
             };
             if (gp.Get() != GetResult.Point) return null;
             if (hovered == null) SetStatus("isovistpick", "No sample point near the click.", false);
@@ -291,13 +291,14 @@ public partial class ViewAnalysisDialog : Form
         }
 
         var verts = target.ResultMesh.Vertices;
-        var eye = new Point3d(verts[index]) + Vector3d.ZAxis * _eyeHeight.Value;
         var isovist = target.ResultIsovists[index];
         if (isovist.Length < 3)
         {
             SetStatus("isovistexport", "Isovist has too few points to export.", true);
             return;
         }
+        // The rays are level: the eye sits at the ring's height (the result mesh is nudged off the face).
+        var eye = new Point3d(verts[index].X, verts[index].Y, isovist[0].Z);
 
         var urs = _doc.BeginUndoRecord("Export Isovist");
         try
