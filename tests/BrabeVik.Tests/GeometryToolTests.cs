@@ -192,9 +192,7 @@ public class GeometryToolTests
     [Fact]
     public void FaceCameraTurnsAWallToFaceTheCamera()
     {
-        var wall = Brep.CreateFromCornerPoints(new Point3d(0, 0, 0), new Point3d(0, 0, 10), new Point3d(10, 0, 10), new Point3d(10, 0, 0), 0.01);
-        host.Doc.Objects.AddBrep(wall, null);
-        host.Type("zFaceCamera SelAll Enter");
+        host.Type("PlaneSrf Vertical 0,0,0 10,0,0 10", "zFaceCamera SelAll Enter");
         var cam = host.Doc.Views.ActiveView.ActiveViewport.CameraLocation;
         var brep = (Brep)Assert.Single(Objs()).Geometry;
         var n = brep.Faces[0].NormalAt(brep.Faces[0].Domain(0).Mid, brep.Faces[0].Domain(1).Mid);
