@@ -110,6 +110,7 @@ namespace Eto.Forms
         public static Application Instance => _instance ??= new Application();
         public Application() { _instance ??= this; }
         public void AsyncInvoke(Action action) { if (action != null) Queue.Enqueue(action); }
+        public void Open(string url) { }   // no browser here
     }
 
     // Ticks only when the host advances the virtual clock (EtoHost.FireNextTimer).

@@ -94,7 +94,7 @@ public partial class DaylightStudyDialog : Form
     }
 
     // Manual mode shows the picked count; auto mode counts the visible
-    // occluder-type objects that aren't whole-object targets
+    // occluder-type objects that aren't whole-object targets or their preview meshes
     private void UpdateOccluderCountLabel()
     {
         if (_occluderMode.SelectedIndex == 1)
@@ -112,7 +112,7 @@ public partial class DaylightStudyDialog : Form
             var geo = obj.Geometry;
             var isOccluderType = geo is gfxMesh || geo is Brep || geo is Extrusion || geo is SubD || geo is InstanceReferenceGeometry;
             if (isOccluderType
-                && !_targets.Any(t => t.Id == obj.Id && !t.IsBlockMember)
+                && !_targets.Any(t => (t.Id == obj.Id && !t.IsBlockMember) || t.PreviewMeshId == obj.Id)
                 && ZDaylightEngine.IsObjectVisible(_doc, obj))
                 count++;
         }
@@ -331,13 +331,19 @@ public partial class DaylightStudyDialog : Form
     private void SaveManualPlaneToObject(AnalysisTarget target)
     {
         var obj = _doc.Objects.FindId(target.Id);
-        if (obj is null || target.ManualPlane is not Plane plane)
+        if (obj is null)
             return;
         var key = target.IsBlockMember ? $"{PlaneDictKey}_{target.MemberId}" : PlaneDictKey;
         var attrs = obj.Attributes.Duplicate();
-        attrs.UserDictionary.Set(key + "_Origin", plane.Origin);
-        attrs.UserDictionary.Set(key + "_X", plane.XAxis);
-        attrs.UserDictionary.Set(key + "_Y", plane.YAxis);
+        // No plane (World): the saved plane is removed, so a later session starts from World too
+        foreach (var suffix in new[] { "_Origin", "_X", "_Y" })
+            attrs.UserDictionary.Remove(key + suffix);
+        if (target.ManualPlane is Plane plane)
+        {
+            attrs.UserDictionary.Set(key + "_Origin", plane.Origin);
+            attrs.UserDictionary.Set(key + "_X", plane.XAxis);
+            attrs.UserDictionary.Set(key + "_Y", plane.YAxis);
+        }
         // Hidden objects are shown for the modify and hidden again afterwards;
         // a failed modify is retried against a fresh lookup
         var wasHidden = obj.IsHidden;
