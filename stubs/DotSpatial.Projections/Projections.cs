@@ -4,7 +4,7 @@
 // as DotSpatial does (towgs84 0,0,0); each keeps its own ellipsoid.
 namespace DotSpatial.Projections
 {
-    public partial class ProjectionInfo
+    public class ProjectionInfo
     {
         internal double A, F;        // ellipsoid: semi-major axis (m), flattening
         internal bool IsUtm, South;
