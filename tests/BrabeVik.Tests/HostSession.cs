@@ -11,7 +11,8 @@ namespace BrabeVik.Tests;
 [CollectionDefinition("Host", DisableParallelization = true)]
 public sealed class HostCollection { }
 
-/// <summary>One per test: loads the plug-in once per process (keeping what the load and its first pump printed),
+/// <summary>One per test: loads the plug-in once per process (keeping what the load and its first pump printed; its settings
+/// start empty, from a new folder),
 /// then starts a new document for the test. <see cref="Type"/> feeds lines (prompts read on into the following ones)
 /// and returns what the command line printed meanwhile.</summary>
 public sealed class HostSession
@@ -22,6 +23,7 @@ public sealed class HostSession
     {
         HostCommandLine.Out = new StringWriter(Printed);
         HostCommandLine.ReadLine = () => Pending.Count > 0 ? Pending.Dequeue() : null;
+        HostCommandLine.SettingsFolder = Path.Combine(Path.GetTempPath(), "brabevik-tests-" + Guid.NewGuid());   // no settings file of an earlier run
         HostCommandLine.Start();
         HostCommandLine.LoadPlugIn(typeof(BrabeVikPlugIn).Assembly);
         HostCommandLine.Pump();

@@ -1,5 +1,5 @@
 // Revit helpers typed at the host: zRevitMapping (an .xlsx import and a table edit read by the next zRoof bake, then Reset)
-// and zImportDWG on a small Revit export (objects and a block on Revit layer names, an unused block).
+// and zImportDWG on a small Revit export (objects and a block on Revit layer names, an unused block) and on layers typed with Layer.
 using ClosedXML.Excel;
 using Rhino.DocObjects;
 using Rhino.Geometry;
@@ -69,5 +69,16 @@ public class RevitTests : IDisposable
         Assert.Equal("03_EXT::ExtWall", doc.Layers[doc.InstanceDefinitions.Find("Chair").GetObjects().Single().Attributes.LayerIndex].FullPath);
         Assert.Null(doc.InstanceDefinitions.Find("Old"));
         Assert.DoesNotContain(doc.Layers, l => !l.IsDeleted && l.Name is "CtxWall" or "ExtWall" or "IntFurniture" && l.ParentLayerId == Guid.Empty);
+    }
+
+    [Fact]
+    public void ZImportDWGMovesWhatWasDrawnOnARevitLayerAndLeavesAnUnmappedOne()
+    {
+        string printed = host.Type("Layer CtxWall", "Box 0,0,0 1,1,0 1", "Box 2,0,0 3,1,0 1", "Layer Foo", "Line 5,0,0 6,0,0", "Layer Default", "zImportDWG", "Objects");
+        foreach (var line in new[] { "Layers matched      : 1", "Objects moved       : 2", "Empty layers deleted: 1", "Foo  (1 object)" })
+            Assert.Contains(line, printed);
+        Assert.Equal(2, printed.Split("Brep  layer=02_CONTEXT::CtxWall ").Length - 1);
+        Assert.Contains("Curve  layer=Foo ", printed);
+        Assert.Equal(-1, host.Doc.Layers.FindByFullPath("CtxWall", -1));
     }
 }

@@ -1,4 +1,4 @@
-// J2-J4 of the start: the plug-in loads, its first Idle shows the toolbars once, and brabeVik shows them again.
+// J2-J4 of the start: the plug-in loads, its first Idle shows the toolbars once, and brabeVik shows them again; New closes the tool windows.
 using Rhino.Display;
 using Xunit;
 
@@ -38,5 +38,16 @@ public class StartTests
         Assert.NotNull(DisplayModeDescription.FindByName("Shadow"));
         Assert.True(BrabeVikPlugIn.Instance.Settings.GetBool("HasShownInitialToolbars", false));
         Assert.Empty(ToolbarMacros(host.Type("", "")));
+    }
+
+    [Fact]
+    public void NewClosesTheDocumentAndItsToolWindowsAndStartsAnEmptyOne()
+    {
+        host.Type("Box 0,0,0 10,10,0 10", "zAssetLibrary", "zSectionManager");
+        string printed = host.Type("New", "Window", "Objects");
+        Assert.Contains("Window closed: zAssetLibrary", printed);
+        Assert.Contains("Window closed: Section Manager", printed);
+        Assert.Contains("No window open.", printed);
+        Assert.Contains("0 object(s)", printed);
     }
 }

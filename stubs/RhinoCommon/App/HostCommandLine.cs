@@ -23,6 +23,9 @@ namespace Rhino.Runtime
         }
         public static Func<string> ReadLine { get; set; } = Console.ReadLine;
 
+        /// <summary>The per-user folder that plug-in settings are kept in between starts (the user's application data, as Rhino's).</summary>
+        public static string SettingsFolder { get; set; } = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify);
+
         static readonly Dictionary<string, Command> _commands = new Dictionary<string, Command>(StringComparer.OrdinalIgnoreCase);
         static readonly Dictionary<string, Action> _verbs = new Dictionary<string, Action>(StringComparer.OrdinalIgnoreCase);
 
@@ -93,7 +96,7 @@ namespace Rhino.Runtime
             {
                 string error = "";
                 LoadReturnCode rc = LoadReturnCode.ErrorShowDialog;
-                Guard("OnLoad", () => rc = plugIn.Load(ref error));
+                Guard("OnLoad", () => rc = plugIn.Load(SettingsFolder, ref error));
                 if (rc != LoadReturnCode.Success)
                     Out.WriteLine($"Plug-in {plugInType.Name} failed to load: {error}");
             }
@@ -102,7 +105,7 @@ namespace Rhino.Runtime
 
         // ---------------------------------------------------------------- lines and tokens
 
-        /// <summary>Reads lines until the input ends (or the Exit command), running each; then raises RhinoApp.Closing.</summary>
+        /// <summary>Reads lines until the input ends (or the Exit command), running each; then raises RhinoApp.Closing and writes the plug-ins' settings.</summary>
         public static void Run()
         {
             EnsureHooks();
@@ -113,6 +116,7 @@ namespace Rhino.Runtime
                 RunLine(line);
             }
             RhinoApp.RaiseClosing();
+            Guard("Settings", PlugIn.WriteSettings);
         }
 
         /// <summary>Runs every token of the line (commands, window commands), then pumps until nothing is pending.</summary>

@@ -1,5 +1,5 @@
 // Stand-in for Rhino's own commands that the host offers (Line, Polyline, Rectangle, Circle, Box, PlaneSrf, SrfPt, Mesh, MeshCone, Objects, Object,
-// Viewport, SelAll, SelNone, SelID, SelLast, Delete, Move, Undo, Save, Exit) and the mouse in a view (ViewClick, ViewDoubleClick).
+// Viewport, SelAll, SelNone, SelID, SelLast, Delete, Move, Undo, Save, New, Layer, Exit) and the mouse in a view (ViewClick, ViewDoubleClick).
 using System.Globalization;
 using Rhino.Commands;
 using Rhino.DocObjects;
@@ -21,7 +21,8 @@ namespace Rhino.Runtime
                 new Cmd("SrfPt", SrfPtCmd), new Cmd("Mesh", MeshCmd), new Cmd("MeshCone", MeshConeCmd),
                 new Cmd("Objects", ObjectsCmd), new Cmd("Object", ObjectCmd), new Cmd("Viewport", ViewportCmd),
                 new Cmd("SelAll", SelAllCmd), new Cmd("SelNone", SelNoneCmd), new Cmd("SelID", SelIdCmd), new Cmd("SelLast", SelLastCmd),
-                new Cmd("Delete", DeleteCmd), new Cmd("Move", MoveCmd), new Cmd("Undo", doc => doc.Undo() ? Result.Success : Result.Nothing), new Cmd("Save", SaveCmd), new Cmd("Exit", _ => { Exit(); return Result.Success; }),
+                new Cmd("Delete", DeleteCmd), new Cmd("Move", MoveCmd), new Cmd("Undo", doc => doc.Undo() ? Result.Success : Result.Nothing), new Cmd("Save", SaveCmd),
+                new Cmd("New", _ => { NewDocument(); return Result.Success; }), new Cmd("Layer", LayerCmd), new Cmd("Exit", _ => { Exit(); return Result.Success; }),
             })
                 _commands[c.EnglishName] = c;
             _verbs["ViewClick"] = () => ViewMouse(false);
@@ -182,7 +183,27 @@ namespace Rhino.Runtime
             string flags = (o.IsHidden ? "  hidden" : "") + (o.IsLocked ? "  locked" : "") + (o.IsSelected(false) > 0 ? "  selected" : "");
             string name = string.IsNullOrEmpty(o.Attributes.Name) ? "" : $"  name=\"{o.Attributes.Name}\"";
             string box = bb.IsValid ? $"{Format(bb.Min)} to {Format(bb.Max)}" : "none";
-            return $"{o.Id}  {o.ObjectType}  layer={layer}  bbox={box}{name}{flags}";
+            var c = o.Attributes.DrawColor(doc);
+            string color = $"color={c.R},{c.G},{c.B} ({o.Attributes.ColorSource})";
+            return $"{o.Id}  {o.ObjectType}  layer={layer}  bbox={box}  {color}{name}{flags}";
+        }
+
+        /// <summary><c>Layer path</c>: Rhino's -Layer New and Current in one: each missing level of the "::" path is made, then the layer becomes current.</summary>
+        static Result LayerCmd(RhinoDoc doc)
+        {
+            string t = NextToken("Layer to make current");
+            if (t == null || IsEscape(t) || IsEnter(t)) return Result.Cancel;
+            int index = -1;
+            string path = null;
+            foreach (string name in t.Split("::"))
+            {
+                var parent = index < 0 ? Guid.Empty : doc.Layers[index].Id;
+                path = path == null ? name : path + "::" + name;
+                index = doc.Layers.FindByFullPath(path, -1);
+                if (index < 0) index = doc.Layers.Add(new Layer { Name = name, ParentLayerId = parent });
+                if (index < 0) { Out.WriteLine($"Not a layer name: {t}"); return Result.Failure; }
+            }
+            return doc.Layers.SetCurrentLayerIndex(index, true) ? Result.Success : Result.Failure;
         }
 
         static Result ObjectsCmd(RhinoDoc doc)

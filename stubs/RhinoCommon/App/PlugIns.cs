@@ -3,8 +3,10 @@ namespace Rhino.PlugIns
 {
     public abstract class PlugIn
     {
-        // The settings live in memory for the run, one set per plug-in id, so a plug-in loaded again keeps them.
+        // The settings live in memory for the run, one set per plug-in id, so a plug-in loaded again keeps them; the first load
+        // reads them from the plug-in's settings file, and WriteSettings (the host, at exit) writes them back, as Rhino keeps them between starts.
         static readonly Dictionary<Guid, PersistentSettings> _settings = new Dictionary<Guid, PersistentSettings>();
+        static readonly Dictionary<Guid, string> _files = new Dictionary<Guid, string>();
 
         protected PlugIn() { }
 
@@ -36,7 +38,26 @@ namespace Rhino.PlugIns
 
         public virtual PlugInLoadTime LoadTime => PlugInLoadTime.WhenNeeded;
         protected virtual LoadReturnCode OnLoad(ref string errorMessage) => LoadReturnCode.Success;
-        internal LoadReturnCode Load(ref string errorMessage) => OnLoad(ref errorMessage);
+
+        /// <summary>Reads the settings file (the first time), then runs OnLoad. The file is Rhino's, under the per-user folder:
+        /// McNeel/Rhinoceros/8.0/Plug-ins/&lt;assembly&gt; (&lt;id&gt;)/settings/settings-Scheme__Default.xml.</summary>
+        internal LoadReturnCode Load(string settingsFolder, ref string errorMessage)
+        {
+            lock (_settings)
+                if (!_files.ContainsKey(Id))
+                {
+                    _files[Id] = Path.Combine(settingsFolder, "McNeel", "Rhinoceros", "8.0", "Plug-ins", $"{GetType().Assembly.GetName().Name} ({Id})", "settings", "settings-Scheme__Default.xml");
+                    Settings.Read(_files[Id]);
+                }
+            return OnLoad(ref errorMessage);
+        }
+
+        /// <summary>Writes the settings of every loaded plug-in to its settings file.</summary>
+        internal static void WriteSettings()
+        {
+            lock (_settings)
+                foreach (var (id, file) in _files) _settings[id].Write(file);
+        }
     }
 
     public enum PlugInLoadTime { Disabled = 0, AtStartup = 1, WhenNeeded = 2, WhenNeededIgnoreDockingBars = 6, WhenNeededOrOptionsDialog = 10, WhenNeededOrTabbedDockBar = 18 }

@@ -67,6 +67,16 @@ namespace Rhino.DocObjects.Tables
 
         public int CurrentLayerIndex => _current;
 
+        /// <summary>Makes the layer current (new objects go on it); false for a deleted or missing layer.</summary>
+        public bool SetCurrentLayerIndex(int layerIndex, bool quiet)
+        {
+            var l = LayerAt(layerIndex);
+            if (l == null || l.IsDeleted) return false;
+            _current = layerIndex;
+            RhinoDoc.RaiseLayerTableEvent(new LayerTableEventArgs(_doc, LayerTableEventType.Current, layerIndex, null, Snapshot(l)));
+            return true;
+        }
+
         static bool SameName(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
 
         static bool IsValidName(string name)

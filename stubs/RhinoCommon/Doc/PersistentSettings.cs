@@ -1,5 +1,6 @@
-// Stand-in for RhinoCommon: Rhino.PersistentSettings (a plug-in's settings; kept in memory for the run).
+// Stand-in for RhinoCommon: Rhino.PersistentSettings (a plug-in's settings; kept in memory for the run, read from and written to Rhino's settings file).
 using System.Globalization;
+using System.Xml.Linq;
 
 namespace Rhino
 {
@@ -14,6 +15,21 @@ namespace Rhino
 
         void Set(string key, string text) { if (key != null) _values[key] = text; }
         bool Raw(string key, out string text) { text = null; return key != null && _values.TryGetValue(key, out text); }
+
+        /// <summary>For the plug-in machinery: the entries of a settings file in Rhino's form
+        /// (&lt;settings id="2.0"&gt;&lt;settings&gt;&lt;entry key="..."&gt;text&lt;/entry&gt;...); none when the file is missing.</summary>
+        internal void Read(string file)
+        {
+            if (!File.Exists(file)) return;
+            foreach (var e in XDocument.Load(file).Descendants("entry")) Set((string)e.Attribute("key"), e.Value);
+        }
+
+        internal void Write(string file)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            var entries = _values.OrderBy(kv => kv.Key, StringComparer.Ordinal).Select(kv => new XElement("entry", new XAttribute("key", kv.Key), kv.Value));
+            new XDocument(new XElement("settings", new XAttribute("id", "2.0"), new XElement("settings", entries))).Save(file);
+        }
 
         public void SetString(string key, string value) => Set(key, value ?? "");
         public void SetBool(string key, bool value) => Set(key, value ? "true" : "false");
