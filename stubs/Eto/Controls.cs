@@ -89,6 +89,7 @@ namespace Eto.Forms
 
         public event EventHandler<MouseEventArgs> MouseDown, MouseUp, MouseMove, MouseEnter, MouseLeave, MouseDoubleClick;
         public event EventHandler<KeyEventArgs> KeyDown;
+        internal bool HasMouseDown => MouseDown != null;   // a panel with a handler is clickable (the host lists it)
         public event EventHandler<EventArgs> GotFocus, LostFocus, SizeChanged, EnabledChanged, Shown, Load, LoadComplete;
         protected internal virtual void OnMouseDown(MouseEventArgs e) => MouseDown?.Invoke(this, e);
         protected internal virtual void OnMouseUp(MouseEventArgs e) => MouseUp?.Invoke(this, e);

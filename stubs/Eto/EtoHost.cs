@@ -75,11 +75,11 @@ namespace Eto.Forms
         static string TextOf(Control c) => c is TextControl tc ? tc.Text : Get(c, "Text") as string;
         static bool IsEditable(Control c) => c is TextBox || c is CheckBox || c is ListControl || c is Slider || c is NumericStepper
             || Custom(c) && (Prop(c, "Value") != null || Prop(c, "Checked") != null || Prop(c, "LoValue") != null || Options(c) != null);
-        static bool IsLeaf(Control c) => c is TextControl || IsEditable(c) || c is Drawable d && d.Content == null
+        static bool IsLeaf(Control c) => c is TextControl || IsEditable(c) || c is Panel { Content: null } p && (p is Drawable || p.HasMouseDown)
             || Custom(c) && Prop(c, "Text")?.PropertyType == typeof(string) && !(c is Container k && k.Controls.Any());
 
         // ---- rows: the walk shared by Describe, Click and Set ----
-        class Row { public List<Control> Items = new(); public string Header, Section; public List<string> Groups = new(); }
+        class Row { public List<Control> Items = new(); public List<int> Cols = new(); public string Header, Section; public List<string> Groups = new(); }
         static List<Row> Rows(Window w)
         {
             var rows = new List<Row>();
@@ -112,9 +112,9 @@ namespace Eto.Forms
         // A horizontal run is one row, unless only one of its children shows anything (then that child keeps its own rows).
         static void Line(IEnumerable<Control> children, List<Row> rows, List<string> groups)
         {
-            var parts = children.Where(x => x != null && x.Visible).Select(x => (x, leaves: Leaves(x).ToList())).Where(p => p.leaves.Count > 0).ToList();
+            var parts = children.Select((x, col) => (x, col, leaves: Leaves(x).ToList())).Where(p => p.leaves.Count > 0).ToList();
             if (parts.Count == 1) Walk(parts[0].x, rows, groups);
-            else if (parts.Count > 1) rows.Add(new Row { Items = parts.SelectMany(p => p.leaves).ToList(), Groups = groups });
+            else if (parts.Count > 1) rows.Add(new Row { Items = parts.SelectMany(p => p.leaves).ToList(), Cols = parts.SelectMany(p => p.leaves.Select(_ => p.col)).ToList(), Groups = groups });
         }
         static IEnumerable<Control> Leaves(Control c)
         {
@@ -196,13 +196,15 @@ namespace Eto.Forms
         /// <summary>A click, then MouseDoubleClick and a second MouseUp, as Eto raises a double click.</summary>
         public static string DoubleClick(string text) => Click(text, MouseButtons.Primary, true);
 
-        /// <summary>A key pressed in the top window: its KeyDown is raised (names as in Keys, e.g. Delete, Escape).</summary>
+        /// <summary>A key pressed in the top window: KeyDown goes to the focused control, then up its parents to the window
+        /// until one marks it handled, as WPF routes it (names as in Keys, e.g. Delete, Escape).</summary>
         public static string Key(string name)
         {
             var w = TopWindow;
             if (w == null) return "no window is open";
             if (!Enum.TryParse<Keys>(name, true, out var key)) return $"no key named '{name}'";
-            w.OnKeyDown(new KeyEventArgs(key, KeyEventType.KeyDown));
+            var e = new KeyEventArgs(key, KeyEventType.KeyDown);
+            for (Control p = w.FocusedControl?.ParentWindow == w ? w.FocusedControl : w; p != null && !e.Handled; p = p.Parent) p.OnKeyDown(e);
             return null;
         }
 
@@ -248,6 +250,8 @@ namespace Eto.Forms
         }
         static List<Control> Candidates(List<Row> rows, string qual, string key)
         {
+            // a qualifier that is a row's label is looked for in that row first, then as a section or group
+            if (qual != null && Candidates(rows.Where(r => r.Items.OfType<Label>().Any(l => Same(l.Text, qual))).ToList(), null, key) is { Count: > 0 } inRow) return inRow;
             var pool = rows.Where(r => r.Header == null && (qual == null || InSection(r, qual) || r.Items.OfType<Label>().Any(l => Same(l.Text, qual))))
                 .SelectMany(r => r.Items).Where(c => c is Button || c is Label || c is CheckBox || string.IsNullOrEmpty(TextOf(c)) || Custom(c)).ToList();
             var exact = pool.Where(c => KeyText(c).Trim() == key.Trim()).ToList();
@@ -262,14 +266,24 @@ namespace Eto.Forms
             var w = TopWindow;
             if (w == null) return "no window is open";
             var rows = Rows(w);
-            var found = Find(rows, null, label);
-            if (found.Count == 0 && label.Contains('/')) { int k = label.LastIndexOf('/'); found = Find(rows, label[..k], label[(k + 1)..]); }
-            if (found.Count == 0) found = Above(rows, label);
-            if (found.Count == 0 && label.Contains('/')) { int k = label.LastIndexOf('/'); found = Cell(rows, label[..k], label[(k + 1)..]); }
+            // Name#n: the n-th settable control of the view counting from the one that Name names (#n alone: from the top)
+            var all = rows.SelectMany(r => r.Items).Where(IsEditable).ToList();
+            string name = label;
+            int hash = label.LastIndexOf('#');
+            if (hash < 0 || !int.TryParse(label[(hash + 1)..], NumberStyles.None, CultureInfo.InvariantCulture, out int n) || n < 1) n = 1;
+            else name = label[..hash];
+            var found = name.Length == 0 ? all.Take(1).ToList() : Find(rows, null, name);
+            if (found.Count == 0 && name.Contains('/')) { int k = name.LastIndexOf('/'); found = Find(rows, name[..k], name[(k + 1)..]); }
+            if (found.Count == 0) found = Above(rows, name);
+            if (found.Count == 0 && name.Contains('/')) { int k = name.LastIndexOf('/'); found = Cell(rows, name[..k], name[(k + 1)..]); }
             if (found.Count == 0) return $"no field '{label}' in '{w.Title}'";
             if (found.Count > 1) return $"'{label}' names {found.Count} fields; write Section/{label}";
             var c = found[0];
-            if (value.Trim().ToLowerInvariant() is "on" or "off" && c is not CheckBox && CheckBefore(rows, label) is CheckBox cb) c = cb;
+            bool onOff = value.Trim().ToLowerInvariant() is "on" or "off";
+            if (n > 1) c = all.IndexOf(c) + n - 1 < all.Count ? all[all.IndexOf(c) + n - 1] : null;
+            else if (onOff && c is not CheckBox && CheckBefore(rows, name) is CheckBox cb) c = cb;
+            else if (!onOff && (c is CheckBox || Prop(c, "Checked") != null) && FieldAfter(rows, c) is Control f) c = f;
+            if (c == null) return $"no field '{label}' in '{w.Title}'";
             if (!c.Enabled) return $"'{label}' is disabled";
             try { return SetValue(c, value); }
             catch (TargetInvocationException e) { throw e.InnerException ?? e; }
@@ -277,6 +291,8 @@ namespace Eto.Forms
         // "[ ] Scale [range]": a check box without a caption just before the label, the one that on/off sets.
         static CheckBox CheckBefore(List<Row> rows, string label) => rows.SelectMany(r => r.Items.Skip(1).Select((c, i) => (c, prev: r.Items[i])))
             .Where(x => x.c is Label l && Same(l.Text, label) && x.prev is CheckBox b && string.IsNullOrEmpty(b.Text)).Select(x => (CheckBox)x.prev).FirstOrDefault();
+        // "[ ] Scale [range]" where the check box's own caption is the label: the field after it, the one a value (not on/off) sets.
+        static Control FieldAfter(List<Row> rows, Control box) => rows.Where(r => r.Items.Contains(box)).Select(r => r.Items.Skip(r.Items.IndexOf(box) + 1).FirstOrDefault(IsEditable)).FirstOrDefault();
         // The first editable control after the matching label in its row (or the row's first), or a control labelled by itself.
         static List<Control> Find(List<Row> rows, string section, string label)
         {
@@ -296,13 +312,16 @@ namespace Eto.Forms
             }
             return res;
         }
-        // A label alone on its row names the first editable control of the row below it.
+        // A label alone on its row names the first editable control of the row below it; a caption in a row of captions, the first below it in its column.
         static List<Control> Above(List<Row> rows, string label)
         {
             var res = new List<Control>();
             for (int i = 0; i + 1 < rows.Count; i++)
-                if (rows[i].Header == null && rows[i].Items.Count == 1 && rows[i].Items[0] is Label l && Same(l.Text, label)
-                    && rows[i + 1].Items.FirstOrDefault(IsEditable) is Control c) res.Add(c);
+            {
+                var r = rows[i];
+                int k = r.Header == null && r.Items.All(x => x is Label) ? r.Items.FindIndex(x => Same(((Label)x).Text, label)) : -1;
+                if (k >= 0 && rows[i + 1].Items.Where((x, j) => r.Items.Count == 1 || rows[i + 1].Cols.ElementAtOrDefault(j) == r.Cols[k]).FirstOrDefault(IsEditable) is Control c) res.Add(c);
+            }
             return res;
         }
         // Row/Column in a table: the control of the row labelled Row that stands under the header label Column of the nearest header row above it.
@@ -334,7 +353,7 @@ namespace Eto.Forms
                     sl.Value = iv; return null;
                 case NumericStepper ns:
                     if (!double.TryParse(value, NumberStyles.Float, inv, out var nv)) return $"'{value}' is not a number";
-                    ns.Value = nv; return null;
+                    ns.Focus(); ns.Value = nv; return null;
             }
             var opts = Options(c);
             if (opts != null && Get(c, "IsToggle") is not true)
@@ -366,6 +385,7 @@ namespace Eto.Forms
             if (vp != null)
             {
                 var t = Nullable.GetUnderlyingType(vp.PropertyType) ?? vp.PropertyType;
+                if (t != typeof(Color) && EditBox(c) is TextBox box) return SetValue(box, value);
                 object v;
                 if (t == typeof(double) && double.TryParse(value, NumberStyles.Float, inv, out var d)) v = d;
                 else if (t == typeof(int) && int.TryParse(value, NumberStyles.Integer, inv, out var n)) v = n;
@@ -378,6 +398,16 @@ namespace Eto.Forms
                 return null;
             }
             return $"the control in that row cannot be set";
+        }
+        // A value field that a user types into: clicked where it is drawn; the text box that the click focuses (in it or in a popup) is
+        // where the text goes, so that the field's own parsing and commit run (null when no text box opens: the value is written as before).
+        static TextBox EditBox(Control c)
+        {
+            var inner = c;
+            while (inner is Panel { Content: { Visible: true } x }) inner = x;
+            var before = TopWindow.FocusedControl;
+            Press(inner, Center(c));
+            return TopWindow.FocusedControl is TextBox box && box != before ? box : null;
         }
         // Choose option i as a click would: a custom drawn segment gets a press at that option's centre,
         // a composite one on the child segment holding it; otherwise SelectedIndex is set.

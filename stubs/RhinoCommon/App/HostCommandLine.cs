@@ -223,15 +223,17 @@ namespace Rhino.Runtime
         internal static bool IsEnter(string t) => t != null && t.Equals("Enter", StringComparison.OrdinalIgnoreCase);
         internal static bool IsEscape(string t) => t != null && (t.Equals("Escape", StringComparison.OrdinalIgnoreCase) || t.Equals("Esc", StringComparison.OrdinalIgnoreCase));
 
-        /// <summary>Splits at white space; "double quotes" keep spaces (the quotes are dropped; "" is an empty token).</summary>
+        /// <summary>Splits at white space; "double quotes" keep spaces (the quotes are dropped; "" is an empty token; \" is a quote mark).</summary>
         static List<string> Tokenize(string line)
         {
             var tokens = new List<string>();
             if (line == null) return tokens;
             var sb = new StringBuilder();
             bool inQuotes = false, any = false;
-            foreach (char c in line)
+            for (int i = 0; i < line.Length; i++)
             {
+                char c = line[i];
+                if (c == '\\' && i + 1 < line.Length && line[i + 1] == '"') { sb.Append('"'); any = true; i++; continue; }
                 if (c == '"') { inQuotes = !inQuotes; any = true; continue; }
                 if (char.IsWhiteSpace(c) && !inQuotes)
                 {
@@ -245,7 +247,7 @@ namespace Rhino.Runtime
             return tokens;
         }
 
-        static string Quote(string t) => t.Length == 0 || t.Any(char.IsWhiteSpace) ? "\"" + t + "\"" : t;
+        static string Quote(string t) => t.Length == 0 || t.Any(char.IsWhiteSpace) ? "\"" + t.Replace("\"", "\\\"") + "\"" : t;
 
         static bool IsCommandName(string token)
         {
