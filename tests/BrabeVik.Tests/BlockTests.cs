@@ -71,6 +71,16 @@ public class BlockTests
     }
 
     [Fact]
+    public void SetBlockLayerMovesEveryInstanceToThePickedLayer()
+    {
+        Blocks();
+        foreach (var n in new[] { "Walls", "Furniture" }) host.Doc.Layers.Add(new Layer { Name = n });
+        Manager();
+        host.Type("Click Chair", "Click \"Set Block Layer\"", "Set #1 Furniture", "Click OK", "Click Confirm");
+        Assert.All(Instances(), o => Assert.Equal("Furniture", host.Doc.Layers[o.Attributes.LayerIndex].Name));
+    }
+
+    [Fact]
     public void SetupExcludesATickedHeavyBlockFromTheManager()
     {
         Blocks();

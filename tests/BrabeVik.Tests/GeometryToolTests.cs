@@ -50,6 +50,13 @@ public class GeometryToolTests
     }
 
     [Fact]
+    public void TextureMappingSizeTakesALengthWithItsUnit()
+    {
+        host.Type("Box 0,0,0 2,4,0 6", "zTextureMappingByObjects SelAll Enter", "Set Alignment \"Min BBox\"", "Set \"Size X\" 20cm");
+        Assert.Contains("size [-100,100] [-100,100] [-100,100]", host.Type("Object SelLast", "Click Cancel"));
+    }
+
+    [Fact]
     public void StraightenTurnsTheLongestPlanSegmentOntoX()
     {
         Assert.Contains("bbox=-2.071,5,0 to 12.071,5,0", host.Type("Line 0,0,0 10,10,0", "zStraighten SelAll Enter", "Objects"));
@@ -76,6 +83,15 @@ public class GeometryToolTests
         var ids = Objs().Select(o => o.Id).ToList();
         host.Type($"zScatterToCrv {ids[0]} Enter {ids[1]} Enter", "Click Reset", "Set Value 0.5", $"Set \"Avoid Collision\" {avoid}", "Click OK");
         Assert.Equal(copies, Objs().Count - 2);
+    }
+
+    [Fact]
+    public void ScatterToCurveScaleRangeSizesTheCopies()
+    {
+        host.Type(UnitBox, "Line 0,0,0 20,0,0");
+        var ids = Objs().Select(o => o.Id).ToList();
+        host.Type($"zScatterToCrv {ids[0]} Enter {ids[1]} Enter", "Click Reset", "Set Scale on", "Set Scale 2..2", "Click OK");
+        Assert.All(Objs().Skip(2).Select(Bb), b => Assert.Equal(new Vector3d(2, 2, 2), b.Diagonal));
     }
 
     [Fact]
@@ -187,6 +203,15 @@ public class GeometryToolTests
         Assert.Contains("Brep  layer=Default  bbox=0,0,0 to 1000,1000,1000", objects);
         Assert.Contains("Brep  layer=Default  bbox=-2.604,-2.604,0 to 2.604,2.604,5.208", objects);
         Assert.Contains("Curve  layer=zModelScaler::Frame  bbox=-2.604,-2.604,0 to 2.604,2.604,0", objects);
+    }
+
+    [Fact]
+    public void ModelScalerConvertsBetweenTheChosenUnitsAtAPresetOrCustomScale()
+    {
+        host.Type("Box 0,0,0 1000,1000,0 1000", "zModelScaler SelAll Enter", "Click Reset");
+        Assert.Contains("[3]  mm | *cm* | m | in | ft  (Swap conversion direction)  [5.76]  mm | cm | *m* | in | ft",   // 3 cm at 1" = 16'
+            host.Type("Set Physical 3", "Set Physical#2 cm", "Set Model#2 m", "Window"));
+        Assert.Contains("[0.72]", host.Type("Set \"Scale Preset\" Custom", "Set \"Custom 1\\\" =\" 2", "Window"));   // 1" = 2'
     }
 
     [Fact]

@@ -109,5 +109,14 @@ public class InspectorTests
         finally { host.Type("zThemeSettings", "Click Auto", "Click OK"); }
     }
 
+    [Fact]
+    public void ThemeSettingsSwatchTakesAColourAndResetsIt()
+    {
+        host.Type("zThemeSettings", "Click \"Text/Click to change\"", "#0A141E");
+        Assert.Contains("\nText  (Click to change, right-click to reset)  #0A141E\n", host.Type("Window"));
+        host.Type("RightClick \"Text/Click to change\"", "Click \"Reset to Default\"");
+        Assert.Contains("\nText  (Click to change, right-click to reset)  #1B1717\n", host.Type("Window", "Click Cancel"));
+    }
+
     static string Result(string printed) => HostSession.Lines(printed).Last(l => l.StartsWith("zThemeSettings: ")).Split(": ")[1];
 }
