@@ -10,7 +10,8 @@ namespace Rhino.Geometry
         {
             var n = Poly.UnitNormal(loop);
             if (!n.IsValid || n.IsZero) return;
-            AddFace(new BrepFace(new List<List<Point3d>> { loop }, n));
+            var u = loop[1] - loop[0];   // as Rhino's quad faces: u runs along the first edge
+            AddFace(new BrepFace(new List<List<Point3d>> { loop }, n, new Plane(loop[0], u, Vector3d.CrossProduct(n, u))));
         }
 
         /// <summary>Reverses faces for good (new planes, not the OrientationIsReversed flag).</summary>

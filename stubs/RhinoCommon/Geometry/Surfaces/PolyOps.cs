@@ -207,6 +207,11 @@ namespace Rhino.Geometry
             var polys = Csg(ToCPolys(a), ToCPolys(b), op, eps);
             var brep = BrepFromPolygons(polys, eps * 10);
             if (brep == null) return new List<Brep>();
+            foreach (var f in brep.FaceList)   // a face lying on an input face keeps that face's plane, as Rhino keeps the surface
+            {
+                var src = a.FaceList.Concat(b.FaceList).FirstOrDefault(s => s.EffectiveNormal * f.EffectiveNormal > 1 - 1e-9 && Math.Abs(s.Frame.DistanceTo(f.Rings[0][0])) <= eps * 10);
+                if (src != null) { f.Frame = src.Frame; f.Rev = src.Rev; }
+            }
             return brep.Lumps();
         }
 
