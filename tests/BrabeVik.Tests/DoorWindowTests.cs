@@ -22,11 +22,13 @@ public class DoorWindowTests
         return On("zDoor::Frame")[0].Id;
     }
 
-    (Guid curve, Guid frame) Window(Guid wall)
+    (Guid curve, Guid frame) Window(Guid wall, params string[] settings)
     {
         host.Type("Polyline 2400,0,900 3600,0,900 3600,0,2400 2400,0,2400 2400,0,900");
         var curve = host.Doc.Objects.Last().Id;
         Assert.Contains("Sash Width  [25.4]", host.Type($"zWindow {wall}/f2 Enter {curve} Enter"));
+        host.Type("Click Reset");
+        host.Type(settings);
         host.Type("Click Bake");
         return (curve, On("zWindow::Frame")[0].Id);
     }
@@ -114,6 +116,34 @@ public class DoorWindowTests
         var (_, frame) = Window(Wall());
         Assert.Equal(8, Edited("zWindow", frame, "Edit Window", "Set \"Frame Width\" 80", "zWindow:frameWidth", "80.0000").Count);
         Assert.Equal(2400 + 80 + 25.4, Box(On("zWindow::Glass")).Min.X, 3);
+    }
+
+    // Glass columns and rows: distinct left and bottom edges of the panes.
+    (int cols, int rows) Grid()
+    {
+        var panes = On("zWindow::Glass").Select(o => o.Geometry.GetBoundingBox(true)).ToList();
+        return (panes.Select(b => R(b.Min.X)).Distinct().Count(), panes.Select(b => R(b.Min.Z)).Distinct().Count());
+    }
+
+    // On a wall facing -Y the glass gets the rows and columns typed, on the fresh wall and on the cut one (edit).
+    [Fact]
+    public void WindowGlassGridKeepsRowsAndColumnsOnAWallFacingY()
+    {
+        var (_, frame) = Window(Wall(), "Set Rows 3", "Set Columns 2");
+        Assert.Equal((2, 3), Grid());
+        host.Type($"zWindowEdit {frame}", "Set Rows 2", "Set Columns 3", "Click Bake");
+        Assert.Equal((3, 2), Grid());
+    }
+
+    // A boundary 500 mm in front of the wall is refused: nothing is baked and the wall stays whole.
+    [Fact]
+    public void WindowRefusesABoundaryInFrontOfTheWall()
+    {
+        var wall = Wall();
+        host.Type("Polyline 2400,-500,900 3600,-500,900 3600,-500,2400 2400,-500,2400 2400,-500,900");
+        Assert.Contains("boundary curve does not lie on the wall surface (skipped)", host.Type($"zWindow {wall}/f2 Enter SelLast Enter", "Click Bake"));
+        Assert.Empty(Tool("zWindow"));
+        Assert.Equal(WallVolume, Volume(wall), 1);
     }
 
     [Fact]

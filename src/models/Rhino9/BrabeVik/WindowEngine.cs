@@ -63,7 +63,7 @@ namespace BrabeVik
             if (!boundary.TryGetPlane(out var boundaryPlane, tol)) { warn = "boundary curve is not planar (skipped)"; return res; }
             // The boundary curve must lie on the wall surface (its plane coincides with the wall plane).
             if (Math.Abs((boundaryPlane.Origin - basePlane.Origin) * basePlane.Normal) > tol * 10.0
-                && Math.Abs(Vector3d.VectorAngle(boundaryPlane.Normal, basePlane.Normal)) > 0.001
+                || Math.Abs(Vector3d.VectorAngle(boundaryPlane.Normal, basePlane.Normal)) > 0.001
                 && Math.Abs(Vector3d.VectorAngle(boundaryPlane.Normal, -basePlane.Normal)) > 0.001)
             { warn = "boundary curve does not lie on the wall surface (skipped)"; return res; }
 
