@@ -64,6 +64,9 @@ namespace Rhino.Display
             var sb = new StringBuilder();
             var size = Viewport?.Size ?? System.Drawing.Size.Empty;
             sb.Append("view ").Append(Viewport?.Name ?? "?").Append(' ').Append(size.Width).Append('x').Append(size.Height).Append('\n');
+            if (Viewport != null)
+                sb.Append("camera ").Append(Runtime.HostCommandLine.Format(Viewport.CameraLocation)).Append(" target ").Append(Runtime.HostCommandLine.Format(Viewport.CameraTarget))
+                  .Append(" lens ").Append(Viewport.Camera35mmLensLength.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)).Append('\n');
             foreach (var kv in _counts) sb.Append(kv.Key).Append(": ").Append(kv.Value).Append('\n');
             var row = new List<TextItem>();
             void Flush()

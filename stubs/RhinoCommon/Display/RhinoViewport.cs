@@ -81,7 +81,8 @@ namespace Rhino.Display
         public bool ChangeToTwoPointPerspectiveProjection(double lensLength)
             => Info.ChangeToTwoPointPerspectiveProjection(Info.TargetDistance, Vector3d.ZAxis, lensLength);
 
-        /// <summary>Takes the camera and frustum of the given viewport; the screen port stays this viewport's.</summary>
+        /// <summary>Takes the camera and frustum of the given viewport; the screen port stays this viewport's.
+        /// updateTargetLocation puts the target on the line of sight at the projection's target distance.</summary>
         public bool SetViewProjection(ViewportInfo projection, bool updateTargetLocation)
         {
             if (projection == null) return false;
@@ -89,7 +90,7 @@ namespace Rhino.Display
             int w = Info.PortWidth, h = Info.PortHeight;
             Info.CopyFrom(projection);
             Info.SetScreenPort(w, h);
-            if (!updateTargetLocation) Info.TargetPoint = target;
+            Info.TargetPoint = updateTargetLocation ? Info.CameraLocation - Info.TargetDistance * Info.CameraZ : target;
             return true;
         }
 

@@ -62,14 +62,15 @@ namespace Rhino.DocObjects
 
         public Point3d TargetPoint { get => _target; set => _target = value; }
 
-        /// <summary>Distance from the camera to the target, measured along the view direction.</summary>
+        /// <summary>Distance from the camera to the target, measured along the view direction; the middle of the frustum's depth
+        /// when the target is not in front of the camera, as openNURBS falls back.</summary>
         internal double TargetDistance
         {
             get
             {
                 var z = CameraZ;
                 double d = (_loc - _target) * z;
-                return d > 0 ? d : (_loc - _target).Length;
+                return d > 0 ? d : 0.5 * (_near + _far);
             }
         }
 
