@@ -20,29 +20,46 @@ namespace Rhino.Geometry
             }
             _a = a.ToArray(); _b = b.ToArray(); _c = c.ToArray(); _face = f.ToArray();
             _order = Enumerable.Range(0, _a.Length).ToArray();
-            if (_a.Length > 0) Build(0, _a.Length);
+            if (_a.Length == 0) return;
+            // The triangles in Z-order (Morton code) of their centres, at one scale on every axis: halving a run of them halves a region of space.
+            var centres = _order.Select(Centre).ToArray();
+            var lo = new Point3d(centres.Min(p => p.X), centres.Min(p => p.Y), centres.Min(p => p.Z));
+            double size = Math.Max(centres.Max(p => p.X) - lo.X, Math.Max(centres.Max(p => p.Y) - lo.Y, centres.Max(p => p.Z) - lo.Z));
+            double s = size > 0 ? 2097151 / size : 0;
+            var keys = centres.Select(p => Spread((long)((p.X - lo.X) * s)) | Spread((long)((p.Y - lo.Y) * s)) << 1 | Spread((long)((p.Z - lo.Z) * s)) << 2).ToArray();
+            Array.Sort(keys, _order);
+            Build(0, _a.Length);
         }
 
-        BoundingBox TriBox(int t) => new BoundingBox(new[] { _a[t], _b[t], _c[t] });
+        // The low 21 bits of v, each followed by two zero bits.
+        static long Spread(long v)
+        {
+            v &= 0x1fffff;
+            v = (v | v << 32) & 0x1f00000000ffff;
+            v = (v | v << 16) & 0x1f0000ff0000ff;
+            v = (v | v << 8) & 0x100f00f00f00f00f;
+            v = (v | v << 4) & 0x10c30c30c30c30c3;
+            return (v | v << 2) & 0x1249249249249249;
+        }
 
+        BoundingBox TriBox(int t)
+        {
+            Point3d a = _a[t], b = _b[t], c = _c[t];
+            return new BoundingBox(Math.Min(a.X, Math.Min(b.X, c.X)), Math.Min(a.Y, Math.Min(b.Y, c.Y)), Math.Min(a.Z, Math.Min(b.Z, c.Z)),
+                Math.Max(a.X, Math.Max(b.X, c.X)), Math.Max(a.Y, Math.Max(b.Y, c.Y)), Math.Max(a.Z, Math.Max(b.Z, c.Z)));
+        }
+
+        // Halves the run of triangles (in Z-order); a leaf boxes its triangles and a node takes its children's boxes.
         int Build(int start, int count)
         {
-            var box = BoundingBox.Empty; var cb = BoundingBox.Empty;
-            for (int i = start; i < start + count; i++)
-            {
-                int t = _order[i];
-                box = BoundingBox.Union(box, TriBox(t));
-                cb = BoundingBox.Union(cb, Centre(t));
-            }
+            var box = BoundingBox.Empty;
+            if (count <= 4) for (int i = start; i < start + count; i++) box = BoundingBox.Union(box, TriBox(_order[i]));
             int id = _nodes.Count;
             _nodes.Add((box, -1, -1, start, count));
             if (count <= 4) return id;
-            var d = cb.Diagonal;
-            Func<Point3d, double> key = d.X >= d.Y && d.X >= d.Z ? p => p.X : d.Y >= d.Z ? p => p.Y : p => p.Z;
-            Array.Sort(_order, start, count, Comparer<int>.Create((x, y) => key(Centre(x)).CompareTo(key(Centre(y)))));
             int half = count / 2;
             int l = Build(start, half), r = Build(start + half, count - half);
-            _nodes[id] = (box, l, r, start, count);
+            _nodes[id] = (BoundingBox.Union(_nodes[l].box, _nodes[r].box), l, r, start, count);
             return id;
         }
 
