@@ -48,6 +48,21 @@ public class CameraTests
     }
 
     [Fact]
+    public void ZSetCameraStartedFromADolliedSetCameraViewLooksTheSameWay()
+    {
+        host.Type("zSetCamera Enter", "Set \"Camera Dolly\" 100", "Click Set");
+        string printed = host.Type("zSetCamera Enter", "Viewport");
+        Assert.Contains("camera 44.759,-44.759,1600.2 target -25.951,25.951,1600.2 lens 50", printed);   // 100 on along (-1,1,0)/√2
+    }
+
+    [Fact]
+    public void TheDialogsFourByThreePresetWinsOverAZLockAspectRatioLockOnTheSetCameraView()
+    {
+        host.Type("zSetCamera Enter", "zLockAspectRatio", "Set \"Aspect Ratio\" \"4:3 - Picture\"");
+        Assert.Equal(new Size(1600, 1200), Camera.Size);
+    }
+
+    [Fact]
     public void ZLockAspectRatioKeepsTheRatioOfAFloatingViewWhenItIsResizedAndRefusesADockedOne()
     {
         Assert.Contains("zLockAspectRatio: docked views are not supported.", host.Type("zLockAspectRatio"));
