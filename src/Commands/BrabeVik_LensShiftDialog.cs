@@ -471,16 +471,15 @@ namespace BrabeVik.Commands
 
         private void UpdateViewportAndCamera()
         {
+            bool locked = ZAspectRatioLockRegistry.Unlock(_view.ActiveViewport.Id);   // a zLockAspectRatio lock takes the size set here
+            _view.Size = new System.Drawing.Size((int)_widthStepper.Value, (int)_heightStepper.Value);
+            _lastKnownViewSize = _view.Size;
+            if (locked) ZAspectRatioLockRegistry.Lock(_view);
+
             // Only sync ratio from W/H fields when Lock Ratio is off;
             // when locked the preset or current ratio is authoritative.
             if (!_lockRatioCheckBox.Checked.GetValueOrDefault())
                 _currentAspectRatio = (double)_widthStepper.Value / _heightStepper.Value;
-
-            // A zLockAspectRatio lock on this view takes the size and ratio set here, so the two locks do not push each other.
-            var size = new System.Drawing.Size((int)_widthStepper.Value, (int)_heightStepper.Value);
-            ZAspectRatioLockRegistry.Follow(_view, size, _currentAspectRatio);
-            _view.Size = size;
-            _lastKnownViewSize = _view.Size;
 
             ApplyCameraChanges();
         }

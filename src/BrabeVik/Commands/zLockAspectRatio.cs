@@ -82,16 +82,6 @@ namespace BrabeVik.Commands
 
         public static bool Unlock(Guid viewportId) => _locks.Remove(viewportId);
 
-        /// <summary>A locked view resized on purpose to another ratio (the Set Camera dialog) keeps its lock at that ratio.</summary>
-        public static void Follow(RhinoView view, Size size, double ratio)
-        {
-            if (_locks.TryGetValue(view.ActiveViewport.Id, out var state))
-            {
-                state.Ratio = ratio;
-                state.LastKnownSize = size;
-            }
-        }
-
         private static void EnsureHooked()
         {
             if (_hooked) return;
