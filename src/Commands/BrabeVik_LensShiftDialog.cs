@@ -471,8 +471,10 @@ namespace BrabeVik.Commands
 
         private void UpdateViewportAndCamera()
         {
+            bool locked = ZAspectRatioLockRegistry.Unlock(_view.ActiveViewport.Id);   // a zLockAspectRatio lock takes the size set here
             _view.Size = new System.Drawing.Size((int)_widthStepper.Value, (int)_heightStepper.Value);
             _lastKnownViewSize = _view.Size;
+            if (locked) ZAspectRatioLockRegistry.Lock(_view);
 
             // Only sync ratio from W/H fields when Lock Ratio is off;
             // when locked the preset or current ratio is authoritative.
