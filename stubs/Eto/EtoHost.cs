@@ -280,7 +280,7 @@ namespace Eto.Forms
             if (found.Count > 1) return $"'{label}' names {found.Count} fields; write Section/{label}";
             var c = found[0];
             bool onOff = value.Trim().ToLowerInvariant() is "on" or "off";
-            if (n > 1) c = all.IndexOf(c) + n - 1 < all.Count ? all[all.IndexOf(c) + n - 1] : null;
+            if (n > 1) c = all.ElementAtOrDefault(all.IndexOf(c) + n - 1);
             else if (onOff && c is not CheckBox && CheckBefore(rows, name) is CheckBox cb) c = cb;
             else if (!onOff && (c is CheckBox || Prop(c, "Checked") != null) && FieldAfter(rows, c) is Control f) c = f;
             if (c == null) return $"no field '{label}' in '{w.Title}'";
