@@ -104,7 +104,7 @@ namespace Rhino.Runtime
                 if (t == null || IsEscape(t) || t.Equals("Cancel", StringComparison.OrdinalIgnoreCase) || Interrupts(t)) return null;
                 if (IsEnter(t)) return current;
                 if (Eto.Drawing.Color.TryParse(t, out var c)) return c;
-                Out.WriteLine($"Not a colour: {t} (type r,g,b or #RRGGBB)");
+                Out.WriteLine($"Not a colour: {t} (type #RRGGBB)");
             }
         }
     }

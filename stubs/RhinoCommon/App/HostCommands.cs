@@ -1,5 +1,5 @@
 // Stand-in for Rhino's own commands that the host offers (Line, Polyline, Rectangle, Circle, Box, PlaneSrf, SrfPt, Mesh, MeshCone, Objects, Object,
-// Viewport, SelAll, SelNone, SelID, SelLast, Delete, Move, Undo, Save, New, Layer, Exit) and the mouse in a view (ViewClick, ViewDoubleClick).
+// Viewport, -ViewportProperties Size, SelAll, SelNone, SelID, SelLast, Delete, Move, Undo, Save, New, Layer, Exit) and the mouse in a view (ViewClick, ViewDoubleClick).
 using System.Globalization;
 using Rhino.Commands;
 using Rhino.DocObjects;
@@ -20,6 +20,7 @@ namespace Rhino.Runtime
                 new Cmd("Circle", CircleCmd), new Cmd("Box", BoxCmd), new Cmd("PlaneSrf", PlaneSrfCmd),
                 new Cmd("SrfPt", SrfPtCmd), new Cmd("Mesh", MeshCmd), new Cmd("MeshCone", MeshConeCmd),
                 new Cmd("Objects", ObjectsCmd), new Cmd("Object", ObjectCmd), new Cmd("Viewport", ViewportCmd),
+                new Cmd("ViewportProperties", ViewportPropertiesCmd),
                 new Cmd("SelAll", SelAllCmd), new Cmd("SelNone", SelNoneCmd), new Cmd("SelID", SelIdCmd), new Cmd("SelLast", SelLastCmd),
                 new Cmd("Delete", DeleteCmd), new Cmd("Move", MoveCmd), new Cmd("Undo", doc => doc.Undo() ? Result.Success : Result.Nothing), new Cmd("Save", SaveCmd),
                 new Cmd("New", _ => { NewDocument(); return Result.Success; }), new Cmd("Layer", LayerCmd), new Cmd("Exit", _ => { Exit(); return Result.Success; }),
@@ -247,6 +248,20 @@ namespace Rhino.Runtime
         {
             Redraw();
             Out.WriteLine(Rhino.Display.DisplayHost.DescribeLastFrame());
+            return Result.Success;
+        }
+
+        /// <summary><c>-ViewportProperties Size width height</c>: the active view takes the new client size as a drag of its frame gives it (RhinoView.Modified is raised).</summary>
+        static Result ViewportPropertiesCmd(RhinoDoc doc)
+        {
+            var view = doc.Views.ActiveView;
+            if (view == null) return Result.Failure;
+            string t = NextToken("Viewport property to change ( Size )");
+            if (t == null || IsEscape(t) || IsEnter(t) || Interrupts(t)) return Result.Cancel;
+            if (!t.Equals("Size", StringComparison.OrdinalIgnoreCase)) { Out.WriteLine($"Not an option: {t}"); return Result.Nothing; }
+            if (!GetNumber("Width", out double w) || !GetNumber("Height", out double h) || w < 1 || h < 1) return Result.Cancel;
+            view.Size = new System.Drawing.Size((int)Math.Round(w), (int)Math.Round(h));
+            view.Redraw();
             return Result.Success;
         }
 
