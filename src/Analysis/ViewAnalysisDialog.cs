@@ -268,6 +268,7 @@ namespace BrabeVik
 
                 if (gp.Get() != RhInput.GetResult.Point) return null;
 
+                vp = gp.View()?.ActiveViewport ?? vp;
                 if (vp == null) return null;
                 var edge = ZEdgePick.ClosestEdgeOnScreen(vp, hoverEdges, gp.Point(), out var cursorW);
                 if (edge == null) return null;

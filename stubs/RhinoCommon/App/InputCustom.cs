@@ -14,6 +14,8 @@ namespace Rhino.Input.Custom
 
         public void SetCommandPrompt(string prompt) => _prompt = prompt ?? "";
         public void AcceptNothing(bool enable) => _acceptNothing = enable;
+        /// <summary>The view the input was given in: the host's input goes to the active view.</summary>
+        public Rhino.Display.RhinoView View() => RhinoDoc.ActiveDoc?.Views.ActiveView;
 
         public Result CommandResult() => _result switch
         {
