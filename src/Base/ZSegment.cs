@@ -78,7 +78,7 @@ public class ZSegment : Drawable
 		get => _selected;
 		set
 		{
-			int v = Math.Clamp(value, 0, _options.Count - 1);
+			int v = Math.Clamp(value, 0, Math.Max(0, _options.Count - 1));
 			if (v != _selected)
 			{
 				_selected = v;
@@ -106,7 +106,7 @@ public class ZSegment : Drawable
 	System.Windows.Controls.Primitives.Popup _liveTip;   // reused native bubble for the tip
 	System.Windows.Controls.TextBlock _liveTipText;
 
-	int IndexForX(float x) => Math.Clamp((int)(x / Width * _options.Count), 0, _options.Count - 1);
+	int IndexForX(float x) => Math.Clamp((int)(x / Width * _options.Count), 0, Math.Max(0, _options.Count - 1));
 
 	void OnMouseMove(object sender, MouseEventArgs e)
 	{
