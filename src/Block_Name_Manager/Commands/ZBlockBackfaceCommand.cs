@@ -208,7 +208,7 @@ public static class ZBackfaceEngine {
           normal = face.NormalAt(dom0.Mid, dom1.Mid);
           samples = BrepFaceSamplePoints(face, dom0, dom1);
           break;
-        case Surface srf:
+        case Surface srf when !(srf is Extrusion extr && extr.CapCount > 0):
           Interval sd0 = srf.Domain(0);
           Interval sd1 = srf.Domain(1);
           faceCenter = srf.PointAt(sd0.Mid, sd1.Mid);

@@ -28,6 +28,7 @@ namespace Rhino.Geometry
 
         public override ObjectType ObjectType => ObjectType.Extrusion;
         public bool IsSolid => _capped && _profile.IsClosed;
+        public int CapCount => IsSolid ? 2 : 0;
 
         public override Interval Domain(int direction) => direction == 0 ? _profile.Domain : new Interval(0, _dir.Length);
         public override Point3d PointAt(double u, double v)
