@@ -450,13 +450,18 @@ public static class ZBlockEngine {
 
   // ----------------------------------------------------------------- duplicates
 
-  // What a definition holds: per member its type and rounded box, and for a nested block which block it places.
+  // What a definition holds: per member its type, rounded box and rounded shape points, and for a nested block which block it places.
   static string Signature(InstanceDefinition d, double tol) {
     string R(double v) => Math.Round(v / tol).ToString(CultureInfo.InvariantCulture);
+    string P(Point3d p) => R(p.X) + "," + R(p.Y) + "," + R(p.Z) + "/";
     return string.Join(";", d.GetObjects().Select(m => {
       var g = m.Geometry;
       var bb = g.GetBoundingBox(true);
       string s = g.ObjectType + ":" + R(bb.Min.X) + "," + R(bb.Min.Y) + "," + R(bb.Min.Z) + "," + R(bb.Max.X) + "," + R(bb.Max.Y) + "," + R(bb.Max.Z);
+      if (g is Extrusion ex) g = ex.ToBrep();
+      if (g is Curve c) s += ":" + P(c.PointAtStart) + P(c.PointAt(c.Domain.Mid)) + P(c.PointAtEnd);
+      else if (g is Brep b) s += ":" + string.Concat(b.Vertices.Select(v => P(v.Location))) + string.Concat(b.Edges.Select(e => P(e.PointAt(e.Domain.Mid))));
+      else if (g is Mesh me) s += ":" + string.Concat(me.Vertices.Select(v => P(v))) + me.Faces.Count;
       if (m is InstanceObject mi) s += ":" + mi.InstanceDefinition?.Id + ":" + mi.InstanceXform;
       return s;
     }).OrderBy(s => s, StringComparer.Ordinal));
