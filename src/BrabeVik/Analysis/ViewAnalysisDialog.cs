@@ -82,6 +82,12 @@ namespace BrabeVik
             RayCount = rayCount; Fraction = fraction; ResultMesh = resultMesh;
         }
 
+        private ViewComputeHistoryEntry(DateTime when, ViewComputeHistoryEntry source)
+        {
+            this = source;
+            When = when;
+        }
+
         public string Summary => $"{When:HH:mm}  Avg {AvgPct:F0}%  ({PointCount} pts)  ·  Rays {RayCount}  ·  Density {GridDensity:F1}";
 
         private static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
@@ -103,10 +109,10 @@ namespace BrabeVik
                 double[] frac = parts.Length > 9 && !string.IsNullOrEmpty(parts[9])
                     ? parts[9].Split(',').Select(s => double.Parse(s, Inv)).ToArray()
                     : null;
-                return new ViewComputeHistoryEntry(
+                return new ViewComputeHistoryEntry(DateTime.FromBinary(long.Parse(parts[0], Inv)), new ViewComputeHistoryEntry(
                     double.Parse(parts[1], Inv), double.Parse(parts[2], Inv), double.Parse(parts[3], Inv),
                     int.Parse(parts[4], Inv), double.Parse(parts[5], Inv), double.Parse(parts[6], Inv),
-                    double.Parse(parts[7], Inv), int.Parse(parts[8], Inv), frac, null);
+                    double.Parse(parts[7], Inv), int.Parse(parts[8], Inv), frac, null));
             }
             catch { return null; }
         }
