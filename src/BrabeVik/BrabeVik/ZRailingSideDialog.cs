@@ -1394,6 +1394,11 @@ class ZRailingSideDialog : Form
 
     public bool ShowCentered() { if (ZDialog.BringToFrontIfOpen(KeyPrefix))
         {
+            _debouncer.Cancel();
+            Rhino.RhinoDoc.ReplaceRhinoObject -= OnCurveReplaced;
+            Rhino.RhinoDoc.DeleteRhinoObject -= OnCurveDeleted;
+            _conduit.SetActive(false);
+            _doc.Views.Redraw();
             Dispose();
             return false;
         }
