@@ -433,9 +433,11 @@ namespace BrabeVik
             }
 
             // A toggled-off axis always reads as 1 regardless of mode.
+            _syncingSize = true;
             if (!includeX) _sizeX.Value = 1.0;
             if (!includeY) _sizeY.Value = 1.0;
             if (!includeZ) _sizeZ.Value = 1.0;
+            _syncingSize = false;
 
             bool wrap = IsWrap;
 
@@ -568,7 +570,10 @@ namespace BrabeVik
             // Undo only the UVW/mapping changes made during the session, not
             // whatever selection state the objects were in before.
             if (!_baked)
+            {
+                _doc.EndUndoRecord(_undoSn);
                 _doc.Undo();
+            }
 
             bool anySelected = false;
             foreach (var unit in _units)
