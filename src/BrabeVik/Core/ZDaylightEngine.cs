@@ -419,7 +419,7 @@ namespace BrabeVik
                 progress?.Report((int)Math.Round(100.0 * oi / occupiedHours.Count));
 
                 var r = occupiedHours[oi];
-                var date = new DateTime(2001, r.Month, r.Day);
+                var date = new DateTime(r.Month == 2 && r.Day == 29 ? 2000 : 2001, r.Month, r.Day);
                 var sun = ZSunMath.SunVector(doc, epw.Latitude, epw.Longitude,
                     ZSunMath.CombineDateHour(date, r.Hour + 0.5), out double alt);
                 if (alt <= 0)
@@ -543,7 +543,7 @@ namespace BrabeVik
 
             var axis = plane.ZAxis;
             axis.Unitize();
-            double startOffset = Math.Max(1.0, bb.Diagonal.Length);
+            double startOffset = Math.Max(1.0, bb.Max.Z + bb.Diagonal.Length);
 
             var grid = new int[nx + 1, ny + 1];
             var mesh = new Mesh();
