@@ -180,9 +180,11 @@ namespace BrabeVik
                 _syncing = false;
             }
 
+            _syncing = true;
             if (!xActive) _scaleX.Value = 1.0;
             if (!yActive) _scaleY.Value = 1.0;
             if (!zActive) _scaleZ.Value = 1.0;
+            _syncing = false;
 
             _scaleX.Enabled = xActive;
             _scaleY.Enabled = yActive;
