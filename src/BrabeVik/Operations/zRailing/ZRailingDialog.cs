@@ -1439,6 +1439,11 @@ namespace BrabeVik
         {
             if (ZDialog.BringToFrontIfOpen(SingletonKey))
             {
+                _debouncer.Cancel();
+                RhinoDoc.ReplaceRhinoObject -= OnCurveReplaced;
+                RhinoDoc.DeleteRhinoObject -= OnCurveDeleted;
+                _conduit.SetActive(false);
+                _doc.Views.Redraw();
                 Dispose();
                 return false;
             }
