@@ -49,8 +49,8 @@ public static class ZOvertureTransportationClient
         cmd.CommandText = $@"
                 SELECT id, subtype, class, ST_AsText(geometry) as wkt
                 FROM read_parquet('{transport.Replace("'", "''")}')
-                WHERE bbox.xmin > {west.ToString(CultureInfo.InvariantCulture)} AND bbox.xmax < {east.ToString(CultureInfo.InvariantCulture)}
-                  AND bbox.ymin > {south.ToString(CultureInfo.InvariantCulture)} AND bbox.ymax < {north.ToString(CultureInfo.InvariantCulture)}
+                WHERE bbox.xmax > {west.ToString(CultureInfo.InvariantCulture)} AND bbox.xmin < {east.ToString(CultureInfo.InvariantCulture)}
+                  AND bbox.ymax > {south.ToString(CultureInfo.InvariantCulture)} AND bbox.ymin < {north.ToString(CultureInfo.InvariantCulture)}
                   AND {subtypeClause}
                 LIMIT {MaxSegments}";
 
