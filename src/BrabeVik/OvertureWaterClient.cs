@@ -94,8 +94,8 @@ public static class ZOvertureWaterClient
         cmd.CommandText = $@"
                 SELECT id, subtype, ST_GeometryType(geometry) as geomtype, ST_AsText(geometry) as wkt
                 FROM read_parquet('{water.Replace("'", "''")}')
-                WHERE bbox.xmin > {west.ToString(latExpr)} AND bbox.xmax < {east.ToString(latExpr)}
-                  AND bbox.ymin > {south.ToString(latExpr)} AND bbox.ymax < {north.ToString(latExpr)}
+                WHERE bbox.xmax > {west.ToString(latExpr)} AND bbox.xmin < {east.ToString(latExpr)}
+                  AND bbox.ymax > {south.ToString(latExpr)} AND bbox.ymin < {north.ToString(latExpr)}
                 LIMIT {MaxFeatures}";
 
         var result = new List<ZOvertureWaterFeature>();
@@ -112,7 +112,7 @@ public static class ZOvertureWaterClient
                     var geomType = reader.IsDBNull(2) ? "" : reader.GetString(2);
                     var wkt = reader.IsDBNull(3) ? "" : reader.GetString(3);
 
-                    bool isLinear = LinearSubtypes.Contains(subtype)
+                    bool isLinear = (LinearSubtypes.Contains(subtype) && !geomType.Contains("POLYGON", StringComparison.OrdinalIgnoreCase))
                         || geomType.Contains("LINESTRING", StringComparison.OrdinalIgnoreCase);
                     var points = isLinear ? ZWktParser.ParseWktLineString(wkt) : ZWktParser.ParseWktPolygonRing(wkt);
                     int minimum = isLinear ? 2 : 3;
