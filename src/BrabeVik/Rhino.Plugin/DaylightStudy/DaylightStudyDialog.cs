@@ -36,7 +36,7 @@ namespace BrabeVik
             foreach (var f in brep.Faces)
             {
                 if (!f.TryGetPlane(out var plane) || !f.IsPlanar(1e-6)) continue;
-                var n = plane.ZAxis; n.Unitize();
+                var n = plane.ZAxis; if (f.OrientationIsReversed) n.Reverse(); n.Unitize();
                 if (Math.Abs(n.Z) < 0.99 || n.Z < 0) continue;
                 var amp = AreaMassProperties.Compute(f);
                 if (amp == null) continue;

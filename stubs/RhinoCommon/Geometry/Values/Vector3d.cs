@@ -47,6 +47,8 @@ namespace Rhino.Geometry
         public bool IsValid => RhinoMath.IsValidDouble(m_x) && RhinoMath.IsValidDouble(m_y) && RhinoMath.IsValidDouble(m_z);
         public bool IsZero => m_x == 0.0 && m_y == 0.0 && m_z == 0.0;
 
+        public bool Reverse() { m_x = -m_x; m_y = -m_y; m_z = -m_z; return true; }
+
         /// <summary>Scales to length 1; false (and unchanged) when the vector is zero or invalid.</summary>
         public bool Unitize()
         {
