@@ -28,7 +28,7 @@ namespace BrabeVik
 
             var go = new GetObject();
             go.SetCommandPrompt("Select closed solids (Breps, meshes, extrusions) to annotate volume");
-            go.GeometryFilter = ObjectType.PolysrfFilter | ObjectType.Mesh | ObjectType.Extrusion;
+            go.GeometryFilter = ObjectType.Surface | ObjectType.PolysrfFilter | ObjectType.Mesh | ObjectType.Extrusion;
             go.GroupSelect = true;
             go.EnablePreSelect(true, true);
             go.EnablePostSelect(true);
