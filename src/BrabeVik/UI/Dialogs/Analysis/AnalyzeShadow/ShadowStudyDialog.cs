@@ -618,6 +618,7 @@ public partial class ShadowStudyDialog : Form
             };
 
             if (gp.Get() != GetResult.Point) return null;
+            vp = gp.View()?.ActiveViewport ?? vp;
             if (vp == null) return null;
             var picked = ZEdgePick.ClosestEdgeOnScreen(vp, edges, gp.Point(), out var pickedPt);
             if (picked == null) return null;
