@@ -140,6 +140,7 @@ namespace BrabeVik
 
         void RequestRebuildRows()
         {
+            if (_dragUnitRow != null) return;   // the grip holding mouse capture must survive the gesture
             if (_rowsRebuildInProgress) { _rowsRebuildPending = true; return; }
             long since = Environment.TickCount64 - _lastRowsRebuildTick;
             if (since < RowsRebuildIntervalMs)
@@ -417,7 +418,7 @@ namespace BrabeVik
                 int u = _dragUnitRow.Value; _dragUnitRow = null; h.ReleaseMouseCapture();
                 var b = ComputeDropBoundary(u, h.PointToScreen(e.Location).Y);   // final recompute at release
                 SetDragBoundary(null);
-                if (b != null) CommitReorder(u, b.Value);
+                if (b != null) CommitReorder(u, b.Value); else RequestRebuildRows();
                 e.Handled = true;
             };
             return h;
@@ -475,10 +476,10 @@ namespace BrabeVik
         // Keeps a unit whole: move the unit, recompute from its new position, swap the preview rows.
         void CommitReorder(int sourceUnitRow, int boundary)
         {
-            var byId = _unitIdsInUse.Select(u => _units[u]).ToList();
+            var byId = _unitIdsInUse.Select(u => u >= 0 ? _units[u] : null).ToList();
             var moved = byId[sourceUnitRow]; byId.RemoveAt(sourceUnitRow);
             byId.Insert(boundary > sourceUnitRow ? boundary - 1 : boundary, moved);
-            var fresh = byId.Concat(_units.Where((_, i) => !_unitIdsInUse.Contains(i))).ToList();   // unused ids keep their order
+            var fresh = byId.Where(l => l != null).Concat(_units.Where((_, i) => !_unitIdsInUse.Contains(i))).ToList();   // unused ids keep their order
             _units.Clear(); _units.AddRange(fresh);
             var recomputed = _recompute(_units.SelectMany(u => u).ToList());
             _changes.Clear(); _changes.AddRange(recomputed);
