@@ -314,7 +314,7 @@ namespace BrabeVik
                 _transomSiliconeWidth, _transomCapWidth, _transomCapDepth, _glassThickness })
                 f.ValueChanged += (_, __) => OnInput();
 
-            _unit.SelectedIndexChanged += (_, __) => { UpdateVisualRanges(); OnInput(); };
+            _unit.SelectedIndexChanged += (_, __) => { ConvertUnitValues(); OnInput(); };
             _horizGridMode.SelectedIndexChanged += (_, __) => { RebuildDivision(); OnInput(); };
             _storyMode.SelectedIndexChanged += (_, __) => { RebuildDimensions(); RebuildLayout(); RebuildDivision(); OnInput(); };
             foreach (var f in new[] { _typFfh, _typCount, _grdFfh, _grdCount, _slabThickness })
@@ -1103,6 +1103,20 @@ namespace BrabeVik
             _glassThickness.Value = FromModel(p.GlassThickness);
         }
 
+        // Re-expresses every length field in the newly selected display unit, then applies its ranges.
+        private void ConvertUnitValues()
+        {
+            double k = _unit.SelectedIndex == 1 ? 1 / 25.4 : 25.4;
+            var fields = new List<ZNumberField> { _height, _horizSpacing, _mullionWidth, _mullionDepth,
+                _siliconeWidth, _capWidth, _capDepth, _transomWidth, _transomDepth, _transomSiliconeWidth,
+                _transomCapWidth, _transomCapDepth, _glassThickness, _typFfh, _grdFfh, _slabThickness };
+            fields.AddRange(_vertCustomRows.Select(r => r.h));
+            fields.AddRange(_vertCustomMultiRows.Select(r => r.h));
+            var vals = fields.Select(f => f.Value * k).ToList();
+            UpdateVisualRanges();
+            for (int i = 0; i < fields.Count; i++) fields[i].Value = vals[i];
+        }
+
         // Per-unit MaxValue/VisualMax (VisualRanges) for every length field.
         private void UpdateVisualRanges()
         {
@@ -1131,6 +1145,7 @@ namespace BrabeVik
             var s = BrabeVikPlugIn.Instance.Settings;
             int unitIndex = ZDialog.DefaultUnitIndex(_doc);
             var def = Defaults[unitIndex];
+            _unit.SelectedIndex = unitIndex;
             // defaultsOnly (Reset button) uses Defaults unconditionally; else persisted-with-Defaults-fallback.
             _height.Value = defaultsOnly ? def[0] : s.GetDouble(KeyPrefix + "_height", def[0]);
             _flipInOut.Checked = !defaultsOnly && s.GetBool(KeyPrefix + "_flipInOut", false);
@@ -1163,7 +1178,6 @@ namespace BrabeVik
             _transomCapWidth.Value = defaultsOnly ? def[13] : s.GetDouble(KeyPrefix + "_transomCapWidth", def[13]);
             _transomCapDepth.Value = defaultsOnly ? def[14] : s.GetDouble(KeyPrefix + "_transomCapDepth", def[14]);
             _glassThickness.Value = defaultsOnly ? def[8] : s.GetDouble(KeyPrefix + "_glassThickness", def[8]);
-            _unit.SelectedIndex = unitIndex;
 
             // Default custom division = one row of 96 in (2438.4 mm), in display units.
             double defaultHModel = unitIndex == 1 ? 96 : 96 * 25.4;
@@ -1178,34 +1192,36 @@ namespace BrabeVik
         private void SaveSettings()
         {
             var s = BrabeVikPlugIn.Instance.Settings;
-            s.SetDouble(KeyPrefix + "_height", _height.Value);
+            // Lengths are stored in the document's default unit, the unit LoadSettings reads them in.
+            double k = _unit.SelectedIndex == ZDialog.DefaultUnitIndex(_doc) ? 1 : _unit.SelectedIndex == 1 ? 25.4 : 1 / 25.4;
+            s.SetDouble(KeyPrefix + "_height", _height.Value * k);
             s.SetBool(KeyPrefix + "_flipInOut", _flipInOut.Checked == true);
             s.SetBool(KeyPrefix + "_linearize", _linearize.Checked == true);
             s.SetInteger(KeyPrefix + "_storyMode", _storyMode.SelectedIndex);
-            s.SetDouble(KeyPrefix + "_grdFfh", _grdFfh.Value);
+            s.SetDouble(KeyPrefix + "_grdFfh", _grdFfh.Value * k);
             s.SetInteger(KeyPrefix + "_grdCount", (int)_grdCount.Value);
-            s.SetDouble(KeyPrefix + "_typFfh", _typFfh.Value);
+            s.SetDouble(KeyPrefix + "_typFfh", _typFfh.Value * k);
             s.SetInteger(KeyPrefix + "_typCount", (int)_typCount.Value);
-            s.SetDouble(KeyPrefix + "_slabThickness", _slabThickness.Value);
-            s.SetDouble(KeyPrefix + "_horizSpacing", _horizSpacing.Value);
+            s.SetDouble(KeyPrefix + "_slabThickness", _slabThickness.Value * k);
+            s.SetDouble(KeyPrefix + "_horizSpacing", _horizSpacing.Value * k);
             s.SetBool(KeyPrefix + "_horizEvenFit", _horizGridMode.SelectedIndex == 0);
             s.SetBool(KeyPrefix + "_mullionOn", _mullionOn.Checked == true);
-            s.SetDouble(KeyPrefix + "_mullionWidth", _mullionWidth.Value);
-            s.SetDouble(KeyPrefix + "_mullionDepth", _mullionDepth.Value);
+            s.SetDouble(KeyPrefix + "_mullionWidth", _mullionWidth.Value * k);
+            s.SetDouble(KeyPrefix + "_mullionDepth", _mullionDepth.Value * k);
             s.SetBool(KeyPrefix + "_siliconeOn", _siliconeOn.Checked == true);
-            s.SetDouble(KeyPrefix + "_siliconeWidth", _siliconeWidth.Value);
+            s.SetDouble(KeyPrefix + "_siliconeWidth", _siliconeWidth.Value * k);
             s.SetBool(KeyPrefix + "_capOn", _capOn.Checked == true);
-            s.SetDouble(KeyPrefix + "_capWidth", _capWidth.Value);
-            s.SetDouble(KeyPrefix + "_capDepth", _capDepth.Value);
+            s.SetDouble(KeyPrefix + "_capWidth", _capWidth.Value * k);
+            s.SetDouble(KeyPrefix + "_capDepth", _capDepth.Value * k);
             s.SetBool(KeyPrefix + "_transomOn", _transomOn.Checked == true);
-            s.SetDouble(KeyPrefix + "_transomWidth", _transomWidth.Value);
-            s.SetDouble(KeyPrefix + "_transomDepth", _transomDepth.Value);
+            s.SetDouble(KeyPrefix + "_transomWidth", _transomWidth.Value * k);
+            s.SetDouble(KeyPrefix + "_transomDepth", _transomDepth.Value * k);
             s.SetBool(KeyPrefix + "_transomSiliconeOn", _transomSiliconeOn.Checked == true);
-            s.SetDouble(KeyPrefix + "_transomSiliconeWidth", _transomSiliconeWidth.Value);
+            s.SetDouble(KeyPrefix + "_transomSiliconeWidth", _transomSiliconeWidth.Value * k);
             s.SetBool(KeyPrefix + "_transomCapOn", _transomCapOn.Checked == true);
-            s.SetDouble(KeyPrefix + "_transomCapWidth", _transomCapWidth.Value);
-            s.SetDouble(KeyPrefix + "_transomCapDepth", _transomCapDepth.Value);
-            s.SetDouble(KeyPrefix + "_glassThickness", _glassThickness.Value);
+            s.SetDouble(KeyPrefix + "_transomCapWidth", _transomCapWidth.Value * k);
+            s.SetDouble(KeyPrefix + "_transomCapDepth", _transomCapDepth.Value * k);
+            s.SetDouble(KeyPrefix + "_glassThickness", _glassThickness.Value * k);
         }
 
         // ======================================================================
@@ -1214,7 +1230,15 @@ namespace BrabeVik
 
         public bool ShowCentered()
         {
-            if (ZDialog.BringToFrontIfOpen(SingletonKey)) { Dispose(); return false; }
+            if (ZDialog.BringToFrontIfOpen(SingletonKey))
+            {
+                _debouncer.Cancel();
+                RhinoDoc.ReplaceRhinoObject -= OnPathCurveReplaced;
+                RhinoDoc.DeleteRhinoObject -= OnPathCurveDeleted;
+                _conduit.Enabled = false;
+                Dispose();
+                return false;
+            }
 
             Owner = RhinoEtoApp.MainWindow;
             ZWindowMemory.Attach(this, SingletonKey);
