@@ -40,7 +40,7 @@ namespace BrabeVik
                     if (obj.Geometry is Mesh m)
                         combinedMesh.Append(m);
                     else if (obj.Geometry is Brep b)
-                        combinedMesh.Append(Mesh.CreateFromBrep(b, MeshingParameters.FastRenderMesh));
+                        combinedMesh.Append(Mesh.CreateFromBrep(b, MeshingParameters.FastRenderMesh) ?? Array.Empty<Mesh>());
                     else if (obj.Geometry is Extrusion ext)
                     {
                         var extMesh = ext.GetMesh(MeshType.Any) ??
