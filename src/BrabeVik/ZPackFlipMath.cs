@@ -68,6 +68,11 @@ public static class ZPackFlipMath
         z = 0;
         if (!face.TryGetPlane(out var plane, PlanarTolerance))
             return false;  // not planar (curved/blended face)
+        Vector3d normal = plane.ZAxis;
+        normal.Transform(xform);
+        normal.Unitize();
+        if (Math.Abs(normal.Z) < 0.999)
+            return false;  // sloped/vertical face - not counted
 
         Brep? faceBrep = face.DuplicateFace(false);
         if (faceBrep is null)
