@@ -450,7 +450,9 @@ namespace BrabeVik
                 SaveLengths(_curUnit);
                 // Manual heights live in display units - convert them with the
                 // fields so the parsed text stays in the new unit's terms.
-                var heights = ParseCustomLandingHeights();
+                var oldUnit = _curUnit == 0 ? UnitSystem.Millimeters : UnitSystem.Inches;
+                var heights = ParseCustomLandingHeights()
+                    .Select(h => FromModel(h) * RhinoMath.UnitScale(oldUnit, _doc.ModelUnitSystem)).ToList();
                 _curUnit = _unit.SelectedIndex;
                 _suspend = true;
                 LoadLengths(_curUnit);
@@ -1039,7 +1041,15 @@ namespace BrabeVik
 
         public bool ShowCentered()
         {
-            if (ZDialog.BringToFrontIfOpen(SingletonKey)) { Dispose(); return false; }
+            if (ZDialog.BringToFrontIfOpen(SingletonKey))
+            {
+                RhinoDoc.ReplaceRhinoObject -= OnRegionReplaced;
+                RhinoDoc.DeleteRhinoObject -= OnRegionDeleted;
+                _conduit.SetActive(false);
+                _doc.Views.Redraw();
+                Dispose();
+                return false;
+            }
             Owner = RhinoEtoApp.MainWindow;
             ZWindowMemory.Attach(this, "zStairByRegion");
             ZDialog.RegisterSingleton(SingletonKey, this);
