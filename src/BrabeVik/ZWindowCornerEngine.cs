@@ -554,7 +554,8 @@ namespace BrabeVik
         }
 
         // Cut solid for the whole baseline polyline: the lines are offset by the clearance to both sides
-        // and neighbouring offsets are intersected at each interior vertex so the outline mitres at corners.
+        // and neighbouring offsets are intersected at each shared vertex (including the seam of a closed loop)
+        // so the outline mitres at corners.
         static Brep BuildBaselineCutSolid(List<Line> lines, bool closedLoop, double clearanceModel, double windowHeight, double tol)
         {
             if (lines.Count == 0) return null;
@@ -571,19 +572,31 @@ namespace BrabeVik
                 var outerB = lines[k].To + outN * clearanceModel;
                 var innerB = lines[k].To - outN * clearanceModel;
 
-                if (k == 0) { vertices.Add(outerA); flippedVertices.Add(innerA); }
+                if (k == 0 && !closedLoop) { vertices.Add(outerA); flippedVertices.Add(innerA); }
                 else
                 {
-                    var prevDir = lines[k - 1].Direction; prevDir.Unitize();
+                    int prev = (k - 1 + n) % n;
+                    var prevDir = lines[prev].Direction; prevDir.Unitize();
                     var prevOutN = Vector3d.CrossProduct(prevDir, vertical); prevOutN.Unitize();
-                    var prevOuterEnd = lines[k - 1].To + prevOutN * clearanceModel;
-                    var prevInnerEnd = lines[k - 1].To - prevOutN * clearanceModel;
+                    var prevOuterEnd = lines[prev].To + prevOutN * clearanceModel;
+                    var prevInnerEnd = lines[prev].To - prevOutN * clearanceModel;
                     var outerCorner = LineLineXY3D(prevOuterEnd, prevDir, outerA, dir) ?? outerA;
                     var innerCorner = LineLineXY3D(prevInnerEnd, prevDir, innerA, dir) ?? innerA;
                     vertices.Add(outerCorner);
                     flippedVertices.Add(innerCorner);
                 }
-                if (k == n - 1) { vertices.Add(outerB); flippedVertices.Add(innerB); }
+                if (k == n - 1 && !closedLoop) { vertices.Add(outerB); flippedVertices.Add(innerB); }
+            }
+            if (closedLoop)
+            {
+                var outerRing = new List<Point3d>(vertices) { vertices[0] };
+                var innerRing = new List<Point3d>(flippedVertices) { flippedVertices[0] };
+                var solidA = ExtrudeSolid(new PolylineCurve(outerRing), vertical * windowHeight, tol);
+                var solidB = ExtrudeSolid(new PolylineCurve(innerRing), vertical * windowHeight, tol);
+                if (solidA == null || solidB == null) return null;
+                if (VolumeOf(solidA) < VolumeOf(solidB)) { var swap = solidA; solidA = solidB; solidB = swap; }
+                var diff = Brep.CreateBooleanDifference(solidA, solidB, tol);
+                return diff != null && diff.Length > 0 ? diff[0] : null;
             }
             var poly = new List<Point3d>();
             poly.AddRange(vertices);
