@@ -187,6 +187,7 @@ public partial class DaylightStudyDialog : Form
                 return null;
             // Resolve the edge under the actual click; the origin is the
             // endpoint nearer the click and X points away from it
+            viewport = xEdgePicker.View()?.ActiveViewport;
             if (viewport == null)
                 return null;
             var xEdge = ZEdgePick.ClosestEdgeOnScreen(viewport, hoverEdges, xEdgePicker.Point(), out var xClick);
