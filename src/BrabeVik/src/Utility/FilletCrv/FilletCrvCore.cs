@@ -147,7 +147,7 @@ namespace BrabeVik
                 double r = byDistance ? value * Math.Tan(half) : value;
 
                 double avail1 = L1.Line.Length - consumedAtStart[prev];
-                double avail2 = L2.Line.Length;
+                double avail2 = L2.Line.Length - consumedAtStart[(i + 1) % n];
                 if (d >= avail1 - tol || d >= avail2 - tol)
                 { corners[i] = CornerResult.TooLarge; continue; }
 
