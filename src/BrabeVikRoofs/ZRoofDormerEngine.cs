@@ -168,6 +168,7 @@ namespace BrabeVik
 
             // Keep only the part above the host plane.
             var trimPlane = normal.Z >= 0 ? hostPlane : new Plane(hostPlane.Origin, -normal);
+            trimPlane.Origin = p0;
             double half = (du + depth + Math.Abs(d.UpOffset) + 1.0) * 10.0 + 1000.0;
             double height = (d.Height + depth) * 10.0 + 1000.0;
             var box = new Box(trimPlane, new Interval(-half, half), new Interval(-half, half), new Interval(0, height));
