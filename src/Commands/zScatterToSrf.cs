@@ -349,16 +349,24 @@ namespace BrabeVik
             if (_edgeTrimCb.Checked == true)
             {
                 var sourceCorners = source.BBox.GetCorners();
+                double castZ = GroundTopZ() + 10.0;
                 for (int i = 0; i < 4; i++)
                 {
                     var corner = sourceCorners[i];
                     corner.Transform(xform);
-                    if (!TryGetHit(new Point3d(corner.X, corner.Y, corner.Z + 1.0), out _, out _)) return false;
+                    if (!TryGetHit(new Point3d(corner.X, corner.Y, Math.Max(castZ, corner.Z + 1.0)), out _, out _)) return false;
                 }
             }
 
             _conduit.Instances.Add(new ZInstance(xform, source));
             return true;
+        }
+
+        double GroundTopZ()
+        {
+            var box = BoundingBox.Empty;
+            foreach (var ground in _grounds) box.Union(ground.GetBoundingBox(true));
+            return box.Max.Z;
         }
 
         bool TryGetHit(Point3d start, out Point3d hit, out Vector3d norm)
@@ -367,17 +375,21 @@ namespace BrabeVik
             norm = Vector3d.ZAxis;
             var ray = new Ray3d(start, -Vector3d.ZAxis);
 
+            double bestT = -1;
+            Mesh bestMesh = null;
             foreach (var mesh in _groundMeshes)
             {
                 double t = Rhino.Geometry.Intersect.Intersection.MeshRay(mesh, ray);
-                if (t >= 0)
+                if (t >= 0 && (bestMesh == null || t < bestT))
                 {
-                    hit = start + -Vector3d.ZAxis * t;
-                    norm = mesh.NormalAt(mesh.ClosestMeshPoint(hit, 0));
-                    return true;
+                    bestT = t;
+                    bestMesh = mesh;
                 }
             }
-            return false;
+            if (bestMesh == null) return false;
+            hit = start + -Vector3d.ZAxis * bestT;
+            norm = bestMesh.NormalAt(bestMesh.ClosestMeshPoint(hit, 0));
+            return true;
         }
 
         void Bake()
