@@ -449,8 +449,8 @@ namespace BrabeVik
                 SaveLengths(_curUnit);
                 _curUnit = _unit.SelectedIndex;
                 _suspend = true;
-                LoadLengths(_curUnit, false);
                 UpdateVisualRanges();
+                LoadLengths(_curUnit, false);
                 _suspend = false;
                 OnInput();
             };
@@ -922,6 +922,11 @@ namespace BrabeVik
         {
             if (ZDialog.BringToFrontIfOpen(SingletonKey))
             {
+                _debouncer.Cancel();
+                RhinoDoc.ReplaceRhinoObject -= OnReplaceObject;
+                _conduit.Enabled = false;
+                if (!_isEdit) RestoreWall();
+                _doc.Views.Redraw();
                 Dispose();
                 return false;
             }
