@@ -267,12 +267,19 @@ public static class ZStairByCrvEngine
             if (unmatched.Count > 0) return res;
         }
 
-        double z = zStart;
+        double z = zStart, goingMin = g;   // the shortest going built, for the code check
         for (int legI = 0; legI < legs_n; legI++)
         {
             double zLegStart = z;
             double trimStart = shiftApply[legI];
             double trimEnd = legLen[legI] - shiftRet[legI];
+            double legGoing = g;
+            if (x.Mode == StairCrvMode.Follow && !legIsLanding[legI] && nPer[legI] > 0)
+            {
+                SplitFlights(nPer[legI], effMax, p.EvenLandings, r, z, customHeights, tol, res, out int legFlights);
+                if (legFlights > 1) legGoing = Math.Min(g, (elbow[legI] - (legFlights - 1) * landDepth) / nPer[legI]);
+                goingMin = Math.Min(goingMin, legGoing);
+            }
 
             if (legIsLanding[legI])
             {
@@ -292,17 +299,17 @@ public static class ZStairByCrvEngine
             else if (ramp)
             {
                 z = EmitLegRamp(res, legs[legI], trimStart, shiftRet[legI], nPer[legI], half, z, r, p,
-                    rampThk, effMax, landDepth, p.EvenLandings, x.TrueArc, tol, customHeights, g);
+                    rampThk, effMax, landDepth, p.EvenLandings, x.TrueArc, tol, customHeights, legGoing);
             }
             else if (mono)
             {
                 z = EmitLegMono(res, legs[legI], trimStart, shiftRet[legI], nPer[legI], half, z, r, p,
-                    effMax, landDepth, p.EvenLandings, x.TrueArc, tol, customHeights, g);
+                    effMax, landDepth, p.EvenLandings, x.TrueArc, tol, customHeights, legGoing);
             }
             else
             {
                 z = EmitLegTreads(res, legs[legI], trimStart, shiftRet[legI], nPer[legI], half, z, r, p,
-                    effMax, landDepth, p.EvenLandings, x.TrueArc, tol, customHeights, g);
+                    effMax, landDepth, p.EvenLandings, x.TrueArc, tol, customHeights, legGoing);
             }
 
             // Railing segments on this flight's edges (lanes mirror the emit).
@@ -311,7 +318,7 @@ public static class ZStairByCrvEngine
                 EmitLegRails(legs[legI], trimStart, shiftRet[legI], nPer[legI], half, zLegStart, r, p,
                     mono, ramp, slabThk, effMax, landDepth, p.EvenLandings, x.TrueArc,
                     legIsLanding[legI], latL, latR, railSegsL, railSegsR,
-                    out startL, out startR, out endL, out endR, tol, customHeights, g);
+                    out startL, out startR, out endL, out endR, tol, customHeights, legGoing);
                 if (prevLeg != null && prevEndL.HasValue && prevEndR.HasValue)
                 {
                     // Connect the previous flight's rail ends to this flight's,
@@ -391,7 +398,7 @@ public static class ZStairByCrvEngine
         res.Flights = legs_n;
         res.MaxRisersPerFlight = effMax;
         res.Fits = true;
-        ValidateCodeByCrv(res, p, r, g, code, tol);
+        ValidateCodeByCrv(res, p, r, goingMin, code, tol);
         return res;
     }
 
@@ -754,7 +761,7 @@ public static class ZStairByCrvEngine
             // Landing between flights: level run.
             if (fi < flightCount - 1)
             {
-                double zRun = hasRiser ? z + r : z;
+                double zRun = hasRiser && !ramp ? z + r : z;
                 Span(s, s + landDepth, zRun, zRun);
                 s += landDepth;
             }
