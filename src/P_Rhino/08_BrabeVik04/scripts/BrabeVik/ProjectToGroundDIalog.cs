@@ -325,8 +325,10 @@ namespace BrabeVik
 
         if (_collision.Checked == true)
         {
-          placedBoxes.Add(thickened);
           if (!isClash) u.CurrentXform = xT;
+          var keptBox = u.BBox;
+          keptBox.Transform(u.CurrentXform);
+          placedBoxes.Add(ZCollision.ThickenZ(keptBox));
         }
         else
         {
