@@ -23,7 +23,7 @@ public partial class ViewAnalysisDialog : Form
         if (!intoBake && target.PreviewMeshId.HasValue)
             _doc.Objects.Delete(target.PreviewMeshId.Value, true);
         if (!intoBake) target.PreviewMeshId = null;
-        _doc.UndoRecordingEnabled = wasRecording;
+        if (intoBake) _doc.UndoRecordingEnabled = wasRecording;
         uint urs = intoBake ? _doc.BeginUndoRecord("View Analysis") : 0;
         try
         {
@@ -47,7 +47,7 @@ public partial class ViewAnalysisDialog : Form
             // Suppress every live target's analysis wireframe.
             _wireHide.Ids = new HashSet<Guid>(_targets.Where(t => t.PreviewMeshId.HasValue).Select(t => t.PreviewMeshId!.Value));
         }
-        finally { if (intoBake) _doc.EndUndoRecord(urs); }
+        finally { if (intoBake) _doc.EndUndoRecord(urs); else _doc.UndoRecordingEnabled = wasRecording; }
         _doc.Views.Redraw();
     }
 
@@ -519,6 +519,9 @@ public partial class ViewAnalysisDialog : Form
             target.ResultFraction = entry.Fraction;
             target.ResultSky = null;
             target.ResultScored = null;
+            target.ResultArea = null;
+            target.ResultExcluded = null;
+            target.ResultIsovists = null;
             if (_quality && _qMetric.SelectedIndex != 0)
                 _qMetric.SelectedIndex = 0; // layer changed: quality scores don't match the fraction layer
             target.Status = $"Avg {target.AvgPct:F0}% ({entry.PointCount} pts)";
@@ -531,6 +534,7 @@ public partial class ViewAnalysisDialog : Form
                 target.ResultMesh = restoredMesh;
                 ShowPreview(target);
             }
+            else target.ResultMesh = null;
         }
         _selectedTarget = target;
         RebuildTargetList();
