@@ -460,7 +460,6 @@ namespace BrabeVik
         }
         private void OnOccluderToggle(object? sender, EventArgs e)
         {
-            if (!_loadingSettings) MarkLocationManuallyEdited();
             UpdatePreview();
         }
 
