@@ -131,6 +131,7 @@ public static class ZSiteModifierEngine
             {
                 Point3d p = grid.Points.GetControlPoint(u, v).Location;
                 stack[u * vMax + v] = new Point3d(p.X, p.Y, startZ);
+                z[u, v] = p.Z;
             }
 
         var best = new System.Collections.Generic.Dictionary<int, double>();
