@@ -37,6 +37,7 @@ namespace BrabeVik
         bool _suspend = true;
 
         readonly List<TargetSet> _sets = new List<TargetSet>();
+        readonly Dictionary<Guid, TargetSet> _deletedIds = new Dictionary<Guid, TargetSet>();   // picked, then deleted: an undelete puts them back
         int _setCounter;
         List<GeometryBase> _geos = new List<GeometryBase>();
         readonly List<Brep> _rawBreps = new List<Brep>();
@@ -418,7 +419,7 @@ namespace BrabeVik
         void OnTargetObjectReplaced(object? _, RhinoReplaceObjectEventArgs e) => TargetTouched(e.ObjectId);
         void TargetTouched(System.Guid id)
         {
-            if (_suspend || !_sets.Any(x => x.Ids.Contains(id))) return;
+            if (_suspend || !_sets.Any(x => x.Ids.Contains(id)) && !_deletedIds.ContainsKey(id)) return;
             Application.Instance.AsyncInvoke(() => {
                 _objTimer ??= new UITimer { Interval = 0.25 };
                 _objTimer.Stop(); _objTimer.Elapsed -= OnObjTimer; _objTimer.Elapsed += OnObjTimer; _objTimer.Start();
@@ -562,8 +563,20 @@ namespace BrabeVik
 
         void RefreshGeos()
         {
-            // Drop references to objects that have been deleted since picking.
-            foreach (var st in _sets) st.Ids.RemoveAll(id => _doc.Objects.FindId(id) is not RhinoObject o || o.IsDeleted);
+            // Drop references to objects that have been deleted since picking,
+            // and take back those that an undo has brought back.
+            foreach (var (id, st) in _deletedIds.Where(x => _doc.Objects.FindId(x.Key) is RhinoObject o && !o.IsDeleted).ToList())
+            {
+                _deletedIds.Remove(id);
+                if (!_sets.Contains(st)) _sets.Add(st);
+                st.Ids.Add(id);
+            }
+            foreach (var st in _sets)
+                foreach (var id in st.Ids.Where(id => _doc.Objects.FindId(id) is not RhinoObject o || o.IsDeleted).ToList())
+                {
+                    st.Ids.Remove(id);
+                    _deletedIds[id] = st;
+                }
             _sets.RemoveAll(st => st.Ids.Count == 0);
             foreach (var st in _sets)
             {
