@@ -29,13 +29,13 @@ namespace BrabeVik
             try
             {
                 bool opened = false;
-                using var interruptReg = ct.Register(() =>
+                using var interruptReg = ct.Register(() => Task.Run(() =>
                 {
                     var sw = System.Diagnostics.Stopwatch.StartNew();
                     while (!opened && sw.ElapsedMilliseconds < 5000)
                         System.Threading.Thread.Sleep(5);
                     try { conn.NativeConnection.Interrupt(); } catch { }
-                });
+                }));
 
                 await Task.Run(() =>
                 {
