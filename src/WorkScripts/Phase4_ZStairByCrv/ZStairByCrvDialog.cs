@@ -408,7 +408,8 @@ namespace BrabeVik
             {
                 if (_unit.SelectedIndex == _curUnit) { Refresh(); return; }
                 SaveLengths(_curUnit);
-                var oldCustoms = ParseCustomLandingHeights(); // in model units, read in the OLD display unit
+                var oldUnitSys = _curUnit == 0 ? Rhino.UnitSystem.Millimeters : Rhino.UnitSystem.Inches;
+                var oldCustoms = ParseCustomLandingHeights().Select(h => h * RhinoMath.UnitScale(oldUnitSys, DisplayUnit)).ToList(); // in model units, read in the OLD display unit
                 _curUnit = _unit.SelectedIndex;
                 _suspend = true;
                 LoadLengths(_curUnit);
@@ -1060,7 +1061,16 @@ namespace BrabeVik
         /// <summary>Shows the dialog (one at a time), owned by the Rhino main window.</summary>
         public bool ShowCentered()
         {
-            if (ZDialog.BringToFrontIfOpen(SingletonKey)) { Dispose(); return false; }
+            if (ZDialog.BringToFrontIfOpen(SingletonKey))
+            {
+                _debouncer.Cancel();
+                RhinoDoc.ReplaceRhinoObject -= OnCurveReplaced;
+                RhinoDoc.DeleteRhinoObject -= OnCurveDeleted;
+                _conduit.SetActive(false);
+                _doc.Views.Redraw();
+                Dispose();
+                return false;
+            }
             Owner = RhinoEtoApp.MainWindow;
             ZWindowMemory.Attach(this, SingletonKey);
             ZDialog.RegisterSingleton(SingletonKey, this);
