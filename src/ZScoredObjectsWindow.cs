@@ -687,7 +687,7 @@ namespace BrabeVik
                     done = true;
                     _renamingTag = "";
                     if (apply) RenameTag(tag, box.Text ?? tag);
-                    else RefreshList();
+                    RefreshList();
                 }
                 box.KeyDown += (s, e) =>
                 {
