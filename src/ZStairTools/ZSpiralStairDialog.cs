@@ -365,6 +365,7 @@ namespace BrabeVik
                 var heights = ParseCustomLandingHeights();
                 _curUnit = _unit.SelectedIndex;
                 _suspend = true;
+                _slabThk.MinValue = 0.1;
                 LoadLengths(_curUnit);
                 UpdateVisualRanges();
                 ZDialog.SetExampleText(_customLandH, _curUnit == 0 ? "e.g. 1200, 2800" : "e.g. 48, 110");
@@ -385,6 +386,7 @@ namespace BrabeVik
                 _curUnit = ZDialog.DefaultUnitIndex(_doc);   // Reset returns to the UI-default unit too
                 _unit.SelectedIndex = _curUnit;
                 LoadGlobal(defaultsOnly: true);
+                _slabThk.MinValue = 0.1;
                 LoadLengths(_curUnit, defaultsOnly: true);
                 UpdateVisualRanges();   // otherwise a reset after a value/unit change leaves the sliders mapped to the old range
                 UpdateStoryMode();
@@ -888,6 +890,9 @@ namespace BrabeVik
         {
             if (ZDialog.BringToFrontIfOpen(SingletonKey))
             {
+                _debouncer.Cancel();
+                _conduit.SetActive(false);
+                _doc.Views.Redraw();
                 Dispose();
                 return false;
             }
