@@ -186,6 +186,8 @@ internal class ZWindowCornerDialog : Form
         if (next == _curUnit) return;
         // Read the lengths in model units with the old unit, then write them back in the new one.
         var p = CurrentCornerParams();
+        p.ColumnWidth = ToModel(_colWidth.Value);
+        p.RowHeight = ToModel(_rowHeight.Value);
         _curUnit = next;
         UpdateVisualRanges();
         ApplyLengths(p);
@@ -533,16 +535,19 @@ internal class ZWindowCornerDialog : Form
     private void SaveSettings()
     {
         var s = BrabeVikPlugIn.Instance.Settings;
-        s.SetDouble($"{SingletonKey}_windowHeight", _windowHeight.Value);
-        s.SetDouble($"{SingletonKey}_offset", _offset.Value);
-        s.SetDouble($"{SingletonKey}_frameWidth", _frameWidth.Value);
-        s.SetDouble($"{SingletonKey}_frameDepth", _frameDepth.Value);
-        s.SetDouble($"{SingletonKey}_glassThickness", _glassThickness.Value);
+        var show = _curUnit == 1 ? UnitSystem.Inches : UnitSystem.Millimeters;
+        var def = ZDialog.DefaultUnitIndex(_doc) == 1 ? UnitSystem.Inches : UnitSystem.Millimeters;
+        double D(double v) => show == def ? v : v * RhinoMath.UnitScale(show, def);
+        s.SetDouble($"{SingletonKey}_windowHeight", D(_windowHeight.Value));
+        s.SetDouble($"{SingletonKey}_offset", D(_offset.Value));
+        s.SetDouble($"{SingletonKey}_frameWidth", D(_frameWidth.Value));
+        s.SetDouble($"{SingletonKey}_frameDepth", D(_frameDepth.Value));
+        s.SetDouble($"{SingletonKey}_glassThickness", D(_glassThickness.Value));
         s.SetBool($"{SingletonKey}_glassSplitEnabled", _glassSplitEnabled.Checked == true);
-        s.SetDouble($"{SingletonKey}_rowHeight", _rowHeight.Value);
-        s.SetDouble($"{SingletonKey}_colWidth", _colWidth.Value);
-        s.SetDouble($"{SingletonKey}_sashWidth", _sashWidth.Value);
-        s.SetDouble($"{SingletonKey}_sashDepth", _sashDepth.Value);
+        s.SetDouble($"{SingletonKey}_rowHeight", D(_rowHeight.Value));
+        s.SetDouble($"{SingletonKey}_colWidth", D(_colWidth.Value));
+        s.SetDouble($"{SingletonKey}_sashWidth", D(_sashWidth.Value));
+        s.SetDouble($"{SingletonKey}_sashDepth", D(_sashDepth.Value));
     }
 
     /// <summary>
@@ -553,6 +558,11 @@ internal class ZWindowCornerDialog : Form
     {
         if (ZDialog.BringToFrontIfOpen(SingletonKey))
         {
+            _debouncer.Cancel();
+            RhinoDoc.ReplaceRhinoObject -= OnReplaceObject;
+            _conduit.Enabled = false;
+            RestoreWall();
+            _doc.Views.Redraw();
             Dispose();
             return false;
         }
