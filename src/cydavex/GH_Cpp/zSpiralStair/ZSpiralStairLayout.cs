@@ -203,6 +203,7 @@ namespace BrabeVik
             if (!TrySolveRadius(target, d, treads0, p, code, riser0, walklineOffset, tol,
                 customHeights, out double rSolved))
             {
+                rSolved = Math.Max(rSolved, d + 2.0 * tol);   // clear the platform-fit tolerance
                 double rMin = rSolved;
                 plan.Warnings.Add($"Going={target:0.#} is too small for Platform W={p.PlatformWidth:0.#} - Radius pinned to its minimum {rMin:0.#}.");
             }
