@@ -762,8 +762,8 @@ namespace BrabeVik
             if (c is NurbsCurve nc && nc.Degree == 1 && nc.SpanCount == 1)
                 return new LineCurve(new Line(c.PointAtStart, c.PointAtEnd));
 
-            // Check linearity first, with a relaxed tolerance.
-            if (c.IsLinear(Math.Max(tol * 1000, 0.0001)))
+            // Check linearity first, at model tolerance.
+            if (c.IsLinear(tol))
                 return new LineCurve(new Line(c.PointAtStart, c.PointAtEnd));
 
             // TryGetArc covers circular NURBS.
