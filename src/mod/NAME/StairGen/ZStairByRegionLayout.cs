@@ -304,7 +304,7 @@ public static class ZStairByRegionLayout
                 {
                     if (p.Snap)
                     {
-                        double exL = endU, exH = endU - sgn * W;
+                        double exL = endU, exH = endU + sgn * W;
                         b.LandRect(Math.Min(exL, exH), Math.Max(exL, exH), lat0, lat0 + blockW);
                     }
                     else
@@ -368,7 +368,7 @@ public static class ZStairByRegionLayout
                     double afterEndW = EmitSideWall(b, side, W, lenA, lenB, jc);
                     int backStep = (side == 2 || side == 3) ? -1 : 1;
                     EmitMidWallLanding(b, side, afterEndW, W, lenA, lenB, g);
-                    double finalEnd = EmitSideWall(b, side, W, lenA, lenB, seg - jc, afterEndW + backStep * g);
+                    double finalEnd = EmitSideWall(b, side, W, lenA, lenB, seg - jc - 1, afterEndW + backStep * g);
                     accum += seg * Ri[s];
                     rem -= seg + 1;
                     EmitCornerBridge(b, side, finalEnd, W, lenA, lenB);
