@@ -874,6 +874,7 @@ internal class ZRoofDialog : Form
         {
             if (_suspend) return;
             SaveDormerEditor();
+            UpdateDormerFieldsEnabled();
             UpdateDormerPropertyLabels(styleChanged: true);
             Refresh();
         };
@@ -1320,7 +1321,15 @@ internal class ZRoofDialog : Form
 
     public bool ShowCentered()
     {
-        if (ZDialog.BringToFrontIfOpen(SingletonKey)) { Dispose(); return false; }
+        if (ZDialog.BringToFrontIfOpen(SingletonKey))
+        {
+            _debouncer.Cancel();
+            RhinoDoc.ReplaceRhinoObject -= OnRegionReplaced;
+            RhinoDoc.DeleteRhinoObject -= OnRegionDeleted;
+            _conduit.SetActive(false);
+            _doc.Views.Redraw();
+            Dispose(); return false;
+        }
         Owner = Rhino.UI.RhinoEtoApp.MainWindow;
         ZWindowMemory.Attach(this, SingletonKey);
         ZDialog.RegisterSingleton(SingletonKey, this);
