@@ -17,8 +17,10 @@ namespace BrabeVik
     {
         private void DoRenameTarget(AnalysisTarget target)
         {
-            if (ZDialog.PromptRename(this, "Rename Object", target.Name) == null)
+            var newName = ZDialog.PromptRename(this, "Rename Object", target.Name);
+            if (newName == null)
                 return;
+            target.CustomName = string.IsNullOrWhiteSpace(newName) ? null : newName.Trim();
             RebuildTargetList();
             if (ReferenceEquals(target, _selectedTarget))
                 UpdateStats(target.ResultVertexPct?.Length ?? 0);
