@@ -289,6 +289,8 @@ namespace BrabeVik
         {
             if (ZDialog.BringToFrontIfOpen(SingletonKey))
             {
+                _debouncer.Cancel();
+                _conduit.Enabled = false;
                 Dispose();
                 return false;
             }
