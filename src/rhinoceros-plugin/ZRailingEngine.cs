@@ -199,6 +199,11 @@ namespace BrabeVik
                         }
                         else
                         {
+                            if (curve.IsClosed && li == legs.Count - 1 && i == nSeg && postPts.Count > 0 && postPts[0].DistanceTo(pts[i]) <= Math.Max(tol, 1e-6))
+                            {
+                                postTan[0] = (lastHorizDir, postTan[0].dirOut);
+                                continue;
+                            }
                             postPts.Add(pts[i]);
                             postTan.Add((lastHorizDir, lastHorizDir));
                             if (!guardRamp)
@@ -1447,6 +1452,7 @@ namespace BrabeVik
                 var seg = pc.SegmentCurve(i);
                 Vector3d side = OffsetSide(HorizOr(seg.TangentAtStart, Vector3d.XAxis), toLeft);
                 if (side.IsZero) return null;
+                if (i > 0 && Vector3d.VectorAngle(pc.SegmentCurve(i - 1).TangentAtEnd, seg.TangentAtStart) > CornerAngleRad) return null;
 
                 if (seg.IsLinear(tol))
                 {
