@@ -11,7 +11,7 @@ namespace BrabeVik
         public static int NextIndex(RhinoDoc doc)
         {
             int max = -1;
-            ObjectEnumeratorSettings s = new ObjectEnumeratorSettings { NormalObjects = true, LockedObjects = true };
+            ObjectEnumeratorSettings s = new ObjectEnumeratorSettings { NormalObjects = true, LockedObjects = true, HiddenObjects = true };
             foreach (RhinoObject o in doc.Objects.GetObjectList(s))
             {
                 if (int.TryParse(o.Attributes.GetUserString(Key), out int v) && v > max) max = v;
