@@ -243,7 +243,7 @@ namespace BrabeVik
                 else if (safeFrame != null && safeFrame.FrameVisible && safeFrame.AspectRatio > 0)
                 {
                     var fr = SafeFrameConduit.ComputeFrameRect(e.Viewport.Bounds, safeFrame.AspectRatio);
-                    int rightX = fr.Right - ZStatusHud.Pad;
+                    int rightX = ZStatusHud.SlotRightX(_owner, fr.Right);
                     textX = rightX - ZStatusHud.PanelW + ZStatusHud.Pad;
                     panelX = rightX - ZStatusHud.PanelW;
                     liftY = fr.Top + ZStatusHud.Pad;
