@@ -927,6 +927,11 @@ namespace BrabeVik {
 
         public bool ShowCentered() {
             if (ZDialog.BringToFrontIfOpen(SingletonKey)) {
+                _debouncer.Cancel();
+                RhinoDoc.ReplaceRhinoObject -= OnReplaceObject;
+                _conduit.Enabled = false;
+                if (!_isEdit) RestoreWall();
+                _doc.Views.Redraw();
                 Dispose();
                 return false;
             }
