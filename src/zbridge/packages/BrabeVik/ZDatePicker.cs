@@ -122,9 +122,10 @@ public class ZDatePicker : Drawable
             Content = box,
         };
 
+        bool cancelled = false;
         void Commit()
         {
-            if (DateTime.TryParse(box.Text, out var d))
+            if (!cancelled && DateTime.TryParse(box.Text, out var d))
                 Value = d.Date;
             CloseEditPopup();
         }
@@ -133,7 +134,7 @@ public class ZDatePicker : Drawable
         box.KeyDown += (s, e) =>
         {
             if (e.Key == Keys.Enter) { Commit(); e.Handled = true; }
-            else if (e.Key == Keys.Escape) { CloseEditPopup(); e.Handled = true; }
+            else if (e.Key == Keys.Escape) { cancelled = true; CloseEditPopup(); e.Handled = true; }
         };
         box.LostFocus += (s, e) => Commit();
 
