@@ -349,6 +349,7 @@ namespace BrabeVik
             else
             {
                 target.ResultVertexPct = snapshot?.VertexValues ?? fallbackVertexValues;
+                if (target.ResultMesh?.Vertices.Count != target.ResultVertexPct?.Length) target.ResultMesh = null;
             }
             UpdateStats(target.ResultVertexPct?.Length ?? fallbackPointCount);
         }
