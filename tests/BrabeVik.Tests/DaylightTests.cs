@@ -151,6 +151,25 @@ public class DaylightTests
     }
 
     [Fact]
+    public void OneEdgePickedForEveryObjectStillSamplesAFloorFarAboveIt()
+    {
+        host.Type("PlaneSrf 0,0,0 10,10,0", "PlaneSrf 0,0,30 10,10,30", "zAnalyzeDaylight SelAll Enter",
+            "Click \"Pick ONE edge\"", "5,0,0");
+        string window = host.Type("Window");
+        Assert.Contains("  Object 1  30 pts  ", window);
+        Assert.Contains("  Object 2  30 pts  ", window);   // its grid plane lies 30 below it, on the picked edge
+    }
+
+    [Fact]
+    public void ALeapDayInTheWeatherFileIsComputed()
+    {
+        string leap = Path.Combine(Directory.CreateTempSubdirectory("daylight").FullName, "leap.epw");
+        File.WriteAllLines(leap, File.ReadAllLines(Epw()).Select(l => l.Replace("2001,6,21,", "2004,2,29,")));
+        host.Type("PlaneSrf 0,0,0 10,10,0", "zAnalyzeDaylight SelLast Enter", "Click Reset", "Click Browse", leap);
+        Assert.Equal("100%", Computed());
+    }
+
+    [Fact]
     public void ComputeWithoutAnEpwWarnsAndComputesNothing()
     {
         BrabeVikPlugIn.Instance.Settings.SetString("zAnalyzeDaylight_epwPath", "");
