@@ -77,6 +77,12 @@ public class ViewTests
         string window = Compute("Avg 0% (30 pts)");
         Assert.Contains("History (2 records)", window);
         Assert.Contains("Participating Occluders: 4", window);   // the walls, not the preview mesh
+
+        // Restoring the open run keeps none of the walled run's openness.
+        string open = HostSession.Lines(host.Type("Click \"History (2 records)\"", "Close"))
+            .First(l => l.Contains("Avg 100%")).Split("  (Restore)")[0];
+        host.Type("Click \"History (2 records)\"", $"Click \"{open}/Restore\"");
+        Assert.Contains("hud: Avg: | 100%", host.Type("Viewport"));
     }
 
     [Fact]
