@@ -124,7 +124,7 @@ public partial class DaylightStudyDialog
         _doc.UndoRecordingEnabled = false;
         if (target.PreviewMeshId.HasValue) _doc.Objects.Delete(target.PreviewMeshId.Value, true);
         target.PreviewMeshId = null;
-        _doc.UndoRecordingEnabled = wasRecording;
+        if (!intoPreview) _doc.UndoRecordingEnabled = wasRecording;
         uint undo = 0;
         if (!intoPreview) undo = _doc.BeginUndoRecord(KeyPrefix);
         try
@@ -146,6 +146,7 @@ public partial class DaylightStudyDialog
         finally
         {
             if (!intoPreview) _doc.EndUndoRecord(undo);
+            else _doc.UndoRecordingEnabled = wasRecording;
         }
         _doc.Views.Redraw();
     }
