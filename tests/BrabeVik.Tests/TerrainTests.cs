@@ -94,6 +94,14 @@ public class TerrainTests
     }
 
     [Fact]
+    public void UndoingTheDeleteOfATargetBringsItBack()
+    {
+        host.Type(Plane, "zAnalyzeTerrain SelLast Enter", "Delete SelLast Enter", "Undo");
+        Assert.Contains("1 object  Z 0.0 to 10.0", host.Type("Window"));
+        Assert.Contains("hud: Max: | 10.0", host.Type("Viewport"));
+    }
+
+    [Fact]
     public void AspectOfAPlaneDrainingWestIsWest()
     {
         host.Type(Plane, "zAnalyzeTerrain SelLast Enter", "Click Aspect", "Click \"Add Point\"", "20,20,5", "Enter");
