@@ -147,7 +147,7 @@ internal class StatsConduit : DisplayConduit
         if (SafeFrame is { FrameVisible: true, AspectRatio: > 0 })
         {
             var f = SafeFrameConduit.ComputeFrameRect(vp.Bounds, SafeFrame.AspectRatio);
-            return (f.Right - 8, f.Top + 8);
+            return (ZStatusHud.SlotRightX(this, f.Right), f.Top + 8);
         }
         return (ZStatusHud.SlotRightX(this, vp.Size.Width), 8);
     }
