@@ -48,8 +48,8 @@ public static class ZOvertureLandUseClient
             cmd.CommandText = $"""
                 SELECT id, names.primary as name, ST_AsText(geometry) as wkt
                 FROM read_parquet('{styleLandUsePath}')
-                WHERE bbox.xmin > {west.ToString(CultureInfo.InvariantCulture)} AND bbox.xmax < {east.ToString(CultureInfo.InvariantCulture)}
-                  AND bbox.ymin > {south.ToString(CultureInfo.InvariantCulture)} AND bbox.ymax < {north.ToString(CultureInfo.InvariantCulture)}
+                WHERE bbox.xmax > {west.ToString(CultureInfo.InvariantCulture)} AND bbox.xmin < {east.ToString(CultureInfo.InvariantCulture)}
+                  AND bbox.ymax > {south.ToString(CultureInfo.InvariantCulture)} AND bbox.ymin < {north.ToString(CultureInfo.InvariantCulture)}
                   AND subtype IN ({subtypeList})
                 LIMIT {MaxFeatures}
                 """;
