@@ -41,10 +41,10 @@ public static class ZOvertureBuildingsClient
             cmd.CommandText = $"""
                 SELECT id, height, num_floors, ST_AsText(geometry) as wkt, names.primary as name
                 FROM read_parquet('{buildingsPath}', filename=true, hive_partitioning=1)
-                WHERE bbox.xmin >= {west.ToString(CultureInfo.InvariantCulture)}
-                  AND bbox.xmax <= {east.ToString(CultureInfo.InvariantCulture)}
-                  AND bbox.ymin >= {south.ToString(CultureInfo.InvariantCulture)}
-                  AND bbox.ymax <= {north.ToString(CultureInfo.InvariantCulture)}
+                WHERE bbox.xmax >= {west.ToString(CultureInfo.InvariantCulture)}
+                  AND bbox.xmin <= {east.ToString(CultureInfo.InvariantCulture)}
+                  AND bbox.ymax >= {south.ToString(CultureInfo.InvariantCulture)}
+                  AND bbox.ymin <= {north.ToString(CultureInfo.InvariantCulture)}
                 """;
             using var reg = ct.Register(() => { try { conn.NativeConnection.Interrupt(); } catch { } });
             try
