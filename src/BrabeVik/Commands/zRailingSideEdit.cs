@@ -79,13 +79,16 @@ namespace BrabeVik.Commands
         }
 
         /// <summary>
-        /// Plane at the curve start, X along start→end, Y horizontal and perpendicular to it.
+        /// Plane at the curve start, X along start→end (start→mid-parameter point when the ends
+        /// coincide), Y horizontal and perpendicular to it.
         /// </summary>
         private static bool Frame(Curve c, out Plane pl)
         {
             pl = Plane.Unset;
             var origin = c.PointAtStart;
             var x = c.PointAtEnd - origin;
+            if (!x.Unitize())
+                x = c.PointAt(c.Domain.Mid) - origin;
             if (!x.Unitize())
                 return false;
             var y = Vector3d.CrossProduct(Vector3d.ZAxis, x);
