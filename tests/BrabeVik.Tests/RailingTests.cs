@@ -99,6 +99,13 @@ public class RailingTests
     }
 
     [Fact]
+    public void RailingAroundAClosedPathHasOnePostAtItsStartCorner()
+    {
+        host.Type("Rectangle 0,0,0 3000,2000,0", "zRailing SelLast Enter", "Click Reset", "Click Bake");
+        Assert.Equal(8, On(Tagged("zRailing"), "zRailing::MainPosts").Count);   // four corners and the middle of each side
+    }
+
+    [Fact]
     public void RailingBakeFollowsTheSourceCurveMovedWhileTheDialogIsOpen()
     {
         host.Type("Line 0,0,0 3000,0,0");
