@@ -66,6 +66,18 @@ public class RailingTests
         Assert.All(posts, b => { Near(500, b.Center.Y); Near(0, b.Min.Z); Near(1175, b.Max.Z); });
     }
 
+    [Theory]
+    [InlineData("zRailing")]
+    [InlineData("zRailingSide")]
+    public void EditOfARailingAroundAClosedPathFollowsItsMove(string command)
+    {
+        host.Type("Rectangle 0,0,0 3000,2000,0", command + " SelLast Enter", "Click Reset", "Click Bake");
+        var old = Tagged(command);
+        host.Type("Move SelAll Enter 0,0,0 0,500,0", $"{command}Edit {old[0].Id}", "Click Bake");
+        var anchor = Tagged(command).Single(o => o.Attributes.GetUserString(command + ":anchor") == "1");
+        Near(500, anchor.Geometry.GetBoundingBox(true).Min.Y);
+    }
+
     [Fact]
     public void SideRailingHangsPostsBelowTheSlabOnMountPlates()
     {
