@@ -117,6 +117,15 @@ public class RailingTests
         Assert.Equal(8, On(Tagged("zRailing"), "zRailing::MainPosts").Count);   // four corners and the middle of each side
     }
 
+    [Theory]
+    [InlineData("zRailing")]
+    [InlineData("zRailingSide")]
+    public void ACommandRunAgainWhileItsDialogIsOpenLeavesNoPreviewOnceTheDialogCloses(string command)
+    {
+        host.Type("Line 0,0,0 3000,0,0", command + " SelLast Enter", command + " SelLast Enter", "Click Cancel");
+        Assert.DoesNotContain("DrawMeshShaded", host.Type("Viewport"));
+    }
+
     [Fact]
     public void RailingBakeFollowsTheSourceCurveMovedWhileTheDialogIsOpen()
     {
