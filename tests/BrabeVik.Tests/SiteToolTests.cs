@@ -55,6 +55,17 @@ public class SiteToolTests
     }
 
     [Fact]
+    public void SiteModifierKeepsTheSiteHeightWhereNoTargetIsHit()
+    {
+        var plane = Add("PlaneSrf 0,0,5 10,10,5");
+        var hill = Add("MeshCone 50,50,0 5 4");                 // wholly off the site
+        host.Type($"zSiteModifier {plane} Enter {hill} Enter", "Click Reset", "Click Bake");
+        var bb = Assert.Single(On("zSiteModifier")).Geometry.GetBoundingBox(true);
+        Assert.Equal(5, bb.Min.Z, 6);
+        Assert.Equal(5, bb.Max.Z, 6);
+    }
+
+    [Fact]
     public void SiteModifierSkipsMultiFaceOriginalsAndCancelLeavesTheDocument()
     {
         var box = Add("Box 0,0,0 10,10,0 3");
