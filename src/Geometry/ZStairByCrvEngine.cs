@@ -145,6 +145,11 @@ public static class ZStairByCrvEngine
             return res;
         }
 
+        double landDepth = ((code?.LandingDepthMin ?? 0) > tol) ? Math.Max(width, code.LandingDepthMin) : width;
+        // Absolute Z heights at which landings are forced. Empty list = no
+        // forced landings.
+        var customHeights = x.CornerLanding ? x.CustomLandingHeights : new List<double>();
+
         // Tread budget: Follow distributes the treads by usable leg length
         // (F_i = n L_i / ΣL); Fixed places treads at the given going.
 
@@ -179,12 +184,19 @@ public static class ZStairByCrvEngine
         else
         {
             g = Math.Max(p.Going, tol);                // fixed going per tread
+            // Run of n treads entering at zEntry, with the landings between their flights.
+            double Run(int n, double zEntry)
+            {
+                SplitFlights(n, effMax, p.EvenLandings, r, zEntry, customHeights, tol, res, out int flights);
+                return n * g + (flights - 1) * landDepth;
+            }
             int placed = 0, lastReal = -1;
             for (int i = 0; i < legs_n && placed < treads; i++)
             {
                 if (legIsLanding[i]) continue;
                 int want = (int)Math.Floor(elbow[i] / g + 1e-9);
                 nPer[i] = Math.Min(want, treads - placed);
+                while (nPer[i] > 0 && Run(nPer[i], zStart + placed * r) > elbow[i] + tol) nPer[i]--;
                 if (nPer[i] > 0) { placed += nPer[i]; lastReal = i; }
             }
             int extra = Math.Max(0, treads - placed);
@@ -197,7 +209,8 @@ public static class ZStairByCrvEngine
                 }
                 // Extend the tail along its own tangent to reach the required rise.
                 Curve tail = legs[lastReal];
-                double extendDist = extra * g;
+                double zLast = zStart + (placed - nPer[lastReal]) * r;
+                double extendDist = Run(nPer[lastReal] + extra, zLast) - Run(nPer[lastReal], zLast);
                 var tp = tail.PointAtEnd;
                 var tv = tail.TangentAtEnd; if (!tv.Unitize()) tv = Vector3d.XAxis;
                 var lc = new LineCurve(tp, tp + tv * extendDist);
@@ -221,7 +234,6 @@ public static class ZStairByCrvEngine
         res.TotalRise = totalRise;
         res.GoingActual = g;
 
-        double landDepth = ((code?.LandingDepthMin ?? 0) > tol) ? Math.Max(width, code.LandingDepthMin) : width;
         bool mono = p.Construction == StairConstruction.Monolithic;
         bool ramp = p.Construction == StairConstruction.Ramp;
 
@@ -241,10 +253,6 @@ public static class ZStairByCrvEngine
         // Previous railed leg (mitre reference) and the first / last railed legs.
         Curve prevLeg = null, firstRailLeg = null, lastRailLeg = null;
         Point3d startL, startR, endL, endR;
-
-        // Absolute Z heights at which landings are forced. Empty list = no
-        // forced landings.
-        var customHeights = x.CornerLanding ? x.CustomLandingHeights : new List<double>();
 
         // Pre-flight: warn on any custom height that doesn't fall inside a
         // single flight after distribution, so the user can fix the value.
