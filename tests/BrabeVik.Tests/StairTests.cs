@@ -44,6 +44,13 @@ public class StairTests
     }
 
     [Fact]
+    public void ZStairByRegionConvertsAnAtHeightLandingWhenTheUnitSwitches()
+    {
+        host.Type("Rectangle 0,0 1200,9000", "zStairByRegion SelLast 600,0", "Click Reset", "Set \"At Height\" 1500", "Set Format inch");
+        Assert.Contains("At Height  [59.1]", host.Type("Window"));   // 1500 mm
+    }
+
+    [Fact]
     public void ZStairByRegionEditReplacesTheStairWithTheNewRiser()
     {
         host.Type("Rectangle 0,0 1200,4000", "zStairByRegion SelLast 600,0", "Click Reset", "Set Style Straight", "Click Bake");
