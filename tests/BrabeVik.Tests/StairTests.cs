@@ -104,6 +104,16 @@ public class StairTests
     }
 
     [Fact]
+    public void ZStairByCrvFitCurveLeavesRoomForAnAtHeightLanding()
+    {
+        host.Type("Line 0,0,0 8000,0,0", "zStairByCrv SelLast 0,0", "Click Reset", "Set \"Rise Mode\" \"Fit Curve\"", "Set \"At Height\" 1500", "Click Bake");
+        var treads = On("zStairByCrv::Tread");
+        Assert.Equal(18, treads.Count);                          // 17 treads and the landing at riser 9
+        Assert.All(treads, o => Assert.True(Box(o).Max.X - Box(o).Min.X > 279));
+        Assert.Equal(8000, treads.Max(o => Box(o).Max.X), 6);
+    }
+
+    [Fact]
     public void ZStairByCrvRefusesAClosedPathAndEditRefusesOtherObjects()
     {
         Assert.Contains("the path must be an OPEN curve", host.Type("Rectangle 0,0 1000,1000", "zStairByCrv SelLast"));
