@@ -114,6 +114,15 @@ public class StairTests
     }
 
     [Fact]
+    public void ZStairByCrvFixedGoingRunsOnPastAnAtHeightLanding()
+    {
+        host.Type("Line 0,0,0 5000,0,0", "zStairByCrv SelLast 0,0", "Click Reset", "Set \"At Height\" 1500", "Click Bake");
+        var treads = On("zStairByCrv::Tread");
+        Assert.All(treads, o => Assert.True(Box(o).Max.X - Box(o).Min.X > 279));
+        Assert.Equal(17 * 280 + 1524, treads.Max(o => Box(o).Max.X), 6);   // the tail extends past the curve
+    }
+
+    [Fact]
     public void ZStairByCrvRefusesAClosedPathAndEditRefusesOtherObjects()
     {
         Assert.Contains("the path must be an OPEN curve", host.Type("Rectangle 0,0 1000,1000", "zStairByCrv SelLast"));
