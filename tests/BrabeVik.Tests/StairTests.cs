@@ -123,6 +123,13 @@ public class StairTests
     }
 
     [Fact]
+    public void ZStairByCrvConvertsAnAtHeightLandingWhenTheUnitSwitches()
+    {
+        host.Type("Line 0,0,0 5000,0,0", "zStairByCrv SelLast 0,0", "Click Reset", "Set \"At Height\" 1500", "Set Format inch");
+        Assert.Contains("At Height  [59.1]", host.Type("Window"));   // 1500 mm
+    }
+
+    [Fact]
     public void ZStairByCrvRefusesAClosedPathAndEditRefusesOtherObjects()
     {
         Assert.Contains("the path must be an OPEN curve", host.Type("Rectangle 0,0 1000,1000", "zStairByCrv SelLast"));
