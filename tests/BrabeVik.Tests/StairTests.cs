@@ -130,6 +130,15 @@ public class StairTests
     }
 
     [Fact]
+    public void AStairCommandRunTwiceLeavesNoPreviewOnceItsDialogCloses()
+    {
+        host.Type("Rectangle 0,0 1200,4000", "zStairByRegion SelLast 600,0", "zStairByRegion SelLast 600,0", "Click Cancel");
+        host.Type("Line 0,0,0 4000,0,0", "zStairByCrv SelLast 0,0", "zStairByCrv SelLast 0,0", "Click Cancel");
+        host.Type("Line 0,0,0 1200,0,0", "zSpiralStair SelLast 600,-1000", "zSpiralStair SelLast 600,-1000", "Click Cancel");
+        Assert.DoesNotContain("hud:", host.Type("Viewport"));
+    }
+
+    [Fact]
     public void ZStairByCrvRefusesAClosedPathAndEditRefusesOtherObjects()
     {
         Assert.Contains("the path must be an OPEN curve", host.Type("Rectangle 0,0 1000,1000", "zStairByCrv SelLast"));
