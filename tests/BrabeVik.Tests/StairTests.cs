@@ -176,4 +176,13 @@ public class StairTests
         Assert.Equal(5000, On("zSpiralStair::Tread").Max(o => Box(o).Max.Y), 6);
         Assert.Single(On("zSpiralStair"));
     }
+
+    [Fact]
+    public void ZSpiralStairPinsTheRadiusForAGoingTooSmallToReach()
+    {
+        host.Type("Line 0,0,0 1200,0,0", Spiral, "Set Going 100");
+        Assert.Contains("hud: Radius | 762.02", host.Type("Viewport"));   // just past half the platform
+        host.Type("Click Bake");
+        Assert.Equal(17, On("zSpiralStair::Tread").Count);
+    }
 }
