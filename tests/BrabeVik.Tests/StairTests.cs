@@ -185,4 +185,11 @@ public class StairTests
         host.Type("Click Bake");
         Assert.Equal(17, On("zSpiralStair::Tread").Count);
     }
+
+    [Fact]
+    public void ZSpiralStairSlabKeepsItsInchValueWhenTheUnitSwitches()
+    {
+        host.Type("Line 0,0,0 1200,0,0", Spiral, "Set Type Monolithic", "Set Format inch");
+        Assert.Contains("Slab T  [12]", host.Type("Window"));   // not the mm riser it was held above
+    }
 }
