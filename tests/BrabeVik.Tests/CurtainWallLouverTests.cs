@@ -44,6 +44,17 @@ public class CurtainWallLouverTests
         Assert.Equal("Curtain Panels", On("zCurtainWall::Glass")[0].Attributes.GetUserString("RVT_Category"));
     }
 
+    // Format inch shows the same lengths in inch: the wall bakes as in mm, and the next dialog opens in mm with them.
+    [Fact]
+    public void FormatSwitchConvertsTheLengthsAndTheSettingsReopenInMillimetres()
+    {
+        Assert.Contains("Height  [180]", BakeWall("Click inch"));
+        Assert.Equal(new[] { 0.0, 1500, 3000, 4500, 6000 }, On("zCurtainWall::Mullions")
+            .Select(o => Math.Round(o.Geometry.GetBoundingBox(true).Center.X, 6)).OrderBy(x => x));
+        Assert.Equal(4572, On("zCurtainWall::Mullions")[0].Geometry.GetBoundingBox(true).Max.Z, 6);
+        Assert.Contains("Height  [4572]", host.Type("Line 0,0,0 6000,0,0", "zCurtainWall SelLast Enter"));
+    }
+
     [Fact]
     public void CurtainWallEditReplacesTheWall()
     {
