@@ -77,6 +77,18 @@ public class RoofTests
         Assert.EndsWith(",1200,900,0,5,0", dormer.Attributes.GetUserString("zRoof:dormers"));   // width, height, up offset, pitch, Gable
     }
 
+    // 95 m along a 100 m roof the dormer is trimmed where it stands; switched to Shed, its Pitch row shows.
+    [Fact]
+    public void DormerFarAlongALongRoofBakesAndShedShowsItsPitch()
+    {
+        host.Type("Polyline 0,0,0 100000,0,0 100000,6000,0 0,6000,0 0,0,0 Enter", "zRoof SelLast Enter", "Click Reset", "Click \"+  Add Dormer\"", "95000,1500,866");
+        Assert.Contains("Pitch  [5]", host.Type("Set DORMERS/Style Shed", "Window"));
+        host.Type("Click Bake");
+        var dormer = OnLayer("zRoof::Plane").Single(o => Box(o).Min.X > 90000);
+        Assert.True(((Brep)dormer.Geometry).IsSolid);
+        Assert.Equal(94400, Box(dormer).Min.X, 3);
+    }
+
     [Fact]
     public void EditAfterMoveRebuildsWithTheNewPitchAndDormerWhereTheRoofIs()
     {
