@@ -95,6 +95,15 @@ public class DoorWindowTests
         Assert.Equal((1500, 2500), (R(box.Min.X), R(box.Max.X)));
     }
 
+    // Unit inch shows the inch lengths, not the mm ones clamped to the old unit's limits; mm brings the mm ones back.
+    [Fact]
+    public void DoorUnitSwitchShowsEachUnitsOwnLengths()
+    {
+        host.Type($"zDoor {Wall()}/f2 Enter 2000,0,0", "Click Reset");
+        Assert.Contains("Width  [32]", host.Type("Click inch", "Window"));
+        Assert.Contains("Width  [800]", host.Type("Click mm", "Window"));
+    }
+
     [Fact]
     public void WindowBakesFrameGlassAndMuntinsAndCutsTheWall()
     {
@@ -176,6 +185,23 @@ public class DoorWindowTests
         Assert.Contains("*Double*", edit);
         Assert.Contains("*L-Shape Pull*", edit);
         Assert.Contains("Length  [500]", edit);
+    }
+
+    // Typed again while its dialog is open, zDoor or zWindow only brings that dialog forward: the second wall stays shown.
+    [Fact]
+    public void DoorOrWindowAgainWhileItsDialogIsOpenLeavesTheSecondWallShown()
+    {
+        var first = Wall();
+        host.Type("Box 0,1000,0 4000,1200,0 3000");
+        var second = host.Doc.Objects.Last().Id;
+        host.Type($"zDoor {first}/f2 Enter 2000,0,0");
+        Assert.Contains("zDoor: Cancel", host.Type($"zDoor {second}/f2 Enter 2000,1000,0"));
+        Assert.False(host.Doc.Objects.FindId(second).IsHidden);
+        host.Type("Click Cancel", "Polyline 2400,1000,900 3600,1000,900 3600,1000,2400 2400,1000,2400 2400,1000,900");
+        var curve = host.Doc.Objects.Last().Id;
+        host.Type($"zWindow {first}/f2 Enter {curve} Enter");
+        Assert.Contains("zWindow: Cancel", host.Type($"zWindow {second}/f2 Enter {curve} Enter"));
+        Assert.False(host.Doc.Objects.FindId(second).IsHidden);
     }
 
     [Fact]
