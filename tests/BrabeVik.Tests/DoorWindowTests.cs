@@ -162,7 +162,9 @@ public class DoorWindowTests
         host.Type("Line 1000,0,900 3000,0,900");
         var baseline = host.Doc.Objects.Last().Id;
         Assert.Contains("Create Window (Along Curve)", host.Type($"zWindowCorner {wall} {baseline}"));
-        Assert.Contains("Window Height  [48]", host.Type("Click inch", "Window"));
+        string inch = host.Type("Click inch", "Window");
+        Assert.Contains("Window Height  [48]", inch);
+        Assert.Contains("Column Width  [24]", inch);   // converted with Glass Split off too
         host.Type("Click Bake");
         var frame = Box(On("zWindow::Frame"));
         Assert.Equal((1000, 3000, 900, 2119.2), (R(frame.Min.X), R(frame.Max.X), R(frame.Min.Z), R(frame.Max.Z)));
@@ -171,6 +173,7 @@ public class DoorWindowTests
         Assert.All(window, o => Assert.Equal("Windows", o.Attributes.GetUserString("RVT_Category")));
         Assert.All(window, o => Assert.Null(o.Attributes.GetUserString("zWindow:id")));
         Assert.True(Volume(wall) < WallVolume - 2000.0 * 200 * 1219);
+        Assert.Contains("Window Height  [1219.2]", host.Type($"zWindowCorner {wall} {baseline}"));   // baked in inch, reopened in mm
     }
 
     // Single doors build one leaf (DoorType.SingleSwing is Single), double doors two; type, handle style and pull length survive an edit.
