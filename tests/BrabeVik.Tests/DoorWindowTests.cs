@@ -176,6 +176,17 @@ public class DoorWindowTests
         Assert.Contains("Window Height  [1219.2]", host.Type($"zWindowCorner {wall} {baseline}"));   // baked in inch, reopened in mm
     }
 
+    // A closed baseline round a 4000 x 4000 block mitres at its seam as at its other corners: the cut is the band 2 ft inside.
+    [Fact]
+    public void CornerWindowOnAClosedBaselineCutsABandRoundTheWall()
+    {
+        host.Type("Box 0,0,0 4000,4000,0 3000");
+        var wall = host.Doc.Objects.Last().Id;
+        host.Type("Polyline 0,0,900 4000,0,900 4000,4000,900 0,4000,900 0,0,900 Enter");
+        host.Type($"zWindowCorner {wall} {host.Doc.Objects.Last().Id}", "Click Reset", "Click Bake");
+        Assert.Equal(4000.0 * 4000 * 3000 - (4000.0 * 4000 - 2780.8 * 2780.8) * 1219.2, Volume(wall), 1);
+    }
+
     // Single doors build one leaf (DoorType.SingleSwing is Single), double doors two; type, handle style and pull length survive an edit.
     [Fact]
     public void DoubleDoorBuildsTwoLeavesAndKeepsItsHandleStyleOnEdit()
