@@ -138,6 +138,17 @@ public class BlockTests
     }
 
     [Fact]
+    public void MergeDuplicatesLeavesBlocksOfDifferentShapesInTheSameBox()
+    {
+        var d = host.Doc;
+        d.InstanceDefinitions.Add("Rising", "", Point3d.Origin, new GeometryBase[] { new LineCurve(new Point3d(0, 0, 0), new Point3d(10, 10, 0)) }, null);
+        d.InstanceDefinitions.Add("Falling", "", Point3d.Origin, new GeometryBase[] { new LineCurve(new Point3d(0, 10, 0), new Point3d(10, 0, 0)) }, null);
+        Manager();
+        Assert.Contains("No duplicate block definitions found.", host.Type("Click \"Merge Duplicates\"", "OK"));
+        Assert.Equal(2, d.InstanceDefinitions.Count(x => !x.IsDeleted));
+    }
+
+    [Fact]
     public void RenameRulesFlagTakenNamesAndCleanRevitNames()
     {
         var d = host.Doc;
