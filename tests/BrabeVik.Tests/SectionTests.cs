@@ -50,6 +50,16 @@ public class SectionTests
     }
 
     [Fact]
+    public void ANewSectionSkipsTheLetterOfAHiddenMark()
+    {
+        Start();
+        host.Type("Close", "zInspector", "Set \"Open Crv\" on", "Click Hide", "Close", "Box 20,0,0 30,10,0 10");
+        string printed = host.Type("zSection SelLast Enter 25,-5,0 25,15,0 Enter 20,5,0");
+        Assert.Equal("1", host.Doc.Objects.Single(o => o.Geometry is Curve && !o.IsHidden).Attributes.GetUserString("zSectionLabelIdx"));
+        Assert.Contains("B–B'  [Clip]  (1 obj)", printed);
+    }
+
+    [Fact]
     public void FlipThenCutReplacesTheBoxByItsKeptHalfAndRestampsTheMarkAsACut()
     {
         Start();
