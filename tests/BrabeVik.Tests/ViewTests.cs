@@ -103,4 +103,14 @@ public class ViewTests
         Assert.StartsWith("Object 1,30,40.07,", csv[1]);   // sky 4 of 10, plus the few rays that reach the box
         Assert.Equal("Target,,,,,,,75", csv[3]);
     }
+
+    [Fact]
+    public void ScoredObjectsTagNameLeftAsItIsClosesOnEnter()
+    {
+        host.Type("PlaneSrf -5,-5,0 5,5,0", "zAnalyzeViewQuality SelLast Enter", "Box 29,-1,-1 31,1,-1 7",
+            "Click \"Open Scored Objects...\"", "Click \"+  Add Object\"", "SelLast Enter",
+            "RightClick \"closed polysurface 1\"", "Click \"Group as Tag...\"");
+        Assert.Contains("[Tag 1]", host.Type("Window"));
+        Assert.Contains("▾  Tag 1  (1)", host.Type("Key Enter", "Window"));
+    }
 }
