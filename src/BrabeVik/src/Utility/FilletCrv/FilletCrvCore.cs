@@ -250,10 +250,10 @@ namespace BrabeVik
             if (c is LineCurve || c is ArcCurve) return c;
             if (c is NurbsCurve nc && nc.Degree == 1 && nc.SpanCount == 1)
                 return new LineCurve(new Line(c.PointAtStart, c.PointAtEnd));
-            if (c.IsLinear(Math.Max(tol * 1000, 1e-4)))
-                return new LineCurve(new Line(c.PointAtStart, c.PointAtEnd));
             if (c.TryGetArc(out Arc arc, tol))
                 return new ArcCurve(arc);
+            if (c.IsLinear(Math.Max(tol * 1000, 1e-4)))
+                return new LineCurve(new Line(c.PointAtStart, c.PointAtEnd));
             return c;
         }
     }
