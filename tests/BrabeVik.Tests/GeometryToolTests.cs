@@ -57,6 +57,14 @@ public class GeometryToolTests
     }
 
     [Fact]
+    public void TextureMappingKeepsTheUniformSizeOnTheAxesLeftOn()
+    {
+        host.Type("Box 0,0,0 2,4,0 6", "zTextureMappingByObjects SelAll Enter", "Set Alignment \"Min BBox\"", "Set Scaling Uniform",
+            "Set \"Size X\" 2", "Click Z");
+        Assert.Contains("size [-1,1] [-1,1] [-0.5,0.5]", host.Type("Object SelLast", "Click Cancel"));
+    }
+
+    [Fact]
     public void StraightenTurnsTheLongestPlanSegmentOntoX()
     {
         Assert.Contains("bbox=-2.071,5,0 to 12.071,5,0", host.Type("Line 0,0,0 10,10,0", "zStraighten SelAll Enter", "Objects"));
