@@ -120,6 +120,25 @@ public class GeometryToolTests
                 Assert.False(copies[i].Min.X < copies[j].Max.X && copies[j].Min.X < copies[i].Max.X && copies[i].Min.Y < copies[j].Max.Y && copies[j].Min.Y < copies[i].Max.Y);
     }
 
+    [Fact]
+    public void ScatterToSurfaceStandsTheCopiesOnTheTopFaceOfAPolysurface()
+    {
+        host.Type("Box 0,0,0 100,100,0 10", UnitBox);
+        var ids = Objs().Select(o => o.Id).ToList();
+        host.Type($"zScatterToSrf {ids[1]} Enter {ids[0]} Enter", "Click Reset", "Click OK");
+        Assert.Equal(10, Objs().Count - 2);
+        Assert.All(Objs().Skip(2).Select(Bb), b => Assert.Equal(10, b.Min.Z, 9));
+    }
+
+    [Fact]
+    public void ScatterToSurfaceEdgeTrimmingKeepsCopiesOnASlope()
+    {
+        host.Type("SrfPt 0,0,0 100,0,0 100,100,50 0,100,50", "Box -5,-5,0 5,5,0 1");   // uphill corners 2.5 above the bottom centre
+        var ids = Objs().Select(o => o.Id).ToList();
+        host.Type($"zScatterToSrf {ids[1]} Enter {ids[0]} Enter", "Click Reset", "Click OK");
+        Assert.Equal(10, Objs().Count - 2);
+    }
+
     static Curve[] Segments(RhinoObject o)
     {
         var pc = Assert.IsType<PolyCurve>(o.Geometry);
