@@ -174,6 +174,15 @@ public class GeometryToolTests
     }
 
     [Fact]
+    public void FilletOfAClosedCurveChecksTheLastCornerAgainstTheFirst()
+    {
+        host.Type("Polyline 0,0,0 1000,0,0 1000,300,0 0,300,0 0,0,0 Enter", "zFilletCrv SelAll Enter", "Click Reset", "Set FILLET/Radius 200", "Click Done");
+        var s = Segments(Assert.Single(Objs()));
+        Assert.Equal(new[] { "LineCurve", "ArcCurve", "LineCurve", "LineCurve", "LineCurve", "ArcCurve" }, s.Select(c => c.GetType().Name));
+        Assert.True(s[4].PointAtStart.DistanceTo(new Point3d(0, 300, 0)) < 1e-9);   // (0,300): 200 > 300 - 200 left by the corner at (0,0)
+    }
+
+    [Fact]
     public void BreakSplitsTwoCrossingLinesIntoFourPieces()
     {
         string said = host.Type("Line 0,0,0 10,0,0", "Line 5,-5,0 5,5,0", "zBreakAtIntersections SelAll Enter");
