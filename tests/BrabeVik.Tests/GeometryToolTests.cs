@@ -231,6 +231,13 @@ public class GeometryToolTests
     }
 
     [Fact]
+    public void ScaleKeepsTheUniformFactorOnTheAxesLeftOn()
+    {
+        host.Type("Box 0,0,0 2,2,0 2", "zScale SelAll Enter", "Click Reset", "Set \"Scale X\" 3", "Click Z", "Click OK");
+        Assert.Equal(new Vector3d(6, 6, 2), Bb(Assert.Single(Objs())).Diagonal);
+    }
+
+    [Fact]
     public void ModelScalerBakesAScaledCopyAtTheOriginWithAFrame()
     {
         string window = host.Type("Box 0,0,0 1000,1000,0 1000", "zModelScaler SelAll Enter", "Click Reset");
