@@ -113,4 +113,15 @@ public class SiteToolTests
         host.Type(pick, "Set \"Avoid Collision\" off", "Click OK");
         Assert.Equal(2, Box(small).Diagonal.X, 9);
     }
+
+    [Fact]
+    public void ProjectToGroundAvoidsTheBoxAClashingUnitKeeps()
+    {
+        var big = Add("Box -2,-2,10 2,2,10 4");                   // half size: -1 to 1
+        var middle = Add("Box 0,-0.5,10 2,0.5,10 1");             // clashes even at half size: keeps 0 to 2
+        var small = Add("Box 1.6,-0.4,10 2.4,0.4,10 0.8");        // half size 1.8 to 2.2 overlaps the kept 0 to 2
+        host.Type($"zProjectToGround {big} {middle} {small} Enter Enter", "Click Reset", "Set Scale on", "Set Scale 0.5..0.5", "Click OK");
+        Assert.Equal(2, Box(middle).Diagonal.X, 9);
+        Assert.Equal(0.8, Box(small).Diagonal.X, 9);
+    }
 }
