@@ -71,13 +71,15 @@ namespace BrabeVik.Commands
         }
 
         /// <summary>
-        /// A plane at the curve start with X along the start-to-end chord and Y horizontal.
+        /// A plane at the curve start with X along the start-to-end chord (start to mid-parameter point
+        /// when the ends coincide) and Y horizontal.
         /// </summary>
         static bool Frame(Curve c, out Plane pl)
         {
             pl = Plane.Unset;
             var origin = c.PointAtStart;
             var xAxis = c.PointAtEnd - origin;
+            if (!xAxis.Unitize()) xAxis = c.PointAt(c.Domain.Mid) - origin;
             if (!xAxis.Unitize()) return false;
             var yAxis = Vector3d.CrossProduct(Vector3d.ZAxis, xAxis);
             if (!yAxis.Unitize()) return false;
