@@ -95,6 +95,15 @@ public class DoorWindowTests
         Assert.Equal((1500, 2500), (R(box.Min.X), R(box.Max.X)));
     }
 
+    // Unit inch shows the inch lengths, not the mm ones clamped to the old unit's limits; mm brings the mm ones back.
+    [Fact]
+    public void DoorUnitSwitchShowsEachUnitsOwnLengths()
+    {
+        host.Type($"zDoor {Wall()}/f2 Enter 2000,0,0", "Click Reset");
+        Assert.Contains("Width  [32]", host.Type("Click inch", "Window"));
+        Assert.Contains("Width  [800]", host.Type("Click mm", "Window"));
+    }
+
     [Fact]
     public void WindowBakesFrameGlassAndMuntinsAndCutsTheWall()
     {
@@ -153,7 +162,9 @@ public class DoorWindowTests
         host.Type("Line 1000,0,900 3000,0,900");
         var baseline = host.Doc.Objects.Last().Id;
         Assert.Contains("Create Window (Along Curve)", host.Type($"zWindowCorner {wall} {baseline}"));
-        Assert.Contains("Window Height  [48]", host.Type("Click inch", "Window"));
+        string inch = host.Type("Click inch", "Window");
+        Assert.Contains("Window Height  [48]", inch);
+        Assert.Contains("Column Width  [24]", inch);   // converted with Glass Split off too
         host.Type("Click Bake");
         var frame = Box(On("zWindow::Frame"));
         Assert.Equal((1000, 3000, 900, 2119.2), (R(frame.Min.X), R(frame.Max.X), R(frame.Min.Z), R(frame.Max.Z)));
@@ -162,6 +173,18 @@ public class DoorWindowTests
         Assert.All(window, o => Assert.Equal("Windows", o.Attributes.GetUserString("RVT_Category")));
         Assert.All(window, o => Assert.Null(o.Attributes.GetUserString("zWindow:id")));
         Assert.True(Volume(wall) < WallVolume - 2000.0 * 200 * 1219);
+        Assert.Contains("Window Height  [1219.2]", host.Type($"zWindowCorner {wall} {baseline}"));   // baked in inch, reopened in mm
+    }
+
+    // A closed baseline round a 4000 x 4000 block mitres at its seam as at its other corners: the cut is the band 2 ft inside.
+    [Fact]
+    public void CornerWindowOnAClosedBaselineCutsABandRoundTheWall()
+    {
+        host.Type("Box 0,0,0 4000,4000,0 3000");
+        var wall = host.Doc.Objects.Last().Id;
+        host.Type("Polyline 0,0,900 4000,0,900 4000,4000,900 0,4000,900 0,0,900 Enter");
+        host.Type($"zWindowCorner {wall} {host.Doc.Objects.Last().Id}", "Click Reset", "Click Bake");
+        Assert.Equal(4000.0 * 4000 * 3000 - (4000.0 * 4000 - 2780.8 * 2780.8) * 1219.2, Volume(wall), 1);
     }
 
     // Single doors build one leaf (DoorType.SingleSwing is Single), double doors two; type, handle style and pull length survive an edit.
@@ -176,6 +199,23 @@ public class DoorWindowTests
         Assert.Contains("*Double*", edit);
         Assert.Contains("*L-Shape Pull*", edit);
         Assert.Contains("Length  [500]", edit);
+    }
+
+    // Typed again while its dialog is open, zDoor or zWindow only brings that dialog forward: the second wall stays shown.
+    [Fact]
+    public void DoorOrWindowAgainWhileItsDialogIsOpenLeavesTheSecondWallShown()
+    {
+        var first = Wall();
+        host.Type("Box 0,1000,0 4000,1200,0 3000");
+        var second = host.Doc.Objects.Last().Id;
+        host.Type($"zDoor {first}/f2 Enter 2000,0,0");
+        Assert.Contains("zDoor: Cancel", host.Type($"zDoor {second}/f2 Enter 2000,1000,0"));
+        Assert.False(host.Doc.Objects.FindId(second).IsHidden);
+        host.Type("Click Cancel", "Polyline 2400,1000,900 3600,1000,900 3600,1000,2400 2400,1000,2400 2400,1000,900");
+        var curve = host.Doc.Objects.Last().Id;
+        host.Type($"zWindow {first}/f2 Enter {curve} Enter");
+        Assert.Contains("zWindow: Cancel", host.Type($"zWindow {second}/f2 Enter {curve} Enter"));
+        Assert.False(host.Doc.Objects.FindId(second).IsHidden);
     }
 
     [Fact]

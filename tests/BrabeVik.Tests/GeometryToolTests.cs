@@ -57,6 +57,14 @@ public class GeometryToolTests
     }
 
     [Fact]
+    public void TextureMappingKeepsTheUniformSizeOnTheAxesLeftOn()
+    {
+        host.Type("Box 0,0,0 2,4,0 6", "zTextureMappingByObjects SelAll Enter", "Set Alignment \"Min BBox\"", "Set Scaling Uniform",
+            "Set \"Size X\" 2", "Click Z");
+        Assert.Contains("size [-1,1] [-1,1] [-0.5,0.5]", host.Type("Object SelLast", "Click Cancel"));
+    }
+
+    [Fact]
     public void StraightenTurnsTheLongestPlanSegmentOntoX()
     {
         Assert.Contains("bbox=-2.071,5,0 to 12.071,5,0", host.Type("Line 0,0,0 10,10,0", "zStraighten SelAll Enter", "Objects"));
@@ -112,6 +120,25 @@ public class GeometryToolTests
                 Assert.False(copies[i].Min.X < copies[j].Max.X && copies[j].Min.X < copies[i].Max.X && copies[i].Min.Y < copies[j].Max.Y && copies[j].Min.Y < copies[i].Max.Y);
     }
 
+    [Fact]
+    public void ScatterToSurfaceStandsTheCopiesOnTheTopFaceOfAPolysurface()
+    {
+        host.Type("Box 0,0,0 100,100,0 10", UnitBox);
+        var ids = Objs().Select(o => o.Id).ToList();
+        host.Type($"zScatterToSrf {ids[1]} Enter {ids[0]} Enter", "Click Reset", "Click OK");
+        Assert.Equal(10, Objs().Count - 2);
+        Assert.All(Objs().Skip(2).Select(Bb), b => Assert.Equal(10, b.Min.Z, 9));
+    }
+
+    [Fact]
+    public void ScatterToSurfaceEdgeTrimmingKeepsCopiesOnASlope()
+    {
+        host.Type("SrfPt 0,0,0 100,0,0 100,100,50 0,100,50", "Box -5,-5,0 5,5,0 1");   // uphill corners 2.5 above the bottom centre
+        var ids = Objs().Select(o => o.Id).ToList();
+        host.Type($"zScatterToSrf {ids[1]} Enter {ids[0]} Enter", "Click Reset", "Click OK");
+        Assert.Equal(10, Objs().Count - 2);
+    }
+
     static Curve[] Segments(RhinoObject o)
     {
         var pc = Assert.IsType<PolyCurve>(o.Geometry);
@@ -144,6 +171,15 @@ public class GeometryToolTests
         var s = Segments(Assert.Single(Objs()));
         Assert.Equal(new[] { "LineCurve", "ArcCurve", "LineCurve", "LineCurve" }, s.Select(c => c.GetType().Name));
         Assert.True(s[2].PointAtEnd.DistanceTo(new Point3d(1000, 300, 0)) < 1e-9);   // the second corner: 200 > 300 - 200 left
+    }
+
+    [Fact]
+    public void FilletOfAClosedCurveChecksTheLastCornerAgainstTheFirst()
+    {
+        host.Type("Polyline 0,0,0 1000,0,0 1000,300,0 0,300,0 0,0,0 Enter", "zFilletCrv SelAll Enter", "Click Reset", "Set FILLET/Radius 200", "Click Done");
+        var s = Segments(Assert.Single(Objs()));
+        Assert.Equal(new[] { "LineCurve", "ArcCurve", "LineCurve", "LineCurve", "LineCurve", "ArcCurve" }, s.Select(c => c.GetType().Name));
+        Assert.True(s[4].PointAtStart.DistanceTo(new Point3d(0, 300, 0)) < 1e-9);   // (0,300): 200 > 300 - 200 left by the corner at (0,0)
     }
 
     [Fact]
@@ -192,6 +228,13 @@ public class GeometryToolTests
         host.Type("Box 0,0,0 2,2,0 2");
         var id = Last();
         Assert.Contains($"{id}  Brep  layer=Default  bbox=-1,-1,0 to 3,3,4", host.Type("zScale SelAll Enter", "Click Reset", "Click OK", "Objects"));
+    }
+
+    [Fact]
+    public void ScaleKeepsTheUniformFactorOnTheAxesLeftOn()
+    {
+        host.Type("Box 0,0,0 2,2,0 2", "zScale SelAll Enter", "Click Reset", "Set \"Scale X\" 3", "Click Z", "Click OK");
+        Assert.Equal(new Vector3d(6, 6, 2), Bb(Assert.Single(Objs())).Diagonal);
     }
 
     [Fact]

@@ -44,6 +44,13 @@ public class StairTests
     }
 
     [Fact]
+    public void ZStairByRegionConvertsAnAtHeightLandingWhenTheUnitSwitches()
+    {
+        host.Type("Rectangle 0,0 1200,9000", "zStairByRegion SelLast 600,0", "Click Reset", "Set \"At Height\" 1500", "Set Format inch");
+        Assert.Contains("At Height  [59.1]", host.Type("Window"));   // 1500 mm
+    }
+
+    [Fact]
     public void ZStairByRegionEditReplacesTheStairWithTheNewRiser()
     {
         host.Type("Rectangle 0,0 1200,4000", "zStairByRegion SelLast 600,0", "Click Reset", "Set Style Straight", "Click Bake");
@@ -97,6 +104,41 @@ public class StairTests
     }
 
     [Fact]
+    public void ZStairByCrvFitCurveLeavesRoomForAnAtHeightLanding()
+    {
+        host.Type("Line 0,0,0 8000,0,0", "zStairByCrv SelLast 0,0", "Click Reset", "Set \"Rise Mode\" \"Fit Curve\"", "Set \"At Height\" 1500", "Click Bake");
+        var treads = On("zStairByCrv::Tread");
+        Assert.Equal(18, treads.Count);                          // 17 treads and the landing at riser 9
+        Assert.All(treads, o => Assert.True(Box(o).Max.X - Box(o).Min.X > 279));
+        Assert.Equal(8000, treads.Max(o => Box(o).Max.X), 6);
+    }
+
+    [Fact]
+    public void ZStairByCrvFixedGoingRunsOnPastAnAtHeightLanding()
+    {
+        host.Type("Line 0,0,0 5000,0,0", "zStairByCrv SelLast 0,0", "Click Reset", "Set \"At Height\" 1500", "Click Bake");
+        var treads = On("zStairByCrv::Tread");
+        Assert.All(treads, o => Assert.True(Box(o).Max.X - Box(o).Min.X > 279));
+        Assert.Equal(17 * 280 + 1524, treads.Max(o => Box(o).Max.X), 6);   // the tail extends past the curve
+    }
+
+    [Fact]
+    public void ZStairByCrvConvertsAnAtHeightLandingWhenTheUnitSwitches()
+    {
+        host.Type("Line 0,0,0 5000,0,0", "zStairByCrv SelLast 0,0", "Click Reset", "Set \"At Height\" 1500", "Set Format inch");
+        Assert.Contains("At Height  [59.1]", host.Type("Window"));   // 1500 mm
+    }
+
+    [Fact]
+    public void AStairCommandRunTwiceLeavesNoPreviewOnceItsDialogCloses()
+    {
+        host.Type("Rectangle 0,0 1200,4000", "zStairByRegion SelLast 600,0", "zStairByRegion SelLast 600,0", "Click Cancel");
+        host.Type("Line 0,0,0 4000,0,0", "zStairByCrv SelLast 0,0", "zStairByCrv SelLast 0,0", "Click Cancel");
+        host.Type("Line 0,0,0 1200,0,0", "zSpiralStair SelLast 600,-1000", "zSpiralStair SelLast 600,-1000", "Click Cancel");
+        Assert.DoesNotContain("hud:", host.Type("Viewport"));
+    }
+
+    [Fact]
     public void ZStairByCrvRefusesAClosedPathAndEditRefusesOtherObjects()
     {
         Assert.Contains("the path must be an OPEN curve", host.Type("Rectangle 0,0 1000,1000", "zStairByCrv SelLast"));
@@ -133,5 +175,21 @@ public class StairTests
         Assert.Equal(18, On("zSpiralStair::Nosing").Count);
         Assert.Equal(5000, On("zSpiralStair::Tread").Max(o => Box(o).Max.Y), 6);
         Assert.Single(On("zSpiralStair"));
+    }
+
+    [Fact]
+    public void ZSpiralStairPinsTheRadiusForAGoingTooSmallToReach()
+    {
+        host.Type("Line 0,0,0 1200,0,0", Spiral, "Set Going 100");
+        Assert.Contains("hud: Radius | 762.02", host.Type("Viewport"));   // just past half the platform
+        host.Type("Click Bake");
+        Assert.Equal(17, On("zSpiralStair::Tread").Count);
+    }
+
+    [Fact]
+    public void ZSpiralStairSlabKeepsItsInchValueWhenTheUnitSwitches()
+    {
+        host.Type("Line 0,0,0 1200,0,0", Spiral, "Set Type Monolithic", "Set Format inch");
+        Assert.Contains("Slab T  [12]", host.Type("Window"));   // not the mm riser it was held above
     }
 }

@@ -77,6 +77,12 @@ public class ViewTests
         string window = Compute("Avg 0% (30 pts)");
         Assert.Contains("History (2 records)", window);
         Assert.Contains("Participating Occluders: 4", window);   // the walls, not the preview mesh
+
+        // Restoring the open run keeps none of the walled run's openness.
+        string open = HostSession.Lines(host.Type("Click \"History (2 records)\"", "Close"))
+            .First(l => l.Contains("Avg 100%")).Split("  (Restore)")[0];
+        host.Type("Click \"History (2 records)\"", $"Click \"{open}/Restore\"");
+        Assert.Contains("hud: Avg: | 100%", host.Type("Viewport"));
     }
 
     [Fact]
@@ -96,5 +102,15 @@ public class ViewTests
         Assert.Equal(4, csv.Length);
         Assert.StartsWith("Object 1,30,40.07,", csv[1]);   // sky 4 of 10, plus the few rays that reach the box
         Assert.Equal("Target,,,,,,,75", csv[3]);
+    }
+
+    [Fact]
+    public void ScoredObjectsTagNameLeftAsItIsClosesOnEnter()
+    {
+        host.Type("PlaneSrf -5,-5,0 5,5,0", "zAnalyzeViewQuality SelLast Enter", "Box 29,-1,-1 31,1,-1 7",
+            "Click \"Open Scored Objects...\"", "Click \"+  Add Object\"", "SelLast Enter",
+            "RightClick \"closed polysurface 1\"", "Click \"Group as Tag...\"");
+        Assert.Contains("[Tag 1]", host.Type("Window"));
+        Assert.Contains("▾  Tag 1  (1)", host.Type("Key Enter", "Window"));
     }
 }
