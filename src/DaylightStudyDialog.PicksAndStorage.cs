@@ -7,8 +7,6 @@ using Rhino.Geometry;
 using Rhino.Display;
 using Rhino.Input;
 using Rhino.Input.Custom;
-using RGColor = System.Drawing.Color;
-using gfxMesh = Rhino.Geometry.Mesh;
 
 namespace BrabeVik;
 
@@ -32,7 +30,7 @@ public partial class DaylightStudyDialog : Form
 
     // The occluder mesh for one target's grid cells: everything collected in
     // "auto" mode, or exactly the picked objects in "manual" mode.
-    private gfxMesh GetOccluders(AnalysisTarget target)
+    private Mesh GetOccluders(AnalysisTarget target)
     {
         // The target itself never occludes its own cells
         var exclusions = new List<ZDaylightEngine.OccluderExclusion>
@@ -110,7 +108,7 @@ public partial class DaylightStudyDialog : Form
             if (obj?.Geometry is null)
                 continue;
             var geo = obj.Geometry;
-            var isOccluderType = geo is gfxMesh || geo is Brep || geo is Extrusion || geo is SubD || geo is InstanceReferenceGeometry;
+            var isOccluderType = geo is Mesh || geo is Brep || geo is Extrusion || geo is SubD || geo is InstanceReferenceGeometry;
             if (isOccluderType
                 && !_targets.Any(t => (t.Id == obj.Id && !t.IsBlockMember) || t.PreviewMeshId == obj.Id)
                 && ZDaylightEngine.IsObjectVisible(_doc, obj))
@@ -181,7 +179,7 @@ public partial class DaylightStudyDialog : Form
             {
                 hoverEdge = ZEdgePick.ClosestEdgeOnScreen(e.Viewport, hoverEdges, e.CurrentPoint);
                 if (hoverEdge != null)
-                    e.Display.DrawCurve(hoverEdge, RGColor.FromArgb(255, 255, 60), 3);
+                    e.Display.DrawCurve(hoverEdge, System.Drawing.Color.FromArgb(255, 255, 60), 3);
             };
             if (xEdgePicker.Get() != GetResult.Point)
                 return null;
@@ -264,7 +262,7 @@ public partial class DaylightStudyDialog : Form
         {
             switch (geo)
             {
-                case gfxMesh mesh:
+                case Mesh mesh:
                     var meshEdges = mesh.GetNakedEdges();
                     if (meshEdges is not null)
                     {
@@ -479,7 +477,7 @@ public partial class DaylightStudyDialog : Form
         var previewMeshIdText = dict.GetString(key + "_PreviewMeshId", "");
         if (string.IsNullOrEmpty(vertexPctJoined) || !Guid.TryParse(previewMeshIdText, out var previewMeshId))
             return false;
-        if (_doc.Objects.FindId(previewMeshId)?.Geometry is not gfxMesh previewMesh)
+        if (_doc.Objects.FindId(previewMeshId)?.Geometry is not Mesh previewMesh)
             return false;
         // Parse AND shape-check into locals FIRST, assigning target.ResultMesh
         // etc. only AFTER both pass - a malformed/disagreeing restore must
