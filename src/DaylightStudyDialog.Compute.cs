@@ -119,10 +119,10 @@ namespace BrabeVik
                     }
 
                     (ZDaylightEngine.SdaResult sda, ZDaylightEngine.AseResult ase, ZDaylightEngine.UdiResult udi) result = task.Result;
-                    bool aseOut = showAse && result.ase.VertexAseValid != null && result.ase.FailCount >= 0;
+                    bool aseOut = showAse && result.ase.VertexAsePercent != null && result.ase.FailCount >= 0;
                     bool udiOut = showUdi && result.udi.VertexAutonomousPercent != null && result.udi.TotalCount > 0;
 
-                    double[] values = aseOut ? result.ase.VertexAseValid
+                    double[] values = aseOut ? result.ase.VertexAsePercent
                         : udiOut ? result.udi.VertexAutonomousPercent
                         : result.sda.VertexSdaPercent;
                     double maxP = values.Max();

@@ -340,7 +340,7 @@ namespace BrabeVik
             public double AseFailPercent;
             public int MaxHours;
             /// <summary>Per-point exceed hours on a scale where 100 is the Max Hours line (≤ 100 passes).</summary>
-            public double[] VertexAseValid { get { int max = MaxHours; return ExceedHours?.Select(h => 100.0 * h / max).ToArray(); } }
+            public double[] VertexAsePercent { get { int max = MaxHours; return ExceedHours?.Select(h => 100.0 * h / max).ToArray(); } }
             public int FailCount { get { int max = MaxHours; return ExceedHours?.Count(h => h > max) ?? 0; } }
             public double FailPercent => AseFailPercent;
         }
