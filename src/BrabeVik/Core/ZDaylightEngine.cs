@@ -407,7 +407,7 @@ namespace BrabeVik
                 return (sda, ase, udi);
 
             var directBlockCache = new Dictionary<(int si, long sunKey), bool>();
-            var countRda = new int[n];
+            var countSda = new int[n];
             var countFell = new int[n];
             var countSupp = new int[n];
             var countAuto = new int[n];
@@ -465,7 +465,7 @@ namespace BrabeVik
                     double totalLux = skyLux + bounceLux + directLux;
 
                     if (totalLux >= thresholdLux)
-                        countRda[si]++;
+                        countSda[si]++;
 
                     if (directLux >= aseThresholdLux)
                         ase.ExceedHours[si]++;
@@ -485,7 +485,7 @@ namespace BrabeVik
             double sumFell = 0, sumSupp = 0, sumAuto = 0, sumExcess = 0;
             for (int i = 0; i < n; i++)
             {
-                sda.Fraction[i] = countRda[i] / (double)occupiedHours.Count;
+                sda.Fraction[i] = countSda[i] / (double)occupiedHours.Count;
                 if (sda.Fraction[i] >= occupiedFraction)
                     sdaPass++;
 
