@@ -159,7 +159,7 @@ namespace BrabeVik
             var mesh = occluders.DuplicateMesh();
             mesh.FaceNormals.ComputeFaceNormals();
             double unit = RhinoMath.UnitScale(UnitSystem.Inches, unitSystem);
-            var pointCloud = new Mesh();
+            var preview = new Mesh();
 
             for (int i = 0; i < mesh.Faces.Count; i++)
             {
@@ -180,27 +180,27 @@ namespace BrabeVik
                     _ => ClassOtherColor
                 };
 
-                int ia = pointCloud.Vertices.Add(mesh.Vertices[face.A] + offset);
-                int ib = pointCloud.Vertices.Add(mesh.Vertices[face.B] + offset);
-                int ic = pointCloud.Vertices.Add(mesh.Vertices[face.C] + offset);
-                pointCloud.VertexColors.Add(color);
-                pointCloud.VertexColors.Add(color);
-                pointCloud.VertexColors.Add(color);
+                int ia = preview.Vertices.Add(mesh.Vertices[face.A] + offset);
+                int ib = preview.Vertices.Add(mesh.Vertices[face.B] + offset);
+                int ic = preview.Vertices.Add(mesh.Vertices[face.C] + offset);
+                preview.VertexColors.Add(color);
+                preview.VertexColors.Add(color);
+                preview.VertexColors.Add(color);
 
                 if (face.IsQuad)
                 {
-                    int id = pointCloud.Vertices.Add(mesh.Vertices[face.D] + offset);
-                    pointCloud.VertexColors.Add(color);
-                    pointCloud.Faces.AddFace(ia, ib, ic, id);
+                    int id = preview.Vertices.Add(mesh.Vertices[face.D] + offset);
+                    preview.VertexColors.Add(color);
+                    preview.Faces.AddFace(ia, ib, ic, id);
                 }
                 else
                 {
-                    pointCloud.Faces.AddFace(ia, ib, ic);
+                    preview.Faces.AddFace(ia, ib, ic);
                 }
             }
 
-            pointCloud.Normals.ComputeNormals();
-            return pointCloud;
+            preview.Normals.ComputeNormals();
+            return preview;
         }
 
         public static bool RayHitsAny(Ray3d ray, Mesh occluders) =>
