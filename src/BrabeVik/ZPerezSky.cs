@@ -33,8 +33,8 @@ public static class ZPerezSky
     {
         if (dhiWm2 < 1)
             return double.MaxValue;
-        double isSun = Math.Pow(sunZenithRad, 3);
-        return ((dhiWm2 + dniWm2) / dhiWm2 + 1.041d * isSun) / (1 + 1.041d * isSun);
+        double zenithCubed = Math.Pow(sunZenithRad, 3);
+        return ((dhiWm2 + dniWm2) / dhiWm2 + 1.041d * zenithCubed) / (1 + 1.041d * zenithCubed);
     }
 
     /// <summary>Sky brightness: dhi / (max(cos(sun_zen), 0.02) * 1367).</summary>
