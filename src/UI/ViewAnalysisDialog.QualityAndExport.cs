@@ -271,8 +271,8 @@ public partial class ViewAnalysisDialog : Eto.Forms.Form
     {
         double thr = _gaugeThreshold.Value;
         var rows = new List<ViewResultRow>();
-        long poolN = 0, passN = 0, normN = 0, compN = 0;
-        double poolSum = 0, compSum = 0, normSum = 0;
+        long poolN = 0, passN = 0, scoredN = 0, skyN = 0;
+        double poolSum = 0, skySum = 0, scoredSum = 0;
         double poolMin = double.MaxValue, poolMax = double.MinValue;
         foreach (var t in _targets)
         {
@@ -303,14 +303,14 @@ public partial class ViewAnalysisDialog : Eto.Forms.Form
             if (t.ResultSky != null && t.ResultSky.Length == t.ResultFraction.Length)
             {
                 row.SkyPct = included.Select(i => t.ResultSky[i] * 100.0).Average();
-                compSum += included.Sum(i => t.ResultSky[i] * 100.0);
-                compN += included.Count;
+                skySum += included.Sum(i => t.ResultSky[i] * 100.0);
+                skyN += included.Count;
             }
             if (t.ResultScored != null && t.ResultScored.Length == t.ResultFraction.Length)
             {
                 row.ScoredPct = included.Select(i => t.ResultScored[i] * 100.0).Average();
-                normSum += included.Sum(i => t.ResultScored[i] * 100.0);
-                normN += included.Count;
+                scoredSum += included.Sum(i => t.ResultScored[i] * 100.0);
+                scoredN += included.Count;
             }
             rows.Add(row);
             poolN += included.Count;
@@ -329,8 +329,8 @@ public partial class ViewAnalysisDialog : Eto.Forms.Form
                 QualityAvg = poolSum / poolN,
                 QualityMin = poolMin,
                 QualityMax = poolMax,
-                SkyPct = compN > 0 ? compSum / compN : null,
-                ScoredPct = normN > 0 ? normSum / normN : null,
+                SkyPct = skyN > 0 ? skySum / skyN : null,
+                ScoredPct = scoredN > 0 ? scoredSum / scoredN : null,
                 AreaPassPct = 100.0 * passN / poolN,
             };
         }
