@@ -208,10 +208,10 @@ namespace BrabeVik
         }
         void PickGridPlane(ViewTarget target)
         {
-            var pH = RunEdgePickPlane(target.Geo);
-            if (pH == null) { CancelPickGridPlane(target); return; }
+            var plane = RunEdgePickPlane(target.Geo);
+            if (plane == null) { CancelPickGridPlane(target); return; }
 
-            target.ManualPlane = pH.Value;
+            target.ManualPlane = plane.Value;
             target.UseManualPlane = true;
             SaveManualPlaneToObject(target);   
             RebuildTargetList();
@@ -221,11 +221,11 @@ namespace BrabeVik
         void PickGridPlaneForAllTargets()
         {
             if (_targets.Count == 0) return;
-            var pH = RunEdgePickPlane(null, _targets);
-            if (pH == null) return;
+            var plane = RunEdgePickPlane(null, _targets);
+            if (plane == null) return;
             foreach (var t in _targets)
             {
-                t.ManualPlane = pH.Value;
+                t.ManualPlane = plane.Value;
                 t.UseManualPlane = true;
                 SaveManualPlaneToObject(t);
                 RebuildGridPreview(t);
