@@ -244,7 +244,7 @@ namespace BrabeVik
         Plane? RunEdgePickPlane(GeometryBase scope, List<ViewTarget> scopeTargets = null)
         {
             Visible = false;
-            Point3d? edgeMid = null;
+            Point3d? edgeOrigin = null;
             Vector3d? edgeDir = null;
             try
             {
@@ -279,7 +279,7 @@ namespace BrabeVik
                 var dir = nearEnd == s ? (eP - s) : (s - eP);
                 if (!dir.Unitize()) return null;
 
-                edgeMid = nearEnd;
+                edgeOrigin = nearEnd;
                 edgeDir = dir;
             }
             finally
@@ -287,12 +287,12 @@ namespace BrabeVik
                 Visible = true;
             }
 
-            if (edgeMid == null || edgeDir == null) return null;
+            if (edgeOrigin == null || edgeDir == null) return null;
 
             var xAxis = edgeDir.Value;
             var yAxis = Vector3d.CrossProduct(Vector3d.ZAxis, xAxis);
             if (!yAxis.Unitize()) yAxis = Vector3d.YAxis;
-            var plane = new Plane(edgeMid.Value, xAxis, yAxis);
+            var plane = new Plane(edgeOrigin.Value, xAxis, yAxis);
             if (plane.ZAxis.Z < 0) plane = new Plane(plane.Origin, plane.XAxis, -plane.YAxis);
             return plane;
         }
