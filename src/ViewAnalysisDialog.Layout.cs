@@ -74,9 +74,9 @@ namespace BrabeVik
             };
 
             // Setup column: metric, sample points, rays, view range, threshold, occluders.
-            var legAll = new List<Control>();
+            var setupRows = new List<Control>();
             if (!_quality)
-                legAll.Add(metricRow);
+                setupRows.Add(metricRow);
             else
             {
                 _qMetric.Items.Add("Quality Score");
@@ -86,8 +86,8 @@ namespace BrabeVik
                 Control qMetricRow = ZDialog.DropDownRow("Metric", _qMetric,
                     "Which per-point value the heatmap colors by.\nQuality Score: the normalized 0-100 score.\nSky View Factor: share of the view that is sky.\nScored View Factor: share of the view that\nhits a scored object. Shares are solid-angle\nweighted and count every ray, so Sky + Scored +\nunscored + ground add up to 100%.");
                 _qMetric.Width = 160;
-                legAll.Add(qMetricRow);
-                legAll.Add(ZDialog.SegmentRow("Range", _qRange,
+                setupRows.Add(qMetricRow);
+                setupRows.Add(ZDialog.SegmentRow("Range", _qRange,
                     "How the heatmap colors map to values.",
                     "Auto: stretch the colors to the lowest and highest\nvalue of all sample faces, so small differences\nshow. The legend shows the real limits.",
                     "Fixed: always 0 to 100%, so different runs\nare directly comparable."));
@@ -101,29 +101,29 @@ namespace BrabeVik
                 _qRange.SelectedIndexChanged += (_, _) => RecolorPreview();
             }
 
-            legAll.Add(
+            setupRows.Add(
                 ZDialog.NumberFieldRow("Elevation", _eyeHeight,
                     "Sample points are raised this far above\ntheir own sample face, always along world Z."));
-            legAll.Add(
+            setupRows.Add(
                 ZDialog.NumberFieldRow("# of Rays", _rayCount,
                     _quality ? "Rays in each point's own 360-degree\nhorizontal ring." : "Number of rays in each point's own\n360-degree horizontal isovist ring."));
             if (_quality)
             {
-                legAll.Add(ZDialog.NumberFieldRow("V Range", _vFov,
+                setupRows.Add(ZDialog.NumberFieldRow("V Range", _vFov,
                     "Total vertical spread of the view rays, in\ndegrees, centered on the horizon."));
-                legAll.Add(ZDialog.NumberFieldRow("V Samples", _vSamples,
+                setupRows.Add(ZDialog.NumberFieldRow("V Samples", _vSamples,
                     "Number of elevation angles sampled across\nV Range (1 = horizontal ring only)."));
             }
-            legAll.Add(ZDialog.NumberFieldRow("View Range", _maxDist,
+            setupRows.Add(ZDialog.NumberFieldRow("View Range", _maxDist,
                 _quality ? "Rays that reach this distance without hitting\na scored object count as sky." : "Isovist rays never travel farther than this\nbefore being capped."));
-            legAll.Add(
+            setupRows.Add(
                 ZDialog.NumberFieldRow("Threshold", _gaugeThreshold,
                     _quality
                         ? "Verdict Gauge pass line (0-100), as a share\nof the best possible score."
                         : "Verdict Gauge pass line (0-100).\nOutdoor Visibility: a literal percentage.\nOpenness: also a percentage (visible\ndistance as a share of View Range)."));
-            legAll.Add(ZDialog.SubHeaderRow("Occluders", 275, null, true));
-            legAll.Add(occluderRow);
-            var leftAll = ZDialog.VStack(6, HorizontalAlignment.Left, legAll.ToArray());
+            setupRows.Add(ZDialog.SubHeaderRow("Occluders", 275, null, true));
+            setupRows.Add(occluderRow);
+            var leftAll = ZDialog.VStack(6, HorizontalAlignment.Left, setupRows.ToArray());
             leftAll.Padding = new Padding(10);
 
             // Two gradient bars, one for Outdoor Visibility and one for the area metrics;
