@@ -44,7 +44,7 @@ namespace BrabeVik
         private TableLayout _list = new TableLayout { Spacing = new Size(0, 0) };
         private Scrollable _scroll;
         private const int ColCount = 6;
-        private const int Sc = 2;
+        private const int ScaleCol = 2;
         private readonly Label _count = new Label { TextColor = ZTokens.HintColor, Font = ZTokens.HintFont, VerticalAlignment = VerticalAlignment.Center };
         private readonly ZCheckBox _linkBox = new ZCheckBox { Text = "Link selection" };
         private readonly ZScoreTintConduit _tint = new ZScoreTintConduit { Enabled = true };
@@ -263,7 +263,7 @@ namespace BrabeVik
             _list = new TableLayout { Spacing = new Size(0, 0) };
             _list.Rows.Add(Edged(HeaderRow(), false));
             _list.Rows.Add(ZTableRows.HeaderSpacerRow(ColCount, 2, 8));
-            _list.Rows.Add(ZTableRows.DividerRow(ColCount, Sc, ZTheme.GroupBorder));
+            _list.Rows.Add(ZTableRows.DividerRow(ColCount, ScaleCol, ZTheme.GroupBorder));
             _list.Rows.Add(Edged(AddObjectRow(), false));
             _list.Rows.Add(HairRow(false));
             void AddRow(TableRow r, bool boxed)
@@ -283,7 +283,7 @@ namespace BrabeVik
                 if (children.Count == 0 && Searching && !editing) continue;
                 bool open = !_collapsed.Contains(tag) || Searching;
                 _list.Rows.Add(ZTableRows.HeaderSpacerRow(ColCount, 2, 8));
-                _list.Rows.Add(ZTableRows.DividerRow(ColCount, Sc, ZTheme.TableLineColor));
+                _list.Rows.Add(ZTableRows.DividerRow(ColCount, ScaleCol, ZTheme.TableLineColor));
                 _list.Rows.Add(Edged(BuildTagRow(tag, total), true));
                 if (open)
                     for (int i = 0; i < children.Count; i++)
@@ -291,14 +291,14 @@ namespace BrabeVik
                         _list.Rows.Add(HairRow(true));
                         _list.Rows.Add(Edged(BuildRow(children[i], indented: true, isLast: i == children.Count - 1), true));
                     }
-                _list.Rows.Add(ZTableRows.DividerRow(ColCount, Sc, ZTheme.TableLineColor));
+                _list.Rows.Add(ZTableRows.DividerRow(ColCount, ScaleCol, ZTheme.TableLineColor));
             }
 
             if (v.Count == 0)
-                _list.Rows.Add(ZTableRows.EmptyStateRow(ColCount, Sc, 2,
+                _list.Rows.Add(ZTableRows.EmptyStateRow(ColCount, ScaleCol, 2,
                     _rows.Count == 0 ? "No scored objects yet. Click + Add Object above." : "No rows match the search."));
 
-            _list.Rows.Add(ZTableRows.FillerRow(ColCount, Sc));
+            _list.Rows.Add(ZTableRows.FillerRow(ColCount, ScaleCol));
             _scroll.Content = _list;
 
             UpdateCount();
@@ -373,7 +373,7 @@ namespace BrabeVik
             TableCell[] cs = new TableCell[ColCount];
             for (int c = 0; c < ColCount; c++)
             {
-                cs[c] = new TableCell(new Panel { Height = 1, BackgroundColor = ZTheme.TableLineColor }, c == Sc);
+                cs[c] = new TableCell(new Panel { Height = 1, BackgroundColor = ZTheme.TableLineColor }, c == ScaleCol);
             }
             return new TableRow(cs);
         }
