@@ -53,7 +53,7 @@ namespace BrabeVik
 
         private static void HighlightTargetBoundary(Panel p)
         {
-            p.Height = 3;
+            p.Height = TargetDragBoundaryHeight;
             p.BackgroundColor = TargetDragBoundaryColor;
         }
 

@@ -197,7 +197,7 @@ public partial class ViewAnalysisDialog : Form
                 var boundary = new Point3d[pts.Length + 1];
                 Array.Copy(pts, boundary, pts.Length);
                 boundary[pts.Length] = pts[0];
-                e.Display.DrawPolyline(boundary, IsovistHoverConduit.IsovistColor, 3);
+                e.Display.DrawPolyline(boundary, IsovistHoverConduit.IsovistColor, IsovistHoverConduit.IsovistWeight);
             };
             if (gp.Get() != GetResult.Point) return null;
             if (hovered == null) SetStatus("isovistpick", "No sample point near the click.", false);

@@ -262,7 +262,7 @@ namespace BrabeVik
             _tagCtrls.Clear();
             _list = new TableLayout { Spacing = new Size(0, 0) };
             _list.Rows.Add(Edged(HeaderRow(), false));
-            _list.Rows.Add(ZTableRows.HeaderSpacerRow(ColCount, 2, 8));
+            _list.Rows.Add(ZTableRows.HeaderSpacerRow(ColCount, ScaleCol, 8));
             _list.Rows.Add(ZTableRows.DividerRow(ColCount, ScaleCol, ZTheme.GroupBorder));
             _list.Rows.Add(Edged(AddObjectRow(), false));
             _list.Rows.Add(HairRow(false));
@@ -282,7 +282,7 @@ namespace BrabeVik
                 bool editing = string.Equals(_renamingTag, tag, StringComparison.OrdinalIgnoreCase);
                 if (children.Count == 0 && Searching && !editing) continue;
                 bool open = !_collapsed.Contains(tag) || Searching;
-                _list.Rows.Add(ZTableRows.HeaderSpacerRow(ColCount, 2, 8));
+                _list.Rows.Add(ZTableRows.HeaderSpacerRow(ColCount, ScaleCol, 8));
                 _list.Rows.Add(ZTableRows.DividerRow(ColCount, ScaleCol, ZTheme.TableLineColor));
                 _list.Rows.Add(Edged(BuildTagRow(tag, total), true));
                 if (open)
