@@ -377,9 +377,9 @@ public partial class DaylightStudyDialog
         bool on = _chkPreviewClass.Checked == true;
         if (_classLegendRow != null && _displayContent != null)
         {
-            bool inPanel = _displayContent.Items.Any(item => item.Control == (Eto.Forms.Control)_classLegendRow);
+            bool inPanel = _displayContent.Items.Any(item => item.Control == _classLegendRow);
             if (on && !inPanel) _displayContent.Items.Insert(1, _classLegendRow);
-            else if (!on && inPanel) _displayContent.Items.Remove(_displayContent.Items.First(item => item.Control == (Eto.Forms.Control)_classLegendRow));
+            else if (!on && inPanel) _displayContent.Items.Remove(_displayContent.Items.First(item => item.Control == _classLegendRow));
         }
         _classPreview.PreviewMesh = on
             ? ZDaylightEngine.BuildClassificationPreviewMesh(_selectedTarget != null ? GetOccluders(_selectedTarget) : ZDaylightEngine.CollectOccluders(_doc, Array.Empty<ZDaylightEngine.OccluderExclusion>()), _doc.ModelUnitSystem)
@@ -424,7 +424,7 @@ public partial class DaylightStudyDialog
             _pendingExplodeMembers.Add(new PendingExplodeMember
             {
                 MemberId = target.MemberId!.Value,
-                Plane = target.UseManualPlane ? target.ManualPlane : (Plane?)null,
+                Plane = target.UseManualPlane ? target.ManualPlane : null,
                 GridDensity = target.GridDensity,
                 CustomName = target.CustomName,
                 // The compute history travels as its persisted text.

@@ -399,7 +399,7 @@ namespace BrabeVik
                 double screenW = screen?.WorkingArea.Width ?? 1920;
                 double screenH = screen?.WorkingArea.Height ?? 1080;
                 var idealW = (int)(target.History.Count > 0 ? target.History.Max(h => h.Summary.Length) * 6.5 + 100 : 400);
-                d.ClientSize = new Eto.Drawing.Size((int)Math.Clamp(idealW, 320, (int)Math.Min(screenW - 40, 500)),
+                d.ClientSize = new Eto.Drawing.Size(Math.Clamp(idealW, 320, (int)Math.Min(screenW - 40, 500)),
                     (int)Math.Min(Math.Max(target.History.Count * 36 + 120, target.History.Count == 0 ? 230d : 0d), screenH - 40));
 
                 var parentRect = Bounds;

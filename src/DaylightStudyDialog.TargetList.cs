@@ -58,7 +58,7 @@ namespace BrabeVik
         }
 
         private static Color TargetDragBoundaryColor
-            => Color.FromArgb((int)ZTokens.Ink.R, (int)ZTokens.Ink.G, (int)ZTokens.Ink.B, 255);
+            => Color.FromArgb(ZTokens.Ink.R, ZTokens.Ink.G, ZTokens.Ink.B, 255);
 
         private Control TargetGripHandle(AnalysisTarget target)
         {

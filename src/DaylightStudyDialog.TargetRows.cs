@@ -450,7 +450,7 @@ namespace BrabeVik
                 // layout). Clamp width to both the name column (150) and dialog so long edits
                 // wrap inside the column instead of widening the row.
                 var rowParent = nameWrap.Parent ?? (Control)this;
-                int maxEditWidth = Math.Max(80, Math.Min(ObjectColW, ((Control)rowParent).Width - 16));
+                int maxEditWidth = Math.Max(80, Math.Min(ObjectColW, rowParent.Width - 16));
                 ContentInlineEdit.StartRename(rowParent, nameLbl,
                     ContentReferences.Families.Targets,
                     target.MemberId?.ToString() ?? "",
@@ -513,7 +513,7 @@ namespace BrabeVik
             };
             target.ComputeIdleRow = idleSlot;
             target.ComputeBusyRow = busySlot;
-            var computeSlot = new Panel { Content = target.Computing ? busySlot : (Control)idleSlot, Width = 50 };
+            var computeSlot = new Panel { Content = target.Computing ? busySlot : idleSlot, Width = 50 };
             target.ComputeSlot = computeSlot;
 
             // Per-target grid density. Edit is scoped to this target only - no effect on siblings.
@@ -545,7 +545,7 @@ namespace BrabeVik
                 target.History.Count == 0 ? "No history yet" : $"History ({target.History.Count} record{(target.History.Count==1?"":"s")})",
                 target.History.Count > 0,
                 () => ShowHistoryDialog(target),
-                badge: target.History.Count > 0 ? (int?)target.History.Count : null);
+                badge: target.History.Count > 0 ? target.History.Count : null);
 
             var ctrlHandle = TargetGripHandle(target);
             var iconGroup = new StackLayout

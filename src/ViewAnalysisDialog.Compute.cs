@@ -184,7 +184,7 @@ public partial class ViewAnalysisDialog : Form
     {
         if (target.ComputeSlot == null) return;
         target.ComputeSlot.Content = busy ? target.ComputeBusyRow : target.ComputeIdleRow;
-        if (busy) (target.SpinnerDrawable as Control)?.Invalidate();
+        if (busy) target.SpinnerDrawable?.Invalidate();
     }
 
     /// <summary>Shows a status and returns false when no boundary is picked. Quality mode ignores the

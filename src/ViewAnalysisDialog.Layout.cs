@@ -440,10 +440,10 @@ namespace BrabeVik
                 leftGroupsLayout.Add(new GroupBox { Text = "ISOVIST", Content = WrapColW(rightIsovist) });
             }
 
-            leftGroupsLayout.Add((Control)null);   // keeps the groups top-aligned
+            leftGroupsLayout.Add(null);   // keeps the groups top-aligned
             rightGroupsLayout.Add(new GroupBox { Text = "DISPLAY", Content = WrapColW(rightAll) });
             rightGroupsLayout.Add(new GroupBox { Text = "EXPORT", Content = WrapColW(_exportContent) });
-            rightGroupsLayout.Add((Control)null);   // keeps the groups top-aligned
+            rightGroupsLayout.Add(null);   // keeps the groups top-aligned
 
             // Fixed-width columns, so the dialog does not resize as group contents change.
             var setupColumn = new Panel { Content = leftGroupsLayout };
@@ -483,7 +483,7 @@ namespace BrabeVik
             var preferredSize = rootLayout.GetPreferredSize();
             int dialogHeight = (int)preferredSize.Height + Padding.Top + Padding.Bottom;
             ClientSize = new Size(dialogWidth, dialogHeight);
-            MinimumSize = new Size(dialogWidth, (int)(dialogHeight - 75d));
+            MinimumSize = new Size(dialogWidth, dialogHeight - 75);
             Shown += (s, e) => ZTheme.LockHorizontalResize(this);
         }
     }

@@ -103,10 +103,10 @@ public partial class ViewAnalysisDialog : Form
             {
                 var face = mesh.Faces[fi];
                 var isTri = face.C == face.D;
-                var ia = (int)face.A;
-                var ib = (int)face.B;
-                var ic = (int)face.C;
-                var iFourth = (int)face.D;
+                var ia = face.A;
+                var ib = face.B;
+                var ic = face.C;
+                var iFourth = face.D;
                 if (ia >= displayedPct.Length || ib >= displayedPct.Length || ic >= displayedPct.Length ||
                     (!isTri && iFourth >= displayedPct.Length))
                     continue;

@@ -96,7 +96,7 @@ namespace BrabeVik
                 ? "No history yet"
                 : $"History ({historyCount} record{(historyCount == 1 ? "" : "s")})";
             var historyBtn = RowIconBtn(DrawHistoryIcon, historyTip, historyCount > 0,
-                () => ShowHistoryDialog(target), historyCount > 0 ? historyCount : (int?)null, false, false);
+                () => ShowHistoryDialog(target), historyCount > 0 ? historyCount : null, false, false);
 
             var grip = TargetGripHandle(target);
             var row = new StackLayout { Orientation = Orientation.Horizontal, Spacing = 8, VerticalContentAlignment = VerticalAlignment.Center };

@@ -437,7 +437,7 @@ namespace BrabeVik
                 den += w;
                 scoredW += w;
             }
-            double? raw = den > 0.0 ? (double?)(num / den) : null;
+            double? raw = den > 0.0 ? num / den : null;
             if (denTotal <= 0.0)
             {
                 return new QualityPoint(raw, 0.0, 0.0, 0.0, 0.0);

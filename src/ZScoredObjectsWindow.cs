@@ -595,7 +595,7 @@ namespace BrabeVik
             {
                 Padding = indented ? new Padding(2, 0, 0, 0) : new Padding(4, 4),
                 Content = indented
-                    ? (Control)new StackLayout
+                    ? new StackLayout
                     {
                         Orientation = Orientation.Horizontal,
                         Spacing = 0,
