@@ -160,8 +160,7 @@ namespace BrabeVik
                     }
                     target.Status = aseOut ? $"ASE {result.ase.FailPercent:F0}%" : udiOut ? $"UDI {result.udi.AutonomousPercent:F0}%" : $"{result.sda.SdaPercent:F0}%";
 
-                    var resultMesh = sourceMesh.DuplicateMesh();
-                    target.ResultMesh = resultMesh;
+                    target.ResultMesh = sourceMesh.DuplicateMesh();
                     target.ResultVertexPct = values;
                     ShowPreview(target);
                     RecordHistoryEntry(target);

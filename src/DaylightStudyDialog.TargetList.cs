@@ -519,8 +519,7 @@ namespace BrabeVik
         private static void SetTargetComputeSlotBusy(AnalysisTarget target, bool busy)
         {
             if (target.ComputeSlot == null) return;
-            var c = busy ? target.ComputeBusyRow : target.ComputeIdleRow;
-            target.ComputeSlot.Content = c;
+            target.ComputeSlot.Content = busy ? target.ComputeBusyRow : target.ComputeIdleRow;
             if (busy)
                 target.SpinnerDrawable?.Invalidate();
         }

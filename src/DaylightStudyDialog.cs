@@ -432,15 +432,14 @@ namespace BrabeVik
             labelRow.Add(HeaderDivider().Control);
             labelRow.Add(BuildGlobalControlsRow());
             // Fixed height, then the Scrollable's own scrollbar takes over.
-            var targetsScrollable = new Scrollable
+            _targetsScrollable = new Scrollable
             {
                 Border = BorderType.None,
                 ExpandContentWidth = true,
                 Height = TargetListMaxHeight,
                 Content = _targetList,
             };
-            _targetsScrollable = targetsScrollable;
-            labelRow.Add(targetsScrollable, yscale: true);
+            labelRow.Add(_targetsScrollable, yscale: true);
             _targetsScrollable.MouseDown += (_, _) =>
             {
                 if (_multiSel.Count > 0) { _multiSel.Clear(); RebuildTargetList(); }
@@ -504,8 +503,7 @@ namespace BrabeVik
             // shown, via ZTheme.
             Resizable = true;
             AutoSize = false;
-            var _contentSize = summaryCard.GetPreferredSize();
-            int fixedH = (int)_contentSize.Height + Padding.Top + Padding.Bottom;
+            int fixedH = (int)summaryCard.GetPreferredSize().Height + Padding.Top + Padding.Bottom;
             ClientSize = new Size(fixedW, fixedH);
             MinimumSize = new Size(fixedW, fixedH);
             Shown += (s, e) => ZTheme.LockHorizontalResize(this);

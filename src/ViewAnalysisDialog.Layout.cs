@@ -480,8 +480,7 @@ namespace BrabeVik
             Resizable = true;
             AutoSize = false;
             // Height from the fully laid-out content.
-            var preferredSize = rootLayout.GetPreferredSize();
-            int dialogHeight = (int)preferredSize.Height + Padding.Top + Padding.Bottom;
+            int dialogHeight = (int)rootLayout.GetPreferredSize().Height + Padding.Top + Padding.Bottom;
             ClientSize = new Size(dialogWidth, dialogHeight);
             MinimumSize = new Size(dialogWidth, dialogHeight - 75);
             Shown += (s, e) => ZTheme.LockHorizontalResize(this);

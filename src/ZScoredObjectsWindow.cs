@@ -606,8 +606,7 @@ namespace BrabeVik
             };
             cellPanel.BackgroundColor = selected ? ZTheme.RowSelBg : Colors.Transparent;
             cellPanel.ToolTip = "Click: select and zoom (Ctrl/Shift: several). Double-click: rename.\nRight-click: more.";
-            Panel cell = cellPanel;
-            cell.MouseDown += (s, e) => OnNameMouse(row, e);
+            cellPanel.MouseDown += (s, e) => OnNameMouse(row, e);
             if (nm is Label) nm.MouseDown += (s, e) => OnNameMouse(row, e);
 
             System.Drawing.Color sc = ZScoreTintConduit.ColorOf(row.Score);
@@ -712,7 +711,6 @@ namespace BrabeVik
             Panel cp = new Panel { Padding = new Padding(4, 4), Content = inner };
             cp.BackgroundColor = Colors.Transparent;
             cp.ToolTip = "Click: fold / unfold. Double-click: rename. Right-click: delete and more.";
-            Panel cell = cp;
             void onMouse(MouseEventArgs e)
             {
                 e.Handled = true;
@@ -727,12 +725,12 @@ namespace BrabeVik
                 if (!_collapsed.Remove(tag)) _collapsed.Add(tag);
                 RefreshList();
             }
-            cell.MouseDown += (s, e) => onMouse(e);
+            cp.MouseDown += (s, e) => onMouse(e);
             if (inner is Label) inner.MouseDown += (s, e) => onMouse(e);
-            _tagCtrls[tag] = cell;
+            _tagCtrls[tag] = cp;
             TableCell[] cells = new TableCell[3];
             cells[0] = new TableCell(CenterVRaw(GripHandle(null, tag)));
-            cells[1] = new TableCell(cell, true);
+            cells[1] = new TableCell(cp, true);
             cells[2] = new TableCell(new Panel { Width = ScoreColW });
             return new TableRow(cells);
         }

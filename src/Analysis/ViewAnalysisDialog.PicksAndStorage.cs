@@ -177,8 +177,7 @@ namespace BrabeVik
             }
 
             _wireHide.OccluderPreviewMesh = BuildNudgedOccluderMesh(_selectedTarget);
-            var col = OccluderPreviewColor;
-            _wireHide.OccluderPreviewMaterial = new DisplayMaterial(col) { Shine = 0 };
+            _wireHide.OccluderPreviewMaterial = new DisplayMaterial(OccluderPreviewColor) { Shine = 0 };
             _doc.Views.Redraw();
         }
 

@@ -38,8 +38,7 @@ namespace BrabeVik
             var objs = go.Objects().ToList();
             if (objs.Count == 0) return Result.Cancel;
 
-            var dialog = new ViewAnalysisDialog(doc, false);
-            _activeDialog = dialog;
+            _activeDialog = new ViewAnalysisDialog(doc, false);
 
             foreach (var r in objs)
             {
