@@ -37,8 +37,8 @@ namespace BrabeVik
         {
             if (target.Computing) return;
             if (!ValidateEpwSelected()) return;
-            int startFace;
-            Mesh sourceMesh = BuildGridPlaneAndMesh(target, out startFace);
+            int pointCount;
+            Mesh sourceMesh = BuildGridPlaneAndMesh(target, out pointCount);
             if (sourceMesh == null || sourceMesh.Vertices.Count == 0)
             {
                 target.Status = "no geometry";
