@@ -645,8 +645,8 @@ namespace BrabeVik
             {
                 double lo = edges[i];
                 double hi = edges[i + 1];
-                bool go = passLessOrEq ? hi <= passThreshold + 1e-9 : lo >= passThreshold - 1e-9;
-                var barColor = go ? StatusGood : StatusFail;
+                bool passes = passLessOrEq ? hi <= passThreshold + 1e-9 : lo >= passThreshold - 1e-9;
+                var barColor = passes ? StatusGood : StatusFail;
                 string histLabel = hi >= 999 ? $"{lo:F0}%+" : $"{lo:F0}-{hi:F0}%";
                 histogram.Add((histLabel, counts[i], barColor));
             }
