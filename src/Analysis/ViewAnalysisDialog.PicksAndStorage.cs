@@ -190,20 +190,20 @@ namespace BrabeVik
 
         Mesh GetOccluders(ViewTarget target, IEnumerable<Guid> alsoExclude = null)
         {
-            var ex = new List<ZDaylightEngine.OccluderExclusion>
+            var exclusions = new List<ZDaylightEngine.OccluderExclusion>
             {
                 new ZDaylightEngine.OccluderExclusion(target.Id, target.MemberId),
             };
             foreach (var t in _targets)
                 if (t.PreviewMeshId.HasValue)
-                    ex.Add(new ZDaylightEngine.OccluderExclusion(t.PreviewMeshId.Value));
+                    exclusions.Add(new ZDaylightEngine.OccluderExclusion(t.PreviewMeshId.Value));
             if (alsoExclude != null)
                 foreach (var id in alsoExclude)
-                    ex.Add(new ZDaylightEngine.OccluderExclusion(id));
+                    exclusions.Add(new ZDaylightEngine.OccluderExclusion(id));
 
             return _occluderMode.SelectedIndex == 1
-                ? ZDaylightEngine.CollectOccludersFromIds(_doc, _manualOccluderIds, ex)
-                : ZDaylightEngine.CollectOccluders(_doc, ex);
+                ? ZDaylightEngine.CollectOccludersFromIds(_doc, _manualOccluderIds, exclusions)
+                : ZDaylightEngine.CollectOccluders(_doc, exclusions);
         }
         void PickGridPlane(ViewTarget target)
         {
