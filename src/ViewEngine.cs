@@ -115,8 +115,8 @@ namespace BrabeVik
             for (int i = 0; i < n; i++)
             {
                 ct.ThrowIfCancellationRequested();
-                (double oi, Point3d[] pts) = SampleIsovist(points[i], dirs, occluders, boundary, boundaryPlane, capDist, tol);
-                outdoor[i] = oi;
+                (double outdoorFrac, Point3d[] pts) = SampleIsovist(points[i], dirs, occluders, boundary, boundaryPlane, capDist, tol);
+                outdoor[i] = outdoorFrac;
                 area[i] = PolygonArea(pts);
                 full[i] = pts;
                 excluded[i] = IsAtOccluderPlanElevation(points[i].X, points[i].Y, sampleFaceZ[i], occluders, tol);
