@@ -34,10 +34,10 @@ namespace BrabeVik
             foreach (var b in Muntins) DrawNormal(e, b);
 
             // Translucent glass, facing-camera faces only.
-            var view = e.Display.Viewport.CameraDirection;
+            var cameraDir = e.Display.Viewport.CameraDirection;
             foreach (var gm in ZPreviewMesh.CachedMeshes(Glass))
             {
-                var front = ZPreviewMesh.FrontFaces(gm, view);
+                var front = ZPreviewMesh.FrontFaces(gm, cameraDir);
                 if (front != null) e.Display.DrawMeshShaded(front, GlassMat);
             }
             foreach (var b in Glass)
