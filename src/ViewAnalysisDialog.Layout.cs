@@ -248,7 +248,7 @@ namespace BrabeVik
 
             // Export image size: preset sizes plus a custom size that starts from the active viewport.
             foreach (var sizeItem in SizeItems)
-                _size.Items.Add(sizeItem.Item1);
+                _size.Items.Add(sizeItem.Label);
             _customSizeRow = ZDialog.MultiFieldRow("Custom Size", new Control[] { _customW, _customH });
             _imageSizeRow = ZDialog.DropDownRow("Image Size", _size, "Exported image resolution.");
             _size.SelectedIndexChanged += (_, _) =>

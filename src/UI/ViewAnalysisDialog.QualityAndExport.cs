@@ -208,7 +208,7 @@ public partial class ViewAnalysisDialog : Eto.Forms.Form
             return ((int)_customW.Value, (int)_customH.Value);
         }
         var item = SizeItems[Math.Max(0, _size.SelectedIndex)];
-        return (item.Item2, item.Item3);
+        return (item.W, item.H);
     }
     // rebuild the export column now that a row's visibility changed
     private void RebuildExportItems()
