@@ -11,7 +11,7 @@ using BrabeVik.UiSystem;
 namespace BrabeVik
 {
     // The Analyze Terrain dialog: controls, layout, events, settings and the
-    // picked target sets. ZTerrainDialogPoints.cs holds the analysis, the
+    // picked target sets. ZTerrainDialog.AnalysisAndPoints.cs holds the analysis, the
     // point table, the bake and the PNG export.
     internal partial class ZTerrainDialog : Form
     {
