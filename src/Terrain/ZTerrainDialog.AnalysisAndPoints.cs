@@ -7,7 +7,6 @@ using Eto.Forms;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
-using BrabeVik.UiSystem;
 using WinKeys = System.Windows.Input.Keyboard;
 
 namespace BrabeVik

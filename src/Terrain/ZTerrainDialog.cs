@@ -6,7 +6,6 @@ using Eto.Forms;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
-using BrabeVik.UiSystem;
 
 namespace BrabeVik
 {

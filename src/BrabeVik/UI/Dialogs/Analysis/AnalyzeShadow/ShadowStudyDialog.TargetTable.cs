@@ -6,13 +6,10 @@ using Rhino.Geometry;
 using Rhino.Input;
 using Rhino.Input.Custom;
 using Rhino.UI;
-using BrabeVik.Core.Solar;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using Rhino.UI.Controls;
-using BrabeVik.Core.Solar.History;
-using BrabeVik.UI.Dialogs.Export;
 
 namespace BrabeVik;
 
