@@ -438,7 +438,7 @@ public partial class ShadowStudyDialog : Form
         if (target.Computing) return;
 
         var built = BuildBoundarySamples(target);
-        if (built is not { } b || b.Item2.Vertices.Count == 0)
+        if (built is not { } b || b.mesh.Vertices.Count == 0)
         {
             RhinoApp.WriteLine($"zAnalyzeShadow: {target.Name} has no usable sample points - check the boundary curve.");
             return;
@@ -447,7 +447,7 @@ public partial class ShadowStudyDialog : Form
         // The date follows the current document date - PreviewDate() is
         // recomputed fresh here. Frequency supplies the step size.
         var date = PreviewDate();
-        var stepHours = FrequencyItems[Math.Max(0, _frequency.SelectedIndex)].Item2;
+        var stepHours = FrequencyItems[Math.Max(0, _frequency.SelectedIndex)].hours;
         var steps = HourSteps().Select(h => (When: date, Hour: h, StepHours: stepHours)).ToList();
         if (steps.Count == 0)
         {

@@ -234,7 +234,7 @@ namespace BrabeVik
             if (IsYearly) { yield return _yearlyHour.Value; yield break; }
             double lo = _hourRange.LoValue;
             double hi = _hourRange.HiValue;
-            double step = FrequencyItems[Math.Max(0, _frequency.SelectedIndex)].Item2;
+            double step = FrequencyItems[Math.Max(0, _frequency.SelectedIndex)].hours;
             for (double hour = lo; hour <= hi + 1e-9; hour += step) yield return hour;
         }
 
@@ -242,7 +242,7 @@ namespace BrabeVik
         {
             if (!IsYearly)
             {
-                double freqStep = FrequencyItems[Math.Max(0, _frequency.SelectedIndex)].Item2;
+                double freqStep = FrequencyItems[Math.Max(0, _frequency.SelectedIndex)].hours;
                 if (_hourRange.HiValue <= _hourRange.LoValue || freqStep <= 0)
                 {
                     MessageBox.Show(this, "To Hour must be greater than From Hour.", "Analyze Shadow", MessageBoxButtons.OK, MessageBoxType.Warning);
@@ -388,7 +388,7 @@ namespace BrabeVik
             foreach (ShadowTarget t in targetsWithPoints)
             {
                 if (t.ResultPointHours is null || t.SamplesCache is not { } s) continue;
-                MeshVertexList verts = s.Item2.Vertices;
+                MeshVertexList verts = s.mesh.Vertices;
                 if (verts.Count != t.ResultPointHours.Length) continue;
                 var ptRows = new List<string> { "X,Y,Z,ShadowHours" };
                 for (int i = 0; i < verts.Count; i++)

@@ -111,7 +111,7 @@ namespace BrabeVik
             if (!Enabled || Targets == null) return;
             foreach (var t in Targets)
             {
-                var src = t.SamplesCache?.Item2 ?? t.PreviewMesh;
+                var src = t.SamplesCache?.mesh ?? t.PreviewMesh;
                 if (src != null) e.IncludeBoundingBox(src.GetBoundingBox(true));
             }
         }
@@ -126,7 +126,7 @@ namespace BrabeVik
             {
                 foreach (var t in Targets)
                 {
-                    var src = t.SamplesCache?.Item2 ?? t.PreviewMesh;
+                    var src = t.SamplesCache?.mesh ?? t.PreviewMesh;
                     if (src == null) continue;
                     var displayCopy = NudgeCopy(src);
                     e.Display.DrawMeshWires(displayCopy, ZTokens.GuideColor, 1);
@@ -139,7 +139,7 @@ namespace BrabeVik
             {
                 if (t.ResultPointHours == null) continue;
                 if (t.SamplesCache is not { } cache) continue;
-                var src = cache.Item2;
+                var src = cache.mesh;
                 var values = t.ResultPointHours;
                 if (values.Length != src.Vertices.Count) continue;
 

@@ -25,7 +25,7 @@ public class ShadowTarget
     public Guid? BakedMeshId;            // legacy field kept for object compatibility
     public bool UseManualPlane;          // explicit selection of plane object mode
     public Plane? ManualPlane;           // manually selected plane
-    internal (Plane Grid, Mesh Occ, List<ShadowStudyDialog.OccluderMesh> OccluderParts)? SamplesCache;
+    internal (Plane plane, Mesh mesh, List<ShadowStudyDialog.OccluderMesh> occluders)? SamplesCache;
 
     internal Mesh? PreviewMesh;                   // preview window display, not participating in computation
 
