@@ -73,8 +73,8 @@ namespace BrabeVik
             Size current = _imagePreviewView.Size;
             if (current == _imagePreviewLastKnownSize || current.Width <= 0 || current.Height <= 0) return;
 
-            int snappedWidth = (int)Math.Round(current.Width / _imagePreviewAspectRatio);
-            var snapped = new Size(current.Width, snappedWidth);
+            int snappedHeight = (int)Math.Round(current.Width / _imagePreviewAspectRatio);
+            var snapped = new Size(current.Width, snappedHeight);
             if (snapped != current)
             {
                 _imagePreviewSuppressModified = true;
