@@ -295,7 +295,7 @@ namespace BrabeVik
                 string gifPath = Path.Combine(folder, $"shadow_study_{batchKey}.gif");
                 GifWriter gif = wantGif ? new GifWriter(gifPath, (int)_gifDelayMs.Value) : null;
                 string compositePath = Path.Combine(folder, $"shadow_composite_{batchKey}.png");
-                CompositeAccumulator compositeCal = wantPng ? new CompositeAccumulator(exportW, exportH) : null;
+                CompositeAccumulator composite = wantPng ? new CompositeAccumulator(exportW, exportH) : null;
                 int framesThisBatch = 0;
                 int rowsThisBatch = 0;
 
@@ -327,7 +327,7 @@ namespace BrabeVik
                                 string pngName = $"{when:yyyy-MM-dd}_{when:HHmm}.png";
                                 frame.Save(Path.Combine(folder, pngName), ImageFormat.Png);
                                 gif?.AddFrame(frame);
-                                compositeCal?.AddFrame(frame);
+                                composite?.AddFrame(frame);
                                 exported++;
                                 framesThisBatch++;
                             }
@@ -354,7 +354,7 @@ namespace BrabeVik
                 else if (wantGif && framesThisBatch > 0) gifsWritten++;
                 if (framesThisBatch > 0)
                 {
-                    compositeCal!.Save(compositePath);
+                    composite!.Save(compositePath);
                     compositesWritten++;
                 }
                 if (wantUnionCsv && rowsThisBatch > 0)
