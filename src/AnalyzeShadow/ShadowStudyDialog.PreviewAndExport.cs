@@ -502,7 +502,7 @@ namespace BrabeVik
                                 bool passes = t.ResultHourRangeSpan - results[i] >= threshold.Value - 1e-9;
                                 bakedMesh.VertexColors.Add(passes ? ShadowHeatmapConduit.PassHighlightColor : ShadowHeatmapConduit.FailHighlightColor);
                             }
-                            else bakedMesh.VertexColors.Add(ShadowHeatmapConduit.GrayAt(results[i], 0, maxH, _stops));
+                            else bakedMesh.VertexColors.Add(ShadowHeatmapConduit.ColorAt(results[i], 0, maxH, _stops));
                         }
                     }
                     else

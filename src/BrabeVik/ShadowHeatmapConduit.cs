@@ -73,31 +73,31 @@ namespace BrabeVik
             {
                 var face = source.Faces[i];
                 double avg = (values[face.A] + values[face.B] + values[face.C] + values[face.D]) / 4.0;
-                System.Drawing.Color gray;
+                System.Drawing.Color color;
                 if (minSunHours.HasValue)
                 {
                     // Pass when the rest of the hour range left over by the value reaches the threshold.
                     bool pass = (hourRangeSpan - avg) >= minSunHours.Value - 1e-9;
-                    gray = pass ? PassHighlightColor : FailHighlightColor;
+                    color = pass ? PassHighlightColor : FailHighlightColor;
                 }
                 else
                 {
-                    gray = GrayAt(avg, minVal, span, stops);
+                    color = ColorAt(avg, minVal, span, stops);
                 }
                 int i0 = r.Vertices.Add(source.Vertices[face.A]);
                 int i1 = r.Vertices.Add(source.Vertices[face.B]);
                 int i2 = r.Vertices.Add(source.Vertices[face.C]);
                 int i3 = r.Vertices.Add(source.Vertices[face.D]);
                 r.Faces.AddFace(i0, i1, i2, i3);
-                r.VertexColors.Add(gray);
-                r.VertexColors.Add(gray);
-                r.VertexColors.Add(gray);
-                r.VertexColors.Add(gray);
+                r.VertexColors.Add(color);
+                r.VertexColors.Add(color);
+                r.VertexColors.Add(color);
+                r.VertexColors.Add(color);
             }
             return r;
         }
 
-        internal static System.Drawing.Color GrayAt(double value, double minVal, double span,
+        internal static System.Drawing.Color ColorAt(double value, double minVal, double span,
                                                     IReadOnlyList<ZElevationEngine.Stop> stops = null)
         {
             double t = System.Math.Clamp((value - minVal) / span, 0.0, 1.0);
@@ -159,7 +159,7 @@ namespace BrabeVik
                         }
                         else
                         {
-                            displayCopy.VertexColors.Add(GrayAt(values[i], 0, maxVal, Stops));
+                            displayCopy.VertexColors.Add(ColorAt(values[i], 0, maxVal, Stops));
                         }
                     }
                     e.Display.DrawMeshFalseColors(displayCopy);
