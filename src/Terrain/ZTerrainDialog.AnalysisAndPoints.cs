@@ -768,7 +768,7 @@ namespace BrabeVik
         // any that already sit within a small tolerance of an existing one.
         void AddHighLowPoints()
         {
-            if (_in is null || !ZElevationEngine.FindExtremes(_in, out var hi, out var lo))
+            if (_in is null || !ZElevationEngine.FindExtremes(_in, out var lo, out var hi))
             {
                 RhinoApp.WriteLine("zAnalyzeTerrain: nothing to measure yet.");
                 return;
@@ -776,7 +776,7 @@ namespace BrabeVik
             var bb = _in.GetBoundingBox(accurate: true);
             double tol = Math.Max(bb.Diagonal.Length * 1e-3, 1e-6);
             int added = 0;
-            foreach (var pt in new[] { lo, hi })
+            foreach (var pt in new[] { hi, lo })
             {
                 if (_probes.Any(q => q.DistanceTo(pt) < tol)) continue;
                 _probes.Add(pt); added++;
