@@ -102,7 +102,7 @@ namespace BrabeVik
                     return;
                 }
                 EnsureSplit(mesh);
-                if (_in is null)
+                if (_analysisMesh is null)
                 {
                     SetHudMessage("Area does not overlap the target.");
                     UpdateProbeList();
@@ -163,7 +163,7 @@ namespace BrabeVik
         {
             string key = _mergedKey ?? "";
             if (_splitKey == key) return;
-            _in = m;
+            _analysisMesh = m;
             _splitKey = key;
             _elevPaint = _slopePaint = null;
             _levels = null;
@@ -203,7 +203,7 @@ namespace BrabeVik
             string key = "E|" + _splitKey + "|" + SerializeGradient() + "|" + smooth;
             if (_elevPaint == null || _elevPaint.Key != key)
             {
-                var colored = ZElevationEngine.ColorByZ(_in!.DuplicateMesh(), _stops, _zmin, _zmax, smooth);
+                var colored = ZElevationEngine.ColorByZ(_analysisMesh!.DuplicateMesh(), _stops, _zmin, _zmax, smooth);
                 _elevPaint = new PaintEntry { Key = key, Colored = colored, Painted = colored, Min = _zmin, Max = _zmax };
             }
             ApplyPaint(_elevPaint);
@@ -216,7 +216,7 @@ namespace BrabeVik
             if (_aspectPaint == null || _aspectPaint.Key != key)
             {
                 // Faces under 1% slope count as flat.
-                var colored = ZElevationEngine.ColorByAspect(_in!.DuplicateMesh(), ZHudPanel.NorthDirection(_doc), Math.Atan(0.01), _in,
+                var colored = ZElevationEngine.ColorByAspect(_analysisMesh!.DuplicateMesh(), ZHudPanel.NorthDirection(_doc), Math.Atan(0.01), _analysisMesh,
                     out double[] sectors, out double flat);
                 _aspectPaint = new PaintEntry { Key = key, Colored = colored, Painted = colored };
                 _aspectSector = sectors;
@@ -244,10 +244,10 @@ namespace BrabeVik
         {
             bool smooth = _chkSmooth.Checked == true;
             double? limit = LimitRadians();
-            ZElevationEngine.SlopeStats(new List<Mesh> { _in! }, limit, out double min, out double max, out double avg, out double over);
+            ZElevationEngine.SlopeStats(new List<Mesh> { _analysisMesh! }, limit, out double min, out double max, out double avg, out double over);
             // The color scale tops out at the 98th percentile so a few steep
             // faces don't wash out the rest.
-            double top = ZElevationEngine.SlopeRobustMax(new List<Mesh> { _in! }, 0.98);
+            double top = ZElevationEngine.SlopeRobustMax(new List<Mesh> { _analysisMesh! }, 0.98);
             if (top <= min + 1e-6 || top > max) top = max;
             bool clipped = max - top > 1e-6;
             _slopeMin = min;
@@ -256,7 +256,7 @@ namespace BrabeVik
             string key = "S|" + _splitKey + "|" + SerializeGradient() + "|" + smooth + "|" + (limit?.ToString("R") ?? "-");
             if (_slopePaint == null || _slopePaint.Key != key)
             {
-                var colored = ZElevationEngine.ColorBySlope(_in!.DuplicateMesh(), _stops, min, top, limit, OverLimitColor, smooth, _in);
+                var colored = ZElevationEngine.ColorBySlope(_analysisMesh!.DuplicateMesh(), _stops, min, top, limit, OverLimitColor, smooth, _analysisMesh);
                 _slopePaint = new PaintEntry { Key = key, Colored = colored, Painted = colored, Min = min, Max = top, Avg = avg, Over = over, HasLimit = limit.HasValue };
             }
             ApplyPaint(_slopePaint);
@@ -292,7 +292,7 @@ namespace BrabeVik
                 labels.Add("Over:");
                 values.Add($"{over * 100:F0}% of area");
             }
-            var bands = ZElevationEngine.SlopeBandFractions(new List<Mesh> { _in! },
+            var bands = ZElevationEngine.SlopeBandFractions(new List<Mesh> { _analysisMesh! },
                 new[] { Math.Atan(0.05), Math.Atan(1.0 / 12), Math.Atan(0.2) });
             var bandNames = new[] { "0-5%:", "5-8.3%:", "8.3-20%:", ">20%:" };
             for (int i = 0; i < bands.Length; i++)
@@ -323,7 +323,7 @@ namespace BrabeVik
             string key = "C|" + _splitKey + "|" + iv.ToString("R");
             if (_levels == null || _levelsKey != key)
             {
-                _levels = ZTerrainEngine.Contours(_in!, _zmin, _zmax, iv, Tol);
+                _levels = ZTerrainEngine.Contours(_analysisMesh!, _zmin, _zmax, iv, Tol);
                 _levelsKey = key;
             }
             int bold = (int)_boldEvery.Value;
@@ -768,12 +768,12 @@ namespace BrabeVik
         // any that already sit within a small tolerance of an existing one.
         void AddHighLowPoints()
         {
-            if (_in is null || !ZElevationEngine.FindExtremes(_in, out var lo, out var hi))
+            if (_analysisMesh is null || !ZElevationEngine.FindExtremes(_analysisMesh, out var lo, out var hi))
             {
                 RhinoApp.WriteLine("zAnalyzeTerrain: nothing to measure yet.");
                 return;
             }
-            var bb = _in.GetBoundingBox(accurate: true);
+            var bb = _analysisMesh.GetBoundingBox(accurate: true);
             double tol = Math.Max(bb.Diagonal.Length * 1e-3, 1e-6);
             int added = 0;
             foreach (var pt in new[] { hi, lo })
@@ -849,7 +849,7 @@ namespace BrabeVik
 
         void Bake()
         {
-            if (_in is null || _geos.Count == 0)
+            if (_analysisMesh is null || _geos.Count == 0)
             {
                 RhinoApp.WriteLine("zAnalyzeTerrain: nothing to bake.");
                 return;

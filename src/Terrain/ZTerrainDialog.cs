@@ -46,7 +46,7 @@ namespace BrabeVik
         Mesh? _merged;
         string? _mergedKey;
         string? _splitKey;
-        Mesh? _in;
+        Mesh? _analysisMesh;
         double _zmin, _zmax;
         PaintEntry? _elevPaint;
         PaintEntry? _slopePaint;
