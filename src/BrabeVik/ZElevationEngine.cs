@@ -228,11 +228,11 @@ namespace BrabeVik
             double topW = bb.Max.Z + Math.Max(1.0, bb.Max.Z - bb.Min.Z);
 
             int n = Math.Max(1, count);
-            double du = u.Min + inset, dU = u.Max - inset;
-            double dv = v.Min + inset, dV = v.Max - inset;
-            if (dU < du) du = dU = (u.Min + u.Max) / 2;
-            if (dV < dv) dv = dV = (v.Min + v.Max) / 2;
-            double wu = dU - du, wv = dV - dv;
+            double uLo = u.Min + inset, uHi = u.Max - inset;
+            double vLo = v.Min + inset, vHi = v.Max - inset;
+            if (uHi < uLo) uLo = uHi = (u.Min + u.Max) / 2;
+            if (vHi < vLo) vLo = vHi = (v.Min + v.Max) / 2;
+            double wu = uHi - uLo, wv = vHi - vLo;
             double aspect = wv > 1e-9 ? wu / wv : 1.0;
             int cu = Math.Max(1, (int)Math.Round(Math.Sqrt(n * aspect)));
             int cv = Math.Max(1, (int)Math.Round((double)n / cu));
@@ -241,10 +241,10 @@ namespace BrabeVik
             var nodes = new List<Point3d>(cu * cv);
             for (int iu = 0; iu < cu; iu++)
             {
-                double uu = du + (iu + 0.5) * wu / cu;
+                double uu = uLo + (iu + 0.5) * wu / cu;
                 for (int iv = 0; iv < cv; iv++)
                 {
-                    double vv = dv + (iv + 0.5) * wv / cv;
+                    double vv = vLo + (iv + 0.5) * wv / cv;
                     var p = plane.PointAt(uu, vv);
                     nodes.Add(new Point3d(p.X, p.Y, topW));
                 }
@@ -718,7 +718,7 @@ namespace BrabeVik
                                         Mesh slopeSource = null)
         {
             // Slopes come from the source mesh when one is given.
-            var face = (slopeSource != null) ? SlopeDataOf(slopeSource).Slopes : FaceSlopeRadians(m);
+            var faceSlopes = (slopeSource != null) ? SlopeDataOf(slopeSource).Slopes : FaceSlopeRadians(m);
             int vc = m.Vertices.Count;
             int fc = m.Faces.Count;
             int[] faces = m.Faces.ToIntArray(false);
@@ -729,11 +729,11 @@ namespace BrabeVik
             for (int i = 0; i < fc; i++)
             {
                 int i0 = faces[i * 4], i1 = faces[i * 4 + 1], i2 = faces[i * 4 + 2], i3 = faces[i * 4 + 3];
-                double az = face[i];
-                fvalSum[i0] += az; fvalCount[i0]++;
-                fvalSum[i1] += az; fvalCount[i1]++;
-                fvalSum[i2] += az; fvalCount[i2]++;
-                if (i2 != i3) { fvalSum[i3] += az; fvalCount[i3]++; }
+                double slope = faceSlopes[i];
+                fvalSum[i0] += slope; fvalCount[i0]++;
+                fvalSum[i1] += slope; fvalCount[i1]++;
+                fvalSum[i2] += slope; fvalCount[i2]++;
+                if (i2 != i3) { fvalSum[i3] += slope; fvalCount[i3]++; }
             }
             var vertexSlope = new double[vc];
             for (int i = 0; i < vc; i++)
@@ -743,10 +743,10 @@ namespace BrabeVik
 
             double span = Math.Max(1e-9, maxRad - minRad);
 
-            Color ColorFor(double az) =>
-                (limitRadians.HasValue && az > limitRadians.Value)
+            Color ColorFor(double slope) =>
+                (limitRadians.HasValue && slope > limitRadians.Value)
                     ? overLimitColor
-                    : Sample(stops, (az - minRad) / span);
+                    : Sample(stops, (slope - minRad) / span);
 
             if (blur)
             {
