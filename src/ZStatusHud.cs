@@ -205,12 +205,12 @@ namespace BrabeVik
                 foreach (var b in bold) if (b != null) { hasBold = true; break; }
 
                 var panelText = new List<(string text, Color color)>();
-                var textRows = new List<string>();   // bold prefix per wrapped row
+                var rowBoldPrefixes = new List<string>();   // bold prefix per wrapped row
                 var panelSuffix = new List<(string text, Color color)?>();
                 if (_owner._title.Length > 0)
                 {
                     panelText.Add((_owner._title, ZStatusHud.DefaultInk));
-                    textRows.Add(null);
+                    rowBoldPrefixes.Add(null);
                     panelSuffix.Add(null);
                 }
                 for (int i = 0; i < lines.Length; i++)
@@ -225,7 +225,7 @@ namespace BrabeVik
                     for (int j = 0; j < wrapped.Count; j++)
                     {
                         panelText.Add((wrapped[j], color));
-                        textRows.Add(j == 0 ? boldPrefix : null);
+                        rowBoldPrefixes.Add(j == 0 ? boldPrefix : null);
                         panelSuffix.Add(j == wrapped.Count - 1 ? cell : null);
                     }
                 }
@@ -269,7 +269,7 @@ namespace BrabeVik
                 for (int i = 0; i < n; i++)
                 {
                     var (text, color) = panelText[i];
-                    string boldPrefix = textRows[i];
+                    string boldPrefix = rowBoldPrefixes[i];
                     bool titleRow = i == 0 && _owner._title.Length > 0;
                     int x = textX + ((i == 0 && titleRow) ? 0 : (hasBold ? boldExtra : 0));
                     if (boldPrefix != null)
