@@ -9,23 +9,23 @@ internal class GradientPresetPopup : Eto.Forms.Form
 {
     private const int RowH = 22, RowPad = 10, BarH = 12;
     private const int W = 210, BarW = W - 2*(RowPad);
-    private readonly System.Collections.Generic.List<(string, ZElevationEngine.Stop[]?, bool, System.Action?)> _rows;
+    private readonly System.Collections.Generic.List<(string Text, ZElevationEngine.Stop[]? Values, bool Separator, System.Action? Action)> _rows;
     private readonly System.Action<ZElevationEngine.Stop[]> _onPick;
     private readonly Eto.Forms.Drawable _body;
     private int _hover = -1;
 
-    public GradientPresetPopup(System.Collections.Generic.List<(string, ZElevationEngine.Stop[]?, bool, System.Action?)> rows,
+    public GradientPresetPopup(System.Collections.Generic.List<(string Text, ZElevationEngine.Stop[]? Values, bool Separator, System.Action? Action)> rows,
         Eto.Drawing.PointF screenAnchor, System.Action<ZElevationEngine.Stop[]> onPick,
         System.Collections.Generic.HashSet<string>? userNames = null, System.Action<string>? onDeleteUser = null)
     {
         _rows = rows; _onPick = onPick;
         ShowInTaskbar = false; WindowStyle = Eto.Forms.WindowStyle.None;
         Resizable = false; Topmost = true; Maximizable = false; Minimizable = false;
-        int h = System.Linq.Enumerable.Sum(rows, r => r.Item3 ? 7 : RowH) + 4;
+        int h = System.Linq.Enumerable.Sum(rows, r => r.Separator ? 7 : RowH) + 4;
         _body = new Eto.Forms.Drawable { Size = new Eto.Drawing.Size(W, h), Width = W, Height = h };
         _body.MouseMove += (_, e) => {
             int i = RowAt(e.Location.Y);
-            if (i != _hover) { _hover = i; _body.ToolTip = i >= 0 && _rows[i].Item2 != null ? _rows[i].Item1 : null; _body.Invalidate(); }
+            if (i != _hover) { _hover = i; _body.ToolTip = i >= 0 && _rows[i].Values != null ? _rows[i].Text : null; _body.Invalidate(); }
         };
         _body.MouseLeave += (_, _) => { _hover = -1; _body.ToolTip = null; _body.Invalidate(); };
         _body.MouseUp += (_, e) => {
@@ -34,9 +34,9 @@ internal class GradientPresetPopup : Eto.Forms.Form
             if (e.Buttons == Eto.Forms.MouseButtons.Alternate)
             {
                 var row = _rows[i];
-                if (row.Item2 != null && userNames != null && onDeleteUser != null && userNames.Contains(row.Item1))
+                if (row.Values != null && userNames != null && onDeleteUser != null && userNames.Contains(row.Text))
                 {
-                    string name = row.Item1;
+                    string name = row.Text;
                     Close();
                     new ZTextMenuPopup(new System.Collections.Generic.List<(string, System.Action, System.Action<Eto.Drawing.Graphics, Eto.Drawing.RectangleF, Eto.Drawing.Color>?)>
                     {
@@ -57,14 +57,14 @@ internal class GradientPresetPopup : Eto.Forms.Form
     {
         float ry = 2;
         for (int i = 0; i < _rows.Count; i++)
-        { float th = _rows[i].Item3 ? 7 : RowH; if (y >= ry && y < ry + th) return _rows[i].Item3 ? -1 : i; ry += th; }
+        { float th = _rows[i].Separator ? 7 : RowH; if (y >= ry && y < ry + th) return _rows[i].Separator ? -1 : i; ry += th; }
         return -1;
     }
     private void Pick(int i)
     {
         var row = _rows[i]; Close();
-        if (row.Item2 is not null) _onPick(row.Item2);
-        else if (row.Item4 is not null) row.Item4();
+        if (row.Values is not null) _onPick(row.Values);
+        else if (row.Action is not null) row.Action();
     }
 
     private void Draw(Eto.Drawing.Graphics g)
@@ -74,17 +74,17 @@ internal class GradientPresetPopup : Eto.Forms.Form
         for (int i = 0; i < _rows.Count; i++)
         {
             var row = _rows[i];
-            if (row.Item3)
+            if (row.Separator)
             { g.DrawLine(ZTextMenuPopup.PopupSep, RowPad, ry + 3, W - RowPad, ry + 3); ry += 7; continue; }
             if (i == _hover) g.FillRectangle(ZTextMenuPopup.PopupHover, 0, ry, W, RowH);
-            if (row.Item2 is not null)
+            if (row.Values is not null)
             {
                 float by = ry + (RowH - BarH) / 2f;
                 for (int x = 0; x < BarW; x++)
-                { var c = ZElevationEngine.Sample(row.Item2.ToList(), x / (double) (BarW - 1)); g.DrawLine(Eto.Drawing.Color.FromArgb(c.R, c.G, c.B), RowPad + x, by, RowPad + x, by + BarH); }
+                { var c = ZElevationEngine.Sample(row.Values.ToList(), x / (double) (BarW - 1)); g.DrawLine(Eto.Drawing.Color.FromArgb(c.R, c.G, c.B), RowPad + x, by, RowPad + x, by + BarH); }
                 g.DrawRectangle(Eto.Drawing.Colors.Black, RowPad, by, BarW, BarH);
             }
-            else g.DrawText(Eto.Drawing.SystemFonts.Default(), ZTextMenuPopup.PopupText, RowPad, ry + 4, row.Item1);
+            else g.DrawText(Eto.Drawing.SystemFonts.Default(), ZTextMenuPopup.PopupText, RowPad, ry + 4, row.Text);
             ry += RowH;
         }
         g.DrawRectangle(ZTextMenuPopup.PopupBorder, 0, 0, W - 1, _body.Height - 1);
