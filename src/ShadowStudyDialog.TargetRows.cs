@@ -244,7 +244,7 @@ public partial class ShadowStudyDialog : Form
     private static void HighlightTargetBoundary(Panel p)
     {
         p.Height = 3;
-        p.BackgroundColor = Color.FromArgb((int)ZTokens.Ink.R, (int)ZTokens.Ink.G, (int)ZTokens.Ink.B, 255);
+        p.BackgroundColor = Color.FromArgb(ZTokens.Ink.R, ZTokens.Ink.G, ZTokens.Ink.B, 255);
     }
 
     // 6-dot grip handle at each row's left edge - drag it to reorder
@@ -428,7 +428,7 @@ public partial class ShadowStudyDialog : Form
     {
         if (target.ComputeSlot == null) return;
         target.ComputeSlot.Content = busy ? target.ComputeBusyRow : target.ComputeIdleRow;
-        if (busy) (target.SpinnerDrawable as Drawable)?.Invalidate();
+        if (busy) target.SpinnerDrawable?.Invalidate();
     }
 
     // Kick off a full-grid compute for one boundary. A no-op if this
@@ -467,7 +467,7 @@ public partial class ShadowStudyDialog : Form
         var progress = new Progress<int>(p =>
         {
             target.ProgressPercent = Math.Clamp(p, 0, 100);
-            (target.SpinnerDrawable as Drawable)?.Invalidate();
+            target.SpinnerDrawable?.Invalidate();
         });
 
         Task.Run(() => ComputeShadowHoursWork(plane, mesh, occluders, tolerance, steps, resolveSun, ct, progress), ct)

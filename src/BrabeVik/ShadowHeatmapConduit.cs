@@ -145,7 +145,7 @@ namespace BrabeVik
 
                 double maxVal = values.Length == 0 ? 1.0 : System.Math.Max(1e-9, values.Max());
                 var displayCopy = NudgeCopy(src);
-                double? minHours = HighlightPassing ? MinSunHours : (double?)null;
+                double? minHours = HighlightPassing ? MinSunHours : null;
                 if (BlurGradient)
                 {
                     // SOFT mode — per-vertex gradient drawn directly on the grid mesh.

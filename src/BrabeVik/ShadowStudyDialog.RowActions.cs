@@ -12,27 +12,27 @@ namespace BrabeVik
         {
             new ZTextMenuPopup(new List<(string, Action, Action<Graphics, RectangleF, Color>)>
             {
-                ("Rename", (Action)(() => DoRenameTarget(target)), ZIcons.DrawRename),
-                ("Delete", (Action)(() => Application.Instance.AsyncInvoke(() => DeleteSelectedTargets(target))), ZIcons.DrawTrash),
+                ("Rename", () => DoRenameTarget(target), ZIcons.DrawRename),
+                ("Delete", () => Application.Instance.AsyncInvoke(() => DeleteSelectedTargets(target)), ZIcons.DrawTrash),
                 ZTextMenuPopup.Separator,
-                ("Select", (Action)(() => Application.Instance.AsyncInvoke(() => SelectInRhino(target, false))), ZIcons.DrawSelect),
-                ("Zoom to Objects", (Action)(() => Application.Instance.AsyncInvoke(() => SelectInRhino(target, true))), ZIcons.DrawSelectZoom),
+                ("Select", () => Application.Instance.AsyncInvoke(() => SelectInRhino(target, false)), ZIcons.DrawSelect),
+                ("Zoom to Objects", () => Application.Instance.AsyncInvoke(() => SelectInRhino(target, true)), ZIcons.DrawSelectZoom),
                 ZTextMenuPopup.Separator,
-                ("Select All", (Action)(() => Application.Instance.AsyncInvoke(() =>
+                ("Select All", () => Application.Instance.AsyncInvoke(() =>
                 {
                     _multiSel.Clear();
                     foreach (var t in _targets) _multiSel.Add(t);
                     RebuildTargetList();
-                })), ZIcons.DrawSelect),
-                ("Invert Selection", (Action)(() => Application.Instance.AsyncInvoke(() =>
+                }), ZIcons.DrawSelect),
+                ("Invert Selection", () => Application.Instance.AsyncInvoke(() =>
                 {
                     var inverted = _targets.Where(t => !_multiSel.Contains(t)).ToList();
                     _multiSel.Clear();
                     foreach (var t in inverted) _multiSel.Add(t);
                     RebuildTargetList();
-                })), null),
+                }), null),
                 ZTextMenuPopup.Separator,
-                ("Clear All", (Action)(() => Application.Instance.AsyncInvoke(DoClearAllTargets)), null),
+                ("Clear All", () => Application.Instance.AsyncInvoke(DoClearAllTargets), null),
             }, Mouse.Position).Show();
         }
 

@@ -113,7 +113,7 @@ public partial class ShadowStudyDialog : Form
             : new List<ShadowTarget> { target };
         ZListRhinoActions.SelectAndZoom(
             _doc,
-            targets.Select(t => ((Guid?)t.SourceObjectId, t.BoundaryCurve.GetBoundingBox(true))),
+            targets.Select(t => (t.SourceObjectId, t.BoundaryCurve.GetBoundingBox(true))),
             zoom);
     }
 
@@ -501,8 +501,7 @@ public partial class ShadowStudyDialog : Form
     private Control BuildGlobalControlsRow()
     {
         // Globe: reset every target's sample-grid plane to the auto-fitted world plane.
-        System.Action<Graphics, RectangleF, Color> dgGlobe = DrawGlobeIcon;
-        var globalAutoPlane = RowIconBtn(dgGlobe, "Set EVERY boundary's sample-grid plane to World\n(auto-fit to its own boundary curve).", true, () =>
+        var globalAutoPlane = RowIconBtn(DrawGlobeIcon, "Set EVERY boundary's sample-grid plane to World\n(auto-fit to its own boundary curve).", true, () =>
         {
             foreach (var t in _targets)
             {
@@ -514,26 +513,22 @@ public partial class ShadowStudyDialog : Form
         }, badge: null, active: false, isGlobal: true);
         // Target: pick one edge in the viewport and apply its plane to every target. Deferred so
         // the click handler returns before the picker hides the dialog.
-        System.Action<Graphics, RectangleF, Color> dgTarget = DrawTargetIcon;
-        var globalPlanePick = RowIconBtn(dgTarget, "Pick ONE edge - every boundary's sample-grid\nplane is set to that SAME plane.", true, () =>
+        var globalPlanePick = RowIconBtn(DrawTargetIcon, "Pick ONE edge - every boundary's sample-grid\nplane is set to that SAME plane.", true, () =>
         {
             Application.Instance.AsyncInvoke(PickGridPlaneForAllTargets);
         }, badge: null, active: false, isGlobal: true);
 
         Control globalCell = PlanePairGroup(globalAutoPlane, globalPlanePick);
 
-        System.Action<Graphics, RectangleF, Color> dgPlay = DrawPlayIcon;
-        var globalCompute = RowIconBtn(dgPlay, "Compute shadow-hours for every boundary.", true, StartComputeAll, badge: null, active: false, isGlobal: true);
-        System.Action<Graphics, RectangleF, Color> dgStop = DrawStopIcon;
-        var globalCancel = RowIconBtn(dgStop, "Stop every in-progress compute.", true, () =>
+        var globalCompute = RowIconBtn(DrawPlayIcon, "Compute shadow-hours for every boundary.", true, StartComputeAll, badge: null, active: false, isGlobal: true);
+        var globalCancel = RowIconBtn(DrawStopIcon, "Stop every in-progress compute.", true, () =>
         {
             foreach (var t in _targets) t.Cts?.Cancel();
         }, badge: null, active: false, isGlobal: true);
         _globalComputeSlot = new Panel { Content = globalCompute };
         _globalComputeIdleIcon = globalCompute;
         _globalComputeBusyIcon = globalCancel;
-        System.Action<Graphics, RectangleF, Color> dgHistory = DrawHistoryIcon;
-        var clearAllBtn = RowIconBtn(dgHistory, "Clear every boundary's compute history.", true, () =>
+        var clearAllBtn = RowIconBtn(DrawHistoryIcon, "Clear every boundary's compute history.", true, () =>
         {
             var dlg = MessageBox.Show(
                 this,
