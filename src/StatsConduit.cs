@@ -404,7 +404,7 @@ internal class HistogramConduit : DisplayConduit
         foreach (var (label, cells, c) in hist)
         {
             dp.Draw2dText(label, Ink, new Point2d(left + 8, cy), false, 13);
-            int w = maxCell > 0 ? System.Math.Max(cells > 0 ? 2 : 0, (int) System.Math.Round(cells / (double) maxCell * barMaxW)) : 0;
+            int w = maxCell > 0 ? System.Math.Max(cells > 0 ? 2 : 0, (int) System.Math.Round(cells / maxCell * barMaxW)) : 0;
             int bx = left + 8 + labelW + gap;
             if (w > 0) dp.Draw2dRectangle(new System.Drawing.Rectangle(bx, cy, w, 14), c, 1, c);
             dp.Draw2dText(cells.ToString(), Ink, new Point2d(bx + barMaxW + gap, cy), false, 13);

@@ -169,7 +169,7 @@ namespace BrabeVik
             bool sorted = true;
             for (int i = 1; i < stops.Count; i++)
                 if (stops[i].Pos < stops[i - 1].Pos) { sorted = false; break; }
-            var s = sorted ? stops : (IReadOnlyList<Stop>)stops.OrderBy(x => x.Pos).ToList();
+            var s = sorted ? stops : stops.OrderBy(x => x.Pos).ToList();
             t = Math.Clamp(t, 0.0, 1.0);
             if (t <= s[0].Pos) return s[0].Col;
             if (t >= s[s.Count - 1].Pos) return s[s.Count - 1].Col;
@@ -227,15 +227,14 @@ namespace BrabeVik
             if (!bb.IsValid) return new List<Point3d>();
             double topW = bb.Max.Z + Math.Max(1.0, bb.Max.Z - bb.Min.Z);
 
-            int n = Math.Max(1, count);
             double uLo = u.Min + inset, uHi = u.Max - inset;
             double vLo = v.Min + inset, vHi = v.Max - inset;
             if (uHi < uLo) uLo = uHi = (u.Min + u.Max) / 2;
             if (vHi < vLo) vLo = vHi = (v.Min + v.Max) / 2;
             double wu = uHi - uLo, wv = vHi - vLo;
             double aspect = wv > 1e-9 ? wu / wv : 1.0;
-            int cu = Math.Max(1, (int)Math.Round(Math.Sqrt(n * aspect)));
-            int cv = Math.Max(1, (int)Math.Round((double)n / cu));
+            int cu = Math.Max(1, (int)Math.Round(Math.Sqrt(count * aspect)));
+            int cv = Math.Max(1, (int)Math.Round((double)count / cu));
             if ((long)cu * cv > 200_000L) return new List<Point3d>();
 
             var nodes = new List<Point3d>(cu * cv);
