@@ -137,7 +137,7 @@ internal class StatsConduit : DisplayConduit
     public void SetActive(bool on)
     {
         Enabled = on;
-        if (on) { ZStatusHud.Reserve(this, 220); ZHudHover.Ensure(); }
+        if (on) { ZStatusHud.Reserve(this, ZHudPanel.PanelW); ZHudHover.Ensure(); }
         else { ZStatusHud.Release(this); ZHudHover.Release(); }
     }
 
@@ -175,7 +175,7 @@ internal class StatsConduit : DisplayConduit
     {
         var dp = e.Display;
         var (right, top) = ComputePosition(e.Viewport);
-        int left = right - 220;
+        int left = right - ZHudPanel.PanelW;
         // North arrow, drawn outside the stats panel.
         if (Doc is not null && ShowNorthArrow)
             ZHudPanel.DrawNorthArrow(dp, e.Viewport, Doc, 28, 32, 22);
@@ -184,7 +184,7 @@ internal class StatsConduit : DisplayConduit
         for (int i = 0; i < n; i++) rows[i] = (Labels[i], Values[i]);
         int y = top;
         int h = ZHudPanel.MeasureHeight(Title, rows, System.Array.Empty<ZWarning>());
-        dp.Draw2dRectangle(new System.Drawing.Rectangle(left, y, 220, h), System.Drawing.Color.FromArgb(0,0,0,0), 0, System.Drawing.Color.FromArgb(128,255,255,255));
+        dp.Draw2dRectangle(new System.Drawing.Rectangle(left, y, ZHudPanel.PanelW, h), ZHudPanel.ClearShared, 0, ZHudPanel.PanelBgShared);
         ZHudPanel.DrawRows(dp, left, y, Title, rows, System.Array.Empty<ZWarning>());
 
         LastBottomY = y + h;
@@ -193,30 +193,30 @@ internal class StatsConduit : DisplayConduit
 
         // Collapsed warning indicator: a small dot near the right edge, expanded into a list on hover.
         var warnRows = new System.Collections.Generic.List<ZWarning>();
-        foreach (var w in Warnings) ZHudPanel.Wrap(w, 220 - 16, 15, warnRows);
+        foreach (var w in Warnings) ZHudPanel.Wrap(w, ZHudPanel.PanelW - 16, ZHudPanel.FontH, warnRows);
         if (warnRows.Count > 0)
         {
             bool expanded = _warnHitRect.Contains(ZHudHover.LastPoint);
             int stackBottom = ExtraStackBottomY?.Invoke(e.Viewport) ?? LastBottomY;
             int wy = stackBottom + 8;
-            int rightEdge = left + 220;
+            int rightEdge = left + ZHudPanel.PanelW;
             if (!expanded)
             {
                 int sx = rightEdge - 8;
                 _warnHitRect = new System.Drawing.Rectangle(sx - 5, wy - 5, 18, 18);
-                dp.Draw2dRectangle(new System.Drawing.Rectangle(sx, wy, WarnDotSize, WarnDotSize), System.Drawing.Color.FromArgb(0, 0, 0, 0), 0, WarnDotColor);
+                dp.Draw2dRectangle(new System.Drawing.Rectangle(sx, wy, WarnDotSize, WarnDotSize), ZHudPanel.ClearShared, 0, WarnDotColor);
             }
             else
             {
-                int ph = warnRows.Count * 21 + 16;
-                _warnHitRect = new System.Drawing.Rectangle(left, wy, 220, ph);
-                dp.Draw2dRectangle(_warnHitRect, System.Drawing.Color.FromArgb(0,0,0,0), 0, System.Drawing.Color.FromArgb(128,255,255,255));
+                int ph = warnRows.Count * ZHudPanel.LineH + 16;
+                _warnHitRect = new System.Drawing.Rectangle(left, wy, ZHudPanel.PanelW, ph);
+                dp.Draw2dRectangle(_warnHitRect, ZHudPanel.ClearShared, 0, ZHudPanel.PanelBgShared);
                 int warnCursorY = wy + 8;
                 foreach (var w in warnRows)
                 {
                     var c = w.Severity == ZWarning.Level.Tip ? ZHudPanel.TipColor : ZHudPanel.WarnColor;
-                    dp.Draw2dText(w.Text, c, new Point2d(wx, warnCursorY), false, 15);
-                    warnCursorY += 21;
+                    dp.Draw2dText(w.Text, c, new Point2d(wx, warnCursorY), false, ZHudPanel.FontH);
+                    warnCursorY += ZHudPanel.LineH;
                 }
             }
         }
@@ -235,7 +235,7 @@ internal class GaugeConduit : DisplayConduit
     public void SetActive(bool on) => Enabled = on;
 
     public int ComputeRight(RhinoViewport vp)
-        => Stats?.ComputePosition(vp).right ?? 220;
+        => Stats?.ComputePosition(vp).right ?? ZHudPanel.PanelW;
 
     public int ComputeBottomY(RhinoViewport vp)
     {
@@ -249,7 +249,7 @@ internal class GaugeConduit : DisplayConduit
     private int ComputeOwnFullHeight()
     {
         var glines = new System.Collections.Generic.List<string>();
-        if (Gauge is not null) ZHudPanel.Wrap(Gauge.Value.Caption, 220 - 16, 13, glines);
+        if (Gauge is not null) ZHudPanel.Wrap(Gauge.Value.Caption, ZHudPanel.PanelW - 16, 13, glines);
         int glines_h = 10 + (66 + System.Math.Max(0, glines.Count - 1) * 18 + (glines.Count > 0 ? 13 : 0));
         int gh = Gauge is null ? 0 : glines_h;
         int bh = UdiBands is null ? 0 : (10 + (26 + (UdiBands.Value.TargetPct is null ? 4 : 20) + 6 + 40 + 4));
@@ -260,7 +260,7 @@ internal class GaugeConduit : DisplayConduit
     {
         bool gh = Gauge.HasValue;
         bool bh = UdiBands.HasValue;
-        if (Stats is null) { LastBottomY = 8; LastRight = 220; return; }
+        if (Stats is null) { LastBottomY = 8; LastRight = ZHudPanel.PanelW; return; }
 
         var (right, top0) = Stats.ComputePosition(e.Viewport);
         LastRight = right;
@@ -268,10 +268,10 @@ internal class GaugeConduit : DisplayConduit
         if (!gh && !bh) return;
 
         var dp = e.Display;
-        int left = right - 220;
+        int left = right - ZHudPanel.PanelW;
         int top = LastBottomY + 8;
         LastBottomY = top + ComputeOwnFullHeight();
-        const int barX0 = 220 - 16;          // content column inside the panel (8px pad each side)
+        const int barX0 = ZHudPanel.PanelW - 16;          // content column inside the panel (8px pad each side)
         int barX = left + 8;
 
         // Precompute the gauge's own body content (the only part that varies with the caption wrap).
@@ -281,8 +281,8 @@ internal class GaugeConduit : DisplayConduit
         int gh2 = Gauge is null ? 0 : glines_h;
         int bh2 = UdiBands is null ? 0 : (10 + (26 + (UdiBands.Value.TargetPct is null ? 4 : 20) + 6 + 40 + 4));
         int h = 8 + gh2 + bh2 + 8;
-        dp.Draw2dRectangle(new System.Drawing.Rectangle(left, top, 220, h),
-            System.Drawing.Color.FromArgb(0, 0, 0, 0), 0, System.Drawing.Color.FromArgb(128, 255, 255, 255));
+        dp.Draw2dRectangle(new System.Drawing.Rectangle(left, top, ZHudPanel.PanelW, h),
+            ZHudPanel.ClearShared, 0, ZHudPanel.PanelBgShared);
 
         int cy = top + 8 - 10;   // loop runs body top-down from the panel padding, then += before each block
 
@@ -291,10 +291,10 @@ internal class GaugeConduit : DisplayConduit
         {
             var g = Gauge!.Value;
             cy += 10;
-            const int barW = 220 - 16, barH = 10;
+            const int barW = ZHudPanel.PanelW - 16, barH = 10;
             var fill = g.Pass ? ZTheme.StatusGoodSD : ZTheme.StatusFailSD;
             var verdict = g.Pass ? "PASS" : "FAIL";
-            dp.Draw2dText($"{g.Metric}  {g.Value:F0}%  ·  {verdict}", fill, new Point2d(barX, cy), false, 15);
+            dp.Draw2dText($"{g.Metric}  {g.Value:F0}%  ·  {verdict}", fill, new Point2d(barX, cy), false, ZHudPanel.FontH);
             int barTop = cy + 22;
             dp.Draw2dRectangle(new System.Drawing.Rectangle(barX, barTop, barW, barH),
                 System.Drawing.Color.FromArgb(230, 230, 230), 1, System.Drawing.Color.FromArgb(200, 200, 200));
@@ -319,7 +319,7 @@ internal class GaugeConduit : DisplayConduit
         {
             var b = UdiBands!.Value;
             cy += 10;
-            const int barW = 220 - 16;
+            const int barW = ZHudPanel.PanelW - 16;
             var cFell = System.Drawing.Color.FromArgb(227, 73, 72);
             var cSupp = System.Drawing.Color.FromArgb(158, 197, 244);
             var cAuto = System.Drawing.Color.FromArgb(12, 163, 12);
@@ -390,13 +390,13 @@ internal class HistogramConduit : DisplayConduit
         var dp = e.Display;
         int right = Gauge.ComputeRight(e.Viewport);
         int top = Gauge.ComputeBottomY(e.Viewport) + 8;
-        int left = right - 220;
+        int left = right - ZHudPanel.PanelW;
 
         var hist = Histogram;
         int hh = 16 + hist.Count * 18;
-        dp.Draw2dRectangle(new System.Drawing.Rectangle(left, top, 220, hh), System.Drawing.Color.FromArgb(0,0,0,0), 0, System.Drawing.Color.FromArgb(128,255,255,255));
+        dp.Draw2dRectangle(new System.Drawing.Rectangle(left, top, ZHudPanel.PanelW, hh), ZHudPanel.ClearShared, 0, ZHudPanel.PanelBgShared);
         int cy = top + 8;
-        const int srcRowW = 220 - 16;
+        const int srcRowW = ZHudPanel.PanelW - 16;
         double maxCell = System.Linq.Enumerable.Max(hist, r => r.Cells);
         int labelW = System.Math.Clamp((int) System.Math.Ceiling(System.Linq.Enumerable.Max(hist, r => r.Label.Length) * 13 * 0.52) + 4, 30, 90);
         const int valueW = 28, gap = 6;
@@ -443,7 +443,7 @@ internal class ColorBarConduit : DisplayConduit
         int plateH = 150 + extra + 16;
         // Reserve the chain slot at the plate's CURRENT size, and only re-reserve when that size changes.
         if (plateH != _lastPlateH) { _lastPlateH = plateH; ZStatusHud.SetBottomLeftHeight(this, plateH); }
-        dp.Draw2dRectangle(new System.Drawing.Rectangle(left - 8, y - 8 - extra, plateW, plateH), System.Drawing.Color.FromArgb(0,0,0,0), 0, System.Drawing.Color.FromArgb(128,255,255,255));
+        dp.Draw2dRectangle(new System.Drawing.Rectangle(left - 8, y - 8 - extra, plateW, plateH), ZHudPanel.ClearShared, 0, ZHudPanel.PanelBgShared);
         if (hasTitle)
             ZHudPanel.Bold(dp, Title!, new Point2d(left, y - extra), 13, Ink);
         const int steps = 40;

@@ -17,10 +17,10 @@ namespace BrabeVik
         // Right-anchored HUDs reserve width on a shared column so that
         // coexisting panels don't draw over each other; left-anchored HUDs
         // don't take part in it.
-        public const int PanelW = 220;
-        public const int Pad = 8;
-        internal const int LineH_Internal = 21;
-        internal const int FontH_Internal = 15;
+        public const int PanelW = ZHudPanel.PanelW;
+        public const int Pad = ZHudPanel.Pad;
+        internal const int LineH_Internal = ZHudPanel.LineH;
+        internal const int FontH_Internal = ZHudPanel.FontH;
         private const int LineH = LineH_Internal;
         private const int FontH = FontH_Internal;
 

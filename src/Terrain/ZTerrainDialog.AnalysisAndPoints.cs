@@ -269,7 +269,7 @@ namespace BrabeVik
             else if (limit.HasValue && over > 0)
             {
                 string msg = $"{over * 100:F0}% of area exceeds the limit.";
-                ZHudPanel.Wrap(over > 0.25 ? new ZWarning(msg, ZWarning.Level.Error) : ZWarning.Tip(msg), 204, 15, warnings);
+                ZHudPanel.Wrap(over > 0.25 ? new ZWarning(msg, ZWarning.Level.Error) : ZWarning.Tip(msg), 204, ZHudPanel.FontH, warnings);
             }
             if (clipped)
                 warnings.Add(ZWarning.Tip("Colors stop at " + FormatSlope(top) + "; steeper faces share the top color."));
