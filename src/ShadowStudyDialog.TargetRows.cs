@@ -261,7 +261,7 @@ public partial class ShadowStudyDialog : Form
                 using var hp = TargetGripRoundedRect(new RectangleF(1f, 1f, h.Width - 2, h.Height - 2), 1f);
                 e.Graphics.FillPath(ZTheme.HoverBg, hp);
             }
-            TargetDrawGrip(e.Graphics, new RectangleF(GripInset, GripInset, 16f, 16f), hover ? Colors.White : ZTheme.TextDisabled);
+            TargetDrawGrip(e.Graphics, new RectangleF(GripInset, GripInset, RowIconGlyphSize, RowIconGlyphSize), hover ? Colors.White : ZTheme.TextDisabled);
         };
         h.MouseEnter += (s, e) => { hover = true; h.Invalidate(); };
         h.MouseLeave += (_, _) => { hover = false; h.Invalidate(); };

@@ -239,7 +239,7 @@ public partial class ShadowStudyDialog : Form
             }
             var ink = enabled ? RowIconInk : RowIconMutedInk;
             const float padI = 4;
-            var r = new RectangleF(padI, padI, 16, 16);
+            var r = new RectangleF(padI, padI, RowIconGlyphSize, RowIconGlyphSize);
             drawIcon(e.Graphics, r, ink);
             if (isGlobal) DrawGlobalMarker(e.Graphics, d.Width, d.Height);
             if (badge is int bc && bc > 0)
