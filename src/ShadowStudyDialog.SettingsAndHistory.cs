@@ -132,7 +132,6 @@ namespace BrabeVik
             var inkColor = Color.FromArgb(c.R, c.G, c.B, 255);   // 0-255 ints
             var list = new StackLayout { Spacing = 6, HorizontalContentAlignment = Eto.Forms.HorizontalAlignment.Center };
             list.Width = 320;
-            string rowName = target.Name;
 
             void Rebuild()
             {
