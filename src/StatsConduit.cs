@@ -258,14 +258,14 @@ internal class GaugeConduit : DisplayConduit
 
     protected override void DrawForeground(DrawEventArgs e)
     {
-        bool gh = Gauge.HasValue;
-        bool bh = UdiBands.HasValue;
+        bool hasGauge = Gauge.HasValue;
+        bool hasBands = UdiBands.HasValue;
         if (Stats is null) { LastBottomY = 8; LastRight = ZHudPanel.PanelW; return; }
 
         var (right, top0) = Stats.ComputePosition(e.Viewport);
         LastRight = right;
         LastBottomY = top0 + Stats.ComputeFullHeight();
-        if (!gh && !bh) return;
+        if (!hasGauge && !hasBands) return;
 
         var dp = e.Display;
         int left = right - ZHudPanel.PanelW;
@@ -287,7 +287,7 @@ internal class GaugeConduit : DisplayConduit
         int cy = top + 8 - 10;   // loop runs body top-down from the panel padding, then += before each block
 
         // ---- Lit gauge ----
-        if (gh)
+        if (hasGauge)
         {
             var g = Gauge!.Value;
             cy += 10;
@@ -315,7 +315,7 @@ internal class GaugeConduit : DisplayConduit
         }
 
         // ---- Greylight UDI bands bar ----
-        if (bh)
+        if (hasBands)
         {
             var b = UdiBands!.Value;
             cy += 10;
