@@ -3,7 +3,6 @@ using Eto.Forms;
 using Rhino;
 using Rhino.Geometry;
 using Rhino.UI;
-using UiDrawing = System.Drawing;
 
 namespace BrabeVik;
 

@@ -7,7 +7,6 @@ using Eto.Forms;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
-using WinKeys = System.Windows.Input.Keyboard;
 
 namespace BrabeVik
 {
@@ -444,7 +443,7 @@ namespace BrabeVik
             {
                 var hit = ClosestOnAny(_rawBreps, _rawMeshes, gp.Point());
                 if (!hit.HasValue) continue;
-                if ((WinKeys.Modifiers & System.Windows.Input.ModifierKeys.Shift) != 0)
+                if ((System.Windows.Input.Keyboard.Modifiers & System.Windows.Input.ModifierKeys.Shift) != 0)
                 {
                     if (_probes.Count == 0) continue;
                     int nearest = 0;
