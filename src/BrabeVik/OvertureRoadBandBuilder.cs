@@ -40,9 +40,9 @@ public static class ZOvertureRoadBandBuilder
         var centerlinesByClass = new Dictionary<string, List<Curve>>();
         var failedCenterlines = new List<Curve>();
 
-        Transform e2m = eap.GetModelToEarthTransform(modelUnits);
+        Transform modelToEarth = eap.GetModelToEarthTransform(modelUnits);
         // Invert model-to-earth to convert WGS84 lon/lat into model XY.
-        if (!e2m.TryGetInverse(out Transform m2e))
+        if (!modelToEarth.TryGetInverse(out Transform earthToModel))
         {
             return new Result(bandsByClass, centerlinesByClass, failedCenterlines);
         }
@@ -59,7 +59,7 @@ public static class ZOvertureRoadBandBuilder
             foreach (var (geoLat, geoLon) in seg.Points)
             {
                 var pt = new Point3d(geoLon, geoLat, 0.0);
-                drapePts.Add(m2e * pt);
+                drapePts.Add(earthToModel * pt);
             }
 
             // Eliminate zero-length or duplicate consecutive drape points
@@ -80,8 +80,8 @@ public static class ZOvertureRoadBandBuilder
                 continue;
             }
 
-            double halfWidthMeters = ZRoadWidths.ForSegment(seg);
-            double halfWidthModel = halfWidthMeters * inModelUnits / 2.0;
+            double widthMeters = ZRoadWidths.ForSegment(seg);
+            double halfWidthModel = widthMeters * inModelUnits / 2.0;
             string klass = string.IsNullOrEmpty(seg.Class) ? "unknown" : seg.Class;
 
             // Draped centerline polyline in model units
