@@ -11,7 +11,7 @@ namespace BrabeVik
     internal static class ZWktParser
     {
         /// <summary>Points of "LINESTRING (a b, a b, ...)" as (b, a), else empty.</summary>
-        public static System.Collections.Generic.List<(double X, double Y)> ParseWktLineString(string wkt)
+        public static System.Collections.Generic.List<(double Lat, double Lon)> ParseWktLineString(string wkt)
         {
             var pts = new System.Collections.Generic.List<(double, double)>();
             int open = wkt.IndexOf('(', System.StringComparison.Ordinal);
@@ -31,7 +31,7 @@ namespace BrabeVik
         }
 
         /// <summary>First ring of a POLYGON "((a b, a b, ... , a b))", as (b, a).</summary>
-        public static System.Collections.Generic.List<(double X, double Y)> ParseWktPolygonRing(string wkt)
+        public static System.Collections.Generic.List<(double Lat, double Lon)> ParseWktPolygonRing(string wkt)
         {
             var pts = new System.Collections.Generic.List<(double, double)>();
             int start = wkt.IndexOf("((", System.StringComparison.Ordinal);

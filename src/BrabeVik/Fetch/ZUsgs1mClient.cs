@@ -57,7 +57,7 @@ public static class ZUsgs1mClient
         if (tileUrls.Count == 0)
             throw new InvalidOperationException("No USGS 3DEP 1m tiles cover this area (coverage is not yet nationwide).");
 
-        List<(double X, double Y, float Z)> samples = [];
+        List<(double Lat, double Lon, float Z)> samples = [];
         foreach (string url in tileUrls)
         {
             ct.ThrowIfCancellationRequested();
@@ -77,7 +77,7 @@ public static class ZUsgs1mClient
         return DownloadUrlPattern.Matches(json).Select(m => m.Groups[1].Value).Distinct().ToList();
     }
 
-    private static void ReadTileSamples(string tileUrl, double west, double south, double east, double north, List<(double X, double Y, float Z)> samples, CancellationToken ct)
+    private static void ReadTileSamples(string tileUrl, double west, double south, double east, double north, List<(double Lat, double Lon, float Z)> samples, CancellationToken ct)
     {
         using HttpRangeRequestTiffStream stream = new(tileUrl, CacheDir);
         using Tiff? tiff = Tiff.ClientOpen(tileUrl, "r", stream, stream);
@@ -169,7 +169,7 @@ public static class ZUsgs1mClient
         }
     }
 
-    private static ZDemGrid BuildGrid(List<(double X, double Y, float Z)> samples, double west, double south, double east, double north)
+    private static ZDemGrid BuildGrid(List<(double Lat, double Lon, float Z)> samples, double west, double south, double east, double north)
     {
         // Pick a cell size giving roughly 200x200 grid over the request bbox; if the bbox is wider
         // than tall, prefer ~200 in the wider axis.

@@ -7,5 +7,5 @@ public sealed class ZOvertureSegment
     public string Id = "";
     public string Subtype = "";
     public string Class = "";
-    public List<(double Lon, double Lat)> Points = new();
+    public List<(double Lat, double Lon)> Points = new();
 }
