@@ -88,14 +88,13 @@ public static class ZOvertureWaterClient
 
         var release = await ZOvertureRelease.LatestAsync(FallbackRelease, ct);
         var water = WaterPathFor(release);
-        var latExpr = CultureInfo.InvariantCulture;
 
         using var cmd = conn.CreateCommand();
         cmd.CommandText = $@"
                 SELECT id, subtype, ST_GeometryType(geometry) as geomtype, ST_AsText(geometry) as wkt
                 FROM read_parquet('{water.Replace("'", "''")}')
-                WHERE bbox.xmax > {west.ToString(latExpr)} AND bbox.xmin < {east.ToString(latExpr)}
-                  AND bbox.ymax > {south.ToString(latExpr)} AND bbox.ymin < {north.ToString(latExpr)}
+                WHERE bbox.xmax > {west.ToString(CultureInfo.InvariantCulture)} AND bbox.xmin < {east.ToString(CultureInfo.InvariantCulture)}
+                  AND bbox.ymax > {south.ToString(CultureInfo.InvariantCulture)} AND bbox.ymin < {north.ToString(CultureInfo.InvariantCulture)}
                 LIMIT {MaxFeatures}";
 
         var result = new List<ZOvertureWaterFeature>();

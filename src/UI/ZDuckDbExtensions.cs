@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using DuckDB.NET.Data;
-using DC = System.Data.Common;
 
 namespace BrabeVik
 {
@@ -39,7 +38,7 @@ namespace BrabeVik
 
                 await Task.Run(() =>
                 {
-                    ((DC.DbConnection)conn).Open();
+                    conn.Open();
                     opened = true;
                     if (ct.IsCancellationRequested)
                     {
