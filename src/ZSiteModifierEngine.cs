@@ -125,12 +125,12 @@ public static class ZSiteModifierEngine
         hit = new bool[uMax, vMax];
         z = new double[uMax, vMax];
 
-        Point3d[] stack = new Point3d[uMax * vMax];
+        Point3d[] starts = new Point3d[uMax * vMax];
         for (int u = 0; u < uMax; u++)
             for (int v = 0; v < vMax; v++)
             {
                 Point3d p = grid.Points.GetControlPoint(u, v).Location;
-                stack[u * vMax + v] = new Point3d(p.X, p.Y, startZ);
+                starts[u * vMax + v] = new Point3d(p.X, p.Y, startZ);
                 z[u, v] = p.Z;
             }
 
@@ -139,7 +139,7 @@ public static class ZSiteModifierEngine
         if (targetBreps.Count > 0)
         {
             Point3d[] results = Intersection.ProjectPointsToBrepsEx(
-                targetBreps, stack, dir, tol, out int[] ids);
+                targetBreps, starts, dir, tol, out int[] ids);
             if (results != null)
                 for (int i = 0; i < results.Length; i++)
                 {
@@ -151,7 +151,7 @@ public static class ZSiteModifierEngine
         if (targetMeshes.Count > 0)
         {
             Point3d[] results = Intersection.ProjectPointsToMeshesEx(
-                targetMeshes, stack, dir, tol, out int[] ids);
+                targetMeshes, starts, dir, tol, out int[] ids);
             if (results != null)
                 for (int i = 0; i < results.Length; i++)
                 {
@@ -367,8 +367,8 @@ public static class ZSiteModifierEngine
             {
                 if (c == null) continue;
                 int level = (int)System.Math.Round((c.PointAtStart.Z - start) / spacing);
-                if (!byLevel.TryGetValue(level, out var list2)) byLevel[level] = list2 = new();
-                list2.Add(c);
+                if (!byLevel.TryGetValue(level, out var levelCurves)) byLevel[level] = levelCurves = new();
+                levelCurves.Add(c);
             }
         }
 

@@ -149,17 +149,17 @@ namespace BrabeVik
 
         public static List<MapEntry> DeserializeMap(string text)
         {
-            var lines = new List<MapEntry>();
+            var entries = new List<MapEntry>();
             foreach (var line in text.Split('\n'))
             {
                 var parts = line.Split('\t');
                 if (parts.Length == 2)
                 {
                     var s = parts[0].Trim(); var t = parts[1].Trim();
-                    if (s.Length > 0 && t.Length > 0) lines.Add(new MapEntry(s, t));
+                    if (s.Length > 0 && t.Length > 0) entries.Add(new MapEntry(s, t));
                 }
             }
-            return lines;
+            return entries;
         }
 
         public static List<MapEntry> LoadMap()

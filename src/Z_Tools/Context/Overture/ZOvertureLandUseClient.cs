@@ -41,13 +41,13 @@ public static class ZOvertureLandUseClient
         using (conn)
         {
             var release = await ZOvertureRelease.LatestAsync(FallbackRelease, ct);
-            var styleLandUsePath = LandUsePathFor(release);
+            var landUsePath = LandUsePathFor(release);
 
             var subtypeList = string.Join(",", GreenSpaceSubtypes.Select(s => $"'{s}'"));
             using var cmd = conn.CreateCommand();
             cmd.CommandText = $"""
                 SELECT id, names.primary as name, ST_AsText(geometry) as wkt
-                FROM read_parquet('{styleLandUsePath}')
+                FROM read_parquet('{landUsePath}')
                 WHERE bbox.xmax > {west.ToString(CultureInfo.InvariantCulture)} AND bbox.xmin < {east.ToString(CultureInfo.InvariantCulture)}
                   AND bbox.ymax > {south.ToString(CultureInfo.InvariantCulture)} AND bbox.ymin < {north.ToString(CultureInfo.InvariantCulture)}
                   AND subtype IN ({subtypeList})
