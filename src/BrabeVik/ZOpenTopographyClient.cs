@@ -34,7 +34,7 @@ namespace BrabeVik
         private const string GlobalDemUrl = "https://portal.opentopography.org/API/globaldem";
         private const string UsgsDemUrl = "https://portal.opentopography.org/API/usgsdem";
         private const double MinBoxMeters = 260.0;
-        public const double MinBoxMetersPublic = 260.0;
+        public const double MinBoxMetersPublic = MinBoxMeters;
         public static readonly string[] PriorityDataSets = { "USGS10m", "USGS30m", "COP30", "SRTMGL1", "SRTMGL3", "COP90" };
 
         private static bool IsUsgsDataset(string demType) =>

@@ -66,7 +66,7 @@ public static class ZOvertureBuildingsClient
                         {
                             var floors = reader.GetInt64(2);
                             if (floors > 0)
-                                h = floors * 3.2;
+                                h = floors * ZOsmBuildingsClient.AssumedLevelHeight;
                         }
                         result.Add(new ZOsmBuilding
                         {
