@@ -153,13 +153,13 @@ namespace BrabeVik
 
                         if (gFullConn && !(vertexSplitPost && i == 0 && li > 0))
                         {
-                            Vector3d dmr = lastHorizDir, dl = lastHorizDir;
+                            Vector3d approach = lastHorizDir, naturalStart = lastHorizDir;
                             if (p.Facet)
                             {
-                                if (i < nSeg) dmr = HorizOr(pts[i + 1] - pts[i], lastHorizDir);
-                                if (i > 0) dl = HorizOr(pts[i] - pts[i - 1], lastHorizDir);
+                                if (i < nSeg) approach = HorizOr(pts[i + 1] - pts[i], lastHorizDir);
+                                if (i > 0) naturalStart = HorizOr(pts[i] - pts[i - 1], lastHorizDir);
                             }
-                            railGlassJointPts.Add((pts[i], dmr, dl, i == 0 ? 1 : (i == nSeg ? -1 : 0)));
+                            railGlassJointPts.Add((pts[i], approach, naturalStart, i == 0 ? 1 : (i == nSeg ? -1 : 0)));
                         }
 
                         if (i == 0 && li > 0)
@@ -385,7 +385,7 @@ namespace BrabeVik
             if (p.HandOn && !guard)
             {
                 Curve handCenter = Raise(OffsetHorizontal(railCenter, p.HandLateral, left, tol), handOff);
-                var retActPts = new List<(Point3d eg, Point3d dPt, Vector3d side)>();
+                var retActPts = new List<(Point3d post, Point3d eg, Vector3d side)>();
                 if (p.HandExtend && !handCenter.IsClosed)
                 {
                     var (extended, ada) = ExtendHandrailAda(handCenter, p, left, handOff, postPts, inch, tol);
@@ -427,28 +427,26 @@ namespace BrabeVik
                         for (int i = 0; i < postPts.Count; i++)
                         {
                             var pp = postPts[i];
-                            var (cmdRaw, cntRaw) = postTan[i];
-                            Vector3d cmd = cmdRaw;
-                            Vector3d cnt = cntRaw;
-                            double turn = Vector3d.CrossProduct(cmd, cnt).Z;
-                            bool isCorner = Vector3d.VectorAngle(cmd, cnt) > CornerAngleRad;
+                            var (dirIn, dirOut) = postTan[i];
+                            double turn = Vector3d.CrossProduct(dirIn, dirOut).Z;
+                            bool isCorner = Vector3d.VectorAngle(dirIn, dirOut) > CornerAngleRad;
                             if (isCorner && (turn > 0) == left) continue;
                             if (isCorner)
                             {
-                                emitSpurs(pp, OffsetSide(cmd, left));
-                                emitSpurs(pp, OffsetSide(cnt, left));
+                                emitSpurs(pp, OffsetSide(dirIn, left));
+                                emitSpurs(pp, OffsetSide(dirOut, left));
                             }
                             else
                             {
-                                Vector3d bis = OffsetSide(cmd, left) + OffsetSide(cnt, left);
-                                if (!bis.Unitize()) bis = OffsetSide(cnt, left);
+                                Vector3d bis = OffsetSide(dirIn, left) + OffsetSide(dirOut, left);
+                                if (!bis.Unitize()) bis = OffsetSide(dirOut, left);
                                 emitSpurs(pp, bis);
                             }
                         }
 
-                        foreach (var (dPt, egPt, side) in retActPts)
+                        foreach (var (post, eg, side) in retActPts)
                         {
-                            emitSpurs(dPt, side, egPt.Z);
+                            emitSpurs(post, side, eg.Z);
                         }
                     }
                 }
@@ -481,8 +479,8 @@ namespace BrabeVik
                     res.GuardBaseFrames.Add(new Plane(pt, outDir, sideDir));
                 }
             }
-            var turf = new Polyline(new[] { new Point3d(q0.X, q0.Y, q0.Z + postH), new Point3d(q0.X, q0.Y, q0.Z + p.Height), new Point3d(q1.X, q1.Y, q1.Z + p.Height), new Point3d(q1.X, q1.Y, q1.Z + postH) }).ToPolylineCurve();
-            var pcrv = Curve.CreateFilletCornersCurve(turf, postTopR, tol, tol * 10) ?? (Curve)turf;
+            var topPath = new Polyline(new[] { new Point3d(q0.X, q0.Y, q0.Z + postH), new Point3d(q0.X, q0.Y, q0.Z + p.Height), new Point3d(q1.X, q1.Y, q1.Z + p.Height), new Point3d(q1.X, q1.Y, q1.Z + postH) }).ToPolylineCurve();
+            var pcrv = Curve.CreateFilletCornersCurve(topPath, postTopR, tol, tol * 10) ?? (Curve)topPath;
             var pipeBreps = Brep.CreatePipe(pcrv, ro, false, PipeCapMode.Round, true, tol, tol * 10);
             if (pipeBreps != null) foreach (var b in pipeBreps) if (b != null) res.GuardTopPipe.Add(b);
 
@@ -559,15 +557,15 @@ namespace BrabeVik
                 if (b != null) list.Add(b);
             }
 
-            double anchorR = isCircle ? dia * 0.75 : dia * 0.75;
-            double anchorR2 = dia * 0.12;
-            double anchorOff = anchorR - dia * 0.35;
+            double plateHalf = isCircle ? dia * 0.75 : dia * 0.75;
+            double anchorR = dia * 0.12;
+            double anchorOff = plateHalf - dia * 0.35;
             double anchorTop = thk + dia * 0.12;
             foreach (var (u, v) in new[] { (1, 1), (1, -1), (-1, 1), (-1, -1) })
             {
                 double ax = u * anchorOff;
                 double ay = v * anchorOff;
-                var cyl = new Cylinder(new Circle(new Plane(new Point3d(ax, ay, 0), Vector3d.ZAxis), anchorR2), anchorTop);
+                var cyl = new Cylinder(new Circle(new Plane(new Point3d(ax, ay, 0), Vector3d.ZAxis), anchorR), anchorTop);
                 var b = cyl.ToBrep(true, true);
                 if (b != null) list.Add(b);
             }
@@ -835,8 +833,8 @@ namespace BrabeVik
                 double glassNormalOffset = thickness * 0.5;
                 double topMarginMin = inch * 3.0;
                 double marginSpan = b - a;
-                List<double> sampleT2GUs = marginSpan >= inch * 36.0 ? new List<double> { a + topMarginMin, b - topMarginMin } : new List<double> { (a + b) * 0.5 };
-                foreach (var tU in sampleT2GUs)
+                List<double> sampleLengths = marginSpan >= inch * 36.0 ? new List<double> { a + topMarginMin, b - topMarginMin } : new List<double> { (a + b) * 0.5 };
+                foreach (var tU in sampleLengths)
                 {
                     if (tU <= a || tU >= b) continue;
                     if (!leg.LengthParameter(tU, out var concT)) continue;
@@ -1061,13 +1059,13 @@ namespace BrabeVik
             return SweepRail(rail, prof, tol, true);
         }
 
-        private static (Curve ext, List<(Point3d eg, Point3d dPt, Vector3d side)> retActPts) ExtendHandrailAda(Curve hc, ZRailingParams p, bool toLeft, double handOff, List<Point3d> postPts, double inch, double tol)
+        private static (Curve ext, List<(Point3d post, Point3d eg, Vector3d side)> retActPts) ExtendHandrailAda(Curve hc, ZRailingParams p, bool toLeft, double handOff, List<Point3d> postPts, double inch, double tol)
         {
             double ext = Math.Max(p.HandExtLength, 0.0);
             double stub = Math.Max(2.0 * p.HandProfile.A, tol);
             double hookR = Math.Max(p.HandCornerRadius, tol);
 
-            var retActPts = new List<(Point3d eg, Point3d dPt, Vector3d side)>();
+            var retActPts = new List<(Point3d post, Point3d eg, Vector3d side)>();
             Vector3d tan0 = HorizOr(hc.TangentAtStart, Vector3d.XAxis);
             Vector3d tan1 = HorizOr(hc.TangentAtEnd, Vector3d.XAxis);
             Vector3d SideOf(Vector3d travel)
@@ -1076,7 +1074,7 @@ namespace BrabeVik
                 if (!s.Unitize()) s = Vector3d.YAxis;
                 return toLeft ? s : -s;
             }
-            (List<Curve> turn, (Point3d eg, Point3d dPt, Vector3d side)? act) BuildReturn(Point3d E, Vector3d dOut, Vector3d side)
+            (List<Curve> turn, (Point3d post, Point3d eg, Vector3d side)? act) BuildReturn(Point3d E, Vector3d dOut, Vector3d side)
             {
                 var turn = new List<Curve>();
                 Point3d D = ext > tol ? E + dOut * ext : E;
@@ -1148,8 +1146,8 @@ namespace BrabeVik
             }
             pc.Append(hc);
             foreach (var c in turnB) pc.Append(c);
-            Curve ext2 = (pc.IsValid && pc.GetLength() > tol) ? (Curve)pc : hc;
-            return (ext2, retActPts);
+            Curve extended = (pc.IsValid && pc.GetLength() > tol) ? (Curve)pc : hc;
+            return (extended, retActPts);
         }
 
         internal static (int count, double gap) PackEven(double span, double thick, double maxGap)
@@ -1352,39 +1350,39 @@ namespace BrabeVik
             if (rail.IsClosed && knots.Count == 2) return null;
 
             var pieces = new List<Brep>();
-            bool badAft = false;
+            bool anyFailed = false;
             for (int si = 0; si < knots.Count - 1; si++)
             {
                 double sa = knots[si], sb = knots[si + 1];
                 double ta, tb;
-                if (!rail.LengthParameter(sa, out ta) || !rail.LengthParameter(sb, out tb)) { badAft = true; continue; }
+                if (!rail.LengthParameter(sa, out ta) || !rail.LengthParameter(sb, out tb)) { anyFailed = true; continue; }
                 var seg = rail.Trim(ta, tb);
-                if (seg == null || !seg.IsValid) { badAft = true; continue; }
+                if (seg == null || !seg.IsValid) { anyFailed = true; continue; }
 
                 double segTurn = Vector3d.VectorAngle(seg.TangentAtStart, seg.TangentAtEnd);
                 int nChunks = Math.Max(1, (int)Math.Ceiling(segTurn / (Math.PI / 6.0)));
-                double spanSa = knots[si + 1] - knots[si];
+                double spanLen = knots[si + 1] - knots[si];
                 for (int k = 0; k < nChunks; k++)
                 {
-                    double lenA = knots[si] + spanSa * k / nChunks;
-                    double lenB = knots[si] + spanSa * (k + 1) / nChunks;
+                    double lenA = knots[si] + spanLen * k / nChunks;
+                    double lenB = knots[si] + spanLen * (k + 1) / nChunks;
                     double ca, cb;
-                    if (!rail.LengthParameter(lenA, out ca) || !rail.LengthParameter(lenB, out cb)) { badAft = true; continue; }
+                    if (!rail.LengthParameter(lenA, out ca) || !rail.LengthParameter(lenB, out cb)) { anyFailed = true; continue; }
                     var chunk = rail.Trim(ca, cb);
-                    if (chunk == null || !chunk.IsValid) { badAft = true; continue; }
+                    if (chunk == null || !chunk.IsValid) { anyFailed = true; continue; }
 
                     Plane f0 = SegmentEndFrame(chunk, true);
                     Plane f1 = SegmentEndFrame(chunk, false);
                     var o0 = prof.Section(f0, true);
                     var o1 = prof.Section(f1, true);
-                    if (o0 == null || !o0.IsValid || o1 == null || !o1.IsValid) { badAft = true; continue; }
+                    if (o0 == null || !o0.IsValid || o1 == null || !o1.IsValid) { anyFailed = true; continue; }
                     var swept = Brep.CreateFromSweep(chunk, new[] { o0, o1 }, false, tol);
-                    if (swept == null || swept.Length == 0) { badAft = true; continue; }
-                    if (swept.Count(x => x != null && x.IsValid) < swept.Length) badAft = true;
+                    if (swept == null || swept.Length == 0) { anyFailed = true; continue; }
+                    if (swept.Count(x => x != null && x.IsValid) < swept.Length) anyFailed = true;
                     pieces.AddRange(swept.Where(x => x != null && x.IsValid));
                 }
             }
-            if (pieces.Count == 0 || badAft) return null;
+            if (pieces.Count == 0 || anyFailed) return null;
             var joined = Brep.JoinBreps(pieces, tol);
             if (joined == null || joined.Length == 0) return pieces.ToArray();
             return joined;
