@@ -414,13 +414,10 @@ namespace BrabeVik
                         void emitSpurs(Point3d pp, Vector3d xdir, double? zOverride = null)
                         {
                             if (!xdir.IsValid || xdir.IsZero) return;
-                            double halfThk = refHalfThk;
-                            double len = lat - halfThk;
+                            double len = lat - refHalfThk;
                             if (len <= tol) return;
-                            double x = pp.X;
-                            double y = pp.Y;
                             double z = zOverride ?? (pp.Z + handOff);
-                            Point3d origin = new Point3d(x, y, z) + xdir * halfThk;
+                            Point3d origin = new Point3d(pp.X, pp.Y, z) + xdir * refHalfThk;
                             Vector3d up = Vector3d.CrossProduct(Vector3d.ZAxis, xdir);
                             res.ConnFrames.Add((new Plane(origin, xdir, up), len / refSpan));
                         }
@@ -480,7 +477,7 @@ namespace BrabeVik
                 }
             }
             var topPath = new Polyline(new[] { new Point3d(q0.X, q0.Y, q0.Z + postH), new Point3d(q0.X, q0.Y, q0.Z + p.Height), new Point3d(q1.X, q1.Y, q1.Z + p.Height), new Point3d(q1.X, q1.Y, q1.Z + postH) }).ToPolylineCurve();
-            var pcrv = Curve.CreateFilletCornersCurve(topPath, postTopR, tol, tol * 10) ?? (Curve)topPath;
+            var pcrv = Curve.CreateFilletCornersCurve(topPath, postTopR, tol, tol * 10) ?? topPath;
             var pipeBreps = Brep.CreatePipe(pcrv, ro, false, PipeCapMode.Round, true, tol, tol * 10);
             if (pipeBreps != null) foreach (var b in pipeBreps) if (b != null) res.GuardTopPipe.Add(b);
 
@@ -822,7 +819,7 @@ namespace BrabeVik
             else
             {
                 var quadBrep = ExtrudeStraightPanel(Raise(seg, zLoOff), thickness, h, tol);
-                panelOut = quadBrep != null ? (IEnumerable<Brep>)new[] { quadBrep }
+                panelOut = quadBrep != null ? new[] { quadBrep }
                     : SweepRail(Raise(seg, (zLoOff + zHiOff) * 0.5), new ZProfile(ProfileKind.Rectangle, thickness, h), tol, false);
             }
             if (intoMetal) { res.Metal.AddRange(panelOut); res.MetalCount++; }
@@ -959,9 +956,8 @@ namespace BrabeVik
                         }
                         if (toGlass)
                         {
-                            double st = subThk;
                             var fillerPost = new Cylinder(new Circle(new Plane(new Point3d(0, 0, -drop), Vector3d.XAxis), coreR), coreLenRound).ToBrep(true, true);
-                            var fillerGlass = new Cylinder(new Circle(new Plane(new Point3d(-st, 0, -drop), Vector3d.XAxis), coreR), -coreLenRound).ToBrep(true, true);
+                            var fillerGlass = new Cylinder(new Circle(new Plane(new Point3d(-subThk, 0, -drop), Vector3d.XAxis), coreR), -coreLenRound).ToBrep(true, true);
                             if (fillerPost != null) list.Add(fillerPost);
                             if (fillerGlass != null) list.Add(fillerGlass);
                         }
@@ -1005,9 +1001,8 @@ namespace BrabeVik
 
                         if (toGlass)
                         {
-                            double st = subThk;
                             MakePad(0.0, 1.0);
-                            MakePad(-st, -1.0);
+                            MakePad(-subThk, -1.0);
                         }
                         else if (postPad)
                         {
@@ -1146,7 +1141,7 @@ namespace BrabeVik
             }
             pc.Append(hc);
             foreach (var c in turnB) pc.Append(c);
-            Curve extended = (pc.IsValid && pc.GetLength() > tol) ? (Curve)pc : hc;
+            Curve extended = (pc.IsValid && pc.GetLength() > tol) ? pc : hc;
             return (extended, retActPts);
         }
 
@@ -1656,7 +1651,7 @@ namespace BrabeVik
             return marks;
         }
 
-        internal static void AddWarn(Result res, string w) { if (!res.Warnings.Contains((ZWarning)w)) res.Warnings.Add((ZWarning)w); }
+        internal static void AddWarn(Result res, string w) { if (!res.Warnings.Contains(w)) res.Warnings.Add(w); }
 
         public class Result
         {
