@@ -81,8 +81,8 @@ internal class ZRailingConduit : DisplayConduit
     /// <summary>Handrail and connector blocks draw off-white, fixing plates near-black.</summary>
     private static readonly DisplayMaterial HandMat = new DisplayMaterial(Color.FromArgb(237, 235, 221));
     private static readonly Color HandWire = Color.FromArgb(150, 148, 135);
-    private static readonly DisplayMaterial ConnMat = new DisplayMaterial(Color.FromArgb(27, 23, 23));
-    private static readonly Color ConnWire = Color.FromArgb(27, 23, 23);
+    private static readonly DisplayMaterial FixMat = new DisplayMaterial(Color.FromArgb(27, 23, 23));
+    private static readonly Color FixWire = Color.FromArgb(27, 23, 23);
     private static readonly DisplayMaterial GuardMat = new DisplayMaterial(Color.FromArgb(242, 194, 0));
     private static readonly Color GuardWire = Color.FromArgb(150, 120, 0);
     private static readonly DisplayMaterial BaseMat = ZMaterials.Metal;
@@ -118,7 +118,7 @@ internal class ZRailingConduit : DisplayConduit
         Draw(_rails, ZMaterials.Frame, ZMaterials.FrameWire, 2);
         Draw(_hand, HandMat, HandWire, 1);
         Draw(_conn, HandMat, HandWire, 1);
-        Draw(_fix, ConnMat, ConnWire, 1);
+        Draw(_fix, FixMat, FixWire, 1);
         DrawTranslucent(_glass, GlassMat, GlassWire, 1, e);
         Draw(_metal, MetalMat, MetalWire, 1);
         Draw(_guardPipe, GuardMat, GuardWire, 1);

@@ -875,7 +875,7 @@ class ZRailingSideDialog : Form
 
     void ApplyParams(ZRailingSideParams p)
     {
-        var ex = p.Base;
+        var core = p.Base;
         _plateThk.Value = FromModel(p.MountPlateThickness);
         _postZ.Value = FromModel(p.PostBelowSlab);
         _plateW.Value = FromModel(p.BracketPlateWidth);
@@ -890,46 +890,46 @@ class ZRailingSideDialog : Form
         _glassClamp.SelectedIndex = p.MountShape == GlassMountShape.Cylinder ? 1 : 0;
         SetHeightBounds(_curUnit);
         SetVisualBounds(_curUnit);
-        _height.Value = Math.Clamp(FromModel(ex.Height), _height.MinValue, _height.MaxValue);
-        _post.Set(ex.PostProfile, FromModel);
-        _postMode.SelectedIndex = (int)ex.PostMode;
-        _maxSp.Value = FromModel(ex.MaxPostSpacing);
-        _cornerMode.SelectedIndex = (int)ex.CornerMode;
-        _system.SelectedIndex = Math.Max(Array.IndexOf(SysMap, ex.Infill), 0);
-        _balGap.Value = FromModel(ex.BalusterGap);
-        _bal.Set(ex.BalusterProfile, FromModel);
-        _horizMode.SelectedIndex = (int)ex.HorizMode;
-        _horizGap.Value = FromModel(ex.HorizGap);
-        _horizCount.Value = ex.HorizCount;
-        _horizTopM.Value = FromModel(ex.HorizTopMargin);
-        _horizBotM.Value = FromModel(ex.HorizBottomMargin);
-        _horiz.Set(ex.HorizProfile, FromModel);
-        _panelPosts.Checked = ex.Infill == RailingInfill.Metal ? ex.MetalPosts : ex.GlassPosts;
-        _glassThk.Value = FromModel(ex.GlassThickness);
-        _glassGap.Value = FromModel(ex.GlassGap);
-        _glassClr.Value = FromModel(ex.GlassClearance);
-        _metalGap.Value = FromModel(ex.MetalGap);
-        _metalClr.Value = FromModel(ex.MetalClearance);
-        _metalInsetTB.Value = FromModel(ex.MetalInsetTop);
-        _metalInsetLR.Value = FromModel(ex.MetalInsetLeft);
-        _topOn.Checked = ex.TopOn;
-        _top.Set(ex.TopProfile, FromModel);
-        _intermedOn.Checked = ex.IntermediateOn;
-        _intermed.Set(ex.IntermediateProfile, FromModel);
-        _postTop.Checked = ex.PostTopFitting;
-        _drop.Value = FromModel(ex.PostTopDrop);
-        _botOn.Checked = ex.BottomOn;
-        _bot.Set(ex.BottomProfile, FromModel);
-        _botClr.Value = FromModel(ex.BottomClearance);
-        _handOn.Checked = ex.HandOn;
-        _hand.Set(ex.HandProfile, FromModel);
-        _handConn.SelectedIndex = Math.Max(Array.IndexOf(ConnMap, ex.HandConn), 0);
-        _handH.Value = FromModel(ex.HandHeight);
-        _handLat.Value = FromModel(ex.HandLateral);
-        _handExt.Checked = ex.HandExtend;
-        _handReturn.SelectedIndex = (int)ex.HandReturnType;
-        _handExtLen.Value = FromModel(ex.HandExtLength);
-        _handCornerR.Value = FromModel(ex.HandCornerRadius);
+        _height.Value = Math.Clamp(FromModel(core.Height), _height.MinValue, _height.MaxValue);
+        _post.Set(core.PostProfile, FromModel);
+        _postMode.SelectedIndex = (int)core.PostMode;
+        _maxSp.Value = FromModel(core.MaxPostSpacing);
+        _cornerMode.SelectedIndex = (int)core.CornerMode;
+        _system.SelectedIndex = Math.Max(Array.IndexOf(SysMap, core.Infill), 0);
+        _balGap.Value = FromModel(core.BalusterGap);
+        _bal.Set(core.BalusterProfile, FromModel);
+        _horizMode.SelectedIndex = (int)core.HorizMode;
+        _horizGap.Value = FromModel(core.HorizGap);
+        _horizCount.Value = core.HorizCount;
+        _horizTopM.Value = FromModel(core.HorizTopMargin);
+        _horizBotM.Value = FromModel(core.HorizBottomMargin);
+        _horiz.Set(core.HorizProfile, FromModel);
+        _panelPosts.Checked = core.Infill == RailingInfill.Metal ? core.MetalPosts : core.GlassPosts;
+        _glassThk.Value = FromModel(core.GlassThickness);
+        _glassGap.Value = FromModel(core.GlassGap);
+        _glassClr.Value = FromModel(core.GlassClearance);
+        _metalGap.Value = FromModel(core.MetalGap);
+        _metalClr.Value = FromModel(core.MetalClearance);
+        _metalInsetTB.Value = FromModel(core.MetalInsetTop);
+        _metalInsetLR.Value = FromModel(core.MetalInsetLeft);
+        _topOn.Checked = core.TopOn;
+        _top.Set(core.TopProfile, FromModel);
+        _intermedOn.Checked = core.IntermediateOn;
+        _intermed.Set(core.IntermediateProfile, FromModel);
+        _postTop.Checked = core.PostTopFitting;
+        _drop.Value = FromModel(core.PostTopDrop);
+        _botOn.Checked = core.BottomOn;
+        _bot.Set(core.BottomProfile, FromModel);
+        _botClr.Value = FromModel(core.BottomClearance);
+        _handOn.Checked = core.HandOn;
+        _hand.Set(core.HandProfile, FromModel);
+        _handConn.SelectedIndex = Math.Max(Array.IndexOf(ConnMap, core.HandConn), 0);
+        _handH.Value = FromModel(core.HandHeight);
+        _handLat.Value = FromModel(core.HandLateral);
+        _handExt.Checked = core.HandExtend;
+        _handReturn.SelectedIndex = (int)core.HandReturnType;
+        _handExtLen.Value = FromModel(core.HandExtLength);
+        _handCornerR.Value = FromModel(core.HandCornerRadius);
     }
 
     // ---- unit-dependent storage -------------------------------------------
@@ -1320,8 +1320,8 @@ class ZRailingSideDialog : Form
                 AddInstance(defIdx, userXf, lay);
             }
         }
-        var portionCol = ZMaterials.StructuralColor;
-        var panelCol = ZMaterials.StructuralColor;
+        var postCol = ZMaterials.StructuralColor;
+        var balCol = ZMaterials.StructuralColor;
         var horizCol = ZMaterials.StructuralColor;
         var handCol = System.Drawing.Color.FromArgb(237, 235, 221);
         var hardwareCol = System.Drawing.Color.FromArgb(27, 23, 23);
@@ -1339,14 +1339,14 @@ class ZRailingSideDialog : Form
                 ids.Add(rid);
         }
         var core = res.Core;
-        AddBlockedMembers("zRailingSidePost", core.UnitExtrusion(core.PostProfile), core.Posts, 2, AddSub("MainPosts", portionCol), portionCol);
-        AddBlockedMembers("zRailingSideBaluster", core.UnitExtrusion(core.BalusterProfile), core.Balusters, 2, AddSub("InfillBalusters", panelCol), panelCol);
-        var _slatUnit = core.UnitBar(core.HorizProfile);
+        AddBlockedMembers("zRailingSidePost", core.UnitExtrusion(core.PostProfile), core.Posts, 2, AddSub("MainPosts", postCol), postCol);
+        AddBlockedMembers("zRailingSideBaluster", core.UnitExtrusion(core.BalusterProfile), core.Balusters, 2, AddSub("InfillBalusters", balCol), balCol);
+        var slatUnit = core.UnitBar(core.HorizProfile);
         var horizSub = AddSub("InfillHorizontal", horizCol);
         foreach (var (plane, scale) in core.Horizontals)
         {
-            if (_slatUnit == null) break;
-            var slatBrep = _slatUnit.ToBrep().DuplicateBrep();
+            if (slatUnit == null) break;
+            var slatBrep = slatUnit.ToBrep().DuplicateBrep();
             slatBrep.Transform(Transform.PlaneToPlane(Plane.WorldXY, plane) * Transform.Scale(Plane.WorldXY, scale, 1, 1));
             AddBrep(slatBrep, horizSub);
         }

@@ -42,8 +42,8 @@ public static class ZRailingSideEngine
         if (r.Core.ConnFrames.Count > 0)
         {
             bool gF = b.Infill == RailingInfill.Glass, mF = b.Infill == RailingInfill.Metal;
-            bool ptOff = gF ? b.GlassPosts : (mF ? b.MetalPosts : true);
-            bool useFixings = (gF || mF) && !ptOff;
+            bool postsOn = gF ? b.GlassPosts : (mF ? b.MetalPosts : true);
+            bool useFixings = (gF || mF) && !postsOn;
             double perp = (b.HandOn && Math.Abs(b.HandLateral) > tol) && useFixings ? (gF ? b.GlassThickness : Math.Max(tol * 10, 0.01)) * 0.5 : b.PostProfile.B * 0.5;
             for (int i = 0; i < r.Core.ConnFrames.Count; i++)
             {
@@ -150,13 +150,13 @@ public static class ZRailingSideEngine
             var cylPieces = new List<Brep>();
             double r = Math.Max(sp.ClampDiameter * 0.5, tol);
             // near sleeve, from the origin along +Y
-            var upper = new Cylinder(new Circle(new Plane(new Point3d(0, 0, 0),
+            var nearSleeve = new Cylinder(new Circle(new Plane(new Point3d(0, 0, 0),
                 Vector3d.YAxis), r), nearT).ToBrep(true, true);
-            if (upper != null) cylPieces.Add(upper);
+            if (nearSleeve != null) cylPieces.Add(nearSleeve);
             // far sleeve, starting at the glass centerline
-            var lower = new Cylinder(new Circle(new Plane(new Point3d(0, glassC, 0),
+            var farSleeve = new Cylinder(new Circle(new Plane(new Point3d(0, glassC, 0),
                 Vector3d.YAxis), r), farT).ToBrep(true, true);
-            if (lower != null) cylPieces.Add(lower);
+            if (farSleeve != null) cylPieces.Add(farSleeve);
             // bolt through both sleeves
             double boltR = Math.Max(r * 0.15, tol);
             double boltH = glassC + farT;

@@ -705,8 +705,8 @@ namespace BrabeVik
             {
                 ZRailingParams p = CurrentParams();
                 // 4" in model units for the engine; a quarter of it (1") sizes the fixings.
-                double filletModel = 4.0 * RhinoMath.UnitScale(UnitSystem.Inches, _doc.ModelUnitSystem);
-                Result res = Build(LiveCurves(), p, _doc.ModelAbsoluteTolerance, filletModel);
+                double fourInch = 4.0 * RhinoMath.UnitScale(UnitSystem.Inches, _doc.ModelUnitSystem);
+                Result res = Build(LiveCurves(), p, _doc.ModelAbsoluteTolerance, fourInch);
 
                 List<Mesh> meshes = InstanceMeshes(res.UnitExtrusion(res.PostProfile), res.Posts, 2);
                 meshes.AddRange(InstanceMeshes(res.UnitExtrusion(res.BalusterProfile), res.Balusters, 2));
@@ -716,7 +716,7 @@ namespace BrabeVik
                 _conduit.SetRails(ToMeshes(res.TopRail.Concat(res.BottomRail).ToList()));
                 _conduit.SetHandrail(ToMeshes(res.Handrail, HandrailMP));
                 _conduit.SetConnectors(ToMeshes(PlaceBrepsScaled(res.ConnTemplate, res.ConnFrames)));
-                _conduit.SetFixings(ToMeshes(GlassFixingBreps(res, filletModel * 0.25)));
+                _conduit.SetFixings(ToMeshes(GlassFixingBreps(res, fourInch * 0.25)));
                 _conduit.SetGlass(GlassMeshes(res.Glass));
                 _conduit.SetMetal(GlassMeshes(res.Metal));
                 List<Mesh> guardPipe = InstanceMeshes(res.UnitExtrusion(res.GuardProfile), res.GuardLegs, 2);
