@@ -133,7 +133,7 @@ class ZRailingSideDialog : Form
         _topOn = new ZToggleSwitch();
         _top = new ProfileCtl();
         _intermedOn = new ZToggleSwitch();
-        _intermed = new ZRailingSideDialog.ProfileCtl();
+        _intermed = new ProfileCtl();
         _drop = Num(0, 150, 25);
         _postTop = new ZCheckBox { Text = "Fitting", ToolTip = "Post-top saddle fitting bridging\nthe post up to the top rail.\nOnly meaningful when Intermediate\nRail is on (the post stops there)." };
         _botOn = new ZToggleSwitch();
@@ -221,7 +221,7 @@ class ZRailingSideDialog : Form
         var tick = new Panel
         {
             Width = 3,
-            Height = (int)Math.Ceiling((double)ZDialog.SubHeaderFont.LineHeight),
+            Height = (int)Math.Ceiling(ZDialog.SubHeaderFont.LineHeight),
             BackgroundColor = ZDialog.SubHeaderTick
         };
         var title = new Label { Text = label.ToUpperInvariant(), Font = ZDialog.SubHeaderFont,
@@ -350,7 +350,7 @@ class ZRailingSideDialog : Form
         capStack.Items.Add(headerInner);
         var capClick = new Panel { Content = capStack };
 
-        slot.Content = startOpen ? (Control)content : null;
+        slot.Content = startOpen ? content : null;
         clickable.MouseDown += (_, e) =>
         {
             if (e.Buttons != MouseButtons.Primary)

@@ -614,7 +614,7 @@ namespace BrabeVik
             bool guard = _system.SelectedIndex == 0;             // Guardrail replaces Post
 
             _topBox.Visible = _intermedBox.Visible = _botBox.Visible = _handBox.Visible = !guard;
-            _postSlot.Content = guard ? (Control)_guardBox : _postBox;
+            _postSlot.Content = guard ? _guardBox : _postBox;
         }
 
         // Non-applicable rows are greyed in place, never hidden.
