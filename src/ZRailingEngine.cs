@@ -406,7 +406,7 @@ namespace BrabeVik
                 {
                     double refHalfThk = gHandCut ? glassThk * 0.5 : p.PostProfile.B * 0.5;
                     double refSpan = Math.Max(Math.Abs(p.HandLateral) - refHalfThk, tol);
-                    res.ConnTemplate = BuildHandConnTemplate(p.HandConn, refSpan, p.HandProfile.A, codeGap * 0.25, gHandCut, refHalfThk * 2.0, p.HandProfile.Kind == ProfileKind.Circle,
+                    res.ConnTemplate = BuildHandConnTemplate(p.HandConn, refSpan, p.HandProfile.A, inch, gHandCut, refHalfThk * 2.0, p.HandProfile.Kind == ProfileKind.Circle,
                         p.PostProfile.A, p.PostProfile.Kind == ProfileKind.Circle);
                     if (!gHandCut)
                     {

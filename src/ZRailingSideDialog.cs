@@ -1416,7 +1416,7 @@ class ZRailingSideDialog : Form
     // B is disabled (its value kept) for a Circle.
     class ProfileCtl
     {
-        public readonly DropDown Kind = new DropDown { Width = 74, Height = 18 };
+        public readonly DropDown Kind = new DropDown { Width = KindW, Height = 18 };
         public readonly ZNumberField A = new ZNumberField { MinValue = 0.01, MaxValue = 100000, VisualMin = 6, VisualMax = 100, DecimalPlaces = 2, Width = SizeW, LabelOutside = true };
         public readonly ZNumberField B = new ZNumberField { MinValue = 0.01, MaxValue = 100000, VisualMin = 6, VisualMax = 100, DecimalPlaces = 2, Width = SizeW, LabelOutside = true };
         public ProfileCtl()

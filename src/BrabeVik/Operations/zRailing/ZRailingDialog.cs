@@ -181,7 +181,7 @@ namespace BrabeVik
             _system.Items.Add("Glass");
             _system.Items.Add("Metal");
             // Baluster is selected while the dialog is being seeded.
-            _system.SelectedIndex = 1;
+            _system.SelectedIndex = SysBaluster;
             _guardType.SelectedIndex = 0;
             _guardSpacing.SelectedIndex = 0;
             _guardMode.SelectedIndex = 1;
@@ -545,12 +545,12 @@ namespace BrabeVik
             // Vertically-stacked rows for the selected system.
             int sys = _system.SelectedIndex;   // index == infillType
             _infillStack.Items.Clear();
-            if (sys == 1)
+            if (sys == SysBaluster)
             {   // Baluster: Section, then Gap
                 ZDialog.AddSpaced(_infillStack, _rowBalSec, 6);
                 ZDialog.AddSpaced(_infillStack, _rowGap, 6);
             }
-            else if (sys == 2)
+            else if (sys == SysCable)
             {   // Cable: Section, Mode, then EXACTLY ONE of Gap / Count, then the margins
                 ZDialog.AddSpaced(_infillStack, _rowHSec, 6);
                 ZDialog.AddSpaced(_infillStack, _rowHMode, 6);
@@ -558,13 +558,13 @@ namespace BrabeVik
                 ZDialog.AddSpaced(_infillStack, _rowHTopM, 6);
                 ZDialog.AddSpaced(_infillStack, _rowHBotM, 6);
             }
-            else if (sys == 3)
+            else if (sys == SysGlass)
             {   // Glass: Thickness, Gap, Clear
                 ZDialog.AddSpaced(_infillStack, _rowGThk, 6);
                 ZDialog.AddSpaced(_infillStack, _rowGGap, 6);
                 ZDialog.AddSpaced(_infillStack, _rowGClr, 6);
             }
-            else if (sys == 4)
+            else if (sys == SysMetal)
             {   // Metal: Gap, Clear, Insets
                 ZDialog.AddSpaced(_infillStack, _rowMGap, 6);
                 ZDialog.AddSpaced(_infillStack, _rowMClr, 6);
@@ -603,7 +603,7 @@ namespace BrabeVik
         // Switching into any non-Guardrail system turns the top and bottom rails on.
         private void ApplySystemRailDefaults()
         {
-            if (_system.SelectedIndex == 0) return;   // Guardrail: no rail column
+            if (_system.SelectedIndex == SysGuardrail) return;   // Guardrail: no rail column
             if (!(_topOn.Checked ?? false)) _topOn.Checked = true;
             if (!(_botOn.Checked ?? false)) _botOn.Checked = true;
         }
@@ -611,7 +611,7 @@ namespace BrabeVik
         // Guardrail hides the RAIL column and shows the GUARDRAIL section in place of DIVISION.
         private void UpdateGroupVis()
         {
-            bool guard = _system.SelectedIndex == 0;             // Guardrail replaces Post
+            bool guard = _system.SelectedIndex == SysGuardrail;             // Guardrail replaces Post
 
             _topBox.Visible = _intermedBox.Visible = _botBox.Visible = _handBox.Visible = !guard;
             _postSlot.Content = guard ? _guardBox : _postBox;
@@ -726,16 +726,16 @@ namespace BrabeVik
                 _conduit.SetGuardPipe(guardPipe);
                 _conduit.SetGuardBase(ToMeshes(PlaceBreps(res.GuardBaseTemplate, res.GuardBaseFrames)));
 
-                int infillEnum = _system.SelectedIndex;
-                (string infillLabel, int infillCount) = infillEnum switch
+                int sys = _system.SelectedIndex;
+                (string infillLabel, int infillCount) = sys switch
                 {
-                    3 => ("Panels", res.GlassCount),
-                    4 => ("Panels", res.MetalCount),
-                    2 => ("Rails", res.HorizontalCount),
+                    SysGlass => ("Panels", res.GlassCount),
+                    SysMetal => ("Panels", res.MetalCount),
+                    SysCable => ("Rails", res.HorizontalCount),
                     _ => ("Bal.", res.BalusterCount)
                 };
                 // Infill "Gap" statistic: '--' on Glass / Metal or with no infill.
-                bool noGap = infillEnum is 3 or 4;
+                bool noGap = sys is SysGlass or SysMetal;
                 _conduit.Baselines = res.Baselines;
                 _conduit.HeightText = FromModel(p.Height).ToString("0.#") + Suffix;
                 _conduit.PostsText = res.PostCount.ToString();
@@ -803,28 +803,28 @@ namespace BrabeVik
             GuardBase = _guardBaseOn.Checked ?? false,
             PostProfile = _post.Get(ToModel),
             PostDouble = _post.Kind.SelectedIndex == 2,
-            PostMode = (_system.SelectedIndex == 0 ? _guardSpacing : _postMode).SelectedIndex == 1 ? RailSpacing.Fixed : RailSpacing.Even,
-            MaxPostSpacing = ToModel((_system.SelectedIndex == 0 ? _guardMaxSp : _maxSp).Value),
+            PostMode = (_system.SelectedIndex == SysGuardrail ? _guardSpacing : _postMode).SelectedIndex == 1 ? RailSpacing.Fixed : RailSpacing.Even,
+            MaxPostSpacing = ToModel((_system.SelectedIndex == SysGuardrail ? _guardMaxSp : _maxSp).Value),
             CornerMode = (CornerPostMode)_cornerMode.SelectedIndex,
             PostBase = _postBaseOn.Checked ?? false,
             BalusterGap = ToModel(_gap.Value),
             BalusterProfile = _bal.Get(ToModel),
-            HorizMode = (_system.SelectedIndex == 0 ? _guardMode : _horizMode).SelectedIndex == 1 ? RailCountMode.Count : RailCountMode.Spacing,
-            HorizGap = ToModel((_system.SelectedIndex == 0 ? _guardGap : _horizGap).Value),
-            HorizCount = (int)(_system.SelectedIndex == 0 ? _guardCount : _horizCount).Value,
+            HorizMode = (_system.SelectedIndex == SysGuardrail ? _guardMode : _horizMode).SelectedIndex == 1 ? RailCountMode.Count : RailCountMode.Spacing,
+            HorizGap = ToModel((_system.SelectedIndex == SysGuardrail ? _guardGap : _horizGap).Value),
+            HorizCount = (int)(_system.SelectedIndex == SysGuardrail ? _guardCount : _horizCount).Value,
             HorizTopMargin = ToModel(_horizTopM.Value),
             HorizBottomMargin = ToModel(_horizBotM.Value),
             HorizProfile = _horiz.Get(ToModel),
             // Posts can only be switched off for Glass/Metal; fixings only exist there.
-            GlassPosts = _system.SelectedIndex == 3 ? _glassPosts.Checked ?? false : true,
+            GlassPosts = _system.SelectedIndex == SysGlass ? _glassPosts.Checked ?? false : true,
             GlassThickness = ToModel(_glassThk.Value),
             GlassGap = ToModel(_glassGap.Value),
             GlassClearance = ToModel(_glassClr.Value),
-            GlassFixings = _system.SelectedIndex == 3,
-            MetalPosts = _system.SelectedIndex == 4 ? _glassPosts.Checked ?? false : true,
+            GlassFixings = _system.SelectedIndex == SysGlass,
+            MetalPosts = _system.SelectedIndex == SysMetal ? _glassPosts.Checked ?? false : true,
             MetalGap = ToModel(_metalGap.Value),
             MetalClearance = ToModel(_metalClr.Value),
-            MetalFixings = _system.SelectedIndex == 4,
+            MetalFixings = _system.SelectedIndex == SysMetal,
             MetalInsetTop = ToModel(_metalInsetTB.Value), MetalInsetBottom = ToModel(_metalInsetTB.Value),
             MetalInsetLeft = ToModel(_metalInsetLR.Value), MetalInsetRight = ToModel(_metalInsetLR.Value),
             TopOn = _topOn.Checked ?? false,
