@@ -40,7 +40,7 @@ public static partial class ZStairEngine
         double W = p.Width;
         var uIv = new Interval(0, W);
         bool mono = p.Construction == StairConstruction.Monolithic;
-        bool ramp = p.Construction == StairConstruction.Ramp; // [RAMP 坡道阶段 1] 单板连续
+        bool ramp = p.Construction == StairConstruction.Ramp; // 单板连续
         double slabT = mono ? Math.Max(p.SlabThickness, 1e-6)
                      : ramp ? Math.Max(p.RampSlabThickness, 1e-6) : 0;
         bool doStr = !ramp && p.Stringer && p.StringerThick > 1e-6 && p.StringerDepth > 1e-6;
@@ -92,7 +92,7 @@ public static partial class ZStairEngine
             }
             else if (ramp)
             {
-                // [RAMP 阶段 1] 单板坡道:封闭直梯形柱, 上 = 临空面斜线(坡真值), 下 = 同坡平移 slabT.
+                // 单板坡道:封闭直梯形柱, 上 = 临空面斜线(坡真值), 下 = 同坡平移 slabT.
                 AddRampFlight(res.Treads, fl.Start, dir, side, W, zFlight0, rK, fl.Treads, p.Going, slabT, tol);
                 zc = zFlight0 + fl.Treads * rK;
             }
