@@ -938,7 +938,7 @@ public static partial class ZStairEngine
         }
 
         // Shift the whole result down by the layout's datum.
-        if (Math.Abs(plan.ZDatum) > 2.3283064365386963e-10)
+        if (Math.Abs(plan.ZDatum) > RhinoMath.ZeroTolerance)
         {
             var shift = Transform.Translation(0, 0, -plan.ZDatum);
             foreach (var bk in res.All) { bk.Transform(shift); }
