@@ -17,7 +17,7 @@ public static partial class ZStairEngine
         double zPlateBot = zExit - slabThk;
         // Stepped closed profile (run, height): treads up, then down the soffit back to the start.
         // riserShift > 0 leans each riser by that run offset.
-        var pl = new List<(double h, double b)> { (0, zEnter) };
+        var pl = new List<(double run, double z)> { (0, zEnter) };
         double hh = zEnter;
         for (int j = 0; j < treads; j++)
         {
@@ -33,11 +33,11 @@ public static partial class ZStairEngine
         if (landed)
         {
             // Wedge joining the flight soffit to the landing slab.
-            var ten = new List<(double h, double b)>
+            var wedge = new List<(double run, double z)>
             {
                 (runLen, zPlateBot), (runLen, zPlateBot + r), (runLen + going, zPlateBot + r),
             };
-            ExtrudeMono(sink, start, dir, side, w, ten, tol);
+            ExtrudeMono(sink, start, dir, side, w, wedge, tol);
         }
     }
 
@@ -49,7 +49,7 @@ public static partial class ZStairEngine
         if (treads <= 0 || r <= 0 || going <= 0) { return; }
         double runLen = treads * going;
         double topZ = zEnter + (treads + 1) * r;
-        var pl = new List<(double h, double b)>
+        var pl = new List<(double run, double z)>
         {
             (0, zEnter), (runLen, topZ), (runLen, topZ - slabThk), (0, zEnter - slabThk),
         };
@@ -58,10 +58,10 @@ public static partial class ZStairEngine
 
     /// <summary> Closed (run, height) profile in the plane of dir and world Z → extruded by w along side; capped surface extrusion if Extrude fails.</summary>
     private static void ExtrudeMono(List<Brep> sink, Point3d start, Vector3d dir, Vector3d side,
-                                    double w, List<(double h, double b)> uh, double tol)
+                                    double w, List<(double run, double z)> profile, double tol)
     {
         var up = Vector3d.ZAxis;
-        var pts = uh.Select(p => start + dir * p.h + up * p.b).ToList();
+        var pts = profile.Select(p => start + dir * p.run + up * p.z).ToList();
         if (pts[pts.Count - 1].DistanceTo(pts[0]) > tol) { pts.Add(pts[0]); }
         var pl = new Polyline(pts); if (!pl.IsClosed)
         { return; }

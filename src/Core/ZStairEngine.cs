@@ -558,7 +558,7 @@ public static partial class ZStairEngine
                     bool botExt = !double.IsNaN(extBot) && extBot < -tol;
                     bool topExt = !double.IsNaN(extTop) && extTop > run + tol;
                     double botClip = botExt ? Math.Max(-going, extBot) : 0.0;
-                    var prof = new List<(double h, double b)>();
+                    var prof = new List<(double run, double z)>();
                     if (botExt && botClip - extBot > tol) { prof.Add((extBot, flightLoZ[i])); prof.Add((botClip, flightLoZ[i])); }
                     else if (botExt) { prof.Add((extBot, flightLoZ[i])); }
                     else { prof.Add((0.0, zBot)); }
@@ -567,8 +567,8 @@ public static partial class ZStairEngine
 
                     if (doStr)
                     {
-                        var ring = new List<(double h, double b)>(prof);
-                        for (int s = prof.Count - 1; s >= 0; s--) { ring.Add((prof[s].h, prof[s].b - dropMono)); }
+                        var ring = new List<(double run, double z)>(prof);
+                        for (int s = prof.Count - 1; s >= 0; s--) { ring.Add((prof[s].run, prof[s].z - dropMono)); }
                         ExtrudeMono(strSink, fl.Start + side * v0, dir, side, v1 - v0, ring, tol);
                     }
 
@@ -578,7 +578,7 @@ public static partial class ZStairEngine
                         Point3d RailPoint(double u, double hz) => fl.Start + dir * u + side * railLat + Vector3d.ZAxis * hz;
                         bool botRail = botExt && !IsFloorLevel(flightLoZ[i], floorZs);
                         bool topRail = topExt && !IsFloorLevel(zTopS, floorZs);
-                        var rp = new List<(double h, double b)>();
+                        var rp = new List<(double run, double z)>();
                         if (botRail && botClip - extBot > tol) { rp.Add((extBot, flightLoZ[i])); rp.Add((botClip, flightLoZ[i])); }
                         else if (botRail) { rp.Add((extBot, flightLoZ[i])); }
                         else if (landBot.HasValue && !IsFloorLevel(flightLoZ[i], floorZs))
@@ -608,7 +608,7 @@ public static partial class ZStairEngine
                         var inward = west ? side : -side;
                         for (int s = 0; s + 1 < rp.Count; s++)
                         {
-                            railSegs.Add(new LineCurve(RailPoint(rp[s].h, rp[s].b), RailPoint(rp[s + 1].h, rp[s + 1].b)));
+                            railSegs.Add(new LineCurve(RailPoint(rp[s].run, rp[s].z), RailPoint(rp[s + 1].run, rp[s + 1].z)));
                             railSegInward.Add(inward);
                         }
                     }
@@ -623,10 +623,10 @@ public static partial class ZStairEngine
                             if (!botExt)
                             {
                                 ExtrudeMono(strSink, fl.Start + side * v0, dir, side, v1 - v0,
-                                    new List<(double h, double b)> { (-going, zL), (0.0, zBot), (0.0, zL) }, tol);
+                                    new List<(double run, double z)> { (-going, zL), (0.0, zBot), (0.0, zL) }, tol);
                             }
                             ExtrudeMono(cutters, fl.Start + side * v0, dir, side, v1 - v0,
-                                new List<(double h, double b)> { (-going, zL - dropMono), (going, zL - dropMono + 2.0 * rI), (going, zL - dropMono) }, tol);
+                                new List<(double run, double z)> { (-going, zL - dropMono), (going, zL - dropMono + 2.0 * rI), (going, zL - dropMono) }, tol);
                         }
                     }
                     // Stringer meeting a landing side at the flight head where another flight leaves: no corner wrap there.
