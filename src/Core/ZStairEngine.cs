@@ -57,8 +57,8 @@ public static partial class ZStairEngine
             list.Add(lnd);
         }
 
-        if (lMap.TryGetValue(-1, out var botLis))
-        { foreach (var lnd in botLis) { AddLanding(res.Landings, plan.Frame, lnd.Corners, 0, (mono || ramp) ? slabT : p.TreadThick); } }
+        if (lMap.TryGetValue(-1, out var bottomLandings))
+        { foreach (var lnd in bottomLandings) { AddLanding(res.Landings, plan.Frame, lnd.Corners, 0, (mono || ramp) ? slabT : p.TreadThick); } }
 
         var flightRects = new List<(double u0, double u1, double v0, double v1)>();
         var flightLoZ = new double[plan.Flights.Count]; var rArr = new double[plan.Flights.Count];
@@ -79,15 +79,15 @@ public static partial class ZStairEngine
             flightRects.Add(UV(new[] { fl.Start, fl.Start + dir * pu, fl.Start + side * W, fl.Start + dir * pu + side * W }));
 
             bool hasLand = lMap.TryGetValue(k, out var landsAfter);
-            // yTop: flight arrives directly at a floor level without a landing.
-            bool yTop = !hasLand && IsFloorLevel(zFlight0 + (fl.Treads + 1) * rK, floorZs);
+            // arrivesAtFloor: flight arrives directly at a floor level without a landing.
+            bool arrivesAtFloor = !hasLand && IsFloorLevel(zFlight0 + (fl.Treads + 1) * rK, floorZs);
 
             if (mono)
             {
                 // Monolithic: one folded slab per flight; with Snap and a tilt angle the risers lean.
                 double riserShift = mono && p.Snap && p.MonoTiltDeg > 0 ? rK * Math.Tan(RhinoMath.ToRadians(p.MonoTiltDeg)) : 0.0;
                 AddMonoFlight(res.Treads, fl.Start, dir, side, W, zFlight0, rK, fl.Treads, p.Going,
-                    slabT, sitsOnLanding: prevExtend > 0, landed: hasLand, finalRiser: !yTop, riserShift, tol);
+                    slabT, sitsOnLanding: prevExtend > 0, landed: hasLand, finalRiser: !arrivesAtFloor, riserShift, tol);
                 zc = zFlight0 + fl.Treads * rK;
             }
             else if (ramp)
@@ -102,7 +102,7 @@ public static partial class ZStairEngine
                 {
                     double zTop = zc + rK; double zSlab = (j == 0 && prevExtend > 0) ? zc - Math.Min(prevExtend, zc) : zc;
                     AddBox(res.Risers, fo, dir, side, new Interval(0, p.RiserThick), uIv, new Interval(zSlab, zTop - p.TreadThick));
-                    double nos = (j == fl.Treads - 1 && yTop) ? p.Going : p.Going + p.RiserThick;
+                    double nos = (j == fl.Treads - 1 && arrivesAtFloor) ? p.Going : p.Going + p.RiserThick;
                     if (p.Nosing > 1e-9)
                     {
                         AddBox(res.Nosings, fo, dir, side, new Interval(-p.Nosing, 0), uIv, new Interval(zTop - p.TreadThick, zTop));
@@ -114,7 +114,7 @@ public static partial class ZStairEngine
             {
                 // Closing riser after the last tread; under a landing it stops a tread thickness short.
                 double zE = zc + rK;
-                if (!hasLand && !mono && !ramp && !yTop)
+                if (!hasLand && !mono && !ramp && !arrivesAtFloor)
                 { AddBox(res.Risers, fo, dir, side, new Interval(0, p.RiserThick), uIv, new Interval(zc, zE)); }
                 if (hasLand && !mono && !ramp)
                 { AddBox(res.Risers, fo, dir, side, new Interval(0, p.RiserThick), uIv, new Interval(zc, zE - p.TreadThick)); }
