@@ -69,8 +69,8 @@ public static class ZStairByRegionLayout
             plan.R = storeys[0] / System.Math.Max(2, (int)System.Math.Round(storeys[0] / targetR, MidpointRounding.AwayFromZero));
             // Wall/door height datum = sum of the basement storeys (z below this is
             // buried; each flight keeps its own local z 0 so its underside is unchanged).
-            int bmNS = System.Math.Clamp(p.Basements, 0, storeys.Count - 1);
-            plan.ZDatum = storeys.Take(bmNS).Sum();
+            int basements = System.Math.Clamp(p.Basements, 0, storeys.Count - 1);
+            plan.ZDatum = storeys.Take(basements).Sum();
             if (p.Style == StairStyle.Straight) plan.Warnings.Add("Straight can't stack - multi-storey uses a switchback fold.");
             if (wantsCustom)
             {
@@ -512,13 +512,13 @@ public static class ZStairByRegionLayout
 
         // Lanes: stacked (U) uses at most 2 lanes with one well gap between them;
         // side by side (Z) uses one lane per column with a gap between each pair.
-        int fn = stack ? Math.Min(2, columns) : columns;          // lanes used
-        int cropped = stack ? (columns >= 2 ? 1 : 0) : Math.Max(0, columns - 1);
-        double stringerGap = cropped > 0 && code != null
+        int lanes = stack ? Math.Min(2, columns) : columns;          // lanes used
+        int gaps = stack ? (columns >= 2 ? 1 : 0) : Math.Max(0, columns - 1);
+        double stringerGap = gaps > 0 && code != null
             ? (p.Stringer ? 2.0 * p.StringerThick + 2.0 * code.Inch : code.WellGap) : 0;
-        double availGap = cropped > 0 ? Math.Max(0, (lenB - fn * p.Width) / cropped) : 0;
+        double availGap = gaps > 0 ? Math.Max(0, (lenB - lanes * p.Width) / gaps) : 0;
         if (stringerGap > availGap) stringerGap = availGap;   // keep wall-to-wall (stringers inset)
-        double blockW = fn * p.Width + cropped * stringerGap;          // occupied width including the gap
+        double blockW = lanes * p.Width + gaps * stringerGap;          // occupied width including the gap
         double lat = p.Snap ? SnapLat(p.Align, blockW, lenB, true) : AlignBase(p.Align, blockW, lenB);
         b.Switchback(lat, columns, n, stack, stringerGap);
     }
@@ -623,12 +623,12 @@ public static class ZStairByRegionLayout
         private void Flight(bool alongU, double travStart, double lat, int sign, int treads)
         {
             Vector3d travDir, latDir;
-            Point3d landingCenter;
+            Point3d flightStart;
             if (alongU)
             {
                 travDir = _f.XAxis * sign; latDir = _f.YAxis * sign;
                 double latc = sign > 0 ? lat : lat + _w;
-                landingCenter = _f.PointAt(travStart, latc, 0);
+                flightStart = _f.PointAt(travStart, latc, 0);
                 double travEnd = travStart + sign * treads * _going;
                 Acc(travStart, travEnd, lat, lat + _w);
             }
@@ -636,11 +636,11 @@ public static class ZStairByRegionLayout
             {
                 travDir = _f.YAxis * sign; latDir = _f.XAxis * -sign;
                 double latc = sign > 0 ? lat + _w : lat;
-                landingCenter = _f.PointAt(latc, travStart, 0);
+                flightStart = _f.PointAt(latc, travStart, 0);
                 double travEnd = travStart + sign * treads * _going;
                 Acc(lat, lat + _w, travStart, travEnd);
             }
-            Flights.Add(new StairFlight(landingCenter, travDir, latDir, treads) { Riser = CurRiser });
+            Flights.Add(new StairFlight(flightStart, travDir, latDir, treads) { Riser = CurRiser });
             // Track the extent for the arrival landing (= end of this flight).
             _lastAlongU = alongU; _lastSign = sign; _lastLat = lat;
             _lastTravEnd = travStart + sign * treads * _going;
