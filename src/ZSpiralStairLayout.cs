@@ -204,31 +204,28 @@ namespace BrabeVik
                 customHeights, out double rSolved))
             {
                 rSolved = Math.Max(rSolved, d + 2.0 * tol);   // clear the platform-fit tolerance
-                double rMin = rSolved;
-                plan.Warnings.Add($"Going={target:0.#} is too small for Platform W={p.PlatformWidth:0.#} - Radius pinned to its minimum {rMin:0.#}.");
+                plan.Warnings.Add($"Going={target:0.#} is too small for Platform W={p.PlatformWidth:0.#} - Radius pinned to its minimum {rSolved:0.#}.");
             }
-            double rMin2 = rSolved;
-            plan.SolvedRadius = rMin2;
+            plan.SolvedRadius = rSolved;
             plan.SolvedGoing = target;   // nominal (= inner going at the solved radius)
 
             // The platform's half width must stay inside the solved inner radius.
-            if (d >= rMin2 - tol)
+            if (d >= rSolved - tol)
             {
                 // Largest platform width that still fits: 2r - 2·tol.
-                double widthFixed = Math.Max(tol, 2.0 * rMin2 - tol * 2.0);
-                string fix = $"try Width below {widthFixed:0.#}";
-                plan.Warnings.Add($"Platform W={p.PlatformWidth:0.#} (= Width) is too wide for Radius={rMin2:0.#} - the platform's edge can't reach the inner circle. {fix}.");
+                double widthFixed = Math.Max(tol, 2.0 * rSolved - tol * 2.0);
+                plan.Warnings.Add($"Platform W={p.PlatformWidth:0.#} (= Width) is too wide for Radius={rSolved:0.#} - the platform's edge can't reach the inner circle. try Width below {widthFixed:0.#}.");
                 return plan;
             }
 
-            plan.RIn = rMin2;                                                        // inner going radius
-            plan.Beta = Math.Asin(Math.Clamp(d / rMin2, -1.0, 1.0));
+            plan.RIn = rSolved;                                                        // inner going radius
+            plan.Beta = Math.Asin(Math.Clamp(d / rSolved, -1.0, 1.0));
             plan.Sweep = 2.0 * Math.PI - 2.0 * plan.Beta;
 
             // Walkline radius: the going measure line. Clamp inside the outer edge so a
             // walkline offset can never push a tread outside the stair's Width.
-            double rOut = rMin2 + p.Width;
-            double rWalk = rMin2 + walklineOffset;
+            double rOut = rSolved + p.Width;
+            double rWalk = rSolved + walklineOffset;
             if (rWalk > rOut - tol)
             {
                 rWalk = rOut;
@@ -245,7 +242,7 @@ namespace BrabeVik
                 thetaG[s] = plan.Sweep / Math.Max(1, ni[s] - 1);
             plan.StoreyDGoing = thetaG;
             plan.DThetaGoing = thetaG[0];                                            // legacy = storey 0
-            plan.ActualGoing = plan.DThetaGoing * rMin2;
+            plan.ActualGoing = plan.DThetaGoing * rSolved;
 
             // Custom landings anchor to whichever storey contains their ABSOLUTE height.
             if (customHeights.Count > 0)
