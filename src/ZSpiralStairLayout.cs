@@ -116,10 +116,10 @@ namespace BrabeVik
             if (nSeg <= 0) return sweep / treads0 * rIn;
 
             double rOut = rIn + p.Width;
-            double tIn0 = Math.Min(rIn + walklineOffset, rOut);
-            double dTR = p.RiserThick / tIn0;
-            double lTheta = code.LandingDepthMin > tol ? Math.Max(p.Width, code.LandingDepthMin) : p.Width;
-            double dTL = lTheta / tIn0;
+            double rWalk = Math.Min(rIn + walklineOffset, rOut);
+            double dTR = p.RiserThick / rWalk;
+            double landDepth = code.LandingDepthMin > tol ? Math.Max(p.Width, code.LandingDepthMin) : p.Width;
+            double dTL = landDepth / rWalk;
             double stair = sweep - nSeg * dTL - nSeg * dTR;
             int sumSegTreads = ni - nL;
 
@@ -247,17 +247,17 @@ namespace BrabeVik
             // Custom landings anchor to whichever storey contains their ABSOLUTE height.
             if (customHeights.Count > 0)
             {
-                double zBase2 = 0;
-                var orphans2 = new List<double>(customHeights);
+                double zBase = 0;
+                var orphans = new List<double>(customHeights);
                 for (int s = 0; s < storeys.Count; s++)
                 {
-                    double zE = zBase2, zX = zBase2 + storeys[s];
-                    orphans2.RemoveAll(h => h > zE + tol && h < zX - tol);
-                    zBase2 = zX;
+                    double zE = zBase, zX = zBase + storeys[s];
+                    orphans.RemoveAll(h => h > zE + tol && h < zX - tol);
+                    zBase = zX;
                 }
-                foreach (var oh in orphans2)
+                foreach (var oh in orphans)
                     plan.Warnings.Add($"Custom landing height {oh:0.#} does not fall inside a single storey - it may land on a storey boundary or outside the stair's rise range. Adjust the value.");
-                if (orphans2.Count > 0)
+                if (orphans.Count > 0)
                 {
                     // Abort the build (DThetaGoing = 0) with the warnings above.
                     plan.Warnings.Add("Build aborted - fix the custom landing height(s) above.");
