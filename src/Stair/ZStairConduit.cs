@@ -139,7 +139,7 @@ namespace BrabeVik
         protected override void DrawForeground(DrawEventArgs e)
         {
             Rhino.Display.DisplayPipeline disp = e.Display;
-            Color black = Color.FromArgb(60, 90, 140);                 // 规范信息：青石板
+            Color noteColor = Color.FromArgb(60, 90, 140);                 // 规范信息：青石板
             Color hoverBg = Color.FromArgb(0, 0, 0, 0);                // 透明底
             Color hoverBd = Color.FromArgb(128, 255, 255, 255);        // 半透明白边
             List<string> noteLines = new List<string>();
@@ -177,8 +177,8 @@ namespace BrabeVik
                     int tx = panelX + 8, ty = noteY + 8;
                     for (int i = 0; i < noteLines.Count; i++)
                     {
-                        if (i == 0) ZHudPanel.Bold(disp, noteLines[i], new Rhino.Geometry.Point2d(tx, ty), 15, black);
-                        else disp.Draw2dText(noteLines[i], black, new Rhino.Geometry.Point2d(tx, ty), false, 15);
+                        if (i == 0) ZHudPanel.Bold(disp, noteLines[i], new Rhino.Geometry.Point2d(tx, ty), 15, noteColor);
+                        else disp.Draw2dText(noteLines[i], noteColor, new Rhino.Geometry.Point2d(tx, ty), false, 15);
                         ty += noteLineH;
                     }
                 }
