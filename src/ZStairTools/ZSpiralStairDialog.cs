@@ -98,7 +98,7 @@ namespace BrabeVik
 
         // --- collapsible groups + their local collapse state ---
         private readonly StackLayout _dimStack;
-        private Panel _heightT;            // swaps between the two height contents
+        private Panel _heightBox;            // swaps between the two height contents
         private Control _rowWidth, _rowRiser, _rowGoing, _rowRiserThk, _rowTreadThk, _rowNosing, _rowSlabThk, _rowRampThk;
         private Control _rowStrThk, _rowStrDepth, _rowRailInset;
         // Even Landing + At Height as one grouped fieldset.
@@ -287,7 +287,7 @@ namespace BrabeVik
             schedBox.Items.Add(schedRows);
             _multiSchedContent = schedBox;
 
-            _heightT = new Panel { Content = _singleHeightContent };   // shared slot — UpdateStoryMode swaps its content
+            _heightBox = new Panel { Content = _singleHeightContent };   // shared slot — UpdateStoryMode swaps its content
 
             // ---------------- DIMENSION groups ----------------
             _rowWidth   = ZDialog.NumberFieldRow("Width",    _width,     "Radial tread run (outer edge - Radius).");
@@ -399,7 +399,7 @@ namespace BrabeVik
         private void UpdateStoryMode()
         {
             bool multi = _storyMode.SelectedIndex == 1;
-            _heightT.Content = multi ? _multiSchedContent : _singleHeightContent;
+            _heightBox.Content = multi ? _multiSchedContent : _singleHeightContent;
         }
 
         // Rebuild the dimension groups from the current Type/Landing/Stringer/Railing state:
@@ -414,7 +414,7 @@ namespace BrabeVik
             _dimStack.Items.Clear();
 
             var generalStack = new StackLayout { Spacing = 0, HorizontalContentAlignment = HorizontalAlignment.Stretch, Width = 328 };
-            ZDialog.AddSpaced(generalStack, _heightT, 6);
+            ZDialog.AddSpaced(generalStack, _heightBox, 6);
             ZDialog.AddSpaced(generalStack, _rowWidth, 6);
             if (ramp) ZDialog.AddSpaced(generalStack, _rowRampThk, 6);
             else if (monolithic) ZDialog.AddSpaced(generalStack, _rowSlabThk, 6);

@@ -81,7 +81,7 @@ namespace BrabeVik
         // "Ramp" = the same pour with the steps smoothed flat, no stringer.
         readonly ZSegment _construction = new ZSegment(new[] { "Plank", "Monolithic", "Ramp" }) { Width = 230 };
         StackLayout _dimStack;
-        Panel _heightT;
+        Panel _heightBox;
         Control _rowRiser, _rowWidth, _rowGoing;
         Panel _treadThkRow = new Panel(), _riserThkRow = new Panel(), _nosingRow = new Panel(), _slabRow = new Panel(),
             _monoTiltRow = new Panel(), _rampSlabRow = new Panel(), _stringerRows = new Panel();
@@ -331,7 +331,7 @@ namespace BrabeVik
                 }
             };
 
-            _heightT = new Panel { Content = _singleHeightContent };
+            _heightBox = new Panel { Content = _singleHeightContent };
 
             foreach (ZNumberField n in new[] { _height, _target, _width, _going, _treadThk, _riserThk, _nosing,
                                                _slabThk, _rampSlabThk, _monoTilt,
@@ -612,13 +612,13 @@ namespace BrabeVik
         }
 
         // Multi-story mode swaps the Height row for the Level Heights
-        // schedule inside _heightT and constrains Style to what stacks
+        // schedule inside _heightBox and constrains Style to what stacks
         // cleanly: only U and C are valid in multi. The entry-landing
         // checkbox is enabled only in multi.
         void UpdateStoryMode()
         {
             bool multi = _storyMode.SelectedIndex == 1;
-            _heightT.Content = multi ? _multiSchedContent : _singleHeightContent;
+            _heightBox.Content = multi ? _multiSchedContent : _singleHeightContent;
             PopulateStyles(multi);
             _snap.Enabled = multi;
             if (!multi) _snap.Checked = false; // single story: no entry landing
@@ -669,7 +669,7 @@ namespace BrabeVik
                 HorizontalContentAlignment = HorizontalAlignment.Left,
                 Width = 328
             };
-            ZDialog.AddSpaced(generalRows, _heightT, 6);
+            ZDialog.AddSpaced(generalRows, _heightBox, 6);
             ZDialog.AddSpaced(generalRows, _rowWidth, 6);
             if (isMono) // Slab T in Monolithic; Tilt only with the entry landing on
             {
