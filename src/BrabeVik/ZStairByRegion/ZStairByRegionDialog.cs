@@ -924,14 +924,14 @@ namespace BrabeVik
         // inch basis whenever the display unit changes.
         void UpdateVisualRanges()
         {
-            bool inch = _unit.SelectedIndex == 0;
+            bool mm = _unit.SelectedIndex == 0;
             var lengthFields = new[] { _height, _target, _going, _width, _treadThk, _riserThk, _nosing,
                                        _strThick, _strDepth, _slabThk, _rampSlabThk, _railInset };
             for (int i = 0; i < lengthFields.Length; i++)
             {
                 var field = lengthFields[i];
-                double newMax = ZDialog.VisualMaxFromInch(VisualMaxInchBasis[i], inch);
-                double newMin = ZDialog.FromInch(VisualMinInchBasis[i], inch);
+                double newMax = ZDialog.VisualMaxFromInch(VisualMaxInchBasis[i], mm);
+                double newMin = ZDialog.FromInch(VisualMinInchBasis[i], mm);
                 field.VisualMax = newMax;
                 field.VisualMin = newMin;
                 // don't let the soft ceiling exceed the real max
@@ -941,8 +941,8 @@ namespace BrabeVik
             for (int i = 0; i < schedFields.Length; i++)
             {
                 var field = schedFields[i];
-                double newMax = ZDialog.VisualMaxFromInch(SchedVisualMaxInchBasis[i], inch);
-                double newMin = ZDialog.FromInch(SchedVisualMinInchBasis[i], inch);
+                double newMax = ZDialog.VisualMaxFromInch(SchedVisualMaxInchBasis[i], mm);
+                double newMin = ZDialog.FromInch(SchedVisualMinInchBasis[i], mm);
                 field.VisualMax = newMax;
                 field.VisualMin = newMin;
                 if (field.MaxValue < newMax) field.MaxValue = newMax;
