@@ -307,7 +307,7 @@ namespace BrabeVik
             _customLandHRow = ZDialog.CustomRow("At Height", _customLandH, "Force a mid-flight landing at this\ncumulative rise above the stair's base.\nComma-separated for more than one,\ne.g. \"1200, 2800\". Must land inside a\nsingle storey, not on a storey boundary\nor outside the stair's rise range - the\ncode's own max-riser-run landings still\napply everywhere else.");
 
             // ---- both groups: one width ----
-            int layoutW = Math.Max(348, 348);
+            int layoutW = 348;
 
             // ---- one DynamicLayout stacking both groups as direct siblings ----
             var outer = new DynamicLayout { Spacing = new Size(0, 8) };
@@ -672,7 +672,7 @@ namespace BrabeVik
                 _conduit.Stringers = new List<Brep>();
                 _conduit.Rails = new List<Curve>();
                 _conduit.DebugMarkers = new List<(Point3d Point, string Label)>();
-                _conduit.Warns = new List<ZWarning> { (ZWarning)ex.Message };
+                _conduit.Warns = new List<ZWarning> { ex.Message };
             }
             _doc.Views.Redraw();
         }
