@@ -653,11 +653,11 @@ namespace BrabeVik
                         finally { _suspend = false; }
                     }
                 }
-                string a = _unit.SelectedIndex == 0 ? "" : "\"";
-                _conduit.RiserText = r.RiserVaries ? "varies" : $"{FromModel(r.R):0.##}{a}";
+                string unitSfx = _unit.SelectedIndex == 0 ? "" : "\"";
+                _conduit.RiserText = r.RiserVaries ? "varies" : $"{FromModel(r.R):0.##}{unitSfx}";
                 _conduit.TreadsText = r.Floors > 1 ? $"{r.TreadsBuilt}  ({r.Floors} floors)" : r.TreadsBuilt.ToString();
-                _conduit.TreadDepthText = $"{FromModel(r.SolvedGoing):0.##}{a}";
-                _conduit.RadiusText = $"{FromModel(r.SolvedRadius):0.##}{a}";
+                _conduit.TreadDepthText = $"{FromModel(r.SolvedGoing):0.##}{unitSfx}";
+                _conduit.RadiusText = $"{FromModel(r.SolvedRadius):0.##}{unitSfx}";
                 _conduit.Warns = r.Warnings;
                 _conduit.Breps = r.Treads.Concat(r.Risers).Concat(r.Nosings)
                     .Where(b => b != null).ToList();
@@ -772,18 +772,18 @@ namespace BrabeVik
         private void UpdateVisualRanges()
         {
             bool metric = _unit.SelectedIndex == 0;
-            var prime = new[]
+            var lengthFields = new[]
             {
                 _height, _target, _going, _width, _treadThk, _riserThk, _nosing, _slabThk, _rampThk,
                 _strThk, _strDepth, _railInset,
             };
-            for (int k = 0; k < prime.Length; k++)
+            for (int k = 0; k < lengthFields.Length; k++)
             {
                 double vmax = ZDialog.VisualMaxFromInch(VisualMaxInchBasis[k], metric);
                 double vmin = ZDialog.FromInch(VisualMinInchBasis[k], metric);
-                prime[k].VisualMax = vmax;
-                prime[k].VisualMin = vmin;
-                if (prime[k].MaxValue < vmax) prime[k].MaxValue = vmax;
+                lengthFields[k].VisualMax = vmax;
+                lengthFields[k].VisualMin = vmin;
+                if (lengthFields[k].MaxValue < vmax) lengthFields[k].MaxValue = vmax;
             }
             // Level FFH ranges (Typical, Ground, Basement).
             var sched = new[] { _typFfh, _grdFfh, _bsmFfh };
