@@ -112,17 +112,17 @@ namespace BrabeVik
             ZDialog.MakeFixed(this);
 
             _height = new ZNumberField { MinValue = .1, MaxValue = 1000000, VisualMin = 120, VisualMax = 240, DecimalPlaces = 0, Increment = 1 };
-            _target = Num(.1, 100000, 2, 9) as BrabeVik.ZNumberField; _target.VisualMin = 2; _target.Increment = .5;
+            _target = Num(.1, 100000, 2, 9); _target.VisualMin = 2; _target.Increment = .5;
             // VisualMax only scopes the slider travel; typing above it still works, not clamped
             _going = new ZNumberField { MinValue = .1, MaxValue = 100000, VisualMin = 0.01, VisualMax = 36, DecimalPlaces = 2, Increment = .5, Width = CtrlW }; // 0.01 = effectively no floor
-            _width = Num(.1, 100000, 1, 96) as BrabeVik.ZNumberField; _width.VisualMin = 30; _width.Increment = 1;
+            _width = Num(.1, 100000, 1, 96); _width.VisualMin = 30; _width.Increment = 1;
             _treadThk = new ZNumberField { MinValue = 0, MaxValue = 100000, VisualMin = .5, VisualMax = 2, DecimalPlaces = 2, Increment = .5, Width = CtrlW };
             _riserThk = new ZNumberField { MinValue = 0, MaxValue = 100000, VisualMin = 0, VisualMax = 4, DecimalPlaces = 2, Increment = .5, Width = CtrlW };
             _nosing = new ZNumberField { MinValue = 0, MaxValue = 100000, VisualMin = 0, VisualMax = 4, DecimalPlaces = 2, Increment = .5, Width = CtrlW };
             _slabThk = new ZNumberField { MinValue = .1, MaxValue = 100000, VisualMin = 0, VisualMax = 36, DecimalPlaces = 2, Width = CtrlW };
             _rampThk = new ZNumberField { MinValue = .1, MaxValue = 100000, VisualMin = 0, VisualMax = 36, DecimalPlaces = 2, Width = CtrlW };
             _strThick = new ZNumberField { MinValue = .1, MaxValue = 100000, VisualMin = .01, VisualMax = 4, DecimalPlaces = 2, Increment = .5, Width = CtrlW };
-            _strDepth = Num(.1, 100000, 2, 24) as BrabeVik.ZNumberField; _strDepth.VisualMin = 9; _strDepth.Increment = .5;
+            _strDepth = Num(.1, 100000, 2, 24); _strDepth.VisualMin = 9; _strDepth.Increment = .5;
             _railInset = new ZNumberField { MinValue = 0, MaxValue = 100000, VisualMin = 0, VisualMax = 12, DecimalPlaces = 2, Increment = .5, Width = CtrlW };
 
             _even = new ZCheckBox { Text = "Even Tread Split", ToolTip = "Even Landing: balance tread counts across\nsub-flights of a leg split by code landings\n(else fill each flight to the code cap)." };
@@ -153,7 +153,7 @@ namespace BrabeVik
             _pickBtn = new ZButton { Text = "Pick", PillStyle = true };
             _unpickBtn = new ZButton { Text = "Unpick", PillStyle = true };
             _landings = new List<int>();
-            _customLandH = ZDialog.ExampleBox("e.g. 1200, 2800", (int)DimW);
+            _customLandH = ZDialog.ExampleBox("e.g. 1200, 2800", DimW);
             _btnReset = ZDialog.Btn("Reset");
             _btnApply = ZDialog.Btn("Bake");
             _btnCancel = ZDialog.Btn("Cancel");
@@ -257,8 +257,8 @@ namespace BrabeVik
         {
             var l = new Label { Text = label, Width = ShortLabelW, VerticalAlignment = VerticalAlignment.Center };
             if (tip != null) { l.ToolTip = tip; left.ToolTip = tip; right.ToolTip = tip; }
-            int half = ((int)DimW - 2) / 2; // left-aligned: each button gets an equal half, 2px between them
-            var buttons = new StackLayout { Orientation = Orientation.Horizontal, Spacing = 2, Width = (int)DimW, Items = { new Panel { Width = half, Content = left }, new Panel { Width = half, Content = right } } };
+            int half = (DimW - 2) / 2; // left-aligned: each button gets an equal half, 2px between them
+            var buttons = new StackLayout { Orientation = Orientation.Horizontal, Spacing = 2, Width = DimW, Items = { new Panel { Width = half, Content = left }, new Panel { Width = half, Content = right } } };
             return new StackLayout { Orientation = Orientation.Horizontal, Spacing = 8, VerticalContentAlignment = VerticalAlignment.Center, Items = { l, buttons } };
         }
 
