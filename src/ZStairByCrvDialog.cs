@@ -369,10 +369,10 @@ namespace BrabeVik
             content.Add(new GroupBox { Text = "LAYOUT", Content = new Panel { Content = layoutStack, Width = boxW } });
             content.Add(new GroupBox { Text = "DIMENSIONS", Content = new Panel { Content = _dimStack, Width = boxW } });
             content.Add(null); // slack absorber: keeps the sections top-anchored
-            var really = new DynamicLayout { Spacing = new Size(0, 8), Padding = new Padding(12) };
-            really.Add(content);
-            really.Add(ZDialog.ButtonRow(new[] { _btnReset }, new[] { _btnApply, _btnCancel }));
-            Content = really;
+            var pageStack = new DynamicLayout { Spacing = new Size(0, 8), Padding = new Padding(12) };
+            pageStack.Add(content);
+            pageStack.Add(ZDialog.ButtonRow(new[] { _btnReset }, new[] { _btnApply, _btnCancel }));
+            Content = pageStack;
         }
 
         void Wire()
