@@ -116,8 +116,8 @@ public static class ZStairByCrvEngine
         // ---- 3. Geometric solver (length-proportional budget + corner shifts)
         int legs_n = legs.Count;
         var legLen = legs.Select(c => c.GetLength()).ToList();
-        var shiftApply = new double[legs_n];    // arc trimmed at each leg's start
-        var shiftRet = new double[legs_n];      // arc trimmed at each leg's end
+        var trimmedAtStart = new double[legs_n];    // arc trimmed at each leg's start
+        var trimmedAtEnd = new double[legs_n];      // arc trimmed at each leg's end
         var landingQuad = new Point3d[Math.Max(0, legs_n - 1)][];   // 4 verts per corner
         if (x.CornerLanding)
         {
@@ -131,15 +131,15 @@ public static class ZStairByCrvEngine
                     continue;
                 }
                 landingQuad[m] = quad;
-                shiftRet  [m]   = Math.Max(0, Math.Min(legLen[m]   * 0.98, legLen[m]   - shortfallIn));
-                shiftApply[m+1] = Math.Max(0, Math.Min(legLen[m+1] * 0.98, shortfallOut));
+                trimmedAtEnd  [m]   = Math.Max(0, Math.Min(legLen[m]   * 0.98, legLen[m]   - shortfallIn));
+                trimmedAtStart[m+1] = Math.Max(0, Math.Min(legLen[m+1] * 0.98, shortfallOut));
             }
         }
-        var elbow = new double[legs_n];
+        var usable = new double[legs_n];
         for (int i = 0; i < legs_n; i++)
-            elbow[i] = legIsLanding[i] ? 0.0 : Math.Max(0, legLen[i] - shiftRet[i] - shiftApply[i]);
-        double totalElbow = elbow.Sum();
-        if (totalElbow <= tol)
+            usable[i] = legIsLanding[i] ? 0.0 : Math.Max(0, legLen[i] - trimmedAtEnd[i] - trimmedAtStart[i]);
+        double totalUsable = usable.Sum();
+        if (totalUsable <= tol)
         {
             res.Warnings.Add("Corners/landings consume the whole path - widen the path or reduce Width.");
             return res;
@@ -163,7 +163,7 @@ public static class ZStairByCrvEngine
             var frac = new double[legs_n];
             for (int i = 0; i < legs_n; i++)
             {
-                double exact = treads * elbow[i] / totalElbow;
+                double exact = treads * usable[i] / totalUsable;
                 nPer[i] = (int)Math.Floor(exact);
                 frac[i] = exact - nPer[i];
                 placed += nPer[i];
@@ -174,7 +174,7 @@ public static class ZStairByCrvEngine
             for (int k = 0; placed < treads && order.Count > 0 && k < order.Count * 4; placed++, k++)
                 nPer[order[k % order.Count]]++;
 
-            g = totalElbow / Math.Max(1, treads);      // = total run / treads
+            g = totalUsable / Math.Max(1, treads);      // = total run / treads
             if (code != null && enforce && code.GoingMin > tol && g < code.GoingMin - tol)
             {
                 res.Warnings.Add($"[{code.Name}] Fit-Curve going G={g:0.#} is below code min {code.GoingMin:0.#} - lengthen the path, reduce riser count, or switch to Fixed Going.");
@@ -194,9 +194,9 @@ public static class ZStairByCrvEngine
             for (int i = 0; i < legs_n && placed < treads; i++)
             {
                 if (legIsLanding[i]) continue;
-                int want = (int)Math.Floor(elbow[i] / g + 1e-9);
+                int want = (int)Math.Floor(usable[i] / g + 1e-9);
                 nPer[i] = Math.Min(want, treads - placed);
-                while (nPer[i] > 0 && Run(nPer[i], zStart + placed * r) > elbow[i] + tol) nPer[i]--;
+                while (nPer[i] > 0 && Run(nPer[i], zStart + placed * r) > usable[i] + tol) nPer[i]--;
                 if (nPer[i] > 0) { placed += nPer[i]; lastReal = i; }
             }
             int extra = Math.Max(0, treads - placed);
@@ -220,11 +220,11 @@ public static class ZStairByCrvEngine
                 {
                     res.Warnings.Add("Could not extend path to reach the required rise - stair may fall short.");
                     merged = tail;
-                    extra = Math.Max(0, (int)Math.Floor(elbow[lastReal] / g + 1e-9) - nPer[lastReal]);
+                    extra = Math.Max(0, (int)Math.Floor(usable[lastReal] / g + 1e-9) - nPer[lastReal]);
                 }
                 legs[lastReal] = merged;
                 legLen[lastReal] = merged.GetLength();
-                elbow[lastReal] += extendDist;
+                usable[lastReal] += extendDist;
                 nPer[lastReal] += extra;
             }
         }
@@ -279,13 +279,13 @@ public static class ZStairByCrvEngine
         for (int legI = 0; legI < legs_n; legI++)
         {
             double zLegStart = z;
-            double trimStart = shiftApply[legI];
-            double trimEnd = legLen[legI] - shiftRet[legI];
+            double trimStart = trimmedAtStart[legI];
+            double trimEnd = legLen[legI] - trimmedAtEnd[legI];
             double legGoing = g;
             if (x.Mode == StairCrvMode.Follow && !legIsLanding[legI] && nPer[legI] > 0)
             {
                 SplitFlights(nPer[legI], effMax, p.EvenLandings, r, z, customHeights, tol, res, out int legFlights);
-                if (legFlights > 1) legGoing = Math.Min(g, (elbow[legI] - (legFlights - 1) * landDepth) / nPer[legI]);
+                if (legFlights > 1) legGoing = Math.Min(g, (usable[legI] - (legFlights - 1) * landDepth) / nPer[legI]);
                 goingMin = Math.Min(goingMin, legGoing);
             }
 
@@ -306,24 +306,24 @@ public static class ZStairByCrvEngine
             }
             else if (ramp)
             {
-                z = EmitLegRamp(res, legs[legI], trimStart, shiftRet[legI], nPer[legI], half, z, r, p,
+                z = EmitLegRamp(res, legs[legI], trimStart, trimmedAtEnd[legI], nPer[legI], half, z, r, p,
                     rampThk, effMax, landDepth, p.EvenLandings, x.TrueArc, tol, customHeights, legGoing);
             }
             else if (mono)
             {
-                z = EmitLegMono(res, legs[legI], trimStart, shiftRet[legI], nPer[legI], half, z, r, p,
+                z = EmitLegMono(res, legs[legI], trimStart, trimmedAtEnd[legI], nPer[legI], half, z, r, p,
                     effMax, landDepth, p.EvenLandings, x.TrueArc, tol, customHeights, legGoing);
             }
             else
             {
-                z = EmitLegTreads(res, legs[legI], trimStart, shiftRet[legI], nPer[legI], half, z, r, p,
+                z = EmitLegTreads(res, legs[legI], trimStart, trimmedAtEnd[legI], nPer[legI], half, z, r, p,
                     effMax, landDepth, p.EvenLandings, x.TrueArc, tol, customHeights, legGoing);
             }
 
             // Railing segments on this flight's edges (lanes mirror the emit).
             if (x.Railing && (nPer[legI] > 0 || legIsLanding[legI]))
             {
-                EmitLegRails(legs[legI], trimStart, shiftRet[legI], nPer[legI], half, zLegStart, r, p,
+                EmitLegRails(legs[legI], trimStart, trimmedAtEnd[legI], nPer[legI], half, zLegStart, r, p,
                     mono, ramp, slabThk, effMax, landDepth, p.EvenLandings, x.TrueArc,
                     legIsLanding[legI], latL, latR, railSegsL, railSegsR,
                     out startL, out startR, out endL, out endR, tol, customHeights, legGoing);
