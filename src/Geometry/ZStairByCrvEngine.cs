@@ -525,14 +525,14 @@ public static class ZStairByCrvEngine
             else
             {
                 int remaining = segTreads;
-                var splitIdx = new int[flightsInSeg];
+                var sizes = new int[flightsInSeg];
                 for (int k = 0; k < flightsInSeg; k++)
                 {
-                    splitIdx[k] = Math.Min(maxPerFlight, remaining);
-                    remaining -= splitIdx[k];
+                    sizes[k] = Math.Min(maxPerFlight, remaining);
+                    remaining -= sizes[k];
                 }
-                if (remaining > 0) splitIdx[flightsInSeg - 1] += remaining;
-                per.AddRange(splitIdx);
+                if (remaining > 0) sizes[flightsInSeg - 1] += remaining;
+                per.AddRange(sizes);
             }
         }
         flights = per.Count;
@@ -551,13 +551,13 @@ public static class ZStairByCrvEngine
         List<double> customHeights, double going)
     {
         double legLen = leg.GetLength();
-        int[] flightsPerLeg = SplitFlights(
+        int[] treadsPerFlight = SplitFlights(
             treads, effMax, even, r, z, customHeights, tol, res,
             out int flightCount);
         double d = trimStart;
         for (int fi = 0; fi < flightCount; fi++)
         {
-            int n = flightsPerLeg[fi];
+            int n = treadsPerFlight[fi];
             double flightStart = d;
             double flightZEntry = z;
             for (int s = 0; s < n; s++)
@@ -595,13 +595,13 @@ public static class ZStairByCrvEngine
     {
         double legLen = leg.GetLength();
         double slabThk = Math.Max(p.SlabThickness, 1e-6);
-        int[] flightsPerLeg = SplitFlights(
+        int[] treadsPerFlight = SplitFlights(
             treads, effMax, even, r, z, customHeights, tol, res,
             out int flightCount);
         double d = trimStart;
         for (int fi = 0; fi < flightCount; fi++)
         {
-            int n = flightsPerLeg[fi];
+            int n = treadsPerFlight[fi];
             double flightStart = d;
             double flightZEntry = z;
             for (int s = 0; s < n; s++)
@@ -637,13 +637,13 @@ public static class ZStairByCrvEngine
         double sthk = p.StringerThick;
         double sdep = Math.Min(p.StringerDepth, effRampThk);
         bool doStringer = p.Stringer && sthk > 1e-6 && sdep > 1e-6;
-        int[] flightsPerLeg = SplitFlights(
+        int[] treadsPerFlight = SplitFlights(
             treads, effMax, even, r, z, customHeights, tol, res,
             out int flightCount);
         double d = trimStart;
         for (int fi = 0; fi < flightCount; fi++)
         {
-            int n = flightsPerLeg[fi];
+            int n = treadsPerFlight[fi];
             double sSlab = d;
             double zBase = z;
             // One sloped slab per flight whose top rises r every going of
@@ -705,10 +705,10 @@ public static class ZStairByCrvEngine
     {
         startL = startR = endL = endR = Point3d.Origin;
         double legLen = leg.GetLength();
-        int[] flightsPerLeg = SplitFlights(
+        int[] treadsPerFlight = SplitFlights(
             treads, effMax, even, r, z, customHeights, tol, new ZStairEngine.Result(),
             out int flightCount);
-        bool hasRiser = p.Stringer && p.StringerThick > 1e-6;
+        bool onStringer = p.Stringer && p.StringerThick > 1e-6;
         bool first = true;
         Point3d sL0 = Point3d.Origin, sR0 = Point3d.Origin;
         Point3d eL0 = Point3d.Origin, eR0 = Point3d.Origin;
@@ -738,7 +738,7 @@ public static class ZStairByCrvEngine
         if (legLanding)
         {
             // A landing leg is a level run, one riser up when stringers are on.
-            double zRun = hasRiser ? z + r : z;
+            double zRun = onStringer ? z + r : z;
             Span(trimStart, legLen - trimEnd, zRun, zRun);
             startL = sL0; startR = sR0; endL = eL0; endR = eR0;
             return;
@@ -747,7 +747,7 @@ public static class ZStairByCrvEngine
         double s = trimStart;
         for (int fi = 0; fi < flightCount; fi++)
         {
-            int n = flightsPerLeg[fi];
+            int n = treadsPerFlight[fi];
             double zEntry = z;
             z += n * r;
             double zExit = z;
@@ -759,8 +759,8 @@ public static class ZStairByCrvEngine
                 for (int i = 0; i < n; i++)
                 {
                     double sA = s + going * i, sB = s + going * (i + 1);
-                    double zA = hasRiser ? zEntry + (i + 1) * r : zEntry + i * r;
-                    double zB = hasRiser ? zEntry + (i + 2) * r : zEntry + (i + 1) * r;
+                    double zA = onStringer ? zEntry + (i + 1) * r : zEntry + i * r;
+                    double zB = onStringer ? zEntry + (i + 2) * r : zEntry + (i + 1) * r;
                     Span(sA, sB, zA, zB);
                 }
             }
@@ -769,7 +769,7 @@ public static class ZStairByCrvEngine
             // Landing between flights: level run.
             if (fi < flightCount - 1)
             {
-                double zRun = hasRiser && !ramp ? z + r : z;
+                double zRun = onStringer && !ramp ? z + r : z;
                 Span(s, s + landDepth, zRun, zRun);
                 s += landDepth;
             }
