@@ -864,7 +864,7 @@ public static class ZStairByCrvEngine
         Curve Edge(Point3d pa, Point3d pm, Point3d pb, double za, double zm, double zb)
             => trueArc
                 ? ArcOrLine(Z(pa, za), Z(pm, zm), Z(pb, zb))
-                : (Curve)new LineCurve(Z(pa, za), Z(pb, zb));
+                : new LineCurve(Z(pa, za), Z(pb, zb));
         var faces = new List<Brep>();
         void Face(Curve c0, Curve c1)
         {
@@ -876,7 +876,6 @@ public static class ZStairByCrvEngine
         Curve tO = Edge(a1, m1, b1, zTopA, zTopM, zTopB);
         Curve bI = Edge(a0, m0, b0, zBotA, zBotM, zBotB);
         Curve bO = Edge(a1, m1, b1, zBotA, zBotM, zBotB);
-        faces = new List<Brep>();
         Face(tI, tO);   // top
         Face(bI, bO);   // bottom
         Face(tI, bI);   // inner side
