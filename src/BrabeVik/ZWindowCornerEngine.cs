@@ -70,11 +70,6 @@ namespace BrabeVik
 
         public static Result Build(Curve baseline, RhinoDoc wallSearchDoc, Params p, double tol)
         {
-            var lc = new
-            {
-                tol,
-                p
-            };
             var result = new Result();
 
             if (baseline == null || !baseline.IsValid)
@@ -83,7 +78,7 @@ namespace BrabeVik
                 return result;
             }
 
-            var lines = DecomposeToLines(baseline, lc.tol);
+            var lines = DecomposeToLines(baseline, tol);
             if (lines.Count == 0)
             {
                 result.Warnings.Add("baseline curve has no usable straight segments (skipped entirely)");
@@ -97,7 +92,7 @@ namespace BrabeVik
             bool isClosed = baseline.IsClosed && n > 1;
             var cornerPlanes = new Plane?[isClosed ? n : (n - 1)];
             for (int k = 0; k < cornerPlanes.Length; k++)
-                cornerPlanes[k] = ComputeCornerBisectorPlane(lines[k], lines[(k + 1) % n], lc.tol);
+                cornerPlanes[k] = ComputeCornerBisectorPlane(lines[k], lines[(k + 1) % n], tol);
 
             for (int i = 0; i < n; i++)
             {
@@ -106,15 +101,15 @@ namespace BrabeVik
 
                 bool atStart = isClosed || i > 0;
                 bool atEnd = isClosed || i < n - 1;
-                double totalNeeded = (atStart ? 0.0 : lc.p.JambClearance) + (atEnd ? 0.0 : lc.p.JambClearance);
-                if (lines[i].Length <= totalNeeded + lc.tol)
+                double totalNeeded = (atStart ? 0.0 : p.JambClearance) + (atEnd ? 0.0 : p.JambClearance);
+                if (lines[i].Length <= totalNeeded + tol)
                 {
                     seg.Warn = "segment too short for its own end clearances (skipped)";
                     result.Warnings.Add(seg.Warn);
                     continue;
                 }
 
-                var wall = FindWallAlongSegment(wallSearchDoc, lines[i], lc.p.WallSearchTol, lc.tol, lc.p.RestrictToWallId);
+                var wall = FindWallAlongSegment(wallSearchDoc, lines[i], p.WallSearchTol, tol, p.RestrictToWallId);
                 if (wall == null)
                 {
                     seg.Warn = "no matching wall found along this segment (skipped)";
@@ -127,42 +122,42 @@ namespace BrabeVik
                 seg.WallId = wall.Value.ObjectId;
                 seg.WallPlane = wall.Value.Plane;
 
-                double nearEnd = atStart ? 0.0 : lc.p.JambClearance;
-                double farEnd = atEnd ? 0.0 : lc.p.JambClearance;
+                double nearEnd = atStart ? 0.0 : p.JambClearance;
+                double farEnd = atEnd ? 0.0 : p.JambClearance;
                 Plane? nearCornerPlane = atStart ? cornerPlanes[isClosed ? (i - 1 + n) % n : i - 1] : (Plane?)null;
                 Plane? farCornerPlane = atEnd ? cornerPlanes[i] : (Plane?)null;
                 // At corner ends the boundary is extended past the baseline end by a margin so the
                 // window reaches the corner; the corner and end-cap planes then trim everything past it.
                 double margin = Math.Min(
-                    3.0 * (lc.p.Window.FrameWidth + Math.Max(lc.p.Window.SashWidth, lc.p.Window.MinMuntinWidth) + 1.0),
-                    lines[i].Length * 0.5 - lc.tol);
+                    3.0 * (p.Window.FrameWidth + Math.Max(p.Window.SashWidth, p.Window.MinMuntinWidth) + 1.0),
+                    lines[i].Length * 0.5 - tol);
                 if (margin < 0.0) margin = 0.0;
                 double nearAdj = atStart ? -margin : 0.0;
                 double farAdj = atEnd ? -margin : 0.0;
-                seg.Boundary = BuildSegmentBoundary(lines[i], wall.Value.Plane, lc.p, nearEnd + nearAdj, farEnd + farAdj);
+                seg.Boundary = BuildSegmentBoundary(lines[i], wall.Value.Plane, p, nearEnd + nearAdj, farEnd + farAdj);
 
                 var v = lines[i].Direction;
                 v.Unitize();
                 // Outward normal at this segment is the wall's outward face normal.
-                var outN = ResolveOutwardFaceNormal(seg.WallGeo, seg.WallFaceIndex, wall.Value.Plane, lc.tol);
+                var outN = ResolveOutwardFaceNormal(seg.WallGeo, seg.WallFaceIndex, wall.Value.Plane, tol);
                 Plane? nearEndCapPlane = atStart ? new Plane(lines[i].From, v) : (Plane?)null;
                 Plane? farEndCapPlane = atEnd ? new Plane(lines[i].To, v) : (Plane?)null;
 
                 bool IsDiscarded(Brep b) =>
-                    WhollyDiscarded(b, nearEndCapPlane, true, lc.tol)
-                    || WhollyDiscarded(b, farEndCapPlane, false, lc.tol)
-                    || WhollyDiscarded(b, nearCornerPlane, false, lc.tol)
-                    || WhollyDiscarded(b, farCornerPlane, true, lc.tol);
+                    WhollyDiscarded(b, nearEndCapPlane, true, tol)
+                    || WhollyDiscarded(b, farEndCapPlane, false, tol)
+                    || WhollyDiscarded(b, nearCornerPlane, false, tol)
+                    || WhollyDiscarded(b, farCornerPlane, true, tol);
 
                 // Builds the window for this segment, applies the inward offset and trims glass and
                 // muntins at the end-cap and corner planes.
                 ZWindowEngine.Result BuildTrimmed(ZWindowEngine.Params windowParams, out string warn)
                 {
-                    var built = ZWindowEngine.Build(seg.WallGeo, seg.WallFaceIndex, seg.Boundary, windowParams, lc.tol, out warn);
+                    var built = ZWindowEngine.Build(seg.WallGeo, seg.WallFaceIndex, seg.Boundary, windowParams, tol, out warn);
                     if (warn != null) return null;
-                    if (lc.p.InwardOffset > lc.tol)
+                    if (p.InwardOffset > tol)
                     {
-                        var shift = Transform.Translation(-outN * lc.p.InwardOffset);
+                        var shift = Transform.Translation(-outN * p.InwardOffset);
                         foreach (var glassPiece in built.Glass) glassPiece.Transform(shift);
                         foreach (var muntinPiece in built.Muntins) muntinPiece.Transform(shift);
                         foreach (var sashPiece in built.Sash) sashPiece.Transform(shift);
@@ -171,20 +166,20 @@ namespace BrabeVik
                     built.Muntins.RemoveAll(IsDiscarded);
                     for (int gi = 0; gi < built.Glass.Count; gi++)
                     {
-                        var trimmed = TrimAtCorners(built.Glass[gi], nearEndCapPlane, true, farEndCapPlane, false, lc.tol) ?? built.Glass[gi];
-                        trimmed = TrimAtCorners(trimmed, nearCornerPlane, false, farCornerPlane, true, lc.tol) ?? trimmed;
+                        var trimmed = TrimAtCorners(built.Glass[gi], nearEndCapPlane, true, farEndCapPlane, false, tol) ?? built.Glass[gi];
+                        trimmed = TrimAtCorners(trimmed, nearCornerPlane, false, farCornerPlane, true, tol) ?? trimmed;
                         built.Glass[gi] = trimmed;
                     }
                     var trimmedMuntins = new List<Brep>();
                     foreach (var muntin in built.Muntins)
-                        foreach (var piece in TrimAtCornersAll(muntin, nearEndCapPlane, true, farEndCapPlane, false, lc.tol))
-                            trimmedMuntins.AddRange(TrimAtCornersAll(piece, nearCornerPlane, false, farCornerPlane, true, lc.tol));
+                        foreach (var piece in TrimAtCornersAll(muntin, nearEndCapPlane, true, farEndCapPlane, false, tol))
+                            trimmedMuntins.AddRange(TrimAtCornersAll(piece, nearCornerPlane, false, farCornerPlane, true, tol));
                     built.Muntins.Clear();
                     built.Muntins.AddRange(trimmedMuntins);
                     return built;
                 }
 
-                var res = BuildTrimmed(lc.p.Window, out var buildWarn);
+                var res = BuildTrimmed(p.Window, out var buildWarn);
 
                 if (buildWarn != null || res == null)
                 {
@@ -197,7 +192,7 @@ namespace BrabeVik
                 // split into approximately-cell-sized panes.
                 // Column break points are spread evenly over the glass extent of the first build,
                 // measured along the segment direction.
-                if (lc.p.ColumnWidth > lc.tol || lc.p.RowHeight > lc.tol)
+                if (p.ColumnWidth > tol || p.RowHeight > tol)
                 {
                     if (res.Glass.Count > 0)
                     {
@@ -211,14 +206,14 @@ namespace BrabeVik
                                 if (vtx.Location.Z < zLo) zLo = vtx.Location.Z;
                                 if (vtx.Location.Z > zHi) zHi = vtx.Location.Z;
                             }
-                        int finerCols = lc.p.ColumnWidth > lc.tol ? Math.Max(1, (int)Math.Round((xHi - xLo) / lc.p.ColumnWidth)) : lc.p.Window.Cols + 1;
-                        int finerRows = lc.p.RowHeight > lc.tol ? Math.Max(1, (int)Math.Round((zHi - zLo) / lc.p.RowHeight)) : lc.p.Window.Rows + 1;
+                        int finerCols = p.ColumnWidth > tol ? Math.Max(1, (int)Math.Round((xHi - xLo) / p.ColumnWidth)) : p.Window.Cols + 1;
+                        int finerRows = p.RowHeight > tol ? Math.Max(1, (int)Math.Round((zHi - zLo) / p.RowHeight)) : p.Window.Rows + 1;
                         if (finerCols > 1 || finerRows > 1)
                         {
-                            var wpFine = lc.p.Window.Clone();
+                            var wpFine = p.Window.Clone();
                             wpFine.Cols = finerCols - 1;
                             wpFine.Rows = finerRows - 1;
-                            if (lc.p.ColumnWidth > lc.tol && finerCols > 1)
+                            if (p.ColumnWidth > tol && finerCols > 1)
                             {
                                 var breaks = new List<Point3d>();
                                 for (int t = 1; t < finerCols; t++)
@@ -239,8 +234,8 @@ namespace BrabeVik
                 // Replace the window's frame with the segment frame ring, trimmed at corner junctions by
                 // the shared bisector planes so junctions are mitered rather than overlapping.
                 res.Frame.Clear();
-                res.Frame.AddRange(BuildFrameRing(lines[i], wall.Value.Plane, outN, lc.p, atStart, atEnd,
-                    nearEnd, farEnd, nearCornerPlane, farCornerPlane, lc.tol));
+                res.Frame.AddRange(BuildFrameRing(lines[i], wall.Value.Plane, outN, p, atStart, atEnd,
+                    nearEnd, farEnd, nearCornerPlane, farCornerPlane, tol));
                 seg.Result = res;
             }
 
