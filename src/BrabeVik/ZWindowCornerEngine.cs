@@ -266,15 +266,15 @@ namespace BrabeVik
             var q = lineA.To;
             // Sanity: line B.From should coincide with line A.To (consecutive lines on a polyline)
             if (q.DistanceTo(lineB.From) > tol * 100) return null;
-            var dirB = -lineA.Direction; dirB.Unitize();
-            var dirC = lineB.Direction; dirC.Unitize();
-            var bis = dirB + dirC;
+            var backAlongA = -lineA.Direction; backAlongA.Unitize();
+            var aheadAlongB = lineB.Direction; aheadAlongB.Unitize();
+            var bis = backAlongA + aheadAlongB;
             if (!bis.Unitize()) return null;  // perfectly cancelling dirs — degenerate
             // normal perpendicular to both bis and Z
             var planeNormal = new Vector3d(-bis.Y, bis.X, 0.0);
             if (!planeNormal.Unitize()) return null;
             // Orient the plane normal toward lineA.
-            if (planeNormal * dirB < 0.0)
+            if (planeNormal * backAlongA < 0.0)
                 planeNormal = -planeNormal;
             return new Plane(q, planeNormal);
         }
@@ -317,13 +317,13 @@ namespace BrabeVik
             var innerTop = inner + up * p.WindowHeight;
 
             // Bottom strip: 0..fw above the sill
-            var southBottom = BuildStrip(inner, far, far + up * fw, inner + up * fw, ref ctx);
-            var southT = TrimAtCorners(southBottom, nearCornerPlane, false, farCornerPlane, true, ctx.tol);
-            if (southT != null) strips.Add(southT);
+            var bottomStrip = BuildStrip(inner, far, far + up * fw, inner + up * fw, ref ctx);
+            var bottomTrimmed = TrimAtCorners(bottomStrip, nearCornerPlane, false, farCornerPlane, true, ctx.tol);
+            if (bottomTrimmed != null) strips.Add(bottomTrimmed);
             // Top strip: window_height-fw..window_height
-            var northBottom = BuildStrip(innerTop - up * fw, farTop - up * fw, farTop, innerTop, ref ctx);
-            var northT = TrimAtCorners(northBottom, nearCornerPlane, false, farCornerPlane, true, ctx.tol);
-            if (northT != null) strips.Add(northT);
+            var topStrip = BuildStrip(innerTop - up * fw, farTop - up * fw, farTop, innerTop, ref ctx);
+            var topTrimmed = TrimAtCorners(topStrip, nearCornerPlane, false, farCornerPlane, true, ctx.tol);
+            if (topTrimmed != null) strips.Add(topTrimmed);
 
             if (!nearIsCorner)
             {
