@@ -71,10 +71,10 @@ namespace BrabeVik
             var cleanOuter = boundary.Simplify(CurveSimplifyOptions.All,
                 tol, Math.PI / 180.0);
             if (cleanOuter != null) boundary = cleanOuter;
-            bool curvedMillwork = SupportsOperableTypes(boundary, tol);
-            if (p.Type != WindowType.Fixed && !curvedMillwork) p.Type = WindowType.Fixed;
-            if (p.HorizontalSplit && !curvedMillwork) p.HorizontalSplit = false;
-            if (p.Divisions > 1 && !curvedMillwork) p.Divisions = 1;
+            bool supportsOperable = SupportsOperableTypes(boundary, tol);
+            if (p.Type != WindowType.Fixed && !supportsOperable) p.Type = WindowType.Fixed;
+            if (p.HorizontalSplit && !supportsOperable) p.HorizontalSplit = false;
+            if (p.Divisions > 1 && !supportsOperable) p.Divisions = 1;
 
             // Vertical = world Z projected onto the wall plane; horizontal = normal x vertical.
             var hv = Vector3d.ZAxis - Vector3d.ZAxis * basePlane.Normal * basePlane.Normal;
@@ -127,8 +127,8 @@ namespace BrabeVik
             // Horizontal split (or sliding with a curved head): a fixed top piece, a mullion and the lower opening.
             divisions = new List<(Curve, bool, bool)>();
             var workOpening = innerOpening;
-            bool noneArcOpening = DecomposeToSegments(workOpening, tol).Exists(s => !(s is LineCurve));
-            if (p.HorizontalSplit || (p.Type == WindowType.Sliding && noneArcOpening))
+            bool curvedOpening = DecomposeToSegments(workOpening, tol).Exists(s => !(s is LineCurve));
+            if (p.HorizontalSplit || (p.Type == WindowType.Sliding && curvedOpening))
             {
                 var topPieces = SplitHorizontalTwoPiece(workOpening, basePlane, p.FrameWidth, p.TopSplitDistance,
                     p.SpringOffset, tol, out var mullionCurve, out var annularStrip, out var springLineP0, out var springLineP1);
@@ -137,7 +137,7 @@ namespace BrabeVik
                     var mullionSolid = ExtrudeSolid(mullionCurve, az * dir * p.FrameDepth, tol);
                     if (mullionSolid != null) res.Frame.Add(mullionSolid);
                 }
-                divisions.Add((topPieces[0], true, noneArcOpening));
+                divisions.Add((topPieces[0], true, curvedOpening));
                 if (annularStrip != null)
                 {
                     // The strip between the springline and the mullion is a fixed piece of its own.
@@ -263,8 +263,8 @@ namespace BrabeVik
         {
             mullionCurves = new List<Curve>();
             var pieces = new List<Curve>();
-            var innerToWorld = Transform.ChangeBasis(Plane.WorldXY, pl);
-            var bb = inner.GetBoundingBox(innerToWorld);
+            var toLocal = Transform.ChangeBasis(Plane.WorldXY, pl);
+            var bb = inner.GetBoundingBox(toLocal);
             if (!bb.IsValid) { pieces.Add(inner); return pieces; }
 
             double ow = bb.Max.X - bb.Min.X;
@@ -331,28 +331,28 @@ namespace BrabeVik
             springLineP0 = null;
             springLineP1 = null;
             var pieces = new List<Curve>();
-            var innerToWorld = Transform.ChangeBasis(Plane.WorldXY, pl);
-            var bb = inner.GetBoundingBox(innerToWorld);
+            var toLocal = Transform.ChangeBasis(Plane.WorldXY, pl);
+            var bb = inner.GetBoundingBox(toLocal);
             if (!bb.IsValid) { pieces.Add(inner); return pieces; }
 
             var segments = DecomposeToSegments(inner, tol);
             var arcSegs = segments.FindAll(s => !(s is LineCurve));
             if (arcSegs.Count == 1)
             {
-                var lineCurveTopStraight = arcSegs[0];
-                var springP0 = lineCurveTopStraight.PointAtStart;
-                var springP1 = lineCurveTopStraight.PointAtEnd;
-                var wStart = springP0; wStart.Transform(innerToWorld);
-                var wEnd = springP1; wEnd.Transform(innerToWorld);
-                double springLineY = Math.Min(wStart.Y, wEnd.Y);
+                var springArc = arcSegs[0];
+                var springP0 = springArc.PointAtStart;
+                var springP1 = springArc.PointAtEnd;
+                var localStart = springP0; localStart.Transform(toLocal);
+                var localEnd = springP1; localEnd.Transform(toLocal);
+                double springLineY = Math.Min(localStart.Y, localEnd.Y);
                 if (Math.Abs(springOffset) > tol * 3)
                 {
                     // Arch seam: the mullion top sits springOffset below the springline and the mullion runs down
                     // at full mullion width. The band between the mullion and the springline is a fixed strip.
                     double mullionTopY = Math.Clamp(springLineY - springOffset, bb.Min.Y, bb.Max.Y);
-                    double _bottomPieceTop = mullionTopY - mullionWidth;
-                    var bottomSem = ClipToRange(inner, pl, pl.YAxis, bb.Min.Y, _bottomPieceTop, tol);
-                    mullionCurve = ClipToRange(inner, pl, pl.YAxis, _bottomPieceTop, mullionTopY, tol);
+                    double bottomPieceTop = mullionTopY - mullionWidth;
+                    var bottomSem = ClipToRange(inner, pl, pl.YAxis, bb.Min.Y, bottomPieceTop, tol);
+                    mullionCurve = ClipToRange(inner, pl, pl.YAxis, bottomPieceTop, mullionTopY, tol);
                     if (mullionTopY < springLineY - tol)
                     {
                         var topSem = ClipToRange(inner, pl, pl.YAxis, springLineY, bb.Max.Y, tol);   // top panel: full outline above the springline
@@ -375,10 +375,10 @@ namespace BrabeVik
                     // arc ends into the arched cap and the mullion.
                     double bottomPieceY = springLineY - mullionWidth;
                     var pieceTop = ClipToRange(inner, pl, pl.YAxis, bottomPieceY, bb.Max.Y, tol);
-                    bool arcOk = pieceTop.ClosestPoint(springP0, out double tA);
-                    bool lineOk = pieceTop.ClosestPoint(springP1, out double tB);
+                    bool startFound = pieceTop.ClosestPoint(springP0, out double tA);
+                    bool endFound = pieceTop.ClosestPoint(springP1, out double tB);
                     // Both split points must be found and meaningfully apart.
-                    if (arcOk && lineOk && pieceTop.PointAt(tA).DistanceTo(pieceTop.PointAt(tB)) > tol)
+                    if (startFound && endFound && pieceTop.PointAt(tA).DistanceTo(pieceTop.PointAt(tB)) > tol)
                     {
                         var splits = pieceTop.Split(new[] { tA, tB });
                         if (splits != null && splits.Length == 2)
@@ -407,14 +407,14 @@ namespace BrabeVik
             double topY = bb.Max.Y - Math.Max(0.0, topSplitDistance);
             // Keep the split inside the opening.
             topY = Math.Clamp(topY, bb.Min.Y, bb.Max.Y);
-            double halfMullion = Math.Min(Math.Max(tol * 3, 0.0001), mullionWidth * 0.1);  // small gap above the mullion, at most 10% of its width
+            double mullionGap = Math.Min(Math.Max(tol * 3, 0.0001), mullionWidth * 0.1);  // small gap above the mullion, at most 10% of its width
             double y0 = topY - mullionWidth;
 
-            var top = ClipToRange(inner, pl, pl.YAxis, topY + halfMullion, bb.Max.Y, tol);
+            var top = ClipToRange(inner, pl, pl.YAxis, topY + mullionGap, bb.Max.Y, tol);
             var bottom = ClipToRange(inner, pl, pl.YAxis, bb.Min.Y, y0, tol);
             pieces.Add(top);
             pieces.Add(bottom);
-            mullionCurve = ClipToRange(inner, pl, pl.YAxis, y0, topY + halfMullion, tol);
+            mullionCurve = ClipToRange(inner, pl, pl.YAxis, y0, topY + mullionGap, tol);
             return pieces;
         }
 
@@ -866,13 +866,13 @@ namespace BrabeVik
             double angEnd   = AngleOnCircle(arcGl.Plane, arcGl.Center, endPt);
             if (angEnd < angStart) angEnd += 2.0 * Math.PI;   // guarantee a positive span
             // Hub ring radius: 25% of the arc radius, only when wider than a ray.
-            double rMullion = p.HubRing ? arcGl.Radius * 0.25 : 0.0;
-            if (p.HubRing && rMullion > fanRayW)
+            double hubRadius = p.HubRing ? arcGl.Radius * 0.25 : 0.0;
+            if (p.HubRing && hubRadius > fanRayW)
             {
                 var ringPlane = new Plane(center, arcGl.Plane.XAxis, arcGl.Plane.YAxis);
                 Brep fanB = null;
-                var ringCirc = new Circle(ringPlane, rMullion + fanRayW * 0.5);
-                var annCirc = new Circle(ringPlane, rMullion - fanRayW * 0.5);
+                var ringCirc = new Circle(ringPlane, hubRadius + fanRayW * 0.5);
+                var annCirc = new Circle(ringPlane, hubRadius - fanRayW * 0.5);
                 Curve annFan = new ArcCurve(ringCirc);
                 var annFanInner = new ArcCurve(annCirc);
                 annFan.Translate(az * dir * MidMuntinStart());
@@ -902,7 +902,7 @@ namespace BrabeVik
             }
 
             // Rays evenly spaced over the arc, starting at the hub ring (or the center when there is none).
-            double radialMullionR = rMullion > fanRayW ? rMullion + fanRayW * 0.5 : 0.0;
+            double rayStartRadius = hubRadius > fanRayW ? hubRadius + fanRayW * 0.5 : 0.0;
             {
                 int rayCount = Math.Max(0, p.RayCount);
                 for (int ri = 1; ri <= rayCount; ri++)
@@ -910,7 +910,7 @@ namespace BrabeVik
                     double f = (double)ri / (rayCount + 1);
                     double ang = angStart + f * (angEnd - angStart);
                     var rayDir = Math.Cos(ang) * arcGl.Plane.XAxis + Math.Sin(ang) * arcGl.Plane.YAxis;
-                    var rayStart = center + rayDir * radialMullionR;
+                    var rayStart = center + rayDir * rayStartRadius;
                     var rayEnd   = arcGl.Center + arcGl.Radius * rayDir;
                     var rayBar = BuildFanBar(rayStart, rayEnd);
                     if (rayBar != null) result.Muntins.Add(rayBar);
@@ -1065,10 +1065,10 @@ namespace BrabeVik
                 var op = offs[i]; var on = offs[(i + 1) % n];
                 var pts = Intersection.CurveCurve(op, on, tol, tol);
                 if (pts == null || pts.Count == 0) return null;
-                var go = op.PointAtEnd;
+                var opEnd = op.PointAtEnd;
                 double best = double.MaxValue;
-                Point3d bestPt = go;
-                foreach (var e2 in pts) { double dd = e2.PointA.DistanceTo(go); if (dd < best) { best = dd; bestPt = e2.PointA; } }
+                Point3d bestPt = opEnd;
+                foreach (var e2 in pts) { double dd = e2.PointA.DistanceTo(opEnd); if (dd < best) { best = dd; bestPt = e2.PointA; } }
                 ptsShifted[i] = bestPt;
             }
             var mixed = new List<Curve>();
@@ -1076,11 +1076,11 @@ namespace BrabeVik
             {
                 var prev = ptsShifted[(i - 1 + n) % n];
                 var cur = ptsShifted[i];
-                var aplOld = offs[i] as ArcCurve;
-                if (aplOld != null)
+                var offsetArc = offs[i] as ArcCurve;
+                if (offsetArc != null)
                 {
                     // Same arc at the new radius, trimmed to the corner points on both sides.
-                    var baseArc = aplOld.Arc;
+                    var baseArc = offsetArc.Arc;
                     var basePlane = baseArc.Plane;
                     var arcCenter = baseArc.Center;
                     double r = baseArc.Radius;
