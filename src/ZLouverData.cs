@@ -71,8 +71,8 @@ namespace BrabeVik
             double a = P(o.Attributes.GetUserString(K_Angle), 45.0);
             double bd = P(o.Attributes.GetUserString(K_BladeDepth), 5.0);
             double c = System.Math.Abs(System.Math.Cos(a * System.Math.PI / 180.0));
-            double hild = c < 1e-3 ? fd : fd / c;
-            return bd - hild;
+            double slopeLength = c < 1e-3 ? fd : fd / c;
+            return bd - slopeLength;
         }
         /// <summary>Unit index (0 or 1); objects without the field read as 1.</summary>
         public static int ReadUnit(RhinoObject o) => Clamp(I(o.Attributes.GetUserString(K_Unit), 1), 0, 1);

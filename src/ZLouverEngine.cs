@@ -81,8 +81,8 @@ namespace BrabeVik
             }
 
             // ----- blades -----
-            var toWorld = Transform.ChangeBasis(Plane.WorldXY, pl); // world -> plane-local coords
-            var bb = inner.GetBoundingBox(toWorld);
+            var toLocal = Transform.ChangeBasis(Plane.WorldXY, pl); // world -> plane-local coords
+            var bb = inner.GetBoundingBox(toLocal);
             if (!bb.IsValid) { warn = "invalid boundary box (no blades)"; return result; }
             double minX = bb.Min.X, maxX = bb.Max.X, minZ = bb.Min.Y, maxZ = bb.Max.Y;
             double cx = 0.5 * (minX + maxX);
@@ -120,7 +120,7 @@ namespace BrabeVik
                     // blade extent: unclipped blades are limited to the span where they stay inside the
                     // boundary; clipped blades keep the full-width slab and are cut by the cutter.
                     double centerX = cx, halfX = half;
-                    if (!clip && !SpanAtHeight(inner, pl, toWorld, cx, z, vChord, vThick, minX, maxX, tol, out centerX, out halfX)) continue;
+                    if (!clip && !SpanAtHeight(inner, pl, toLocal, cx, z, vChord, vThick, minX, maxX, tol, out centerX, out halfX)) continue;
                     if (clip)
                     {
                         var b = ParallelBox(pl.PointAt(centerX, z) + nrm * faceZ, bladeAxis, half, vChord, vThick);
