@@ -46,9 +46,8 @@ namespace BrabeVik
             var bladeAxis = pl.XAxis;
             var nrm = pl.ZAxis;
 
-            var outerRaw = OuterLoopCurve(src, face);
-            if (outerRaw == null || !outerRaw.IsClosed) { warn = "no closed outer boundary (skipped)"; return result; }
-            var outer = outerRaw;
+            var outer = OuterLoopCurve(src, face);
+            if (outer == null || !outer.IsClosed) { warn = "no closed outer boundary (skipped)"; return result; }
 
             // optional inset: shrink the panel's effective boundary before the frame is cut
             if (p.FrameOffset > tol)
