@@ -84,18 +84,18 @@ namespace BrabeVik
 
             // Points parameterized by (u along the roof, v horizontal and
             // pointing upslope from the front eave).
-            Point3d Epq(double u, double v) => p0 + vDir * u + backHoriz * v;
-            Point3d Epr(double u, double v, double z) =>
-                new Point3d(Epq(u, v).X, Epq(u, v).Y, z);
+            Point3d PlanPoint(double u, double v) => p0 + vDir * u + backHoriz * v;
+            Point3d Corner(double u, double v, double z) =>
+                new Point3d(PlanPoint(u, v).X, PlanPoint(u, v).Y, z);
 
-            var topFL = Epr(-du, 0, topZ);
-            var topFR = Epr(du, 0, topZ);
-            var topBL = Epr(-du, depth, topZ);
-            var topBR = Epr(du, depth, topZ);
-            var botFL = Epr(-du, 0, bottomZ);
-            var botFR = Epr(du, 0, bottomZ);
-            var botBL = Epr(-du, depth, bottomZ);
-            var botBR = Epr(du, depth, bottomZ);
+            var topFL = Corner(-du, 0, topZ);
+            var topFR = Corner(du, 0, topZ);
+            var topBL = Corner(-du, depth, topZ);
+            var topBR = Corner(du, depth, topZ);
+            var botFL = Corner(-du, 0, bottomZ);
+            var botFR = Corner(du, 0, bottomZ);
+            var botBL = Corner(-du, depth, bottomZ);
+            var botBR = Corner(du, depth, bottomZ);
 
             var faces = new List<Brep>();
 
