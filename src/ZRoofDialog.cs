@@ -969,10 +969,10 @@ internal class ZRoofDialog : Form
     void UpdatePitchRows()
     {
         var style = CurrentStyle();
-        bool detailArmsApply = style is not RoofStyle.Gambrel and not RoofStyle.Mansard;
+        bool flatPitchApplies = style is not RoofStyle.Gambrel and not RoofStyle.Mansard;
         bool heightModeApplies = style != RoofStyle.Mansard;
         bool fixedHeightApplies = heightModeApplies && RidgeHeightOverride;
-        bool pitchApplies = detailArmsApply && !fixedHeightApplies;
+        bool pitchApplies = flatPitchApplies && !fixedHeightApplies;
         bool endOverhangApplies = style is RoofStyle.Gable or RoofStyle.Gambrel;
 
         _pitchEaveRows.Clear();
