@@ -503,10 +503,10 @@ namespace BrabeVik {
                     _sashWidth.ExternalLabel.Text = isFixed ? "Bead Width" : "Sash Width";
                 if (_sashDepth.ExternalLabel != null)
                     _sashDepth.ExternalLabel.Text = isFixed ? "Bead Depth" : "Sash Depth";
-                bool inch = _unit.SelectedIndex == 0;
+                bool mm = _unit.SelectedIndex == 0;
                 double defaultSash = isFixed ? BeadDefault : SashDefault;
-                _sashWidth.Value = ZDialog.FromInch(defaultSash, inch);
-                _sashDepth.Value = ZDialog.FromInch(defaultSash, inch);
+                _sashWidth.Value = ZDialog.FromInch(defaultSash, mm);
+                _sashDepth.Value = ZDialog.FromInch(defaultSash, mm);
                 UpdateVisualRanges();
             }
             _openAmountRow.Visible = operable;
@@ -823,11 +823,11 @@ namespace BrabeVik {
         private const double BeadVisualMaxBasis = 1d;
 
         private void UpdateVisualRanges() {
-            bool inch = _unit.SelectedIndex == 0;
+            bool mm = _unit.SelectedIndex == 0;
             var fields = new[] { _frameWidth, _frameDepth, _glassThickness, _topSplitDistance };
             for (int i = 0; i < fields.Length; i++) {
-                var dispMax = ZDialog.VisualMaxFromInch(VisualMaxInchBasis[i], inch);
-                var dispMin = ZDialog.FromInch(VisualMinInchBasis[i], inch);
+                var dispMax = ZDialog.VisualMaxFromInch(VisualMaxInchBasis[i], mm);
+                var dispMin = ZDialog.FromInch(VisualMinInchBasis[i], mm);
                 fields[i].VisualMax = dispMax;
                 fields[i].VisualMin = dispMin;
                 if (fields[i].MaxValue < dispMax) fields[i].MaxValue = dispMax;
@@ -835,14 +835,14 @@ namespace BrabeVik {
 
             // Spring Offset shares the transom's 24in basis but always
             // starts at 0in.
-            var springMax = ZDialog.VisualMaxFromInch(VisualMaxInchBasis[3], inch);
+            var springMax = ZDialog.VisualMaxFromInch(VisualMaxInchBasis[3], mm);
             _springOffset.VisualMax = springMax;
             _springOffset.VisualMin = 0;
             if (_springOffset.MaxValue < springMax) _springOffset.MaxValue = springMax;
 
             // Sash Width/Depth use the bead or sash VisualMax basis depending
             // on the current mode; VisualMin stays 0 for both.
-            var sashMax = ZDialog.VisualMaxFromInch(_sashRowIsBeadMode == true ? BeadVisualMaxBasis : SashVisualMaxBasis, inch);
+            var sashMax = ZDialog.VisualMaxFromInch(_sashRowIsBeadMode == true ? BeadVisualMaxBasis : SashVisualMaxBasis, mm);
             _sashWidth.VisualMax = sashMax; _sashDepth.VisualMax = sashMax;
             _sashWidth.VisualMin = 0;       _sashDepth.VisualMin = 0;
             if (_sashWidth.MaxValue < sashMax) _sashWidth.MaxValue = sashMax;
