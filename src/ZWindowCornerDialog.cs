@@ -126,12 +126,12 @@ internal class ZWindowCornerDialog : Form
         dimensions.Padding = new Padding(10);
 
         int sectionContentWidth = colWidth + 20;
-        var layoutLayout = new DynamicLayout { Spacing = new Size(0, 8), Padding = new Padding(12) };
-        layoutLayout.Add(new GroupBox { Text = "LAYOUT", Content = new Panel { Content = layout, Width = sectionContentWidth } });
-        layoutLayout.Add(new GroupBox { Text = "DIVISION", Content = new Panel { Content = division, Width = sectionContentWidth } });
-        layoutLayout.Add(new GroupBox { Text = "DIMENSIONS", Content = new Panel { Content = dimensions, Width = sectionContentWidth } });
-        layoutLayout.Add(ZDialog.ButtonRow(new[] { _btnReset }, new[] { _btnCancel, _btnApply }));
-        Content = layoutLayout;
+        var root = new DynamicLayout { Spacing = new Size(0, 8), Padding = new Padding(12) };
+        root.Add(new GroupBox { Text = "LAYOUT", Content = new Panel { Content = layout, Width = sectionContentWidth } });
+        root.Add(new GroupBox { Text = "DIVISION", Content = new Panel { Content = division, Width = sectionContentWidth } });
+        root.Add(new GroupBox { Text = "DIMENSIONS", Content = new Panel { Content = dimensions, Width = sectionContentWidth } });
+        root.Add(ZDialog.ButtonRow(new[] { _btnReset }, new[] { _btnCancel, _btnApply }));
+        Content = root;
     }
 
     private void Wire()
