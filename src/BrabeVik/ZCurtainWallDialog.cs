@@ -59,10 +59,10 @@ namespace BrabeVik
         private readonly ZNumberField _horizSpacing = Num(1, 1);
         private readonly Label _horizSpacingActualLbl = new Label { TextColor = ZTokens.HintColor };
         // Vertical divisions -- single-story custom rows (Height + Pattern per row).
-        private readonly List<(ZNumberField h, TextBox read, Drawable grip, TableRow row)> _vertCustomRows = new List<(ZNumberField, TextBox, Drawable, TableRow)>();
+        private readonly List<(ZNumberField h, TextBox pattern, Drawable grip, TableRow row)> _vertCustomRows = new List<(ZNumberField, TextBox, Drawable, TableRow)>();
         private readonly Scrollable _vertCustomScroll;
         // Vertical divisions -- multiple-story custom rows, each scoped to Ground (G) or Typical (T) storeys.
-        private readonly List<(ZNumberField h, TextBox read, ZSegment scope, Drawable grip, TableRow row)> _vertCustomMultiRows = new List<(ZNumberField, TextBox, ZSegment, Drawable, TableRow)>();
+        private readonly List<(ZNumberField h, TextBox pattern, ZSegment scope, Drawable grip, TableRow row)> _vertCustomMultiRows = new List<(ZNumberField, TextBox, ZSegment, Drawable, TableRow)>();
         private readonly Scrollable _vertCustomMultiScroll;
         // Dimensions -- each section has a master toggle; its rows live in its own sub-layout
         // (_mullionContent/_transomContent), which RebuildMullion/RebuildTransom re-sequence so
@@ -578,8 +578,8 @@ namespace BrabeVik
                     e.Graphics.FillPath(ZTheme.HoverBg, p);
                 }
                 const float ico = 16;
-                float p4 = (d.Width - ico) / 2;
-                ZIcons.DrawTrash(e.Graphics, new RectangleF(p4, p4, ico, ico), ZTheme.TextOff);
+                float inset = (d.Width - ico) / 2;
+                ZIcons.DrawTrash(e.Graphics, new RectangleF(inset, inset, ico, ico), ZTheme.TextOff);
             };
             d.MouseEnter += (s, e) => { hover = true; d.Invalidate(); };
             d.MouseLeave += (s, e) => { hover = false; d.Invalidate(); };
@@ -620,9 +620,9 @@ namespace BrabeVik
         {
             var hField = new ZNumberField { DecimalPlaces = 1, Width = VertCustomHeightW, Value = heightValue };
             SetVertCustomHeightVisualRange(hField);
-            var readBox = new TextBox { Width = VertCustomFlatPatternW, Text = patternValue, PlaceholderText = "0,1,0" };
+            var patternBox = new TextBox { Width = VertCustomFlatPatternW, Text = patternValue, PlaceholderText = "0,1,0" };
             hField.ValueChanged += (s, e) => OnInput();
-            readBox.TextChanged += (s, e) => OnInput();
+            patternBox.TextChanged += (s, e) => OnInput();
             TableRow row = null;
             var delBtn = VertCustomRowBtn("Remove this row", () =>
             {
@@ -638,18 +638,18 @@ namespace BrabeVik
                 new TableCell(VertCustomGap(), false),
                 new TableCell(hField, false),
                 new TableCell(VertCustomGap(), false),
-                new TableCell(readBox, false),
+                new TableCell(patternBox, false),
                 new TableCell(VertCustomGap(), false),
                 new TableCell(delBtn, false),
                 new TableCell(VertCustomGap(), false),
                 new TableCell(VertCustomFillerCell(), true));
-            _vertCustomRows.Add((hField, readBox, gripHandle, row));
+            _vertCustomRows.Add((hField, patternBox, gripHandle, row));
             return row;
         }
 
         private void RebuildVertCustomFlatTable()
         {
-            var saved = _vertCustomRows.Select(r => (r.h.Value, r.read.Text)).ToList();
+            var saved = _vertCustomRows.Select(r => (r.h.Value, r.pattern.Text)).ToList();
             _vertCustomRows.Clear();  // BuildVertCustomFlatRow re-adds each one as it's rebuilt below
             foreach (var (h, p) in saved) BuildVertCustomFlatRow(h, p);
 
@@ -697,9 +697,9 @@ namespace BrabeVik
             var scopeSeg = new ZSegment(new[] { "G", "T" }) { Width = VertCustomScopeW, SelectedIndex = isGround ? 0 : 1 };
             var hField = new ZNumberField { DecimalPlaces = 1, Width = VertCustomHeightW, Value = heightValue };
             SetVertCustomHeightVisualRange(hField);
-            var readBox = new TextBox { Width = VertCustomMultiPatternW, Text = patternValue, PlaceholderText = "0,1,0" };
+            var patternBox = new TextBox { Width = VertCustomMultiPatternW, Text = patternValue, PlaceholderText = "0,1,0" };
             hField.ValueChanged += (s, e) => OnInput();
-            readBox.TextChanged += (s, e) => OnInput();
+            patternBox.TextChanged += (s, e) => OnInput();
             scopeSeg.SelectedIndexChanged += (s, e) => OnInput();
             TableRow row = null;
             var delBtn = VertCustomRowBtn("Remove this row", () =>
@@ -717,18 +717,18 @@ namespace BrabeVik
                 new TableCell(VertCustomGap(), false),
                 new TableCell(hField, false),
                 new TableCell(VertCustomGap(), false),
-                new TableCell(readBox, false),
+                new TableCell(patternBox, false),
                 new TableCell(VertCustomGap(), false),
                 new TableCell(delBtn, false),
                 new TableCell(VertCustomGap(), false),
                 new TableCell(VertCustomFillerCell(), true));
-            _vertCustomMultiRows.Add((hField, readBox, scopeSeg, gripHandle, row));
+            _vertCustomMultiRows.Add((hField, patternBox, scopeSeg, gripHandle, row));
             return row;
         }
 
         private void RebuildVertCustomMultiTable()
         {
-            var saved = _vertCustomMultiRows.Select(r => (r.h.Value, r.read.Text, r.scope.SelectedIndex == 0)).ToList();
+            var saved = _vertCustomMultiRows.Select(r => (r.h.Value, r.pattern.Text, r.scope.SelectedIndex == 0)).ToList();
             _vertCustomMultiRows.Clear();
             foreach (var (h, p, isGround) in saved) BuildVertCustomMultiRow(h, p, isGround);
 
@@ -828,12 +828,12 @@ namespace BrabeVik
             HorizSpacing = ToModel(_horizSpacing.Value),
             HorizEvenFit = _horizGridMode.SelectedIndex == 0,
             VertUseCustom = true,
-            VertCustom = _storyMode.SelectedIndex == 1 ? new List<(double, string)>() : _vertCustomRows.Select(r => (ToModel(r.h.Value), string.IsNullOrWhiteSpace(r.read.Text) ? null : r.read.Text)).ToList(),
+            VertCustom = _storyMode.SelectedIndex == 1 ? new List<(double, string)>() : _vertCustomRows.Select(r => (ToModel(r.h.Value), string.IsNullOrWhiteSpace(r.pattern.Text) ? null : r.pattern.Text)).ToList(),
             GroundVertCustom = _storyMode.SelectedIndex == 1
-                ? _vertCustomMultiRows.Where(r => r.scope.SelectedIndex == 0).Select(r => (ToModel(r.h.Value), string.IsNullOrWhiteSpace(r.read.Text) ? null : r.read.Text)).ToList()
+                ? _vertCustomMultiRows.Where(r => r.scope.SelectedIndex == 0).Select(r => (ToModel(r.h.Value), string.IsNullOrWhiteSpace(r.pattern.Text) ? null : r.pattern.Text)).ToList()
                 : new List<(double, string)>(),
             TypicalVertCustom = _storyMode.SelectedIndex == 1
-                ? _vertCustomMultiRows.Where(r => r.scope.SelectedIndex == 1).Select(r => (ToModel(r.h.Value), string.IsNullOrWhiteSpace(r.read.Text) ? null : r.read.Text)).ToList()
+                ? _vertCustomMultiRows.Where(r => r.scope.SelectedIndex == 1).Select(r => (ToModel(r.h.Value), string.IsNullOrWhiteSpace(r.pattern.Text) ? null : r.pattern.Text)).ToList()
                 : new List<(double, string)>(),
             MullionOn = _mullionOn.Checked == true,
             MullionWidth = ToModel(_mullionWidth.Value),
@@ -1180,12 +1180,12 @@ namespace BrabeVik
             _glassThickness.Value = defaultsOnly ? def[8] : s.GetDouble(KeyPrefix + "_glassThickness", def[8]);
 
             // Default custom division = one row of 96 in (2438.4 mm), in display units.
-            double defaultHModel = unitIndex == 1 ? 96 : 96 * 25.4;
+            double defaultHeight = unitIndex == 1 ? 96 : 96 * 25.4;
             _vertCustomRows.Clear();
-            BuildVertCustomFlatRow(defaultHModel, "");
+            BuildVertCustomFlatRow(defaultHeight, "");
             RebuildVertCustomFlatTable();
             _vertCustomMultiRows.Clear();
-            BuildVertCustomMultiRow(defaultHModel, "", true);
+            BuildVertCustomMultiRow(defaultHeight, "", true);
             RebuildVertCustomMultiTable();
         }
 
