@@ -17,7 +17,7 @@ namespace BrabeVik
         // Shared control width so every section lines up.
         private const int CtrlW = 150;
 
-        private const double LShapePullPullLengthVisualMax = 36;
+        private const double LShapePullLengthVisualMax = 36;
         private const string SingletonKey = "zDoor";
 
         private static readonly DoorType[] AllTypes = { DoorType.Single, DoorType.Double };
@@ -832,7 +832,7 @@ namespace BrabeVik
             }
 
             double pullMax = CurrentHandle() == HandleStyle.LShapePull
-                ? ZDialog.FromInch(LShapePullPullLengthVisualMax, mm)
+                ? ZDialog.FromInch(LShapePullLengthVisualMax, mm)
                 : ZDialog.VisualMaxFromInch(VisualMaxInchBasis[12], mm);
             _pullLength.VisualMax = pullMax;
             _pullLength.MaxValue = pullMax;
