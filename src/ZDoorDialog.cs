@@ -433,7 +433,7 @@ namespace BrabeVik
             {
                 if (CurrentHandle() == HandleStyle.LadderPull)
                 {
-                    _pullLength.Value = FromInches(66);
+                    _pullLength.Value = FromInches(ZDoorEngine.LadderPullDefaultLength);
                 }
                 UpdateVisualRanges();
                 RebuildHardwareContent();
