@@ -97,10 +97,9 @@ namespace BrabeVik
             double dir = -1.0; // extrusion goes against az
 
             // Inner opening: the boundary inset by the frame width.
-            Curve sashBoundary = p.FrameWidth > tol ? OffsetInside(boundary, basePlane, p.FrameWidth, tol) : null;
-            if (sashBoundary == null) sashBoundary = boundary;   // fallback: no frame width or offset failed, use the boundary itself
+            Curve innerOpening = p.FrameWidth > tol ? OffsetInside(boundary, basePlane, p.FrameWidth, tol) : null;
+            if (innerOpening == null) innerOpening = boundary;   // fallback: no frame width or offset failed, use the boundary itself
 
-            var innerOpening = sashBoundary;
             bool hasInnerSashBoundary = !ReferenceEquals(innerOpening, boundary);
             var recessStep = Math.Max(tol * 10.0, p.FrameDepth * 0.001);
             List<(Curve seg, bool forceFixedTop, bool isArcTransom)> divisions;
@@ -201,7 +200,6 @@ namespace BrabeVik
                 int sashStart = result.Sash.Count, glassStart = result.Glass.Count, muntinStart = result.Muntins.Count;
                 var splitCurve = rawSplit;
                 bool hasSashBrep = false;
-                var worldDir = dir;
 
                 // Move the split outline to its depth.
                 var matedCurve = rawSplit.DuplicateCurve();
@@ -213,11 +211,11 @@ namespace BrabeVik
                     Curve sashOpening = OffsetInside(matedCurve, pl, p.SashWidth, tol) ?? matedCurve;
                     if (!ReferenceEquals(sashOpening, matedCurve) && sashDepth > tol)
                     {
-                        // Sash brep: extend along az * worldDir by sashDepth.
-                        var sashSolid = ExtrudeSolid(matedCurve, az * worldDir * sashDepth, tol);
+                        // Sash brep: extend along az * dir by sashDepth.
+                        var sashSolid = ExtrudeSolid(matedCurve, az * dir * sashDepth, tol);
                         var sashCutter = sashOpening.DuplicateCurve();
-                        sashCutter.Translate(-az * worldDir * eps);
-                        var sashCutSolid = ExtrudeSolid(sashCutter, az * worldDir * (sashDepth + 2.0 * eps), tol);
+                        sashCutter.Translate(-az * dir * eps);
+                        var sashCutSolid = ExtrudeSolid(sashCutter, az * dir * (sashDepth + 2.0 * eps), tol);
                         if (sashSolid != null && sashCutSolid != null)
                         {
                             var parts = Brep.CreateBooleanDifference(new[] { sashSolid }, new[] { sashCutSolid }, tol);
@@ -242,9 +240,9 @@ namespace BrabeVik
 
                 // Glass + muntin + glass bead: start from the split boundary after any sash offset.
                 if (fanGlass)
-                    BuildFanMuntins(splitCurve, pl, az, worldDir, panelDepthNear, panelDepthFar, p, tol, result);
+                    BuildFanMuntins(splitCurve, pl, az, dir, panelDepthNear, panelDepthFar, p, tol, result);
                 else
-                    BuildGlassAndMuntins(splitCurve, pl, az, worldDir, panelDepthNear, panelDepthFar, p, tol, result, hasSashBrep, effectiveRows, effectiveCols);
+                    BuildGlassAndMuntins(splitCurve, pl, az, dir, panelDepthNear, panelDepthFar, p, tol, result, hasSashBrep, effectiveRows, effectiveCols);
 
                 // Opened split pieces: rotate / translate this batch's new geometry according to the opening mode.
                 if (splitXform.HasValue)
@@ -525,8 +523,7 @@ namespace BrabeVik
             }
 
             var splitAxis = horizontalSplit ? pl.YAxis : pl.XAxis;       // seam segment runs along splitAxis; the cutting plane uses it as its normal
-            var splitNormal = splitAxis;
-            var seamPoint = ShortestSegmentMidpoint(opening, splitNormal, tol);
+            var seamPoint = ShortestSegmentMidpoint(opening, splitAxis, tol);
             if (!seamPoint.HasValue) { res.Add((opening, singleSashOffset, null)); return res; }
 
             var cutPlane = new Plane(seamPoint.Value, splitAxis);
