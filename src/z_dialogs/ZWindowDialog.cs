@@ -528,7 +528,6 @@ namespace BrabeVik {
             _divisionsEnabled.Enabled = opsEligible;
 
             bool horizontalSplit = _horizontalSplit.Checked == true;
-            bool hasArcCap = hasArc;
             bool hasDivisions = _divisionsEnabled.Checked == true;
 
             _divisionsSection = ZDialog.SectionCollapsibleRow(90, CtrlW, "Horizontal Split", _divisionsEnabled, _divisionsSlot, _divisionsRow, out var divisionsEnabledLabel, _divisionsOpen, o => _divisionsOpen = o, false);
@@ -540,9 +539,9 @@ namespace BrabeVik {
             // count and hub ring) on a semicircular arch. Grayed out until
             // the Horizontal Split toggle is on.
             var transomPanel = new StackLayout { Spacing = 0, HorizontalContentAlignment = HorizontalAlignment.Left, Width = 248 };
-            if (!hasArcCap) ZDialog.AddSpaced(transomPanel, _topSplitDistanceRow, 6);
-            if (hasArcCap) ZDialog.AddSpaced(transomPanel, _springOffsetRow, 6);
-            bool arcBearingTransom = hasArcCap && isSemicircularBoundary;
+            if (!hasArc) ZDialog.AddSpaced(transomPanel, _topSplitDistanceRow, 6);
+            if (hasArc) ZDialog.AddSpaced(transomPanel, _springOffsetRow, 6);
+            bool arcBearingTransom = hasArc && isSemicircularBoundary;
             if (arcBearingTransom) ZDialog.AddSpaced(transomPanel, _arcStyleRow, 6);
 
             if (arcBearingTransom && CurrentArcStyle() == ArcStyle.Fan) {
@@ -617,7 +616,7 @@ namespace BrabeVik {
         }
 
         private ZWindowEngine.Params CurrentParams() {
-            var p = new ZWindowEngine.Params {
+            return new ZWindowEngine.Params {
                 Type = CurrentType(),
                 Hinge = CurrentHinge(),
                 FrameWidth = ToModel(_frameWidth.Value),
@@ -637,14 +636,12 @@ namespace BrabeVik {
                 HubRing = _hubRing.Checked == true,
                 OpenPercent = _openAmount.Value,
             };
-            return p;
         }
 
         // 1 inch expressed in model linear units; used as the minimum muntin
         // width and the sash-depth floor.
         private double OneInchInModel() {
-            UnitSystem us = UnitSystem.Inches;
-            return us != _doc.ModelUnitSystem ? RhinoMath.UnitScale(us, _doc.ModelUnitSystem) : 1;
+            return UnitSystem.Inches != _doc.ModelUnitSystem ? RhinoMath.UnitScale(UnitSystem.Inches, _doc.ModelUnitSystem) : 1;
         }
 
         private ZWindowEngine.Result? ComputeResult() {
