@@ -116,7 +116,7 @@ namespace BrabeVik.UI
 
         static Point ClampToScreen(Point p, Size size)
         {
-            RectangleF area = (Screen.FromPoint((PointF)p) ?? Screen.PrimaryScreen).WorkingArea;
+            RectangleF area = (Screen.FromPoint(p) ?? Screen.PrimaryScreen).WorkingArea;
             float x = p.X;
             float y = p.Y;
             if (x + size.Width > area.Right) x = area.Right - size.Width;
