@@ -188,7 +188,7 @@ namespace BrabeVik {
             _horizontalSplit = new ZToggleSwitch();
             _glassSplitEnabled = new ZToggleSwitch();
             // Transom fallback defaults: VisualMax 24in on any size opening
-            // (wide/flat transom heights); VisualMin stays 0 so the NeoSlider
+            // (wide/flat transom heights); VisualMin stays 0 so the slider
             // starts at its left edge.
             _topSplitDistance = Num(0, 10000, 2, 24);
             _springOffset = Num(0, 10000, 2, 24);
