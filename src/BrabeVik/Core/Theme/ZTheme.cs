@@ -8,7 +8,7 @@ namespace BrabeVik.UI
     /// <summary>
     /// The plug-in's theme: Auto / Light / Dark mode and the resolved colours every control
     /// and conduit reads. Colours come from ZThemePalette (the user-editable token store) for
-    /// the active mode; resolved values are cached until InvalidateXamlCache() is called.
+    /// the active mode; resolved values are cached until InvalidateCache() is called.
     /// </summary>
     public static class ZTheme
     {
@@ -35,7 +35,7 @@ namespace BrabeVik.UI
                 if (_mode == value) return;
                 _mode = value;
                 ZSessionSettings.Instance.SetString(ModeKey, value.ToString());
-                InvalidateXamlCache();
+                InvalidateCache();
             }
         }
 
@@ -51,7 +51,7 @@ namespace BrabeVik.UI
         static bool RhinoIsDark() => false;
 
         /// <summary>Drops the resolved colours so the next read picks up palette or mode edits.</summary>
-        public static void InvalidateXamlCache()
+        public static void InvalidateCache()
         {
             lock (_lock) _cache.Clear();
         }

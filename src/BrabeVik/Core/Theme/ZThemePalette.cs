@@ -139,7 +139,7 @@ namespace BrabeVik
             EnsureLoaded();
             (dark ? _dark : _light)[token] = hex;
             ZSessionSettings.Instance.SetString(Key(token, dark), hex);
-            ZTheme.InvalidateXamlCache();
+            ZTheme.InvalidateCache();
         }
 
         public static void ResetToDefaults(bool dark)
@@ -152,7 +152,7 @@ namespace BrabeVik
                 dict[kvp.Key] = kvp.Value;
                 ZSessionSettings.Instance.SetString(Key(kvp.Key, dark), kvp.Value);
             }
-            ZTheme.InvalidateXamlCache();
+            ZTheme.InvalidateCache();
         }
 
         /// <summary>Restore a single token's edited color to its baked-in default.</summary>
@@ -162,7 +162,7 @@ namespace BrabeVik
             if (!(dark ? DefaultDark : DefaultLight).TryGetValue(token, out var def)) return;
             (dark ? _dark : _light)[token] = def;
             ZSessionSettings.Instance.SetString(Key(token, dark), def);
-            ZTheme.InvalidateXamlCache();
+            ZTheme.InvalidateCache();
         }
 
         public static Dictionary<string, string> Snapshot()
@@ -185,7 +185,7 @@ namespace BrabeVik
                 if (snapshot.TryGetValue(Key(token, false), out var lv)) { _light[token] = lv; ZSessionSettings.Instance.SetString(Key(token, false), lv); }
                 if (snapshot.TryGetValue(Key(token, true), out var dv)) { _dark[token] = dv; ZSessionSettings.Instance.SetString(Key(token, true), dv); }
             }
-            ZTheme.InvalidateXamlCache();
+            ZTheme.InvalidateCache();
         }
     }
 }

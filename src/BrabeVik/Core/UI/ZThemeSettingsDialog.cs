@@ -160,7 +160,7 @@ namespace BrabeVik
             _modeSeg.SelectedIndexChanged += (s, e) =>
             {
                 ZTheme.CurrentMode = (ZTheme.Mode)_modeSeg.SelectedIndex;
-                ZTheme.InvalidateXamlCache();
+                ZTheme.InvalidateCache();
                 // Apply BEFORE RefreshRows: refresh captures a snapshot and queues async
                 // property sets, which lag one tick behind a same-tick Apply reset and
                 // would overwrite the fresh theme colors.
