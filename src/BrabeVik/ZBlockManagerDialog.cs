@@ -1337,8 +1337,8 @@ namespace BrabeVik
     {
       // A list of every scaled block instead of making the user reselect each
       // block at a command prompt.
-      var blocks = ZBlockEngine.FindScaledBlocks(_doc, out int skipped);
-      var dialog = new ZBlockResetScaleDialog(_doc, blocks, skipped);
+      var blocks = ZBlockEngine.FindScaledBlocks(_doc, out int blocksChecked);
+      var dialog = new ZBlockResetScaleDialog(_doc, blocks, blocksChecked);
       if (!dialog.ShowModal(this)) return;
       uint undo = _doc.BeginUndoRecord("zBlockManager: Reset Scale");
       int done = 0, failed = 0;
