@@ -476,19 +476,19 @@ namespace BrabeVik
           CaptionedButtonColumn("BASE POINT", basePoint, redefineBase),
           CaptionedButtonColumn("CLEANUP", purge, merge)),
       };
-      _selectedGroup = colGroup;
+      _actionsGroup = colGroup;
       UpdateActionStates();
-      return _selectedGroup;
+      return _actionsGroup;
     }
     // Selection matters for the actions that need it: action buttons dim with
     // nothing selected instead of letting every click fail on an empty selection.
     private readonly System.Collections.Generic.List<Button> _needsSelection = new System.Collections.Generic.List<Button>();
-    private GroupBox _selectedGroup;
+    private GroupBox _actionsGroup;
     private void UpdateActionStates()
     {
-      if (_selectedGroup is null) return;
+      if (_actionsGroup is null) return;
       int n = _multiSelected.Count;
-      _selectedGroup.Text = n > 0 ? $"ACTIONS ({n:N0} selected)" : "ACTIONS";
+      _actionsGroup.Text = n > 0 ? $"ACTIONS ({n:N0} selected)" : "ACTIONS";
       foreach (var b in _needsSelection) b.Enabled = n > 0;
     }
     // Two-item popup for the colour mode of the selected blocks' members.
