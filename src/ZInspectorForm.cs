@@ -371,23 +371,23 @@ public partial class ZInspectorForm : Form
         if (vp is null) return;
 
         Visible = false;
-        GetObject gp;
+        GetObject go;
         try
         {
-            gp = new GetObject();
-            gp.SetCommandPrompt("Select objects to check for back-facing faces");
-            gp.GeometryFilter = ObjectType.Surface | ObjectType.PolysrfFilter | ObjectType.Mesh;
-            gp.GroupSelect = true;
-            gp.EnablePreSelect(true, true);
-            gp.GetMultiple(1, 0);
+            go = new GetObject();
+            go.SetCommandPrompt("Select objects to check for back-facing faces");
+            go.GeometryFilter = ObjectType.Surface | ObjectType.PolysrfFilter | ObjectType.Mesh;
+            go.GroupSelect = true;
+            go.EnablePreSelect(true, true);
+            go.GetMultiple(1, 0);
         }
         finally
         {
             Visible = true;
         }
-        if (gp.CommandResult() != Result.Success) return;
+        if (go.CommandResult() != Result.Success) return;
 
-        var picked = gp.Objects()
+        var picked = go.Objects()
             .Select(o => o.Object())
             .Where(o => o is not null && ZBackfaceEngine.IsSingleFaceObject(o!))
             .Select(o => o!)
