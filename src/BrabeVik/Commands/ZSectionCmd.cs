@@ -30,9 +30,9 @@ namespace BrabeVik.Commands
             go.GroupSelect = true;
             if (go.GetMultiple(1, 0) != GetResult.Object) return Result.Cancel;
             var ids = go.Objects().Select(o => o.ObjectId).ToList();
-            var viewport = doc.Views.ActiveView;
-            if (viewport == null) return Result.Failure;
-            var plane = viewport.ActiveViewport.ConstructionPlane();
+            var view = doc.Views.ActiveView;
+            if (view == null) return Result.Failure;
+            var plane = view.ActiveViewport.ConstructionPlane();
             var n = plane.Normal;
 
             // 2) draw the line jogged: pick a point, then pick the next; Enter ends
