@@ -264,7 +264,7 @@ public partial class ZSectionManagerForm : Form
     {
         bool clip = !en.IsCut;
 
-        var toggleH = ZDialog.CenterV(GripHandle(en.MarkId));
+        var grip = ZDialog.CenterV(GripHandle(en.MarkId));
 
         var swatch = ColorSwatch(en);
 
@@ -309,7 +309,7 @@ public partial class ZSectionManagerForm : Form
 
         var cells = new[]
         {
-            new TableCell(toggleH) { },
+            new TableCell(grip) { },
             Gap(),
             new TableCell(namePanel),
             Gap(),
@@ -325,7 +325,7 @@ public partial class ZSectionManagerForm : Form
             Gap(),
             new TableCell(cutBtn) { },
         };
-        _rowControls[en.MarkId] = toggleH;
+        _rowControls[en.MarkId] = grip;
         return new TableRow(cells);
     }
 
