@@ -63,7 +63,7 @@ public partial class ZSectionManagerForm : Form
     private string _statusState = "";
     private const string NoSections = "No sections. Create with zSection / zSectionCut.";
     private const string SelectPrompt = "Select a section (row) to highlight it.";
-    private readonly Dictionary<Guid, Panel> _nameLabels = new();
+    private readonly Dictionary<Guid, Panel> _namePanels = new();
     private readonly Dictionary<Guid, Control> _rowControls = new();
     private Guid _dragMark = Guid.Empty;
     private readonly Dictionary<Guid, Label> _nameBoldLabels = new();
@@ -200,7 +200,7 @@ public partial class ZSectionManagerForm : Form
 
     private void RebuildRows()
     {
-        _nameLabels.Clear();
+        _namePanels.Clear();
         _rowControls.Clear();
         _nameBoldLabels.Clear();
 
@@ -289,7 +289,7 @@ public partial class ZSectionManagerForm : Form
         nameLab.MouseDown   += (_, e) => { e.Handled = true; SelectRow(en); ShowMenu(en, e); };
         namePanel.MouseDoubleClick += (_, e) => { if (!_editing) DoRenameSection(en); e.Handled = true; };
         nameLab.MouseDoubleClick   += (_, e) => { if (!_editing) DoRenameSection(en); e.Handled = true; };
-        _nameLabels[en.MarkId] = namePanel;
+        _namePanels[en.MarkId] = namePanel;
         _nameBoldLabels[en.MarkId] = nameLab;
 
         var hintLab = new Label
@@ -548,7 +548,7 @@ public partial class ZSectionManagerForm : Form
 
     private void ApplyRowSelectionColors()
     {
-        foreach (var kv in _nameLabels)
+        foreach (var kv in _namePanels)
         {
             bool isSel = kv.Key == _selected;
             kv.Value.BackgroundColor = isSel ? ZTheme.RowSelBg : Eto.Drawing.Colors.Transparent;
