@@ -158,7 +158,7 @@ public partial class ZSectionManagerForm : Form
         _selected = Guid.Empty;
         ApplyRowSelectionColors();
         ClearHighlight();
-        UpdateTopButtons();
+        UpdateListEnabled();
     }
 
     private void BuildUI()
@@ -193,7 +193,7 @@ public partial class ZSectionManagerForm : Form
         }
         else if (_statusState is NoSections or SelectPrompt)
             _statusState = "";
-        UpdateTopButtons();
+        UpdateListEnabled();
     }
 
     // ------------------------------------------------------------ Table rows
@@ -566,10 +566,10 @@ public partial class ZSectionManagerForm : Form
         ApplyRowSelectionColors();
         HighlightSelected();
         if (_statusState is SelectPrompt or NoSections) _statusState = "";
-        UpdateTopButtons();
+        UpdateListEnabled();
     }
 
-    private void UpdateTopButtons()
+    private void UpdateListEnabled()
     {
         _scroll.Enabled = !_editing || _liveEdit;
     }
@@ -695,7 +695,7 @@ public partial class ZSectionManagerForm : Form
             : "Editing - drag control points, then Update.");
         if (!_liveEdit) ShowEditSession();
 
-        UpdateTopButtons();
+        UpdateListEnabled();
     }
 
     // A plain window so the user can click OK/Cancel while the
@@ -977,7 +977,7 @@ public partial class ZSectionManagerForm : Form
     {
         _scroll.Enabled = false;
         try { work(); }
-        finally { UpdateTopButtons(); }
+        finally { UpdateListEnabled(); }
     }
 
     private bool Warn(ref bool skip, string title, string message)
