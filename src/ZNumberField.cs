@@ -359,13 +359,13 @@ namespace BrabeVik
         {
             var wpfBox = _editBox?.ControlObject as System.Windows.Controls.TextBox;
             if (wpfBox == null) return;
-            bool _dark = ZTheme.IsDark;
-            var inkMc = ZTheme.ToMediaColor(ZThemePalette.Get("Ink", _dark));
+            bool dark = ZTheme.IsDark;
+            var inkMc = ZTheme.ToMediaColor(ZThemePalette.Get("Ink", dark));
             var inkBr = new System.Windows.Media.SolidColorBrush(inkMc);
-            var _selectionBrush = new System.Windows.Media.SolidColorBrush(
+            var selectionBrush = new System.Windows.Media.SolidColorBrush(
                 System.Windows.Media.Color.FromArgb(102, inkMc.R, inkMc.G, inkMc.B));
-            var bgBr = new System.Windows.Media.SolidColorBrush(ZTheme.ToMediaColor(ZThemePalette.Get("Bg", _dark)));
-            var txtBr = new System.Windows.Media.SolidColorBrush(ZTheme.ToMediaColor(ZThemePalette.Get("Text", _dark)));
+            var bgBr = new System.Windows.Media.SolidColorBrush(ZTheme.ToMediaColor(ZThemePalette.Get("Bg", dark)));
+            var txtBr = new System.Windows.Media.SolidColorBrush(ZTheme.ToMediaColor(ZThemePalette.Get("Text", dark)));
 
             // Custom template: no CaptionHighlight blue hover/focus
             var borderFactory = new System.Windows.FrameworkElementFactory(typeof(System.Windows.Controls.Border));
@@ -387,7 +387,7 @@ namespace BrabeVik
             wpfBox.Template = template;
             wpfBox.BorderBrush = inkBr;
             wpfBox.BorderThickness = new System.Windows.Thickness(1);
-            wpfBox.SelectionBrush = _selectionBrush;
+            wpfBox.SelectionBrush = selectionBrush;
             wpfBox.CaretBrush = inkBr;
             wpfBox.Foreground = txtBr;
             wpfBox.Padding = new System.Windows.Thickness(2, 0, 2, 0);
