@@ -573,8 +573,8 @@ namespace BrabeVik
                 if (GlassStyle)
                 {
                     // Label pinned left, value close to boundary from left
-                    var valSz = g.MeasureString(font, Label);
-                    float vx = Math.Max(labelPad + valSz.Width + 10, fillW - valueSz.Width - 6);
+                    var labelSz = g.MeasureString(font, Label);
+                    float vx = Math.Max(labelPad + labelSz.Width + 10, fillW - valueSz.Width - 6);
                     vx = Math.Min(vx, bounds.Right - 8f - valueSz.Width);
                     g.DrawText(font, Dim(LabelColor, enabled), labelPad, valuePad, Label);
                     g.DrawText(font, Dim(ValueColor, enabled), vx, valuePad, valueStr);
