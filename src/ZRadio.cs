@@ -58,12 +58,12 @@ public class ZRadio : Drawable
     {
         var gfx = e.Graphics;
         float cy = Height / 2f;
-        float cross = cy - 7;
-        gfx.DrawEllipse(_hover ? RingHover : RingNormal, 0.5f, cross, Dia - 1, Dia - 1);
+        float ringTop = cy - 7;
+        gfx.DrawEllipse(_hover ? RingHover : RingNormal, 0.5f, ringTop, Dia - 1, Dia - 1);
         if (_checked)
         {
             float dp = 3.5f;
-            gfx.FillEllipse(DotColor, dp, cross + dp - 0.5f, Dia - dp * 2, Dia - dp * 2);
+            gfx.FillEllipse(DotColor, dp, ringTop + dp - 0.5f, Dia - dp * 2, Dia - dp * 2);
         }
         gfx.DrawText(_font, new SolidBrush(ZTheme.TextOff), Dia + Gap, cy - _font.LineHeight / 2, _text);
     }
