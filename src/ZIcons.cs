@@ -155,10 +155,10 @@ public static class ZIcons
         var pen = new Pen(ink, Sw);
         float c = 0.7071f;
         float half = 0.13f;            // 펜 몸통 폭 절반
-        float chAfter = 0.22f;         // 펜촉 길이
+        float nibLength = 0.22f;         // 펜촉 길이
         var a = new PointF(0.10f, 0.90f);    // 펜촉 끝
         var b = new PointF(0.84f, 0.16f);    // 펜 머리
-        var a2 = new PointF(a.X + chAfter * c, a.Y - chAfter * c);
+        var a2 = new PointF(a.X + nibLength * c, a.Y - nibLength * c);
         var pd = new PointF(c * half, c * half);
         var b2 = new PointF(b.X - 0.10f * c, b.Y + 0.10f * c);
         using (var path = new GraphicsPath())
