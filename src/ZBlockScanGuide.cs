@@ -253,7 +253,7 @@ namespace BrabeVik
                 ("Exclude Blocks", ExcludeStep)
             };
             int index = 0;
-            Label header_ = new Label { Font = SystemFonts.Bold(10), TextColor = ZTheme.TextOff };
+            Label stepTitle = new Label { Font = SystemFonts.Bold(10), TextColor = ZTheme.TextOff };
             Panel content = new Panel();
             Button back = ZDialog.Btn("Back");
             Button next = ZDialog.Btn("Next");
@@ -308,7 +308,7 @@ namespace BrabeVik
             void Show(int i)
             {
                 index = Math.Max(0, Math.Min(i, steps.Length - 1));
-                header_.Text = $"Step {index + 1} of {steps.Length}: {steps[index].Title}";
+                stepTitle.Text = $"Step {index + 1} of {steps.Length}: {steps[index].Title}";
                 content.Content = steps[index].Build();
                 back.Enabled = index > 0;
                 next.Text = index == steps.Length - 1 ? "Finish" : "Next";
@@ -351,7 +351,7 @@ namespace BrabeVik
                     Spacing = new Size(0, 12),
                     Rows =
                     {
-                        new TableRow(stepper), new Panel { Height = 1, BackgroundColor = ZTheme.TableLineColor }, header_,
+                        new TableRow(stepper), new Panel { Height = 1, BackgroundColor = ZTheme.TableLineColor }, stepTitle,
                         new TableRow(content) { ScaleHeight = true },
                         footerHost
                     }
