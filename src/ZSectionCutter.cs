@@ -43,8 +43,8 @@ namespace BrabeVik
             var kept = TryBooleanCut(target, knife, mark, n, keepSign, bbox, tol);
             if (kept != null) return kept;
 
-            var last = target.Split(knife, tol);
-            if (last == null || last.Length == 0)
+            var pieces = target.Split(knife, tol);
+            if (pieces == null || pieces.Length == 0)
             {
                 if (OnKeepSide(mark, n, Centroid(target), keepSign)) return target;
                 error = "entirely on the cut-away side";
@@ -52,7 +52,7 @@ namespace BrabeVik
             }
 
             var keep = new List<Brep>();
-            foreach (var p in last)
+            foreach (var p in pieces)
                 if (p != null && OnKeepSideStrict(mark, n, Centroid(p), keepSign)) keep.Add(p);
             if (keep.Count == 0) { error = "nothing kept"; return null; }
 
