@@ -252,17 +252,17 @@ namespace BrabeVik
             var arrowFont = new Font("Arial", 7f, FontStyle.None, FontDecoration.None);
             leftArrow.Paint += (s, e) =>
             {
-                var r = RoundedRect(new RectangleF(0, 0, 10, 18), BoxGrowPx);
+                var r = RoundedRect(new RectangleF(0, 0, arrowW, 18), BoxGrowPx);
                 e.Graphics.FillPath(arrowBg, r);
                 var sz = e.Graphics.MeasureString(arrowFont, "◀");
-                e.Graphics.DrawText(arrowFont, Colors.White, (10 - sz.Width) / 2f, (18 - sz.Height) / 2f, "◀");
+                e.Graphics.DrawText(arrowFont, Colors.White, (arrowW - sz.Width) / 2f, (18 - sz.Height) / 2f, "◀");
             };
             rightArrow.Paint += (s, e) =>
             {
-                var r = RoundedRect(new RectangleF(0, 0, 10, 18), BoxGrowPx);
+                var r = RoundedRect(new RectangleF(0, 0, arrowW, 18), BoxGrowPx);
                 e.Graphics.FillPath(arrowBg, r);
                 var sz = e.Graphics.MeasureString(arrowFont, "▶");
-                e.Graphics.DrawText(arrowFont, Colors.White, (10 - sz.Width) / 2f, (18 - sz.Height) / 2f, "▶");
+                e.Graphics.DrawText(arrowFont, Colors.White, (arrowW - sz.Width) / 2f, (18 - sz.Height) / 2f, "▶");
             };
 
             leftArrow.MouseDown += (s, e) =>

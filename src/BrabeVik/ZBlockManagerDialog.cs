@@ -416,7 +416,7 @@ namespace BrabeVik
       sw.CheckedChanged += (s, e) =>
       {
         bool on = sw.Checked == true;
-        BrabeVikPlugIn.Instance.Settings.SetBool("zBlockManager_autoUpdate", on);
+        BrabeVikPlugIn.Instance.Settings.SetBool(ZBlockScanGuide.AutoRefreshKey, on);
         if (on) RefreshScanBackground();
       };
       return new StackLayout
@@ -1052,7 +1052,7 @@ namespace BrabeVik
             e.Graphics.FillPath(ZTheme.HoverBg, p);
         }
         float inset = 4f;
-        drawIcon(e.Graphics, new RectangleF(inset, inset, 16, 16), IconInk);
+        drawIcon(e.Graphics, new RectangleF(inset, inset, IconGlyphSize, IconGlyphSize), IconInk);
       };
       btn.MouseEnter += (s, e) => { hover = true; btn.Invalidate(); };
       btn.MouseLeave += (s, e) => { hover = false; btn.Invalidate(); };

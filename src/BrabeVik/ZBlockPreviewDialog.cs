@@ -463,8 +463,8 @@ namespace BrabeVik
             float top = _listScroll.PointToScreen(PointF.Empty).Y;
             float bottom = top + _listScroll.ClientSize.Height;
             int y = _listScroll.ScrollPosition.Y;
-            if (screenY < top + 30) y = Math.Max(0, y - 20);
-            else if (screenY > bottom - 30) y += 20;
+            if (screenY < top + AutoScrollMargin) y = Math.Max(0, y - AutoScrollStep);
+            else if (screenY > bottom - AutoScrollMargin) y += AutoScrollStep;
             else return;
             if (y == _listScroll.ScrollPosition.Y) return;
             long now = Environment.TickCount64;

@@ -429,13 +429,13 @@ public partial class ZSectionManagerForm : Form
     private static Eto.Drawing.Color HairlineColor => ZTheme.TableLineColor;
 
     private static TableRow HSepRow() =>
-        ZTableRows.DividerRow(RowColumnCount, 4, HairlineColor);
+        ZTableRows.DividerRow(RowColumnCount, MetaColumnIndex, HairlineColor);
 
     private static TableRow HeaderDividerRow() =>
-        ZTableRows.DividerRow(RowColumnCount, 4, ZTheme.GroupBorder);
+        ZTableRows.DividerRow(RowColumnCount, MetaColumnIndex, ZTheme.GroupBorder);
 
     private static TableRow HeaderSpacerRow() =>
-        ZTableRows.HeaderSpacerRow(RowColumnCount, 4, 8);
+        ZTableRows.HeaderSpacerRow(RowColumnCount, MetaColumnIndex, 8);
 
     private static Panel Gap() => new() { Width = 8 };
 
