@@ -326,8 +326,7 @@ namespace BrabeVik
 
         private void HookOutsideClickCommit()
         {
-            var etoBox = _editBox?.ControlObject;
-            if (etoBox is not System.Windows.Controls.TextBox wpfBox) return;
+            if (_editBox?.ControlObject is not System.Windows.Controls.TextBox wpfBox) return;
             var wholeField = ControlObject as System.Windows.FrameworkElement;
             if (wholeField == null) return;
             _hookedWindow = System.Windows.Window.GetWindow(wpfBox);

@@ -100,12 +100,11 @@ namespace BrabeVik
                 try { var m = obj.GetMaterial(true); render = (m != null) ? new Rhino.Display.DisplayMaterial(m) : src; }
                 catch { render = src; }
                 var ghost = new Rhino.Display.DisplayMaterial(wire, 0.7);
-                var col = wire;
                 bool anyMesh = false;
                 foreach (var m in GetRenderMeshes(obj))
                 {
                     if (m == null || m.Faces.Count == 0) continue;
-                    parts.Add((m, src, render, ghost, col));
+                    parts.Add((m, src, render, ghost, wire));
                     s.TargetBox.Union(m.GetBoundingBox(false));
                     anyMesh = true;
                 }

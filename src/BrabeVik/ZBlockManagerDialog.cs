@@ -1222,7 +1222,7 @@ namespace BrabeVik
       };
       var ok = ZDialog.Btn("OK");
       var cancel = ZDialog.Btn("Cancel");
-      ok.Click += (s, e) => dialog.Close((picker.SelectedValue as ListItem) is ListItem item && int.TryParse(item.Key, out int li) ? li : (int?)null);
+      ok.Click += (s, e) => dialog.Close(picker.SelectedValue is ListItem item && int.TryParse(item.Key, out int li) ? li : (int?)null);
       cancel.Click += (s, e) => dialog.Close(null);
       dialog.DefaultButton = ok;
       dialog.AbortButton = cancel;

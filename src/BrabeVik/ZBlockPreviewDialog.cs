@@ -209,8 +209,7 @@ namespace BrabeVik
             if (Reorderable)
                 foreach (var u in _unitRows)
                 {
-                    int i = u.FirstRow;
-                    _rowHeights[i] += BoundaryRowH;
+                    _rowHeights[u.FirstRow] += BoundaryRowH;
                 }
         }
 
@@ -372,18 +371,14 @@ namespace BrabeVik
         // The hairline is the drop indicator.
         TableRow BoundaryRow(int boundary)
         {
-            Panel Sep() => new System.Func<Panel>(() =>
-            {
-                var p = new Panel { Height = 1, BackgroundColor = HairlineColor };
-                return p;
-            })();
+            Panel Sep() => new Panel { Height = 1, BackgroundColor = HairlineColor };
             var full = Sep(); _boundaryPanels[boundary] = full;
             return Row(null, Cells(full, Sep(), Sep(), Sep()));
         }
         static void SetBoundaryLook(Panel p, bool on)
         {
             p.Height = on ? 3 : 1;
-            p.BackgroundColor = on ? Color.FromArgb((int)ZTokens.Ink.R, (int)ZTokens.Ink.G, (int)ZTokens.Ink.B, 255) : HairlineColor;
+            p.BackgroundColor = on ? Color.FromArgb(ZTokens.Ink.R, ZTokens.Ink.G, ZTokens.Ink.B, 255) : HairlineColor;
         }
 
         // Six-dot drag handle for a unit's first row; consumes the mouse events during the gesture.

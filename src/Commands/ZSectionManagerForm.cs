@@ -463,8 +463,8 @@ public partial class ZSectionManagerForm : Form
                     e.Graphics.FillPath(active ? ZTheme.ActiveBg : ZTheme.HoverBg, pill);
             if (img != null)
             {
-                int bx = ((int)btn.Width - img.Width) / 2;
-                int by = ((int)btn.Height - img.Height) / 2;
+                int bx = (btn.Width - img.Width) / 2;
+                int by = (btn.Height - img.Height) / 2;
                 e.Graphics.DrawImage(img, bx, by);
             }
             else
@@ -594,8 +594,8 @@ public partial class ZSectionManagerForm : Form
         swatch.ToolTip = "Section colour. Double-click or right-click\nto change.";
         swatch.Paint += (_, e) =>
         {
-            int h = (int)swatch.Height - 6;
-            int x = ((int)swatch.Width - h) / 2;
+            int h = swatch.Height - 6;
+            int x = (swatch.Width - h) / 2;
             int y = 3;
             using (var pill = RoundedRectPath(new RectangleF(x, y, h, h), 1f))
             {
