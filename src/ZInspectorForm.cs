@@ -110,7 +110,7 @@ public partial class ZInspectorForm : Form
         }
 
         // Small fixed-size pill button wired to the given action.
-        Button AutoButton(string text, string tip, Action act)
+        Button PillButton(string text, string tip, Action act)
         {
             var btn = new ZButton { Text = text, ToolTip = tip, PillStyle = true, Height = 20, Width = 110 };
             btn.Click += (_, _) => act();
@@ -130,13 +130,13 @@ public partial class ZInspectorForm : Form
         };
 
         // --- QUICK SELECTION: three rows of pill buttons (3/3/1) -----------------------------
-        var selCrv    = AutoButton("SelCrv",    "Check every curve type",                                   () => CheckOnly(ZInspectorEngine.CurveTypes));
-        var selSrf    = AutoButton("SelSrf",    "Check every surface/polysurface type (incl. Extrusions)",   () => CheckOnly(ZInspectorEngine.SurfaceTypes));
-        var selMesh   = AutoButton("SelMesh",   "Check every mesh type",                                     () => CheckOnly(ZInspectorEngine.MeshTypes));
-        var selOpen   = AutoButton("SelOpen",   "Check every open-geometry type",                            () => CheckOnly(ZInspectorEngine.OpenGeometryTypes));
-        var selClosed = AutoButton("SelClosed", "Check every closed-geometry type",                          () => CheckOnly(ZInspectorEngine.ClosedGeometryTypes));
-        var selNonGeo = AutoButton("SelNonGeometry", "Check Annotations / Hatches / Clipping Planes / Lights", () => CheckOnly(ZInspectorEngine.NonGeometryTypes));
-        var selBackfaces = AutoButton("SelBackfaces", "Select single-surface objects whose face is back-facing the current camera view and not fully occluded (one-shot, does not track a checkbox bucket)", DoSelectBackfaces);
+        var selCrv    = PillButton("SelCrv",    "Check every curve type",                                   () => CheckOnly(ZInspectorEngine.CurveTypes));
+        var selSrf    = PillButton("SelSrf",    "Check every surface/polysurface type (incl. Extrusions)",   () => CheckOnly(ZInspectorEngine.SurfaceTypes));
+        var selMesh   = PillButton("SelMesh",   "Check every mesh type",                                     () => CheckOnly(ZInspectorEngine.MeshTypes));
+        var selOpen   = PillButton("SelOpen",   "Check every open-geometry type",                            () => CheckOnly(ZInspectorEngine.OpenGeometryTypes));
+        var selClosed = PillButton("SelClosed", "Check every closed-geometry type",                          () => CheckOnly(ZInspectorEngine.ClosedGeometryTypes));
+        var selNonGeo = PillButton("SelNonGeometry", "Check Annotations / Hatches / Clipping Planes / Lights", () => CheckOnly(ZInspectorEngine.NonGeometryTypes));
+        var selBackfaces = PillButton("SelBackfaces", "Select single-surface objects whose face is back-facing the current camera view and not fully occluded (one-shot, does not track a checkbox bucket)", DoSelectBackfaces);
 
         var groupItem = new GroupBox { Text = "ITEM" };
         {   // Lock the group's width to the content's rather than letting it grow to the
@@ -181,16 +181,16 @@ public partial class ZInspectorForm : Form
         }
 
         // --- ACTIONS group: three rows of pill buttons (3/3/3) -------------------------------
-        var btnIsolate = AutoButton("Isolate", "Hide everything except the checked types", DoIsolate);
-        var btnIsolock = AutoButton("Isolock", "Lock everything except the checked types", DoIsolock);
-        var btnDelete  = AutoButton("Delete",  "Delete the checked types",                 DoDelete);
+        var btnIsolate = PillButton("Isolate", "Hide everything except the checked types", DoIsolate);
+        var btnIsolock = PillButton("Isolock", "Lock everything except the checked types", DoIsolock);
+        var btnDelete  = PillButton("Delete",  "Delete the checked types",                 DoDelete);
         _selectionDependentButtons.AddRange(new[] { btnIsolate, btnIsolock, btnDelete });
-        var btnShow    = AutoButton("Show",     "Show every hidden object in the document", DoShowAll);
-        var btnHide    = AutoButton("Hide",     "Hide every visible object in the document", DoHideAll);
-        var btnSwapV   = AutoButton("Swap Hidden", "Swap every object's visible/hidden state, then rescan", DoSwapHidden);
-        var btnUnlock  = AutoButton("Unlock",   "Unlock every locked object in the document", DoUnlockAll);
-        var btnLock    = AutoButton("Lock",     "Lock every unlocked object in the document", DoLockAll);
-        var btnSwapLock = AutoButton("Swap Lock", "Swap every object's lock state, then rescan", DoSwapLock);
+        var btnShow    = PillButton("Show",     "Show every hidden object in the document", DoShowAll);
+        var btnHide    = PillButton("Hide",     "Hide every visible object in the document", DoHideAll);
+        var btnSwapV   = PillButton("Swap Hidden", "Swap every object's visible/hidden state, then rescan", DoSwapHidden);
+        var btnUnlock  = PillButton("Unlock",   "Unlock every locked object in the document", DoUnlockAll);
+        var btnLock    = PillButton("Lock",     "Lock every unlocked object in the document", DoLockAll);
+        var btnSwapLock = PillButton("Swap Lock", "Swap every object's lock state, then rescan", DoSwapLock);
 
         var groupActions = new GroupBox { Text = "ACTIONS" };
         {
