@@ -16,7 +16,7 @@ namespace BrabeVik
     /// </summary>
     internal class ZThemeSettingsDialog : Form
     {
-        const string KeyPrefix = "zThemeSettings";
+        const string SingletonKey = "zThemeSettings";
         const int SwatchW = 40;
         const int SwatchH = 18;
         const int GroupContentW = 320;
@@ -363,10 +363,10 @@ namespace BrabeVik
 
         public bool ShowCentered()
         {
-            if (ZDialog.BringToFrontIfOpen(KeyPrefix)) { Dispose(); return false; }
+            if (ZDialog.BringToFrontIfOpen(SingletonKey)) { Dispose(); return false; }
             Owner = RhinoEtoApp.MainWindow;
-            ZWindowMemory.Attach(this, KeyPrefix);
-            ZDialog.RegisterSingleton(KeyPrefix, this);
+            ZWindowMemory.Attach(this, SingletonKey);
+            ZDialog.RegisterSingleton(SingletonKey, this);
             Show();
             return true;
         }
