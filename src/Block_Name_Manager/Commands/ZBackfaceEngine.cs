@@ -200,8 +200,8 @@ public static class ZBackfaceEngine {
           faceCenter = mesh.Faces.GetFaceCenter(0);
           samples = MeshFaceSamplePoints(mesh, 0);
           break;
-        case Brep brep2 when brep2.Faces.Count == 1:
-          BrepFace face = brep2.Faces[0];
+        case Brep brep when brep.Faces.Count == 1:
+          BrepFace face = brep.Faces[0];
           Interval dom0 = face.Domain(0);
           Interval dom1 = face.Domain(1);
           faceCenter = face.PointAt(dom0.Mid, dom1.Mid);
