@@ -22,7 +22,7 @@ public class PackDialog : Form
 {
     private readonly RhinoDoc _doc;
     private readonly List<ZObjectUnit> _dataList;
-    private readonly ZPO_Conduit _conduit;
+    private readonly PackConduit _conduit;
 
     private Curve? _boundaryCurve;
     private bool _editingBoundary;
@@ -55,7 +55,7 @@ public class PackDialog : Form
         _dataList = dataList;
         Title = "Pack Objects";
 
-        _conduit = new ZPO_Conduit(_dataList) { Enabled = true };
+        _conduit = new PackConduit(_dataList) { Enabled = true };
         ZDialog.MakeFixed(this);
 
         InitUI();
@@ -436,13 +436,13 @@ public class PackDialog : Form
 
 // ─────────────── Conduit — 畫物件預覽與足跡外框 ───────────────
 
-class ZPO_Conduit : ZPreviewConduit
+class PackConduit : ZPreviewConduit
 {
     private readonly List<ZObjectUnit> _dataList;
 
     public List<BoundingBox> ItemFootprints { get; set; } = new();
 
-    public ZPO_Conduit(List<ZObjectUnit> data)
+    public PackConduit(List<ZObjectUnit> data)
     {
         _dataList = data;
     }
