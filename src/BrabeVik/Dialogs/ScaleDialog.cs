@@ -13,7 +13,7 @@ namespace BrabeVik
     {
         private readonly RhinoDoc _doc;
         private readonly List<ZObjectUnit> _dataList;
-        private readonly ZS_Conduit _conduit;
+        private readonly ScaleConduit _conduit;
 
         private const int labelWidth = 80;
         private const int CtrlW = 190;
@@ -55,7 +55,7 @@ namespace BrabeVik
             _dataList = dataList;
 
             Title = "Batch Scale";
-            _conduit = new ZS_Conduit(_dataList) { Enabled = true };
+            _conduit = new ScaleConduit(_dataList) { Enabled = true };
 
             ZDialog.MakeFixed(this);
             InitUI();
@@ -254,11 +254,11 @@ namespace BrabeVik
         }
     }
 
-    internal class ZS_Conduit : ZPreviewConduit
+    internal class ScaleConduit : ZPreviewConduit
     {
         private readonly List<ZObjectUnit> _dataList;
 
-        public ZS_Conduit(List<ZObjectUnit> data) => _dataList = data;
+        public ScaleConduit(List<ZObjectUnit> data) => _dataList = data;
 
         protected override void CalculateBoundingBox(CalculateBoundingBoxEventArgs e)
         {
