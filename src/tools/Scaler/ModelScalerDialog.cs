@@ -22,7 +22,7 @@ public class ModelScalerDialog : Form
 {
   readonly RhinoDoc _doc;
   readonly List<ZObjectUnit> _dataList;
-  readonly MS_Conduit _conduit;
+  readonly ModelScalerConduit _conduit;
   readonly BoundingBox _groupBBox;
   readonly Point3d _groupPivot;
 
@@ -107,7 +107,7 @@ public class ModelScalerDialog : Form
     foreach (var u in UnitItems) _leftUnit.Items.Add(u.Label);
     foreach (var u in UnitItems) _rightUnit.Items.Add(u.Label);
 
-    _conduit = new MS_Conduit(_dataList) { Enabled = true };
+    _conduit = new ModelScalerConduit(_dataList) { Enabled = true };
     ZDialog.MakeFixed(this);
 
     InitUI();
@@ -377,11 +377,11 @@ public class ModelScalerDialog : Form
   };
 }
 
-class MS_Conduit : ZPreviewConduit
+class ModelScalerConduit : ZPreviewConduit
 {
   readonly List<ZObjectUnit> _dataList;
 
-  public MS_Conduit(List<ZObjectUnit> data) { _dataList = data; }
+  public ModelScalerConduit(List<ZObjectUnit> data) { _dataList = data; }
 
   protected override void CalculateBoundingBox(Rhino.Display.CalculateBoundingBoxEventArgs e)
   {
