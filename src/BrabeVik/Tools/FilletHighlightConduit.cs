@@ -22,7 +22,7 @@ namespace BrabeVik
         public bool ShowGuides = true;
         public DimensionStyle.ArrowType LeaderArrowType = DimensionStyle.ArrowType.SolidTriangle;
         public double LeaderArrowSize = 1.0;
-    static readonly Color _cyan = ZLayers.DefaultColor;
+    static readonly Color _leaderColor = ZLayers.DefaultColor;
 
     static readonly Color _circleColor = ZTokens.GuideColor;
     static readonly Color _centerColor = ZTokens.MarkerColor;
@@ -70,18 +70,18 @@ namespace BrabeVik
                     {
                         if (LeaderArrowType == DimensionStyle.ArrowType.Dot)
                         {
-                            e.Display.DrawLine(sh.ShaftFrom, sh.ShaftTo, _cyan, 1);
-                            e.Display.DrawDot(sh.DotCenter, "", _cyan, Color.FromArgb(0x1b, 0x17, 0x17));
+                            e.Display.DrawLine(sh.ShaftFrom, sh.ShaftTo, _leaderColor, 1);
+                            e.Display.DrawDot(sh.DotCenter, "", _leaderColor, Color.FromArgb(0x1b, 0x17, 0x17));
                         }
                         else if (LeaderArrowType == DimensionStyle.ArrowType.Tick)
                         {
-                            e.Display.DrawLine(sh.ShaftFrom, sh.ShaftTo, _cyan, 1);
-                            e.Display.DrawLine(sh.TickA, sh.TickB, _cyan, 2);
+                            e.Display.DrawLine(sh.ShaftFrom, sh.ShaftTo, _leaderColor, 1);
+                            e.Display.DrawLine(sh.TickA, sh.TickB, _leaderColor, 2);
                         }
                         else
                         {
-                            e.Display.DrawLine(sh.ShaftFrom, sh.ShaftTo, _cyan, 1);
-                            e.Display.DrawPolygon(new Point3d[] { sh.TriApex, sh.TriB, sh.TriC }, _cyan, filled: true);
+                            e.Display.DrawLine(sh.ShaftFrom, sh.ShaftTo, _leaderColor, 1);
+                            e.Display.DrawPolygon(new Point3d[] { sh.TriApex, sh.TriB, sh.TriC }, _leaderColor, filled: true);
                         }
                     }
                 }
