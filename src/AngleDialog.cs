@@ -181,7 +181,7 @@ namespace BrabeVik
                     PlainText = " " // Text sent to TextEntity below, like linear dimension
                 };
 
-                Guid dimId = _doc.Objects.AddAngularDimension(dim, CyanAttr());
+                Guid dimId = _doc.Objects.AddAngularDimension(dim, AnnotationAttr());
                 if (dimId != Guid.Empty) _annIds.Add(dimId);
 
                 String value = dms
@@ -206,7 +206,7 @@ namespace BrabeVik
                 text.Justification = TextJustification.Middle | TextJustification.Center; // Centered
                 text.TextOrientation = TextOrientation.InPlane; // normal up no tilt
                 text.DimensionStyleId = _styleGuid; // So that we don't have infamous ByParent color as well
-                Guid textId = _doc.Objects.AddText(text, CyanAttr());
+                Guid textId = _doc.Objects.AddText(text, AnnotationAttr());
                 if (textId != Guid.Empty) _annIds.Add(textId);
             }
         }
@@ -249,7 +249,7 @@ namespace BrabeVik
             _doc.Views.Redraw();
         }
 
-        private ObjectAttributes CyanAttr() => new()
+        private ObjectAttributes AnnotationAttr() => new()
         {
             ColorSource = ObjectColorSource.ColorFromObject,
             ObjectColor = ZLayers.DefaultColor,
