@@ -267,9 +267,9 @@ internal class FilletCrvDialog : Form
 
     private RhinoObject? FindCurrentObject(Guid origId)
     {
-        if (_replacements.TryGetValue(origId, out var currordered))
+        if (_replacements.TryGetValue(origId, out var currentId))
         {
-            var obj = _doc.Objects.Find(currordered);
+            var obj = _doc.Objects.Find(currentId);
             if (obj != null) return obj;
         }
         return _doc.Objects.Find(origId);
@@ -403,8 +403,8 @@ internal class FilletCrvDialog : Form
             _isOurReplace = true;
             try
             {
-                foreach (var (id, fillsResult) in realFilleted)
-                    ReplaceCurrentObject(id, fillsResult);
+                foreach (var (id, filleted) in realFilleted)
+                    ReplaceCurrentObject(id, filleted);
             }
             finally { _isOurReplace = false; }
             _doc.EndUndoRecord(record);
