@@ -689,8 +689,8 @@ namespace BrabeVik
                             var shaft = _doc.Objects.AddCurve(new LineCurve(s.ShaftFrom, s.ShaftTo), arrowAttrib);
                             if (shaft != Guid.Empty) leaderIds.Add(shaft);
                             var pl  = new PolylineCurve(new[] { s.TriApex, s.TriB, s.TriC, s.TriApex });
-                            int soliIdx = _doc.HatchPatterns.FindName("Solid")?.Index ?? 0;
-                            foreach (var hatch in Hatch.Create(pl, soliIdx, 0.0, 1.0, _doc.ModelAbsoluteTolerance) ?? Array.Empty<Hatch>())
+                            int solidIdx = _doc.HatchPatterns.FindName("Solid")?.Index ?? 0;
+                            foreach (var hatch in Hatch.Create(pl, solidIdx, 0.0, 1.0, _doc.ModelAbsoluteTolerance) ?? Array.Empty<Hatch>())
                             {
                                 var hid = _doc.Objects.AddHatch(hatch, arrowAttrib);
                                 if (hid != Guid.Empty) leaderIds.Add(hid);
