@@ -500,11 +500,11 @@ internal class AreaDialog : Form
             var style = dimStyleIndex >= 0 ? _doc.DimStyles[dimStyleIndex] : _doc.DimStyles.Current;
             // Lift slightly above the centroid; circles get a world-XY plane,
             // everything else the plane of the minimum-area box.
-            var toolPlane = centroid + (Vector3d.ZAxis * _doc.ModelAbsoluteTolerance);
+            var textOrigin = centroid + (Vector3d.ZAxis * _doc.ModelAbsoluteTolerance);
             var plane = geo is Curve { IsClosed: true } closedCircleCheck
                             && closedCircleCheck.TryGetCircle(out _, _doc.ModelAbsoluteTolerance)
-                ? new Plane(toolPlane, Vector3d.XAxis, Vector3d.YAxis)
-                : ZMinAreaBox.ComputeMinVolumePlane(geo, toolPlane);
+                ? new Plane(textOrigin, Vector3d.XAxis, Vector3d.YAxis)
+                : ZMinAreaBox.ComputeMinVolumePlane(geo, textOrigin);
             var entity = TextEntity.Create(text, plane, style, true, 0, 0);
             entity.Justification = TextJustification.Center | TextJustification.Middle;
             var guid = _doc.Objects.AddText(entity, attr);
