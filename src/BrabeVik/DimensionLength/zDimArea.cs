@@ -76,7 +76,7 @@ internal class AreaDialog : Form
     // Owned dimension style, created or refreshed by name.
     private const string DimStyleName = "zDimArea";
     private Guid _styleGuid = Guid.Empty;
-    // ZLAYER: annotations live on a dedicated tool layer keyed by DimStyleName.
+    // Annotations live on a dedicated tool layer keyed by DimStyleName.
 
     // Hatch pattern used to fill annotated closed curves.
     private int _hatchPatternIndex = -1;
