@@ -55,8 +55,8 @@ public class ZSetCameraToEye : Command
 
         // Place final camera directly at eye height (5.25 ft) above the picked surface (or world Z=0).
         double unitScale = RhinoMath.UnitScale(UnitSystem.Feet, doc.ModelUnitSystem);
-        double eyeM      = 5.25 * unitScale;
-        double finalZ    = groundZ + eyeM;
+        double eyeHeight = 5.25 * unitScale;
+        double finalZ    = groundZ + eyeHeight;
 
         Point3d srcLoc = sv.CameraLocation;
         // Target along the camera's XY-projected view direction so plan rotation is preserved.
@@ -82,7 +82,7 @@ public class ZSetCameraToEye : Command
         if (shaded is not null) p.DisplayMode = shaded;
         view.Redraw();
 
-        _active = new LensShiftDialog(view, doc, groundZ, eyeM, pickedGround);
+        _active = new LensShiftDialog(view, doc, groundZ, eyeHeight, pickedGround);
         _active.Closed += (_, _) => _active = null;
         _active.Owner  = RhinoEtoApp.MainWindow;
         ZWindowMemory.Attach(_active, "zSetCamera");
