@@ -199,10 +199,10 @@ namespace BrabeVik
       Content = layout;
 
       _mode.SelectedIndexChanged   += (s, e) => { UpdateTransformEnabled(); RequestUpdateLogic(); };
-      EventHandler<EventArgs> L = (s, e)      => RequestUpdateLogic();
-      _collision.CheckedChanged    += L;
-      _scaleRange.RangeChanged     += L;
-      _rotRange.RangeChanged       += L;
+      EventHandler<EventArgs> requestUpdate = (s, e) => RequestUpdateLogic();
+      _collision.CheckedChanged    += requestUpdate;
+      _scaleRange.RangeChanged     += requestUpdate;
+      _rotRange.RangeChanged       += requestUpdate;
       _scaleEn.CheckedChanged      += (s, e) => { UpdateTransformEnabled(); RequestUpdateLogic(); };
       _rotateEn.CheckedChanged     += (s, e) => { UpdateTransformEnabled(); RequestUpdateLogic(); };
 
