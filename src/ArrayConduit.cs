@@ -138,10 +138,10 @@ namespace BrabeVik
 
             if (unit.ProxyMesh != null)
             {
-                var bolEdges = unit.ProxyMesh.GetNakedEdges();
-                if (bolEdges != null)
+                var nakedEdges = unit.ProxyMesh.GetNakedEdges();
+                if (nakedEdges != null)
                 {
-                    foreach (var edge in bolEdges)
+                    foreach (var edge in nakedEdges)
                     {
                         dp.DrawPolyline(edge, ZTokens.GuideColor, 2);
                     }
