@@ -28,7 +28,7 @@ public class ModelScalerDialog : Form
 
   // (Label, n of the 1:n scale). "Custom" takes a feet value X for
   // 1" = X'-0", which is 1:(12 * X).
-  readonly (string Label, double Feet)[] _presets =
+  readonly (string Label, double Ratio)[] _presets =
   {
     ("1\" = 0'-4\"",     4),
     ("1\" = 0'-8\"",     8),
@@ -246,7 +246,7 @@ public class ModelScalerDialog : Form
   double GetCurrentRatio()
   {
     int idx = _scaleDrop.SelectedIndex;
-    if (idx >= 0 && idx < _presets.Length) return _presets[idx].Feet;
+    if (idx >= 0 && idx < _presets.Length) return _presets[idx].Ratio;
 
     double val = double.TryParse(_customFeet.Text,
                      NumberStyles.Float, CultureInfo.InvariantCulture, out double d) && d > 0 ? d : 100;
