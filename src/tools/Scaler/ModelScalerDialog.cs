@@ -354,8 +354,8 @@ public class ModelScalerDialog : Form
         new Interval(resultBBox.Min.Y, resultBBox.Max.Y));
 
     var curve = rect.ToNurbsCurve();
-    int modelTypeIdx = ZLayers.EnsureToolLayer(_doc, "zModelScaler");
-    int frameLayerIdx = ZLayers.EnsureSubLayer(_doc, modelTypeIdx, "Frame", ZMaterials.FrameColor);
+    int toolLayerIdx = ZLayers.EnsureToolLayer(_doc, "zModelScaler");
+    int frameLayerIdx = ZLayers.EnsureSubLayer(_doc, toolLayerIdx, "Frame", ZMaterials.FrameColor);
     var curveAttr = new Rhino.DocObjects.ObjectAttributes { LayerIndex = frameLayerIdx };
     _doc.Objects.AddCurve(curve, curveAttr);
   }
