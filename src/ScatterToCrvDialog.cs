@@ -285,12 +285,12 @@ namespace BrabeVik
 
                     // Side vector for the curve frame; falls back to the
                     // X axis where the tangent is vertical.
-                    var upv = Vector3d.CrossProduct(Vector3d.ZAxis, tang);
-                    if (upv.Length < 1e-6) upv = Vector3d.XAxis;
+                    var side = Vector3d.CrossProduct(Vector3d.ZAxis, tang);
+                    if (side.Length < 1e-6) side = Vector3d.XAxis;
 
                     Plane target = _alignDrop.SelectedIndex == 0
-                        ? new Plane(pt, tang, upv)
-                        : new Plane(pt, Vector3d.CrossProduct(upv, Vector3d.ZAxis), upv);
+                        ? new Plane(pt, tang, side)
+                        : new Plane(pt, Vector3d.CrossProduct(side, Vector3d.ZAxis), side);
 
                     double offsetMag = _useOffset.Checked.GetValueOrDefault()
                         ? offsetRand * _offsetVal.Value : 0;
