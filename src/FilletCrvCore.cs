@@ -151,18 +151,18 @@ namespace BrabeVik
                 if (d >= avail1 - tol || d >= avail2 - tol)
                 { corners[i] = CornerResult.TooLarge; continue; }
 
-                var ar1_L1 = vertex + u1 * d;
-                var ar1_L2 = vertex + u2 * d;
+                var arcStart = vertex + u1 * d;
+                var arcEnd   = vertex + u2 * d;
                 var bis    = u1 + u2; bis.Unitize();
                 var center = vertex + bis * (r / Math.Sin(half));
                 var mid1   = vertex - center; mid1.Unitize();
-                var arc    = new Arc(ar1_L1, center + mid1 * r, ar1_L2);
+                var arc    = new Arc(arcStart, center + mid1 * r, arcEnd);
                 if (!arc.IsValid) { corners[i] = CornerResult.Invalid; continue; }
 
                 corners[i]         = CornerResult.Success;
                 arcs[i]            = arc;
-                arStart[i]         = ar1_L1;
-                arEnd[i]           = ar1_L2;
+                arStart[i]         = arcStart;
+                arEnd[i]           = arcEnd;
                 consumedAtStart[i] = d;
                 ok++;
             }
