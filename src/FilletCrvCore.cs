@@ -173,11 +173,11 @@ namespace BrabeVik
             for (int i = 0; i < n; i++)
             {
                 int next = (i + 1) % n;
-                bool ar_curr_ok = (closed || i > 0)     && corners[i]    == CornerResult.Success;
-                bool ar_next_ok = (closed || i < n - 1) && corners[next] == CornerResult.Success;
+                bool arcAtStart = (closed || i > 0)     && corners[i]    == CornerResult.Success;
+                bool arcAtEnd   = (closed || i < n - 1) && corners[next] == CornerResult.Success;
 
-                var lineStart = ar_curr_ok ? arEnd[i]    : segs[i].PointAtStart;
-                var lineEnd   = ar_next_ok ? arStart[next] : segs[i].PointAtEnd;
+                var lineStart = arcAtStart ? arEnd[i]    : segs[i].PointAtStart;
+                var lineEnd   = arcAtEnd   ? arStart[next] : segs[i].PointAtEnd;
 
                 if (segs[i] is LineCurve)
                     result.Append(new LineCurve(lineStart, lineEnd));
