@@ -197,11 +197,11 @@ namespace BrabeVik
             corner = Point3d.Unset;
             var d1 = L1.Line.Direction; d1.Unitize();
             var d2 = L2.Line.Direction; d2.Unitize();
-            var yLine = new Line(L1.PointAtEnd, L1.PointAtEnd + d1 * 1e6);
-            var zLine = new Line(L2.PointAtStart, L2.PointAtStart - d2 * 1e6);
-            if (!Rhino.Geometry.Intersect.Intersection.LineLine(yLine, zLine, out double t0, out double t1, tol * 100, false)) return false;
-            var p0 = yLine.PointAt(t0);
-            var p1 = zLine.PointAt(t1);
+            var ray1 = new Line(L1.PointAtEnd, L1.PointAtEnd + d1 * 1e6);
+            var ray2 = new Line(L2.PointAtStart, L2.PointAtStart - d2 * 1e6);
+            if (!Rhino.Geometry.Intersect.Intersection.LineLine(ray1, ray2, out double t0, out double t1, tol * 100, false)) return false;
+            var p0 = ray1.PointAt(t0);
+            var p1 = ray2.PointAt(t1);
             if (p0.DistanceTo(p1) > tol * 100) return false;
             corner = p0;
             return true;
