@@ -85,7 +85,7 @@ internal class FilletCrvDialog : Form
                 var color = obj.Attributes.DrawColor(_doc);
                 _originalColors[id] = color;
                 var dimmed = ReduceSaturation(color, SaturationFactor);
-                _conduit.OriginalCurves.Add((crv.DuplicateCurve() as Curve, dimmed));
+                _conduit.OriginalCurves.Add((crv.DuplicateCurve(), dimmed));
             }
         }
     }
@@ -237,7 +237,7 @@ internal class FilletCrvDialog : Form
                         : FilletCrvCore.SharpenDiscardArcs(crv.DuplicateCurve(), tol);
                 else
                     filletedOutput = FilletCrvCore.FilletAll(crv.DuplicateCurve(), val, isDistance, tol, keepArcs);
-                var newCurve = filletedOutput ?? (Curve)crv.DuplicateCurve();
+                var newCurve = filletedOutput ?? crv.DuplicateCurve();
 
                 ReplaceCurrentObject(id, newCurve);
 
