@@ -479,7 +479,7 @@ namespace BrabeVik.Commands
             // Only sync ratio from W/H fields when Lock Ratio is off;
             // when locked the preset or current ratio is authoritative.
             if (!_lockRatioCheckBox.Checked.GetValueOrDefault())
-                _currentAspectRatio = (double)_widthStepper.Value / _heightStepper.Value;
+                _currentAspectRatio = _widthStepper.Value / _heightStepper.Value;
 
             ApplyCameraChanges();
         }
