@@ -169,7 +169,7 @@ namespace BrabeVik
                 }
                 else return null;
 
-                conduit.YHint = (Vector3d?)null;
+                conduit.YHint = null;
                 conduit.YAxis = yAxis;
                 return yAxis;
             }
