@@ -127,7 +127,7 @@ namespace BrabeVik
 
             _countRow = LabeledRow("Count", _countCtrl);
             _spacingRow = new Panel { Content = new DynamicLayout { Spacing = new Size(0, 6) } };
-            var spacingDyn = (DynamicLayout)((Panel)_spacingRow).Content;
+            var spacingDyn = (DynamicLayout)_spacingRow.Content;
             spacingDyn.AddRow(LabeledRow("Spacing", _spacingValue));
             spacingDyn.AddRow(new Panel
             {
@@ -192,7 +192,7 @@ namespace BrabeVik
         private void RefreshEnabled()
         {
             bool fixedCount = _modeDrop.SelectedIndex == 0;
-            _valueRow.Content = fixedCount ? (Control)_countRow : _spacingRow;
+            _valueRow.Content = fixedCount ? _countRow : _spacingRow;
         }
 
         /// <summary>
