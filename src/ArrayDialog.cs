@@ -323,12 +323,11 @@ namespace BrabeVik
             // must be the reference — passing _plane.Origin here would double-
             // shift the array by |plane.Origin - StartPt| along each axis when
             // baseXform != identity (e.g. a freshly-picked world Origin plane).
-            var units = _units;
             uint undoRecord = _doc.BeginUndoRecord("zArray");
             foreach (var p in positions)
             {
                 var xform = Transform.Translation(p - _startPt) * baseXform;
-                foreach (var u in units)
+                foreach (var u in _units)
                 {
                     int groupIdx = u.Objects.Count > 1 ? _doc.Groups.Add() : -1;
                     foreach (var obj in u.Objects)
@@ -345,7 +344,7 @@ namespace BrabeVik
             // Delete the originals now that all N arrayed copies are in place.
             // The undo record covers both the additions and this batch of
             // deletions in one undo step (Ctrl+Z restores the source objects too).
-            foreach (var u in units)
+            foreach (var u in _units)
             {
                 foreach (var id in u.Ids)
                 {
