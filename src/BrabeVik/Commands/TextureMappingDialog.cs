@@ -215,9 +215,9 @@ namespace BrabeVik
                 Rows =
                 {
                     new Eto.Forms.TableRow(
-                        new Eto.Forms.TableCell((Eto.Forms.Control)new Eto.Forms.Panel { Width = axisSegmentW, Content = _sizeAxisX }),
-                        new Eto.Forms.TableCell((Eto.Forms.Control)new Eto.Forms.Panel { Width = axisSegmentW, Content = _sizeAxisY }),
-                        new Eto.Forms.TableCell((Eto.Forms.Control)new Eto.Forms.Panel { Width = axisSegmentW, Content = _sizeAxisZ }))
+                        new Eto.Forms.TableCell(new Eto.Forms.Panel { Width = axisSegmentW, Content = _sizeAxisX }),
+                        new Eto.Forms.TableCell(new Eto.Forms.Panel { Width = axisSegmentW, Content = _sizeAxisY }),
+                        new Eto.Forms.TableCell(new Eto.Forms.Panel { Width = axisSegmentW, Content = _sizeAxisZ }))
                 }
             };
             _sizeAxisX.ToolTip = "Whether X participates in Unify Size.\nOff: X stays locked at its own last value.";
@@ -238,8 +238,8 @@ namespace BrabeVik
                 VerticalContentAlignment = Eto.Forms.VerticalAlignment.Center,
                 Items =
                 {
-                    (Eto.Forms.Control)axesLabel,
-                    (Eto.Forms.StackLayoutItem)axesColumns
+                    axesLabel,
+                    axesColumns
                 }
             };
             ZDialog.AddSpaced(appearList, axesRow, 6);
@@ -306,7 +306,7 @@ namespace BrabeVik
                 return null;
             var settings = Rhino.Input.StringParserSettings.DefaultParseSettings;
             int result = Rhino.Input.StringParser.ParseLengthExpession(text, settings, _doc.ModelUnitSystem, out double value);
-            return result > 0 ? (double?)value : null;
+            return result > 0 ? value : null;
         }
 
         private static Eto.Forms.Control SizeFieldRow(string label, ZNumberField field)
@@ -330,8 +330,8 @@ namespace BrabeVik
                 VerticalContentAlignment = Eto.Forms.VerticalAlignment.Center,
                 Items =
                 {
-                    (Eto.Forms.Control)externalLabel,
-                    new Eto.Forms.StackLayoutItem((Eto.Forms.Control)field, true)
+                    externalLabel,
+                    new Eto.Forms.StackLayoutItem(field, true)
                 }
             };
         }
@@ -356,9 +356,9 @@ namespace BrabeVik
                 VerticalContentAlignment = Eto.Forms.VerticalAlignment.Center,
                 Items =
                 {
-                    (Eto.Forms.Control)externalLabel,
-                    new Eto.Forms.StackLayoutItem((Eto.Forms.Control)field, true),
-                    (Eto.Forms.Control)rerollBtn
+                    externalLabel,
+                    new Eto.Forms.StackLayoutItem(field, true),
+                    rerollBtn
                 }
             };
         }
