@@ -10,7 +10,6 @@ using Rhino.Input;
 
 using Eto.Drawing;
 using Eto.Forms;
-using Drw_color=System.Drawing.Color;
 
 namespace BrabeVik
 {
