@@ -88,7 +88,7 @@ namespace BrabeVik
             var endPt = getEnd.Point();
             pickConduit.Enabled = false;
 
-            if (startPt.DistanceTo(endPt) < 2.3283064365386963e-10) return Result.Failure;
+            if (startPt.DistanceTo(endPt) < RhinoMath.ZeroTolerance) return Result.Failure;
 
             var dialog = new ArrayDialog(units, plane, startPt, endPt, doc);
             ZWindowMemory.Attach(dialog, "zArrayBetween");
