@@ -11,7 +11,7 @@ using Rhino.Input.Custom;
 namespace BrabeVik
 {
     /// <summary>
-    /// z_dimradius — pick curves / surface edges, then annotate the arc radii found
+    /// zDimRadius — pick curves / surface edges, then annotate the arc radii found
     /// in the selection through a non-modal dialog.
     /// </summary>
     public class zDimRadius : Rhino.Commands.Command
