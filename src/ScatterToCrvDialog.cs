@@ -10,7 +10,6 @@ using Rhino.Geometry;
 using Rhino.Input.Custom;
 using Rhino.UI;
 using Rhino.UI.Controls;
-using BrabeVik.UI.Controls;
 
 namespace BrabeVik
 {
