@@ -44,7 +44,7 @@ namespace BrabeVik
         private TableLayout _list = new TableLayout { Spacing = new Size(0, 0) };
         private Scrollable _scroll;
         private const int ColCount = 6;
-        private const int Sc = 2;
+        private const int ScaleCol = 2;
         private readonly Label _count = new Label { TextColor = ZTokens.HintColor, Font = ZTokens.HintFont, VerticalAlignment = VerticalAlignment.Center };
         private readonly ZCheckBox _linkBox = new ZCheckBox { Text = "Link selection" };
         private readonly ZScoreTintConduit _tint = new ZScoreTintConduit { Enabled = true };
@@ -262,8 +262,8 @@ namespace BrabeVik
             _tagCtrls.Clear();
             _list = new TableLayout { Spacing = new Size(0, 0) };
             _list.Rows.Add(Edged(HeaderRow(), false));
-            _list.Rows.Add(ZTableRows.HeaderSpacerRow(ColCount, 2, 8));
-            _list.Rows.Add(ZTableRows.DividerRow(ColCount, Sc, ZTheme.GroupBorder));
+            _list.Rows.Add(ZTableRows.HeaderSpacerRow(ColCount, ScaleCol, 8));
+            _list.Rows.Add(ZTableRows.DividerRow(ColCount, ScaleCol, ZTheme.GroupBorder));
             _list.Rows.Add(Edged(AddObjectRow(), false));
             _list.Rows.Add(HairRow(false));
             void AddRow(TableRow r, bool boxed)
@@ -282,8 +282,8 @@ namespace BrabeVik
                 bool editing = string.Equals(_renamingTag, tag, StringComparison.OrdinalIgnoreCase);
                 if (children.Count == 0 && Searching && !editing) continue;
                 bool open = !_collapsed.Contains(tag) || Searching;
-                _list.Rows.Add(ZTableRows.HeaderSpacerRow(ColCount, 2, 8));
-                _list.Rows.Add(ZTableRows.DividerRow(ColCount, Sc, ZTheme.TableLineColor));
+                _list.Rows.Add(ZTableRows.HeaderSpacerRow(ColCount, ScaleCol, 8));
+                _list.Rows.Add(ZTableRows.DividerRow(ColCount, ScaleCol, ZTheme.TableLineColor));
                 _list.Rows.Add(Edged(BuildTagRow(tag, total), true));
                 if (open)
                     for (int i = 0; i < children.Count; i++)
@@ -291,14 +291,14 @@ namespace BrabeVik
                         _list.Rows.Add(HairRow(true));
                         _list.Rows.Add(Edged(BuildRow(children[i], indented: true, isLast: i == children.Count - 1), true));
                     }
-                _list.Rows.Add(ZTableRows.DividerRow(ColCount, Sc, ZTheme.TableLineColor));
+                _list.Rows.Add(ZTableRows.DividerRow(ColCount, ScaleCol, ZTheme.TableLineColor));
             }
 
             if (v.Count == 0)
-                _list.Rows.Add(ZTableRows.EmptyStateRow(ColCount, Sc, 2,
+                _list.Rows.Add(ZTableRows.EmptyStateRow(ColCount, ScaleCol, 2,
                     _rows.Count == 0 ? "No scored objects yet. Click + Add Object above." : "No rows match the search."));
 
-            _list.Rows.Add(ZTableRows.FillerRow(ColCount, Sc));
+            _list.Rows.Add(ZTableRows.FillerRow(ColCount, ScaleCol));
             _scroll.Content = _list;
 
             UpdateCount();
@@ -373,7 +373,7 @@ namespace BrabeVik
             TableCell[] cs = new TableCell[ColCount];
             for (int c = 0; c < ColCount; c++)
             {
-                cs[c] = new TableCell(new Panel { Height = 1, BackgroundColor = ZTheme.TableLineColor }, c == Sc);
+                cs[c] = new TableCell(new Panel { Height = 1, BackgroundColor = ZTheme.TableLineColor }, c == ScaleCol);
             }
             return new TableRow(cs);
         }
@@ -595,7 +595,7 @@ namespace BrabeVik
             {
                 Padding = indented ? new Padding(2, 0, 0, 0) : new Padding(4, 4),
                 Content = indented
-                    ? (Control)new StackLayout
+                    ? new StackLayout
                     {
                         Orientation = Orientation.Horizontal,
                         Spacing = 0,
@@ -606,8 +606,7 @@ namespace BrabeVik
             };
             cellPanel.BackgroundColor = selected ? ZTheme.RowSelBg : Colors.Transparent;
             cellPanel.ToolTip = "Click: select and zoom (Ctrl/Shift: several). Double-click: rename.\nRight-click: more.";
-            Panel cell = cellPanel;
-            cell.MouseDown += (s, e) => OnNameMouse(row, e);
+            cellPanel.MouseDown += (s, e) => OnNameMouse(row, e);
             if (nm is Label) nm.MouseDown += (s, e) => OnNameMouse(row, e);
 
             System.Drawing.Color sc = ZScoreTintConduit.ColorOf(row.Score);
@@ -712,7 +711,6 @@ namespace BrabeVik
             Panel cp = new Panel { Padding = new Padding(4, 4), Content = inner };
             cp.BackgroundColor = Colors.Transparent;
             cp.ToolTip = "Click: fold / unfold. Double-click: rename. Right-click: delete and more.";
-            Panel cell = cp;
             void onMouse(MouseEventArgs e)
             {
                 e.Handled = true;
@@ -727,12 +725,12 @@ namespace BrabeVik
                 if (!_collapsed.Remove(tag)) _collapsed.Add(tag);
                 RefreshList();
             }
-            cell.MouseDown += (s, e) => onMouse(e);
+            cp.MouseDown += (s, e) => onMouse(e);
             if (inner is Label) inner.MouseDown += (s, e) => onMouse(e);
-            _tagCtrls[tag] = cell;
+            _tagCtrls[tag] = cp;
             TableCell[] cells = new TableCell[3];
             cells[0] = new TableCell(CenterVRaw(GripHandle(null, tag)));
-            cells[1] = new TableCell(cell, true);
+            cells[1] = new TableCell(cp, true);
             cells[2] = new TableCell(new Panel { Width = ScoreColW });
             return new TableRow(cells);
         }

@@ -63,7 +63,7 @@ public partial class ZSectionManagerForm : Form
     private string _statusState = "";
     private const string NoSections = "No sections. Create with zSection / zSectionCut.";
     private const string SelectPrompt = "Select a section (row) to highlight it.";
-    private readonly Dictionary<Guid, Panel> _nameLabels = new();
+    private readonly Dictionary<Guid, Panel> _namePanels = new();
     private readonly Dictionary<Guid, Control> _rowControls = new();
     private Guid _dragMark = Guid.Empty;
     private readonly Dictionary<Guid, Label> _nameBoldLabels = new();
@@ -158,7 +158,7 @@ public partial class ZSectionManagerForm : Form
         _selected = Guid.Empty;
         ApplyRowSelectionColors();
         ClearHighlight();
-        UpdateTopButtons();
+        UpdateListEnabled();
     }
 
     private void BuildUI()
@@ -193,14 +193,14 @@ public partial class ZSectionManagerForm : Form
         }
         else if (_statusState is NoSections or SelectPrompt)
             _statusState = "";
-        UpdateTopButtons();
+        UpdateListEnabled();
     }
 
     // ------------------------------------------------------------ Table rows
 
     private void RebuildRows()
     {
-        _nameLabels.Clear();
+        _namePanels.Clear();
         _rowControls.Clear();
         _nameBoldLabels.Clear();
 
@@ -264,7 +264,7 @@ public partial class ZSectionManagerForm : Form
     {
         bool clip = !en.IsCut;
 
-        var toggleH = ZDialog.CenterV(GripHandle(en.MarkId));
+        var grip = ZDialog.CenterV(GripHandle(en.MarkId));
 
         var swatch = ColorSwatch(en);
 
@@ -289,7 +289,7 @@ public partial class ZSectionManagerForm : Form
         nameLab.MouseDown   += (_, e) => { e.Handled = true; SelectRow(en); ShowMenu(en, e); };
         namePanel.MouseDoubleClick += (_, e) => { if (!_editing) DoRenameSection(en); e.Handled = true; };
         nameLab.MouseDoubleClick   += (_, e) => { if (!_editing) DoRenameSection(en); e.Handled = true; };
-        _nameLabels[en.MarkId] = namePanel;
+        _namePanels[en.MarkId] = namePanel;
         _nameBoldLabels[en.MarkId] = nameLab;
 
         var hintLab = new Label
@@ -309,7 +309,7 @@ public partial class ZSectionManagerForm : Form
 
         var cells = new[]
         {
-            new TableCell(toggleH) { },
+            new TableCell(grip) { },
             Gap(),
             new TableCell(namePanel),
             Gap(),
@@ -325,7 +325,7 @@ public partial class ZSectionManagerForm : Form
             Gap(),
             new TableCell(cutBtn) { },
         };
-        _rowControls[en.MarkId] = toggleH;
+        _rowControls[en.MarkId] = grip;
         return new TableRow(cells);
     }
 
@@ -429,13 +429,13 @@ public partial class ZSectionManagerForm : Form
     private static Eto.Drawing.Color HairlineColor => ZTheme.TableLineColor;
 
     private static TableRow HSepRow() =>
-        ZTableRows.DividerRow(RowColumnCount, 4, HairlineColor);
+        ZTableRows.DividerRow(RowColumnCount, MetaColumnIndex, HairlineColor);
 
     private static TableRow HeaderDividerRow() =>
-        ZTableRows.DividerRow(RowColumnCount, 4, ZTheme.GroupBorder);
+        ZTableRows.DividerRow(RowColumnCount, MetaColumnIndex, ZTheme.GroupBorder);
 
     private static TableRow HeaderSpacerRow() =>
-        ZTableRows.HeaderSpacerRow(RowColumnCount, 4, 8);
+        ZTableRows.HeaderSpacerRow(RowColumnCount, MetaColumnIndex, 8);
 
     private static Panel Gap() => new() { Width = 8 };
 
@@ -463,8 +463,8 @@ public partial class ZSectionManagerForm : Form
                     e.Graphics.FillPath(active ? ZTheme.ActiveBg : ZTheme.HoverBg, pill);
             if (img != null)
             {
-                int bx = ((int)btn.Width - img.Width) / 2;
-                int by = ((int)btn.Height - img.Height) / 2;
+                int bx = (btn.Width - img.Width) / 2;
+                int by = (btn.Height - img.Height) / 2;
                 e.Graphics.DrawImage(img, bx, by);
             }
             else
@@ -548,7 +548,7 @@ public partial class ZSectionManagerForm : Form
 
     private void ApplyRowSelectionColors()
     {
-        foreach (var kv in _nameLabels)
+        foreach (var kv in _namePanels)
         {
             bool isSel = kv.Key == _selected;
             kv.Value.BackgroundColor = isSel ? ZTheme.RowSelBg : Eto.Drawing.Colors.Transparent;
@@ -566,10 +566,10 @@ public partial class ZSectionManagerForm : Form
         ApplyRowSelectionColors();
         HighlightSelected();
         if (_statusState is SelectPrompt or NoSections) _statusState = "";
-        UpdateTopButtons();
+        UpdateListEnabled();
     }
 
-    private void UpdateTopButtons()
+    private void UpdateListEnabled()
     {
         _scroll.Enabled = !_editing || _liveEdit;
     }
@@ -594,8 +594,8 @@ public partial class ZSectionManagerForm : Form
         swatch.ToolTip = "Section colour. Double-click or right-click\nto change.";
         swatch.Paint += (_, e) =>
         {
-            int h = (int)swatch.Height - 6;
-            int x = ((int)swatch.Width - h) / 2;
+            int h = swatch.Height - 6;
+            int x = (swatch.Width - h) / 2;
             int y = 3;
             using (var pill = RoundedRectPath(new RectangleF(x, y, h, h), 1f))
             {
@@ -695,7 +695,7 @@ public partial class ZSectionManagerForm : Form
             : "Editing - drag control points, then Update.");
         if (!_liveEdit) ShowEditSession();
 
-        UpdateTopButtons();
+        UpdateListEnabled();
     }
 
     // A plain window so the user can click OK/Cancel while the
@@ -977,7 +977,7 @@ public partial class ZSectionManagerForm : Form
     {
         _scroll.Enabled = false;
         try { work(); }
-        finally { UpdateTopButtons(); }
+        finally { UpdateListEnabled(); }
     }
 
     private bool Warn(ref bool skip, string title, string message)

@@ -40,7 +40,7 @@ public static partial class ZStairEngine
         double W = p.Width;
         var uIv = new Interval(0, W);
         bool mono = p.Construction == StairConstruction.Monolithic;
-        bool ramp = p.Construction == StairConstruction.Ramp; // [RAMP 坡道阶段 1] 单板连续
+        bool ramp = p.Construction == StairConstruction.Ramp; // 单板连续
         double slabT = mono ? Math.Max(p.SlabThickness, 1e-6)
                      : ramp ? Math.Max(p.RampSlabThickness, 1e-6) : 0;
         bool doStr = !ramp && p.Stringer && p.StringerThick > 1e-6 && p.StringerDepth > 1e-6;
@@ -57,8 +57,8 @@ public static partial class ZStairEngine
             list.Add(lnd);
         }
 
-        if (lMap.TryGetValue(-1, out var botLis))
-        { foreach (var lnd in botLis) { AddLanding(res.Landings, plan.Frame, lnd.Corners, 0, (mono || ramp) ? slabT : p.TreadThick); } }
+        if (lMap.TryGetValue(-1, out var bottomLandings))
+        { foreach (var lnd in bottomLandings) { AddLanding(res.Landings, plan.Frame, lnd.Corners, 0, (mono || ramp) ? slabT : p.TreadThick); } }
 
         var flightRects = new List<(double u0, double u1, double v0, double v1)>();
         var flightLoZ = new double[plan.Flights.Count]; var rArr = new double[plan.Flights.Count];
@@ -79,20 +79,20 @@ public static partial class ZStairEngine
             flightRects.Add(UV(new[] { fl.Start, fl.Start + dir * pu, fl.Start + side * W, fl.Start + dir * pu + side * W }));
 
             bool hasLand = lMap.TryGetValue(k, out var landsAfter);
-            // yTop: flight arrives directly at a floor level without a landing.
-            bool yTop = !hasLand && IsFloorLevel(zFlight0 + (fl.Treads + 1) * rK, floorZs);
+            // arrivesAtFloor: flight arrives directly at a floor level without a landing.
+            bool arrivesAtFloor = !hasLand && IsFloorLevel(zFlight0 + (fl.Treads + 1) * rK, floorZs);
 
             if (mono)
             {
                 // Monolithic: one folded slab per flight; with Snap and a tilt angle the risers lean.
                 double riserShift = mono && p.Snap && p.MonoTiltDeg > 0 ? rK * Math.Tan(RhinoMath.ToRadians(p.MonoTiltDeg)) : 0.0;
                 AddMonoFlight(res.Treads, fl.Start, dir, side, W, zFlight0, rK, fl.Treads, p.Going,
-                    slabT, sitsOnLanding: prevExtend > 0, landed: hasLand, finalRiser: !yTop, riserShift, tol);
+                    slabT, sitsOnLanding: prevExtend > 0, landed: hasLand, finalRiser: !arrivesAtFloor, riserShift, tol);
                 zc = zFlight0 + fl.Treads * rK;
             }
             else if (ramp)
             {
-                // [RAMP 阶段 1] 单板坡道:封闭直梯形柱, 上 = 临空面斜线(坡真值), 下 = 同坡平移 slabT.
+                // 单板坡道:封闭直梯形柱, 上 = 临空面斜线(坡真值), 下 = 同坡平移 slabT.
                 AddRampFlight(res.Treads, fl.Start, dir, side, W, zFlight0, rK, fl.Treads, p.Going, slabT, tol);
                 zc = zFlight0 + fl.Treads * rK;
             }
@@ -102,7 +102,7 @@ public static partial class ZStairEngine
                 {
                     double zTop = zc + rK; double zSlab = (j == 0 && prevExtend > 0) ? zc - Math.Min(prevExtend, zc) : zc;
                     AddBox(res.Risers, fo, dir, side, new Interval(0, p.RiserThick), uIv, new Interval(zSlab, zTop - p.TreadThick));
-                    double nos = (j == fl.Treads - 1 && yTop) ? p.Going : p.Going + p.RiserThick;
+                    double nos = (j == fl.Treads - 1 && arrivesAtFloor) ? p.Going : p.Going + p.RiserThick;
                     if (p.Nosing > 1e-9)
                     {
                         AddBox(res.Nosings, fo, dir, side, new Interval(-p.Nosing, 0), uIv, new Interval(zTop - p.TreadThick, zTop));
@@ -114,7 +114,7 @@ public static partial class ZStairEngine
             {
                 // Closing riser after the last tread; under a landing it stops a tread thickness short.
                 double zE = zc + rK;
-                if (!hasLand && !mono && !ramp && !yTop)
+                if (!hasLand && !mono && !ramp && !arrivesAtFloor)
                 { AddBox(res.Risers, fo, dir, side, new Interval(0, p.RiserThick), uIv, new Interval(zc, zE)); }
                 if (hasLand && !mono && !ramp)
                 { AddBox(res.Risers, fo, dir, side, new Interval(0, p.RiserThick), uIv, new Interval(zc, zE - p.TreadThick)); }
@@ -558,7 +558,7 @@ public static partial class ZStairEngine
                     bool botExt = !double.IsNaN(extBot) && extBot < -tol;
                     bool topExt = !double.IsNaN(extTop) && extTop > run + tol;
                     double botClip = botExt ? Math.Max(-going, extBot) : 0.0;
-                    var prof = new List<(double h, double b)>();
+                    var prof = new List<(double run, double z)>();
                     if (botExt && botClip - extBot > tol) { prof.Add((extBot, flightLoZ[i])); prof.Add((botClip, flightLoZ[i])); }
                     else if (botExt) { prof.Add((extBot, flightLoZ[i])); }
                     else { prof.Add((0.0, zBot)); }
@@ -567,8 +567,8 @@ public static partial class ZStairEngine
 
                     if (doStr)
                     {
-                        var ring = new List<(double h, double b)>(prof);
-                        for (int s = prof.Count - 1; s >= 0; s--) { ring.Add((prof[s].h, prof[s].b - dropMono)); }
+                        var ring = new List<(double run, double z)>(prof);
+                        for (int s = prof.Count - 1; s >= 0; s--) { ring.Add((prof[s].run, prof[s].z - dropMono)); }
                         ExtrudeMono(strSink, fl.Start + side * v0, dir, side, v1 - v0, ring, tol);
                     }
 
@@ -578,7 +578,7 @@ public static partial class ZStairEngine
                         Point3d RailPoint(double u, double hz) => fl.Start + dir * u + side * railLat + Vector3d.ZAxis * hz;
                         bool botRail = botExt && !IsFloorLevel(flightLoZ[i], floorZs);
                         bool topRail = topExt && !IsFloorLevel(zTopS, floorZs);
-                        var rp = new List<(double h, double b)>();
+                        var rp = new List<(double run, double z)>();
                         if (botRail && botClip - extBot > tol) { rp.Add((extBot, flightLoZ[i])); rp.Add((botClip, flightLoZ[i])); }
                         else if (botRail) { rp.Add((extBot, flightLoZ[i])); }
                         else if (landBot.HasValue && !IsFloorLevel(flightLoZ[i], floorZs))
@@ -608,7 +608,7 @@ public static partial class ZStairEngine
                         var inward = west ? side : -side;
                         for (int s = 0; s + 1 < rp.Count; s++)
                         {
-                            railSegs.Add(new LineCurve(RailPoint(rp[s].h, rp[s].b), RailPoint(rp[s + 1].h, rp[s + 1].b)));
+                            railSegs.Add(new LineCurve(RailPoint(rp[s].run, rp[s].z), RailPoint(rp[s + 1].run, rp[s + 1].z)));
                             railSegInward.Add(inward);
                         }
                     }
@@ -623,10 +623,10 @@ public static partial class ZStairEngine
                             if (!botExt)
                             {
                                 ExtrudeMono(strSink, fl.Start + side * v0, dir, side, v1 - v0,
-                                    new List<(double h, double b)> { (-going, zL), (0.0, zBot), (0.0, zL) }, tol);
+                                    new List<(double run, double z)> { (-going, zL), (0.0, zBot), (0.0, zL) }, tol);
                             }
                             ExtrudeMono(cutters, fl.Start + side * v0, dir, side, v1 - v0,
-                                new List<(double h, double b)> { (-going, zL - dropMono), (going, zL - dropMono + 2.0 * rI), (going, zL - dropMono) }, tol);
+                                new List<(double run, double z)> { (-going, zL - dropMono), (going, zL - dropMono + 2.0 * rI), (going, zL - dropMono) }, tol);
                         }
                     }
                     // Stringer meeting a landing side at the flight head where another flight leaves: no corner wrap there.
@@ -938,7 +938,7 @@ public static partial class ZStairEngine
         }
 
         // Shift the whole result down by the layout's datum.
-        if (Math.Abs(plan.ZDatum) > 2.3283064365386963e-10)
+        if (Math.Abs(plan.ZDatum) > RhinoMath.ZeroTolerance)
         {
             var shift = Transform.Translation(0, 0, -plan.ZDatum);
             foreach (var bk in res.All) { bk.Transform(shift); }

@@ -98,7 +98,7 @@ namespace BrabeVik
 
         // --- collapsible groups + their local collapse state ---
         private readonly StackLayout _dimStack;
-        private Panel _heightT;            // swaps between the two height contents
+        private Panel _heightBox;            // swaps between the two height contents
         private Control _rowWidth, _rowRiser, _rowGoing, _rowRiserThk, _rowTreadThk, _rowNosing, _rowSlabThk, _rowRampThk;
         private Control _rowStrThk, _rowStrDepth, _rowRailInset;
         // Even Landing + At Height as one grouped fieldset.
@@ -287,7 +287,7 @@ namespace BrabeVik
             schedBox.Items.Add(schedRows);
             _multiSchedContent = schedBox;
 
-            _heightT = new Panel { Content = _singleHeightContent };   // shared slot — UpdateStoryMode swaps its content
+            _heightBox = new Panel { Content = _singleHeightContent };   // shared slot — UpdateStoryMode swaps its content
 
             // ---------------- DIMENSION groups ----------------
             _rowWidth   = ZDialog.NumberFieldRow("Width",    _width,     "Radial tread run (outer edge - Radius).");
@@ -307,7 +307,7 @@ namespace BrabeVik
             _customLandHRow = ZDialog.CustomRow("At Height", _customLandH, "Force a mid-flight landing at this\ncumulative rise above the stair's base.\nComma-separated for more than one,\ne.g. \"1200, 2800\". Must land inside a\nsingle storey, not on a storey boundary\nor outside the stair's rise range - the\ncode's own max-riser-run landings still\napply everywhere else.");
 
             // ---- both groups: one width ----
-            int layoutW = Math.Max(348, 348);
+            int layoutW = 348;
 
             // ---- one DynamicLayout stacking both groups as direct siblings ----
             var outer = new DynamicLayout { Spacing = new Size(0, 8) };
@@ -399,7 +399,7 @@ namespace BrabeVik
         private void UpdateStoryMode()
         {
             bool multi = _storyMode.SelectedIndex == 1;
-            _heightT.Content = multi ? _multiSchedContent : _singleHeightContent;
+            _heightBox.Content = multi ? _multiSchedContent : _singleHeightContent;
         }
 
         // Rebuild the dimension groups from the current Type/Landing/Stringer/Railing state:
@@ -414,7 +414,7 @@ namespace BrabeVik
             _dimStack.Items.Clear();
 
             var generalStack = new StackLayout { Spacing = 0, HorizontalContentAlignment = HorizontalAlignment.Stretch, Width = 328 };
-            ZDialog.AddSpaced(generalStack, _heightT, 6);
+            ZDialog.AddSpaced(generalStack, _heightBox, 6);
             ZDialog.AddSpaced(generalStack, _rowWidth, 6);
             if (ramp) ZDialog.AddSpaced(generalStack, _rowRampThk, 6);
             else if (monolithic) ZDialog.AddSpaced(generalStack, _rowSlabThk, 6);
@@ -653,11 +653,11 @@ namespace BrabeVik
                         finally { _suspend = false; }
                     }
                 }
-                string a = _unit.SelectedIndex == 0 ? "" : "\"";
-                _conduit.RiserText = r.RiserVaries ? "varies" : $"{FromModel(r.R):0.##}{a}";
+                string unitSfx = _unit.SelectedIndex == 0 ? "" : "\"";
+                _conduit.RiserText = r.RiserVaries ? "varies" : $"{FromModel(r.R):0.##}{unitSfx}";
                 _conduit.TreadsText = r.Floors > 1 ? $"{r.TreadsBuilt}  ({r.Floors} floors)" : r.TreadsBuilt.ToString();
-                _conduit.TreadDepthText = $"{FromModel(r.SolvedGoing):0.##}{a}";
-                _conduit.RadiusText = $"{FromModel(r.SolvedRadius):0.##}{a}";
+                _conduit.TreadDepthText = $"{FromModel(r.SolvedGoing):0.##}{unitSfx}";
+                _conduit.RadiusText = $"{FromModel(r.SolvedRadius):0.##}{unitSfx}";
                 _conduit.Warns = r.Warnings;
                 _conduit.Breps = r.Treads.Concat(r.Risers).Concat(r.Nosings)
                     .Where(b => b != null).ToList();
@@ -672,7 +672,7 @@ namespace BrabeVik
                 _conduit.Stringers = new List<Brep>();
                 _conduit.Rails = new List<Curve>();
                 _conduit.DebugMarkers = new List<(Point3d Point, string Label)>();
-                _conduit.Warns = new List<ZWarning> { (ZWarning)ex.Message };
+                _conduit.Warns = new List<ZWarning> { ex.Message };
             }
             _doc.Views.Redraw();
         }
@@ -772,18 +772,18 @@ namespace BrabeVik
         private void UpdateVisualRanges()
         {
             bool metric = _unit.SelectedIndex == 0;
-            var prime = new[]
+            var lengthFields = new[]
             {
                 _height, _target, _going, _width, _treadThk, _riserThk, _nosing, _slabThk, _rampThk,
                 _strThk, _strDepth, _railInset,
             };
-            for (int k = 0; k < prime.Length; k++)
+            for (int k = 0; k < lengthFields.Length; k++)
             {
                 double vmax = ZDialog.VisualMaxFromInch(VisualMaxInchBasis[k], metric);
                 double vmin = ZDialog.FromInch(VisualMinInchBasis[k], metric);
-                prime[k].VisualMax = vmax;
-                prime[k].VisualMin = vmin;
-                if (prime[k].MaxValue < vmax) prime[k].MaxValue = vmax;
+                lengthFields[k].VisualMax = vmax;
+                lengthFields[k].VisualMin = vmin;
+                if (lengthFields[k].MaxValue < vmax) lengthFields[k].MaxValue = vmax;
             }
             // Level FFH ranges (Typical, Ground, Basement).
             var sched = new[] { _typFfh, _grdFfh, _bsmFfh };

@@ -188,7 +188,7 @@ namespace BrabeVik {
             _horizontalSplit = new ZToggleSwitch();
             _glassSplitEnabled = new ZToggleSwitch();
             // Transom fallback defaults: VisualMax 24in on any size opening
-            // (wide/flat transom heights); VisualMin stays 0 so the NeoSlider
+            // (wide/flat transom heights); VisualMin stays 0 so the slider
             // starts at its left edge.
             _topSplitDistance = Num(0, 10000, 2, 24);
             _springOffset = Num(0, 10000, 2, 24);
@@ -503,10 +503,10 @@ namespace BrabeVik {
                     _sashWidth.ExternalLabel.Text = isFixed ? "Bead Width" : "Sash Width";
                 if (_sashDepth.ExternalLabel != null)
                     _sashDepth.ExternalLabel.Text = isFixed ? "Bead Depth" : "Sash Depth";
-                bool inch = _unit.SelectedIndex == 0;
+                bool mm = _unit.SelectedIndex == 0;
                 double defaultSash = isFixed ? BeadDefault : SashDefault;
-                _sashWidth.Value = ZDialog.FromInch(defaultSash, inch);
-                _sashDepth.Value = ZDialog.FromInch(defaultSash, inch);
+                _sashWidth.Value = ZDialog.FromInch(defaultSash, mm);
+                _sashDepth.Value = ZDialog.FromInch(defaultSash, mm);
                 UpdateVisualRanges();
             }
             _openAmountRow.Visible = operable;
@@ -528,7 +528,6 @@ namespace BrabeVik {
             _divisionsEnabled.Enabled = opsEligible;
 
             bool horizontalSplit = _horizontalSplit.Checked == true;
-            bool hasArcCap = hasArc;
             bool hasDivisions = _divisionsEnabled.Checked == true;
 
             _divisionsSection = ZDialog.SectionCollapsibleRow(90, CtrlW, "Horizontal Split", _divisionsEnabled, _divisionsSlot, _divisionsRow, out var divisionsEnabledLabel, _divisionsOpen, o => _divisionsOpen = o, false);
@@ -540,9 +539,9 @@ namespace BrabeVik {
             // count and hub ring) on a semicircular arch. Grayed out until
             // the Horizontal Split toggle is on.
             var transomPanel = new StackLayout { Spacing = 0, HorizontalContentAlignment = HorizontalAlignment.Left, Width = 248 };
-            if (!hasArcCap) ZDialog.AddSpaced(transomPanel, _topSplitDistanceRow, 6);
-            if (hasArcCap) ZDialog.AddSpaced(transomPanel, _springOffsetRow, 6);
-            bool arcBearingTransom = hasArcCap && isSemicircularBoundary;
+            if (!hasArc) ZDialog.AddSpaced(transomPanel, _topSplitDistanceRow, 6);
+            if (hasArc) ZDialog.AddSpaced(transomPanel, _springOffsetRow, 6);
+            bool arcBearingTransom = hasArc && isSemicircularBoundary;
             if (arcBearingTransom) ZDialog.AddSpaced(transomPanel, _arcStyleRow, 6);
 
             if (arcBearingTransom && CurrentArcStyle() == ArcStyle.Fan) {
@@ -617,7 +616,7 @@ namespace BrabeVik {
         }
 
         private ZWindowEngine.Params CurrentParams() {
-            var p = new ZWindowEngine.Params {
+            return new ZWindowEngine.Params {
                 Type = CurrentType(),
                 Hinge = CurrentHinge(),
                 FrameWidth = ToModel(_frameWidth.Value),
@@ -637,14 +636,12 @@ namespace BrabeVik {
                 HubRing = _hubRing.Checked == true,
                 OpenPercent = _openAmount.Value,
             };
-            return p;
         }
 
         // 1 inch expressed in model linear units; used as the minimum muntin
         // width and the sash-depth floor.
         private double OneInchInModel() {
-            UnitSystem us = UnitSystem.Inches;
-            return us != _doc.ModelUnitSystem ? RhinoMath.UnitScale(us, _doc.ModelUnitSystem) : 1;
+            return UnitSystem.Inches != _doc.ModelUnitSystem ? RhinoMath.UnitScale(UnitSystem.Inches, _doc.ModelUnitSystem) : 1;
         }
 
         private ZWindowEngine.Result? ComputeResult() {
@@ -823,11 +820,11 @@ namespace BrabeVik {
         private const double BeadVisualMaxBasis = 1d;
 
         private void UpdateVisualRanges() {
-            bool inch = _unit.SelectedIndex == 0;
+            bool mm = _unit.SelectedIndex == 0;
             var fields = new[] { _frameWidth, _frameDepth, _glassThickness, _topSplitDistance };
             for (int i = 0; i < fields.Length; i++) {
-                var dispMax = ZDialog.VisualMaxFromInch(VisualMaxInchBasis[i], inch);
-                var dispMin = ZDialog.FromInch(VisualMinInchBasis[i], inch);
+                var dispMax = ZDialog.VisualMaxFromInch(VisualMaxInchBasis[i], mm);
+                var dispMin = ZDialog.FromInch(VisualMinInchBasis[i], mm);
                 fields[i].VisualMax = dispMax;
                 fields[i].VisualMin = dispMin;
                 if (fields[i].MaxValue < dispMax) fields[i].MaxValue = dispMax;
@@ -835,14 +832,14 @@ namespace BrabeVik {
 
             // Spring Offset shares the transom's 24in basis but always
             // starts at 0in.
-            var springMax = ZDialog.VisualMaxFromInch(VisualMaxInchBasis[3], inch);
+            var springMax = ZDialog.VisualMaxFromInch(VisualMaxInchBasis[3], mm);
             _springOffset.VisualMax = springMax;
             _springOffset.VisualMin = 0;
             if (_springOffset.MaxValue < springMax) _springOffset.MaxValue = springMax;
 
             // Sash Width/Depth use the bead or sash VisualMax basis depending
             // on the current mode; VisualMin stays 0 for both.
-            var sashMax = ZDialog.VisualMaxFromInch(_sashRowIsBeadMode == true ? BeadVisualMaxBasis : SashVisualMaxBasis, inch);
+            var sashMax = ZDialog.VisualMaxFromInch(_sashRowIsBeadMode == true ? BeadVisualMaxBasis : SashVisualMaxBasis, mm);
             _sashWidth.VisualMax = sashMax; _sashDepth.VisualMax = sashMax;
             _sashWidth.VisualMin = 0;       _sashDepth.VisualMin = 0;
             if (_sashWidth.MaxValue < sashMax) _sashWidth.MaxValue = sashMax;

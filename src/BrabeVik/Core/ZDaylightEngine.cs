@@ -159,7 +159,7 @@ namespace BrabeVik
             var mesh = occluders.DuplicateMesh();
             mesh.FaceNormals.ComputeFaceNormals();
             double unit = RhinoMath.UnitScale(UnitSystem.Inches, unitSystem);
-            var pointCloud = new Mesh();
+            var preview = new Mesh();
 
             for (int i = 0; i < mesh.Faces.Count; i++)
             {
@@ -180,27 +180,27 @@ namespace BrabeVik
                     _ => ClassOtherColor
                 };
 
-                int ia = pointCloud.Vertices.Add(mesh.Vertices[face.A] + offset);
-                int ib = pointCloud.Vertices.Add(mesh.Vertices[face.B] + offset);
-                int ic = pointCloud.Vertices.Add(mesh.Vertices[face.C] + offset);
-                pointCloud.VertexColors.Add(color);
-                pointCloud.VertexColors.Add(color);
-                pointCloud.VertexColors.Add(color);
+                int ia = preview.Vertices.Add(mesh.Vertices[face.A] + offset);
+                int ib = preview.Vertices.Add(mesh.Vertices[face.B] + offset);
+                int ic = preview.Vertices.Add(mesh.Vertices[face.C] + offset);
+                preview.VertexColors.Add(color);
+                preview.VertexColors.Add(color);
+                preview.VertexColors.Add(color);
 
                 if (face.IsQuad)
                 {
-                    int id = pointCloud.Vertices.Add(mesh.Vertices[face.D] + offset);
-                    pointCloud.VertexColors.Add(color);
-                    pointCloud.Faces.AddFace(ia, ib, ic, id);
+                    int id = preview.Vertices.Add(mesh.Vertices[face.D] + offset);
+                    preview.VertexColors.Add(color);
+                    preview.Faces.AddFace(ia, ib, ic, id);
                 }
                 else
                 {
-                    pointCloud.Faces.AddFace(ia, ib, ic);
+                    preview.Faces.AddFace(ia, ib, ic);
                 }
             }
 
-            pointCloud.Normals.ComputeNormals();
-            return pointCloud;
+            preview.Normals.ComputeNormals();
+            return preview;
         }
 
         public static bool RayHitsAny(Ray3d ray, Mesh occluders) =>
@@ -340,7 +340,7 @@ namespace BrabeVik
             public double AseFailPercent;
             public int MaxHours;
             /// <summary>Per-point exceed hours on a scale where 100 is the Max Hours line (≤ 100 passes).</summary>
-            public double[] VertexAseValid { get { int max = MaxHours; return ExceedHours?.Select(h => 100.0 * h / max).ToArray(); } }
+            public double[] VertexAsePercent { get { int max = MaxHours; return ExceedHours?.Select(h => 100.0 * h / max).ToArray(); } }
             public int FailCount { get { int max = MaxHours; return ExceedHours?.Count(h => h > max) ?? 0; } }
             public double FailPercent => AseFailPercent;
         }
@@ -407,7 +407,7 @@ namespace BrabeVik
                 return (sda, ase, udi);
 
             var directBlockCache = new Dictionary<(int si, long sunKey), bool>();
-            var countRda = new int[n];
+            var countSda = new int[n];
             var countFell = new int[n];
             var countSupp = new int[n];
             var countAuto = new int[n];
@@ -465,7 +465,7 @@ namespace BrabeVik
                     double totalLux = skyLux + bounceLux + directLux;
 
                     if (totalLux >= thresholdLux)
-                        countRda[si]++;
+                        countSda[si]++;
 
                     if (directLux >= aseThresholdLux)
                         ase.ExceedHours[si]++;
@@ -485,7 +485,7 @@ namespace BrabeVik
             double sumFell = 0, sumSupp = 0, sumAuto = 0, sumExcess = 0;
             for (int i = 0; i < n; i++)
             {
-                sda.Fraction[i] = countRda[i] / (double)occupiedHours.Count;
+                sda.Fraction[i] = countSda[i] / (double)occupiedHours.Count;
                 if (sda.Fraction[i] >= occupiedFraction)
                     sdaPass++;
 

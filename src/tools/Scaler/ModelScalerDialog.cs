@@ -22,13 +22,13 @@ public class ModelScalerDialog : Form
 {
   readonly RhinoDoc _doc;
   readonly List<ZObjectUnit> _dataList;
-  readonly MS_Conduit _conduit;
+  readonly ModelScalerConduit _conduit;
   readonly BoundingBox _groupBBox;
   readonly Point3d _groupPivot;
 
   // (Label, n of the 1:n scale). "Custom" takes a feet value X for
   // 1" = X'-0", which is 1:(12 * X).
-  readonly (string Label, double Feet)[] _presets =
+  readonly (string Label, double Ratio)[] _presets =
   {
     ("1\" = 0'-4\"",     4),
     ("1\" = 0'-8\"",     8),
@@ -107,7 +107,7 @@ public class ModelScalerDialog : Form
     foreach (var u in UnitItems) _leftUnit.Items.Add(u.Label);
     foreach (var u in UnitItems) _rightUnit.Items.Add(u.Label);
 
-    _conduit = new MS_Conduit(_dataList) { Enabled = true };
+    _conduit = new ModelScalerConduit(_dataList) { Enabled = true };
     ZDialog.MakeFixed(this);
 
     InitUI();
@@ -246,7 +246,7 @@ public class ModelScalerDialog : Form
   double GetCurrentRatio()
   {
     int idx = _scaleDrop.SelectedIndex;
-    if (idx >= 0 && idx < _presets.Length) return _presets[idx].Feet;
+    if (idx >= 0 && idx < _presets.Length) return _presets[idx].Ratio;
 
     double val = double.TryParse(_customFeet.Text,
                      NumberStyles.Float, CultureInfo.InvariantCulture, out double d) && d > 0 ? d : 100;
@@ -354,8 +354,8 @@ public class ModelScalerDialog : Form
         new Interval(resultBBox.Min.Y, resultBBox.Max.Y));
 
     var curve = rect.ToNurbsCurve();
-    int modelTypeIdx = ZLayers.EnsureToolLayer(_doc, "zModelScaler");
-    int frameLayerIdx = ZLayers.EnsureSubLayer(_doc, modelTypeIdx, "Frame", ZMaterials.FrameColor);
+    int toolLayerIdx = ZLayers.EnsureToolLayer(_doc, "zModelScaler");
+    int frameLayerIdx = ZLayers.EnsureSubLayer(_doc, toolLayerIdx, "Frame", ZMaterials.FrameColor);
     var curveAttr = new Rhino.DocObjects.ObjectAttributes { LayerIndex = frameLayerIdx };
     _doc.Objects.AddCurve(curve, curveAttr);
   }
@@ -377,11 +377,11 @@ public class ModelScalerDialog : Form
   };
 }
 
-class MS_Conduit : ZPreviewConduit
+class ModelScalerConduit : ZPreviewConduit
 {
   readonly List<ZObjectUnit> _dataList;
 
-  public MS_Conduit(List<ZObjectUnit> data) { _dataList = data; }
+  public ModelScalerConduit(List<ZObjectUnit> data) { _dataList = data; }
 
   protected override void CalculateBoundingBox(Rhino.Display.CalculateBoundingBoxEventArgs e)
   {

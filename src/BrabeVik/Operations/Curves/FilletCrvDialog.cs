@@ -85,7 +85,7 @@ internal class FilletCrvDialog : Form
                 var color = obj.Attributes.DrawColor(_doc);
                 _originalColors[id] = color;
                 var dimmed = ReduceSaturation(color, SaturationFactor);
-                _conduit.OriginalCurves.Add((crv.DuplicateCurve() as Curve, dimmed));
+                _conduit.OriginalCurves.Add((crv.DuplicateCurve(), dimmed));
             }
         }
     }
@@ -237,7 +237,7 @@ internal class FilletCrvDialog : Form
                         : FilletCrvCore.SharpenDiscardArcs(crv.DuplicateCurve(), tol);
                 else
                     filletedOutput = FilletCrvCore.FilletAll(crv.DuplicateCurve(), val, isDistance, tol, keepArcs);
-                var newCurve = filletedOutput ?? (Curve)crv.DuplicateCurve();
+                var newCurve = filletedOutput ?? crv.DuplicateCurve();
 
                 ReplaceCurrentObject(id, newCurve);
 
@@ -267,9 +267,9 @@ internal class FilletCrvDialog : Form
 
     private RhinoObject? FindCurrentObject(Guid origId)
     {
-        if (_replacements.TryGetValue(origId, out var currordered))
+        if (_replacements.TryGetValue(origId, out var currentId))
         {
-            var obj = _doc.Objects.Find(currordered);
+            var obj = _doc.Objects.Find(currentId);
             if (obj != null) return obj;
         }
         return _doc.Objects.Find(origId);
@@ -403,8 +403,8 @@ internal class FilletCrvDialog : Form
             _isOurReplace = true;
             try
             {
-                foreach (var (id, fillsResult) in realFilleted)
-                    ReplaceCurrentObject(id, fillsResult);
+                foreach (var (id, filleted) in realFilleted)
+                    ReplaceCurrentObject(id, filleted);
             }
             finally { _isOurReplace = false; }
             _doc.EndUndoRecord(record);
