@@ -171,10 +171,10 @@ public static class ZPackAlgorithms
             {
                 placeX = bestX;
                 placeY = bestY;
-                // Split every overlapping free rectangle and prune fully-contained ones.
-                SplitAllOverlapping(freeRects, placeX, placeY, fw, fh);
-                PruneFreeRects(freeRects);
             }
+            // Split every overlapping free rectangle and prune fully-contained ones.
+            SplitAllOverlapping(freeRects, placeX, placeY, fw, fh);
+            PruneFreeRects(freeRects);
 
             // Items landing outside the boundary are counted as overflow but keep their placed position.
             if (!PlaceAt(item, origin.X + placeX, origin.Y - placeY - item.Height, isInsideBoundary))

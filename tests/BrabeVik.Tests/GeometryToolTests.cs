@@ -214,6 +214,15 @@ public class GeometryToolTests
     }
 
     [Fact]
+    public void PackMaxRectsPutsItemsWiderThanTheBoundaryBelowEachOther()
+    {
+        host.Type("Box 20,20,0 24,22,0 1", "Box 30,30,0 34,32,0 1", "zPackObjects SelAll Enter 0,0 3,3", "Click Reset",
+            "Set Algorithm MaxRects", "Click Bake");
+        var o = Objs();
+        Assert.Equal(new[] { 1.0, -1.5 }, new[] { Bb(o[0]).Min.Y, Bb(o[1]).Min.Y });
+    }
+
+    [Fact]
     public void PackTurnsTheBoundaryRedOnOverflowAndCancelDeletesIt()
     {
         host.Type("Box 20,20,0 24,22,0 1", "zPackObjects SelAll Enter 0,0 3,3", "Click Reset");
