@@ -23,6 +23,10 @@ namespace BrabeVik
         // command's family/type)
         private readonly Dictionary<string, (TextBox fam, TextBox typ)> _glassFamilyTypeControls = new();
 
+        // Mapping at open time, so Cancel can discard what the rows saved on change
+        private readonly List<(string Command, string Cat, string Fam, string Typ)> _openRows = ZRevitMapping.CurrentRows();
+        private readonly Dictionary<string, string> _openGlass = ZRevitMapping.HasGlassRow.ToDictionary(c => c, ZRevitMapping.GetGlassCategory);
+
         public ZRevitMappingDialog()
         {
             Title = "Revit Mapping";
@@ -90,7 +94,14 @@ namespace BrabeVik
             okButton.Click += (_, _) => Close();
 
             var cancelButton = ZDialog.Btn("Cancel");
-            cancelButton.Click += (_, _) => Close();
+            cancelButton.Click += (_, _) =>
+            {
+                foreach (var (cmd, cat, fam, typ) in _openRows)
+                    ZRevitMapping.SetMapping(cmd, cat, fam, typ);
+                foreach (var (cmd, cat) in _openGlass)
+                    ZRevitMapping.SetGlassCategory(cmd, cat);
+                Close();
+            };
 
             var bottomLayout = new DynamicLayout { Spacing = new Size(0, 8) };
             bottomLayout.Add(groupBox);

@@ -41,7 +41,9 @@ public class RevitTests : IDisposable
         Assert.NotEmpty(roof);
         Assert.All(roof, o => Assert.Equal(("Floors", "Green Roof", "Timber 200"),
             (o.Attributes.GetUserString("RVT_Category"), o.Attributes.GetUserString("RVT_Family"), o.Attributes.GetUserString("RVT_Type"))));
-        host.Type("zRevitMapping", "Click Roof/Reset");
+        host.Type("zRevitMapping", "Click Roof/Reset", "Click OK");
+        Assert.Equal(("Roofs", "Basic Roof", "Generic - 9\""), ZRevitMapping.GetMapping("zRoof"));
+        host.Type("zRevitMapping", "Set Roof/Family \"Green Roof\"", "Click Cancel");
         Assert.Equal(("Roofs", "Basic Roof", "Generic - 9\""), ZRevitMapping.GetMapping("zRoof"));
     }
 
